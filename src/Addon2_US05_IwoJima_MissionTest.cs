@@ -1,0 +1,476 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Kite;
+using UnityEngine;
+
+
+// Token: 0x02000083 RID: 131
+public class Addon2_US05_IwoJima_MissionTest : MissionTest
+{
+	// Token: 0x06000856 RID: 2134 RVA: 0x00062750 File Offset: 0x00060950
+	protected override void OnServerStart()
+	{
+		// Three control groups are created at server start: infantry, combat vehicles, and every
+		// combat unit together.
+		infantryGroup = CreateTestControlGroup();
+		combatVehicleGroup = CreateTestControlGroup();
+		allCombatUnits = CreateTestControlGroup();
+	}
+
+
+	// Token: 0x06000858 RID: 2136 RVA: 0x00062810 File Offset: 0x00060A10
+	internal override void OnObjectiveCreated(Objective obj)
+	{
+		string text = obj.objectiveLogic.GetType().ToString();
+
+
+		// When the third objective is created, all combat units move to one point and then
+		// attack-move to the next.
+		if (text == "Addon2_US05_IwoJima_Obj3") {
+			MoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_10"), 6, false, null, delegate(UnitGroup a)
+			{
+				AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_12"), 6, false, null, null, 0f);
+			}, 20f);
+			return;
+		}
+	}
+
+
+	// Token: 0x06000861 RID: 2145 RVA: 0x00062AEC File Offset: 0x00060CEC
+	private void InvadeSecondCave()
+	{
+		// Volunteers are sent toward the explosives first and the whole group follows only after
+		// 25 seconds, so the main body is clear when the charges go off.
+		TriggerCorridorTNT("L_autoTest_moveTo_26");
+		DelayCall(25f, delegate
+		{
+			MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_26").position, false, null, delegate(UnitGroup a)
+			{
+				MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_21").position, false, null, delegate(UnitGroup b)
+				{
+					// The search runs only if the marker has not already been destroyed while the
+					// group was walking; otherwise OnMarkerDestroyed has already moved the chain
+					// on and a search here would pull the infantry back.
+					if (!leftCaveSecondMarkerDestroyed)
+					{
+						SearchOnLocation(infantryGroup.units, GetLocation("L_autoTest_search_2"), null, null, null, 0f, 0f);
+					}
+				}, 20f);
+			}, 20f);
+		});
+	}
+
+
+	// Token: 0x06000862 RID: 2146 RVA: 0x00062B74 File Offset: 0x00060D74
+	private void InvadeThirdCave()
+	{
+		MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_20").position, false, null, delegate(UnitGroup a)
+		{
+			MoveToPointWithFormation(infantryGroup.units, GetLocation("L_autoTest_moveTo_22"), 6, false, null, delegate(UnitGroup c)
+			{
+				// The explosives are triggered at the corridor entrance and the group waits ten
+				// seconds before walking through it.
+				TriggerCorridorTNT("L_autoTest_moveTo_23");
+				DelayCall(10f, delegate
+				{
+					MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_23").position, false, null, delegate(UnitGroup b)
+					{
+						if (!rightCaveFirstMarkerDestroyed)
+						{
+							SearchOnLocation(infantryGroup.units, GetLocation("L_autoTest_search_3"), null, null, null, 0f, 0f);
+						}
+					}, 20f);
+				});
+			}, 20f);
+		}, 20f);
+	}
+
+
+	// Token: 0x06000863 RID: 2147 RVA: 0x00062BD8 File Offset: 0x00060DD8
+	private void InvadeFourthCave()
+	{
+		MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_24").position, false, null, delegate(UnitGroup a)
+		{
+			// The fourth cave has no search step; the infantry simply pass the corridor and move
+			// on to the last point.
+			TriggerCorridorTNT("L_autoTest_moveTo_27");
+			DelayCall(15f, delegate
+			{
+				MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_27").position, false, null, delegate(UnitGroup b)
+				{
+					MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_25").position, false, null, null, 0f);
+				}, 20f);
+			});
+		}, 40f);
+	}
+
+
+	// Token: 0x06000865 RID: 2149 RVA: 0x00062C95 File Offset: 0x00060E95
+	internal override void OnMarkerDestroyed(Marker marker)
+	{
+		// Marker positions are matched to search locations by a 50-unit radius, so each destroyed
+		// marker advances the cave sequence exactly one step: first cave leads to the second,
+		// second to the third, third to the fourth.
+		if (Vec2.Distance(GetLocation("L_autoTest_search_1").position, marker.position) < 50f)
+		{
+			leftCaveFirstMarkerDestroyed = true;
+			MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_20").position, false, null, delegate(UnitGroup a)
+			{
+				InvadeSecondCave();
+			}, 20f);
+			return;
+		}
+		if (Vec2.Distance(GetLocation("L_autoTest_search_2").position, marker.position) < 50f)
+		{
+			leftCaveSecondMarkerDestroyed = true;
+			InvadeThirdCave();
+			return;
+		}
+		if (Vec2.Distance(GetLocation("L_autoTest_search_3").position, marker.position) < 50f)
+		{
+			rightCaveFirstMarkerDestroyed = true;
+			InvadeFourthCave();
+		}
+	}
+
+
+	// Token: 0x06000867 RID: 2151 RVA: 0x00062D58 File Offset: 0x00060F58
+	internal override void OnObjectiveSucceeded(Objective obj)
+	{
+		string text = obj.objectiveLogic.GetType().ToString();
+		if (text == "Addon2_US05_IwoJima_Obj3")
+		{
+			AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_19"), 6, false, null, delegate(UnitGroup a)
+			{
+				StopGrenadeTargetSearch();
+				List<ServerUnit> crewUnits = new List<ServerUnit>();
+				// Crew lists are collected before the unload command is issued, so the crew can be
+				// added to the infantry groups once they are out of their vehicles.
+				using (List<ServerUnit>.Enumerator enumerator = combatVehicleGroup.units.GetEnumerator())
+				{
+					while (enumerator.MoveNext())
+					{
+						ServerUnit serverUnit = enumerator.Current;
+						crewUnits.AddRange(serverUnit.crewManager.units);
+						UnitCommand c = new UnitCommand(UnitCommandType.UnloadAllUnit);
+						AddTestCommand(serverUnit, c, false);
+					}
+				}
+				// The one-second delay gives the unload commands time to put the crew on the
+				// ground before they join the infantry and all-units groups; the first cave starts
+				// two seconds after that.
+				DelayCall(1f, delegate
+				{
+					infantryGroup.AddUnits(crewUnits);
+					allCombatUnits.AddUnits(crewUnits);
+					DelayCall(2f, new Mission.TimeEvent.EndDelegate(this.InvadeFirstCave));
+				});
+			}, 40f);
+			return;
+		}
+	}
+
+
+	// Token: 0x06000868 RID: 2152 RVA: 0x00062DA0 File Offset: 0x00060FA0
+	private List<ServerUnit> GetVolunteersForTNTTrigger(Location location)
+	{
+		// The three infantry nearest the given location are sent ahead to set off the corridor
+		// explosives; with fewer than three infantry all of them are taken, and with none the list
+		// is empty.
+		List<ServerUnit> list = infantryGroup.units.OrderBy((ServerUnit u) => Vec2.Distance(location.position, u.ServerPosition)).ToList<ServerUnit>();
+		List<ServerUnit> list2 = new List<ServerUnit>();
+		int num = 3;
+		if (list.Count < num)
+		{
+			num = list.Count;
+		}
+		for (int i = 0; i < num; i++)
+		{
+			list2.Add(list[i]);
+		}
+		return list2;
+	}
+
+
+	// Token: 0x06000869 RID: 2153 RVA: 0x00062DFC File Offset: 0x00060FFC
+	private void TriggerCorridorTNT(string locationName)
+	{
+		Location location = GetLocation(locationName);
+		UnitCommand c = new UnitCommand(UnitCommandType.MoveToPoint);
+		c.targetPoint = location.position;
+		AddTestCommand(GetVolunteersForTNTTrigger(location), c, false);
+	}
+
+
+	// Token: 0x0600086C RID: 2156 RVA: 0x00062E90 File Offset: 0x00061090
+	private void InvadeFirstCave()
+	{
+		RemoveUnnecessaryInfantryForCaveFight();
+		TriggerCorridorTNT("L_autoTest_moveTo_20");
+		DelayCall(15f, delegate
+		{
+			MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_20").position, false, null, delegate(UnitGroup a)
+			{
+				if (!leftCaveFirstMarkerDestroyed)
+				{
+					SearchOnLocation(infantryGroup.units, GetLocation("L_autoTest_search_1"), null, null, null, 0f, 0f);
+				}
+			}, 20f);
+		});
+	}
+
+
+	// Token: 0x0600086D RID: 2157 RVA: 0x00062EE0 File Offset: 0x000610E0
+	internal override void OnUnitGroupReceivedForPlayer(UnitGroup reinforcementGroup)
+	{
+		if (reinforcementGroup.name == "G_player1_Core")
+		{
+			// Crew must leave their transports before sorting, so the one-second delay lets them
+			// appear as infantry when the core group is split into control groups.
+			UnloadCrewFromTransporters(reinforcementGroup.units, false, null, null);
+			DelayCall(1f, delegate
+			{
+				SeparateUnitsToControlGroups(reinforcementGroup.units, this.infantryGroup, this.combatVehicleGroup, this.allCombatUnits);
+				this.MoveToPointWithFormation(this.infantryGroup.units, this.GetLocation("L_autoTest_moveTo_1"), 6, false, null, delegate(UnitGroup a)
+				{
+					this.AttackVisibleMinesInRange(this.infantryGroup.units);
+					// Four seconds are allowed for the mine attack before the advance continues,
+					// whether or not every mine is gone.
+					this.DelayCall(4f, new Mission.TimeEvent.EndDelegate(this.OnMinesDestroyed));
+				}, 5f);
+			});
+			return;
+		}
+		if (reinforcementGroup.name == "G_player1_Reinforcement_1")
+		{
+			DelayCall(15f, delegate
+			{
+				// Passengers unload first and vehicle crews one second later, fifteen seconds
+				// after arrival; the vehicle group starts moving at ten seconds, before this
+				// unload.
+				this.UnloadPassengers(reinforcementGroup.units, false);
+				this.DelayCall(1f, delegate
+				{
+					this.UnloadCrewFromTransporters(reinforcementGroup.units, false, null, null);
+				});
+			});
+			DelayCall(10f, delegate
+			{
+				this.MoveToPointWithFormation(this.combatVehicleGroup.units, this.GetLocation("L_autoTest_moveTo_6"), 6, false, null, null, 0f);
+			});
+			AttackMoveToPointWithFormation(infantryGroup.units, GetLocation("L_autoTest_moveTo_6"), 6, false, null, delegate(UnitGroup a)
+			{
+				AttackVisibleMinesInRange(infantryGroup.units);
+				DelayCall(4f, delegate
+				{
+					MoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_13"), 6, false, null, delegate(UnitGroup c)
+					{
+						MoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_7"), 6, false, null, delegate(UnitGroup b)
+						{
+							// The reinforcement is sorted into control groups only after it has
+							// marched with the main force; until then allCombatUnits does not yet
+							// include these units.
+							SeparateUnitsToControlGroups(reinforcementGroup.units, infantryGroup, combatVehicleGroup, allCombatUnits);
+							AddGrenadiers(infantryGroup.units);
+							AddMedkitUsers(infantryGroup.units);
+							// Enemy prototypes set here become grenade targets for the infantry;
+							// grenade targeting is stopped again once the third objective's final
+							// move completes.
+							AddGrenadeTargetPrototype(new List<UnitPrototype>
+							{
+								jp_type_97,
+								jp_type_97_shinto,
+								soko
+							});
+							OnMainForcesAssembled();
+						}, 20f);
+					}, 20f);
+				});
+			}, 10f);
+			return;
+		}
+		if (reinforcementGroup.name == "G_player1_Reinforcement_2")
+		{
+			DelayCall(15f, delegate
+			{
+				this.UnloadPassengers(reinforcementGroup.units, false);
+				this.DelayCall(1f, delegate
+				{
+					this.UnloadCrewFromTransporters(reinforcementGroup.units, false, null, null);
+					this.DelayCall(1f, delegate
+					{
+						MoveToPointWithFormation(reinforcementGroup.units, GetLocation("L_autoTest_moveTo_14"), 6, false, null, delegate(UnitGroup a)
+						{
+							AttackMoveToPointWithFormation(reinforcementGroup.units, GetLocation("L_autoTest_moveTo_15"), 6, false, null, delegate(UnitGroup b)
+							{
+								SeparateUnitsToControlGroups(reinforcementGroup.units, infantryGroup, combatVehicleGroup, allCombatUnits);
+								AddMedkitUsers(infantryGroup.units);
+								AddGrenadiers(infantryGroup.units);
+								OnSecondReinforcementJoinedToMainForce();
+							}, 20f);
+						}, 30f);
+					});
+				});
+			});
+			return;
+		}
+	}
+
+
+	// Token: 0x0600086E RID: 2158 RVA: 0x00062FC4 File Offset: 0x000611C4
+	private void OnMinesDestroyed()
+	{
+		MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_2").position, false, null, delegate(UnitGroup a)
+		{
+			AttackMoveToPointWithFormation(infantryGroup.units, GetLocation("L_autoTest_moveTo_3"), 6, false, null, delegate(UnitGroup c)
+			{
+				AttackMoveToPointWithFormation(infantryGroup.units, GetLocation("L_autoTest_moveTo_4"), 6, false, null, delegate(UnitGroup b)
+				{
+					AttackMoveToPointWithFormation(infantryGroup.units, GetLocation("L_autoTest_moveTo_5"), 6, false, null, null, 0f);
+				}, 5f);
+			}, 5f);
+		}, 0f);
+	}
+
+
+	// Token: 0x06000872 RID: 2162 RVA: 0x00063770 File Offset: 0x00061970
+	internal override void OnUnitGroupWipedOut(UnitGroup unitGroup)
+	{
+		if (unitGroup.name == "G_obj2_Airport#1_Marker1_1_AntiAir")
+		{
+			CallAirStrike(AircraftType.Recon, GetLocation("L_autoTest_recon_1"), 1, 0f, 0f, 0f);
+			DelayCall(5f, delegate
+			{
+				CallAirStrike(AircraftType.TacBomber, GetLocation("L_autoTest_airStrike_1"), 1, 0f, 0f, 0f);
+				DelayCall(5f, delegate
+				{
+					CallAirStrike(AircraftType.TacBomber, GetLocation("L_autoTest_airStrike_2"), 1, 0f, 0f, 0f);
+				});
+			});
+			return;
+		}
+		if (unitGroup.name == "G_obj3_Airport#2_Marker2_1_AntiAir" || unitGroup.name == "G_obj3_Airport#2_Marker1_1_AntiAir")
+		{
+			// Both second-airport anti-air groups must be wiped out before the strike is called;
+			// the counter reaches 2 only after the second of them falls, in either order.
+			int num = this.secondAntiAirDefeated;
+			this.secondAntiAirDefeated = num + 1;
+			if (this.secondAntiAirDefeated == 2)
+			{
+				CallAirStrike(AircraftType.TacBomber, GetLocation("L_autoTest_airStrike_3"), 1, 0f, 0f, 0f);
+				DelayCall(5f, delegate
+				{
+					CallAirStrike(AircraftType.Recon, GetLocation("L_autoTest_recon_3"), 1, 0f, 0f, 0f);
+				});
+			}
+		}
+	}
+
+
+	// Token: 0x06000873 RID: 2163 RVA: 0x00063870 File Offset: 0x00061A70
+	private void OnMainForcesAssembled()
+	{
+		AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_8"), 6, false, null, delegate(UnitGroup a)
+		{
+			AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_9"), 6, false, null, delegate(UnitGroup b)
+			{
+				AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_11"), 6, false, null, null, 0f);
+			}, 40f);
+		}, 20f);
+	}
+
+
+	// Token: 0x06000874 RID: 2164 RVA: 0x000638D4 File Offset: 0x00061AD4
+	private void OnSecondReinforcementJoinedToMainForce()
+	{
+		AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_16"), 6, false, null, delegate(UnitGroup a)
+		{
+			AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_17"), 6, false, null, delegate(UnitGroup b)
+			{
+				AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_18"), 6, false, null, null, 0f);
+			}, 20f);
+		}, 20f);
+	}
+
+
+	// Token: 0x06000875 RID: 2165 RVA: 0x00063938 File Offset: 0x00061B38
+	private void RemoveUnnecessaryInfantryForCaveFight()
+	{
+		// Iterates backwards because RemoveUnits shrinks the list being walked; a forward loop
+		// would skip the unit after each one removed.
+		for (int i = infantryGroup.units.Count - 1; i >= 0; i--)
+		{
+			ServerUnit serverUnit = infantryGroup.units[i];
+			// Mortar and flamethrower units are dropped from the infantry group before the caves,
+			// so the cave moves and searches are issued to the remaining infantry only.
+			if (serverUnit.prototype.subtype == Subtype.Mortar || serverUnit.name.Contains("flamethrower"))
+			{
+				infantryGroup.RemoveUnits(serverUnit);
+			}
+		}
+	}
+
+
+	// Token: 0x06000876 RID: 2166 RVA: 0x0006399C File Offset: 0x00061B9C
+	private void SeparateUnitsToControlGroups(List<ServerUnit> reinforcementUnits, MissionTest.TestControlGroup infantryGroup = null, MissionTest.TestControlGroup combatVehicleGroup = null, MissionTest.TestControlGroup allCombatGroup = null)
+	{
+		// The same vehicle and infantry lists go into the typed group and into the all-units
+		// group, so a unit can sit in two groups at once; a null group is skipped.
+		List<ServerUnit> combatVehiclesFromList = GetCombatVehiclesFromList(reinforcementUnits, true, true, false, true, false, true);
+		List<ServerUnit> infantryFromList = GetInfantryFromList(reinforcementUnits);
+		if (infantryGroup != null)
+		{
+			infantryGroup.AddUnits(infantryFromList);
+		}
+		if (combatVehicleGroup != null)
+		{
+			combatVehicleGroup.AddUnits(combatVehiclesFromList);
+		}
+		if (allCombatGroup != null)
+		{
+			allCombatGroup.AddUnits(combatVehiclesFromList);
+			allCombatGroup.AddUnits(infantryFromList);
+		}
+	}
+
+
+	// Token: 0x040004F3 RID: 1267
+	private MissionTest.TestControlGroup infantryGroup;
+
+
+	// Token: 0x040004F4 RID: 1268
+	private MissionTest.TestControlGroup combatVehicleGroup;
+
+
+	// Token: 0x040004F5 RID: 1269
+	private MissionTest.TestControlGroup allCombatUnits;
+
+
+	// Token: 0x040004F7 RID: 1271
+	public UnitPrototype jp_type_97;
+
+
+	// Token: 0x040004F8 RID: 1272
+	public UnitPrototype jp_type_97_shinto;
+
+
+	// Token: 0x040004F9 RID: 1273
+	public UnitPrototype soko;
+
+
+	// Token: 0x040004FA RID: 1274
+	private bool leftCaveFirstMarkerDestroyed;
+
+
+	// Token: 0x040004FB RID: 1275
+	private bool leftCaveSecondMarkerDestroyed;
+
+
+	// Token: 0x040004FC RID: 1276
+	private bool rightCaveFirstMarkerDestroyed;
+
+
+	// Token: 0x040004FD RID: 1277
+	private int secondAntiAirDefeated;
+}

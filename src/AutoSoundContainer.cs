@@ -1,0 +1,17 @@
+using UnityEngine;
+
+public class AutoSoundContainer : SoundContainer
+{
+	/// <summary>
+	/// Plays once on Start, and only when an AudioSource is attached.
+	/// </summary>
+	private void Start()
+	{
+		AudioSource component = base.GetComponent<AudioSource>();
+		if (component)
+		{
+			SoundContainer.SetupAsAddon(component);
+			this.Play();
+		}
+	}
+}

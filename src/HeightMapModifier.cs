@@ -1,0 +1,10 @@
+using Kite;
+
+/// <summary>
+/// Height values held by a prop's dynamics.
+/// </summary>
+[System.Serializable]
+public class HeightMapModifier 
+{
+    public float[] heightMap;
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+
+/// <summary>
+/// Marker attribute with no data; any behaviour comes from the code that reads it.
+/// </summary>
+public class NonModdableAttribute : PropertyAttribute
+{
+
+	public NonModdableAttribute() : base()
+	{
+
+	}
+}

@@ -1,0 +1,7 @@
+[System.Serializable]
+public class TrainSetup
+{
+    public UnitPrototype locomotive;
+    public UnitPrototype coalCar;
+    public UnitPrototype conflat;
+}
