@@ -1,5 +1,4 @@
 using System;
-using Bolt;
 using UnityEngine;
 
 public class AL01 : Mission

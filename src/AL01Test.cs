@@ -1,6 +1,3 @@
-using BiggerLogic;
-using FatcowMusic;
-using FatcowSFX;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -31,7 +31,7 @@ public class AL05_Obj3 : ObjectiveLogic
 
 		IncreaseLevelLimits();
 
-		MissionChatter(MissionHelper.Portrait.US_Commander, "cmd_generic25");
+		MissionChatter(Portrait.US_Commander, "cmd_generic25");
 	}
 
 
@@ -54,19 +54,19 @@ public class AL05_Obj3 : ObjectiveLogic
 		//Flavour
 		if (!mineFlavour1 && unit.unitGroup != null && unit.unitGroup.name == "G_Minefield (1)") 
 		{
-			MissionChatter(MissionHelper.Portrait.US_Rifleman, "al_rifle_generic02");
+			MissionChatter(Portrait.US_Rifleman, "al_rifle_generic02");
 			mineFlavour1 = true;
 		}
 
 		if (!mineFlavour2 && unit.unitGroup != null && unit.unitGroup.name == "G_Minefield") 
 		{
-			MissionChatter(MissionHelper.Portrait.US_Rifleman, "al_rifle_generic01");
+			MissionChatter(Portrait.US_Rifleman, "al_rifle_generic01");
 			mineFlavour2 = true;
 		}
 
 		if (!sniperFlavour && unit.name == "GE_sniper") 
 		{
-			MissionChatter(MissionHelper.Portrait.US_Rifleman, "al_rifle_generic07");
+			MissionChatter(Portrait.US_Rifleman, "al_rifle_generic07");
 			sniperFlavour = true;
 		}
 
@@ -112,7 +112,7 @@ public class AL05_Obj3 : ObjectiveLogic
 
 		if (locationName == "L_Explosive_Chatter" && unit.state.player == PlayerId.Player1) 
 		{
-			MissionChatter(MissionHelper.Portrait.US_Sergeant, "al05_serg01");
+			MissionChatter(Portrait.US_Sergeant, "al05_serg01");
 			DisableLocation("L_Explosive_Chatter");
 		}
 
@@ -120,7 +120,7 @@ public class AL05_Obj3 : ObjectiveLogic
 		if (locationName == "L_Reinf1_Arrive" && unit.unitGroup != null && unit.unitGroup.name == "G_p1Reinf1") 
 		{
 			SendMinimapWarning(MinimapWarningType.Reinforcement, "L_Reinf1_Arrive");
-			MissionChatter(MissionHelper.Portrait.US_Commander, "cmd_reinf");
+			MissionChatter(Portrait.US_Commander, "cmd_reinf");
 
 			// Control passes to Player1 only on arrival, so the group walks in first.
 			SetPlayerForUnitGroup("G_p1Reinf1", PlayerId.Player1);
@@ -130,7 +130,7 @@ public class AL05_Obj3 : ObjectiveLogic
 		if (locationName == "L_Reinf_Arrive_Ping" && unit.unitGroup != null && unit.unitGroup.name == "G_p1Reinf2") 
 		{
 			SendMinimapWarning(MinimapWarningType.Reinforcement, "L_Reinf_Arrive_Ping");
-			MissionChatter(MissionHelper.Portrait.US_Commander, "cmd_generic09");
+			MissionChatter(Portrait.US_Commander, "cmd_generic09");
 			DisableLocation("L_Reinf_Arrive_Ping");
 		}
 
@@ -149,9 +149,9 @@ public class AL05_Obj3 : ObjectiveLogic
 			markerObj3[0].Destroy();
 			objState++;
 
-			MissionChatter(MissionHelper.Portrait.US_Commander, "al05_cmdr07");
+			MissionChatter(Portrait.US_Commander, "al05_cmdr07");
 
-			MissionChatter(MissionHelper.Portrait.US_Commander, "al05_cmdr08");
+			MissionChatter(Portrait.US_Commander, "al05_cmdr08");
 		}
 	}
 
@@ -194,7 +194,7 @@ public class AL05_Obj4 : ObjectiveLogic
 
 		IncreaseLevelLimits();
 
-		MissionChatter(MissionHelper.Portrait.US_Commander, "cmd_generic25");
+		MissionChatter(Portrait.US_Commander, "cmd_generic25");
 	}
 
 	public override void OnUnitGroupWipedOut(UnitGroup wipedGroup)
@@ -204,7 +204,7 @@ public class AL05_Obj4 : ObjectiveLogic
 			case "G_p2_Def4":
 				wipedCount++;
 
-				MissionChatter(MissionHelper.Portrait.US_Sergeant, "al05_serg04");
+				MissionChatter(Portrait.US_Sergeant, "al05_serg04");
 				break;
 			case "G_p2_DamDef1":
 				wipedCount++;
@@ -218,7 +218,7 @@ public class AL05_Obj4 : ObjectiveLogic
 			case "G_p2_Def5":
 				mainWiped++;
 
-				MissionChatter(MissionHelper.Portrait.US_Commander, "al05_cmdr11");
+				MissionChatter(Portrait.US_Commander, "al05_cmdr11");
 				break;
 			default:
 				break;
@@ -228,7 +228,7 @@ public class AL05_Obj4 : ObjectiveLogic
 		// this from adding to mainWiped again or replaying the chatter.
 		if (!wipedCountMaxed && wipedCount == 4) 
 		{
-			MissionChatter(MissionHelper.Portrait.US_Commander, "al05_cmdr09");
+			MissionChatter(Portrait.US_Commander, "al05_cmdr09");
 
 			mainWiped++;
 			wipedCountMaxed = true;
@@ -274,7 +274,7 @@ public class AL05_Obj4 : ObjectiveLogic
 
 		if (lastChatter == "al05_cmdr09")
 		{
-			MissionChatter(MissionHelper.Portrait.US_Commander, "al05_cmdr10");
+			MissionChatter(Portrait.US_Commander, "al05_cmdr10");
 		}
 
 		// Victory waits for al05_cmdr11 to finish playing, so the line is heard before the mission

@@ -1,5 +1,4 @@
 using UnityEngine;
-using SDG;
 
 /// <summary>
 /// Observe objective. stateObj2 is positive while active; -1 means the detour radio call is

@@ -1,5 +1,4 @@
 using UnityEngine;
-using SDG;
 
 /// <summary>
 /// Flank objective. State 1 waits for the forest edge, -1 to -3 play the chatter sequence, and -4

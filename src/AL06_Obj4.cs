@@ -1,5 +1,4 @@
 using UnityEngine;
-using SDG;
 
 /// <summary>
 /// Attack objective. State 1 is holding off the infantry platoon, 2 is waiting for the first tank

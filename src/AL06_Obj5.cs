@@ -1,5 +1,4 @@
 using UnityEngine;
-using SDG;
 
 /// <summary>
 /// Move-out objective. It has no warning or failure zones; only Player1 units trigger anything.

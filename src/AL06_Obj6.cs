@@ -1,5 +1,4 @@
 using UnityEngine;
-using SDG;
 
 /// <summary>
 /// Defensive line. Releases six tanks one at a time and succeeds when armorAlive reaches 0. Any

@@ -1,5 +1,4 @@
 using UnityEngine;
-using SDG;
 
 /// <summary>
 /// Ambush objective. Reaching the main force with any Player1 unit completes it, and Obj8 starts

@@ -1,4 +1,3 @@
-using LORNETIA;
 using System;
 
 /// <summary>

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Kite;
-using UI;
-using NewLocations;
 
 /// <summary>
 /// First defence-line stage: the player breaks the enemy line, heavy teams advance, artillery
@@ -229,7 +227,7 @@ public class Addon1_GE02_OBJ1 : ObjectiveLogic {
 			UpdateObjectiveText("a1_ge02_obj01");
 
 			GetUnitGroup("G_player1_Reinforcement_1").ShowUnitGroup(true);
-			MoveToLocation("G_player1_Reinforcement_1", "L_player1_StarterLoc", null, -1);
+			MoveToLocation("G_player1_Reinforcement_1", "L_player1_StarterLoc", MoveMode.Normal, null, -1);
 
 			DestroyObjective();
 		}

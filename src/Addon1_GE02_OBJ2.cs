@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Kite;
-using UI;
-using NewLocations;
 
 /// <summary>
 /// Second stage: the same flow as the first stage, with three defence sectors and seven heavy
@@ -245,7 +243,7 @@ public class Addon1_GE02_OBJ2 : ObjectiveLogic {
 			SetObjectiveSuccess();
 
 			GetUnitGroup("G_player1_Reinforcement_2").ShowUnitGroup(true);
-			MoveToLocation("G_player1_Reinforcement_2", "L_player1_StarterLoc", null, -1);
+			MoveToLocation("G_player1_Reinforcement_2", "L_player1_StarterLoc", MoveMode.Normal, null, -1);
 			DestroyObjective();
 		}
 	}

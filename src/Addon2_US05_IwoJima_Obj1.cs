@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Kite;
-using Kite.Logging;
-using Kite.Math.Geometry;
 
 [Serializable]
 public class Addon2_US05_IwoJima_Obj1 : ObjectiveLogic

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Kite;
-using Kite.Logging;
-using Kite.Math.Geometry;
 
 [Serializable]
 public class Addon2_US05_IwoJima_Obj2 : ObjectiveLogic

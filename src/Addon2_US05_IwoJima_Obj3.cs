@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Kite;
-using Kite.Logging;
 using UnityEngine;
 
 [Serializable]

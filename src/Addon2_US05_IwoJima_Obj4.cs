@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Kite;
-using Kite.Logging;
-using Kite.Math.Geometry;
 using UnityEngine;
 
 [Serializable]

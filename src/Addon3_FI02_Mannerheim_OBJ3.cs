@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using OWA;
-using OWA.Extensions;
 using System;
 
 [System.Serializable]

@@ -1,9 +1,7 @@
-using GamerWolf.Utils;
 using Kite;
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
-using Kite_External;
 
 public class Addon4_AL01_Sidi_MissionTest : MissionTest
 {

@@ -1,6 +1,5 @@
 using System.Linq;
 using UnityEngine;
-using GameDataEnums;
 
 [System.Serializable]
 public class Addon4_AL03_Mareth_Line_Obj3 : ObjectiveLogic

@@ -93,7 +93,7 @@ public class Addon4_AX02_TobrukTest : MissionTest
 
 		// Only units of the first player advance the script; enemy units crossing a test location
 		// are ignored.
-		if (unit.state.player != Player.First)
+		if (unit.state.player != PlayerId.Player1)
 		{
 			return;
 		}

@@ -19,6 +19,7 @@ public class Addon4_AX03_Kasserine : Mission
     internal enum WeatherState
     {
         Sunshine,
+        Normal = Sunshine,
         BeforeStorm,
         SandStorm
     }

@@ -1,6 +1,4 @@
-using GamerWolf.Utils;
 using Kite;
-using Kite_External;
 using UnityEngine;
 using System;
 using System.Collections.Generic;

@@ -23,7 +23,7 @@ public class AmbientSoundContainer : SoundContainer
 	private void Start()
 	{
 		this.audioSource = base.GetComponent<AudioSource>();
-		SoundContainer.SetupAsAddon(this.audioSource);
+		SetupAsAddon(this.audioSource);
 		this.PrepareNextTime();
 	}
 

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Kite;
-using NavMeshUtilities;
 using Kite.Physics2D;
 
 public class AquaticObjectServerModel : ServerModel

@@ -292,7 +292,7 @@ public class AssetBundleManager : MonoBehaviour
             modBundles = new AssetBundle[files.Length];
             for (int i = 0, c = files.Length, j = 0; i < c; i++)
             {
-                string ext = Path.GetExtension(files[i].Name);
+                string ext = System.IO.Path.GetExtension(files[i].Name);
                 if (ext.Length > 0)
                 {
                     continue;

@@ -10,7 +10,7 @@ public class AutoSoundContainer : SoundContainer
 		AudioSource component = base.GetComponent<AudioSource>();
 		if (component)
 		{
-			SoundContainer.SetupAsAddon(component);
+			SetupAsAddon(component);
 			this.Play();
 		}
 	}

@@ -186,7 +186,7 @@ public class AutoTestSystem : MetaGameSingleton<AutoTestSystem>
 
         results.Clear();
         // The timestamp to the second gives each run its own report file under the data path.
-        reportFileName = Path.Combine(UnityEngine.Application.dataPath, BuildInfo.buildNumber + "_" + state + "_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".csv");
+        reportFileName = System.IO.Path.Combine(UnityEngine.Application.dataPath, BuildInfo.buildNumber + "_" + state + "_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".csv");
         CreateReportFileWithHeader(reportFileName, state);
 
         UnityEngine.Debug.Log("AutoTest: Test: " + state + " started. Loading mission " + mission);

@@ -1,6 +1,5 @@
 using Kite;
 using UnityEngine;
-using SliderMessages;
 
 /// <summary>
 /// One entry per crew seat, in seat order.

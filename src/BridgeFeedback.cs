@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using Event = Kite.Event;
 
 /// <summary>
 /// Manages bridge appearance in editor and in game.

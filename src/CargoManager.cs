@@ -33,7 +33,7 @@ public class CargoManager
 
     internal void ServerStart(ServerUnit unit) {
         this.unit = unit;
-        fallStep = deployParams.defaultFallSpeed * MapSettings.constFrameTime;
+        fallStep = deployParams.defaultFallSpeed * GameLogic.serverFrameTime;
         if (unit.serverModel.platformGridPoints.Count > 0) {
             platformCache = new PlatformCachePoint[unit.serverModel.platformGridPoints.Count];
         }
@@ -147,7 +147,7 @@ public class CargoManager
             return false;
         }
 		if ((cargo.prototype.type != UnitType.Vehicle && cargo.prototype.type != UnitType.Armor) ||
-			(cargo.prototype.auxType != AuxUnitType.None)
+			(cargo.prototype.auxType != AuxiliaryType.None)
 		) {
 			return false;
 		}
@@ -280,7 +280,7 @@ public class CargoManager
         // The gates fully open before the ramp starts to move. Each frame spent on them returns
         // early.
         if (unit.serverModel.ramp.leftGate != null && unit.serverModel.ramp.rightGate != null && gateOpenAngle < deployParams.gateOpenLimit) {
-            gateOpenAngle = Mathf.Clamp(gateOpenAngle + deployParams.gateOpenSpeed * MapSettings.constFrameTime, 0f, deployParams.gateOpenLimit);
+            gateOpenAngle = Mathf.Clamp(gateOpenAngle + deployParams.gateOpenSpeed * GameLogic.serverFrameTime, 0f, deployParams.gateOpenLimit);
             unit.serverModel.ramp.leftGate.localRotation = unit.serverModel.ramp.leftGateAxis * Quaternion.Euler(0f, 0f, -gateOpenAngle);
             unit.serverModel.ramp.rightGate.localRotation = unit.serverModel.ramp.rightGateAxis * Quaternion.Euler(0f, 0f, -gateOpenAngle);
             return;
@@ -322,8 +322,8 @@ public class CargoManager
         // The ramp tip drops by fallStep each frame, so the ramp swings down gradually rather than
         // snapping to the ground.
         float contactHeight = rampContactPoint.y - fallStep;
-        if (fallStep < deployParams.maxFallSpeed * MapSettings.constFrameTime) {
-            fallStep += deployParams.fallAcceleration * MapSettings.constFrameTime * MapSettings.constFrameTime;
+        if (fallStep < deployParams.maxFallSpeed * GameLogic.serverFrameTime) {
+            fallStep += deployParams.fallAcceleration * GameLogic.serverFrameTime * GameLogic.serverFrameTime;
         }
 
         // The ramp stops at whichever is higher, the falling tip or the highest ground under the
@@ -343,7 +343,7 @@ public class CargoManager
         unit.serverModel.ramp.ramp.localRotation = Quaternion.AngleAxis(angle, Vector3.right);
 
         if (unit.serverModel.ramp.extend != null) {
-            unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(unit.serverModel.ramp.extend.localPosition, openedExtendLocalPosition, deployParams.extendOpenSpeed * MapSettings.constFrameTime);
+            unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(unit.serverModel.ramp.extend.localPosition, openedExtendLocalPosition, deployParams.extendOpenSpeed * GameLogic.serverFrameTime);
         }
 
         //Need correction to eliminate sliding on banks
@@ -374,7 +374,7 @@ public class CargoManager
 		deploying = true;
         open = false;
 
-        fallStep = deployParams.defaultFallSpeed * MapSettings.constFrameTime;
+        fallStep = deployParams.defaultFallSpeed * GameLogic.serverFrameTime;
         bounce = defaultBounce;
     }
 
@@ -389,12 +389,12 @@ public class CargoManager
         unit.serverModel.ramp.ramp.localRotation = Quaternion.AngleAxis(target.degrees, Vector3.right);
 
         if (unit.serverModel.ramp.extend != null) {
-            unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(unit.serverModel.ramp.extend.localPosition, defaultExtendLocalPosition, deployParams.extendCloseSpeed * MapSettings.constFrameTime);
+            unit.serverModel.ramp.extend.localPosition = Vector3.MoveTowards(unit.serverModel.ramp.extend.localPosition, defaultExtendLocalPosition, deployParams.extendCloseSpeed * GameLogic.serverFrameTime);
         }
 
         // backwards compatibility for saves
         if (unit.serverModel.ramp.leftGate != null && unit.serverModel.ramp.rightGate != null && Mathf.Approximately(target.degrees, defaultRampAngle.degrees)) {
-            gateOpenAngle = Mathf.MoveTowards(gateOpenAngle, 0f, deployParams.gateOpenSpeed * MapSettings.constFrameTime);
+            gateOpenAngle = Mathf.MoveTowards(gateOpenAngle, 0f, deployParams.gateOpenSpeed * GameLogic.serverFrameTime);
             unit.serverModel.ramp.leftGate.localRotation = unit.serverModel.ramp.leftGateAxis * Quaternion.Euler(0f, 0f, -gateOpenAngle);
             unit.serverModel.ramp.rightGate.localRotation = unit.serverModel.ramp.rightGateAxis * Quaternion.Euler(0f, 0f, -gateOpenAngle);        
         }

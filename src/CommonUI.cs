@@ -170,7 +170,7 @@ public class CommonUI : MetaGameSingleton<CommonUI> {
 
 	internal void ReportStartGame() {
 		string difficulty = "Normal";
-		if (MetaGame.instance.currentChallenge != WorldConst.ChallengeFlag.None) {
+		if (MetaGame.instance.currentChallenge != ChallengeType.None) {
 			difficulty = "Challenge";
 		} else if (PlayerProfile.instance.missionProgress[(int)MetaGame.instance.currentMission].easyModeSelected) {
 			difficulty = "EasyMode";

@@ -9,6 +9,7 @@ public enum ConditionMode
     AndNot = 5,
     Or = 2,
     OrNot = 6,
+    BitwiseOr = 8,
 };
 
 /// <summary>

@@ -667,7 +667,7 @@ public class Decal2
 			return;
 
 		bounds.center = TerrainManager.AlignToGround(position, 0f);
-		if (MonoBehaviourSingleton<CameraControl>.instance.mainCameraFrustum.CheckBounds(bounds) == System.Intersect.Outside)
+		if (MonoBehaviourSingleton<CameraControl>.instance.mainCameraFrustum.CheckBounds(bounds) == IntersectResult.Out)
 		{
 			culledThisFrame = true;
 			return;

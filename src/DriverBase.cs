@@ -209,6 +209,7 @@ public abstract class DriverBase
 	
 	static Profiler.Section profileUpdateMovement = new Profiler.Section("DriverBase.UpdateMovement", Profiler.Frame.Server);
 	static Profiler.Section profileProcessPassiveDriverFrame = new Profiler.Section("DriverBase.ProcessPassiveDriverFrame", Profiler.Frame.Server);
+	public enum ArrivalState { None, FreeMoving, Arrive, Stop, StopWithInretia, GiveUp, Complete }
 	internal enum TowingOptions
 	{
 		TrailerAsReference,

@@ -139,7 +139,7 @@ public class Flock : MonoBehaviour {
     public void ClientUpdate() {
         // bounds comes from the previous CalcAntiGoals call, so culling uses last frame's extent;
         // on the first frame it is an empty box at the origin.
-        if ((MonoBehaviourSingleton<CameraControl>.instance.mainCameraFrustum.CheckBounds(bounds) == OverlapResult.OUTSIDE) && (Time.frameCount % offScreenUpdateRate != randomFrame))
+        if ((MonoBehaviourSingleton<CameraControl>.instance.mainCameraFrustum.CheckBounds(bounds) == IntersectResult.Out) && (Time.frameCount % offScreenUpdateRate != randomFrame))
             return;
 
         profileFlockClientUpdate.Begin();

@@ -75,9 +75,9 @@ public class GE02_Obj1 : ObjectiveLogic
 		bridgeBlewUp = true;
 
 		bridgeMarker.Destroy();
-		MissionChatter(Mission.Portrait.GE_Sergeant, "ge02_srgnt01");
+		MissionChatter(Portrait.GE_Sergeant, "ge02_srgnt01");
 		// The next objective only starts when this chatter ends, in OnChatterEnded.
-		MissionChatter(Mission.Portrait.GE_Commander, "ge02_cmdr04");
+		MissionChatter(Portrait.GE_Commander, "ge02_cmdr04");
 		HideObjective();
 	}
 
@@ -148,7 +148,7 @@ public class GE02_Obj1 : ObjectiveLogic
 		else if (unit.state.player == PlayerId.Player1 &&
 			locationName == "L_obj1_hurryChatter")
 		{
-			MissionChatter(Mission.Portrait.GE_Commander, "ge02_cmdr01");
+			MissionChatter(Portrait.GE_Commander, "ge02_cmdr01");
 			DisableLocation("L_obj1_hurryChatter");
 		}
 	}

@@ -1,7 +1,5 @@
-using WSCC;
 
 using LOC = GE07LocalizedStrings;
-using FENMEVIKCore;
 
 
 /// <summary>
@@ -56,7 +54,7 @@ public class GE07 : Mission
 	/// <summary>
 	/// total number of truck that convoyed
 	/// </summary>
-	public int convoyMembers = 39;
+	public int convoyMembers = 32;
 
 	/// <summary>
 	/// truck destroied by player before reaching to final dstination "L_convoy1-2exit, L_convoy3exit"

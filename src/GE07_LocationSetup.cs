@@ -1,6 +1,4 @@
 using UnityEngine;
-using KKSAPI;
-using FENMEVIKCore;
 using UnityEngine.SceneManagement;
 
 using LOC = GE07LocalizedStrings;

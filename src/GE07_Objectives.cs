@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using FENMEVIKCore;
 
 using LOC = GE07LocalizedStrings;
 
@@ -9,7 +8,7 @@ using LOC = GE07LocalizedStrings;
 /// truck indices, and the objective ends when every truck has either died or reached an exit.
 /// </summary>
 [Serializable]
-public class GE07_Obj3 : Mission.ObjectiveLogic
+public class GE07_Obj3 : ObjectiveLogic
 {
     /// <summary>
     /// 1 while convoys run, then -1, -2 and -3 as the closing chatter lines play and objective 4
@@ -389,7 +388,7 @@ public class GE07_Obj3 : Mission.ObjectiveLogic
 //===============================================
 //===============================================
 [Serializable]
-public class GE07_Obj4 : Mission.ObjectiveLogic
+public class GE07_Obj4 : ObjectiveLogic
 {
     /// <summary>
     /// Starts at 1 in OnStart and goes up once every 20 frames. Pincer groups arrive every 4 ticks

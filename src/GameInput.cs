@@ -1,5 +1,3 @@
-using Foundation;
-using Foundation.Networking.NetworkMessages;
 
 using Kite;
 
@@ -8,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using UI;
 
 using UnityEngine;
 

@@ -222,7 +222,7 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
             MonoBehaviourSingleton<MissionTest>.instance.InitDifficulty();
         }
 
-        if (MetaGameSingleton<MetaGame>.instance.currentChallenge == ChallengeModeType.None)
+        if (MetaGameSingleton<MetaGame>.instance.currentChallenge == ChallengeType.None)
         {
             isEasyMode = MetaGameSingleton<PlayerProfile>.instance.missionProgress[(int)MetaGameSingleton<MetaGame>.instance.currentMission].easyModeSelected;
         }

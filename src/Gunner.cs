@@ -3228,7 +3228,7 @@ public class Gunner
     private void UpdateTurretIdle()
     {
         // The sway only happens for relaxed units with no master unit.
-        bool relaxed = unit.state.behaviour == UnitBehaviourStatus.Relaxed && !unit.HasMasterUnit();
+        bool relaxed = unit.state.behaviour == UnitState.Behaviour.Defensive && !unit.HasMasterUnit();
 
         if (!relaxed)
         {

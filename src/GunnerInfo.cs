@@ -1,6 +1,5 @@
 using System;
 using Kite;
-using SliderMessages;
 using UnityEngine;
 
 /// <summary>

@@ -100,7 +100,7 @@ public class InGameMenuUI : MonoBehaviourSingleton<InGameMenuUI> {
 		if (Multiplayer.instance.IsMultiplayerGame) {
 			MenuButtonUI.SetInteractable (buttons, multiplayerMode);
 		} else {
-			if( MetaGameSingleton<MetaGame>.instance.currentChallenge != MetaGame.Challenge.None ){
+			if( MetaGameSingleton<MetaGame>.instance.currentChallenge != ChallengeType.None ){
 				// Let players replay their challenges outright
 				MenuButtonUI.SetInteractable (buttons, challengeMode);
 			} else if( MonoBehaviourSingleton<CameraControl>.instance.isInCutsceneMode ){
@@ -189,7 +189,7 @@ public class InGameMenuUI : MonoBehaviourSingleton<InGameMenuUI> {
 	}
 
 	public void Back(){
-		if (buttons [0].buttonType == MenuType.Resume) {
+		if ((MenuType)buttons [0].buttonType == MenuType.Resume) {
 			// If the ingame menu is on the first level...
 			ResumeButtonEvent ();
 		} else {

@@ -4,12 +4,8 @@ using UnityEngine;
 using UnityEngine.Profiling;
 using UnityEngine.UI;
 
-using Lockstep;
-using Telvotro;
 
 using UnityEngine.AI;
-using KiteCommon;
-using LockstepGame;
 
 public partial class InGameUI : MetaGameSingleton<InGameUI>
 {
@@ -447,6 +443,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
         AttackCoopAction,
         CaptureCoopAction,
         FocusTarget,
+        AircraftFlight,
         Hide,
     }
 
@@ -472,6 +469,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
         Button17S,
         Button18S,
         Button19S,
+        Finish,
     }
 
     /// <summary>

@@ -73,11 +73,11 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
                     cooldown = unit.state.factoryCooldownCurrentTimeByPlayer[(int)player.ident] / unit.state.factoryCooldownFullTimeByPlayer[(int)player.ident];
                 int preparedItemsUnitCount = GameLogic.GetPreparedItemsUnitCount(unit.state, player.ident);
 
-                // Factory buttons are consecutive enum values starting at Factory1Button. The
+                // Factory buttons are consecutive enum values starting at FactoryButton01. The
                 // cached factory list must not hold more items than there are Factory button slots
-                // after Factory1Button.
+                // after FactoryButton01.
                 for (int i = 0, n = cachedFactory.Count; i < n; i++)
-                    ShowButton((CommandButtonType)(CommandButtonType.Factory1Button + i), cachedFactory[i].prototype, preparedItemsUnitCount, cachedFactory[i].crewPrototypes.Length, cachedFactory[i].price, cooldown);
+                    ShowButton((CommandButtonType)(CommandButtonType.FactoryButton01 + i), cachedFactory[i].prototype, preparedItemsUnitCount, cachedFactory[i].crewPrototypes.Length, cachedFactory[i].price, cooldown);
 
                 ServerUnit.BuyingOrder preparedOrder = unit.state.preparedOrderByPlayer[(int)player.ident];
                 // Cancel and Confirm appear only while an unprocessed order holds at least one
@@ -786,7 +786,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
             else if (tntKitCharges > 0)
                 ShowButton(CommandButtonType.LayTNTButton, tntKitCharges, 0f);
             else if (mineKitCharges > 0)
-                ShowButton(alternativeProjectileSystemEnabled ? CommandButtonType.LayMineButton : CommandButtonType.LayMineButton1, mineKitCharges, 0f);
+                ShowButton(alternativeProjectileSystemEnabled ? CommandButtonType.LayMine2Button : CommandButtonType.LayMineButton, mineKitCharges, 0f);
             else if (canDemolish)
                 ShowButton(CommandButtonType.DemolishButton, 0f);
             else if (haveTemporaryRescueTower)
@@ -825,7 +825,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
             else if (improvedHECount > 0)
                 ShowButton(CommandButtonType.AttackWithImprovedHEButton, improvedHECount, 0f);
             else if (childrenCount > 0)
-                ShowButton(alternativeGrenadeProjectileSystemEnabled ? CommandButtonType.GrenadeButton : CommandButtonType.GrenadeButton1, childrenCount, 0f);
+                ShowButton(alternativeGrenadeProjectileSystemEnabled ? CommandButtonType.FragGrenadesButton : CommandButtonType.GrenadeButton, childrenCount, 0f);
             else if (deployTorpedoBomberCount > 0)
             {
                 if (fightShipInMoving)

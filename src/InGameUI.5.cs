@@ -85,14 +85,14 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		float fillAmount = 0f;
 		// A zero full cooldown leaves the fill at 0 instead of dividing by zero; for example 3 of
 		// 12 seconds gives 0.25.
-		if (unit.state.factoryCooldownFullTimeByPlayer[player.ident] > 0f)
-			fillAmount = unit.state.factoryCooldownCurrentTimeByPlayer[player.ident] / unit.state.factoryCooldownFullTimeByPlayer[player.ident];
+		if (unit.state.factoryCooldownFullTimeByPlayer[(int)player.ident] > 0f)
+			fillAmount = unit.state.factoryCooldownCurrentTimeByPlayer[(int)player.ident] / unit.state.factoryCooldownFullTimeByPlayer[(int)player.ident];
 		int unitCount = GameLogic.GetPreparedItemsUnitCount(unit.state, player.ident);
-		// Factory items map onto consecutive button types from FactoryButton1, so item count must
+		// Factory items map onto consecutive button types from FactoryButton01, so item count must
 		// not exceed the available factory slots.
 		for (int i = 0, n = factoryItems.Count; i < n; i++)
-			ShowButton((CommandButtonType)CommandButtonType.FactoryButton1 + i, factoryItems[i].prototype, unitCount, factoryItems[i].crewPrototypes.Length, factoryItems[i].price, fillAmount);
-		ServerUnit.BuyingOrder buyingOrder = unit.state.preparedOrderByPlayer[player.ident];
+			ShowButton((CommandButtonType)CommandButtonType.FactoryButton01 + i, factoryItems[i].prototype, unitCount, factoryItems[i].crewPrototypes.Length, factoryItems[i].price, fillAmount);
+		ServerUnit.BuyingOrder buyingOrder = unit.state.preparedOrderByPlayer[(int)player.ident];
 		// Cancel and confirm appear only for an unprocessed order holding at least one item.
 		if (!buyingOrder.isProcessed && buyingOrder.items != null && buyingOrder.items.Count > 0)
 		{

@@ -751,7 +751,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 			}
 			else if (mineCount > 0)
 			{
-				this.ShowButton(alternativeProjectileEnabled ? CommandButtonType.AttackMineButton : CommandButtonType.LayMineButton, mineCount, 0f);
+				this.ShowButton(alternativeProjectileEnabled ? CommandButtonType.LayMine2Button : CommandButtonType.LayMineButton, mineCount, 0f);
 			}
 			else if (foundDemolisher)
 			{
@@ -851,7 +851,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 			}
 			else if (grenadeCount > 0)
 			{
-				this.ShowButton(alternativeProjectileForGrenadeEnabled ? CommandButtonType.AttackGrenadeButton : CommandButtonType.GrenadeButton, grenadeCount, 0f);
+				this.ShowButton(alternativeProjectileForGrenadeEnabled ? CommandButtonType.FragGrenadesButton : CommandButtonType.GrenadeButton, grenadeCount, 0f);
 			}
 			else if (navalTorpedoBomberCount > 0)
 			{

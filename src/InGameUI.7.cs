@@ -345,7 +345,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 					unit.GetCrewNumber() + 1 : unit.GetCrewNumber();
 
 				if (unit.state.storedCrewMember == requiredCrew || crewMember.prototype.type != UnitType.Infantry ||
-					crewMember.state.resources.heavyGun != ResourceAmount.Empty)
+					crewMember.state.resources.heavyGun != HeavyGunType.None)
 				{
 					return false; // Deployable heavy gun needs exactly 1 empty infantry gunner
 				}
@@ -549,7 +549,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
             }
         }
 
-        return anyPotential ? TowingCursorResult.Towing : TowingCursorResult.NoTowing;
+        return anyPotential ? TowingCursorResult.Towing : TowingCursorResult.Default;
     }
 	
 
@@ -783,7 +783,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 						SetCursor( showRepairCommand ? CursorState.Repair : CursorState.Block );
 						break;
                     case UnitCommandType.ReinforceUnit:
-                        SetCursor( CanReinforce(targetUnit) ? CursorState.Reinforce : CursorState.Block );
+                        SetCursor( CanReinforce(targetUnit) ? CursorState.ReinforceUnit : CursorState.Block );
                         break;
                     case UnitCommandType.DeployBridge:
 						SetCursor( CursorState.DeployBridge );

@@ -306,7 +306,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 				multiPanel.transform.Find("Player"+(i+1)).GetComponent<Image>().color = Color.white; // set panel's name bg color to white
 				multiPanel.transform.Find("Player"+(i+1)).Find("Image").gameObject.GetComponent<Image>().color = Color.white; // set icon color to white
 				multiPanel.transform.Find("Player"+(i+1)).Find("Text").gameObject.GetComponent<Text>().color = Color.white;	// set name color to white
-				if( Multiplayer.instance.lobbySettings.slots[i].state == PlayerLobbyState.Human)	// if player is a human player,												
+				if( Multiplayer.instance.lobbySettings.slots[i].state == MultiplayerLobby.SlotState.Human)	// if player is a human player,												
 				{
 					playerName = Multiplayer.instance.GetPlayerName(i);											// get player name
 				}

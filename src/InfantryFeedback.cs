@@ -1,4 +1,3 @@
-using Framework;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -1932,7 +1931,7 @@ public class InfantryFeedback : UnitFeedbackBase {
     }
 
     private void HandleHeavyMGDIsplayOnBack() {
-        if (unit.state.resources.heavyGun != HeavyGuns.None) {
+        if (unit.state.resources.heavyGun != HeavyGunType.None) {
             ServerHeavyGunDeployer weapon = unit.serverUnit.TryGetHeavyGunDeployerWeapon();
 
             // The packed gun shows on the back until it is deployed. If the deployer weapon is

@@ -1,4 +1,3 @@
-using KiteSerializer = Kite.Serializer;
 
 using System.Collections.Generic;
 using Kite;
@@ -7,6 +6,7 @@ using UnityEngine;
 [ExecuteInEditMode]
 [SelectionBase]
 public class Location : MonoBehaviour {
+    public enum LineType { }
     public bool activeLocation;
 
 	[KiteSerializer.Transient]

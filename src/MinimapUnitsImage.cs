@@ -135,7 +135,7 @@ public class MinimapUnitsImage : Image
 					if (unit.state.outlineHighlightState.HasFlag(UnitState.OutlineHighlightState.Coop))
 						iconColor = Color.white;
 				}
-				else if (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorPalettes.ColorMode.Default
+				else if (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorPalettes.ColorMode.Four
 					|| unit.prototype.subtype == Subtype.Captureable || unit.prototype.type == UnitType.ClassicZeppelin)
 				{
 					iconColor = UIColorPalettes.GetUnitColorFourCMP(unitAlignment);

@@ -5,6 +5,7 @@ using UnityEngine;
 
 public class Mission : MonoBehaviourSingleton<Mission>
 {
+    public class LocationSetup : MonoBehaviour { public virtual void OnMissionStart() { } }
     public List<ObjectiveLogic> objectives = new List<ObjectiveLogic>();
 
     [ReadOnly]

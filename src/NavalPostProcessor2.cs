@@ -135,7 +135,7 @@ public class NavalPostProcessor2 : DriverPostProcessor
             // ship.
             if (MonoBehaviourSingleton<GameLogic>.instance.IsHuman(driver.unit.state.player))
             {
-                flags = driver.unit.state.player == PlayerKind.A ? Body.BodyClass.AllyShip : Body.BodyClass.EnemyShip;
+                flags = driver.unit.state.player == PlayerId.Player1 ? Body.BodyClass.AllyShip : Body.BodyClass.EnemyShip;
             }
             // Hard-cluster orders let both ghost and ship ignore world geometry so they can pass
             // through it.

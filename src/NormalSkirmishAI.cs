@@ -4,6 +4,7 @@ using UnityEngine;
 using System;
 using System.Text;
 using Kite;
+using Data.Rework;
 
 /// <summary>
 /// This class is responsible for controlling AI in the Gameplay.
@@ -314,7 +315,7 @@ public abstract class SkirmishAI {
 		}
 		
 		// Units without a factory type are treated as vehicles, everything else as structures.
-		SkirmishEventType eventType = (unitUnderCapture.prototype.factoryType == FactoryData.FactoryType.None) ?  SkirmishEventType.VehicleCaptureStarted : SkirmishEventType.StructureCaptureStarted;
+		SkirmishEventType eventType = (unitUnderCapture.prototype.factoryType == FactoryType.None) ?  SkirmishEventType.VehicleCaptureStarted : SkirmishEventType.StructureCaptureStarted;
 		this.SkirmishEventManager.AddEvent(new CaptureSkirmishEvent(eventType,
 		                                                  		  SkirmishEvent.GetInterestByTeam(this.Team),
 		                                                            unitUnderCapture,

@@ -1554,7 +1554,7 @@ public class PathDriver2 : DriverBase
 			return false;
 		// Air units never reverse. A ground unit turning more than 90 degrees within 5 m of the
 		// next point reverses in a drift toward followPoint.
-		if (prototype.locomotion != DriverLocomotion.Air && Mathf.Abs(phi.degrees) > reverseAngleThreshold)
+		if (prototype.locomotion != LocomotionType.Air && Mathf.Abs(phi.degrees) > reverseAngleThreshold)
 		{ // Reverse direction needed
 			if ((nextPoint - point).sqrMagnitude < reverseRangeThresholdSqr)
 			{ // We need to reverse to make a sharp turn.
@@ -1695,7 +1695,7 @@ public class PathDriver2 : DriverBase
 		Vec2 currentDir = fromHeading;
 		bool validManeuvers = false;
 		// Air units build alignment turns with priority 0, which means in-place turns.
-		int validMP = (prototype.locomotion == DriverLocomotion.Air) ? 0 : maxPriority;
+		int validMP = (prototype.locomotion == LocomotionType.Air) ? 0 : maxPriority;
 
 		if (localRoute.Count >= 2)
 		{
@@ -2328,7 +2328,7 @@ public class PathDriver2 : DriverBase
 			if (overlappingUnits.Contains(other))
 				continue;
 
-			if (other.currentDriver != null && other.currentDriver.prototype.locomotion == DriverLocomotion.Air)
+			if (other.currentDriver != null && other.currentDriver.prototype.locomotion == LocomotionType.Air)
 				continue;
 				
 
@@ -2481,7 +2481,7 @@ public class PathDriver2 : DriverBase
 			}
 
 			// Non-air units do not evade a collider that is moving away
-			if (prototype.locomotion != DriverLocomotion.Air)
+			if (prototype.locomotion != LocomotionType.Air)
 			{
 				float onFlightVelocity = Vec2.Dot(otherVelocity, distDir);
 				if (onFlightVelocity >= 0f)
@@ -2504,7 +2504,7 @@ public class PathDriver2 : DriverBase
 		// that mutual case is overridden only after more than three repeats.
 		if (ce != unit)
 			return true;
-		if (prototype.locomotion == DriverLocomotion.Air)
+		if (prototype.locomotion == LocomotionType.Air)
 		{
 			return true;
 		}

@@ -45,7 +45,7 @@ internal class PhysicalLocomotion : VehicleLocomotion {
         float targetSteeringWheel = 0.0f;
         // Path steering is used only while moving toward a proxy that is not arriving and does not
         // steer separately; otherwise the hull turns to the proxy rotation.
-        if(navigating && driver.currentState.proxyArriving == ArrivalState.None  && !driver.currentState.locomotionProxy.separateSteering) {
+        if(navigating && driver.currentState.proxyArriving == DriverBase.ArrivalState.None  && !driver.currentState.locomotionProxy.separateSteering) {
             // navigating
             targetSteeringWheel = pilot.Control(serverModel.physicsBody.position, serverModel.physicsBody.rotation, targetPoint, moveThreshold, driver.syncState.reverseProcessed);
         } else {

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using Kite;
 using System.Linq;
+using Data.Rework;
 
 public class Player : MonoBehaviour
 {
@@ -588,7 +589,7 @@ public class Player : MonoBehaviour
 		var cmd = new UnitCommand(UnitCommandType.AttackGround, point);
 		cmd.flags = CommandFlags.SingleAction | CommandFlags.SuppressVoice | CommandFlags.ValidateTurretAlignment;
 
-		if (unit.ExecuteCommand(UnitCommand.Duplicate(cmd), true) == UnitPlayerCommandResult.Invalid)
+		if (unit.ExecuteCommand(UnitCommand.Duplicate(cmd), true) == ServerUnit.CommandResult.Fail)
 		{
 			return false;
 		}
@@ -788,7 +789,7 @@ public class Player : MonoBehaviour
 					Debug.LogError("Trying to issue a team request, but there is no command for player " + this.playerName);
 					break;
 				}
-				if (cmd.teamRequestType == SkirmishTeamRequestType.None)
+				if (cmd.teamRequestType == TeamRequestType.None)
 				{
 					Debug.LogError("Trying to issue a team request, but the request type is None.");
 					break;
@@ -855,7 +856,7 @@ public class Player : MonoBehaviour
 		if (Multiplayer.instance.IsMultiplayerGame || MissionHelper.IsSkirmishTestMode())
 		{
 			// support unlimited use of air support in some multiplayer game modes or when test mode is on
-			if (Multiplayer.instance.lobbySettings.gameType == GamePlayMode.TeamDeathmatch && type != AircraftType.Fighter)
+			if (Multiplayer.instance.lobbySettings.gameType == GameType.TeamDeathmatch && type != AircraftType.Fighter)
 			{
 				// support unlimited use of air support in multiplayer TDM
 				return true;

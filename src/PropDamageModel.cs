@@ -9,6 +9,7 @@ using UnityEngine;
 /// </summary>
 public class PropDamageModel
 {
+    public enum RuinMode { NoRuin, Renderer, Model, Fall, Sink, SinkAndRise }
     private const float decalSpreadTime = 0.5f;
     private GameObject modelObject;
     private PropDestructionData destruction;
@@ -16,6 +17,9 @@ public class PropDamageModel
     private List<Transform> transitionEffectPoints;
     private List<Transform> continuousEffectPoints;
     private List<Effect> continuousEffects;
+
+    public enum EffectOrientation { Default, Random, Directed, AlignWithTerrain }
+    public class DamageEffectPair { }
 
     [System.Flags]
     internal enum DamageFlags {

@@ -1,5 +1,7 @@
 using System;
 using UnityEngine;
+using EffectOrientation = PropDamageModel.EffectOrientation;
+using RuinMode = PropDamageModel.RuinMode;
 
 [Serializable]
 public class PropDestructionData

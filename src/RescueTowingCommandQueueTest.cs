@@ -1,6 +1,5 @@
 using UnityEngine;
 using Kite;
-using MoonSharp.Interpreter;
 
 public class RescueTowingCommandQueueTest : MonoBehaviour
 {

@@ -1,4 +1,3 @@
-using Rewired.UI.ControlMapper;
 using System;
 using System.Linq;
 using UnityEngine;
@@ -182,7 +181,7 @@ public class ResultsMenuUI : MonoBehaviourSingleton<ResultsMenuUI>
         // UpdateProgress uses the same test.
         bool trainingMission = MetaGameSingleton<MetaGame>.instance.currentMission != Missions.GE01 && !Multiplayer.instance.IsMultiplayerGame;
         starBackground1.enabled = (MetaGameSingleton<MetaGame>.instance.gameState == MetaGame.GameState.Victory) && trainingMission;
-        starBackground2.enabled = (MetaGameSingleton<MetaGame>.instance.gameState == MetaGame.GameState.Victory) && MetaGameSingleton<MetaGame>.instance.currentChallenge != Challenges.None && !Multiplayer.instance.IsMultiplayerGame;
+        starBackground2.enabled = (MetaGameSingleton<MetaGame>.instance.gameState == MetaGame.GameState.Victory) && MetaGameSingleton<MetaGame>.instance.currentChallenge != ChallengeType.None && !Multiplayer.instance.IsMultiplayerGame;
 
         //Play the panel animation
         panel.GetComponent<Animator>().Play("FadeIn");

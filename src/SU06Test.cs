@@ -185,7 +185,7 @@ public class SU06Test : MissionTest
             Location frontLoc = GetLocation("L_autoTest_searchLoc_1");
             foreach (ServerUnit unit in MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits)
             {
-                if (unit.state.player == Player.Player1 && frontLoc.IsInLocation(unit))
+                if (unit.state.player == PlayerId.Player1 && frontLoc.IsInLocation(unit))
                 {
                     leftFrontSideUnits.Add(unit);
                 }
@@ -342,7 +342,7 @@ public class SU06Test : MissionTest
             Location rightFrontLoc2 = GetLocation("L_autoTest_searchLoc_3");
             foreach (ServerUnit unit in MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits)
             {
-                if (unit.state.player == Player.Player1 && (rightFrontLoc1.IsInLocation(unit) || rightFrontLoc2.IsInLocation(unit)))
+                if (unit.state.player == PlayerId.Player1 && (rightFrontLoc1.IsInLocation(unit) || rightFrontLoc2.IsInLocation(unit)))
                 {
                     rightFrontSideUnits.Add(unit);
                 }
@@ -415,7 +415,7 @@ public class SU06Test : MissionTest
         List<ServerUnit> rightSideInfantry = new List<ServerUnit>();
         foreach (ServerUnit unit in MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits)
         {
-            if (unit.state.player == Player.Player1 && unit.IsInfantry() && rightSideLoc.IsInLocation(unit))
+            if (unit.state.player == PlayerId.Player1 && unit.IsInfantry() && rightSideLoc.IsInLocation(unit))
             {
                 rightSideInfantry.Add(unit);
             }
@@ -426,7 +426,7 @@ public class SU06Test : MissionTest
             Location leftSideLoc = GetLocation("L_autoTest_searchLoc_4");
             foreach (ServerUnit unit in MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits)
             {
-                if (unit.state.player == Player.Player1 && unit.IsInfantry() && leftSideLoc.IsInLocation(unit))
+                if (unit.state.player == PlayerId.Player1 && unit.IsInfantry() && leftSideLoc.IsInLocation(unit))
                 {
                     allInfantry.AddUnits(unit);
                 }
@@ -596,7 +596,7 @@ public class SU06Test : MissionTest
             //Unload transports
             foreach (ServerUnit unit in MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits)
             {
-                if (unit.state.player == Player.Player1)
+                if (unit.state.player == PlayerId.Player1)
                 {
                     if(unit.IsBuilding())
                     {

@@ -311,7 +311,7 @@ public static class SaveGameSerializer
 	public static void WriteRawDataToFile(string filename, byte[] data)
 	{
 		// Creates the folder first so File.Open does not fail on a fresh install.
-		Directory.CreateDirectory(Path.GetDirectoryName(filename));
+		Directory.CreateDirectory(System.IO.Path.GetDirectoryName(filename));
 		using (FileStream fileStream = File.Open(filename, FileMode.Create, FileAccess.Write, FileShare.None))
 		{
 			using (BinaryWriter binaryWriter = new BinaryWriter(fileStream))
@@ -353,7 +353,7 @@ public static class SaveGameSerializer
 				{
 					SaveGameSerializer.SavedGameInfo item = new SaveGameSerializer.SavedGameInfo
 					{
-						mission = Path.GetFileNameWithoutExtension(fileInfo.Name),
+						mission = System.IO.Path.GetFileNameWithoutExtension(fileInfo.Name),
 						date = fileInfo.LastWriteTime.ToUniversalTime(),
 						version = "incompatible",
 						loadParam = new SaveGameSerializer.LoadParamFilename

@@ -1,4 +1,3 @@
-using BoatCommonDLL;
 using Kite;
 using System;
 using System.Linq;

@@ -4,10 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Kite;
-using Rewired;
-using UniRx;
-using Kite.RStarTree;
-using AI;
 
 public partial class ServerUnit
 {

@@ -468,10 +468,8 @@ public partial class ServerUnit
                     }
                     else
                     {   //타이머 개시
-                        // Ticks run at 20 per second, so for example 1.5 s gives 30 ticks. The
-                        // value is truncated to an int before the multiply, so 1.5 becomes 1 and
-                        // yields 20 ticks.
-                        state.unitGroup.captureTimer = (int)Multiplayer.instance.timeUntilCaptureZeppelin * 20;
+                        // Ticks run at 20 per second, so for example 1.5 s gives 30 ticks.
+                        state.unitGroup.captureTimer = (int)(Multiplayer.instance.timeUntilCaptureZeppelin * 20);
                         state.unitGroup.capturingTeam = nextTeam; //후에 연합 해금 이벤트를 발생 후 적용되는 팀을 결정
 
                         MonoBehaviourSingleton<GameLogic>.instance.AddEvent(new OnCaptureZeppelinGroupEvent(state.unitGroup, nextTeam, true));

@@ -31,7 +31,7 @@ public partial class ServerUnit
 				path.FindPath(toPosition, (Vec2)unit.ServerPosition, unit.prototype.unitSize, -1, Path.GetMovementFlags(unit, overrideMask), Path.PathOptions.None, limitRadius);
 				// Any non-default path result counts as on-island. The search runs from the target
 				// to the unit with the unit's own movement flags and is bounded by limitRadius.
-				lastResult = path.result != default(Path.PathResults) ? IslandDetectionResult.OnIsland : IslandDetectionResult.NotOnIsland;
+				lastResult = path.result != default(Path.PathResult) ? IslandDetectionResult.OnIsland : IslandDetectionResult.NotOnIsland;
 			}
 
 			if (lastResult == IslandDetectionResult.OnIsland)
@@ -710,7 +710,7 @@ public partial class ServerUnit
 
 		return false;
 	}
-	enum HeavyGunnerAIState
+	internal enum HeavyGunnerAIState
 	{
 		None,
 		PreparingForGroupMove,

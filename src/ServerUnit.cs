@@ -204,12 +204,6 @@ public partial class ServerUnit
     private UnitCollisionData currentCollision = default(UnitCollisionData);
     private UnitCollisionBrake collisionBrake = default(UnitCollisionBrake);
 
-    struct SightPoint
-    {
-        public Vector3 pos;
-        public float visibilityAngle;
-    }
-
     internal bool HasOwner() { return ownerUnit != null; }
 
     internal bool HasSightRestrictingOwner() { return ownerUnit != null && ownerUnit.GetUnitType() != UnitType.Trench; }

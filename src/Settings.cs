@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using Settlers.Tools;
 
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Kite.Stats;
 using UnityEngine;
 
 /// <summary>

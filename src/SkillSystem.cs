@@ -210,7 +210,7 @@ internal class SkillSystem : MonoBehaviourSingleton<SkillSystem>
         // month 7 gives grenadeAT, and month 8 gives panzerfaust.
         if (MonoBehaviourSingleton<Mission>.instance.year < 1943 || 
                 ((MonoBehaviourSingleton<Mission>.instance.year == 1943) && 
-                    (MonoBehaviourSingleton<Mission>.instance.month < 8))  || nation != Nation.Germany) {
+                    (MonoBehaviourSingleton<Mission>.instance.month < 8))  || nation != Nation.German) {
             unit.state.resources.grenadeAT = SkillSystemPrototype.instance.panzerfaustEquipCount + GetAdditionalEquipment(unit);
         } else {
             unit.state.resources.panzerfaust = SkillSystemPrototype.instance.panzerfaustEquipCount + GetAdditionalEquipment(unit);

@@ -1,4 +1,5 @@
 using UnityEngine;
+using Data.Rework;
 
 /// <summary>
 /// Represents a single pairing of an APC unit and a towable unit to be towed. Combat, pairing and movement behaviour handled through instances of this class.

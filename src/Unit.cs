@@ -1667,7 +1667,7 @@ public class Unit : MonoBehaviour
         }
 
         // Naval unit packs share visual feedback, play aa destroyed or attack report from the pack leader
-        if(prototype.feedback.voiceCategory >= VoicePack.AircraftAttack && prototype.feedback.voiceCategory <= VoicePack.NavalAttackDestroyed)
+        if(prototype.feedback.voiceCategory >= VoiceCategory.AircraftAttack && prototype.feedback.voiceCategory <= VoiceCategory.NavalAttackDestroyed)
         {
             // In a naval pack, a death report is dropped once no squad member is left alive.
             if(voice.cause == VoiceLibrary.ReportCause.StatusDead && GetAliveSquadMembers() == 0)

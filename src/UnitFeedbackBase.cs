@@ -254,14 +254,14 @@ public abstract class UnitFeedbackBase : MonoBehaviour
         {
             if (TerrainTypeHelper.IsOcean(tt))
             {
-                return unit.prototype.feedback.effectSize == UnitFeedback.EffectSize.Small ?
+                return unit.prototype.feedback.effectSize == UnitEffectSize.Small ?
                     moveInOceanSmallEffectPrefab :
                     moveInOceanEffectPrefab;
             }
             
             if (TerrainTypeHelper.IsWater(tt))
             {
-                return unit.prototype.feedback.effectSize == UnitFeedback.EffectSize.Small ?
+                return unit.prototype.feedback.effectSize == UnitEffectSize.Small ?
                     moveInWaterSmallEffectPrefab :
                     moveInWaterEffectPrefab;
             }
@@ -270,14 +270,14 @@ public abstract class UnitFeedbackBase : MonoBehaviour
         {
             if (TerrainTypeHelper.IsOcean(tt))
             {
-                return unit.prototype.feedback.effectSize == UnitFeedback.EffectSize.Small ?
+                return unit.prototype.feedback.effectSize == UnitEffectSize.Small ?
                     idleInOceanSmallEffectPrefab :
                     idleInOceanEffectPrefab;
             }
             
             if (TerrainTypeHelper.IsWater(tt))
             {
-                return unit.prototype.feedback.effectSize == UnitFeedback.EffectSize.Small ?
+                return unit.prototype.feedback.effectSize == UnitEffectSize.Small ?
                     idleInWaterSmallEffectPrefab :
                     idleInWaterEffectPrefab;
             }
@@ -992,7 +992,7 @@ public abstract class UnitFeedbackBase : MonoBehaviour
             }
             else if ( alignment == Unit.UnitAlignment.Own )
             {
-                Color baseColor = (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorMode.FourPlayerMode)
+                Color baseColor = (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorPalettes.ColorMode.Four)
                     ? UIColorPalettes.OwnUnitColorFourCMP
                     : UIColorPalettes.GetUnitColorNineCMP(unit.state.player);
                 Color c = baseColor * outlineStrength;
@@ -1003,7 +1003,7 @@ public abstract class UnitFeedbackBase : MonoBehaviour
             }
             else if ( alignment == Unit.UnitAlignment.Neutral ||  isNeutral  ) // some of the neutral stuff has a faction (Axis/Allies)...
             {
-                Color baseColor = (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorMode.FourPlayerMode)
+                Color baseColor = (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorPalettes.ColorMode.Four)
                     ? UIColorPalettes.NeutralUnitColorFourCMP
                     : UIColorPalettes.GetNeutralColorNineCMP();
 
@@ -1026,7 +1026,7 @@ public abstract class UnitFeedbackBase : MonoBehaviour
             }
             else if ( alignment == Unit.UnitAlignment.Enemy )
             {
-                Color baseColor = (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorMode.FourPlayerMode)
+                Color baseColor = (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorPalettes.ColorMode.Four)
                     ? UIColorPalettes.EnemyUnitColorFourCMP
                     : UIColorPalettes.GetUnitColorNineCMP(unit.state.player);
 
@@ -1052,7 +1052,7 @@ public abstract class UnitFeedbackBase : MonoBehaviour
 
     private Color GetAllyColor()
     {
-        Color ret = (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorMode.FourPlayerMode)
+        Color ret = (MonoBehaviourSingleton<UIColorPalettes>.instance.colorMode == UIColorPalettes.ColorMode.Four)
                     ? UIColorPalettes.AllyUnitColorFourCMP
                     : UIColorPalettes.GetUnitColorNineCMP(unit.state.player);
         return ret;

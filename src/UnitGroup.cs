@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Kite;
+using Data.Rework;
 
 public partial class UnitGroup : MonoBehaviour
 {
@@ -1179,7 +1180,7 @@ public partial class UnitGroup : MonoBehaviour
 		}
 
 		// Open hatches for skirmish
-		if (skirmishAI.IsClassic() || skirmishAI.AIStrength != MapInfo.AIStrengthType.Easy)
+		if (skirmishAI.IsClassic() || skirmishAI.AIStrength != Player.AIStrength.Easy)
 		{
 			unit.state.hatchOpened = true;
 		}
@@ -3467,7 +3468,7 @@ public partial class UnitGroup : MonoBehaviour
 
 	private bool CanCallHelp()
 	{
-		if (skirmishAI != null && skirmishAI.AIStrength == MapInfo.AIStrengthType.Easy)
+		if (skirmishAI != null && skirmishAI.AIStrength == Player.AIStrength.Easy)
 		{
 			return false;
 		}

@@ -1,11 +1,4 @@
 using Kite;
-using Kite.ECS.Shared;
-using Kite.ECS.Shared.Components;
-using Kite.ECS.Shared.Prototypes;
-using Kite.Extensions;
-using KiteDotnet;
-using KiteDotnet.Shaders;
-using Sly;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

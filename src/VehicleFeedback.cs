@@ -1846,7 +1846,7 @@ public class VehicleFeedback : UnitFeedbackBase
       
         // A towed unit steers by the angle between its hull and its towing rod instead of by
         // driver input.
-        if (towingRod != null && (unit.prototype.towingMode != NavalTowingMode.None || this.unit.HasMasterUnit()))
+        if (towingRod != null && (unit.prototype.towingMode != TowingMode.None || this.unit.HasMasterUnit()))
         {
             var right = transform.rotation * Vector3.forward;
             var towing = towingRod.transform.rotation * Vector3.forward;

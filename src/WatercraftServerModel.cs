@@ -1,14 +1,11 @@
 using UnityEngine;
 using KiteExternal;
 using UnitState = UnitState;
-using SurfaceInfo = SurfaceInfo;
 
 using System.Collections.Generic;
 
 using Kite;
-using KiteExternal.MiniJSON;
 using KiteSerializer;
-using KiteNetwork;
 
 
 public class WatercraftServerModel : VehicleServerModel
@@ -151,7 +148,7 @@ public class WatercraftServerModel : VehicleServerModel
                 {
                     // if allowed to sink
                     if (serverWheelStates[serverWheels[i].wheelId].AllowSink 
-                        && serverWheelStates[serverWheels[i].wheelId].SurfaceSinkMode != SinkMode.NeverSink 
+                        && serverWheelStates[serverWheels[i].wheelId].SurfaceSinkMode != UnitState.SinkState.None 
                         && !serverWheelStates[serverWheels[i].wheelId].Sunk)
                         wheelsRemaining--;
                         
@@ -172,7 +169,7 @@ public class WatercraftServerModel : VehicleServerModel
 
                     // if not allowed to sink
                     if (!serverWheelStates[serverWheels[idx].wheelId].AllowSink
-                        && serverWheelStates[serverWheels[idx].wheelId].SurfaceSinkMode != SinkMode.NeverSink)
+                        && serverWheelStates[serverWheels[idx].wheelId].SurfaceSinkMode != UnitState.SinkState.None)
                     {
                         wheelsRemaining--;
                         serverWheelStates[serverWheels[idx].wheelId].AllowSink = true;

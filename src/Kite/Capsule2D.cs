@@ -57,7 +57,7 @@ namespace Kite
 
         public bool Contains(Vec2 point)
         {
-            return segment.PointLineDistance(point) <= radius;
+            return segment.PointSegmentDistance(point) <= radius;
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace Kite
         {
             // Adding 1 keeps both states nonzero, so seed 0 gives z = 1, w = 1.
             z = ((uint)seed >> 16) + 1;
-            w = (uint)((seed & 65536) + 1);
+            w = (uint)((seed & 65535) + 1);
         }
 
         internal static int Range(int min, int max)

@@ -1,0 +1,5 @@
+public class AddressInfoLan
+{
+    public string address;
+    public int port;
+}

@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public class AirStrikeCounterMeasure
+{
+    public WatercraftType counterType;
+    public float counterRange;
+}

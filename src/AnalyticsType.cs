@@ -1,0 +1,8 @@
+// The name is the analytics event name.
+public enum AnalyticsType
+{
+    General,
+    system,
+    GameStat,
+    MissionStarted
+}

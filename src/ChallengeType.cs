@@ -1,0 +1,7 @@
+public enum ChallengeType
+{
+    None,
+    Normal = None,
+    First,
+    Secondary
+}

@@ -1,0 +1,7 @@
+public enum ChatType
+{
+    All,
+    Team,
+    AI,
+    Ping
+}

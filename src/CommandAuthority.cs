@@ -1,0 +1,8 @@
+public enum CommandAuthority
+{
+    None,
+    Gunner,
+    Group,
+    Unit,
+    Client
+}

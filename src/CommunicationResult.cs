@@ -1,0 +1,6 @@
+public enum CommunicationResult
+{
+    Success,
+    ResourceError,
+    ServiceError
+}

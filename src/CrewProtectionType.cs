@@ -1,0 +1,5 @@
+public enum CrewProtectionType
+{
+    Inside,
+    MGGunner
+}

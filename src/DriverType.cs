@@ -1,0 +1,10 @@
+public enum DriverType
+{
+    PathDriver,
+    CrewDriver,
+    BuildingDriver,
+    ParachuteDriver,
+    AircraftDriver,
+    NavalAircraftDriver,
+    NavalDriver
+}

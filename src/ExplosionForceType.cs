@@ -1,0 +1,7 @@
+public enum ExplosionForceType
+{
+    NoExplosion,
+    Small,
+    Normal,
+    Big
+}

@@ -1,0 +1,7 @@
+public enum FactoryType
+{
+    None,
+    Off = None,
+    CTFArmor,
+    CTFArmorBoat
+}

@@ -1,0 +1,5 @@
+public enum FlockGoalFollowType
+{
+    DontFollow,
+    ThreadFollow
+}

@@ -1,0 +1,9 @@
+using System;
+
+[Serializable]
+public class FlockTrampleProperties
+{
+    public float significance;
+    public float radius;
+    public float lifeTime;
+}

@@ -1,0 +1,9 @@
+// Index into FlockSystemPrototype.trampleProperties.
+public enum FlockTrampleType
+{
+    Infantry,
+    LightVehicle,
+    HeavyVehicle,
+    Impact,
+    Shot
+}

@@ -1,0 +1,6 @@
+public enum FormationLineMode
+{
+    None,
+    Normal,
+    Reverse
+}

@@ -1,0 +1,6 @@
+public enum GettingTowedPotential
+{
+    None,
+    Towing,
+    RescueTowing
+}

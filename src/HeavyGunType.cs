@@ -1,0 +1,6 @@
+public enum HeavyGunType
+{
+    None,
+    UsHmg,
+    JpHmg
+}

@@ -1,0 +1,6 @@
+public enum HitchOptions
+{
+    None,
+    TeleportTractor,
+    TeleportTrailer
+}

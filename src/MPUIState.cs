@@ -1,0 +1,6 @@
+public enum MPUIState
+{
+	SelectMap,
+	LobbyMenu,
+	QuickMatch,
+}

@@ -1,0 +1,6 @@
+public enum MPUIType
+{
+	Skirmish,
+	LAN,
+	Internet,
+}

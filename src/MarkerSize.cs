@@ -1,0 +1,5 @@
+public enum MarkerSize
+{
+	Large,
+	Small,
+}

@@ -1,0 +1,11 @@
+public enum MinimapWarningType
+{
+	Normal,
+	POI,
+	Reinforcement,
+	AirstrikeWarning,
+	NoTransportSpace,
+	Ping,
+	PingAttack,
+	PingDefense,
+}

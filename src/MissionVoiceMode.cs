@@ -1,0 +1,5 @@
+public enum MissionVoiceMode
+{
+	Normal,
+	Radio,
+}

@@ -1,0 +1,6 @@
+public enum MovementMode
+{
+	Normal,
+	TurnOnly,
+	Stationary,
+}

@@ -1,0 +1,5 @@
+public enum NetworkChannelType
+{
+	ReliableSequenced,
+	Unreliable,
+}

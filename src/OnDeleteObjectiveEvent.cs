@@ -1,0 +1,11 @@
+internal class OnDeleteObjectiveEvent : ServerObjectiveEvent
+{
+	internal OnDeleteObjectiveEvent()
+	{
+	}
+
+	internal override void Dispatch()
+	{
+		MonoBehaviourSingleton<ObjectiveUI>.instance.DeleteObjective(objective);
+	}
+}

@@ -1,0 +1,11 @@
+internal class OnIncreaseLevelLimits : ServerEvent
+{
+	internal OnIncreaseLevelLimits()
+	{
+	}
+
+	internal override void Dispatch()
+	{
+		MonoBehaviourSingletonEditMode<LevelLimits>.Instance.OnIncreaseLevelLimits();
+	}
+}

@@ -1,0 +1,1 @@
+public delegate void OnJoinMatchDelegate(CommunicationResult result, Match match);

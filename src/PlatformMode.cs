@@ -1,0 +1,5 @@
+public enum PlatformMode
+{
+	None,
+	Always,
+}

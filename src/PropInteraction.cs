@@ -1,0 +1,8 @@
+public enum PropInteraction
+{
+	None,
+	Evade,
+	Damage,
+	Destroy,
+	Override,
+}

@@ -1,0 +1,8 @@
+public enum PropInteractionClass
+{
+	Impact,
+	Infantry,
+	LightVehicle,
+	HeavyVehicle,
+	IceBreaker,
+}

@@ -1,0 +1,6 @@
+public enum RuinObstruction
+{
+	Clear,
+	ClearToDense,
+	Preserve,
+}

@@ -1,0 +1,10 @@
+public enum SeatType
+{
+	Passenger,
+	Driver,
+	PrimaryGunner,
+	Gunner,
+	Commander,
+	Building,
+	Inside,
+}

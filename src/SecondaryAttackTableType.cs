@@ -1,0 +1,9 @@
+public enum SecondaryAttackTableType
+{
+	Non,
+	Armor,
+	Vehicles,
+	TowedUnits,
+	Soldiers,
+	Aircraft,
+}

@@ -1,0 +1,6 @@
+public enum ShotEffectOnGroundPositionMode
+{
+	ALIMENTED,
+	Muzzle,
+	Unit,
+}

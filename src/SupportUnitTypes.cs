@@ -1,0 +1,6 @@
+public enum SupportUnitTypes
+{
+	None,
+	Repair,
+	Supply,
+}

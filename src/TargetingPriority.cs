@@ -1,0 +1,6 @@
+public enum TargetingPriority
+{
+	HighestDPSAgainstTarget,
+	HighestDPSAgainstStrongestTarget,
+	HighestDPSAgainstMostDamagedTarget,
+}

@@ -1,0 +1,7 @@
+public enum TeamRequestAction
+{
+	None,
+	AttackAtLocation,
+	CaptureLocation,
+	DefendLocation,
+}

@@ -1,0 +1,6 @@
+public enum TeamRequestType
+{
+	None,
+	Minor,
+	Major,
+}

@@ -1,0 +1,6 @@
+public enum UnitEffectSize
+{
+	Small,
+	Medium,
+	Large,
+}

@@ -1,0 +1,6 @@
+public enum UnitLimitType
+{
+	AllUnits,
+	Personnel,
+	NumTypes,
+}

@@ -1,0 +1,8 @@
+// Stand-in for Steamworks: leaderboard sort order.
+namespace Steamworks
+{
+	public enum ELeaderboardSortMethod
+	{
+		k_ELeaderboardSortMethodDescending = 2,
+	}
+}

@@ -1,0 +1,57 @@
+// Stand-in for the Unity engine: Application. Data folders come from the environment variable GAME_DATA_DIR
+// (default ~/.local/share/game); Quit asks StandIn.Player to stop; log events are raised by Debug.
+using System;
+using System.IO;
+
+namespace UnityEngine
+{
+	public static class Application
+	{
+		public delegate void LogCallback(string condition, string stackTrace, LogType type);
+		public static event LogCallback logMessageReceived, logMessageReceivedThreaded;
+		internal static void RaiseLog(string condition, string stackTrace, LogType type)
+		{
+			logMessageReceived?.Invoke(condition, stackTrace, type);
+			logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
+		}
+
+		static string Root
+		{
+			get
+			{
+				string dir = Environment.GetEnvironmentVariable("GAME_DATA_DIR");
+				if (string.IsNullOrEmpty(dir)) dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "game");
+				return dir.Replace('\\', '/').TrimEnd('/');
+			}
+		}
+		public static string dataPath => Root;
+		public static string persistentDataPath => Root;
+		public static string streamingAssetsPath => Root + "/StreamingAssets";
+		public static string temporaryCachePath => (Path.GetTempPath().Replace('\\', '/').TrimEnd('/')) + "/game";
+		public static string productName => "game";
+		public static string companyName => "";
+		public static string identifier => "";
+		public static string version => "1.0";
+		public static string unityVersion => "stand-in";
+		public static bool isPlaying => true;
+		public static bool isEditor => false;
+		public static bool isBatchMode => true;
+		public static bool isFocused => true;
+		public static bool isMobilePlatform => false;
+		public static bool isConsolePlatform => false;
+		public static RuntimePlatform platform
+		{
+			get
+			{
+				if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows)) return RuntimePlatform.WindowsPlayer;
+				if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.OSX)) return RuntimePlatform.OSXPlayer;
+				return RuntimePlatform.LinuxPlayer;
+			}
+		}
+		public static int targetFrameRate { get; set; } = -1;
+		public static bool runInBackground { get; set; } = true;
+		public static void Quit() => StandIn.Player.Quit();
+		public static void Quit(int exitCode) => StandIn.Player.Quit();
+		public static void OpenURL(string url) { }
+	}
+}

@@ -1,0 +1,5 @@
+// Stand-in for the Unity engine: QueryTriggerInteraction.
+namespace UnityEngine
+{
+	public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+}

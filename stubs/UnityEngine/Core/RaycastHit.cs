@@ -1,0 +1,16 @@
+// Stand-in for the Unity engine: RaycastHit (never filled: the stand-in's raycasts hit nothing).
+namespace UnityEngine
+{
+	public struct RaycastHit
+	{
+		public Vector3 point { get; set; }
+		public Vector3 normal { get; set; }
+		public float distance { get; set; }
+		public Vector3 barycentricCoordinate { get; set; }
+		public int triangleIndex => -1;
+		public Vector2 textureCoord => Vector2.zero;
+		public Collider collider => null;
+		public Transform transform => null;
+		public Rigidbody rigidbody => null;
+	}
+}

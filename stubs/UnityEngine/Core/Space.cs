@@ -1,0 +1,5 @@
+// Stand-in for the Unity engine: Space (world or self coordinates).
+namespace UnityEngine
+{
+	public enum Space { World = 0, Self = 1 }
+}

@@ -1,0 +1,5 @@
+// Stand-in for the Unity engine: AnimatorCullingMode.
+namespace UnityEngine
+{
+	public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
+}

@@ -1,0 +1,5 @@
+// Stand-in for the Unity engine: AnimatorUpdateMode.
+namespace UnityEngine
+{
+	public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
+}

@@ -1,0 +1,6 @@
+// Stand-in for the Unity engine: DepthTextureMode of a camera.
+namespace UnityEngine
+{
+	[System.Flags]
+	public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+}

@@ -1,0 +1,8 @@
+// Stand-in for the Unity engine: NavMesh (UnityEngine.AI); no navigation mesh is baked here.
+namespace UnityEngine.AI
+{
+	public static class NavMesh
+	{
+		public const int AllAreas = -1;
+	}
+}

@@ -1,0 +1,10 @@
+// Stand-in for the Unity engine: AssetBundleRequest; done at once with the asset found (none here).
+namespace UnityEngine
+{
+	public class AssetBundleRequest : AsyncOperation
+	{
+		public Object asset { get; }
+		public Object[] allAssets => asset != null ? new[] { asset } : new Object[0];
+		public AssetBundleRequest(Object asset) : base(true) { this.asset = asset; }
+	}
+}

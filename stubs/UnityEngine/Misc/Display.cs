@@ -1,0 +1,14 @@
+// Stand-in for the Unity engine: Display; one display of the screen's size.
+namespace UnityEngine
+{
+	public class Display
+	{
+		public static Display[] displays { get; } = { new Display() };
+		public static Display main => displays[0];
+		public int renderingWidth => Screen.width;
+		public int renderingHeight => Screen.height;
+		public int systemWidth => Screen.width;
+		public int systemHeight => Screen.height;
+		public void Activate() { }
+	}
+}

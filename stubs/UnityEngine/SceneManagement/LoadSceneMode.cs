@@ -1,0 +1,5 @@
+// Stand-in for the Unity engine: LoadSceneMode (UnityEngine.SceneManagement).
+namespace UnityEngine.SceneManagement
+{
+	public enum LoadSceneMode { Single = 0, Additive = 1 }
+}

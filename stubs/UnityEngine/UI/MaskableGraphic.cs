@@ -1,0 +1,8 @@
+// Stand-in for the Unity engine: MaskableGraphic, a Graphic that masks can clip.
+namespace UnityEngine.UI
+{
+	public abstract class MaskableGraphic : Graphic
+	{
+		public bool maskable { get; set; } = true;
+	}
+}

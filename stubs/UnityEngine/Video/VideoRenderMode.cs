@@ -1,0 +1,5 @@
+// Stand-in for the Unity engine: VideoRenderMode of a VideoPlayer.
+namespace UnityEngine.Video
+{
+	public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
+}
