@@ -307,7 +307,7 @@ public class AL01Test : MissionTest
         MoveToPoint(executor, location.position);
 
         foreach(var unit in GameLogic.instance.activeServerUnits) {
-            if(unit.state.player != UnitState.Player.Player1)
+            if(unit.state.player != PlayerId.Player1)
                 continue;
 
             if(unit.prototype.type != UnitType.TNT)

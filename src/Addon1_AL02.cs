@@ -344,9 +344,9 @@ public class Addon1_AL02 : Mission
         SetPlayerCountry(PlayerId.Player5, Country.Germany);
         SetPlayerCountry(PlayerId.Player6, Country.Germany);
 
-        SetAirSupport(PlayerId.Player2, AircraftType.TacBomber, flights: 30, squadronSize: 30);
-        SetAirSupport(PlayerId.Player5, AircraftType.TacBomber, flights: 30, squadronSize: 30);
-        SetAirSupport(PlayerId.Player6, AircraftType.TacBomber, flights: 30, squadronSize: 30);
+        SetAirSupport(PlayerId.Player2, AircraftType.TacBomber, 30, 30);
+        SetAirSupport(PlayerId.Player5, AircraftType.TacBomber, 30, 30);
+        SetAirSupport(PlayerId.Player6, AircraftType.TacBomber, 30, 30);
 
         // Ae1BoatCreateDelay (40) is passed here as a number, so changing the boat delay also
         // changes this artillery setting.

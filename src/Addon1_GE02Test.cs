@@ -60,14 +60,14 @@ public class Addon1_GE02Test : MissionTest {
         }
         if (supplyGroup != null) {
             supplyGroup.AddUnits(GetSupportFromList(reinforcementUnits,
-                aircraftSupply: true,
-                helicopterSupply: false,
-                AASupply: false));
+                true,
+                false,
+                false));
         }
 
         if (allCombatGroup != null) {
             allCombatGroup.AddUnits(GetCombatVehiclesFromList(reinforcementUnits, true, true, true,
-                artilleries: true, aaUnits: false, motorizedInfantries: false));
+                true, false, false));
 
             allCombatGroup.AddUnits(GetInfantryFromList(reinforcementUnits));
         }

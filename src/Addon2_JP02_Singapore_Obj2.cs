@@ -26,7 +26,7 @@ public class Addon2_JP02_Singapore_Obj2 : ObjectiveLogic
         foreach (UnitGroup unitGroup in GameLogic.instance.unitGroups.Values)
         {
             // Skip unit groups with zero active units
-            if (unitGroup.GetActiveUnitCount(includeInRepair: true) <= 0) continue;
+            if (unitGroup.GetActiveUnitCount(true) <= 0) continue;
 
             // Skip unit groups NOT for player1 - enemy only assets
             if (unitGroup.GetUnitGroupAlignment(PlayerId.Player1) != Unit.UnitAlignment.Enemy) continue;

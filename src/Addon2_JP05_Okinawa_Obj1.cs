@@ -38,21 +38,21 @@ public class Addon2_JP05_Okinawa_Obj1 : ObjectiveLogic {
 				// timerObj1 starts at 1 and is never reset, so each wave tick (20, 100, 180) fires
 				// exactly once.
 				if (timerObj1 == 20) { // START WAVE 1
-					AttackMoveToLocation ("G_US_vanguard", "L_obj1_att1", UnitGroup.MoveMode.EdgeWalk);
+					AttackMoveToLocation ("G_US_vanguard", "L_obj1_att1", MoveMode.EdgeWalk);
 				}
 				if (timerObj1 == 100) {
 					ShowUnitGroup (m.add1Group);
 					AttackMoveToLocation ("G_US_OBJ1_add1", "L_obj1_att2");
 					markerObj12 = objective.AddMarker ("L_obj1_def2", MarkerType.Defend, MarkerSize.Small);
 					ShowUnitGroup (m.attOnAlliesGroup1);
-					AttackMoveToLocation (m.attOnAlliesGroup1.name, "L_onAlly1", UnitGroup.MoveMode.EdgeWalk);
+					AttackMoveToLocation (m.attOnAlliesGroup1.name, "L_onAlly1", MoveMode.EdgeWalk);
 				}
 				if (timerObj1 == 180) {
 					ShowUnitGroup (m.add2Group);
 					AttackMoveToLocation ("G_US_OBJ1_add2", "L_obj1_att3");
 					markerObj13 = objective.AddMarker ("L_obj1_def3", MarkerType.Defend, MarkerSize.Small);
 					ShowUnitGroup (m.attOnAlliesGroup2);
-					AttackMoveToLocation (m.attOnAlliesGroup2.name, "L_onAlly2", UnitGroup.MoveMode.EdgeWalk);
+					AttackMoveToLocation (m.attOnAlliesGroup2.name, "L_onAlly2", MoveMode.EdgeWalk);
 				}
 			}
 			// CHECK FAIL

@@ -27,12 +27,12 @@ public class Addon2_JP05_Okinawa_Obj2 : ObjectiveLogic {
 		StartTimer("bombing3", 43.0f );
 
 		// The three front groups leave 2 seconds apart to stagger their movement.
-		MoveToLocation ("G_jp_front1a", "L_fronta", UnitGroup.MoveMode.Directional, null,4);
+		MoveToLocation ("G_jp_front1a", "L_fronta", MoveMode.Directional, null,4);
 		DelayCall (2, () => {
-			MoveToLocation ("G_jp_front1b", "L_frontb", UnitGroup.MoveMode.Directional, null,4);
+			MoveToLocation ("G_jp_front1b", "L_frontb", MoveMode.Directional, null,4);
 		});
 		DelayCall (4, () => {
-			MoveToLocation ("G_jp_front1c", "L_frontc", UnitGroup.MoveMode.Directional, null,4);
+			MoveToLocation ("G_jp_front1c", "L_frontc", MoveMode.Directional, null,4);
 		});
 	}
 

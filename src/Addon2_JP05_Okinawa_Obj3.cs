@@ -42,28 +42,28 @@ public class Addon2_JP05_Okinawa_Obj3 : ObjectiveLogic {
 				// launches at once.
 				if (timerObj3 == 2) {
 					ShowUnitGroup (m.attGroupObj31);
-					AttackMoveToLocation ("G_attObj3_1","L_obj3_target", UnitGroup.MoveMode.EdgeWalk);
+					AttackMoveToLocation ("G_attObj3_1","L_obj3_target", MoveMode.EdgeWalk);
 				}
 				if (timerObj3 == DelayAtom) {
 					ShowUnitGroup (m.attGroupObj32);
-					AttackMoveToLocation ("G_attObj3_2","L_obj3_target", UnitGroup.MoveMode.EdgeWalk);
+					AttackMoveToLocation ("G_attObj3_2","L_obj3_target", MoveMode.EdgeWalk);
 					ShowUnitGroup (m.groupObj3Reinf[0]);
-					AttackMoveToLocation (m.groupObj3Reinf[0], "L_US_obj3_failed", UnitGroup.MoveMode.EdgeWalk);
+					AttackMoveToLocation (m.groupObj3Reinf[0], "L_US_obj3_failed", MoveMode.EdgeWalk);
 				} else if (timerObj3 == 140) {
 					ShowUnitGroup (m.attGroupObj33);
-					AttackMoveToLocation ("G_attObj3_3","L_obj3_target", UnitGroup.MoveMode.EdgeWalk);
+					AttackMoveToLocation ("G_attObj3_3","L_obj3_target", MoveMode.EdgeWalk);
 					ShowUnitGroup (m.groupObj3Reinf[1]);
-					AttackMoveToLocation (m.groupObj3Reinf[1], "L_US_obj3_failed", UnitGroup.MoveMode.EdgeWalk);
+					AttackMoveToLocation (m.groupObj3Reinf[1], "L_US_obj3_failed", MoveMode.EdgeWalk);
 				} else if (timerObj3 == 210) {
 					ShowUnitGroup (m.attGroupObj34);
-					AttackMoveToLocation ("G_attObj3_4","L_obj3_target", UnitGroup.MoveMode.EdgeWalk);
+					AttackMoveToLocation ("G_attObj3_4","L_obj3_target", MoveMode.EdgeWalk);
 					ShowUnitGroup (m.groupObj3Reinf[2]);
-					AttackMoveToLocation (m.groupObj3Reinf[2], "L_US_obj3_failed", UnitGroup.MoveMode.EdgeWalk);
+					AttackMoveToLocation (m.groupObj3Reinf[2], "L_US_obj3_failed", MoveMode.EdgeWalk);
 				} else if (timerObj3 == 280) {
 					ShowUnitGroup (m.attGroupObj35);
-					AttackMoveToLocation ("G_attObj3_5","L_obj3_target", UnitGroup.MoveMode.EdgeWalk);
+					AttackMoveToLocation ("G_attObj3_5","L_obj3_target", MoveMode.EdgeWalk);
 					ShowUnitGroup (m.groupObj3Reinf[3]);
-					AttackMoveToLocation (m.groupObj3Reinf[3], "L_US_obj3_failed", UnitGroup.MoveMode.EdgeWalk);		
+					AttackMoveToLocation (m.groupObj3Reinf[3], "L_US_obj3_failed", MoveMode.EdgeWalk);		
 					// Setting timerObj3 to 0 stops the scheduler after the last wave.
 					timerObj3 = 0;
 				}

@@ -63,7 +63,7 @@ public class Addon2_JP05_Okinawa_Obj6 : ObjectiveLogic {
 						ShowUnitGroup (m.gAttObj61);
 						// Waves 1, 3 and 5 go to L_onAlly1 first, then push on to L_obj6_targetA
 						// when that move completes.
-						AttackMoveToLocation (m.gAttObj61, "L_onAlly1", UnitGroup.MoveMode.EdgeWalk,delegate( UnitGroup a) {
+						AttackMoveToLocation (m.gAttObj61, "L_onAlly1", MoveMode.EdgeWalk,delegate( UnitGroup a) {
 							AttackMoveToLocation (m.gAttObj61, "L_obj6_targetA");
 						});
 					}
@@ -71,27 +71,27 @@ public class Addon2_JP05_Okinawa_Obj6 : ObjectiveLogic {
 					// numbers, so the match is exact.
 					if (attackTimer == DelayAtom + 5f) {
 						ShowUnitGroup (m.gAttObj62);
-						AttackMoveToLocation (m.gAttObj62, "L_obj6_targetB", UnitGroup.MoveMode.EdgeWalk);
+						AttackMoveToLocation (m.gAttObj62, "L_obj6_targetB", MoveMode.EdgeWalk);
 					}
 					if (attackTimer == 2*DelayAtom + 5f) {
 						ShowUnitGroup (m.gAttObj63);
-						AttackMoveToLocation (m.gAttObj63, "L_onAlly1", UnitGroup.MoveMode.EdgeWalk,delegate( UnitGroup a) {
+						AttackMoveToLocation (m.gAttObj63, "L_onAlly1", MoveMode.EdgeWalk,delegate( UnitGroup a) {
 							AttackMoveToLocation (m.gAttObj63, "L_obj6_targetA");
 						});
 					}
 					if (attackTimer == 3*DelayAtom + 5f) {
 						ShowUnitGroup (m.gAttObj64);
-						AttackMoveToLocation (m.gAttObj64, "L_obj6_targetB", UnitGroup.MoveMode.EdgeWalk);
+						AttackMoveToLocation (m.gAttObj64, "L_obj6_targetB", MoveMode.EdgeWalk);
 					}
 					if (attackTimer == 4*DelayAtom + 5f) {
 						ShowUnitGroup (m.gAttObj65);
-						AttackMoveToLocation (m.gAttObj65, "L_onAlly1", UnitGroup.MoveMode.EdgeWalk,delegate( UnitGroup a) {
+						AttackMoveToLocation (m.gAttObj65, "L_onAlly1", MoveMode.EdgeWalk,delegate( UnitGroup a) {
 							AttackMoveToLocation (m.gAttObj65, "L_obj6_targetA");
 						});
 					}
 					if (attackTimer == 5*DelayAtom + 5f) {
 						ShowUnitGroup (m.gAttObj66);
-						AttackMoveToLocation (m.gAttObj66, "L_obj6_targetB", UnitGroup.MoveMode.EdgeWalk);
+						AttackMoveToLocation (m.gAttObj66, "L_obj6_targetB", MoveMode.EdgeWalk);
 						// Setting attackTimer to 0 stops the scheduler after wave 6.
 						attackTimer = 0;
 					}

@@ -194,8 +194,8 @@ public class Addon2_US03_Saipan : Mission
 		{
 			UnitCommand unitCommand = new UnitCommand(UnitCommandType.MoveToPoint);
 			unitCommand.targetPoint = exitPos;
-			// Adds the SEA flag to the block override so the move can cross water cells.
-			unitCommand.blockOverride |= BlockMap.EBlockFlag.SEA;
+			// Adds DeepWater to the block override so the move can cross water cells.
+			unitCommand.blockOverride |= BlockMap.EBlockFlag.DeepWater;
 			unit.ExecuteCommand(unitCommand, true);
 			// Queued after the move, so the boat erases itself only after reaching the exit point.
 			unit.QueueCommand(new UnitCommand(UnitCommandType.EraseSelf));
@@ -212,7 +212,7 @@ public class Addon2_US03_Saipan : Mission
 			if (this.CanBanzaiCharge(unit))
 			{
 				unit.state.banzaiChargeEnabled = true;
-				unit.state.resources.grenade += 1f;
+				unit.state.resources.grenade += 1;
 			}
 		}
 		this.AttackMoveToLocation(unitGroupName, locationName, moveMode, null);
@@ -398,10 +398,10 @@ public class Addon2_US03_Saipan : Mission
 				{
 				case Subtype.Rifle:
 					unit2.state.banzaiChargeEnabled = true;
-					unit2.state.resources.grenade += 1f;
+					unit2.state.resources.grenade += 1;
 					break;
 				case Subtype.SMG:
-					unit2.state.resources.grenadeAT += 1f;
+					unit2.state.resources.grenadeAT += 1;
 					break;
 				}
 				this.TeleportUnitInUnit(unit2, unit, true);

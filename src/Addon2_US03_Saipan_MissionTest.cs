@@ -110,7 +110,7 @@ public class Addon2_US03_Saipan_MissionTest : MissionTest
         landingBoatCrew.AddRange(landingBoats[1].crewManager.units);
         landingBoatCrew.AddRange(landingBoats[1].cargoManager.units);
 
-        MoveToPointWithFormation(amphibiousTransports, GetLocation("L_autoTest_moveTo_1"), 6, arrived:
+        MoveToPointWithFormation(amphibiousTransports, GetLocation("L_autoTest_moveTo_1"), 6, groupFirstArrivedDelegate:
         delegate (UnitGroup g1)
         {
             UnloadPassengers(amphibiousTransports, false);
@@ -119,7 +119,7 @@ public class Addon2_US03_Saipan_MissionTest : MissionTest
             // more second after that, so dismounted units exist by the time they are sorted.
             DelayCall(1f, delegate 
             {
-                UnloadCrewFromTransporters(amphibiousTransports, listPopToCrew:false);
+                UnloadCrewFromTransporters(amphibiousTransports, false);
 
                 DelayCall(1f, delegate
                 {
@@ -140,20 +140,20 @@ public class Addon2_US03_Saipan_MissionTest : MissionTest
                 });
             });
         }
-        , startupDelay: 20f);
+        , groupFirstArrivedDelay: 20f);
     }
 
     void OnFirstLandingPartyArrived()
     {
-        AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_2"), 6, arrived:
+        AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_2"), 6, groupFirstArrivedDelegate:
         delegate (UnitGroup b1)
         {
-            AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_3"), 6, arrived:
+            AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_3"), 6, groupFirstArrivedDelegate:
             delegate (UnitGroup b2)
             {
                 AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_4"), 6);
-            }, startupDelay: 20f);
-        }, startupDelay: 20f);
+            }, groupFirstArrivedDelay: 20f);
+        }, groupFirstArrivedDelay: 20f);
     }
 
     internal void InitiateSecondLanding(UnitGroup unitGroup)
@@ -198,14 +198,14 @@ public class Addon2_US03_Saipan_MissionTest : MissionTest
         landingBoatCrew.AddRange(landingBoats[2].crewManager.units);
         landingBoatCrew.AddRange(landingBoats[2].cargoManager.units);
 
-        MoveToPointWithFormation(amphibiousVehicles, GetLocation("L_autoTest_moveTo_5"), 6, arrived:
+        MoveToPointWithFormation(amphibiousVehicles, GetLocation("L_autoTest_moveTo_5"), 6, groupFirstArrivedDelegate:
         delegate (UnitGroup g1)
         {
             UnloadPassengers(amphibiousVehicles, false);
 
             DelayCall(1f, delegate
             {
-                UnloadCrewFromTransporters(amphibiousVehicles, listPopToCrew: false);
+                UnloadCrewFromTransporters(amphibiousVehicles, false);
 
                 DelayCall(1f, delegate
                 {
@@ -225,28 +225,28 @@ public class Addon2_US03_Saipan_MissionTest : MissionTest
                 });
             });
         }
-        , startupDelay: 20f);
+        , groupFirstArrivedDelay: 20f);
     }
 
     void OnSecondLandingPartyArrived()
     {
-        AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_6"), 6, arrived:
+        AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_6"), 6, groupFirstArrivedDelegate:
         delegate (UnitGroup b1)
         {
-            AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_10"), 6, arrived:
+            AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_10"), 6, groupFirstArrivedDelegate:
             delegate (UnitGroup d1)
             {
-                AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_7"), 6, arrived:
+                AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_7"), 6, groupFirstArrivedDelegate:
                 delegate (UnitGroup b2)
                 {
-                    AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_8"), 6, arrived:
+                    AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_8"), 6, groupFirstArrivedDelegate:
                     delegate (UnitGroup b3)
                     {
                         AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_9"), 6);
-                    }, startupDelay: 10f);
-                }, startupDelay: 10f);
-            }, startupDelay: 10f);
-        }, startupDelay: 10f);
+                    }, groupFirstArrivedDelay: 10f);
+                }, groupFirstArrivedDelay: 10f);
+            }, groupFirstArrivedDelay: 10f);
+        }, groupFirstArrivedDelay: 10f);
     }
 
     internal void OnShermanLanded(ServerUnit unit)
@@ -276,7 +276,7 @@ public class Addon2_US03_Saipan_MissionTest : MissionTest
         AddMedkitUsers(infantryGroup.units);
         AddGrenadiers(infantryGroup.units);
 
-        AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_12"), 6, arrived:
+        AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_12"), 6, groupFirstArrivedDelegate:
             delegate (UnitGroup b1) 
             {
                 CallAirStrike(AircraftType.TacBomber, GetLocation("L_airStrike_1"));
@@ -288,10 +288,10 @@ public class Addon2_US03_Saipan_MissionTest : MissionTest
 
                 // The advance starts right after the air strikes are called; it does not wait for
                 // the second strike, which comes five seconds later.
-                AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_15"), 6, arrived:
+                AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_15"), 6, groupFirstArrivedDelegate:
                 delegate (UnitGroup b3)
                 {
-                    AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_13"), 6, arrived:
+                    AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_13"), 6, groupFirstArrivedDelegate:
                     delegate (UnitGroup b2)
                     {
                         // Searching is skipped once the third objective has succeeded, since that
@@ -300,9 +300,9 @@ public class Addon2_US03_Saipan_MissionTest : MissionTest
                         {
                             this.SearchOnLocation(allCombatUnits.units, GetLocation("L_autoTest_search_1"));
                         }
-                    }, startupDelay: 10f);
-                }, startupDelay: 20f);
-            }, startupDelay: 20f);
+                    }, groupFirstArrivedDelay: 10f);
+                }, groupFirstArrivedDelay: 20f);
+            }, groupFirstArrivedDelay: 20f);
     }
 
     internal void ShootArtilleryOnLocation(string locationName)
@@ -325,7 +325,7 @@ public class Addon2_US03_Saipan_MissionTest : MissionTest
     void SeparateUnitsToControlGroups(List<ServerUnit> reinforcementUnits, MissionTest.TestControlGroup infantryGroup = null, MissionTest.TestControlGroup combatVehicleGroup = null, MissionTest.TestControlGroup allCombatGroup = null)
     {
         // Supply vehicles are left out on purpose, so they never get attack-move orders.
-        List<ServerUnit> spGroup = GetCombatVehiclesFromList(reinforcementUnits, showSpg: true, showSpaag: true, showSpAT: true, showSpArty: true, showSupply: false, showRecon: true);
+        List<ServerUnit> spGroup = GetCombatVehiclesFromList(reinforcementUnits, true, true, true, true, false, true);
         List<ServerUnit> infList = GetInfantryFromList(reinforcementUnits);
 
         if (infantryGroup != null)

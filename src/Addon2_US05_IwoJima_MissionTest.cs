@@ -54,7 +54,7 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 					// on and a search here would pull the infantry back.
 					if (!leftCaveSecondMarkerDestroyed)
 					{
-						SearchOnLocation(infantryGroup.units, GetLocation("L_autoTest_search_2"), null, null, null, 0f, 0f);
+						SearchOnLocation(infantryGroup.units, GetLocation("L_autoTest_search_2"));
 					}
 				}, 20f);
 			}, 20f);
@@ -78,7 +78,7 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 					{
 						if (!rightCaveFirstMarkerDestroyed)
 						{
-							SearchOnLocation(infantryGroup.units, GetLocation("L_autoTest_search_3"), null, null, null, 0f, 0f);
+							SearchOnLocation(infantryGroup.units, GetLocation("L_autoTest_search_3"));
 						}
 					}, 20f);
 				});
@@ -214,7 +214,7 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 			{
 				if (!leftCaveFirstMarkerDestroyed)
 				{
-					SearchOnLocation(infantryGroup.units, GetLocation("L_autoTest_search_1"), null, null, null, 0f, 0f);
+					SearchOnLocation(infantryGroup.units, GetLocation("L_autoTest_search_1"));
 				}
 			}, 20f);
 		});
@@ -228,7 +228,7 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 		{
 			// Crew must leave their transports before sorting, so the one-second delay lets them
 			// appear as infantry when the core group is split into control groups.
-			UnloadCrewFromTransporters(reinforcementGroup.units, false, null, null);
+			UnloadCrewFromTransporters(reinforcementGroup.units, false);
 			DelayCall(1f, delegate
 			{
 				SeparateUnitsToControlGroups(reinforcementGroup.units, this.infantryGroup, this.combatVehicleGroup, this.allCombatUnits);
@@ -252,7 +252,7 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 				this.UnloadPassengers(reinforcementGroup.units, false);
 				this.DelayCall(1f, delegate
 				{
-					this.UnloadCrewFromTransporters(reinforcementGroup.units, false, null, null);
+					this.UnloadCrewFromTransporters(reinforcementGroup.units, false);
 				});
 			});
 			DelayCall(10f, delegate
@@ -297,7 +297,7 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 				this.UnloadPassengers(reinforcementGroup.units, false);
 				this.DelayCall(1f, delegate
 				{
-					this.UnloadCrewFromTransporters(reinforcementGroup.units, false, null, null);
+					this.UnloadCrewFromTransporters(reinforcementGroup.units, false);
 					this.DelayCall(1f, delegate
 					{
 						MoveToPointWithFormation(reinforcementGroup.units, GetLocation("L_autoTest_moveTo_14"), 6, false, null, delegate(UnitGroup a)
@@ -339,13 +339,13 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	{
 		if (unitGroup.name == "G_obj2_Airport#1_Marker1_1_AntiAir")
 		{
-			CallAirStrike(AircraftType.Recon, GetLocation("L_autoTest_recon_1"), 1, 0f, 0f, 0f);
+			CallAirStrike(AircraftType.Recon, GetLocation("L_autoTest_recon_1"));
 			DelayCall(5f, delegate
 			{
-				CallAirStrike(AircraftType.TacBomber, GetLocation("L_autoTest_airStrike_1"), 1, 0f, 0f, 0f);
+				CallAirStrike(AircraftType.TacBomber, GetLocation("L_autoTest_airStrike_1"));
 				DelayCall(5f, delegate
 				{
-					CallAirStrike(AircraftType.TacBomber, GetLocation("L_autoTest_airStrike_2"), 1, 0f, 0f, 0f);
+					CallAirStrike(AircraftType.TacBomber, GetLocation("L_autoTest_airStrike_2"));
 				});
 			});
 			return;
@@ -358,10 +358,10 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 			this.secondAntiAirDefeated = num + 1;
 			if (this.secondAntiAirDefeated == 2)
 			{
-				CallAirStrike(AircraftType.TacBomber, GetLocation("L_autoTest_airStrike_3"), 1, 0f, 0f, 0f);
+				CallAirStrike(AircraftType.TacBomber, GetLocation("L_autoTest_airStrike_3"));
 				DelayCall(5f, delegate
 				{
-					CallAirStrike(AircraftType.Recon, GetLocation("L_autoTest_recon_3"), 1, 0f, 0f, 0f);
+					CallAirStrike(AircraftType.Recon, GetLocation("L_autoTest_recon_3"));
 				});
 			}
 		}

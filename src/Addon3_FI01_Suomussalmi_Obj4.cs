@@ -20,7 +20,7 @@ public class Addon3_FI01_Suomussalmi_Obj4 : ObjectiveLogic
 		this.AttackMoveOnPath("G_p2_reinf_6", "P_p2_reinf_2", MoveMode.Normal, null);
 		this.AttackMoveOnPath("G_p2_reinf_7", "P_p2_reinf_1", MoveMode.Normal, null);
 		this.AttackMoveOnPath("G_p2_reinf_8", "P_p2_reinf_2", MoveMode.Normal, null);
-		this.MissionChatter(Portrait.FIN_Rifleman, "a3_fin01_soldier_04", 4f, 2f, MissionVoiceMode.Normal, false, true);
+		this.MissionChatter(Portrait.FIN_Rifleman, "a3_fin01_soldier_04", 4f, 2f, MissionVoiceMode.Normal);
 		// Setting this flag on the mission object is how the previous objective learns it should
 		// end.
 		this.m.destroyObj2 = true;
@@ -57,7 +57,7 @@ public class Addon3_FI01_Suomussalmi_Obj4 : ObjectiveLogic
 		{
 			this.missionEnd = true;
 			this.SetObjectiveSuccess();
-			this.MissionChatter(Portrait.FIN_Commander, "a3_fin01_cmdr_04", 0f, 2f, MissionVoiceMode.Normal, false, true);
+			this.MissionChatter(Portrait.FIN_Commander, "a3_fin01_cmdr_04", 0f, 2f, MissionVoiceMode.Normal);
 		}
 	}
 
@@ -73,7 +73,7 @@ public class Addon3_FI01_Suomussalmi_Obj4 : ObjectiveLogic
 			// the group enter.
 			if (locationName == "L_obj_2_convoy_spot" && unit.unitGroup.name == "G_p2_reinf_5" && !this.spot)
 			{
-				this.MissionChatter(Portrait.FIN_Rifleman, "a3_fin01_soldier_05", 0f, 2f, MissionVoiceMode.Normal, false, true);
+				this.MissionChatter(Portrait.FIN_Rifleman, "a3_fin01_soldier_05", 0f, 2f, MissionVoiceMode.Normal);
 				if (this.m.GetCurrentChallenge() != ChallengeType.First)
 				{
 					this.SendMinimapWarning(MinimapWarningType.POI, "L_obj_2_convoy_spot");
@@ -83,7 +83,7 @@ public class Addon3_FI01_Suomussalmi_Obj4 : ObjectiveLogic
 			}
 			if (locationName == "L_obj_2_tanks_spot")
 			{
-				this.MissionChatter(Portrait.FIN_Rifleman, "a3_fin01_soldier_06", 0f, 2f, MissionVoiceMode.Normal, false, true);
+				this.MissionChatter(Portrait.FIN_Rifleman, "a3_fin01_soldier_06", 0f, 2f, MissionVoiceMode.Normal);
 				this.m.markerObjAirplaneSpot_2 = base.objective.AddMarker("L_obj_2_airplane_spot_2", MarkerType.Examine, MarkerSize.Large);
 				// The location is disabled after the first entry, so the air support below is
 				// granted once.
@@ -132,7 +132,7 @@ public class Addon3_FI01_Suomussalmi_Obj4 : ObjectiveLogic
 		if (MonoBehaviourSingleton<MissionHelper>.instance.lastChatter.chatterCode == "a3_fin01_soldier_06")
 		{
 			// Chains a follow-up line once the tank sighting line ends.
-			this.MissionChatter(Portrait.FIN_Rifleman, "a3_fin01_cmdr_07", 0f, 2f, MissionVoiceMode.Normal, false, true);
+			this.MissionChatter(Portrait.FIN_Rifleman, "a3_fin01_cmdr_07", 0f, 2f, MissionVoiceMode.Normal);
 		}
 	}
 

@@ -24,7 +24,7 @@ public class Addon3_FI01_Suomussalmi_Obj5 : ObjectiveLogic
 		this.markerObjParaTrooper_2 = base.objective.AddMarker("L_paratrooper_target_2", MarkerType.Attack, MarkerSize.Large);
 		this.SendMinimapWarning(MinimapWarningType.POI, "L_paratrooper_target_1");
 		this.SendMinimapWarning(MinimapWarningType.POI, "L_paratrooper_target_2");
-		this.MissionChatter(Portrait.FIN_Commander, "a3_fin01_cmdr_05", 0f, 2f, MissionVoiceMode.Normal, false, true);
+		this.MissionChatter(Portrait.FIN_Commander, "a3_fin01_cmdr_05", 0f, 2f, MissionVoiceMode.Normal);
 		this.ShowUnitGroup("G_player_reinf_3", true);
 		this.MoveToLocation("G_player_reinf_3", "L_reinf", MoveMode.EdgeWalk, null, -1);
 	}
@@ -39,7 +39,7 @@ public class Addon3_FI01_Suomussalmi_Obj5 : ObjectiveLogic
 		}
 		if (this.m.missionTimerSec == 15UL + this.objectiveStartTime)
 		{
-			this.MissionChatter(Portrait.FIN_Rifleman, "a3_fin01_soldier_08", 0f, 2f, MissionVoiceMode.Normal, false, true);
+			this.MissionChatter(Portrait.FIN_Rifleman, "a3_fin01_soldier_08", 0f, 2f, MissionVoiceMode.Normal);
 			// Sniper names run from FIN_sniper1 to FIN_sniper4; missing units are skipped.
 			for (int i = 1; i < 5; i++)
 			{
@@ -104,14 +104,14 @@ public class Addon3_FI01_Suomussalmi_Obj5 : ObjectiveLogic
 			{
 				this.missionEnd = true;
 				this.SetObjectiveSuccess();
-				this.MissionChatter(Portrait.FIN_Sergeant, "a3_fin01_srgnt_04", 0f, 2f, MissionVoiceMode.Normal, false, true);
+				this.MissionChatter(Portrait.FIN_Sergeant, "a3_fin01_srgnt_04", 0f, 2f, MissionVoiceMode.Normal);
 			}
 			// After 105 seconds with a helper alive the objective moves on without success;
 			// missionEnd keeps the two branches exclusive.
 			if (!this.missionEnd && this.m.missionTimerSec > 105UL + this.objectiveStartTime && (!this.paratrooperHelperGroup_1.IsWipedOut || !this.paratrooperHelperGroup_2.IsWipedOut))
 			{
 				this.missionEnd = true;
-				this.MissionChatter(Portrait.FIN_Sergeant, "a3_fin01_srgnt_05", 0f, 2f, MissionVoiceMode.Normal, false, true);
+				this.MissionChatter(Portrait.FIN_Sergeant, "a3_fin01_srgnt_05", 0f, 2f, MissionVoiceMode.Normal);
 			}
 		}
 	}
@@ -125,13 +125,13 @@ public class Addon3_FI01_Suomussalmi_Obj5 : ObjectiveLogic
 		if (locationName == "L_reinf" && unit.state.player == PlayerId.Player3)
 		{
 			this.SendMinimapWarning(MinimapWarningType.POI, "L_reinf");
-			this.MissionChatter(Portrait.FIN_Sergeant, "a3_fin01_srgnt_03", 0f, 2f, MissionVoiceMode.Normal, false, true);
+			this.MissionChatter(Portrait.FIN_Sergeant, "a3_fin01_srgnt_03", 0f, 2f, MissionVoiceMode.Normal);
 		}
 		if (unit.state.player == PlayerId.Player2)
 		{
 			if (locationName == "L_obj_2_convoy_spot" && unit.unitGroup.name == "G_p2_reinf_9" && !this.spot)
 			{
-				this.MissionChatter(Portrait.FIN_Rifleman, "a3_fin01_soldier_07", 0f, 2f, MissionVoiceMode.Normal, false, true);
+				this.MissionChatter(Portrait.FIN_Rifleman, "a3_fin01_soldier_07", 0f, 2f, MissionVoiceMode.Normal);
 				if (this.m.GetCurrentChallenge() != ChallengeType.First)
 				{
 					this.SendMinimapWarning(MinimapWarningType.POI, "L_obj_2_convoy_spot");

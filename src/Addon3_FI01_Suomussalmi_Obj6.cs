@@ -34,7 +34,7 @@ public class Addon3_FI01_Suomussalmi_Obj6 : ObjectiveLogic
 			this.obj6Successfull = true;
 			this.SetObjectiveSuccess();
 			this.markerObj.Destroy();
-			this.MissionChatter(Portrait.FIN_Commander, "a3_fin01_cmdr_06", 0f, 2f, MissionVoiceMode.Normal, false, true);
+			this.MissionChatter(Portrait.FIN_Commander, "a3_fin01_cmdr_06", 0f, 2f, MissionVoiceMode.Normal);
 		}
 		// victoryDelay stays 0 until the commander line ends, so before that this matches only
 		// timer second 5, already past; victory comes 5 seconds after the line ends.
@@ -129,7 +129,7 @@ public class Addon3_FI01_Suomussalmi_Obj6 : ObjectiveLogic
 			{
 				if (this.m.GetCurrentChallenge() != ChallengeType.First)
 				{
-					this.MissionChatter(Portrait.FIN_Pilot, "a3_fin01_pilot_02", 0f, 2f, MissionVoiceMode.Normal, false, true);
+					this.MissionChatter(Portrait.FIN_Pilot, "a3_fin01_pilot_02", 0f, 2f, MissionVoiceMode.Normal);
 					this.AddAirSupport(PlayerId.Player1, AircraftType.Recon, 2, 2);
 				}
 				this.spot = true;

@@ -303,7 +303,7 @@ public class Addon3_FI02_Mannerheim : Mission
 		this.IncreaseLevelLimits();
 		base.MoveCameraToLocation("L_obj2_cameraMoveTo");
 		this.GetUnitGroup("G_player1_obj2_Reinforcement_1").ShowUnitGroup(true);
-		base.MoveOnPath("G_player1_obj2_Reinforcement_1", "P_cutscene_4_osga_in", UnitGroup.MoveMode.EdgeWalk, (UnitGroup.CommandDelegate)null);
+		base.MoveOnPath("G_player1_obj2_Reinforcement_1", "P_cutscene_4_osga_in", MoveMode.EdgeWalk, (UnitGroup.CommandDelegate)null);
 		base.MissionChatter(Portrait.FIN_Commander, "addon3_fi02_cmdr01", 0f, 2f, MissionVoiceMode.Normal);
 		base.MissionChatter(Portrait.FIN_Commander, "addon3_fi02_cmdr02", 0f, 2f, MissionVoiceMode.Normal);
 	}
@@ -484,7 +484,7 @@ public class Addon3_FI02_Mannerheim : Mission
 				// group do not change this list.
 				this.playerUnits = new List<ServerUnit>(this.GetUnitGroup("G_player1_obj2_Reinforcement_1").units);
 				MonoBehaviourSingleton<MissionHelper>.instance.playerDefeatEnabled = true;
-				base.MoveOnPath("G_player1_obj2_osga_out", "P_cutscene_4_osga_out", UnitGroup.MoveMode.EdgeWalk, delegate(UnitGroup m)
+				base.MoveOnPath("G_player1_obj2_osga_out", "P_cutscene_4_osga_out", MoveMode.EdgeWalk, delegate(UnitGroup m)
 				{
 					// The transport is hidden when it reaches the end of its exit path.
 					base.ShowUnitGroup("G_player1_obj2_osga_out", false);
@@ -541,7 +541,7 @@ public class Addon3_FI02_Mannerheim : Mission
 					this.DisableCameraCutsceneMode();
 					base.StartTimer("t_CUTSCENE_3_CREATEOBJECTIVE", 1.5f, null);
 				});
-				base.MoveToLocation("G_player1_Starter", "L_Cutscene_Starter", UnitGroup.MoveMode.Normal, (UnitGroup.CommandDelegate)null, -1);
+				base.MoveToLocation("G_player1_Starter", "L_Cutscene_Starter", MoveMode.Normal, (UnitGroup.CommandDelegate)null, -1);
 			});
 			base.LoadGroupIntoUnit("G_player1_Cutscene_1", this.GetUnitByName("Trench_obj1_resupplyArea_1_2"));
 			return;
@@ -561,7 +561,7 @@ public class Addon3_FI02_Mannerheim : Mission
 				base.MissionChatter(Portrait.FIN_Commander, "addon3_fi02_cmdr02", 0f, 2f, MissionVoiceMode.Normal);
 			});
 			this.GetUnitGroup("G_player1_obj2_Reinforcement_1").ShowUnitGroup(true);
-			base.MoveOnPath("G_player1_obj2_Reinforcement_1", "P_cutscene_4_osga_in", UnitGroup.MoveMode.EdgeWalk, (UnitGroup.CommandDelegate)null);
+			base.MoveOnPath("G_player1_obj2_Reinforcement_1", "P_cutscene_4_osga_in", MoveMode.EdgeWalk, (UnitGroup.CommandDelegate)null);
 			return;
 		}
 		if (!(chatterCode == "addon3_fi02_cmdr02"))
@@ -588,7 +588,7 @@ public class Addon3_FI02_Mannerheim : Mission
 		// The exit is chosen by whether the truck stands inside L_obj2_leftDefenders. Anything
 		// outside that area uses the right exit.
 		Location location = (!this.GetLocation("L_obj2_leftDefenders").IsInLocation(executor.ServerPosition)) ? this.GetLocation("L_obj2_rightDefenders_exit") : this.GetLocation("L_obj2_leftDefenders_exit");
-		base.MoveToLocation(executor, location.locationName, UnitGroup.MoveMode.EdgeWalk, delegate(ServerUnit unit, UnitCommand command)
+		base.MoveToLocation(executor, location.locationName, MoveMode.EdgeWalk, delegate(ServerUnit unit, UnitCommand command)
 		{
 			// The truck is removed once it reaches the exit.
 			unit.DestroyUnit(false);
@@ -653,7 +653,7 @@ public class Addon3_FI02_Mannerheim : Mission
 					this.SetUnitGroup(attacker, unitGroup);
 				}
 			}
-			this.AttackMoveOnPath(unitGroup.name, nextAttackSide.attackPathName, UnitGroup.MoveMode.EdgeWalk, (UnitGroup.CommandDelegate)null);
+			this.AttackMoveOnPath(unitGroup.name, nextAttackSide.attackPathName, MoveMode.EdgeWalk, (UnitGroup.CommandDelegate)null);
 			// The next wave is checked 60 seconds later, and still waits for this wave to be
 			// cleared.
 			base.StartTimer("CreateGenericAttack", 60f, null);

@@ -41,7 +41,7 @@ public class Addon3_FI02_Mannerheim_OBJ3 : ObjectiveLogic
 
 		foreach (UnitGroup ug in MonoBehaviourSingleton<GameLogic>.instance.unitGroups.Values)
 		{
-			if (ug.GetActiveUnitCount(active: true, inAir: false) > 0 && ug.name.Contains("obj3"))
+			if (ug.GetActiveUnitCount(true, false) > 0 && ug.name.Contains("obj3"))
 			{
 				ug.ShowUnitGroup(true);
 			}
@@ -87,7 +87,7 @@ public class Addon3_FI02_Mannerheim_OBJ3 : ObjectiveLogic
 
 		m.StartInactivePatrols();
 
-		AddAirSupport(PlayerId.Player2, AircraftType.TacBomber, maxAmount: 1, missionActiveTimeLimitMinutes: 1);
+		AddAirSupport(PlayerId.Player2, AircraftType.TacBomber, 1, 1);
 
 		dzsokker = GetUnitByName("dzsokker");
 		// The officer is kept from acting on his own until TriggerDzsokker orders him.

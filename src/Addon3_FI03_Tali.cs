@@ -253,13 +253,13 @@ public class Addon3_FI03_Tali : Mission
                 case 0:
                     int line1Location = CheckStrongestSpot(firstDefenseLine);
 
-                    CallAirStrike(AircraftType.TacBomber, firstDefenseLineBreaches[line1Location]);
+                    CallAirStrike(AircraftType.TacBomber, firstDefenseLineBreaches[line1Location], PlayerId.Player2);
                     SendMinimapWarning(MinimapWarningType.Ping, firstDefenseLineBreaches[line1Location]);
                     break;
                 case 1:
                     int line2Location = CheckStrongestSpot(secondDefenseLine);
 
-                    CallAirStrike(AircraftType.TacBomber, secondDefenseLineBreaches[line2Location]);
+                    CallAirStrike(AircraftType.TacBomber, secondDefenseLineBreaches[line2Location], PlayerId.Player2);
                     SendMinimapWarning(MinimapWarningType.Ping, secondDefenseLineBreaches[line2Location]);
                     break;
                 case 2:
@@ -267,7 +267,7 @@ public class Addon3_FI03_Tali : Mission
 
                     // The third line passes the location name itself rather than a breach name,
                     // unlike lines one and two.
-                    CallAirStrike(AircraftType.TacBomber, thirdDefenseLine[line3Location].locationName);
+                    CallAirStrike(AircraftType.TacBomber, thirdDefenseLine[line3Location].locationName, PlayerId.Player2);
                     SendMinimapWarning(MinimapWarningType.Ping, thirdDefenseLine[line3Location].locationName);
                     break;
                 }
@@ -328,19 +328,19 @@ public class Addon3_FI03_Tali : Mission
                 switch (line1Location)
                 {
                     case 0:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle02", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle02", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                     case 1:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle01", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle01", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                     case 2:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle04", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle04", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                     case 3:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle01", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle01", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                     case 4:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle03", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle03", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                 }
 
@@ -369,19 +369,19 @@ public class Addon3_FI03_Tali : Mission
                 switch (line2Location)
                 {
                     case 0:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle02", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle02", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                     case 1:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle01", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle01", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                     case 2:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle04", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle04", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                     case 3:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle01", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle01", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                     case 4:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle03", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle03", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                 }
 
@@ -414,13 +414,13 @@ public class Addon3_FI03_Tali : Mission
                 switch (line3Location)
                 {
                     case 0:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle02", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle02", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                     case 1:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle04", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle04", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                     case 2:
-                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle03", 0f, 2f, MissionVoiceMode.Normal, null);
+                        MissionChatter(Portrait.FIN_Rifleman, "a3_fin03_rifle03", 0f, 2f, MissionVoiceMode.Normal);
                         break;
                 }
                 break;

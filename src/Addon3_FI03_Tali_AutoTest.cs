@@ -65,17 +65,17 @@ public class Addon3_FI03_Tali_AutoTest : MissionTest
         {
             // The vehicle filter includes artillery, recon, anti-air and heavy vehicles but leaves
             // out tanks and self-propelled guns.
-            combatVehicleGroup.AddUnits(GetCombatVehiclesFromList(reinforcementUnits, searchArtillery: true, searchRecon: true, searchAntiAir: true, searchHeavyVehicle: true, searchSelfPropelled: false, searchTank: false));
+            combatVehicleGroup.AddUnits(GetCombatVehiclesFromList(reinforcementUnits, true, true, true, true, false, false));
         }
         if (supplyGroup != null)
         {
-            supplyGroup.AddUnits(GetSupportFromList(reinforcementUnits, supportVehicles: true, supportFortifications: false, supportAircrafts: false));
+            supplyGroup.AddUnits(GetSupportFromList(reinforcementUnits, true, false, false));
         }
         if (allCombatGroup != null)
         {
             // The same vehicle filter as above, plus infantry, so this group holds every combat
             // unit and no supply vehicles.
-            allCombatGroup.AddUnits(GetCombatVehiclesFromList(reinforcementUnits, searchArtillery: true, searchRecon: true, searchAntiAir: true, searchHeavyVehicle: true, searchSelfPropelled: false, searchTank: false));
+            allCombatGroup.AddUnits(GetCombatVehiclesFromList(reinforcementUnits, true, true, true, true, false, false));
             allCombatGroup.AddUnits(GetInfantryFromList(reinforcementUnits));
         }
         // This walks the whole combined group on every call, so units from earlier waves are added

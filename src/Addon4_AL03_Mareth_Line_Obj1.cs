@@ -105,7 +105,7 @@ public class Addon4_AL03_Mareth_Line_Obj1 : ObjectiveLogic
 				{
 					Vector3 position = (GetUnitByName("TNT_1").ServerPosition = GetLocation("Loc_Obj1_" + i).position);
 					UnitCommand command = new UnitCommand(UnitCommandType.DetonateTNT);
-					GetUnitByName("TNT_1").ExecuteCommand(command, overrideCommands: true);
+					GetUnitByName("TNT_1").ExecuteCommand(command, true);
 					obj1Success = true;
 					// Kept for Obj2, which sends reinforcements to the breached spot.
 					m.beachHeadPoint = i;

@@ -111,7 +111,7 @@ public class Addon4_AL03_Mareth_Line_Obj2 : ObjectiveLogic
 				{
 					Vector3 position = (GetUnitByName("TNT_2").ServerPosition = GetLocation("Loc_Obj2_" + i).position);
 					UnitCommand command = new UnitCommand(UnitCommandType.DetonateTNT);
-					GetUnitByName("TNT_2").ExecuteCommand(command, overrideCommands: true);
+					GetUnitByName("TNT_2").ExecuteCommand(command, true);
 					obj2Success = true;
 					m.beachHeadPoint = i;
 					obj2LineBreaked = true;

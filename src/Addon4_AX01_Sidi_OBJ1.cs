@@ -105,7 +105,7 @@ public class Addon4_AX01_Sidi_OBJ1 : ObjectiveLogic
             {
                 // Crew aboard a transporter is counted too, so a group does not look weakened just
                 // because its infantry is still inside.
-                StateManager<CrewManagerState> crewManager = currentEnemy.crewManager;
+                CrewManager crewManager = currentEnemy.crewManager;
 
                 foreach (ServerUnit transporterVeteran in crewManager.units)
                 {

@@ -112,16 +112,16 @@ public class Addon4_AX03_Kasserine_MissionTest : MissionTest
 
                 // After the Germans reach MoveTo_1, they continue to MoveTo_2 and a recon flight
                 // is called; the Italians follow 30 s later.
-                AttackMoveToPointWithFormation(player1GermanAll.units, GetLocation("L_AutoTest_MoveTo_1"), UnitState.Formation.Line, false, null, (UnitGroup a) =>
+                AttackMoveToPointWithFormation(player1GermanAll.units, GetLocation("L_AutoTest_MoveTo_1"), (int)UnitFormationType.Line, false, null, (UnitGroup a) =>
                 {
                     DelayCall(30.0f, () =>
                     {
                         // The Italian groups are only filled when G_player1_ItalianArmy_Core
                         // arrives; if it hasn't yet, this order goes to an empty list.
-                        AttackMoveToPointWithFormation(player1ItalianAll.units, GetLocation("L_AutoTest_MoveTo_2"), UnitState.Formation.Line);
+                        AttackMoveToPointWithFormation(player1ItalianAll.units, GetLocation("L_AutoTest_MoveTo_2"), (int)UnitFormationType.Line);
                     });
 
-                    AttackMoveToPointWithFormation(player1GermanAll.units, GetLocation("L_AutoTest_MoveTo_2"), UnitState.Formation.Line);
+                    AttackMoveToPointWithFormation(player1GermanAll.units, GetLocation("L_AutoTest_MoveTo_2"), (int)UnitFormationType.Line);
 
                     CallAirStrike(AircraftType.Recon, GetLocation("L_AutoTest_AirStrike_1"));
                 }, 30.0f);
@@ -187,9 +187,9 @@ public class Addon4_AX03_Kasserine_MissionTest : MissionTest
         // it is added to the control groups only on arrival.
         if (groupName == "G_player1_Reinforcement_2_Core")
         {
-            MoveToPointWithFormation(reinforcementUnits, GetLocation("L_AutoTest_MoveTo_5"), UnitState.Formation.Line, false, null, (UnitGroup a) =>
+            MoveToPointWithFormation(reinforcementUnits, GetLocation("L_AutoTest_MoveTo_5"), (int)UnitFormationType.Line, false, null, (UnitGroup a) =>
             {
-                MoveToPointWithFormation(reinforcementUnits, GetLocation("L_AutoTest_MoveTo_11"), UnitState.Formation.Line, false, null, (UnitGroup b) =>
+                MoveToPointWithFormation(reinforcementUnits, GetLocation("L_AutoTest_MoveTo_11"), (int)UnitFormationType.Line, false, null, (UnitGroup b) =>
                 {
                     SeparateUnitsToControlGroups(reinforcementUnits, player1AllInfantry, player1AllCombatVehicles, player1AllSupply, player1All);
                     // Note! Grenadiers must be specified or the engineer initially equipped with grenades will be chosen
@@ -235,14 +235,14 @@ public class Addon4_AX03_Kasserine_MissionTest : MissionTest
         StartSupplyOperation(player1AllCombatVehicles.units, player1AllSupply.units);
         DelayCall(120.0f, () =>
         {
-            MoveToPointWithFormation(player1AllCombatVehicles.units, GetLocation("L_AutoTest_MoveTo_18"), UnitState.Formation.Line);
+            MoveToPointWithFormation(player1AllCombatVehicles.units, GetLocation("L_AutoTest_MoveTo_18"), (int)UnitFormationType.Line);
         });
 
-        AttackMoveToPointWithFormation(player1AllInfantry.units, GetLocation("L_AutoTest_MoveTo_12"), UnitState.Formation.Line, false, null, (UnitGroup a) =>
+        AttackMoveToPointWithFormation(player1AllInfantry.units, GetLocation("L_AutoTest_MoveTo_12"), (int)UnitFormationType.Line, false, null, (UnitGroup a) =>
         {
-            AttackMoveToPointWithFormation(player1AllInfantry.units, GetLocation("L_AutoTest_MoveTo_13"), UnitState.Formation.Line, false, null, (UnitGroup e) =>
+            AttackMoveToPointWithFormation(player1AllInfantry.units, GetLocation("L_AutoTest_MoveTo_13"), (int)UnitFormationType.Line, false, null, (UnitGroup e) =>
             {
-                AttackMoveToPointWithFormation(player1AllInfantry.units, GetLocation("L_AutoTest_MoveTo_14"), UnitState.Formation.Line, false, null, (UnitGroup c) =>
+                AttackMoveToPointWithFormation(player1AllInfantry.units, GetLocation("L_AutoTest_MoveTo_14"), (int)UnitFormationType.Line, false, null, (UnitGroup c) =>
                 {
                     // Infantry are ordered to attack the barrel and given 10 s before the advance
                     // to MoveTo_15 continues.
@@ -250,12 +250,12 @@ public class Addon4_AX03_Kasserine_MissionTest : MissionTest
 
                     DelayCall(10.0f, () =>
                     {
-                        AttackMoveToPointWithFormation(player1AllInfantry.units, GetLocation("L_AutoTest_MoveTo_15"), UnitState.Formation.Line, false, null, (UnitGroup d) =>
+                        AttackMoveToPointWithFormation(player1AllInfantry.units, GetLocation("L_AutoTest_MoveTo_15"), (int)UnitFormationType.Line, false, null, (UnitGroup d) =>
                         {
                             CallAirStrikes();
-                            AttackMoveToPointWithFormation(player1AllInfantry.units, GetLocation("L_AutoTest_MoveTo_16"), UnitState.Formation.Line);
+                            AttackMoveToPointWithFormation(player1AllInfantry.units, GetLocation("L_AutoTest_MoveTo_16"), (int)UnitFormationType.Line);
 
-                            AttackMoveToPointWithFormation(player1AllCombatVehicles.units, GetLocation("L_AutoTest_MoveTo_16"), UnitState.Formation.Line, false, null, (UnitGroup b) => 
+                            AttackMoveToPointWithFormation(player1AllCombatVehicles.units, GetLocation("L_AutoTest_MoveTo_16"), (int)UnitFormationType.Line, false, null, (UnitGroup b) => 
                             {
                                 OnTanksArrived();
                             });
@@ -268,9 +268,9 @@ public class Addon4_AX03_Kasserine_MissionTest : MissionTest
 
     void OnTanksArrived()
     {
-        AttackMoveToPointWithFormation(player1AllCombatVehicles.units, GetLocation("L_AutoTest_MoveTo_17"), UnitState.Formation.Line, false, null, (UnitGroup a) =>
+        AttackMoveToPointWithFormation(player1AllCombatVehicles.units, GetLocation("L_AutoTest_MoveTo_17"), (int)UnitFormationType.Line, false, null, (UnitGroup a) =>
         {
-            AttackMoveToPointWithFormation(player1AllCombatVehicles.units, GetLocation("L_AutoTest_MoveTo_15"), UnitState.Formation.Line);
+            AttackMoveToPointWithFormation(player1AllCombatVehicles.units, GetLocation("L_AutoTest_MoveTo_15"), (int)UnitFormationType.Line);
         }, 60.0f);
     }
 
@@ -287,7 +287,7 @@ public class Addon4_AX03_Kasserine_MissionTest : MissionTest
             player1GermanSupply = CreateTestControlGroup();
             player1GermanAll = CreateTestControlGroup();
 
-            MoveToPointWithFormation(player1All.units, GetLocation("L_AutoTest_MoveTo_3"), UnitState.Formation.Line, false, null, (UnitGroup a) =>
+            MoveToPointWithFormation(player1All.units, GetLocation("L_AutoTest_MoveTo_3"), (int)UnitFormationType.Line, false, null, (UnitGroup a) =>
             {
                 AttackMoveToPoint(player1All.units, GetLocation("L_AutoTest_MoveTo_4").position);
 

@@ -37,8 +37,8 @@ public class AquaticObjectServerModel : ServerModel
             this.trigger = MonoBehaviourSingleton<GameLogic>.instance.physicsWorld.AddBody (prototype.ghostProperties, unit, unit.ServerPosition, unit.ServerYaw);
             // The trigger body reports overlaps without pushing, while the main body stays rigid.
             this.trigger.SetBodyType (Body.BodyType.Trigger, Body.BodyType.RigidBody);
-            // Unowned objects ignore characters, and owned ones ignore units.
-            this.trigger.SetIgnore (unit.state.player == KiteNetworkMatch.PlayerNumber.PlayerNone ? Body.BodyClass.Character : Body.BodyClass.Unit);
+            // Unowned objects ignore bodies without a unit, and owned ones ignore every unit body.
+            this.trigger.SetIgnore (unit.state.player == PlayerId.None ? Body.BodyClass.Unclassified : Body.BodyClass.Class1 | Body.BodyClass.Class2);
         }
 
         v = prototype.aquaticInitialSpeed;

@@ -330,7 +330,7 @@ public class AutoTestSystem : MetaGameSingleton<AutoTestSystem>
                 result = ResultRecord.Result.Success;
             else if (mg.gameState == MetaGame.GameState.Defeat)
                 result = ResultRecord.Result.Fail;
-            else if (GameLogic.instance.frameCount > UnityEngine.Mathf.CeilToInt(timeOutFrames * GameLogic.frameRate))
+            else if (GameLogic.instance.frameCount > UnityEngine.Mathf.CeilToInt(timeOutFrames * GameLogic.serverFPS))
                 result = ResultRecord.Result.Timeout;
             else
                 yield return 0;

@@ -288,7 +288,7 @@ public class B02_BEL : Mission {
 		CreateObjective<B02_BEL_AllMenMustSurvive>("b02_01");
 	}
 
-	internal void PlayMoodChatter(Portrait portrait, string chatterCode, float onHoldTiimer) {
+	internal void PlayMoodChatter(Portrait portrait, string chatterCode, float onHoldTiimer = 60f) {
 		// If a code appears more than once, the last match wins because the loop does not break.
 		int index = -1;
 		for (int i = 0; i < moodChatterCodes.Length; i++) {
@@ -1107,7 +1107,7 @@ public class B02_BEL : Mission {
 			UnitCommand cmd = new UnitCommand(UnitCommandType.MoveToPoint);
 			cmd.targetPoint = GetLocation("L_ExitPos").position;
 			// disable faction target AI
-			cmd.blockOverride |= BlockMap.EBlockFlag.Unit;
+			cmd.blockOverride |= BlockMap.EBlockFlag.Dynamic;
 
 			MonoBehaviourSingleton<GameLogic>.instance.AddGroupMovement(MovementGroup.CreateAIMovement(me, cmd, null));
 

@@ -7,7 +7,7 @@ using UnityEngine;
 public class BlockMap
 {
 	[Flags]
-	public enum EBlockFlag : byte
+	public enum EBlockFlag : ushort
 	{
 		None				= 0,
 		RestrictInfantry	= 1 << 0,
@@ -18,6 +18,14 @@ public class BlockMap
 		Dynamic				= 1 << 5,
 		Ice					= 1 << 6,
 		Land				= 1 << 7,
+		ShallowWater		= 1 << 8,
+		Coast				= 1 << 9,
+		Ambush				= 1 << 10,
+		Paved				= 1 << 11,
+		Attackers			= 1 << 12,
+		CP					= 1 << 13,
+		HardCluster			= 1 << 14,
+		LandingCraft		= 1 << 15,
 		RestrictVehicle		= RestrictLightVehicle | RestrictHeavyVehicle,
 		RestrictAll			= RestrictInfantry | RestrictVehicle,
 	}

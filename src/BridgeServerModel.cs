@@ -17,6 +17,7 @@ public class BridgeServerModel : ServerModel
     internal BridgeServerModel nextSegment;
     internal ServerPortal portal;
     internal PropDynamics propDynamics = new PropDynamics();
+    internal const int engineerSlotCount = ServerUnit.engineerSlotCount;
 
     public BridgeServerModel()
     {
@@ -210,7 +211,7 @@ public class BridgeServerModel : ServerModel
                     var oldSurface = propDynamics.surfaceBackup[i];
                     // surfaceBackup is read with the same index as affectedBlocks, so both arrays
                     // must have the same length.
-                    MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.map[blockIdx] |= BlockMap.EBlockFlag.Ambush | BlockMap.EBlockFlag.RestrictTanks | BlockMap.EBlockFlag.RestrictInfantry;
+                    MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.map[blockIdx] |= BlockMap.EBlockFlag.Ambush | BlockMap.EBlockFlag.RestrictHeavyVehicle | BlockMap.EBlockFlag.RestrictInfantry;
 
                     // Ice under a broken bridge turns into open water, and the changed cells are
                     // sent in one event whose rectangle is their bounding box.
@@ -266,7 +267,7 @@ public class BridgeServerModel : ServerModel
         if (propDynamics.affectedHeightmap != null)
         {
             PropObject.WriteDestructionToVisMap(propDynamics, MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap,
-                ruin ? PropObject.VisMapDestructionMode.Destroyed : PropObject.VisMapDestructionMode.Repaired);
+                ruin ? PropObject.VisMapDestructionMode.Ruin : PropObject.VisMapDestructionMode.Intact);
 
             int heightMapIdx = 0;
             if (ruin)

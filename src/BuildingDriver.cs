@@ -112,7 +112,7 @@ public class BuildingDriver : DriverBase
             return;
         }
 
-        var threshold = this.MoveSpeed * this.arriveSpeedThreshold;
+        var threshold = this.MoveSpeed * arriveSpeedThreshold;
 
         var targetPoint = Vector3.zero;
         this.syncState.movementSpeed = 0;

@@ -54,7 +54,7 @@ public class BuildingGroup
         {
             return (data & (1 << p)) != 0;
         }
-        public int GetNextValidPosition(int prev)
+        public int GetNextValidPosition(int prev = -1)
         {
             for (int i = prev + 1; i <= maxIndex; i++)
             {
@@ -509,7 +509,7 @@ public class BuildingGroup
 
         DistributeTargets();
 
-        if ((unit.unitGroup != null) && (unit.unitGroup.type != UnitGroup.Type.Squad) && unit.unitGroup.buildingUsage)
+        if ((unit.unitGroup != null) && (unit.unitGroup.type != UnitGroup.UnitGroupType.Dumb) && unit.unitGroup.buildingUsage)
         {
             unit.unitGroup.UnloadUnitsFromBuildingIfNeeded(this);
         }

@@ -660,7 +660,7 @@ public class ClassicSkirmishAI: SkirmishAI {
                         if (groupInfo != null && groupInfo.unitGroup.GetCurrentCommandTargetUnit() != zeppelinInfo.unit) {
                             var commandType = UnitGroup.GroupAICommandType.CaptureFlag;
                             if (groupInfo.groupType == SkirmishGroupType.Main) {
-                                commandType = UnitGroup.GroupAICommandType.CaptureFlagWithMoveIgnorePassengers;
+                                commandType = UnitGroup.GroupAICommandType.CaptureFlagWithMove;
                             } 
                             
                             ExecuteGroupCommand(groupInfo, commandType, zeppelinInfo);
@@ -868,7 +868,7 @@ public class ClassicSkirmishAI: SkirmishAI {
         LeaveUnitsAtCapturableUnit(zeppelin);
 
         // The event type assumes a point that was not neutral before has been lost by this team.
-        SkirmishEventType eventType = wasNeutralBefore ? SkirmishEventType.ZeppelinCaptured : SkirmishEventType.ZeppelinLost;
+        SkirmishEventType eventType = wasNeutralBefore ? SkirmishEventType.NeutralZeppelinCapturedByEnemy : SkirmishEventType.ZeppelinLost;
         var skirmishEvent =
             new CaptureSkirmishEvent(eventType, SkirmishEvent.GetInterestByTeam(this.Team), zeppelin, 1f);
         this.SkirmishEventManager.AddEvent(skirmishEvent);

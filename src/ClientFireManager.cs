@@ -214,7 +214,7 @@ public class ClientFireManager : MonoBehaviourSingleton<ClientFireManager> {
 		}
 		// Indexing throws if the area was never added, so expiry must follow a creation made while
 		// fire was enabled.
-		effects[fireArea].effect.StopEffect(immediately: true);
+		effects[fireArea].effect.StopEffect(destroyOnStop: true);
 		Destroy(effects[fireArea].scorchDecal);
 		effects.Remove(fireArea);
 

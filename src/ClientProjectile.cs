@@ -194,7 +194,7 @@ public class ClientProjectile : MonoBehaviour
                 // The decal diameter is scale times twice the blast radius, e.g. scale 1 and
                 // radius 3 give a size of 6.
                 MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(groundImpactDecalMaterial, ev.position, decalRotation, groundImpactDecalScale * prototype.highExplosiveRadius * 2,
-                                                                                    fadeOutDelayFactor:GameParams.EffectParams.impactDecalLifeTime);
+                                                                                    lifeTime:GameParams.EffectParams.impactDecalLifeTime);
                 
             }
             else if (ev.hitWater)

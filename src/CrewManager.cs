@@ -433,10 +433,10 @@ public class CrewManager
         }
     }
 
-    internal void SetEliteCrew(bool state)
+    internal void SetEliteCrew(bool elite)
     {
         for (int i = 0, imax = units.Count; i < imax; ++i)
-            units[i].state.elite = state;
+            units[i].state.elite = elite;
         UpdateEliteState();
     }
 
@@ -623,7 +623,7 @@ public class CrewManager
     /// is towed by another player's master unit. A heavy-gun carrier is turned away from a deployed
     /// gun once it is full, and the member's type must match crewType when one is set.
     /// </summary>
-    internal bool CanStoreThisUnit(ServerUnit crewMember, bool validateEntrances)
+    internal bool CanStoreThisUnit(ServerUnit crewMember, bool validateEntrances = false)
     {
         if (unit.state.hp <= 0 || crewMember.state.hp <= 0)
             return false;
@@ -681,7 +681,7 @@ public class CrewManager
                 crewMember.unitGroup.AddUnit(unit, false);
                 // A captured non-building unit in a non-default group runs that group's current
                 // command after loading, at the end of this method.
-                if (!unit.IsBuilding() && unit.unitGroup != null && unit.unitGroup.type != UnitGroup.Type.Default)
+                if (!unit.IsBuilding() && unit.unitGroup != null && unit.unitGroup.type != UnitGroup.UnitGroupType.Dumb)
                     wasUnitFreeBeforeLoading = true;
             }
 

@@ -623,7 +623,7 @@ public class DamageSystem
             startScatter = Mathf.Min(weapon.weaponInfo.zeroScatter, maxScatter);
         }
 
-        var shotCount = weapon.weaponInfo.zeroShotCount;
+        float shotCount = weapon.weaponInfo.zeroShotCount;
 
         if (weapon.weaponInfo.gunnerType == GunnerType.IndirectFire &&
             MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(unit.state.player, SkillType.ArmyTelemeter, unit.prototype.subtype))
@@ -1508,7 +1508,7 @@ public class DamageSystem
             warningSignalTimer = (int)(prototype.warningSignalTime * 20f);
             if (ShouldAutoLayDown())
             {
-                unit.ExecuteCommand(new UnitCommand(UnitCommandType.SetLay), forced: true);
+                unit.ExecuteCommand(new UnitCommand(UnitCommandType.SetLay), true);
             }
 
             for (int i = 0, iMax = unit.proximity.proximityUnits.Count; i < iMax; i++)
@@ -1522,7 +1522,7 @@ public class DamageSystem
                         if (sqrDistance < maxWarningRangeSqr)
                         {
                             owner.damageSystem.SetOutOfCombat(false);
-                            owner.ExecuteCommand(new UnitCommand(UnitCommandType.SetLay), forced: true);
+                            owner.ExecuteCommand(new UnitCommand(UnitCommandType.SetLay), true);
                         }
                     }
                 }
@@ -1566,8 +1566,8 @@ public class DamageSystem
             unit.ownerUnit == null &&
             unit.prototype.subtype != Subtype.Engineer &&
             !unit.IsStanceChanging() &&
-            unit.state.stance != UnitState.Stance.None &&
-            unit.state.baseStance == UnitState.Stance.None)
+            unit.state.stance != UnitState.Stance.Standing &&
+            unit.state.baseStance == UnitState.Stance.Standing)
         {
             return true;
         }
@@ -1599,7 +1599,7 @@ public class DamageSystem
 
         if (state && ShouldAutoStandUp())
         {
-            unit.ExecuteCommand(new UnitCommand(UnitCommandType.SetStand), forced: true);
+            unit.ExecuteCommand(new UnitCommand(UnitCommandType.SetStand), true);
         }
 
         if (state && MonoBehaviourSingleton<MissionHelper>.instance.IsServerEventActive(TutorialServerEventType.CombatEnded))
@@ -1805,11 +1805,11 @@ public class DamageSystem
             }
             else if (unit.state.isOutOfCombat && ShouldAutoStandUp())
             {
-                unit.ExecuteCommand(new UnitCommand(UnitCommandType.SetStand), forced: true);
+                unit.ExecuteCommand(new UnitCommand(UnitCommandType.SetStand), true);
             }
             else
             {
-                unit.ExecuteCommand(new UnitCommand(UnitCommandType.Stop), forced: true);
+                unit.ExecuteCommand(new UnitCommand(UnitCommandType.Stop), true);
             }
         }
     }

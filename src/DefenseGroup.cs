@@ -599,7 +599,7 @@ public class DefenseGroup
         {
             foreach (var group in defenseGroups)
             {
-                group.possibleHelpTypes = UnitGroup.HelpType.AntiTank | UnitGroup.HelpType.AntiAir | UnitGroup.HelpType.AntiGeneral;
+                group.possibleHelpTypes = UnitGroup.HelpType.Freelancer | UnitGroup.HelpType.Artillery | UnitGroup.HelpType.Support;
                 Debug.Log(string.Format("Calling airsupport has been disabled for {0}", group.name));
             }
         }

@@ -196,7 +196,7 @@ PhysicsWorld.AddBody(new BodyPrototype()
 	// Thrust is cut once speed reaches maxSpeed; the PID pilot turns body1 toward target.
 	var force1 = speed1 >= maxSpeed ? Vec2.zero : acceleration * toWards1;
 	
-	var torque1 = pilot1.Control (body1.position, ang1, target, 0.05f, debugDraw: false);
+	var torque1 = pilot1.Control (body1.position, ang1, target, 0.05f);
 	body1.Control(force1, torque1, 1);
 	
 	

@@ -844,7 +844,7 @@ public abstract class DriverBase
 		if (cmd == UnitCommandType.RequestRescueTow && unit.state.sinkState == UnitState.SinkState.Immerse) {
 			return true;
 		}
-		if (prototype.mode == MovementMode.Stationary || unit.state.sinkState > UnitState.SinkState.Free) {
+		if (prototype.mode == MovementMode.Stationary || unit.state.sinkState > UnitState.SinkState.None) {
 			return false;
 		}
 		return unit.crewManager.HasDriver();
@@ -1705,7 +1705,7 @@ public abstract class DriverBase
 		if (unit.IsStationaryVehicle()) {
 			return;
 		}
-		TerrainManager.Instance.surfaceMap.blockMap.MarkBlockmap(unit.ServerPosition, unit.prototype.unitSize, BlockMap.EBlockFlag.Unit);
+		TerrainManager.Instance.surfaceMap.blockMap.MarkBlockmap(unit.ServerPosition, unit.prototype.unitSize, BlockMap.EBlockFlag.Dynamic);
 	}
 
 	protected void UnMarkUnitFromBlockmap(ServerUnit unit)
@@ -1713,7 +1713,7 @@ public abstract class DriverBase
 		if (unit.IsStationaryVehicle()) {
 			return;
 		}
-		TerrainManager.Instance.surfaceMap.blockMap.UnmarkBlockmap(unit.ServerPosition, unit.prototype.unitSize, BlockMap.EBlockFlag.Unit);
+		TerrainManager.Instance.surfaceMap.blockMap.UnmarkBlockmap(unit.ServerPosition, unit.prototype.unitSize, BlockMap.EBlockFlag.Dynamic);
 	}
 
 	protected Vector3 GetNearestValidPosition(ServerUnit unit, Vec2 from, BlockMap.EBlockFlag blockOverride)

@@ -12,7 +12,7 @@ class OnWeaponShootEvent : ServerUnitEvent
     Vector3 targetPoint;
     ServerProjectile projectile;
 
-    internal OnWeaponShootEvent(int weaponIdx, int barrelIdx, bool playEffect, bool playShells, ClientWeapon.WeaponSoundMode soundMode, DamageSystem.DamageType damageType, Vector3 targetPoint, ServerProjectile projectile)
+    internal OnWeaponShootEvent(int weaponIdx, int barrelIdx, bool playEffect, bool playShells, ClientWeapon.WeaponSoundMode soundMode, DamageSystem.DamageType damageType, Vector3 targetPoint, ServerProjectile projectile = null)
     {
         this.weaponIdx = weaponIdx;
         this.barrelIdx = barrelIdx;
@@ -560,13 +560,15 @@ class OnVoiceOverEvent : ServerUnitEvent
     internal VoiceLibrary.ReportCause cause;
     internal VoiceLibrary.ReportChannel channel;
     internal bool allowStealth = true;
+    internal bool informNotAccordingAircraftType = true;
 
-    internal OnVoiceOverEvent(VoiceLibrary.ReportType report, VoiceLibrary.ReportCause cause, VoiceLibrary.ReportChannel channel, bool allowStealth = true)
+    internal OnVoiceOverEvent(VoiceLibrary.ReportType report, VoiceLibrary.ReportCause cause, VoiceLibrary.ReportChannel channel = VoiceLibrary.ReportChannel.Variable, bool allowStealth = true, bool informNotAccordingAircraftType = true)
     {
         this.report = report;
         this.cause = cause;
         this.channel = channel;
         this.allowStealth = allowStealth;
+        this.informNotAccordingAircraftType = informNotAccordingAircraftType;
     }
 
     internal override void Dispatch()

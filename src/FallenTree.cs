@@ -90,9 +90,9 @@ public class FallenTree {
 		initialRotationSpeed = initialRotationSpeed * (UnityEngine.Random.Range(0f,1f) > 0.5f ? 1f : -1f);
 		currentRotationSpeed = initialRotationSpeed;
 
-        // Tank and heavier categories count as already bounced, so the spin starts slowing at once
+        // Bent and shaken trees count as already bounced, so the spin starts slowing at once
         // and no ground-hit effect plays.
-        if (fall >= TerrainManager.FallCategory.Tank) {
+        if (fall >= TerrainManager.FallCategory.Bend) {
             hasBounced = true;
             bounceTime = 0f;
 		}
@@ -138,7 +138,7 @@ public class FallenTree {
 		var pos = tree.transform.position;
 		// Points the effect's forward axis along the fall direction.
 		var rot = Quaternion.FromToRotation(Vector3.forward, this.fallDir);
-		var eff = EffectSystem.instance.CreateEffect( contactEffect , pos , rot , fireAndForget:true );
+		var eff = EffectSystem.instance.CreateEffect( contactEffect , pos , rot , autoDestroy:true );
 		return eff;
 	}
 
@@ -173,7 +173,7 @@ public class FallenTree {
 
 		// This runs only for Small or Normal sizes. Any other size reaches this call with a null
 		// prefab.
-		var eff = EffectSystem.instance.CreateAttachedEffect( contactEffect , tree.transform , fireAndForget : true, autoStop : true, localPositionAndRotation : false );
+		var eff = EffectSystem.instance.CreateAttachedEffect( contactEffect , tree.transform , autoDestroy : true );
 
 		if (eff != null){
 			// Moves the effect up the trunk, to 60% of the tree height, so leaves fall from the
@@ -212,7 +212,7 @@ public class FallenTree {
 		// Uses the current tilted up axis, so the effect lands where the crown meets the ground.
 		var pos = tree.transform.position + tree.transform.up * treeHeight * 0.6f;
 		var rot = Quaternion.FromToRotation(Vector3.up, TerrainManager.Instance.SampleNormal(pos));
-		var eff = EffectSystem.instance.CreateEffect( contactEffect , pos , rot , fireAndForget : true );
+		var eff = EffectSystem.instance.CreateEffect( contactEffect , pos , rot , autoDestroy : true );
 		return eff;
 	}
 

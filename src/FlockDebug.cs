@@ -63,7 +63,7 @@ public class FlockDebug : MonoBehaviour {
 
         // G + LCtrl == place, G + LShift == destroy last
         if (Input.GetKeyUp(KeyCode.G) && Input.GetKey(KeyCode.LeftControl))
-            flock.AddAntiGoalNode(new AntiGoalNode(position: center.position, type: FlockTrampleType.Impact));
+            flock.AddAntiGoalNode(new AntiGoalNode(position: center.position, ftt: FlockTrampleType.Impact));
         // Removes only the newest anti-goal, and only if the list is not empty.
         if (Input.GetKeyUp(KeyCode.G) && Input.GetKey(KeyCode.LeftShift) && flock.allAntiGoals.Count > 0)
             flock.allAntiGoals.RemoveAt(flock.allAntiGoals.Count - 1);

@@ -40,6 +40,11 @@ public class GE02 : Mission
 
 	internal UnitGroup actualReinforcement = null;
 
+	GameLogic Game => MonoBehaviourSingleton<GameLogic>.instance;
+	MissionHelper missionHelper => MonoBehaviourSingleton<MissionHelper>.instance;
+	SkillSystem skillSystem => MonoBehaviourSingleton<SkillSystem>.instance;
+	MissionTest missionTest => MonoBehaviourSingleton<MissionTest>.instance;
+
 
 	// Europe Allies units
 	public UnitPrototype germanRepairVehicle;

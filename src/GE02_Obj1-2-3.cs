@@ -412,7 +412,7 @@ public class GE02_Obj2 : ObjectiveLogic
             MissionChatter (Portrait.GE_Commander, "ge02_cmdr02");
 	        foreach (var pair in MonoBehaviourSingleton<GameLogic>.instance.unitGroups) {
 		        var group = pair.Value;
-				if (group.type != GroupType.Static)
+				if (group.type != UnitGroup.UnitGroupType.Dumb)
 					    group.surrenderCourage = UnitGroup.CourageLevel.Coward;
     		}
         }

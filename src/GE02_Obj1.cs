@@ -26,6 +26,8 @@ public class GE02_Obj1 : ObjectiveLogic
 	// VARIABLES
 	//
 	GE02 m = null;
+	GameLogic Game => MonoBehaviourSingleton<GameLogic>.instance;
+	MissionHelper missionHelper => MonoBehaviourSingleton<MissionHelper>.instance;
 
 	Marker bridgeMarker;
 

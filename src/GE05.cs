@@ -243,23 +243,23 @@ public class GE05 : Mission
 		EnableUnitGroupTargeting("G_Factory_Action_4_b", false);
 
 		
-		UnitGroup ug = GetUnitGroup("G_player1_Support");
-		ServerUnit towingTower = ug.GetUnitByName("support_general_transport");
-		ServerUnit towedTrailer = ug.GetUnitByName("support_general_leFH18");
+		UnitGroup towGroup = GetUnitGroup("G_player1_Support");
+		ServerUnit towingTower = towGroup.GetUnitByName("support_general_transport");
+		ServerUnit towedTrailer = towGroup.GetUnitByName("support_general_leFH18");
 		// TeleportTrailer places the trailer at the tower, so map placement of the gun does not
 		// matter.
 		Hitch(towingTower, towedTrailer, HitchOptions.TeleportTrailer);
 
 
 
-		ug = GetUnitGroup("G_player1_Reinforcement_Armoured_2_left");
-		towingTower = ug.GetUnitByName("tower");
-		towedTrailer = ug.GetUnitByName("towed");
+		towGroup = GetUnitGroup("G_player1_Reinforcement_Armoured_2_left");
+		towingTower = towGroup.GetUnitByName("tower");
+		towedTrailer = towGroup.GetUnitByName("towed");
 		Hitch(towingTower, towedTrailer, HitchOptions.TeleportTrailer);
 
-		ug = GetUnitGroup("G_player1_Reinforcement_Armoured_2_right");
-		towingTower = ug.GetUnitByName("tower");
-		towedTrailer = ug.GetUnitByName("towed");
+		towGroup = GetUnitGroup("G_player1_Reinforcement_Armoured_2_right");
+		towingTower = towGroup.GetUnitByName("tower");
+		towedTrailer = towGroup.GetUnitByName("towed");
 		Hitch(towingTower, towedTrailer, HitchOptions.TeleportTrailer);
 
 

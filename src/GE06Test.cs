@@ -121,12 +121,12 @@ public class GE06Test : MissionTest
             DelayCall(1f, () =>
             {
                 SeparateUnitsToControlGroups(reinforcementGroup.units, player1Infantry, player1CombatVehicles, player1Tanks, player1SPArtillery, player1Supply, player1All);
-                MoveToPointWithFormation(player1All.units, GetLocation("L_autoTest_moveTo_1"), 6, completed: delegate
+                MoveToPointWithFormation(player1All.units, GetLocation("L_autoTest_moveTo_1"), 6, groupCompletionDelegate: delegate
                 {
                     // Supply trucks are not in the all-combat group, so they follow to the first
                     // point separately instead of joining the attack move.
                     MoveToPoint(player1Supply.units, GetLocation("L_autoTest_moveTo_1").position);
-                    AttackMoveToPoint(player1All.units, GetLocation("L_autoTest_moveTo_2").position, completed: delegate
+                    AttackMoveToPoint(player1All.units, GetLocation("L_autoTest_moveTo_2").position, groupCompletionDelegate: delegate
                     {
                         // Searching for the marker only makes sense if it still stands when the
                         // attack move ends.
@@ -168,7 +168,7 @@ public class GE06Test : MissionTest
         // the formation move.
         List<ServerUnit> noArtillery = new List<ServerUnit>(player1All.units.Where(u => !player1SPArtillery.units.Contains(u)));
         MoveToPoint(player1SPArtillery.units, GetLocation("L_autoTest_moveTo_16").position);
-        MoveToPointWithFormation(noArtillery, GetLocation("L_autoTest_moveTo_9"), 10, completed: delegate
+        MoveToPointWithFormation(noArtillery, GetLocation("L_autoTest_moveTo_9"), 10, groupCompletionDelegate: delegate
         {
             FortifyUnits(player1Tanks.units);
             // Sends only the first living, non-neutral infantry unit forward, then stops.
@@ -195,9 +195,9 @@ public class GE06Test : MissionTest
         else if (className == "GE06_Obj2")
         {
             objState = ObjectiveState.Objective2;
-            MoveToPointWithFormation(player1All.units, GetLocation("L_autoTest_moveTo_7"), 7, completed: delegate
+            MoveToPointWithFormation(player1All.units, GetLocation("L_autoTest_moveTo_7"), 7, groupCompletionDelegate: delegate
             {
-                MoveToPointWithFormation(player1All.units, GetLocation("L_autoTest_moveTo_8"), 6, completed: delegate
+                MoveToPointWithFormation(player1All.units, GetLocation("L_autoTest_moveTo_8"), 6, groupCompletionDelegate: delegate
                 {
                     List<ServerUnit> combatVehicleGroup = new List<ServerUnit>(player1CombatVehicles.units);
                     combatVehicleGroup.AddRange(player1SPArtillery.units);
@@ -261,11 +261,11 @@ public class GE06Test : MissionTest
         {
             objState = ObjectiveState.Objective5;
             // The strike team returns first; the rest regroup only after it arrives.
-            MoveToPoint(obj4StrikeTeam.units, GetLocation("L_autoTest_moveTo_9").position, completed: delegate
+            MoveToPoint(obj4StrikeTeam.units, GetLocation("L_autoTest_moveTo_9").position, groupCompletionDelegate: delegate
             {
                 List<ServerUnit> combatVehicleGroup = new List<ServerUnit>(player1CombatVehicles.units);
                 combatVehicleGroup.AddRange(player1Infantry.units);
-                MoveToPointWithFormation(combatVehicleGroup, GetLocation("L_autoTest_moveTo_9"), 10, completed: delegate
+                MoveToPointWithFormation(combatVehicleGroup, GetLocation("L_autoTest_moveTo_9"), 10, groupCompletionDelegate: delegate
                 {
                     FortifyUnits(player1Tanks.units);
                     List<ServerUnit> supplyGroup = new List<ServerUnit>(player1CombatVehicles.units);
@@ -283,7 +283,7 @@ public class GE06Test : MissionTest
         else if (className == "GE06_Obj7")
         {
             objState = ObjectiveState.Objective7_first;
-            MoveToPointWithFormation(obj6RescueTeam.units, GetLocation("L_autoTest_moveTo_15"), 3, completed: delegate
+            MoveToPointWithFormation(obj6RescueTeam.units, GetLocation("L_autoTest_moveTo_15"), 3, groupCompletionDelegate: delegate
             {
                 FortifyUnits(GetTanksFromList(obj6RescueTeam.units));
             }, completeDistance: 60);
@@ -356,7 +356,7 @@ public class GE06Test : MissionTest
         if (obj1GroupsArrivedToPosition == 2)
         {
             List<ServerUnit> noTanks = new List<ServerUnit>(player1All.units.Where(u => !player1Tanks.units.Contains(u)));
-            AttackMoveToPoint(noTanks, GetLocation("L_autoTest_moveTo_4").position, completed: delegate
+            AttackMoveToPoint(noTanks, GetLocation("L_autoTest_moveTo_4").position, groupCompletionDelegate: delegate
             {
                 if (!obj1SecondMarkerDestroyed)
                 {
@@ -379,11 +379,11 @@ public class GE06Test : MissionTest
                 // Tanks and other units take separate paths, then meet through the arrival
                 // counter.
                 List<ServerUnit> noTanks = new List<ServerUnit>(player1All.units.Where(u => !player1Tanks.units.Contains(u)));
-                AttackMoveToPointWithFormation(noTanks, GetLocation("L_autoTest_moveTo_3"), 5, completed: delegate 
+                AttackMoveToPointWithFormation(noTanks, GetLocation("L_autoTest_moveTo_3"), 5, groupCompletionDelegate: delegate 
                 { 
                     OnObj1AttackingFormationCreated();
                 }, completeDistance: 30);
-                AttackMoveToPointWithFormation(player1Tanks.units, GetLocation("L_autoTest_moveTo_6"), 4, completed: delegate 
+                AttackMoveToPointWithFormation(player1Tanks.units, GetLocation("L_autoTest_moveTo_6"), 4, groupCompletionDelegate: delegate 
                 {
                     OnObj1AttackingFormationCreated();
                 }, completeDistance: 30);

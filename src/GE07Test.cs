@@ -123,7 +123,7 @@ public class GE07Test : MissionTest
                     DelayCall(1f, () =>
                     {
                         SeparateUnitsToControlGroups(reinforcementGroup.units, player1Infantry, player1CombatVehicles, null, player1AntiAir, player1Support, player1All);
-                        MoveToPointWithFormation(player1Infantry.units, GetLocation("L_autoTest_moveTo_2"), 6, completed: delegate
+                        MoveToPointWithFormation(player1Infantry.units, GetLocation("L_autoTest_moveTo_2"), 6, groupCompletionDelegate: delegate
                         {
                             LayDownUnits(player1Infantry.units);
                         });
@@ -295,7 +295,7 @@ public class GE07Test : MissionTest
     void AttackObj2NextMilitaryPosition()
     {
         // Expects obj2AttackPositions to be non-null and non-empty when called.
-        AttackMoveToPoint(player1All.units, GetObj2NearestTarget(obj2AttackPositions, GetUnitListCenter(player1All.units)), completed: delegate
+        AttackMoveToPoint(player1All.units, GetObj2NearestTarget(obj2AttackPositions, GetUnitListCenter(player1All.units)), groupCompletionDelegate: delegate
         {
             if (obj2AttackPositions.Count > 0)
             {
@@ -322,7 +322,7 @@ public class GE07Test : MissionTest
                 }
                 // Groups are filled only after arrival, so units are sorted while already at the
                 // rally point.
-                MoveToPoint(reinforcementGroup.units, GetLocation("L_autoTest_moveTo_5").position, completed: delegate
+                MoveToPoint(reinforcementGroup.units, GetLocation("L_autoTest_moveTo_5").position, groupCompletionDelegate: delegate
                 {
                     SeparateUnitsToControlGroups(reinforcementGroup.units, player1Infantry, player1CombatVehicles, null, player1AntiAir, player1Support, player1All);
                     AddGrenadiers(player1Infantry.units);

@@ -34,7 +34,7 @@ public class GE08_Obj2 : ObjectiveLogic
 					else
 					{
 						// Player-type groups are made Freelancer first so that they can surrender.
-						if (group.type == UnitGroup.UnitGroupType.Player)
+						if (group.type == UnitGroup.UnitGroupType.Dumb)
 						{
 							//set group type so that they surrender
 							ChangeUnitGroupType(group.name, UnitGroup.UnitGroupType.Freelancer);

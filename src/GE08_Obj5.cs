@@ -32,7 +32,7 @@ public class GE08_Obj5 : ObjectiveLogic
 				if (group.name.Contains("mine"))
 					continue;
 
-				if (group.type == UnitGroup.UnitGroupType.Default)
+				if (group.type == UnitGroup.UnitGroupType.Dumb)
 					this.ChangeUnitGroupType(group.name, UnitGroup.UnitGroupType.Freelancer);
 
 				group.Surrender();

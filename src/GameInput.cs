@@ -212,7 +212,7 @@ public class GameInput : MonoBehaviourSingleton<GameInput>
 		// Disabled, and also OnlySingleUnit when more than one unit is selected.
 		if (this.selectedCommand != UnitCommandType.CallArtilleryStrike)
 		{
-			if (GameplaySettings.unitRangeFeedbackMode == GameplaySettings.UnitRangeFeedbackMode.Disabled)
+			if (GameplaySettings.unitRangeFeedbackMode == GameplaySettings.UnitRangeFeedbackMode.Off)
 			{
 				return;
 			}
@@ -2972,7 +2972,7 @@ public class GameInput : MonoBehaviourSingleton<GameInput>
 	private bool IsNavalDeployerOffCooldown()
 	{
 		ClientWeapon clientWeapon = null;
-		using (List<Unit>.Enumerator enumerator = MonoBehaviourSingleton<GameLogic>.instance.selectedClientUnits.GetEnumerator())
+		using (HashSet<Unit>.Enumerator enumerator = MonoBehaviourSingleton<GameLogic>.instance.selectedClientUnits.GetEnumerator())
 		{
 			while (enumerator.MoveNext())
 			{

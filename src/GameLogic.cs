@@ -621,6 +621,23 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
         autotestEnabled = null != MonoBehaviourSingleton<MissionTest>.instance && (MetaGameSingleton<MetaGame>.instance.autoTestState == AutoTestState.MissionTest);
     }
 
+    /// <summary>
+    /// Aims the 3D camera for a level's briefing view: yaw and pitch in degrees, the aimed-at point
+    /// as fractions (0 to 1) of the level limits on x and z, and the camera's offset along its view
+    /// axis from that point (negative stands back).
+    /// </summary>
+    internal void SetBriefingCamera(float yaw, float pitch, float levelX, float levelZ, float viewOffset)
+    {
+        Camera cam = CameraControl.main3D;
+        if (cam == null)
+            return;
+        LevelLimits.LevelRect rect = LevelLimits.Instance.limitRect;
+        Kite.Vec2 target = new Kite.Vec2(Mathf.Lerp(rect.minX, rect.maxX, levelX), Mathf.Lerp(rect.minZ, rect.maxZ, levelZ));
+        Quaternion rotation = Quaternion.Euler(pitch, yaw, 0f);
+        cam.transform.rotation = rotation;
+        cam.transform.position = TerrainManager.AlignToGround(target) + rotation * new Vector3(0f, 0f, viewOffset);
+    }
+
     void InitGraphicsSettings()
     {
         var cam = FindObjectOfType<MainCamera>();
@@ -2696,7 +2713,7 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
             if (unit.prototype == null)
                 continue;
 
-            Mission.CreateUnitFlags creationFlags = (unit.prototype.IsInfantry() ? Mission.CreateUnitFlags.RegisterInfantry : Mission.CreateUnitFlags.RegisterVehicle) |
+            Mission.CreateUnitFlags creationFlags = (unit.prototype.IsInfantry() ? Mission.CreateUnitFlags.CompressedInfantryFormation : Mission.CreateUnitFlags.CompressedFormation) |
                                                     Mission.CreateUnitFlags.FindNonOccupiedSpace;
 
             int count = unit.GetLimitedCount(playerCount, false);
@@ -2708,7 +2725,7 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
                 spawnedUnits.Add(su);
                 // Each spawned unit is marked on the block map, so later spawns find free space.
                 // All marks are removed together once spawning ends.
-                TerrainManager.Instance.surfaceMap.blockMap.MarkBlockmap(su.ServerPosition, su.prototype.unitSize, BlockMap.EBlockFlag.HasMovable);
+                TerrainManager.Instance.surfaceMap.blockMap.MarkBlockmap(su.ServerPosition, su.prototype.unitSize, BlockMap.EBlockFlag.Dynamic);
 
                 // Spawn crew
                 foreach (var crew in unit.crew)
@@ -2727,7 +2744,7 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
                 {
                     ServerUnit trailerSU = MonoBehaviourSingleton<Mission>.instance.CreateUnit(unit.trailer, su.ServerPosition, player.ident);
                     MonoBehaviourSingleton<Mission>.instance.InstaHitch(su, trailerSU, HitchOptions.TeleportTrailer);
-                    TerrainManager.Instance.surfaceMap.blockMap.MarkBlockmap(trailerSU.ServerPosition, trailerSU.prototype.unitSize, BlockMap.EBlockFlag.HasMovable);
+                    TerrainManager.Instance.surfaceMap.blockMap.MarkBlockmap(trailerSU.ServerPosition, trailerSU.prototype.unitSize, BlockMap.EBlockFlag.Dynamic);
                     spawnedUnits.Add(trailerSU);
                 }
             }

@@ -24,6 +24,15 @@ internal static class GraphicsSettings {
 		Custom = 3
 	}
 
+	internal enum DetailLevel : int {
+
+		Low = 0,
+
+		Medium = 1,
+
+		High = 2
+	}
+
 	/// <summary>
 	/// Truncates the stored value to a step index; step 2 and anything unlisted (negative or above
 	/// 5) fall to 1, e.g. step 4 gives 5/3.

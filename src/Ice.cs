@@ -25,7 +25,7 @@ public class Ice : MonoBehaviour
 	/// <summary>
 	/// With includeHoles, any point of the sheet counts; without it a point inside a hole does not.
 	/// </summary>
-	internal bool IsPositionOnIce(Vector3 position, bool includeHoles)
+	internal bool IsPositionOnIce(Vector3 position, bool includeHoles = false)
 	{
 		Vector3 local = transform.InverseTransformPoint(position);
 		if (Mathf.Abs(local.x) > size.x * 0.5f || Mathf.Abs(local.z) > size.y * 0.5f)

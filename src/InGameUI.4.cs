@@ -306,7 +306,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 
             hasIndependentUnit = true;
 
-            if (unit.state.behaviour == UnitState.Behaviour.Normal && !insideBuilding && unit.prototype.auxType != AuxiliaryType.DiggedHole)
+            if (unit.state.behaviour == UnitState.Behaviour.Offensive && !insideBuilding && unit.prototype.auxType != AuxiliaryType.DiggedHole)
                 holdFire = true;
 
             if (unit.state.resources.emergencySupplies)

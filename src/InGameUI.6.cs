@@ -161,7 +161,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 
 			Unit.UnitAlignment unitAlignment = unit.GetUnitAlignment(MonoBehaviourSingleton<GameLogic>.instance.localPlayer);
 
-			if (unitAlignment == Unit.UnitAlignment.Hostile)
+			if (unitAlignment == Unit.UnitAlignment.Enemy)
 			{
 				continue;
 			}
@@ -578,7 +578,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 			{
 				foundLoadOption = true;
 
-				if (unit.state.baseStance == UnitState.Stance.Stand && !unit.state.isSuffering)
+				if (unit.state.baseStance == UnitState.Stance.Standing && !unit.state.isSuffering)
 				{
 					foundStandOption = true;
 				}

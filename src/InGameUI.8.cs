@@ -31,18 +31,18 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		}
 		if (selectedArmorCount > 0)
 		{
-			referenceFlag |= BlockMap.EBlockFlag.RestrictArmor;
+			referenceFlag |= BlockMap.EBlockFlag.RestrictHeavyVehicle;
 		}
 		// If the selection is not made up only of watercraft and amphibians, some unit needs land,
 		// so water is rejected. Example: 3 units with 1 watercraft and 1 amphibian gives 2 != 3,
-		// so LandOnly is added.
+		// so DeepWater is added.
 		if (selectedWatercraftCount + selectedAmphibianCount != selectedUnitCount)
 		{
-			referenceFlag |= BlockMap.EBlockFlag.LandOnly;
+			referenceFlag |= BlockMap.EBlockFlag.DeepWater;
 		}
 		if (selectedWatercraftCount > 0)
 		{
-			referenceFlag |= BlockMap.EBlockFlag.RestrictWatercraft;
+			referenceFlag |= BlockMap.EBlockFlag.Land;
 		}
 		// flag is true when the cursor ground blocks the full selection; flag2 is true when it
 		// blocks even infantry.

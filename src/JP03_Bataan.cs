@@ -86,7 +86,7 @@ public class Addon2_JP03_Bataan : Mission
             return false;
         }
         
-        var closestPoint = spline.GetClosestPoint2D(group.units.GetUnitsCenter());
+        var closestPoint = spline.GetClosestPoint2D(MissionHelper.GetUnitsCenter(group.units));
 
         foreach (var unit in group.units)
         {
@@ -118,7 +118,7 @@ public class Addon2_JP03_Bataan : Mission
         Vector3 dir;
         float param;
 
-        spline.GetClosestNode(group.units.GetUnitsCenter(), out point, out dir, out param, out distance);
+        spline.GetClosestNode(MissionHelper.GetUnitsCenter(group.units), out point, out dir, out param, out distance);
         // The group is made Dumb while it regroups. The movement callback makes it a Freelancer
         // again and restarts the patrol on the same path.
         ChangeUnitGroupType(group,UnitGroup.UnitGroupType.Dumb);
@@ -721,7 +721,7 @@ public class Addon2_JP03_Bataan : Mission
         {
             if (actualReinforcement != null)
             {
-                SendMinimapWarning(MinimapWarningType.Reinforcement, actualReinforcement.units.GetUnitsCenter());
+                SendMinimapWarning(MinimapWarningType.Reinforcement, MissionHelper.GetUnitsCenter(actualReinforcement.units));
                 actualReinforcement = null;
             }
 
@@ -852,7 +852,7 @@ public class Addon2_JP03_Bataan_Obj1 : ObjectiveLogic
         m.InitPartnerGroups("G_obj1_village_4_h",new string[] { "G_obj1_village_5_h"});
         m.InitPartnerGroups("G_obj1_village_6_t", new string[] {"G_obj1_village_7_t", "G_obj1_village_1"});
         
-        objective.AddMarker(squadsToRescue.GetUnitGroupsCenter());
+        objective.AddMarker(MissionHelper.GetUnitGroupsCenter(squadsToRescue));
         rescueGroupPos = (Vec2) GetLocation("L_obj1_triggerPos").position;
 
         // The first hill attack comes 60–80 s after the objective starts. CreateAttackFromHill

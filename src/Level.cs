@@ -52,7 +52,7 @@ public class Level : Mission
         };
 
         // No target is excluded because the exclusion array is empty.
-        ConfigureArtillerySupport(PlayerId.Player1, 40f, 2, excludedArtilleryTargets);
+        ConfigureArtillerySupport(PlayerId.Player1, 40, 2, excludedArtilleryTargets);
 
 				objective1 = this.CreateObjective<Level_Obj1>("ge07_obj04", new object[0]);
 				// The marker is placed on the location that is disabled a few lines below.

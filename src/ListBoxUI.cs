@@ -30,13 +30,13 @@ public class ListBoxUI : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Shows the option at the current index, clamped into the list.
+	/// Shows the option at the current index, clamped into the list; with no options yet the
+	/// index is kept for when they arrive.
 	/// </summary>
 	internal void UpdateValue()
 	{
 		if (options.Count == 0)
 		{
-			index = 0;
 			if (listBox.text)
 				listBox.text.text = string.Empty;
 			return;

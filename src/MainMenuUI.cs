@@ -171,7 +171,7 @@ public class MainMenuUI : MonoBehaviourSingleton<MainMenuUI>
             // GetDLCIndex gives -1 for entries that are not campaigns and 0 for the main campaign.
             // Only indices 1 to 4 can therefore be hidden, so Settings, Skirmish and the others
             // always stay in the list.
-            if (dlcIndex > 0 && MetaGameSingleton<PlayerProfile>.instance.GetAddonState(dlcIndex) == PlayerProfile.AddonVisibilityState.Hidden)
+            if (dlcIndex > 0 && MetaGameSingleton<PlayerProfile>.instance.GetAddonState(dlcIndex) == PlayerProfile.AddonVisibilityState.Unavailable)
             {
                 continue;
             }

@@ -236,7 +236,7 @@ public class MinimapHelpRequestUI : MonoBehaviourSingleton<MinimapHelpRequestUI>
 			buttonState = ButtonState.Disabled;
 		}
 		else if (request != null && request.CurrentState != SkirmishTeamRequest.State.Finished &&
-			request.CurrentState != SkirmishTeamRequest.State.Aborted)
+			request.CurrentState != SkirmishTeamRequest.State.None)
 		{
 			buttonState = ButtonState.Toggled;
 		}

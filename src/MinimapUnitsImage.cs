@@ -146,7 +146,7 @@ public class MinimapUnitsImage : Image
 				}
 
 				// if it's a zeppelin
-				if (unit.IsZeppelin() && unit.state.unitGroup && unit.state.unitGroup.reinforcement != Reinforcement.Type.Off)
+				if (unit.IsZeppelin() && unit.state.unitGroup && unit.state.unitGroup.reinforcement != ReinforcementType.None)
 				{
 					ZeppelinFeedback feedback = unit.feedback as ZeppelinFeedback;
 

@@ -1211,13 +1211,14 @@ public class Mission : MonoBehaviourSingleton<Mission>
         });
     }
 
-    public void AttackGroundToLocation(ServerUnit unit, string locationName)
+    public void AttackGroundToLocation(ServerUnit unit, string locationName, UnitCommand.UnitCommandDelegate completionDelegate = null)
     {
         AddCommand("AttackGroundToLocation", () =>
         {
             var loc = GameLogic.instance.GetLocation(locationName);
             var command = new UnitCommand(UnitCommandType.AttackGround);
             command.targetPoint = loc.position;
+            command.CompletionDelegate = completionDelegate;
             unit.ExecuteCommand(command);
         });
     }
@@ -1525,7 +1526,7 @@ public class Mission : MonoBehaviourSingleton<Mission>
     }
 
     // player call
-    public void AddAirSupport(PlayerId player, AircraftType type, int reserve, int supply)
+    public void AddAirSupport(PlayerId player, AircraftType type, int reserve = 1, int supply = 1)
     {
         try
         {
@@ -2363,12 +2364,12 @@ public class Mission : MonoBehaviourSingleton<Mission>
         }
     }
 
-    public void ShowUnitGroup(string unitGroup, bool state)
+    public void ShowUnitGroup(string unitGroup, bool show = true)
     {
         try
         {
             UnitGroup group = GetUnitGroup(unitGroup);
-            group.ShowUnitGroup(state);
+            group.ShowUnitGroup(show);
         }
         catch (System.Exception e)
         {
@@ -2376,7 +2377,7 @@ public class Mission : MonoBehaviourSingleton<Mission>
         }
     }
 
-    public void ShowUnitGroup(UnitGroup unitGroup, bool state)
+    public void ShowUnitGroup(UnitGroup unitGroup, bool state = true)
     {
         try
         {
@@ -2552,7 +2553,7 @@ public class Mission : MonoBehaviourSingleton<Mission>
         WeatherControl.Instance.ChangeToNextWeatherSetup(changeDuration);
     }
 
-    internal void ChangeToWeather(int weatherSetupIndex, float changeDuration)
+    internal void ChangeToWeather(int weatherSetupIndex, float changeDuration = 0f)
     {
         WeatherControl.Instance.ChangeToWeatherSetup(weatherSetupIndex, changeDuration);
     }

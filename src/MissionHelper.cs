@@ -610,7 +610,7 @@ public class MissionHelper : MonoBehaviourSingleton<MissionHelper>
 		MonoBehaviourSingleton<GameLogic>.instance.AddEvent(new OnStartTutorialPopupEvent(text, fileName));
 	}
 
-	internal void StartTutorial(TutorialType type, bool hardcore, float delay = tutorialDefaultTimeDelay)
+	internal void StartTutorial(TutorialType type, bool hardcore = false, float delay = tutorialDefaultTimeDelay)
 	{
 		MonoBehaviourSingleton<GameLogic>.instance.AddEvent(new OnStartTutorialEvent(type, hardcore, delay));
 	}
@@ -976,7 +976,7 @@ public class MissionHelper : MonoBehaviourSingleton<MissionHelper>
 			player.skirmishHelperGroup = CreateUnitGroup("UnitGroup_p" + (playerIdx + 1) + "_Helper", MultiplayerPrototype.instance.helpRequest.helperUnitGroupPrefab, location);
 		}
 		// Find all scout groups.
-		if (player.aiStrength == AIDifficulty.Full)
+		if (player.aiStrength == Player.AIStrength.Hard)
 		{
 			// Gather all all units from all scout groups.
 			List<MultiplayerUnitList.UnitListMember> infantryUnits = new List<MultiplayerUnitList.UnitListMember>();
@@ -1229,7 +1229,7 @@ public class MissionHelper : MonoBehaviourSingleton<MissionHelper>
 			ServerUnit unit = units[i];
 			// The footprint comes from the unit's position and prototype size at marking time;
 			// unmarking uses the same values, so units must not move between the two calls.
-			MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.MarkBlockmap((Vec2)unit.ServerPosition, unit.prototype.unitSize, BlockMap.EBlockFlag.HardBlocker);
+			MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.MarkBlockmap((Vec2)unit.ServerPosition, unit.prototype.unitSize, BlockMap.EBlockFlag.Dynamic);
 			createdUnits.Add(unit);
 		}
 	}
@@ -1239,13 +1239,13 @@ public class MissionHelper : MonoBehaviourSingleton<MissionHelper>
 		for (int i = 0, imax = units.Count; i < imax; ++i)
 		{
 			ServerUnit unit = units[i];
-			MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.UnmarkBlockmap((Vec2)unit.ServerPosition, unit.prototype.unitSize, BlockMap.EBlockFlag.HardBlocker);
+			MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.UnmarkBlockmap((Vec2)unit.ServerPosition, unit.prototype.unitSize, BlockMap.EBlockFlag.Dynamic);
 		}
 	}
 	
 	void UnMarkUnitFromBlockmap(ServerUnit unit)
 	{
-		MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.UnmarkBlockmap((Vec2)unit.ServerPosition, unit.prototype.unitSize, BlockMap.EBlockFlag.HardBlocker);
+		MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.UnmarkBlockmap((Vec2)unit.ServerPosition, unit.prototype.unitSize, BlockMap.EBlockFlag.Dynamic);
 	}
 
 	// CAPTURE

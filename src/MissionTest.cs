@@ -443,10 +443,11 @@ public class MissionTest : MonoBehaviourSingleton<MissionTest> {
         StartTimer("DelayCallNextFrame", 0.05f, delayedDelegate);
     }
 
-    protected void MoveToPoint(List<ServerUnit> units, Vector3 position, bool queued = false, UnitGroup.CommandDelegate groupCompletionDelegate = null, UnitGroup.CommandDelegate groupFirstArrivedDelegate = null, float groupFirstArrivedDelay = 0) {
+    protected void MoveToPoint(List<ServerUnit> units, Vector3 position, bool queued = false, UnitGroup.CommandDelegate groupCompletionDelegate = null, UnitGroup.CommandDelegate groupFirstArrivedDelegate = null, float groupFirstArrivedDelay = 0, float completeDistance = 0) {
         UnitCommand cmd = new UnitCommand(UnitCommandType.MoveToPoint);
         cmd.targetPoint = position;
         cmd.GroupCompletionDelegate = groupCompletionDelegate;
+        cmd.arrivalTolerance = completeDistance;
 
         if (groupFirstArrivedDelegate != null) {
             // The delegate's argument is dropped and null is passed instead. The first-arrival
@@ -469,13 +470,14 @@ public class MissionTest : MonoBehaviourSingleton<MissionTest> {
         AddTestCommand(unit, cmd, queued);
     }
 
-    protected void MoveToPointWithFormation(List<ServerUnit> units, Vector3 position, float direction, int maxUnitsInOneRow = 6, bool queued = false, UnitGroup.CommandDelegate groupCompletionDelegate = null, UnitGroup.CommandDelegate groupFirstArrivedDelegate = null, float groupFirstArrivedDelay = 0) {
+    protected void MoveToPointWithFormation(List<ServerUnit> units, Vector3 position, float direction, int maxUnitsInOneRow = 6, bool queued = false, UnitGroup.CommandDelegate groupCompletionDelegate = null, UnitGroup.CommandDelegate groupFirstArrivedDelegate = null, float groupFirstArrivedDelay = 0, float completeDistance = 0) {
         UnitCommand cmd = new UnitCommand(UnitCommandType.MoveToPointWithDir);
         cmd.targetPoint = position;
         cmd.direction = direction;
         // The row width is clamped to between 2 and 10 units.
         cmd.intParam = Mathf.Clamp(maxUnitsInOneRow, 2, 10);
         cmd.GroupCompletionDelegate = groupCompletionDelegate;
+        cmd.arrivalTolerance = completeDistance;
 
         if (groupFirstArrivedDelegate != null) {
             cmd.GroupFirstArrivedDelegate = (a) => {
@@ -488,14 +490,15 @@ public class MissionTest : MonoBehaviourSingleton<MissionTest> {
         AddTestCommand(units, cmd, queued);
     }
 
-    protected void MoveToPointWithFormation(List<ServerUnit> units, Location location, int maxUnitsInOneRow = 6, bool queued = false, UnitGroup.CommandDelegate groupCompletionDelegate = null, UnitGroup.CommandDelegate groupFirstArrivedDelegate = null, float groupFirstArrivedDelay = 0) {
-        MoveToPointWithFormation(units, location.position, location.rotation.eulerAngles.y, maxUnitsInOneRow, queued, groupCompletionDelegate, groupFirstArrivedDelegate, groupFirstArrivedDelay);
+    protected void MoveToPointWithFormation(List<ServerUnit> units, Location location, int maxUnitsInOneRow = 6, bool queued = false, UnitGroup.CommandDelegate groupCompletionDelegate = null, UnitGroup.CommandDelegate groupFirstArrivedDelegate = null, float groupFirstArrivedDelay = 0, float completeDistance = 0) {
+        MoveToPointWithFormation(units, location.position, location.rotation.eulerAngles.y, maxUnitsInOneRow, queued, groupCompletionDelegate, groupFirstArrivedDelegate, groupFirstArrivedDelay, completeDistance);
     }
 
-    protected void AttackMoveToPoint(List<ServerUnit> units, Vector3 position, bool queued = false, UnitGroup.CommandDelegate groupCompletionDelegate = null, UnitGroup.CommandDelegate groupFirstArrivedDelegate = null, float groupFirstArrivedDelay = 0) {
+    protected void AttackMoveToPoint(List<ServerUnit> units, Vector3 position, bool queued = false, UnitGroup.CommandDelegate groupCompletionDelegate = null, UnitGroup.CommandDelegate groupFirstArrivedDelegate = null, float groupFirstArrivedDelay = 0, float completeDistance = 0) {
         UnitCommand cmd = new UnitCommand(UnitCommandType.AttackMoveToPoint);
         cmd.targetPoint = position;
         cmd.GroupCompletionDelegate = groupCompletionDelegate;
+        cmd.arrivalTolerance = completeDistance;
 
         if (groupFirstArrivedDelegate != null) {
             cmd.GroupFirstArrivedDelegate = (a) => {
@@ -516,12 +519,13 @@ public class MissionTest : MonoBehaviourSingleton<MissionTest> {
         AddTestCommand(unit, cmd, queued);
     }
 
-    protected void AttackMoveToPointWithFormation(List<ServerUnit> units, Vector3 position, float direction, int maxUnitsInOneRow = 6, bool queued = false, UnitGroup.CommandDelegate groupCompletionDelegate = null, UnitGroup.CommandDelegate groupFirstArrivedDelegate = null, float groupFirstArrivedDelay = 0) {
+    protected void AttackMoveToPointWithFormation(List<ServerUnit> units, Vector3 position, float direction, int maxUnitsInOneRow = 6, bool queued = false, UnitGroup.CommandDelegate groupCompletionDelegate = null, UnitGroup.CommandDelegate groupFirstArrivedDelegate = null, float groupFirstArrivedDelay = 0, float completeDistance = 0) {
         UnitCommand cmd = new UnitCommand(UnitCommandType.AttackMoveToPointWithDir);
         cmd.targetPoint = position;
         cmd.direction = direction;
         cmd.intParam = Mathf.Clamp(maxUnitsInOneRow, 2, 10);
         cmd.GroupCompletionDelegate = groupCompletionDelegate;
+        cmd.arrivalTolerance = completeDistance;
 
         if (groupFirstArrivedDelegate != null) {
             cmd.GroupFirstArrivedDelegate = (a) => {
@@ -534,8 +538,8 @@ public class MissionTest : MonoBehaviourSingleton<MissionTest> {
         AddTestCommand(units, cmd, queued);
     }
 
-    protected void AttackMoveToPointWithFormation(List<ServerUnit> units, Location location, int maxUnitsInOneRow = 6, bool queued = false, UnitGroup.CommandDelegate groupCompletionDelegate = null, UnitGroup.CommandDelegate groupFirstArrivedDelegate = null, float groupFirstArrivedDelay = 0) {
-        AttackMoveToPointWithFormation(units, location.position, location.rotation.eulerAngles.y, maxUnitsInOneRow, queued, groupCompletionDelegate, groupFirstArrivedDelegate, groupFirstArrivedDelay);
+    protected void AttackMoveToPointWithFormation(List<ServerUnit> units, Location location, int maxUnitsInOneRow = 6, bool queued = false, UnitGroup.CommandDelegate groupCompletionDelegate = null, UnitGroup.CommandDelegate groupFirstArrivedDelegate = null, float groupFirstArrivedDelay = 0, float completeDistance = 0) {
+        AttackMoveToPointWithFormation(units, location.position, location.rotation.eulerAngles.y, maxUnitsInOneRow, queued, groupCompletionDelegate, groupFirstArrivedDelegate, groupFirstArrivedDelay, completeDistance);
     }
 
     protected List<ServerUnit> GetCombatVehiclesFromList(List<ServerUnit> units, bool includeTank = true, bool includeSPAntiTank = true, bool includeSPArtillery = true, bool includeSPAntiAir = true, bool includeTransport = false, bool includeRecon = false) {

@@ -1,4 +1,5 @@
 using UnityEngine;
+using Kite;
 using System;
 using System.Collections.Generic;
 

@@ -534,7 +534,7 @@ internal class MovementGroup
 		return group;
 	}
 
-	internal static MovementGroup CreateAIMovement(List<ServerUnit> members, UnitCommand command, UnitGroup.CommandDelegate completionDelegate, UnitGroup unitGroup)
+	internal static MovementGroup CreateAIMovement(List<ServerUnit> members, UnitCommand command, UnitGroup.CommandDelegate completionDelegate = null, UnitGroup unitGroup = null)
 	{
 		MovementGroup group = new MovementGroup();
 		group.mode = Mode.Normal;
@@ -546,7 +546,7 @@ internal class MovementGroup
 		return group;
 	}
 
-	internal static MovementGroup CreateAISplineMovement(List<ServerUnit> members, UnitCommandType command, SplineData path, MoveMode moveMode, UnitGroup.CommandDelegate completionDelegate, UnitGroup unitGroup)
+	internal static MovementGroup CreateAISplineMovement(List<ServerUnit> members, UnitCommandType command, SplineData path, MoveMode moveMode, UnitGroup.CommandDelegate completionDelegate = null, UnitGroup unitGroup = null)
 	{
 		MovementGroup group = new MovementGroup();
 		group.mode = Mode.Spline;

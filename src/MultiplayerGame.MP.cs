@@ -112,7 +112,7 @@ public class MP : Mission
 	{
 		foreach(var i in GameLogic.instance.unitGroups.Values)
 		{
-			if(i.reinforcement == UnitGroup.ReinforcementType.None)
+			if(i.reinforcement == ReinforcementType.None)
 				continue;
 			
 			var colorName = string.Empty;

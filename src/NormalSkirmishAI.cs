@@ -314,8 +314,8 @@ public abstract class SkirmishAI {
 			return;
 		}
 		
-		// Units without a factory type are treated as vehicles, everything else as structures.
-		SkirmishEventType eventType = (unitUnderCapture.prototype.factoryType == FactoryType.None) ?  SkirmishEventType.VehicleCaptureStarted : SkirmishEventType.StructureCaptureStarted;
+		// Units without a factory type count as flags, everything else as factories.
+		SkirmishEventType eventType = (unitUnderCapture.prototype.factoryType == FactoryType.None) ?  SkirmishEventType.EnemyStartedCapturingFlag : SkirmishEventType.EnemyStartedCapturingFactory;
 		this.SkirmishEventManager.AddEvent(new CaptureSkirmishEvent(eventType,
 		                                                  		  SkirmishEvent.GetInterestByTeam(this.Team),
 		                                                            unitUnderCapture,
@@ -392,7 +392,7 @@ public abstract class SkirmishAI {
 
 		foreach(ServerUnit unit in unitsToTransfer) {
 			sourceGroup.RemoveUnit(unit);
-			defenderGroupBase.unitGroup.AddUnit(unit, withJoinMessage: true);
+			defenderGroupBase.unitGroup.AddUnit(unit, true);
 			unit.state.outlineHighlightState = UnitState.OutlineHighlightState.None;
 		}
 	}
@@ -403,7 +403,7 @@ public abstract class SkirmishAI {
 	/// </summary>
 	public static bool CanMoveToPoint(Vec2 startPosition, Vec2 targetPosition, float unitSize, BlockMap.EBlockFlag movementFlags) {
 		// exclude games structures to detect if area is really blocked
-		movementFlags = movementFlags | BlockMap.EBlockFlag.GameStructure;
+		movementFlags = movementFlags | BlockMap.EBlockFlag.Dynamic;
 		Path path = new Path();
 		path.FindPath(startPosition, targetPosition, unitSize, -1, movementFlags);
 		if(path.vectorPath.Count > 0) {

@@ -369,9 +369,9 @@ public class ObjectiveLogic
         mission.RamUnit(unit, targetUnit);
     }
 
-	protected void AttackGroundToLocation(ServerUnit unit, string locationName)
+	protected void AttackGroundToLocation(ServerUnit unit, string locationName, UnitCommand.UnitCommandDelegate completionDelegate = null)
 	{
-		mission.AttackGroundToLocation(unit, locationName);
+		mission.AttackGroundToLocation(unit, locationName, completionDelegate);
 	}
 
     protected void StopUnit(ServerUnit unit)
@@ -451,7 +451,7 @@ public class ObjectiveLogic
 		mission.SetAirSupport(player, type, reserve, supply);
 	}
 
-	protected void AddAirSupport(PlayerId player, AircraftType type, int reserve, int supply)
+	protected void AddAirSupport(PlayerId player, AircraftType type, int reserve = 1, int supply = 1)
 	{
 		mission.AddAirSupport(player, type, reserve, supply);
 	}
@@ -672,12 +672,12 @@ public class ObjectiveLogic
 		mission.MoveUnitsToAnotherGroup(sourceUnitGroup, destinationUnitGroup);
 	}
 
-	protected void ShowUnitGroup(string unitGroup, bool state)
+	protected void ShowUnitGroup(string unitGroup, bool state = true)
 	{
 		mission.ShowUnitGroup(unitGroup, state);
 	}
 
-	protected void ShowUnitGroup(UnitGroup unitGroup, bool state)
+	protected void ShowUnitGroup(UnitGroup unitGroup, bool state = true)
 	{
 		mission.ShowUnitGroup(unitGroup, state);
 	}
@@ -813,9 +813,9 @@ public class ObjectiveLogic
     /// By default there is no wait before the line and a 2-second wait after it. OnChatterEnded is
     /// the hook that reports when chatter has ended.
     /// </summary>
-    protected void MissionChatter(Portrait portrait, string vo, float preDelay = 0, float postDelay = 2, MissionVoiceMode voiceMode = MissionVoiceMode.Normal)
+    protected void MissionChatter(Portrait portrait, string vo, float delay = 0, float duration = 2, MissionVoiceMode voiceMode = MissionVoiceMode.Normal)
 	{
-		mission.MissionChatter(portrait, vo, preDelay, postDelay, voiceMode);
+		mission.MissionChatter(portrait, vo, delay, duration, voiceMode);
 	}
 
 	protected void Shout(string vo, MissionVoiceMode voiceMode = MissionVoiceMode.Normal)

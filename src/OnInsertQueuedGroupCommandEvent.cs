@@ -8,7 +8,8 @@ internal class OnInsertQueuedGroupCommandEvent : ServerEvent
 
 	internal OnInsertQueuedGroupCommandEvent(List<ServerUnit> selection, Vector3 targetPoint)
 	{
-		this.selection = selection;
+		// Copied, as the queue record's list loses units before the client reads it.
+		this.selection = new List<ServerUnit>(selection);
 		this.targetPoint = targetPoint;
 	}
 

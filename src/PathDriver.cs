@@ -9,7 +9,7 @@ public class PathDriver : DriverBase
 
     public float lastTargetApproachRange;
 
-    public Angle lastAlignment = Angle.zero;
+    public Angle lastAlignment = Angle.Zero;
 
     public bool useManeuvers;
 

@@ -1388,15 +1388,15 @@ public class PathDriver2 : DriverBase
 		{
 			markedEvasionPoint = lastCollision.evasionPoint;
 			markedEPUSize = lastCollision.unit.prototype.unitSize;
-			// Evasion points are marked NoBlock for the duration of the path request, then
+			// Evasion points are marked Dynamic for the duration of the path request, then
 			// unmarked right after it. The marks must be paired so the shared block map is left
 			// unchanged.
-			MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.MarkBlockmap(markedEvasionPoint, markedEPUSize, BlockMap.EBlockFlag.NoBlock);
+			MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.MarkBlockmap(markedEvasionPoint, markedEPUSize, BlockMap.EBlockFlag.Dynamic);
 			if (lastCollision.connectedUnit != null)
 			{
 				markedConnectedEvasionPoint = lastCollision.connectedEvasionPoint;
 				markedCEUSize = lastCollision.connectedUnit.prototype.unitSize;
-				MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.MarkBlockmap(markedConnectedEvasionPoint, markedCEUSize, BlockMap.EBlockFlag.NoBlock);
+				MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.MarkBlockmap(markedConnectedEvasionPoint, markedCEUSize, BlockMap.EBlockFlag.Dynamic);
 			}
 		}
 
@@ -1413,7 +1413,7 @@ public class PathDriver2 : DriverBase
 		// When the start is already on the map edge or blocked, everything blocked is allowed, so
 		// the evasion search can still produce a path.
 		if (evasion && pathGenerator.RequestPositionWithFlags((Vector3)from, BlockMap.EBlockFlag.MapEdge) == false)
-			flag = flag | BlockMap.EBlockFlag.BlockedAll; // We are already in trouble, do not attempt normal evasion path
+			flag = flag | BlockMap.EBlockFlag.RestrictAll; // We are already in trouble, do not attempt normal evasion path
 		pathGenerator.RequestPath(new Vector3(from.x, 0f, from.z), new Vector3(localTarget.x, 0f, localTarget.z), flag, localPathMaxRange);
 
 		// Units are unmarked in the same order they were marked, right after the synchronous
@@ -1426,9 +1426,9 @@ public class PathDriver2 : DriverBase
 
 		if (evade)
 		{
-			MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.UnmarkBlockmap(markedEvasionPoint, markedEPUSize, BlockMap.EBlockFlag.NoBlock);
+			MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.UnmarkBlockmap(markedEvasionPoint, markedEPUSize, BlockMap.EBlockFlag.Dynamic);
 			if (markedCEUSize > 0f)
-				MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.UnmarkBlockmap(markedConnectedEvasionPoint, markedCEUSize, BlockMap.EBlockFlag.NoBlock);
+				MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.UnmarkBlockmap(markedConnectedEvasionPoint, markedCEUSize, BlockMap.EBlockFlag.Dynamic);
 		}
 
 		profileRequestLocalPath.End();

@@ -8,6 +8,14 @@ using Kite;
 /// </summary>
 internal abstract class PathGenerator
 {
+    /// <summary>
+    /// The request outcome as drivers name it: OK is a path that reaches its goal.
+    /// </summary>
+    internal static class RequestResult
+    {
+        internal const Path.PathResult OK = Path.PathResult.Success;
+    }
+
     #region Public interface
 
     internal bool PathSearchInProgress

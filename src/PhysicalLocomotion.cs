@@ -1,4 +1,5 @@
 using UnityEngine;
+using Kite;
 
 /// <summary>
 /// Ship movement driven through the physics body; the unit moves only if its model is a

@@ -93,6 +93,7 @@ public class Player : MonoBehaviour
 
 	public enum AIStrength
 	{
+		Off = -1,
 		Easy = 0,
 		Normal,
 		Hard,
@@ -767,7 +768,7 @@ public class Player : MonoBehaviour
 						}
 
 						var newPos = (Vector3)dest + serverUnit.ServerPosition - (Vector3)oldCenter;
-						serverUnit.Teleport(TerrainManager.AlignToGround(newPos), instant: true);
+						serverUnit.Teleport(TerrainManager.AlignToGround(newPos), true);
 					}
 				}
 				break;
@@ -1239,7 +1240,7 @@ public class Player : MonoBehaviour
 		{
 			aircraftSupply[(int)aircraftType]++;
 		}
-		unit.DestroyUnit(notifyClient: false);
+		unit.DestroyUnit(false);
 		MonoBehaviourSingleton<MissionHelper>.instance.CheckTeamDefeat(unit.team);
 	}
 

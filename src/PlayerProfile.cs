@@ -297,7 +297,7 @@ public class PlayerProfile : MetaGameSingleton<PlayerProfile> {
 
 		if (Multiplayer.instance.IsMultiplayerGame) {
 			var gamePlayer = MonoBehaviourSingleton<GameLogic>.instance.GetPlayer(player);
-			if (gamePlayer == null || gamePlayer.aiStrength == AiStrength.Off || gamePlayer.mpGeneralIndex < 0) {
+			if (gamePlayer == null || gamePlayer.aiStrength == Player.AIStrength.Off || gamePlayer.mpGeneralIndex < 0) {
 				return false;
 			} else {
 				// multiSkills holds maxSkill entries per multiplayer general, filled by
@@ -400,14 +400,14 @@ public class PlayerProfile : MetaGameSingleton<PlayerProfile> {
 		return missionProgress[(int)MetaGameSingleton<MetaGame>.instance.currentMission].star == 3;
 	}
 
-	internal int GetNumberOfMissionsCompletedInCampaign(Campaign campaign, bool includeEasy=false) {
+	internal int GetNumberOfMissionsCompletedInCampaign(Campaign campaign, bool isChallange=false) {
 		int numberOfMissionsCompleted = 0;
 
 		for (int index = 0; index < maxMission; index++) {
 			if (campaign == MetaGame.GetMissionCampaign((Missions)index)) {
 				if (missionProgress[index].star > 0) {
 					numberOfMissionsCompleted += 1;
-				} else if(includeEasy && missionProgress[index].silverStar > 0) {
+				} else if(isChallange && missionProgress[index].silverStar > 0) {
 					numberOfMissionsCompleted += 1;
 				}
 			}
@@ -957,7 +957,7 @@ public class PlayerProfile : MetaGameSingleton<PlayerProfile> {
 	/// Reads the replay header written by WriteProfileToReplay: version string, then scene name,
 	/// unless the first string is itself the scene name.
 	/// </summary>
-	internal SaveGameSerializer.SaveGameVersion GetVersionAndSceneName(BinaryReader reader, ref string sceneName) {
+	internal SaveGameSerializer.SaveGameVersion GetVersionAndSceneName(BinaryReader reader, out string sceneName) {
 		string v = reader.ReadString();
 		SaveGameSerializer.SaveGameVersion version = SaveGameSerializer.SaveGameVersion.Legacy;
 		try {

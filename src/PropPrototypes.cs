@@ -128,11 +128,11 @@ public class PropData
 		BlockMap.EBlockFlag eBlockFlag = BlockMap.EBlockFlag.None;
 		if (interactions.lightVehicle == PropInteraction.Evade)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.RestrictLightCars;
+			eBlockFlag |= BlockMap.EBlockFlag.RestrictLightVehicle;
 		}
 		if (interactions.heavyVehicle == PropInteraction.Evade)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.RestrictHeavyCars;
+			eBlockFlag |= BlockMap.EBlockFlag.RestrictHeavyVehicle;
 		}
 		if (interactions.infantry == PropInteraction.Evade)
 		{
@@ -140,7 +140,7 @@ public class PropData
 		}
 		if (interactions.land == PropInteraction.Evade)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.RestrictLand;
+			eBlockFlag |= BlockMap.EBlockFlag.Land;
 		}
 		return eBlockFlag;
 	}
@@ -150,11 +150,11 @@ public class PropData
 		BlockMap.EBlockFlag eBlockFlag = BlockMap.EBlockFlag.None;
 		if (interactions.lightVehicle == PropInteraction.Override)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.RestrictLightCars;
+			eBlockFlag |= BlockMap.EBlockFlag.RestrictLightVehicle;
 		}
 		if (interactions.heavyVehicle == PropInteraction.Override)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.RestrictHeavyCars;
+			eBlockFlag |= BlockMap.EBlockFlag.RestrictHeavyVehicle;
 		}
 		if (interactions.infantry == PropInteraction.Override)
 		{
@@ -162,7 +162,7 @@ public class PropData
 		}
 		if (interactions.deepWater == PropInteraction.Override)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.RestrictDeepWater;
+			eBlockFlag |= BlockMap.EBlockFlag.DeepWater;
 		}
 		return eBlockFlag;
 	}
@@ -366,7 +366,7 @@ public class PropObject
 		return result;
 	}
 
-	internal void ExecuteInteraction(PropInteraction pi, Vector3 source, float effect)
+	internal void ExecuteInteraction(PropInteraction pi, Vector3 source, float effect = 0f)
 	{
 		switch (pi)
 		{

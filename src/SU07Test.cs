@@ -58,34 +58,34 @@ public class SU07Test : MissionTest
                 player1Infantry.AddRange(GetInfantryFromList(startingUnits));
                 // Heavy tanks and tank destroyers are collected here, while artillery is kept in
                 // its own list so it stays out of the assault moves.
-                player1CombatVehicles.AddRange(GetCombatVehiclesFromList(startingUnits, tanks: true, tankDestroyers: true, artillery: false, heavyweightTanks: true, lightweightTanks: false, false));
+                player1CombatVehicles.AddRange(GetCombatVehiclesFromList(startingUnits, true, true, false, true, false, false));
                 player1Support.AddRange(GetSupportFromList(startingUnits, true, true, false));
-                player1Artillery.AddRange(GetCombatVehiclesFromList(startingUnits, tanks: false, tankDestroyers: false, artillery: true, heavyweightTanks: true, lightweightTanks: false, false));
+                player1Artillery.AddRange(GetCombatVehiclesFromList(startingUnits, false, false, true, true, false, false));
                 AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry1").position);
-                AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank1").position, onComplete: delegate (UnitGroup a)
+                AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank1").position, groupCompletionDelegate: delegate (UnitGroup a)
                 {
                     DelayCall(10f, delegate
                     {
                         AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank2").position);
-                        AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry2").position, onComplete: delegate (UnitGroup d)
+                        AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry2").position, groupCompletionDelegate: delegate (UnitGroup d)
                         {
                             DelayCall(5f, delegate
                             {
                                 AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry3").position);
-                                AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank3").position, onComplete: delegate (UnitGroup c)
+                                AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank3").position, groupCompletionDelegate: delegate (UnitGroup c)
                                 {
                                     DelayCall(10f, delegate
                                     {
                                         AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry4").position);
-                                        AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank4").position, onComplete: delegate (UnitGroup b)
+                                        AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank4").position, groupCompletionDelegate: delegate (UnitGroup b)
                                         {
                                             AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry5").position);
                                             AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank5").position);
-                                        }, attackMoveDistance: 15);
+                                        }, completeDistance: 15);
                                     });
                                 });
                             });
-                        }, attackMoveDistance: 5);
+                        }, completeDistance: 5);
                     });
                 });
             });
@@ -96,25 +96,25 @@ public class SU07Test : MissionTest
             List<ServerUnit> startingUnits = GetUnitGroup("G_p1_Reinf1").units;
             AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry6").position);
             AttackMoveToPoint(player1Support, GetLocation("L_autoTest_Supply6").position);
-            AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank16").position, onComplete: delegate (UnitGroup a)
+            AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank16").position, groupCompletionDelegate: delegate (UnitGroup a)
             {
-                AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank6").position, onComplete: delegate (UnitGroup d)
+                AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank6").position, groupCompletionDelegate: delegate (UnitGroup d)
                 {
                     // Adding to the shared lists means every later move, including ones already
                     // queued, also drives the reinforcements.
                     player1Infantry.AddRange(GetInfantryFromList(startingUnits));
-                    player1CombatVehicles.AddRange(GetCombatVehiclesFromList(startingUnits, tanks: true, tankDestroyers: true, artillery: false, heavyweightTanks: true, lightweightTanks: false, false));
+                    player1CombatVehicles.AddRange(GetCombatVehiclesFromList(startingUnits, true, true, false, true, false, false));
                     player1Support.AddRange(GetSupportFromList(startingUnits, true, true, false));
-                    player1Artillery.AddRange(GetCombatVehiclesFromList(startingUnits, tanks: false, tankDestroyers: false, artillery: true, heavyweightTanks: true, lightweightTanks: false, false));
-                    AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank8").position, onComplete: delegate (UnitGroup b)
+                    player1Artillery.AddRange(GetCombatVehiclesFromList(startingUnits, false, false, true, true, false, false));
+                    AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank8").position, groupCompletionDelegate: delegate (UnitGroup b)
                     {
-                        AttackMoveToPoint(player1Support, GetLocation("L_autoTest_Supply8").position, onComplete: ResupplyAndMoveOn);
-                    }, attackMoveDistance: 10);
+                        AttackMoveToPoint(player1Support, GetLocation("L_autoTest_Supply8").position, groupCompletionDelegate: ResupplyAndMoveOn);
+                    }, completeDistance: 10);
 
 
                     // A plain move instead of an attack move, so the infantry reach the minefield
                     // before clearing visible mines.
-                    MoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry7").position, onComplete: delegate (UnitGroup c)
+                    MoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry7").position, groupCompletionDelegate: delegate (UnitGroup c)
                     {
                         AttackVisibleMinesInRange(player1Infantry);
                         // Mines get 3 seconds to be attacked before the infantry advance.
@@ -123,8 +123,8 @@ public class SU07Test : MissionTest
                             AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry8").position);
                         });
                     });
-                }, attackMoveDistance: 15);
-            }, attackMoveDistance: 10);
+                }, completeDistance: 15);
+            }, completeDistance: 10);
         }
     }
     /// <summary>
@@ -155,11 +155,11 @@ public class SU07Test : MissionTest
         StartSupplyOperation(vehicles, GetSupportFromList(player1Support, true, false, false));
         DelayCall(90.0f, delegate () {
             AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry9").position);
-            AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank9").position, onComplete: delegate (UnitGroup a)
+            AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank9").position, groupCompletionDelegate: delegate (UnitGroup a)
             {
                 // The heavy bomber is called only after the infantry reach Infantry10.
-                AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry10").position, onComplete: (UnitGroup b) => CallAirStrike(AircraftType.HeavyBomber, GetLocation("L_autoTest_Bomb11")), attackMoveDistance: 60);
-            }, attackMoveDistance: 20);
+                AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry10").position, groupCompletionDelegate: (UnitGroup b) => CallAirStrike(AircraftType.HeavyBomber, GetLocation("L_autoTest_Bomb11")), completeDistance: 60);
+            }, completeDistance: 20);
         });
     }
     protected List<ServerUnit> GetSPATFromList(List<ServerUnit> units)
@@ -191,24 +191,24 @@ public class SU07Test : MissionTest
         // appends the group again.
         DelayCall(1.0f, delegate ()
         {
-            player1CombatVehicles.AddRange(GetCombatVehiclesFromList(reinfUnits, tanks: true, tankDestroyers: true, artillery: false, heavyweightTanks: true, lightweightTanks: false, false));
+            player1CombatVehicles.AddRange(GetCombatVehiclesFromList(reinfUnits, true, true, false, true, false, false));
             player1Infantry.AddRange(GetInfantryFromList(reinfUnits));
 
-            AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry9").position, onComplete: delegate (UnitGroup a)
+            AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry9").position, groupCompletionDelegate: delegate (UnitGroup a)
             {
                 AttackMoveToPoint(player1Support, GetLocation("L_autoTest_Supply11").position);
                 AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank11").position);
-                AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry11").position, onComplete: delegate (UnitGroup h)
+                AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry11").position, groupCompletionDelegate: delegate (UnitGroup h)
                 {
-                    AttackMoveToPoint(player1Infantry, GetLocation("L_obj3_2").position, onComplete: delegate (UnitGroup g)
+                    AttackMoveToPoint(player1Infantry, GetLocation("L_obj3_2").position, groupCompletionDelegate: delegate (UnitGroup g)
                     {
-                        AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry12").position, onComplete: delegate (UnitGroup e)
+                        AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry12").position, groupCompletionDelegate: delegate (UnitGroup e)
                         {
                             AttackVisibleMinesInRange(player1Infantry);
-                        }, attackMoveDistance: 5);
+                        }, completeDistance: 5);
 
                         AttackMoveToPoint(player1Support, GetLocation("L_autoTest_Supply12").position);
-                        AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank12").position, onComplete: delegate (UnitGroup f)
+                        AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank12").position, groupCompletionDelegate: delegate (UnitGroup f)
                         {
                             AttackVisibleMinesInRange(player1Infantry);
 
@@ -221,25 +221,25 @@ public class SU07Test : MissionTest
                         StartSupplyOperation(allVehicles, GetSupportFromList(player1Support, true, false, false));
                         DelayCall(90.0f, delegate () {
                             AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank13").position);
-                            AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry13").position, onComplete: delegate (UnitGroup d)
+                            AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry13").position, groupCompletionDelegate: delegate (UnitGroup d)
                             {
                                 AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank14").position);
-                                AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry14").position, onComplete: delegate (UnitGroup c)
+                                AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry14").position, groupCompletionDelegate: delegate (UnitGroup c)
                                 {
                                     AttackMoveToPoint(player1CombatVehicles, GetLocation("L_autoTest_Tank15").position);
-                                    AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry15").position, onComplete: delegate (UnitGroup b)
+                                    AttackMoveToPoint(player1Infantry, GetLocation("L_autoTest_Infantry15").position, groupCompletionDelegate: delegate (UnitGroup b)
                                     {
                                         // The surviving infantry are loaded into the unit named
                                         // Reichstag as the final step.
                                         LoadUnitsIntoUnit(player1Infantry, GetUnitByName("Reichstag"));
                                     });
-                                }, attackMoveDistance: 20);
-                            }, attackMoveDistance: 20);
+                                }, completeDistance: 20);
+                            }, completeDistance: 20);
                         });
-                    }, attackMoveDistance: 20);
-                }, attackMoveDistance: 30);
-            }, attackMoveDistance: 60);
-        }, attackMoveDistance: 5);
+                    }, completeDistance: 20);
+                }, completeDistance: 30);
+            }, completeDistance: 60);
+        }, completeDistance: 5);
     });
     }
 

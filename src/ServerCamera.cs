@@ -116,7 +116,7 @@ internal class ServerCamera {
     /// A transitionTime of zero or less ends the tween immediately. Because the check is strictly
     /// greater, the target is still lerped in once on the tick where elapsed equals the end time.
     /// </summary>
-    internal void ZoomTo(float targetValue, float transitionTime, ServerCameraDelegate completitionDelegate = null) {
+    internal void ZoomTo(float targetValue, float transitionTime = 0f, ServerCameraDelegate completitionDelegate = null) {
         zoomStartTime = MonoBehaviourSingleton<GameLogic>.instance.elapsedTime;
         zoomEndTime = zoomStartTime + transitionTime;
         zoomStartValue = zoom;
@@ -153,7 +153,7 @@ internal class ServerCamera {
         zoom = Mathf.Lerp(zoomStartValue, zoomTargetValue, delta);
     }
 
-    internal void TurnTo(float targetAngle, float transitionTime, ServerCameraDelegate completitionDelegate = null) {
+    internal void TurnTo(float targetAngle, float transitionTime = 0f, ServerCameraDelegate completitionDelegate = null) {
         turnStartTime = MonoBehaviourSingleton<GameLogic>.instance.elapsedTime;
         turnEndTime = turnStartTime + transitionTime;
         turnStartValue = angle;
@@ -279,7 +279,7 @@ internal class ServerCamera {
     /// <summary>
     /// Replaces any currently followed units rather than adding to them.
     /// </summary>
-    internal void FollowUnit(ServerUnit unit, float transitionTime, ServerCameraDelegate arriveDelegate = null) {
+    internal void FollowUnit(ServerUnit unit, float transitionTime = 0f, ServerCameraDelegate arriveDelegate = null) {
         mode = Mode.Follow;
         UnfollowUnits();
         followedUnits.Add(unit.clientUnit);

@@ -28,9 +28,8 @@ public sealed class ServerDemolisher : ServerWeapon
             this.gunner.AuthorizeControl(null);
             targetUnit.GetDemolishPoints(this.unit.ServerPosition, ref this.from, ref this.to);
             targetUnit.AddEvent(new OnDemolishEvent(this.unit.ServerPosition));
-            var cmd = new UnitCommand(UnitCommandType.FollowLine, this.from, tolerance: 0.5f);
-            // overrideCollision lets the unit drive into the obstacle it is about to destroy.
-            this.unit.currentDriver.RequestMove(cmd, this, overrideCollision: true, completionFunction: this.OnComplete);
+            var cmd = new UnitCommand(UnitCommandType.FollowLine, this.from, 0.5f);
+            this.unit.currentDriver.RequestMove(cmd, this, true, this.OnComplete);
             this.active = true;
         }
     }
@@ -46,7 +45,7 @@ public sealed class ServerDemolisher : ServerWeapon
         {
             targetUnit.state.hp = 0f;
             // Moves 3 units beyond the far demolish point, along the from-to direction.
-            var cmd = new UnitCommand(UnitCommandType.MoveToPoint, this.to + (this.to - this.from).normalized * 3f, tolerance: 0.5f);
+            var cmd = new UnitCommand(UnitCommandType.MoveToPoint, this.to + (this.to - this.from).normalized * 3f, 0.5f);
             this.unit.QueueCommand(cmd);
 
         }

@@ -98,7 +98,7 @@ public class ServerDeployer : ServerWeapon
 
 		var cmd = new UnitCommand(UnitCommandType.MoveToPoint, Kite.ServerRandom.PosAround(unit.ServerPosition, weaponInfo.minScatter, weaponInfo.scatter), 0.5f);
 		cmd.CompletionDelegate = unit.currentCommand.CompletionDelegate;
-		infantryUnit.currentDriver.RequestMove(cmd, this, overrideCollision: true);
+		infantryUnit.currentDriver.RequestMove(cmd, this, true);
 	}
 
 	private void DeployTrooper(CrewManager crm, int unloadIndex)
@@ -134,7 +134,7 @@ public class ServerDeployer : ServerWeapon
 		cmd.auxTarget = unit;
 		cmd.offset = targetPoint;
 		cmd.flags |= CommandFlags.Intro | CommandFlags.Dependent;
-		lastDeployMember.ExecuteCommand(cmd, overrideCollision: true);
+		lastDeployMember.ExecuteCommand(cmd, true);
 	}
 
 	/// <summary>

@@ -33,7 +33,7 @@ public sealed class ServerDiggedHoleDeployer : ServerDeployableUnitDeployer
 		base.ShootProjectile(targetUnit, targetPoint, projectilePrototype, projectileIdx, damageType, playEffect, playShells, soundMode, apcrDamage, improveHEDamage, improvedFirePower2Damage, critDamage, fragment);
         // Orders the digger into the new foxhole, which base.ShootProjectile has just set in
         // deployedUnit.
-        unit.ExecuteCommand(new UnitCommand(UnitCommandType.LoadUnit, deployedUnit), overrideCollision: true);
+        unit.ExecuteCommand(new UnitCommand(UnitCommandType.LoadUnit, deployedUnit), true);
 	}
 
 	public override UnitPrototype GetDeployableUnitPrototype()

@@ -56,7 +56,7 @@ public sealed class ServerHeavyGunDeployer : ServerDeployableUnitDeployer
 		// Clears the carried gun; from now on HeavyGunType reads from deployedUnit.
 		this.deployerInfantryUnit.state.resources.heavyGun = HeavyGunType.None;
 
-		deployedUnit.crewManager.LoadUnit(this.unit, -1, playEffect: true);
+		deployedUnit.crewManager.LoadUnit(this.unit, -1, true);
 
 		CurrentState = State.Deployed;
 	}

@@ -658,7 +658,7 @@ public partial class ServerUnit
 		if (IsInBuilding ())
 		{
 			// Human units with stance stand imply that they have no stance (lay/kneel).
-			return UnitState.Stance.Stand;
+			return UnitState.Stance.Standing;
 		}
 		return state.stance;
 	}
@@ -674,7 +674,7 @@ public partial class ServerUnit
 		{
 			return false;
 		}
-		if (state.stance != UnitState.Stance.Stand)
+		if (state.stance != UnitState.Stance.Standing)
 		{
 			return false;
 		}

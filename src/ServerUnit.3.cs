@@ -45,8 +45,8 @@ public partial class ServerUnit
 		// one must still be referenced here.
 		if (primaryGunner != null && g != primaryGunner)
 		{
-			g.AuthorizeControl(primaryGunner.GetAuthorizedControl(isUndoablePresent: false));
-			primaryGunner.ResignControl(primaryGunner.GetAuthorizedControl(isUndoablePresent: false));
+			g.AuthorizeControl(primaryGunner.GetAuthorizedControl(false));
+			primaryGunner.ResignControl(primaryGunner.GetAuthorizedControl(false));
 			// Supply and heal managers keep their commands when they lose primary status, so their
 			// work goes on in the background.
 			if (primaryGunner.weaponInfo.gunnerType != GunnerType.AmmoSupplyManager && primaryGunner.weaponInfo.gunnerType != GunnerType.FuelSupplyManager && primaryGunner.weaponInfo.gunnerType != GunnerType.MedicineHealManager)

@@ -434,7 +434,7 @@ public partial class ServerUnit
                 {
                     if (gunners[i].weaponInfo.gunnerType == GunnerType.SmokeGrenadeLauncher && gunners[i].serverWeapon.GetAmmoCount() > 0)
                     {
-                        ((Kite.ServerSmokeGrenadeLauncher)(gunners[i].serverWeapon)).Activate();
+                        ((ServerSmokeGrenadeLauncher)(gunners[i].serverWeapon)).Activate();
                         return CommandResult.Processed | CommandResult.Success;
                     }
                 }

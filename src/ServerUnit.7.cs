@@ -8,7 +8,7 @@ public partial class ServerUnit
     {
         float unitSize = DamageSystemPrototype.instance.deployableFoxholePrototype.unitSize;
         bool flag = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetTerrainType((Vector3)target) == SurfaceTypes.TerrainType.Field;
-        bool flag2 = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.IsBLockFree(target, unitSize, BlockMap.EBlockFlag.RestrictInfantry | BlockMap.EBlockFlag.RestrictLightVehicle | BlockMap.EBlockFlag.RestrictHeavyVehicle | BlockMap.EBlockFlag.DeepWater | BlockMap.EBlockFlag.MapEdge | BlockMap.EBlockFlag.Ice, null);
+        bool flag2 = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.IsBLockFree(target, unitSize, BlockMap.EBlockFlag.RestrictInfantry | BlockMap.EBlockFlag.RestrictLightVehicle | BlockMap.EBlockFlag.RestrictHeavyVehicle | BlockMap.EBlockFlag.DeepWater | BlockMap.EBlockFlag.MapEdge | BlockMap.EBlockFlag.Ice);
         bool flag3 = MonoBehaviourSingleton<GameLogic>.instance.deployableUnitBlockHandler.IsBlockFree(this, target, unitSize);
         // Digging needs open field, no blocking flags, no other deployable there, and no infantry
         // within unitSize of the target.
@@ -694,7 +694,7 @@ public partial class ServerUnit
                     // buyer, and are loaded into the vehicle right away.
                     ServerUnit serverUnit2 = MonoBehaviourSingleton<GameLogic>.instance.CreateUnit(factoryItem.crewPrototypes[i], serverUnit.ServerPosition, serverUnit.ServerRotation, this.state.player);
                     serverUnit.crewManager.AddUnit(serverUnit2);
-                    serverUnit.AddEvent<OnLoadUnit>(new OnLoadUnit(serverUnit2));
+                    serverUnit.AddEvent(new OnLoadUnit(serverUnit2));
                     MonoBehaviourSingleton<SkillSystem>.instance.UnitCreated(serverUnit2);
                 }
                 list.Add(serverUnit);

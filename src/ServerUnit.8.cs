@@ -692,7 +692,7 @@ public partial class ServerUnit
         if (!MonoBehaviourSingleton<GameLogic>.instance.IsComputer(state.player))
             return;
 
-        if (unitGroup != null && unitGroup.type != UnitGroup.GroupType.NONE)
+        if (unitGroup != null && unitGroup.type != UnitGroup.UnitGroupType.Dumb)
         {
             unitGroup.ExecuteCurrentCommandOnNewUnit(this);
         }
@@ -1068,7 +1068,7 @@ public partial class ServerUnit
 
     private void UnloadAndContinueCommand()
     {
-        if (unitGroup != null && unitGroup.type != UnitGroup.GroupType.NONE)
+        if (unitGroup != null && unitGroup.type != UnitGroup.UnitGroupType.Dumb)
         {
             UnitGroup group = unitGroup;
             List<ServerUnit> newUnits = new List<ServerUnit>();

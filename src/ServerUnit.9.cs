@@ -700,12 +700,12 @@ public partial class ServerUnit
 		// is skipped.
 		if (bodyType1 == BodyType.Ghost)
 		{
-			return u2 != null && u2.prototype.type == UnitType.Mine;
+			return u2 == null || u2.prototype.type != UnitType.Mine;
 		}
 
 		if (bodyType2 == BodyType.Ghost)
 		{
-			return u1 != null && u1.prototype.type == UnitType.Mine;
+			return u1 == null || u1.prototype.type != UnitType.Mine;
 		}
 
 		return false;

@@ -557,7 +557,7 @@ public class ServerWeapon
 			if (unit.state.resources.supply.ammo > 0f)
 			{
 				// Supply ammo is spent by the prototype's supply cost in place of a typed round.
-				unit.state.resources.Shoot(AmmoType.SupplyAmmo, projectilePrototype.ammoSupplyCost, apcrDamage, improveHEDamage, incrementShotCount: false, null);
+				unit.state.resources.Shoot(AmmoType.SupplyAmmo, projectilePrototype.ammoSupplyCost, apcrDamage, improveHEDamage, false, null);
 			}
 			else
 			{
@@ -1019,7 +1019,7 @@ public class ServerWeapon
 		{
 			return IsInOperativeHeight();
 		}
-		if (gunner.CurrentCommand.TargetUnit != null && !gunner.IsShootableUnit(gunner.CurrentCommand.TargetUnit, considerDamageState: true))
+		if (gunner.CurrentCommand.TargetUnit != null && !gunner.IsShootableUnit(gunner.CurrentCommand.TargetUnit, true))
 		{
 			return false;
 		}

@@ -1674,7 +1674,7 @@ public class SettingsUI:MonoBehaviourSingleton<SettingsUI>
 					if(simulateColorBlindness)
 					{
 						simulateColorBlindness.colorBlindnessType = DebugSettings.simulateColorBlindnessType;
-						if(DebugSettings.simulateColorBlindnessType != DebugSettings.ColorBlindnessType.Off)
+						if(DebugSettings.simulateColorBlindnessType != SimulateColorBlindness.ColorBlindnessType.NormalVision)
 						{
 							simulateColorBlindness.enabled = true;
 							// Colour-blindness simulation needs the in-game canvas rendered

@@ -38,9 +38,9 @@ public class DominationUnitPreference
             return;
         }
 
-        // Values 51 to 99 pick Truck and the rest pick LightTank, so the split is not exactly
-        // even.
-        randomScoutType = (SkirmishOrderPrototype.SkirmishUnitType)(Kite.ServerRandom.Range(0, 100) > 50 ? (int)SkirmishOrderPrototype.SkirmishUnitType.Truck : (int)SkirmishOrderPrototype.SkirmishUnitType.LightTank);
+        // Values 51 to 99 pick Infantry (transporter trucks count as infantry) and the rest pick
+        // LightTank, so the split is not exactly even.
+        randomScoutType = (SkirmishOrderPrototype.SkirmishUnitType)(Kite.ServerRandom.Range(0, 100) > 50 ? (int)SkirmishOrderPrototype.SkirmishUnitType.Infantry : (int)SkirmishOrderPrototype.SkirmishUnitType.LightTank);
     }
 }
 

@@ -277,7 +277,7 @@ public class SkirmishDebugUILegacy : MonoBehaviourSingleton<SkirmishDebugUILegac
                     foreach (ServerUnit unit in group.units)
                     {
                         UnitGroup.UnitJoiningState state = group.GetJoiningState(unit.clientUnit);
-                        Color color = state == UnitGroup.UnitJoiningState.JoinedGroup ? Color.green : Color.red;
+                        Color color = state == UnitGroup.UnitJoiningState.None ? Color.green : Color.red;
                         if (state == UnitGroup.UnitJoiningState.JoiningInGroup)
                         {
                             color = Color.yellow;
@@ -288,7 +288,7 @@ public class SkirmishDebugUILegacy : MonoBehaviourSingleton<SkirmishDebugUILegac
                     foreach (ServerUnit unit in group.joiningUnits)
                     {
                         UnitGroup.UnitJoiningState state = group.GetJoiningState(unit.clientUnit);
-                        Color color = state == UnitGroup.UnitJoiningState.JoinedGroup ? Color.green : Color.red;
+                        Color color = state == UnitGroup.UnitJoiningState.None ? Color.green : Color.red;
                         if (state == UnitGroup.UnitJoiningState.JoiningInGroup)
                         {
                             color = Color.yellow;

@@ -58,7 +58,8 @@ public enum SkirmishEventType
     EventBuiltSoldiers = 16777216,
     EventBuiltTank = 33554432,
     EventWillBuildInfantry = 67108864,
-    EventWillBuildTank = 134217728
+    EventWillBuildTank = 134217728,
+    AirSupportRequested = 268435456
 }
 
 /// <summary>

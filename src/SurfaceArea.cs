@@ -205,6 +205,28 @@ public partial class SurfaceArea : MonoBehaviour
 	{
 		this.bounds2D = this.UpdateBounds2D(out this._minPos, out this._maxPos);
 	}
+
+	// Bounds of the spine points; with no spine, an empty box at this object.
+	private Bounds UpdateBounds(out Vector3 min, out Vector3 max)
+	{
+		min = max = this.spine.Count > 0 ? this.spine[0].point : base.transform.position;
+		foreach (Vertebra v in this.spine)
+		{
+			min = Vector3.Min(min, v.point);
+			max = Vector3.Max(max, v.point);
+		}
+		Bounds b = new Bounds();
+		b.SetMinMax(min, max);
+		return b;
+	}
+
+	// The same box flattened to the ground plane (y = 0).
+	private Bounds UpdateBounds2D(out Vector3 min, out Vector3 max)
+	{
+		Bounds b = this.UpdateBounds(out min, out max);
+		b.SetMinMax(new Vector3(min.x, 0f, min.z), new Vector3(max.x, 0f, max.z));
+		return b;
+	}
 	
 	private bool IsPointInTriangle(Vec2 p, Vec2 t0, Vec2 t1, Vec2 t2)
 	{

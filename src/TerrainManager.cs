@@ -299,8 +299,8 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
     #region Trample variables
 
     const byte INVALID_SURFACE_SUBSTITUTION = 255;
-    byte[] surfaceTrampleSubstitution = new byte[(int)SurfaceTypes.TerrainType.Count];
-    byte[] surfaceBreakSubstitution = new byte[(int)SurfaceTypes.TerrainType.Count];
+    byte[] surfaceTrampleSubstitution = new byte[(int)SurfaceTypes.TerrainType.COUNT];
+    byte[] surfaceBreakSubstitution = new byte[(int)SurfaceTypes.TerrainType.COUNT];
 
     static Profiler.Section profileTrample = new Profiler.Section("TerrainManager.Trample", Profiler.Frame.Client);
     static Profiler.Section profileTrampleDetails = new Profiler.Section("TerrainManager.TrampleDetails", Profiler.Frame.Client);
@@ -906,13 +906,13 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
             {
                 debugColors[i] = Color.red;
             }
-            else if (Utils.HasFlag(value, BlockMap.EBlockFlag.InfantryNotRestricted))
+            else if (Utils.HasFlag(value, BlockMap.EBlockFlag.RestrictInfantry))
             {
-                if (Utils.HasFlag(value, BlockMap.EBlockFlag.VehicleNoCollisionOrNotRestricted))
+                if (Utils.HasFlag(value, BlockMap.EBlockFlag.RestrictHeavyVehicle))
                 {
                     debugColors[i] = Color.Lerp(Color.red, Color.yellow, 0.5f);
                 }
-                else if (Utils.HasFlag(value, BlockMap.EBlockFlag.VehicleCollisionOnly))
+                else if (Utils.HasFlag(value, BlockMap.EBlockFlag.RestrictLightVehicle))
                 {
                     debugColors[i] = Color.yellow;
                 }
@@ -921,31 +921,31 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
                     debugColors[i] = Color.cyan;
                 }
             }
-            else if ((value & BlockMap.EBlockFlag.VehicleNoCollisionOrNotRestricted) != 0)
+            else if ((value & BlockMap.EBlockFlag.RestrictHeavyVehicle) != 0)
             {
                 debugColors[i] = Color.Lerp(Color.red, Color.yellow, 0.5f);
             }
-            else if ((value & BlockMap.EBlockFlag.VehicleCollisionOnly) != 0)
+            else if ((value & BlockMap.EBlockFlag.RestrictLightVehicle) != 0)
             {
                 debugColors[i] = Color.yellow;
             }
-            else if ((value & BlockMap.EBlockFlag.InfantryNotWadable) != 0)
+            else if ((value & BlockMap.EBlockFlag.DeepWater) != 0)
             {
                 debugColors[i] = Color.blue;
             }
-            else if ((value & BlockMap.EBlockFlag.Indestructible) != 0)
+            else if ((value & BlockMap.EBlockFlag.Dynamic) != 0)
             {
                 debugColors[i] = Color.magenta;
             }
-            else if ((value & BlockMap.EBlockFlag.IndestructibleBase) != 0)
+            else if ((value & BlockMap.EBlockFlag.Land) != 0)
             {
                 debugColors[i] = new Color32(25, 174, 255, 255);
             }
-            else if ((value & BlockMap.EBlockFlag.InfantryCollisionOnly) != 0)
+            else if ((value & BlockMap.EBlockFlag.MapEdge) != 0)
             {
                 debugColors[i] = Color.grey;
             }
-            else if ((value & BlockMap.EBlockFlag.VehicleWadable) != 0)
+            else if ((value & BlockMap.EBlockFlag.Ice) != 0)
             {
                 debugColors[i] = Color.green;
             }
@@ -1045,11 +1045,11 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
                 {
                     predefinedColors[i] = new Color(0.71f, 0f, 0f);
                 }
-                else if (Utils.HasFlag(area.portal.movementRestriction, BlockMap.EBlockFlag.InfantryNotRestricted))
+                else if (Utils.HasFlag(area.portal.movementRestriction, BlockMap.EBlockFlag.RestrictInfantry))
                 {
                     predefinedColors[i] = Color.cyan;
                 }
-                else if (!Utils.HasFlag(area.portal.movementRestriction, BlockMap.EBlockFlag.VehicleNoCollisionOrNotRestricted))
+                else if (!Utils.HasFlag(area.portal.movementRestriction, BlockMap.EBlockFlag.RestrictHeavyVehicle))
                 {
                     predefinedColors[i] = new Color(1f, 0.26f, 0.26f);
                 }
@@ -1104,8 +1104,8 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
                     // tested only against flags that apply to it.
                     BlockMap.EBlockFlag restricted = BlockMap.EBlockFlag.RestrictAll & ~surfaceMap.blockMap.areas[i].portal.movementRestriction;
 
-                    BlockMap.EBlockFlag restrictedForInfantry = restricted & ~(BlockMap.EBlockFlag.VehicleCollisionOnly | BlockMap.EBlockFlag.VehicleNoCollisionOrNotRestricted);
-                    BlockMap.EBlockFlag restrictedForVehicle = restricted & ~BlockMap.EBlockFlag.InfantryNotRestricted;
+                    BlockMap.EBlockFlag restrictedForInfantry = restricted & ~(BlockMap.EBlockFlag.RestrictLightVehicle | BlockMap.EBlockFlag.RestrictHeavyVehicle);
+                    BlockMap.EBlockFlag restrictedForVehicle = restricted & ~BlockMap.EBlockFlag.RestrictInfantry;
 
                     if(restrictedForInfantry != BlockMap.EBlockFlag.None && !surfaceMap.blockMap.IsBLockFree(surfaceMap.blockMap.areas[i].center, infantryTestSize, restrictedForInfantry))
                     {
@@ -1142,8 +1142,8 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
                 {
                     BlockMap.EBlockFlag restricted = BlockMap.EBlockFlag.RestrictAll & ~surfaceMap.blockMap.areas[i].portal.movementRestriction;
 
-                    BlockMap.EBlockFlag restrictedForInfantry = restricted & ~(BlockMap.EBlockFlag.VehicleCollisionOnly | BlockMap.EBlockFlag.VehicleNoCollisionOrNotRestricted);
-                    BlockMap.EBlockFlag restrictedForVehicle = restricted & ~BlockMap.EBlockFlag.InfantryNotRestricted;
+                    BlockMap.EBlockFlag restrictedForInfantry = restricted & ~(BlockMap.EBlockFlag.RestrictLightVehicle | BlockMap.EBlockFlag.RestrictHeavyVehicle);
+                    BlockMap.EBlockFlag restrictedForVehicle = restricted & ~BlockMap.EBlockFlag.RestrictInfantry;
 
                     if (restrictedForInfantry != BlockMap.EBlockFlag.None && !surfaceMap.blockMap.IsBLockFree(surfaceMap.blockMap.areas[i].center, infantryTestSize, restrictedForInfantry))
                     {
@@ -1189,7 +1189,7 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
         BlockMap blockmap = Application.isPlaying ? surfaceMap.blockMap : surfaceMapAsset.blockMap;
         for (int i = 0; i < units.Length; ++i)
         {
-            blockmap.MarkBlockmap(units[i].transform.position, units[i].prototype.unitSize, BlockMap.EBlockFlag.UnitInSession);
+            blockmap.MarkBlockmap(units[i].transform.position, units[i].prototype.unitSize, BlockMap.EBlockFlag.Dynamic);
         }
     }
 
@@ -1199,7 +1199,7 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
         BlockMap blockmap = Application.isPlaying ? surfaceMap.blockMap : surfaceMapAsset.blockMap;
         for (int i = 0; i < units.Length; ++i)
         {
-            blockmap.UnmarkBlockmap(units[i].transform.position, 8f, BlockMap.EBlockFlag.UnitInSession);
+            blockmap.UnmarkBlockmap(units[i].transform.position, 8f, BlockMap.EBlockFlag.Dynamic);
         }
     }
 
@@ -1641,7 +1641,7 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
         return (surfaceTypes[surfaceMap.surfaceMap[y * surfaceMapWidth + x]].movementFlags & referenceFlags) == 0;
     }
 
-    internal SurfaceTypes.SurfaceType GetSurfaceInfo(Vector3 position, bool runtime)
+    internal SurfaceTypes.SurfaceType GetSurfaceInfo(Vector3 position, bool runtime = true)
     {
         if (!WorldToSurface(position, out int x, out int y))
         {
@@ -2088,7 +2088,7 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
         }
     }
 
-    internal void Trample(Vector3 pos, float radius, bool affectTrees, float impact, bool heavy)
+    internal void Trample(Vector3 pos, float radius, bool affectTrees = true, float impact = 1f, bool heavy = false)
     {
         profileTrample.Begin();
         // Nothing is trampled when the source is more than one radius above the ground.

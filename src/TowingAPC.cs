@@ -247,7 +247,7 @@ public class TowingAPC
         if (APC == null
             || towable.CheckIsOnIsland(APC.ServerPosition, 50, BlockMap.EBlockFlag.RestrictVehicle)
             || towable.prototype.towingClass == TowingClass.Heavy
-            || alignment != Unit.UnitAlignment.Own && alignment != Unit.UnitAlignment.Ally)
+            || alignment != Unit.UnitAlignment.Own && alignment != Unit.UnitAlignment.Allied)
         {
             return false;
         }

@@ -1652,7 +1652,7 @@ public class Unit : MonoBehaviour
 
     internal VoiceLibrary.ReportChannel GetVariableChannel()
     {
-        return state.player == GameLogic.instance.localPlayer ? VoiceLibrary.ReportChannel.Local : VoiceLibrary.ReportChannel.Transmission;
+        return state.player == GameLogic.instance.localPlayer ? VoiceLibrary.ReportChannel.Live : VoiceLibrary.ReportChannel.Transmission;
     }
 
     internal void OnVoiceOver(OnVoiceOverEvent voice)

@@ -87,7 +87,7 @@ public class UnitCommand
         this.alignmentTolerance = alignmentTolerance;
     }
 
-    public UnitCommand(UnitCommandType commandType, Vector3 targetPoint, float alignmentTolerance)
+    public UnitCommand(UnitCommandType commandType, Vector3 targetPoint, float alignmentTolerance = 0f)
     {
         this.commandType = commandType;
         this.targetPoint = targetPoint;

@@ -950,7 +950,7 @@ public partial class UnitGroup : MonoBehaviour
 	}
 
 	// Hide or show all units in the group
-	internal void ShowUnitGroup(bool state)
+	internal void ShowUnitGroup(bool state = true)
 	{
 		for (int i = 0, n = units.Count; i < n; ++i)
 		{
@@ -5866,6 +5866,7 @@ public partial class UnitGroup : MonoBehaviour
 		Scout = 2,
 		Freelancer = 3,
 		Artillery = 4,
+		Attack = 5,
 		Support = 6,
 		Helper = 7
 	}

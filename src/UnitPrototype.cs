@@ -823,6 +823,11 @@ public class UnitPrototype : ScriptableObject
 
 		[ConditionalHide("type", true, ReferenceMode = ConditionMode.BitwiseOr, ReferenceValue = 34)]
 		public GameObject trackSoundOverride;
+
+		// Expedition vehicles swap the body sound loop for fireBurningSoundOverride (set by VehicleFeedback).
+		public bool expeditionSupport;
+		[HideInInspector]
+		public GameObject fireBurningSoundOverride;
 		
 		[ConditionalHide("type", true, ReferenceMode = ConditionMode.BitwiseOr, ReferenceValue = 34)]
 		public float trackWidth = 0.3f;

@@ -305,6 +305,11 @@ public class UnitState
         GunnerKneeling = 13,
     }
 
+    public enum CAPTURE_BEFORE_STATE
+    {
+        NONE = -1,
+    }
+
     public enum SpecialDeathState
     {
         None,

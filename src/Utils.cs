@@ -28,6 +28,13 @@ public static class Utils
 		public T value;
 	}
 
+	public const float Pi2 = Mathf.PI * 2f;
+
+	public static bool Color32sAreEqual(Color32 a, Color32 b)
+	{
+		return a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a;
+	}
+
 	/// <summary>True when every bit of flag is set in value.</summary>
 	public static bool HasFlag<T>(T value, T flag) where T : struct, Enum
 	{
@@ -36,14 +43,21 @@ public static class Utils
 	}
 
 	/// <summary>True when any bit of flags is set in value.</summary>
-	public static bool HasAnyFlag<T>(T value, T flags) where T : struct, Enum
+	public static bool HasAnyFlag<T>(this T value, T flags) where T : struct, Enum
 	{
 		return (Convert.ToInt64(value) & Convert.ToInt64(flags)) != 0;
 	}
 
-	public static float Sqr(float x)
+	public static float Sqr(this float x)
 	{
 		return x * x;
+	}
+
+	/// <summary>An element picked with ServerRandom, so every peer picks the same; default for an empty sequence.</summary>
+	public static T RandomElement<T>(this IEnumerable<T> items)
+	{
+		var list = items as IList<T> ?? new List<T>(items);
+		return list.Count == 0 ? default : list[Mathf.Min(ServerRandom.Range(0, list.Count), list.Count - 1)];
 	}
 
 	/// <summary>
@@ -229,6 +243,16 @@ public static class Utils
 		{
 			T c = t.GetComponent<T>();
 			if (c != null) return c;
+		}
+		return null;
+	}
+
+	/// <summary>The first T in the children of go, leaving out go itself.</summary>
+	public static T GetComponentInChildren_NoParent<T>(this GameObject go) where T : Component
+	{
+		foreach (T c in go.GetComponentsInChildren<T>())
+		{
+			if (c.gameObject != go) return c;
 		}
 		return null;
 	}

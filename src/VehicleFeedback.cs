@@ -2975,7 +2975,7 @@ public class VehicleFeedback : UnitFeedbackBase
         {
             crewMember.feedback.SetCrewStateInitialized(updateOption != OnUpdateOfficer.Option.RevealFromInit);
             crewMember.feedback.SetCrewMemberAnimatorController(unit.crewAnimatorController);
-            crewMember.crewState = updateOption == OnUpdateOfficer.Option.Hide ? UnitState.CrewState.Hidden : UnitState.CrewState.Commander;
+            crewMember.crewState = updateOption == OnUpdateOfficer.Option.Hide ? UnitState.CrewState.OfficerInside : UnitState.CrewState.Officer;
             this.officer = crewMember;
 
             // The officer sits 1.2 units below the hatch along its up axis and is parented to it,
@@ -3052,12 +3052,12 @@ public class VehicleFeedback : UnitFeedbackBase
                         // Seats are assigned in crew-state order. Each seat type has its own
                         // running counter that indexes the seat list.
                         SetCrewMemberParent(crewMember, (passengers[usedPassengerSeats]).transform);
-                        crewMember.crewState = unit.prototype.standingPassengers ? UnitState.CrewState.StandingPassenger : UnitState.CrewState.Passenger;
+                        crewMember.crewState = unit.prototype.standingPassengers ? UnitState.CrewState.PassengerStanding : UnitState.CrewState.PassengerSitting;
                         usedPassengerSeats++;
                         break;
                     case SeatType.Driver:
                         SetCrewMemberParent(crewMember, drivers[usedGunnerSeats]);
-                        crewMember.crewState = unit.prototype.standingDriver ? UnitState.CrewState.StandingDriver : UnitState.CrewState.SittingDriver;
+                        crewMember.crewState = unit.prototype.standingDriver ? UnitState.CrewState.DriverStanding : UnitState.CrewState.Driver;
                         usedGunnerSeats++;
                         break;
                     case SeatType.PrimaryGunner:
@@ -3106,7 +3106,7 @@ public class VehicleFeedback : UnitFeedbackBase
                         }
                         if (unit.serverUnit.prototype.heavyGunType != 0)
                         {
-                            crewMember.crewState = crewMember.state.isUsingSelfProtection ? UnitState.CrewState.Protection : UnitState.CrewState.PackageLoader;
+                            crewMember.crewState = crewMember.state.isUsingSelfProtection ? UnitState.CrewState.SelfProtection : UnitState.CrewState.GunnerKneeling;
                         }
                         else if (unit.prototype.subtype == Subtype.TowedArtillery || unit.prototype.subtype == Subtype.TowedAntiTank || Utils.HasAnyFlag(unit.prototype.auxType, AuxiliaryType.MountedArtillery))
                         {
@@ -3140,7 +3140,7 @@ public class VehicleFeedback : UnitFeedbackBase
                         {
                             if (crewMemberWeapon != null)
                             {
-                                crewMember.crewState = crewMemberWeapon.gunnerInfo.standingPosition ? UnitState.CrewState.GunnerStanding : UnitState.CrewState.GunnerSitting;
+                                crewMember.crewState = crewMemberWeapon.gunnerInfo.standingPosition ? UnitState.CrewState.GunnerStanding : UnitState.CrewState.Gunner;
                             }
                             else
                             {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using KiteExternal;
-using UnitState = UnitState;
 
 using System.Collections.Generic;
 

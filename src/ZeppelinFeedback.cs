@@ -121,7 +121,7 @@ public class ZeppelinFeedback : UnitFeedbackBase
             ShowPlates(unit.team == TeamId.Team1, unit.team == TeamId.Team2);
         }
 
-        if (unit.unitGroup && unit.unitGroup.reinforcement != UnitGroup.ReinforcementMode.Off)
+        if (unit.unitGroup && unit.unitGroup.reinforcement != ReinforcementType.None)
         {
             coloredMaterial.color = GetColor();
         }

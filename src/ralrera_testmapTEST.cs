@@ -63,10 +63,10 @@ public class ralrera_testmapTEST : MissionTest
             // reinf1Units stays an empty list until the first reinforcement group arrives, so this
             // and later orders to it move nothing before then.
             MoveToPoint(GetCombatVehiclesFromList(reinf1Units,
-               inf: true,
-               supp: true,
-               tank: true,
-               arms: true
+               true,
+               true,
+               true,
+               true
                ), GetLocation("L_obj_2_def_2").position);
         }
 
@@ -101,24 +101,24 @@ public class ralrera_testmapTEST : MissionTest
         {
 
             MoveToPoint(GetCombatVehiclesFromList(startingUnits,
-                           inf: true,
-                           supp: true,
-                           tank: true,
-                           arms: true
+                           true,
+                           true,
+                           true,
+                           true
                            ), GetLocation("L_obj_3_artillery_1").position);
 
             MoveToPoint(GetCombatVehiclesFromList(reinf2Units,
-                           inf: true,
-                           supp: true,
-                           tank: true,
-                           arms: true
+                           true,
+                           true,
+                           true,
+                           true
                            ), GetLocation("L_obj_3_artillery_1").position);
 
             MoveToPoint(GetCombatVehiclesFromList(reinf1Units,
-                            inf: true,
-                            supp: true,
-                            tank: true,
-                            arms: true
+                            true,
+                            true,
+                            true,
+                            true
                             ), GetLocation("L_obj_3_artillery_1").position);
 
         }
@@ -133,7 +133,7 @@ public class ralrera_testmapTEST : MissionTest
         {
             case "ralrera_testmap_Obj2":
                 MoveToPoint(GetTanksFromList(startingUnits), GetLocation("L_obj_2_def_1").position);
-                MoveToPoint(GetSupportFromList(startingUnits, inf: true, supp: true, arms: false), GetLocation("L_obj_2_attack1").position);
+                MoveToPoint(GetSupportFromList(startingUnits, true, true, false), GetLocation("L_obj_2_attack1").position);
                 MoveToPoint(GetInfantryFromList(startingUnits), GetLocation("L_obj_2_attack1").position);
                 break;
 
@@ -153,18 +153,18 @@ public class ralrera_testmapTEST : MissionTest
         // destroyed; when locations overlap, more than one block can run for the same marker.
         if (GetLocation("L_obj_2_def_1").IsInLocation(marker.position))
         {
-            MoveToPoint(GetSupportFromList(startingUnits, inf: true, supp: true, arms: false), GetLocation("L_obj_2_attack2").position);
+            MoveToPoint(GetSupportFromList(startingUnits, true, true, false), GetLocation("L_obj_2_attack2").position);
             MoveToPoint(GetInfantryFromList(startingUnits), GetLocation("L_obj_2_attack2").position);
         }
         if (GetLocation("L_obj_2_def_2").IsInLocation(marker.position))
         {
-            MoveToPoint(GetSupportFromList(startingUnits, inf: true, supp: true, arms: false), GetLocation("L_obj_2_attack3").position);
+            MoveToPoint(GetSupportFromList(startingUnits, true, true, false), GetLocation("L_obj_2_attack3").position);
             MoveToPoint(GetInfantryFromList(startingUnits), GetLocation("L_obj_2_attack3").position);
             MoveToPoint(GetInfantryFromList(reinf1Units), GetLocation("L_obj_2_attack3").position);
         }
         if (GetLocation("L_obj_2_def_3").IsInLocation(marker.position))
         {
-            MoveToPoint(GetSupportFromList(startingUnits, inf: true, supp: true, arms: false), GetLocation("L_obj_2_attack2").position);
+            MoveToPoint(GetSupportFromList(startingUnits, true, true, false), GetLocation("L_obj_2_attack2").position);
             MoveToPoint(GetInfantryFromList(startingUnits), GetLocation("L_obj_2_attack2").position);
             MoveToPoint(GetInfantryFromList(reinf1Units), GetLocation("L_obj_2_attack2").position);
         }
@@ -179,10 +179,10 @@ public class ralrera_testmapTEST : MissionTest
             this.reinf1Units = reinforcementGroup.units;
             MoveToPoint(GetInfantryFromList(reinf1Units), GetLocation("L_obj_2_attack2").position);
             MoveToPoint(GetCombatVehiclesFromList(reinf1Units,
-                        inf: true,
-                        supp: true,
-                        tank: true,
-                        arms: true
+                        true,
+                        true,
+                        true,
+                        true
                         ), GetLocation("L_obj_2_def_3").position);
 
         }
@@ -194,20 +194,20 @@ public class ralrera_testmapTEST : MissionTest
             bridgeBuilder = this.GetUnitByName("US_repair_reinf");
 
             MoveToPoint(GetCombatVehiclesFromList(startingUnits,
-                           inf: true,
-                           supp: true,
-                           tank: true,
-                           arms: true
+                           true,
+                           true,
+                           true,
+                           true
                            ), GetLocation("L_autotest_bridge").position);
 
             MoveToPoint(GetInfantryFromList(startingUnits), GetLocation("L_autotest_ford").position);
             MoveToPoint(GetInfantryFromList(reinf1Units), GetLocation("L_autotest_ford").position);
 
             MoveToPoint(GetCombatVehiclesFromList(reinf1Units,
-                inf: true,
-                supp: true,
-                tank: true,
-                arms: true
+                true,
+                true,
+                true,
+                true
                 ), GetLocation("L_autotest_bridge").position);
 
             
@@ -217,10 +217,10 @@ public class ralrera_testmapTEST : MissionTest
             MoveToPoint(GetInfantryFromList(reinf2Units), GetLocation("L_autotest_ford").position);            
             
             MoveToPoint(GetCombatVehiclesFromList(reinf2Units,
-                inf: true,
-                supp: true,
-                tank: true,
-                arms: true
+                true,
+                true,
+                true,
+                true
                 ), GetLocation("L_autotest_bridge").position);
 
             MoveToPoint(this.GetUnitByName("US_repair_reinf"), GetLocation("L_autotest_ponton").position);

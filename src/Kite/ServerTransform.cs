@@ -100,6 +100,12 @@ namespace Kite
             return c;
         }
 
+        /// <summary>True for a node, as a Transform tests true.</summary>
+        public static implicit operator bool(ServerTransform t)
+        {
+            return t != null;
+        }
+
         /// <summary>Parts sort by name, ordinal.</summary>
         public int Comparison(ServerTransform other)
         {

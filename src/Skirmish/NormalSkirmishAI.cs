@@ -27,6 +27,20 @@ public class NormalSkirmishAI : SkirmishAI
 		internal bool IsDefender { get { return unitGroup.type == UnitGroup.UnitGroupType.Defender; } }
 
 		/// <summary>
+		/// The restrictions of the kinds of units in the group, e.g. RestrictLightVehicle for a group of light vehicles only.
+		/// </summary>
+		internal BlockMap.EBlockFlag movementFlags
+		{
+			get
+			{
+				BlockMap.EBlockFlag flags = BlockMap.EBlockFlag.None;
+				foreach (ServerUnit unit in unitGroup.units)
+					flags |= Path.GetMovementFlags(unit) & BlockMap.EBlockFlag.RestrictAll;
+				return flags;
+			}
+		}
+
+		/// <summary>
 		/// Sends the group to take the flag, or to hold it when its team already owns it.
 		/// </summary>
 		internal UnitGroup.GroupAICommand IssueFlagCommand(FlagInfo flag, bool withMove)

@@ -26,5 +26,37 @@ namespace Tests
             Vec2 dir = Angle.FromDegrees(30f).ToDir();
             Near(30f, Angle.FromDir(dir).degrees);
         }
+
+        [Fact]
+        public void ClientRandomRepeatsForASeedAndDiffersBetweenSeeds()
+        {
+            int[] Draw(int seed)
+            {
+                ClientRandom.SetSeed(seed);
+                var values = new int[8];
+                for (int i = 0; i < values.Length; i++)
+                    values[i] = ClientRandom.Range(0, 1000);
+                return values;
+            }
+
+            Assert.Equal(Draw(7), Draw(7));
+            Assert.NotEqual(Draw(1), Draw(2));
+            Assert.NotEqual(Draw(1 << 16), Draw(2 << 16));
+
+            ClientRandom.SetSeed(3);
+            for (int i = 0; i < 200; i++)
+                Assert.InRange(ClientRandom.Range(0, 10), 0, 9);
+        }
+
+        [Fact]
+        public void ServerRandomIsIndependentOfTheClientSequence()
+        {
+            ServerRandom.SetSeed(11);
+            int first = ServerRandom.Range(0, 100000);
+            ServerRandom.SetSeed(11);
+            ClientRandom.SetSeed(99);
+            ClientRandom.Range(0, 10);
+            Assert.Equal(first, ServerRandom.Range(0, 100000));
+        }
     }
 }

@@ -11,6 +11,22 @@ namespace Tests
         }
 
         [Fact]
+        public void CircleMeetsASegmentAtItsInsidePointsOnly()
+        {
+            var circle = new Circle(Vec2.zero, 1f);
+            Assert.Equal(2, circle.IntersectWith(new Segment(new Vec2(-2f, 0f), new Vec2(2f, 0f)), out Vec2 a, out Vec2 b));
+            Near(-1f, a.x);
+            Near(1f, b.x);
+
+            // A segment starting inside the circle meets it once, and the hit goes to the first output.
+            Assert.Equal(1, circle.IntersectWith(new Segment(Vec2.zero, new Vec2(2f, 0f)), out a, out b));
+            Near(1f, a.x);
+            Assert.True(float.IsNaN(b.x));
+
+            Assert.Equal(0, circle.IntersectWith(new Segment(new Vec2(-2f, 3f), new Vec2(2f, 3f)), out _, out _));
+        }
+
+        [Fact]
         public void CapsuleFromHeightAndRadiusAndItsContacts()
         {
             var capsule = new Capsule2D(Vec2.zero, 0f, 10f, 2f);

@@ -23,7 +23,10 @@ namespace Kite.Physics2D
             Unclassified = 1,
             Class1 = 1 << 1,
             Class2 = 1 << 2,
-            World = 1 << 3
+            World = 1 << 3,
+            // Player1's bodies are Class1 and every other player's Class2, as the constructor sets.
+            AllyShip = Class1,
+            EnemyShip = Class2
         }
 
         internal BodyType bodyType = BodyType.RigidBody;

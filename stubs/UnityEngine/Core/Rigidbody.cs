@@ -12,7 +12,6 @@ namespace UnityEngine
 		public bool useGravity { get; set; } = true;
 		public bool detectCollisions { get; set; } = true;
 		public Vector3 centerOfMass { get; set; }
-		public RigidbodyConstraints constraints { get; set; }
 		public Vector3 position { get => transform.position; set => transform.position = value; }
 		public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 		public void MovePosition(Vector3 p) => transform.position = p;

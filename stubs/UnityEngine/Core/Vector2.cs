@@ -25,6 +25,7 @@ namespace UnityEngine
 			set { switch (i) { case 0: x = value; break; case 1: y = value; break; default: throw new IndexOutOfRangeException("Invalid Vector2 index!"); } }
 		}
 		public void Set(float newX, float newY) { x = newX; y = newY; }
+		public void Scale(Vector2 scale) { x *= scale.x; y *= scale.y; }
 		public float magnitude => (float)Math.Sqrt(x * x + y * y);
 		public float sqrMagnitude => x * x + y * y;
 		public Vector2 normalized { get { var v = this; v.Normalize(); return v; } }

@@ -9,11 +9,11 @@ namespace UnityEngine.Networking.Match
 	{
 		const string Unreachable = "The matchmaking service cannot be reached.";
 
-		public Coroutine CreateMatch(string matchName, uint matchSize, bool matchAdvertise, string matchPassword, string publicClientAddress, string privateClientAddress, int eloScoreForMatch, int requestDomain, DataResponseDelegate<MatchInfo> callback)
+		public Coroutine CreateMatch(string matchName, uint matchSize, bool advertise, string matchPassword, string publicClientAddress, string privateClientAddress, int eloScoreForMatch, int requestDomain, DataResponseDelegate<MatchInfo> callback)
 		{ callback?.Invoke(false, Unreachable, null); return null; }
 		public Coroutine JoinMatch(NetworkID netId, string matchPassword, string publicClientAddress, string privateClientAddress, int eloScoreForClient, int requestDomain, DataResponseDelegate<MatchInfo> callback)
 		{ callback?.Invoke(false, Unreachable, null); return null; }
-		public Coroutine ListMatches(int startPageNumber, int resultPageSize, string matchNameFilter, bool filterOutPrivateMatchesFromResults, int eloScoreTarget, int requestDomain, DataResponseDelegate<List<MatchInfoSnapshot>> callback)
+		public Coroutine ListMatches(int startPageNumber, int resultPageSize, string matchNameFilter, bool useStrictEloMatching, int eloScoreTarget, int requestDomain, DataResponseDelegate<List<MatchInfoSnapshot>> callback)
 		{ callback?.Invoke(false, Unreachable, new List<MatchInfoSnapshot>()); return null; }
 		public Coroutine SetMatchAttributes(NetworkID networkId, bool isListed, int requestDomain, BasicResponseDelegate callback)
 		{ callback?.Invoke(false, Unreachable); return null; }

@@ -1,0 +1,51 @@
+// With --mission: once the main menu is up, starts the mission through MetaGame's own loading, presses a key on
+// the loading screen as the player would, and prints the mission's objectives as they change and how it ends.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using Engine = UnityEngine.StandIn.Player;
+
+sealed class MissionWatch
+{
+	readonly Missions mission;
+	bool started;
+	readonly Dictionary<object, string> seen = new Dictionary<object, string>();
+
+	public MissionWatch(Missions mission) { this.mission = mission; }
+
+	// Called after each frame; true once the mission has ended.
+	public bool Frame()
+	{
+		var meta = MetaGameSingleton<MetaGame>.instance;
+		if (!meta) return false;
+		if (!started)
+		{
+			var menu = MonoBehaviourSingleton<MainMenuUI>.instance;
+			if (!menu || !(bool)Kit.Get(menu, "initialized")) return false;
+			started = true;
+			Console.WriteLine("[host] starting mission " + mission);
+			Kit.Call(meta, "LoadMission", mission);
+			return false;
+		}
+		if (MonoBehaviourSingleton<LoadingUI>.instance && Time.frameCount % 2 == 0) Engine.PressKey(KeyCode.Space);
+		else Engine.ReleaseKey(KeyCode.Space);
+
+		var m = MonoBehaviourSingleton<Mission>.instance;
+		if (m)
+			foreach (ObjectiveLogic logic in m.objectives)
+			{
+				var o = logic?.objective;
+				if (o == null) continue;
+				string now = Kit.Get(o, "state") + ": " + Kit.Get(o, "text");
+				if (!seen.TryGetValue(o, out string was) || was != now) { seen[o] = now; Console.WriteLine("[objective] " + now); }
+			}
+		var state = Kit.Get(meta, "gameState").ToString();
+		if (state == "Victory" || state == "Defeat")
+		{
+			Console.WriteLine("[host] mission " + mission + " ended: " + state);
+			return true;
+		}
+		return false;
+	}
+}

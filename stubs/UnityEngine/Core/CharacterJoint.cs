@@ -1,0 +1,8 @@
+// Stand-in for the Unity engine: CharacterJoint, a ragdoll joint (values kept).
+namespace UnityEngine
+{
+	public class CharacterJoint : Joint
+	{
+		public Vector3 swingAxis { get; set; } = Vector3.up;
+	}
+}
