@@ -1,4 +1,4 @@
-// With --mission: once the main menu is up, starts the mission through MetaGame's own loading, presses a key on
+// With --mission: once MetaGame has entered its first state, starts the mission through MetaGame's own loading, presses a key on
 // the loading screen as the player would, and prints the mission's objectives as they change and how it ends.
 using System;
 using System.Collections;
@@ -21,8 +21,7 @@ sealed class MissionWatch
 		if (!meta) return false;
 		if (!started)
 		{
-			var menu = MonoBehaviourSingleton<MainMenuUI>.instance;
-			if (!menu || !(bool)Kit.Get(menu, "initialized")) return false;
+			if (Kit.Get(meta, "gameState").ToString() == "None") return false;
 			started = true;
 			Console.WriteLine("[host] starting mission " + mission);
 			Kit.Call(meta, "LoadMission", mission);

@@ -4,6 +4,7 @@
 using System;
 using System.Diagnostics;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Engine = UnityEngine.StandIn.Player;
 
 static class Program
@@ -19,6 +20,7 @@ static class Program
 			else { Console.Error.WriteLine("usage: host [--mission NAME] [--frames N]   (NAME: a Missions name, e.g. GE01)"); return 2; }
 		}
 
+		Kit.Install();
 		Scenes.Register();
 		var watch = mission.HasValue ? new MissionWatch(mission.Value) : null;
 		Engine.LoadScene(MetaGame.titleScene);
@@ -31,9 +33,28 @@ static class Program
 			if (now - last < 1 / 60.0) { System.Threading.Thread.Sleep(TimeSpan.FromSeconds(1 / 60.0 - (now - last))); now = clock.Elapsed.TotalSeconds; }
 			Engine.Step((float)(now - last));
 			last = now;
+			if (watch == null) ShowMenu();
 			if (Engine.QuitRequested || (watch != null && watch.Frame())) break;
 		}
 		if (!Engine.QuitRequested) Engine.Quit();
 		return 0;
+	}
+
+	// Reading the view: once the main menu has labelled its entries, and whenever they change, the labels of its shown buttons.
+	static string shownMenu = "";
+	static void ShowMenu()
+	{
+		var menu = Object.FindObjectOfType<MainMenuUI>();
+		if (menu == null) return;
+		var labels = new System.Collections.Generic.List<string>();
+		foreach (var b in menu.GetComponentsInChildren<MenuButtonUI>())
+		{
+			var text = b.GetComponentInChildren<UnityEngine.UI.Text>();
+			if (text != null && text.text != "") labels.Add(text.text);
+		}
+		string shown = string.Join(" | ", labels);
+		if (shown == "" || shown == shownMenu) return;
+		shownMenu = shown;
+		Console.WriteLine("[host] main menu: " + shown);
 	}
 }

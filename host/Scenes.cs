@@ -58,6 +58,17 @@ static class Scenes
 		foreach (var c in new[] { "Multiplayer", "Controller", "Localization", "MessageBoxUI", "InGameUI", "MusicLogic", "MenuMusicLogic",
 			"AutoTestSystem", "AchievementSystem", "AchievementUI", "LeaderboardUI" })
 			Root(c, c);
+		// The music players' channels: one silent source (a blank clip) per channel mode.
+		var music = GameObject.Find("MusicLogic").transform;
+		foreach (MusicChannel.ChannelMode m in Enum.GetValues(typeof(MusicChannel.ChannelMode)))
+			Kit.Obj(m.ToString(), music, typeof(AudioSource), m == MusicChannel.ChannelMode.Stinger ? typeof(SoundContainer) : null).AddComponent<MusicChannel>().channelMode = m;
+		var menuMusic = GameObject.Find("MenuMusicLogic").transform;
+		for (var m = (MenuMusicChannel.ChannelMode)0; m < MenuMusicChannel.ChannelMode.COUNT; m++)
+		{
+			var ch = Kit.Obj(m.ToString(), menuMusic, typeof(AudioSource));
+			ch.GetComponent<AudioSource>().clip = new AudioClip { name = m.ToString() };
+			ch.AddComponent<MenuMusicChannel>().channelMode = m;
+		}
 	}
 
 	static void MainMenu()
@@ -72,7 +83,7 @@ static class Scenes
 		p.backgroundJapan = Video("BackgroundJapan");
 		p.panel = Kit.Obj("Panel", t);
 		var buttons = Kit.Child(p.panel, "Menu");
-		for (int i = 0; i < 10; i++) Kit.Obj("Button" + i, buttons.transform, T("MenuButtonUI"), typeof(UnityEngine.UI.Button));
+		for (int i = 0; i < 10; i++) Kit.Obj("Text", Kit.Obj("Button" + i, buttons.transform, T("MenuButtonUI"), typeof(UnityEngine.UI.Button)).transform, typeof(UnityEngine.UI.Text));
 		p.buttonPanel = Kit.Obj("ButtonPanel", t, typeof(Animator));
 		p.backButton = Kit.Obj("BackButton", t, typeof(MenuButton));
 		p.loadButton = Kit.Obj("LoadButton", t, typeof(MenuButton));
@@ -82,6 +93,25 @@ static class Scenes
 		foreach (var c in new[] { "MissionMenuUI", "GeneralPanelUI", "NewsMenuUI", "MissionExtrasUI", "CampaignMenuUI", "DiaryMenuUI", "SelectDLC",
 			"ModsUI", "MultiplayerUI", "BonusMissionsUI", "LoadSaveUI2", "CreditsUI", "LayoutsUI", "MainMenuDebugUI", "SettingsUI" })
 			Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
+		// The general panel: a button and a banner per GeneralType, a blank hero image per campaign and general.
+		int generals = Enum.GetValues(typeof(GeneralType)).Length, campaigns = Enum.GetValues(typeof(Campaign)).Length;
+		var gp = t.Find("GeneralPanelUI").GetComponent<GeneralPanelUI>();
+		var gpp = gp.generalPanel;
+		gpp.generalButtons = new GameObject[generals];
+		gpp.generalBanners = new GameObject[generals];
+		for (int i = 0; i < generals; i++)
+		{
+			gpp.generalButtons[i] = Kit.Obj("General" + i, gp.transform, typeof(UnityEngine.UI.Toggle), typeof(UnityEngine.UI.Image));
+			Kit.Obj("ImagePushed", gpp.generalButtons[i].transform, typeof(UnityEngine.UI.Image));
+			gpp.generalBanners[i] = Kit.Obj("Banner" + i, gp.transform);
+		}
+		gp.generalPanel = gpp;
+		gp.heroImages = Enumerable.Range(0, generals * campaigns).Select(_ => Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f))).ToArray();
+		// The save list scrolls its "Grid".
+		var saves = t.Find("LoadSaveUI2");
+		var scroll = Kit.Obj("ScrollRect", saves, typeof(UnityEngine.UI.ScrollRect));
+		Kit.Obj("Grid", scroll.transform);
+		Kit.Set(saves.GetComponent<LoadSaveUI2>(), "scrollRectHelper", scroll.AddComponent<ScrollRectHelper>());
 		var extras = t.Find("MissionExtrasUI").GetComponent(T("MissionExtrasUI") ?? typeof(Transform));
 		Kit.Set(extras, "panel", Kit.Child(extras.gameObject, "Panel/Movie", typeof(UnityEngine.UI.RawImage), typeof(UnityEngine.Video.VideoPlayer)).transform.parent.gameObject);
 	}
@@ -125,11 +155,25 @@ static class Scenes
 		else Root("Mission", mission.Name);
 		Root("GameLogic", "GameLogic", "VoiceSystem");
 		Root("MissionHelper", "MissionHelper");
-		Root("Main Camera", "Camera", "MainCamera", "CameraControl", "GameInput");
+		var cam = Root("Main Camera", "Camera", "MainCamera", "CameraControl", "GameInput", "KitePostProcessing");
+		cam.GetComponent<CameraControl>().mainCamera3D = cam.GetComponent<Camera>();
 		Root("Directional light", "Light", "Sunlight");
 		foreach (var c in new[] { "TerrainManager", "VisibilitySystem", "LevelLimits", "WeatherControl", "DecalManager", "ClientFireManager", "FlockManager",
-			"CommandQueue", "SkillSystem", "EffectSystem", "TrackMarkManager", "SoundPool", "ObjectiveUI" })
+			"CommandQueue", "SkillSystem", "EffectSystem", "TrackMarkManager", "SoundPool" })
 			Root(c, c);
+		var objectives = Kit.Obj("ObjectiveUI", null, typeof(RectTransform), typeof(AudioSource));
+		Kit.Obj("Top", objectives.transform); Kit.Obj("Bottom", objectives.transform);
+		objectives.AddComponentNamed("ObjectiveUI");
+		var mini = Kit.Obj("MiniMap", null, typeof(RectTransform));
+		var miniMap = mini.AddComponent<MiniMap>();
+		miniMap.map = (RectTransform)Kit.Obj("Map", mini.transform, typeof(UnityEngine.UI.RawImage)).transform;
+		miniMap.fow = (RectTransform)Kit.Obj("Fow", mini.transform, typeof(UnityEngine.UI.RawImage)).transform;
+		Kit.Fill(miniMap);
+		// The ground: a flat terrain centred on the origin (its data in the plainest form the stand-in keeps).
+		var terrain = Kit.Obj("Terrain", null, typeof(Terrain), typeof(MeshCollider));
+		terrain.GetComponent<Terrain>().terrainData = new TerrainData { heightmapResolution = 513, size = new Vector3(512, 100, 512) };
+		terrain.transform.position = new Vector3(-256, 0, -256);
+		Object.FindObjectOfType<LevelLimits>().limits = new[] { new LevelLimits.LevelRect { minX = -250, maxX = 250, minZ = -250, maxZ = 250 } };
 	}
 
 	static Component AddComponentNamed(this GameObject go, string type)

@@ -104,6 +104,11 @@ public class Localization : MonoBehaviourSingleton<Localization>
             return string.Empty;
         }
 
+        if ( currentLanguageDirectory == null )
+        {
+            ReloadLocalization();
+        }
+
         string returnValue;
         if ( currentLanguageDirectory.TryGetValue( text, out returnValue ) )
         {

@@ -189,10 +189,10 @@ public class MainMenuUI : MonoBehaviourSingleton<MainMenuUI>
 
         for (int i = 0, count = itemsToShow.Length; i < count; i++)
         {
-            int dlcIndex = MainMenuUI.GetDLCIndex(menuItems[i]);
+            int dlcIndex = MainMenuUI.GetDLCIndex(itemsToShow[i]);
             if (dlcIndex > 0)
             {
-                MenuButtonUI.SetInteractable(this.buttons, menuItems[i], MetaGameSingleton<PlayerProfile>.instance.GetAddonState(dlcIndex) != PlayerProfile.AddonVisibilityState.Available);
+                MenuButtonUI.SetInteractable(this.buttons, itemsToShow[i], MetaGameSingleton<PlayerProfile>.instance.GetAddonState(dlcIndex) != PlayerProfile.AddonVisibilityState.Available);
             }
         }
 

@@ -76,6 +76,7 @@ public class SkirmishAutoTest
         public SkirmishResultRecord(SkirmishAutoTest test, Result result, string logs) : base(test.Mission, result, logs)
         {
             this.test = test;
+            this.gameType = test.GameType;
             // Result maps onto the two sides: Success counts as a Team 1 win and Fail as a Team 2
             // win.
             SetSkirmishResultByResult();

@@ -783,6 +783,9 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
     private void InitRuntimeData()
     {
         surfaceMap = surfaceMapAsset;
+        // An asset that PrepareSurfaceMap rebuilt empty has no block map yet; it is made from the surface map here.
+        if (surfaceMap.blockMap == null)
+            surfaceMap.blockMap = CreateBlockmap(true);
         surfaceMap.InitRuntime();
 
         if (!MetaGameSingleton<MetaGame>.instance.IsLoadingSaveGame)

@@ -68,7 +68,7 @@ namespace KiteSerializer
         {
             if (v == null) { WriteTag(Tag.Null); return; }
             Type type = v.GetType();
-            switch (Type.GetTypeCode(type))
+            switch (type.IsEnum ? TypeCode.Object : Type.GetTypeCode(type))
             {
                 case TypeCode.String: WriteTag(Tag.String); writer.Write((string)v); return;
                 case TypeCode.Boolean: WriteTag(Tag.Bool); writer.Write((bool)v); return;

@@ -58,5 +58,19 @@ namespace Tests
             ClientRandom.Range(0, 10);
             Assert.Equal(first, ServerRandom.Range(0, 100000));
         }
+
+        [Fact]
+        public void PositionsAroundAPointStayInTheirRing()
+        {
+            var center = new Vec2(10f, -5f);
+            ClientRandom.SetSeed(5);
+            ServerRandom.SetSeed(6);
+            for (int i = 0; i < 200; i++)
+            {
+                Assert.InRange(Vec2.Distance(center, ClientRandom.PosAround(center, 2f, 3f)), 2f - 1e-3f, 3f + 1e-3f);
+                Assert.InRange(Vec2.Distance(center, ServerRandom.PosAround(center, 2f, 3f)), 2f - 1e-3f, 3f + 1e-3f);
+                Assert.InRange(UnityEngine.Vector3.Distance(UnityEngine.Vector3.one, ClientRandom.PosAround3D(UnityEngine.Vector3.one, 1f, 4f)), 1f - 1e-3f, 4f + 1e-3f);
+            }
+        }
     }
 }

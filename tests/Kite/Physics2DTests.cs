@@ -141,5 +141,113 @@ namespace Tests
             body.HalfStepVelocity(1f);
             Assert.InRange(body.velocity.z, 0f, 50f - 1e-3f);
         }
+
+        [Fact]
+        public void AGhostsOwnRestitutionWinsAndOnlyGhostPairsScaleThePushByOverlap()
+        {
+            var a = new Body(Sphere(4f), null, Vec2.zero, Angle.Zero);
+            var bouncy = Sphere(4f);
+            bouncy.restitution = 1f;
+            var b = new Body(bouncy, null, new Vec2(3.5f, 0f), Angle.Zero);
+            b.SetBodyType(Body.BodyType.Ghost, Body.BodyType.RigidBody);
+            a.interactionFlags = Body.BodyType.RigidBody | Body.BodyType.Ghost;
+            a.velocity = new Vec2(1f, 0f);
+            b.velocity = new Vec2(-1f, 0f);
+            Shape.CalculateCollision(a, b).Resolve();
+            // Restitution 1 beats the pair's lower 0: equal masses swap velocities.
+            Near(-1f, a.velocity.x);
+            Near(1f, b.velocity.x);
+
+            // Penetration 0.5 with halfWidth 2 gives a quarter of the impulse between two ghosts.
+            var ghost = new Body(Sphere(4f), null, Vec2.zero, Angle.Zero);
+            ghost.SetBodyType(Body.BodyType.Ghost, Body.BodyType.Ghost);
+            ghost.ApplyImpulse(b, new Vec2(ghost.mass, 0f), Vec2.zero, 0.5f);
+            Near(0.25f, ghost.velocity.x);
+            var rigid = new Body(Sphere(4f), null, Vec2.zero, Angle.Zero);
+            rigid.ApplyImpulse(b, new Vec2(rigid.mass, 0f), Vec2.zero, 0.5f);
+            Near(1f, rigid.velocity.x);
+        }
+
+        [Fact]
+        public void TriggersExchangeNothingAndAnIgnoringSideActsAsFixed()
+        {
+            var a = new Body(Sphere(2f), null, Vec2.zero, Angle.Zero);
+            var b = new Body(Sphere(2f), null, new Vec2(1.75f, 0f), Angle.Zero);
+            a.SetBodyType(Body.BodyType.Trigger, Body.BodyType.RigidBody);
+            a.velocity = new Vec2(1f, 0f);
+            b.velocity = new Vec2(-1f, 0f);
+            ContactManifold contact = Shape.CalculateCollision(a, b);
+            contact.Resolve();
+            contact.PositionalCorrection();
+            Near(1f, a.velocity.x);
+            Near(-1f, b.velocity.x);
+            Near(1.75f, b.position.x);
+
+            // a ignores b's class: a keeps its motion and b takes the whole impulse as against a fixed body.
+            a.SetBodyType(Body.BodyType.RigidBody, Body.BodyType.RigidBody);
+            b.SetBodyClass(Body.BodyClass.Class2);
+            a.SetIgnore(Body.BodyClass.Class2);
+            Shape.CalculateCollision(a, b).Resolve();
+            Near(1f, a.velocity.x);
+            Near(1f, b.velocity.x);
+        }
+
+        [Fact]
+        public void AStepMovesWithTheOldVelocityAndTurnsRadiansAsDegrees()
+        {
+            var body = new Body(Sphere(2f), null, Vec2.zero, Angle.Zero);
+            body.velocity = new Vec2(1f, 0f);
+            body.impulseAngularVelocity = Mathf.PI / 2f;
+            body.Control(new Vec2(0f, 2f), 0f);
+            body.StepPosition(1f);
+            // Throttle enters the velocity after the move, so it shows only on the next step.
+            Near(1f, body.position.x);
+            Near(0f, body.position.z);
+            Near(2f, body.velocity.z);
+            Near(90f, body.rotation.degrees);
+
+            // A body without mass never moves.
+            Body tester = Body.GetTesterBody();
+            tester.velocity = new Vec2(5f, 5f);
+            tester.StepPosition(1f);
+            Near(0f, tester.position.x);
+        }
+
+        [Fact]
+        public void CeilingsAndWallsMeasureTheCapsuleEndAlongTheirOwnAxis()
+        {
+            var bp = new BodyPrototype { shape = Shape.ShapeType.Capsule, size = new Vector3(1f, 1f, 3f), density = 1000f };
+            var ground = new BodyPrototype { shape = Shape.ShapeType.HalfSpace };
+            // A ceiling at z 5 facing down; the capsule's upper end is 0.3 below it.
+            var ceiling = new Body(ground, null, new Vec2(0f, 5f), Angle.FromDegrees(180f));
+            var capsule = new Body(bp, null, new Vec2(0f, 3.7f), Angle.Zero);
+            Near(-0.2f, Shape.CalculateCollision(ceiling, capsule).Penetration);
+            capsule.Reset(new Vec2(0f, 3.1f), Angle.Zero);
+            Assert.False(Shape.CalculateCollision(capsule, ceiling).hasContact);
+
+            // Walls at x 0 facing +x and -x, each with a capsule end 0.3 from it on its side.
+            var east = new Body(ground, null, Vec2.zero, Angle.FromDegrees(90f));
+            var west = new Body(ground, null, Vec2.zero, Angle.FromDegrees(-90f));
+            capsule.Reset(new Vec2(1.3f, 0f), Angle.FromDegrees(90f));
+            Near(-0.2f, Shape.CalculateCollision(capsule, east).Penetration);
+            capsule.Reset(new Vec2(-1.3f, 0f), Angle.FromDegrees(90f));
+            Near(-0.2f, Shape.CalculateCollision(capsule, west).Penetration);
+        }
+
+        [Fact]
+        public void ASphereRunningIntoACapsuleIsStoppedWhicheverComesFirst()
+        {
+            var capsuleBp = new BodyPrototype { shape = Shape.ShapeType.Capsule, size = new Vector3(2f, 1f, 10f), density = 10000f };
+            var capsule = new Body(capsuleBp, null, Vec2.zero, Angle.Zero);
+            var sphere = new Body(Sphere(2f), null, new Vec2(1.9f, 0f), Angle.Zero);
+            sphere.velocity = new Vec2(-1f, 0f);
+
+            ContactManifold contact = Shape.CalculateCollision(capsule, sphere);
+            Assert.True(contact.hasContact);
+            contact.Resolve();
+            // Restitution 0: they leave the contact together, momentum kept.
+            Near(capsule.velocity.x, sphere.velocity.x);
+            Near(-sphere.mass, (sphere.mass + capsule.mass) * capsule.velocity.x);
+        }
     }
 }

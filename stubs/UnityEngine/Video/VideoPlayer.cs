@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: VideoPlayer; shows nothing, plays silently and is playing until the clip's length has passed.
+// Stand-in for the Unity engine: VideoPlayer; shows nothing, plays silently and is playing until the clip's length has passed. With no clip (missing art) it is prepared at once and plays nothing.
 namespace UnityEngine.Video
 {
 	public sealed class VideoPlayer : Behaviour
@@ -33,7 +33,7 @@ namespace UnityEngine.Video
 		}
 		public double time => playing && clip != null ? (isLooping && clip.length > 0 ? Elapsed % clip.length : System.Math.Min(Elapsed, clip.length)) : 0.0;
 
-		public void Prepare() { if (isPrepared || clip == null) return; isPrepared = true; prepareCompleted?.Invoke(this); }
+		public void Prepare() { if (isPrepared) return; isPrepared = true; prepareCompleted?.Invoke(this); }
 		public void Play() { Prepare(); playing = clip != null; startTime = Time.unscaledTime; }
 		public void Stop() { playing = false; isPrepared = false; }
 		public void Pause() { playing = false; }
