@@ -34,7 +34,7 @@ static class Scenes
 		Engine.RegisterScene(MetaGame.loadingScene, Kit.Scene(Loading));
 		Engine.RegisterScene(MetaGame.briefingScene, Kit.Scene(Briefing));
 		foreach (Missions m in Enum.GetValues(typeof(Missions)))
-			if (m != Missions.NONE) { var name = m.ToString(); Engine.RegisterScene(name, Kit.Scene(() => MissionScene(name))); }
+			if (m != Missions.NONE) { var name = m.ToString(); var build = Kit.Scene(() => MissionScene(name)); Engine.RegisterScene(name, () => { build(); NoUnitContent(); }); }
 	}
 
 	static void Title()
@@ -155,12 +155,20 @@ static class Scenes
 		else Root("Mission", mission.Name);
 		Root("GameLogic", "GameLogic", "VoiceSystem");
 		Root("MissionHelper", "MissionHelper");
-		var cam = Root("Main Camera", "Camera", "MainCamera", "CameraControl", "GameInput", "KitePostProcessing");
-		cam.GetComponent<CameraControl>().mainCamera3D = cam.GetComponent<Camera>();
+		// The camera rig: CameraControl on the root turns the camera's parent and reads the camera and listener below it.
+		var rig = Root("CameraControl", "CameraControl", "GameInput");
+		var cam = Kit.Child(rig, "CameraTarget/Main Camera", typeof(Camera), typeof(AudioListener));
+		cam.AddComponentNamed("MainCamera"); cam.AddComponentNamed("KitePostProcessing");
+		rig.GetComponent<CameraControl>().mainCamera = rig.GetComponent<CameraControl>().mainCamera3D = cam.GetComponent<Camera>();
 		Root("Directional light", "Light", "Sunlight");
 		foreach (var c in new[] { "TerrainManager", "VisibilitySystem", "LevelLimits", "WeatherControl", "DecalManager", "ClientFireManager", "FlockManager",
-			"CommandQueue", "SkillSystem", "EffectSystem", "TrackMarkManager", "SoundPool" })
+			"CommandQueue", "SkillSystem", "EffectSystem", "TrackMarkManager", "SoundPool", "UnitRangeFeedbackManager", "UIColorPalettes" })
 			Root(c, c);
+		// The in-game UI the mission's scripts and events reach.
+		var ui = Kit.Obj("InGameCanvas", null, typeof(RectTransform), typeof(Canvas));
+		foreach (var c in new[] { "TutorialSystemUI", "ControlGroupUI", "InGameMenuUI", "InfoPanelUI", "IngameIntroUI", "MinimapHelpRequestUI", "PiePanelUI",
+			"ResultsMenuUI", "SelectionBox", "SelectionCircle", "EventSystemUI" })
+			Kit.Obj(c, ui.transform).AddComponentNamed(c);
 		var objectives = Kit.Obj("ObjectiveUI", null, typeof(RectTransform), typeof(AudioSource));
 		Kit.Obj("Top", objectives.transform); Kit.Obj("Bottom", objectives.transform);
 		objectives.AddComponentNamed("ObjectiveUI");
@@ -174,6 +182,14 @@ static class Scenes
 		terrain.GetComponent<Terrain>().terrainData = new TerrainData { heightmapResolution = 513, size = new Vector3(512, 100, 512) };
 		terrain.transform.position = new Vector3(-256, 0, -256);
 		Object.FindObjectOfType<LevelLimits>().limits = new[] { new LevelLimits.LevelRect { minX = -250, maxX = 250, minZ = -250, maxZ = 250 } };
+	}
+
+	// Unit and weapon prototypes are the missions' content (models, weapons, crews), which is not here: a blank one the
+	// inspector fill made is no prototype, so it is removed and the script's references to it read as missing.
+	static void NoUnitContent()
+	{
+		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>()) Object.DestroyImmediate(p);
+		foreach (var p in Resources.FindObjectsOfTypeAll<WeaponPrototype>()) Object.DestroyImmediate(p);
 	}
 
 	static Component AddComponentNamed(this GameObject go, string type)

@@ -36,6 +36,8 @@ public class Multiplayer : MetaGameSingleton<Multiplayer>
 	NetworkMessageType gameMessage;
 	NetworkMessageType leaveGameMessage;
 	NetworkMessageType minimapWarningMessage;
+	NetworkMessageType joinLobbyMessage;
+	NetworkMessageType lobbyMessage;
 
 	internal bool IsConnected
 	{
@@ -141,6 +143,41 @@ public class Multiplayer : MetaGameSingleton<Multiplayer>
 			connectionManager.PeerDisconnected = OnPeerDisconnected;
 			connectionManager.PeerDisconnectedFromServer = OnPeerDisconnected;
 		}
+	}
+
+	/// <summary>
+	/// Takes the connection of a created or joined match. The host seats itself and each peer that
+	/// sends its name, and sends the lobby to the others; a client sends its name once it has its
+	/// peer id. A peer that finds no open slot is turned away as ServerFull.
+	/// </summary>
+	internal void OpenLobby(Match match, MultiplayerGameType type, string playerName, int maxPlayers)
+	{
+		this.match = match;
+		this.type = type;
+		connectionManager = match.connectionManager;
+		joinLobbyMessage = connectionManager.RegisterMessageType("JoinLobby", NetworkChannelType.ReliableSequenced, HandleJoinLobbyMessage);
+		lobbyMessage = connectionManager.RegisterMessageType("Lobby", NetworkChannelType.ReliableSequenced, (source, target, reader) => lobbySettings = MultiplayerLobby.Deserialize(reader));
+		if (IsServer)
+			lobbySettings.InitAsServer(maxPlayers, playerName, playerName, 0);
+		else
+			lobbySettings.InitAsClient();
+		connectionManager.LocalPeerIdRecieved = () => connectionManager.SendMessage(joinLobbyMessage, PeerId.Server, writer => { writer.Write(playerName); writer.Write(playerName); });
+		connectionManager.PeerDisconnectedFromServer = peer => { if (IsServer && lobbySettings.RemovePeer(peer)) SendLobby(); };
+		connectionManager.DisconnectedFromServer = reason => Debug.Log("Disconnected from the match: " + reason);
+		connectionManager.ServerChanged = connectionManager.PeerDisconnected = peer => { };
+	}
+
+	void HandleJoinLobbyMessage(PeerId source, PeerId target, BinaryReader reader)
+	{
+		if (lobbySettings.AddPeer(source, reader.ReadString(), reader.ReadString()))
+			SendLobby();
+		else
+			connectionManager.SendDisconnectMessage(source, DisconnectReason.ServerFull);
+	}
+
+	void SendLobby()
+	{
+		connectionManager.SendMessageToAllOthers(lobbyMessage, lobbySettings.Serialize);
 	}
 
 	void Update()
@@ -271,13 +308,16 @@ public class Multiplayer : MetaGameSingleton<Multiplayer>
 
 	internal void Disconnect()
 	{
+		// The host takes its match off the list; a client only leaves it.
+		if (match != null && IsServer)
+			match.Destroy();
+		else if (match != null)
+			match.Leave();
 		if (connectionManager != null)
 			connectionManager.Disconnect();
-		if (match != null)
-			match.Leave();
 		connectionManager = null;
 		match = null;
-		gameMessage = leaveGameMessage = minimapWarningMessage = null;
+		gameMessage = leaveGameMessage = minimapWarningMessage = joinLobbyMessage = lobbyMessage = null;
 		if (networkHumanPlayers != null)
 		{
 			lock (networkHumanPlayers)

@@ -577,44 +577,36 @@ public class PlayerProfile : MetaGameSingleton<PlayerProfile> {
 	}
 
 	/// <summary>
-	/// The campaign loops must run in Campaign enum order with generals Infantry through Airborne,
-	/// because offset only advances and has to match the [campaign][general] layout used by
-	/// InitGeneral.
+	/// Each tree goes to its [campaign][general] slot of the layout used by InitGeneral.
 	/// </summary>
 	internal void ResetSkills() {
-		int offset = 0;
 		for(Campaign campaign = Campaign.German; campaign <= Campaign.Soviet; ++campaign) {
 			for(GeneralType general = GeneralType.Infantry; general <= GeneralType.Airborne; ++general) {
-				ResetSkillTree(offset, SkillSystemPrototype.instance.GetSkillTree(campaign, general));
-				offset += maxSkill;
+				ResetSkillTree(((int)campaign * maxGeneralType + (int)general) * maxSkill, SkillSystemPrototype.instance.GetSkillTree(campaign, general));
 			}
 		}
 		
 		for(Campaign campaign = Campaign.DunkirkGerman; campaign <= Campaign.DunkirkBritish; ++campaign) {
 			for(GeneralType general = GeneralType.Infantry; general <= GeneralType.Airborne; ++general) {
-				ResetAddon1SkillTree(offset, SkillSystemPrototype.instance.GetSkillTree(campaign, general));
-				offset += maxSkill;
+				ResetAddon1SkillTree(((int)campaign * maxGeneralType + (int)general) * maxSkill, SkillSystemPrototype.instance.GetSkillTree(campaign, general));
 			}
 		}
 
 		for(Campaign campaign = Campaign.PacificJapan; campaign <= Campaign.PacificUS; ++campaign) {
 			for(GeneralType general = GeneralType.Infantry; general <= GeneralType.Airborne; ++general) {
-				ResetAddon2SkillTree(offset, SkillSystemPrototype.instance.GetSkillTree(campaign, general));
-				offset += maxSkill;
+				ResetAddon2SkillTree(((int)campaign * maxGeneralType + (int)general) * maxSkill, SkillSystemPrototype.instance.GetSkillTree(campaign, general));
 			}
 		}
 
 		for(Campaign campaign = Campaign.FinlandFinn; campaign <= Campaign.FinnishGerman; ++campaign) {
 			for(GeneralType general = GeneralType.Infantry; general <= GeneralType.Airborne; ++general) {
-				ResetAddon3SkillTree(offset, SkillSystemPrototype.instance.GetSkillTree(campaign, general));
-				offset += maxSkill;
+				ResetAddon3SkillTree(((int)campaign * maxGeneralType + (int)general) * maxSkill, SkillSystemPrototype.instance.GetSkillTree(campaign, general));
 			}
 		}
 
 		for(Campaign campaign = Campaign.AfricaAxis; campaign <= Campaign.AfricaUS; ++campaign) {
 			for(GeneralType general = GeneralType.Infantry; general <= GeneralType.Airborne; ++general) {
-				ResetAddon4SkillTree(offset, SkillSystemPrototype.instance.GetSkillTree(campaign, general));
-				offset += maxSkill;
+				ResetAddon4SkillTree(((int)campaign * maxGeneralType + (int)general) * maxSkill, SkillSystemPrototype.instance.GetSkillTree(campaign, general));
 			}
 		}
 	}

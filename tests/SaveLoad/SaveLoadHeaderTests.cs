@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Xunit;
-using Engine = UnityEngine.StandIn.Player;
 
 namespace Tests
 {
@@ -13,7 +12,6 @@ namespace Tests
         public SaveLoadHeaderTests()
         {
             Environment.SetEnvironmentVariable("GAME_DATA_DIR", dir);
-            Engine.Reset();
         }
 
         public void Dispose()

@@ -27,7 +27,8 @@ namespace UnityEngine
 		public static string dataPath => Root;
 		public static string persistentDataPath => Root;
 		public static string streamingAssetsPath => Root + "/StreamingAssets";
-		public static string temporaryCachePath => (Path.GetTempPath().Replace('\\', '/').TrimEnd('/')) + "/game";
+		// Unity keeps this folder in existence, so it is made on first use.
+		public static string temporaryCachePath => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "game")).FullName.Replace('\\', '/');
 		public static string productName => "game";
 		public static string companyName => "";
 		public static string identifier => "";

@@ -1,0 +1,161 @@
+using System;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tests
+{
+	public class CampaignMissionTests : IDisposable
+	{
+		// A mission script's objective: done once its timer ends, which wins the mission.
+		class HoldTheBridge : ObjectiveLogic
+		{
+			public override void OnStart() { StartTimer("hold", 1.5f); }
+			public override void OnTimerEnded(string name)
+			{
+				if (name != "hold") return;
+				SetObjectiveSuccess();
+				Victory();
+			}
+		}
+
+		class Lost : ObjectiveLogic
+		{
+			public override void OnStart() { DelayCallNextFrame(() => { SetObjectiveFailed(); Defeat(); }); }
+		}
+
+		public CampaignMissionTests() { CampaignRig.Reset(); }
+		public void Dispose() { UnityEngine.StandIn.Player.Reset(); }
+
+		// The objects a running campaign mission looks up, as its scene and the meta game scene hold them.
+		static Mission MissionScene(Missions which, int score)
+		{
+			var meta = CampaignRig.Add<MetaGame>();
+			meta.currentMission = which;
+			meta.currentCampagin = MetaGame.GetMissionCampaign(which).Value;
+			meta.gameState = MetaGame.GameState.GamePlay;
+			CampaignRig.Add<PlayerProfile>();
+			CampaignRig.Add<Multiplayer>();
+			CampaignRig.Add<AchievementSystem>();
+			CampaignRig.Add<Controller>();
+			CampaignRig.Add<Localization>(l => l.currentLanguageDirectory = new System.Collections.Generic.Dictionary<string, string>());
+			CampaignRig.Add<CommonUI>(c => c.eventSystem = CampaignRig.Child(c, "EventSystem", typeof(UnityEngine.EventSystems.EventSystem)).GetComponent<UnityEngine.EventSystems.EventSystem>());
+			CampaignRig.Add<InGameUI>();
+			CampaignRig.Add<MessageBoxUI>();
+			CampaignRig.Add<GameInput>();
+			CampaignRig.Add<UnitRangeFeedbackManager>();
+			CampaignRig.Add<GameLogic>();
+			CampaignRig.Add<StatisticsSystem>(s => s.damageCaused = score);
+			CampaignRig.Add<MissionHelper>();
+			CampaignRig.Add<EventSystemUI>();
+			CampaignRig.Add<ObjectiveUI>(o => { CampaignRig.Child(o, "Top"); CampaignRig.Child(o, "Bottom"); o.gameObject.AddComponent<AudioSource>(); });
+			CampaignRig.Add<ResultsMenuUI>(r =>
+			{
+				foreach (var s in r.stars) CampaignRig.Child(s.transform, "ImageSilver");
+				foreach (var b in r.badges) { CampaignRig.Child(b.transform, "Selected", typeof(Image)); CampaignRig.Child(b.transform, "Background/Text", typeof(Text)); }
+				CampaignRig.Child(r.summaryButtonImage, "Text", typeof(Text));
+				foreach (var g in new[] { r.badgeButtonImage.gameObject, r.summaryButtonImage.gameObject, r.teamButtonImage.gameObject, r.replayButton, r.loadButton })
+					CampaignRig.Fill(g.AddComponent<MenuButton>());
+				r.panel.AddComponent<Animator>();
+				r.barMidIngame.transform.SetParent(CampaignRig.Child(r, "IngameBar/Bars").transform, false);
+			});
+			return CampaignRig.Add<Mission>(m => { m.secondStarThreshold = 500; m.thirdStarThreshold = 1000; });
+		}
+
+		// One server frame, as GameLogic.ServerUpdate runs the mission's part of it.
+		static void ServerFrame(Mission mission)
+		{
+			MonoBehaviourSingleton<GameLogic>.instance.frameCount++;
+			mission.ServerUpdate();
+		}
+
+		[Fact]
+		public void ObjectiveCompletedByItsScriptWinsTheMissionAndTheProfileKeepsTheStars()
+		{
+			var mission = MissionScene(Missions.GE02, 700);
+			var objective = mission.CreateObjective<HoldTheBridge>("HoldTheBridge");
+			for (int i = 0; i < 29; i++) ServerFrame(mission);
+			Assert.Equal(Objective.ObjectiveState.Normal, objective.state);
+
+			ServerFrame(mission);   // 1.5 s at 20 server frames a second
+
+			Assert.Equal(Objective.ObjectiveState.Success, objective.state);
+			var meta = MetaGameSingleton<MetaGame>.instance;
+			Assert.Equal(MetaGame.GameState.Victory, meta.gameState);
+			Assert.True(MonoBehaviourSingleton<GameLogic>.instance.isGameFinished);
+			Assert.True(MonoBehaviourSingleton<ResultsMenuUI>.instance.isActive);
+			var profile = MetaGameSingleton<PlayerProfile>.instance;
+			Assert.Equal(2, profile.missionProgress[(int)Missions.GE02].star);   // a win, and 700 passes the second star's 500
+			Assert.Equal(700, profile.missionProgress[(int)Missions.GE02].bestScore);
+			Assert.Equal(1, profile.GetNumberOfMissionsCompletedInCampaign(Campaign.German));
+			var results = MonoBehaviourSingleton<ResultsMenuUI>.instance;
+			Assert.Equal("700", results.score.text);
+			Assert.Equal("2", results.star.text);
+		}
+
+		[Fact]
+		public void FailedObjectiveLosesTheMissionAndRecordsNoProgress()
+		{
+			var mission = MissionScene(Missions.AL02, 2000);
+			var objective = mission.CreateObjective<Lost>("Lost");
+			ServerFrame(mission);   // DelayCallNextFrame: 0.05 s is one server frame
+
+			Assert.Equal(Objective.ObjectiveState.Failed, objective.state);
+			Assert.Equal(MetaGame.GameState.Defeat, MetaGameSingleton<MetaGame>.instance.gameState);
+			Assert.Equal(0, MonoBehaviourSingleton<MissionHelper>.instance.GetCurrentVictoryStarNumber());
+			var profile = MetaGameSingleton<PlayerProfile>.instance;
+			Assert.Equal(0, profile.missionProgress[(int)Missions.AL02].star);
+			Assert.Equal(0, profile.missionProgress[(int)Missions.AL02].bestScore);
+			Assert.Equal(0, profile.GetNumberOfMissionsCompletedInCampaign(Campaign.Allied));
+		}
+
+		[Fact]
+		public void StarsFollowTheMissionThresholdsAndEasyModeGivesSilverStars()
+		{
+			var mission = MissionScene(Missions.SU03, 300);
+			var stats = MonoBehaviourSingleton<StatisticsSystem>.instance;
+			var helper = MonoBehaviourSingleton<MissionHelper>.instance;
+			stats.damageReceived = 500;
+			Assert.Equal(0, stats.GetTotalScore());   // a negative balance is floored at 0
+			Assert.Equal(1, helper.GetCurrentVictoryStarNumber());   // still a win
+			stats.extraScore = 1200;
+			Assert.Equal(1000, stats.GetTotalScore());
+			Assert.Equal(3, helper.GetCurrentVictoryStarNumber());   // the third star at its threshold
+
+			MonoBehaviourSingleton<GameLogic>.instance.isEasyMode = true;
+			mission.Victory();
+			var p = MetaGameSingleton<PlayerProfile>.instance.missionProgress[(int)Missions.SU03];
+			Assert.Equal(3, p.silverStar);
+			Assert.Equal(0, p.star);
+			var results = MonoBehaviourSingleton<ResultsMenuUI>.instance;
+			Assert.True(results.stars[0].transform.Find("ImageSilver").gameObject.activeSelf);
+			Assert.Equal("3", results.star.text);
+		}
+
+		class Timers : ObjectiveLogic
+		{
+			public readonly System.Collections.Generic.List<string> ended = new System.Collections.Generic.List<string>();
+			public override void OnStart() { StartTimer("short", 0.04f); DelayCall(2f); }
+			public override void OnTimerEnded(string name) { ended.Add(name); if (name == "DelayCall_2s") DestroyObjective(); }
+		}
+
+		[Fact]
+		public void TimersEndOnTheirExactServerFrameAndADestroyedObjectiveLeavesTheMission()
+		{
+			var mission = MissionScene(Missions.GE03, 0);
+			for (int i = 0; i < 100; i++) ServerFrame(mission);
+			mission.CreateObjective<Timers>("Timers");
+			var timers = (Timers)mission.objectives[0];
+
+			// 0.04 s rounds down to the frame it started on, which the next update never sees; 2 s from frame 100 ends at 140.
+			for (int i = 0; i < 39; i++) ServerFrame(mission);
+			Assert.Empty(timers.ended);
+			ServerFrame(mission);
+			Assert.Equal(new[] { "DelayCall_2s" }, timers.ended);
+			Assert.Null(mission.objectives[0]);
+			ServerFrame(mission);
+			Assert.Empty(mission.objectives);
+			Assert.Single(mission.timeEvents);   // the short timer is never fired nor removed
+		}
+	}
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+using Engine = UnityEngine.StandIn.Player;
+
+namespace Tests
+{
+    // The menu's LAN page over loopback: this process runs the menu (MultiplayerUI and the Multiplayer singleton, stepped
+    // as frames); the host is a plain LAN match whose Multiplayer sits on an inactive object and is pumped by hand.
+    public class MultiplayerMenuFlowTests : IDisposable
+    {
+        readonly List<Action> cleanup = new List<Action>();
+
+        public MultiplayerMenuFlowTests() { Engine.Reset(); NetworkTransport.Shutdown(); }
+
+        public void Dispose()
+        {
+            for (int i = cleanup.Count - 1; i >= 0; i--) cleanup[i]();
+            NetworkTransport.Shutdown();
+            Engine.Reset();
+        }
+
+        [Fact]
+        public void LanPageListsAHostedMatchJoinsItAndTheHostSeatsThePlayerUntilItLeaves()
+        {
+            new GameObject("Controller").AddComponent<Controller>();
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            var common = new GameObject("CommonUI");
+            common.AddComponent<CommonUI>().audioSource = common.AddComponent<AudioSource>();
+            var local = new GameObject("Multiplayer").AddComponent<Multiplayer>();
+            var ui = new GameObject("MultiplayerUI").AddComponent<MultiplayerUI>();
+            var hostSide = new GameObject("Host");
+            hostSide.SetActive(false);
+            var host = hostSide.AddComponent<Multiplayer>();
+
+            Match hosted = null;
+            new MatchmakingManagerLan(1).CreateMatch("Hill 112", 4, "", (r, m) => hosted = m);
+            cleanup.Add(() => host.Disconnect());
+            host.OpenLobby(hosted, MultiplayerGameType.LAN, "Anna", 4);
+
+            ui.Init(MPUIState.LobbyMenu, MPUIType.LAN, true);
+            cleanup.Add(() => local.Disconnect());
+            Assert.True(MultiplayerLanTests.Until(() => ui.matchList.Any(m => m.name == "Hill 112"), () => Engine.Step(0.01f)), "the LAN page listed no match");
+
+            ui.JoinMatch(ui.matchList.First(m => m.name == "Hill 112"), "Ben");
+            Assert.Same(local, Multiplayer.instance);
+            Assert.Equal(MultiplayerGameType.LAN, local.type);
+            Assert.True(MultiplayerLanTests.Until(() => local.lobbySettings.GetPlayerName(PeerId.Peer1) == "Ben", hosted.connectionManager.Update, () => Engine.Step(0.01f)), "the joined player got no seat");
+            Assert.Equal(new[] { "Anna", "Ben", "", "" }, local.lobbySettings.slots.Take(4).Select(s => s.playerName));
+            Assert.Equal(MultiplayerLobby.SlotState.Disabled, local.lobbySettings.slots[4].state);
+            Assert.Equal(PlayerId.Player2, host.lobbySettings.GetPlayerId(PeerId.Peer1));
+
+            local.Disconnect();
+            Assert.True(MultiplayerLanTests.Until(() => host.lobbySettings.GetPlayerId(PeerId.Peer1) == PlayerId.Invalid, hosted.connectionManager.Update), "the host kept the leaver's seat");
+            Assert.Equal(MultiplayerLobby.SlotState.Open, host.lobbySettings.slots[1].state);
+        }
+    }
+}
