@@ -152,7 +152,7 @@ static class Scenes
 	{
 		var mission = all.FirstOrDefault(x => x.Name == name && typeof(Mission).IsAssignableFrom(x));
 		if (mission == null) Debug.LogError("[host] the game has no Mission class " + name);
-		else Root("Mission", mission.Name);
+		else Placeholders(Root("Mission", mission.Name), name);
 		Root("GameLogic", "GameLogic", "VoiceSystem");
 		Root("MissionHelper", "MissionHelper");
 		// The camera rig: CameraControl on the root turns the camera's parent and reads the camera and listener below it.
@@ -164,11 +164,24 @@ static class Scenes
 		foreach (var c in new[] { "TerrainManager", "VisibilitySystem", "LevelLimits", "WeatherControl", "DecalManager", "ClientFireManager", "FlockManager",
 			"CommandQueue", "SkillSystem", "EffectSystem", "TrackMarkManager", "SoundPool", "UnitRangeFeedbackManager", "UIColorPalettes" })
 			Root(c, c);
-		// The in-game UI the mission's scripts and events reach.
+		// The in-game UI the mission's scripts and events reach (InGameUI itself lives in the MetaGame scene).
+		var inGame = Object.FindObjectOfType<InGameUI>();
+		if (inGame && inGame.missionChatterPanel)
+		{
+			Kit.Child(inGame.missionChatterPanel, "Hero", typeof(UnityEngine.UI.Image));
+			Kit.Child(inGame.missionChatterPanel, "Text", typeof(UnityEngine.UI.Text));
+		}
+		if (inGame && (inGame.cursors == null || inGame.cursors.Length == 0))
+			inGame.cursors = inGame.cursorsPS4 = Enum.GetValues(typeof(InGameUI).GetNestedType("CursorState", System.Reflection.BindingFlags.NonPublic)).Cast<object>().Select(_ => new Texture2D(32, 32)).ToArray();
 		var ui = Kit.Obj("InGameCanvas", null, typeof(RectTransform), typeof(Canvas));
 		foreach (var c in new[] { "TutorialSystemUI", "ControlGroupUI", "InGameMenuUI", "InfoPanelUI", "IngameIntroUI", "MinimapHelpRequestUI", "PiePanelUI",
-			"ResultsMenuUI", "SelectionBox", "SelectionCircle", "EventSystemUI" })
+			"ResultsMenuUI", "SelectionBox", "SelectionCircle", "EventSystemUI", "CommandPanelPS4UI", "DPadPanelPS4UI" })
 			Kit.Obj(c, ui.transform).AddComponentNamed(c);
+		var results = ui.GetComponentInChildren<ResultsMenuUI>();
+		UnityEngine.UI.Image Star(string n, int i) => Kit.Obj(n + i, results.transform, typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.UI.Image>();
+		results.stars = Enumerable.Range(0, 3).Select(i => Star("Star", i).gameObject).ToArray();
+		results.starsIngame = Enumerable.Range(0, 3).Select(i => Star("StarIngame", i)).ToArray();
+		results.starsSilverIngame = Enumerable.Range(0, 3).Select(i => Star("StarSilverIngame", i)).ToArray();
 		var objectives = Kit.Obj("ObjectiveUI", null, typeof(RectTransform), typeof(AudioSource));
 		Kit.Obj("Top", objectives.transform); Kit.Obj("Bottom", objectives.transform);
 		objectives.AddComponentNamed("ObjectiveUI");
@@ -181,14 +194,65 @@ static class Scenes
 		var terrain = Kit.Obj("Terrain", null, typeof(Terrain), typeof(MeshCollider));
 		terrain.GetComponent<Terrain>().terrainData = new TerrainData { heightmapResolution = 513, size = new Vector3(512, 100, 512) };
 		terrain.transform.position = new Vector3(-256, 0, -256);
+		Object.FindObjectOfType<WeatherControl>().weatherSetups.Add(new WeatherControl.WeatherSetup());
 		Object.FindObjectOfType<LevelLimits>().limits = new[] { new LevelLimits.LevelRect { minX = -250, maxX = 250, minZ = -250, maxZ = 250 } };
+	}
+
+	// The scene's named objects the mission's scripts (its class and its NAME_* classes) look up, found in their string
+	// literals: "L_…" locations (under the mission object, where GameLogic finds them), "G_…" unit groups and the units
+	// named to Mission.GetUnitByName (in the UnitStore), these as placeholders of a blank prototype, for the content is not here.
+	static void Placeholders(GameObject design, string mission)
+	{
+		var store = Kit.Obj("UnitStore");
+		var proto = Kit.Asset<UnitPrototype>();
+		proto.name = "(placeholder)";
+		proto.unitSkeleton = Kit.Prefab("(placeholder)", typeof(DummyFeedback));
+		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_"))))
+		{
+			if (call == "GetUnitByName") { if (!store.transform.Find(text)) Kit.Obj(text, store.transform, typeof(Unit), typeof(DummyFeedback)).GetComponent<Unit>().prototype = proto; }
+			else if (text.StartsWith("L_") && !design.transform.Find(text)) Kit.Obj(text, design.transform).AddComponent<Location>();
+			else if (text.StartsWith("G_") && !store.transform.Find(text)) Kit.Obj(text, store.transform).AddComponent<UnitGroup>();
+		}
+	}
+
+	// Each string a type's methods load (ldstr), with the name of a Mission method called right after it, if any.
+	static System.Collections.Generic.IEnumerable<(string, string)> Literals(System.Collections.Generic.IEnumerable<Type> types)
+	{
+		var codes = typeof(System.Reflection.Emit.OpCodes).GetFields().Select(f => (System.Reflection.Emit.OpCode)f.GetValue(null)).ToDictionary(o => (ushort)o.Value);
+		foreach (var t in types)
+			foreach (var m in t.GetMethods(System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+			{
+				var il = m.GetMethodBody()?.GetILAsByteArray();
+				string text = null;
+				for (int i = 0; il != null && i < il.Length;)
+				{
+					ushort v = il[i] == 0xFE ? (ushort)(0xFE00 | il[i + 1]) : il[i];
+					if (!codes.TryGetValue(v, out var op)) break;
+					int at = i + op.Size;
+					int token = at + 4 <= il.Length ? BitConverter.ToInt32(il, at) : 0;
+					string call = null;
+					if (op.OperandType == System.Reflection.Emit.OperandType.InlineMethod)
+						try { var callee = m.Module.ResolveMethod(token); if (typeof(Mission).IsAssignableFrom(callee.DeclaringType)) call = callee.Name; } catch (ArgumentException) { }
+					if (text != null) yield return (text, call);
+					text = op == System.Reflection.Emit.OpCodes.Ldstr ? m.Module.ResolveString(token) : null;
+					i = at + op.OperandType switch
+					{
+						System.Reflection.Emit.OperandType.InlineNone => 0,
+						System.Reflection.Emit.OperandType.ShortInlineBrTarget or System.Reflection.Emit.OperandType.ShortInlineI or System.Reflection.Emit.OperandType.ShortInlineVar => 1,
+						System.Reflection.Emit.OperandType.InlineVar => 2,
+						System.Reflection.Emit.OperandType.InlineI8 or System.Reflection.Emit.OperandType.InlineR => 8,
+						System.Reflection.Emit.OperandType.InlineSwitch => 4 + 4 * BitConverter.ToInt32(il, at),
+						_ => 4
+					};
+				}
+			}
 	}
 
 	// Unit and weapon prototypes are the missions' content (models, weapons, crews), which is not here: a blank one the
 	// inspector fill made is no prototype, so it is removed and the script's references to it read as missing.
 	static void NoUnitContent()
 	{
-		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>()) Object.DestroyImmediate(p);
+		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>()) if (p.name != "(placeholder)") Object.DestroyImmediate(p);
 		foreach (var p in Resources.FindObjectsOfTypeAll<WeaponPrototype>()) Object.DestroyImmediate(p);
 	}
 
