@@ -31,6 +31,7 @@ sealed class MissionWatch
 		else Engine.ReleaseKey(KeyCode.Space);
 
 		var m = MonoBehaviourSingleton<Mission>.instance;
+		if (Time.frameCount % 120 == 0 && Environment.GetEnvironmentVariable("HM2DBG") != null) { var ui = MetaGameSingleton<InGameUI>.instance; var h = MonoBehaviourSingleton<MissionHelper>.instance; Console.WriteLine($"[dbg] f={Time.frameCount} t={Time.time} panel={Kit.Get(MetaGameSingleton<CommonUI>.instance,"currentPanel")} popup={Kit.Get(MonoBehaviourSingleton<TutorialSystemUI>.instance,"isPopupActive")} pre={Kit.Get(ui,"preDelay")} chat={Kit.Get(ui,"missionChatterTimer")} q={(h? Kit.Get(h,"missionChatter") : null)} sec={(m? Kit.Get(m,"missionTimerSec"):null)} dis={Kit.Get(ui,"isUpdateDisabled")} loading={(bool)MonoBehaviourSingleton<LoadingUI>.instance} init={Kit.Get(ui,"initialized")} en={ui.enabled} act={ui.gameObject.activeInHierarchy}/{ui.gameObject.activeSelf}/{ui.transform.parent}"); }
 		if (m)
 			foreach (ObjectiveLogic logic in m.objectives)
 			{

@@ -58,6 +58,15 @@ static class Scenes
 		foreach (var c in new[] { "Multiplayer", "Controller", "Localization", "MessageBoxUI", "InGameUI", "MusicLogic", "MenuMusicLogic",
 			"AutoTestSystem", "AchievementSystem", "AchievementUI", "LeaderboardUI" })
 			Root(c, c);
+		// The in-game command panel: a toggle per default command button, with the parts InGameUI.Start looks up by name.
+		var inGame = GameObject.Find("InGameUI").GetComponent<InGameUI>();
+		inGame.commandPanel = Kit.Obj("CommandPanel", inGame.transform, typeof(RectTransform));
+		foreach (var b in Enum.GetNames(typeof(InGameUI.DefaultCommandButtonType)))
+			Views(inGame.commandPanel, b + ":Toggle,Image", b + "/NumBack/NumText:Text", b + "/PriceBack/PriceText:Text", b + "/CapBack/CapText:Text", b + "/Image", b + "/Pressed", b + "/Cooldown");
+		// The multiplayer state label sits in its own box, which InGameUI shows and hides.
+		inGame.multiplayerGameState = Kit.Child(inGame.gameObject, "MultiplayerGameState/Text", typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
+		// Objective marker materials (drawn as decals): a blank one with a blank texture per marker type, large then small.
+		inGame.objectiveMarkerMaterials = Enumerable.Range(0, 2 * Enum.GetValues(typeof(MarkerType)).Length).Select(_ => new Material((Shader)null) { mainTexture = new Texture2D(64, 64) }).ToArray();
 		// The music players' channels: one silent source (a blank clip) per channel mode.
 		var music = GameObject.Find("MusicLogic").transform;
 		foreach (MusicChannel.ChannelMode m in Enum.GetValues(typeof(MusicChannel.ChannelMode)))
@@ -175,8 +184,12 @@ static class Scenes
 			inGame.cursors = inGame.cursorsPS4 = Enum.GetValues(typeof(InGameUI).GetNestedType("CursorState", System.Reflection.BindingFlags.NonPublic)).Cast<object>().Select(_ => new Texture2D(32, 32)).ToArray();
 		var ui = Kit.Obj("InGameCanvas", null, typeof(RectTransform), typeof(Canvas));
 		foreach (var c in new[] { "TutorialSystemUI", "ControlGroupUI", "InGameMenuUI", "InfoPanelUI", "IngameIntroUI", "MinimapHelpRequestUI", "PiePanelUI",
-			"ResultsMenuUI", "SelectionBox", "SelectionCircle", "EventSystemUI", "CommandPanelPS4UI", "DPadPanelPS4UI" })
-			Kit.Obj(c, ui.transform).AddComponentNamed(c);
+			"ResultsMenuUI", "SelectionBox", "SelectionCircle", "EventSystemUI", "CommandPanelPS4UI", "DPadPanelPS4UI", "SettingsUI", "InGameChatUI" })
+		{
+			var panel = c == "SettingsUI" ? Kit.Obj(c, ui.transform, typeof(Animator), typeof(CanvasGroup)) : Kit.Obj(c, ui.transform);
+			Views(panel, PanelViews(c).ToArray());
+			panel.AddComponentNamed(c);
+		}
 		var results = ui.GetComponentInChildren<ResultsMenuUI>();
 		UnityEngine.UI.Image Star(string n, int i) => Kit.Obj(n + i, results.transform, typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.UI.Image>();
 		results.stars = Enumerable.Range(0, 3).Select(i => Star("Star", i).gameObject).ToArray();
@@ -196,6 +209,52 @@ static class Scenes
 		terrain.transform.position = new Vector3(-256, 0, -256);
 		Object.FindObjectOfType<WeatherControl>().weatherSetups.Add(new WeatherControl.WeatherSetup());
 		Object.FindObjectOfType<LevelLimits>().limits = new[] { new LevelLimits.LevelRect { minX = -250, maxX = 250, minZ = -250, maxZ = 250 } };
+	}
+
+	// The children the in-game panels find by name (paths as their Start/ClientStart look them up).
+	static System.Collections.Generic.IEnumerable<string> PanelViews(string panel)
+	{
+		if (panel == "InGameMenuUI")
+			for (int i = 0; i < 6; i++) { yield return "Menu/Button" + i + ":MenuButtonUI,Button"; yield return "Menu/Button" + i + "/Text:Text"; }
+		if (panel == "InfoPanelUI")
+		{
+			yield return "Panel:Image,Animator";
+			foreach (var n in new[] { "Icon", "SingleElite", "SingleHeavyMG", "Crew", "EngineStatus/EngineStatusDamaged", "TrackStatus/TrackStatusDamaged",
+				"GunStatus/GunStatusDamaged", "CrewStatus/CrewStatusDamaged", "Name:Text", "Purchase/Price/Text:Text", "Purchase/Personnel/Text:Text" })
+				yield return "Panel/Single/" + n;
+			foreach (var bar in Enum.GetNames(typeof(InfoPanelUI.BarType)))
+				foreach (var n in new[] { "/Bar", "/Warning", "/Text:Text" }) yield return "Panel/Single/" + bar + n;
+			yield return "Panel/Group/Tabs";
+		}
+		if (panel == "SettingsUI") yield return "BackgroundShadow";
+		if (panel == "CommandPanelPS4UI")
+			foreach (var n in new[] { "L2", "R2", "Triangle/Text:Text", "Square/Text:Text", "Circle/Text:Text", "Cross/Text:Text", "RS/Text:Text" }) yield return "Panel/" + n;
+		if (panel == "DPadPanelPS4UI")
+		{
+			foreach (var n in new[] { "Stand", "Lay", "Offensive", "Defensive" }) yield return "Panel/" + n + "Button/DpadTip/Text:Text";
+			foreach (var n in new[] { "Up", "Down", "Left", "Right" }) yield return "Panel/" + n + "Button";
+		}
+	}
+
+	// Plain views by path "a/b/c": each object on the way is made if missing, with an Image; the last one gets the
+	// components named after ':' instead, if any.
+	static void Views(GameObject root, params string[] paths)
+	{
+		foreach (var p in paths)
+		{
+			var parts = p.Split(':');
+			var names = parts[0].Split('/');
+			var t = root.transform;
+			for (int i = 0; i < names.Length; i++)
+			{
+				bool last = i == names.Length - 1;
+				var comps = last && parts.Length > 1 ? parts[1].Split(',').Select(T).ToArray() : new[] { typeof(UnityEngine.UI.Image) };
+				var next = t.Find(names[i]);
+				if (!next) next = Kit.Obj(names[i], t, comps).transform;
+				else if (last) foreach (var c in comps) if (c != null && !next.GetComponent(c)) Kit.Fill(next.gameObject.AddComponent(c));
+				t = next;
+			}
+		}
 	}
 
 	// The scene's named objects the mission's scripts (its class and its NAME_* classes) look up, found in their string

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Linq;
 using System.Reflection;
 using Kite;
 using UnityEngine;
@@ -28,7 +29,54 @@ namespace Tests
 			logic.buildingStore = new GameObject("BuildingStore");
 			logic.bridgeStore = new GameObject("BridgeStore");
 			logic.OnCreatePlayer(PlayerId.Player2);
+			logic.endCountDownFrame = 0; // ServerStart without a multiplayer prototype: no start countdown
 			return logic;
+		}
+
+		// What units need to run their own server updates (Step): surfaces, the mission, an empty prop map.
+		internal static GameLogic LiveWorld(float size = 200f)
+		{
+			var logic = World(size);
+			Serialized(MetaGame.instance.surfaceTypes).OnAfterDeserialize();
+			new GameObject("Mission").AddComponent<Mission>();
+			new GameObject("VisibilitySystem").AddComponent<VisibilitySystem>();
+			WeatherControl.Instance.currentWeatherSetup = new WeatherControl.WeatherSetup { sightRangeMultiplier = 1f };
+			var terrain = MonoBehaviourSingletonEditMode<TerrainManager>.Instance;
+			terrain.mapWidth = (int)size;
+			logic.proximitySystem = new UnitProximitySystem(); // its grid is sized from the map width
+			terrain.surfaceMap.propMap = new PropMap();
+			terrain.surfaceMap.propMap.Init();
+			var cells = terrain.surfaceMap.propMap.propMap;
+			for (int i = 0; i < cells.Length; i++)
+				cells[i] = new PropGrid(); // a level's serialized prop grid holds no null cell
+			return logic;
+		}
+
+		// Server frames of every live unit, in the order GameLogic.ServerUpdate runs them.
+		internal static void Step(int frames)
+		{
+			var logic = MonoBehaviourSingleton<GameLogic>.instance;
+			for (int f = 0; f < frames; f++, logic.frameCount++)
+				InTick(() =>
+				{
+					logic.proximitySystem.ServerUpdate();
+					foreach (var u in logic.activeServerUnits.ToArray())
+						if (!u.isDestroyed)
+							u.ServerUpdate();
+				});
+		}
+
+		// Runs server code as inside GameLogic's tick: events go to a state slot for the client
+		// (there is none here, so they are dropped) instead of being dispatched at once.
+		internal static void InTick(Action server)
+		{
+			var logic = MonoBehaviourSingleton<GameLogic>.instance;
+			var writeTo = typeof(GameLogic).GetField("serverWriteTo", BindingFlags.Instance | BindingFlags.NonPublic);
+			writeTo.SetValue(logic, 0);
+			try { server(); }
+			finally { writeTo.SetValue(logic, -1); }
+			var slot = ((Array)typeof(GameLogic).GetField("serverStates", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(logic)).GetValue(0);
+			((IList)slot.GetType().GetField("events", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(slot)).Clear();
 		}
 
 		internal static UnitPrototype Prototype(UnitType type, ServerModel model = null, Subtype subtype = default, DriverType driver = DriverType.PathDriver)
