@@ -10,6 +10,7 @@ sealed class MissionWatch
 {
 	readonly Missions mission;
 	bool started;
+	int popupFrames;
 	readonly Dictionary<object, string> seen = new Dictionary<object, string>();
 
 	public MissionWatch(Missions mission) { this.mission = mission; }
@@ -30,8 +31,14 @@ sealed class MissionWatch
 		if (MonoBehaviourSingleton<LoadingUI>.instance && Time.frameCount % 2 == 0) Engine.PressKey(KeyCode.Space);
 		else Engine.ReleaseKey(KeyCode.Space);
 
+		// A tutorial popup pauses the game until the player presses its Continue button: pressed a few frames after it shows.
+		var tutorial = MonoBehaviourSingleton<TutorialSystemUI>.instance;
+		if (tutorial && (bool)Kit.Get(tutorial, "isPopupActive") && (GameObject)Kit.Get(MetaGameSingleton<CommonUI>.instance, "currentPanel") == tutorial.tutorialPopup.gameObject)
+		{
+			if (popupFrames++ == 10) { Console.WriteLine("[host] tutorial popup " + tutorial.tutorialPopupText.text + ": pressing Continue"); tutorial.tutorialPopup.transform.Find("Continue").GetComponent<UnityEngine.UI.Button>().onClick.Invoke(); }
+		}
+		else popupFrames = 0;
 		var m = MonoBehaviourSingleton<Mission>.instance;
-		if (Time.frameCount % 120 == 0 && Environment.GetEnvironmentVariable("HM2DBG") != null) { var ui = MetaGameSingleton<InGameUI>.instance; var h = MonoBehaviourSingleton<MissionHelper>.instance; Console.WriteLine($"[dbg] f={Time.frameCount} t={Time.time} panel={Kit.Get(MetaGameSingleton<CommonUI>.instance,"currentPanel")} popup={Kit.Get(MonoBehaviourSingleton<TutorialSystemUI>.instance,"isPopupActive")} pre={Kit.Get(ui,"preDelay")} chat={Kit.Get(ui,"missionChatterTimer")} q={(h? Kit.Get(h,"missionChatter") : null)} sec={(m? Kit.Get(m,"missionTimerSec"):null)} dis={Kit.Get(ui,"isUpdateDisabled")} loading={(bool)MonoBehaviourSingleton<LoadingUI>.instance} init={Kit.Get(ui,"initialized")} en={ui.enabled} act={ui.gameObject.activeInHierarchy}/{ui.gameObject.activeSelf}/{ui.transform.parent}"); }
 		if (m)
 			foreach (ObjectiveLogic logic in m.objectives)
 			{

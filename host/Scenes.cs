@@ -190,11 +190,18 @@ static class Scenes
 			Views(panel, PanelViews(c).ToArray());
 			panel.AddComponentNamed(c);
 		}
+		// The tutorial popup, with the Continue button the scene wires to TutorialSystemUI.ContinueButton.
+		var tutorial = ui.GetComponentInChildren<TutorialSystemUI>();
+		tutorial.tutorialPopup = Kit.Obj("TutorialPopup", tutorial.transform, typeof(Animator)).GetComponent<Animator>();
+		Kit.Obj("Continue", tutorial.tutorialPopup.transform, typeof(UnityEngine.UI.Button)).GetComponent<UnityEngine.UI.Button>().onClick.AddListener(tutorial.ContinueButton);
 		var results = ui.GetComponentInChildren<ResultsMenuUI>();
 		UnityEngine.UI.Image Star(string n, int i) => Kit.Obj(n + i, results.transform, typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.UI.Image>();
 		results.stars = Enumerable.Range(0, 3).Select(i => Star("Star", i).gameObject).ToArray();
 		results.starsIngame = Enumerable.Range(0, 3).Select(i => Star("StarIngame", i)).ToArray();
 		results.starsSilverIngame = Enumerable.Range(0, 3).Select(i => Star("StarSilverIngame", i)).ToArray();
+		// The in-game star bar: its pieces in a bar inside a group, which ResultsMenuUI shows or hides.
+		results.barMidIngame = Kit.Child(results.gameObject, "StarBarIngame/Bar/BarMidIngame", typeof(UnityEngine.UI.Image));
+		results.barRightIngame = Kit.Child(results.gameObject, "StarBarIngame/Bar/BarRightIngame", typeof(UnityEngine.UI.Image));
 		var objectives = Kit.Obj("ObjectiveUI", null, typeof(RectTransform), typeof(AudioSource));
 		Kit.Obj("Top", objectives.transform); Kit.Obj("Bottom", objectives.transform);
 		objectives.AddComponentNamed("ObjectiveUI");

@@ -562,13 +562,13 @@ public abstract class DriverBase
 	
 	/// <summary>
 	/// This is the distance needed to change speed from v1 to v2 at the given acceleration: (v2^2 -
-	/// v1^2)/(2a), written as (dv^2/2 + v1*v2)/a and taken as an absolute value. From 0 to 10 m/s
+	/// v1^2)/(2a), written as (dv^2/2 + v1*dv)/a and taken as an absolute value. From 0 to 10 m/s
 	/// at 2 m/s^2 it is 25 m. Zero acceleration divides by zero.
 	/// </summary>
 	internal static float GetAccelerationRange(float v1, float v2, float acceleration)
 	{
 		float deltaV = v2 - v1;
-		return Mathf.Abs((0.5f * deltaV.Sqr() + v1 * v2) / acceleration);
+		return Mathf.Abs((0.5f * deltaV.Sqr() + v1 * deltaV) / acceleration);
 	}
 
 	/// <summary>

@@ -229,7 +229,7 @@ public class Escort : Avoider
 
                 if(secondNemesisCount > 0)
                 {
-                    avgNemesisPos += (avgNemesisPos / secondNemesisCount);
+                    avgNemesisPos += (secondNemesisPos / secondNemesisCount);
                 }
 
                 Angle nemesisQuadAngle = Angle.FromDir(avgNemesisPos - protegePosition);

@@ -589,6 +589,7 @@ public class MissionHelper : MonoBehaviourSingleton<MissionHelper>
 		{
 			bool[] newServerEvents = new bool[Enum.GetValues(typeof(TutorialServerEventType)).Length];
 			System.Array.Copy(currentServerEvents, newServerEvents, currentServerEvents.Length);
+			currentServerEvents = newServerEvents;
 		}
 
 		currentServerEvents[(int)type] = true;

@@ -284,7 +284,7 @@ public abstract class ServerModel
                     {
                         // Rescue vehicles, sliders and immune units drop Immerse but keep any
                         // other mode from the surface.
-                        sinkMode = (surfaceSinkMode == UnitState.SinkState.Immerse) ? UnitState.SinkState.None : runningSurface.sinkMode;
+                        sinkMode = (surfaceSinkMode == UnitState.SinkState.Immerse) ? UnitState.SinkState.None : surfaceSinkMode;
                     }
                     else
                     {

@@ -555,7 +555,7 @@ public class UnitResources
     /// <returns></returns>
     internal bool IsOutOfFuel(float indicatorLimit = 0f)
     {
-        if (this.prototype.fuel > 0 && this.fuel <= indicatorLimit && this.fuel <= indicatorLimit)
+        if (this.prototype.fuel > 0 && this.fuel <= indicatorLimit && this.supply.fuel <= indicatorLimit)
         {
             return true;
         }

@@ -543,6 +543,7 @@ public class UnitState
         dest.navalAttackPos = this.navalAttackPos;
         dest.carrierUnit = this.carrierUnit;
         dest.isOutOfCombat = this.isOutOfCombat;
+        dest.isShooting = this.isShooting;
 
         dest.diedFromExplosion = this.diedFromExplosion;
         dest.diedFromFire = this.diedFromFire;
