@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 using Engine = UnityEngine.StandIn.Player;
 
@@ -24,6 +25,16 @@ sealed class MissionWatch
 		{
 			if (Kit.Get(meta, "gameState").ToString() == "None") return false;
 			started = true;
+			// An addon's missions start only if the profile can play that addon, as the main menu gates them.
+			int pack = (int)typeof(MetaGame).GetMethod("GetMissionCampaignPack", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { mission });
+			var profile = MetaGameSingleton<PlayerProfile>.instance;
+			Kit.Call(profile, "UpdateAddonAvailability");
+			var addon = Kit.Call(profile, "GetAddonState", pack).ToString();
+			if (addon != "Playable")
+			{
+				Console.WriteLine("[host] mission " + mission + " is in " + (CampaignPack)pack + ", which this profile cannot play (" + addon + "): not started");
+				return true;
+			}
 			Console.WriteLine("[host] starting mission " + mission);
 			Kit.Call(meta, "LoadMission", mission);
 			return false;

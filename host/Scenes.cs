@@ -190,6 +190,14 @@ static class Scenes
 			Views(panel, PanelViews(c).ToArray());
 			panel.AddComponentNamed(c);
 		}
+		// The control group bar: a slot per group (ten, as ControlGroupUI cycles them), each with its backgrounds and icon;
+		// a blank icon sprite per unit kind it tells apart.
+		var groups = ui.GetComponentInChildren<ControlGroupUI>();
+		groups.groups = Enumerable.Range(0, 10).Select(i => Kit.Obj("Group" + i, groups.transform)).ToArray();
+		foreach (var g in groups.groups) Views(g, "Background", "BackgroundInactive", "Icon");
+		groups.sprites = Enumerable.Range(0, 11).Select(_ => Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f))).ToArray();
+		groups.groupAnim = Kit.Obj("GroupAnim", groups.transform);
+		Views(groups.groupAnim, "Image:Image,Animator");
 		// The tutorial popup, with the Continue button the scene wires to TutorialSystemUI.ContinueButton.
 		var tutorial = ui.GetComponentInChildren<TutorialSystemUI>();
 		tutorial.tutorialPopup = Kit.Obj("TutorialPopup", tutorial.transform, typeof(Animator)).GetComponent<Animator>();
@@ -277,7 +285,16 @@ static class Scenes
 		{
 			if (call == "GetUnitByName") { if (!store.transform.Find(text)) Kit.Obj(text, store.transform, typeof(Unit), typeof(DummyFeedback)).GetComponent<Unit>().prototype = proto; }
 			else if (text.StartsWith("L_") && !design.transform.Find(text)) Kit.Obj(text, design.transform).AddComponent<Location>();
-			else if (text.StartsWith("G_") && !store.transform.Find(text)) Kit.Obj(text, store.transform).AddComponent<UnitGroup>();
+			else if (text.StartsWith("G_") && !store.transform.Find(text))
+			{
+				// A group's units are scene content: each group gets ONE blank placeholder unit, for the scripts that read a
+				// group's units; it belongs to the player the group's name gives ("G_p2_…": Player2), else to Player1.
+				var group = Kit.Obj(text, store.transform).AddComponent<UnitGroup>();
+				var unit = Kit.Obj(text + " (placeholder)", group.transform, typeof(Unit), typeof(DummyFeedback)).GetComponent<Unit>();
+				unit.prototype = proto;
+				var p = System.Text.RegularExpressions.Regex.Match(text, "_p([1-8])(_|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+				unit.state = new UnitState { player = p.Success ? (PlayerId)(p.Groups[1].Value[0] - '1') : PlayerId.Player1 };
+			}
 		}
 	}
 

@@ -398,7 +398,7 @@ public class AL02 : Mission
 		{
 			this.spawn5Time = this.missionTimerSec + 180UL;
 		}
-		if (wipedGroup.name == "G_p2_Spawn6_1" || wipedGroup.name == "G_p2_Spawn6_2" || wipedGroup.name == "G_p2_Spawn6_3" || wipedGroup.name == "G_p2_Spawn6_4" || wipedGroup.name == "G_p2_Spawn6_5")
+		if (wipedGroup.name == "G_p2_spawn6_1" || wipedGroup.name == "G_p2_spawn6_2" || wipedGroup.name == "G_p2_spawn6_3" || wipedGroup.name == "G_p2_spawn6_4" || wipedGroup.name == "G_p2_spawn6_5")
 		{
 			this.spawn6Time = this.missionTimerSec + 180UL;
 		}

@@ -1622,9 +1622,8 @@ internal static class KeyboardLayoutSchemes
         var keyBindings = new Dictionary<KeyboardCommand, KeyCode>(MetaGameSingleton<PlayerProfile>.instance.KeyBindings);
 
         // Strips factory commands from the copy: with commandPositionCount 20 this removes values
-        // 20 through 33, so a command cast to 34 is kept here although IsFactoryButton treats 34
-        // as a factory command.
-        for (int command = commandPositionCount; command < 34; command++)
+        // 20 through 34, the same range IsFactoryButton treats as factory commands.
+        for (int command = commandPositionCount; command <= 34; command++)
         {
             keyBindings.Remove((KeyboardCommand)command);
         }

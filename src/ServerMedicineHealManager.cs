@@ -20,6 +20,13 @@ public class ServerMedicineHealManager : ServerWeapon {
     private void Reset(bool instant) {
         gunner.CurrentCommand.supplyProcessed = false;
 
+        // This always runs, even when there is no nurse, so the target is never left marked as
+        // held by this truck.
+        if (currentTarget != null) {
+            currentTarget.medicineHealerUnit = null;
+            currentTarget = null;
+        }
+
         ServerUnit nurseUnit = gunner.ownedNurseUnit;
         // While a return is already under way, a second return command is not issued.
         if (nurseUnit == null || nurseReturnToParentInProgress)
@@ -48,13 +55,6 @@ public class ServerMedicineHealManager : ServerWeapon {
             command.targetUnit = unit;
             command.CompletionDelegate += (executor, cmd) => { OnNurseArrived(); };
             nurseUnit.ExecuteCommand(command);
-        }
-
-        // This always runs, even when there is no nurse, so the target is never left marked as
-        // held by this truck.
-        if (currentTarget != null) {
-            currentTarget.medicineHealerUnit = null;
-            currentTarget = null;
         }
     }
 
