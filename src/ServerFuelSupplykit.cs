@@ -64,7 +64,7 @@ public class ServerFuelSupplykit : ServerWeapon {
                 float amountToResupply = GetRequiredFuelSupply( gunner.CurrentCommand.Command );
                 bool transferMode = ( gunner.CurrentCommand.Command.flags & CommandFlags.Transfer ) != 0;
 
-                if( amountToResupply >= 0f ) {
+                if( amountToResupply > 0f ) {
                     // start supplying
                     if( gunner.state.actionCounter == 0f ) {
                         gunner.state.actionCounter = DamageSystemPrototype.instance.resupplyTime;
@@ -116,7 +116,7 @@ public class ServerFuelSupplykit : ServerWeapon {
                             }
 
                             gunner.state.actionCounter = 0f;
-                            gunner.state.requiresAdditionalAction = GetRequiredFuelSupply( gunner.CurrentCommand.Command ) >= 0f;
+                            gunner.state.requiresAdditionalAction = GetRequiredFuelSupply( gunner.CurrentCommand.Command ) > 0f;
                         }
                     }
                 }
