@@ -1,36 +1,44 @@
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Tests
 {
+	// A fuel truck's order sends a fuel loader; the loader's kit fills the target from the truck's supply.
 	public class UnitsFuelSupplyTests
 	{
-		readonly ITestOutputHelper o;
-		public UnitsFuelSupplyTests(ITestOutputHelper o) { this.o = o; }
-
 		[Fact]
-		public void Explore()
+		public void FuelLoaderFillsALowTargetThenEndsTheOrderWithoutDrainingTheTruck()
 		{
 			var queue = UnitsSupportTests.World();
 			var proto = UnitsSupportTests.Vehicle(Subtype.Supply, GunnerType.FuelSupplyManager, AmmoType.SupplyFuel);
 			proto.fuelLoaderCrewType = UnitsSupportTests.Armed(UnitType.Infantry, Subtype.Engineer, GunnerType.FuelSupplykit, AmmoType.SupplyFuel);
 			var truck = UnitsKit.Create(proto, Vector3.zero);
-			var tp = UnitsSupportTests.Vehicle(Subtype.MediumTank, GunnerType.DirectFire, AmmoType.AP);
-			tp.fuel = 10;
-			var tank = UnitsKit.Create(tp, new Vector3(6, 0, 0));
-			tank.state.resources.fuel = 0.8f;
+			var tankProto = UnitsSupportTests.Vehicle(Subtype.MediumTank, GunnerType.DirectFire, AmmoType.AP);
+			tankProto.fuel = 10;
+			var tank = UnitsKit.Create(tankProto, new Vector3(6, 0, 0));
+			tank.state.resources.fuel = 0.9f; // one resupply (1 of 10) fills it
+
 			UnitsSupportTests.Order(queue, UnitCommandType.FuelResupply, truck, tank);
-			o.WriteLine("truck cmd " + truck.primaryGunner.CurrentCommand.CommandType);
 			truck.ServerUpdate();
-			o.WriteLine("loaders " + truck.ownedFuelLoaderUnits.Count);
-			var loader = truck.ownedFuelLoaderUnits[0];
-			o.WriteLine("loader cmd " + loader.currentCommand?.commandType + " gunner " + loader.primaryGunner.CurrentCommand.CommandType + " parent " + (loader.parentSupplyUnit == truck));
-			for (int i = 0; i < 80; i++)
-			{
+			var loader = Assert.Single(truck.ownedFuelLoaderUnits);
+			Assert.Equal(UnitCommandType.ExecuteFuelResupply, loader.currentCommand.commandType);
+
+			// One cycle: the counter is armed, runs down by 0.05 a tick, then fuel moves from the truck.
+			int cycle = (int)(DamageSystemPrototype.instance.resupplyTime / 0.05f) + 1;
+			for (int i = 0; i < cycle; i++)
 				UnitsKit.InTick(() => { truck.ServerUpdate(); loader.ServerUpdate(); });
-				o.WriteLine($"{i} ac={loader.primaryGunner.state.actionCounter} add={loader.primaryGunner.state.requiresAdditionalAction} tankfuel={tank.state.resources.fuel} truckSupply={truck.state.resources.supply.fuel} gcmd={loader.primaryGunner.CurrentCommand.CommandType} ucmd={loader.currentCommand?.commandType} fl={tank.fuelLoaderUnit?.name} pos={loader.ServerPosition} v={loader.state.currentDriverState.velocity} tcmd={truck.primaryGunner.CurrentCommand.CommandType}");
-			}
+			Assert.Equal(1f, tank.state.resources.fuel);
+			Assert.Equal(0.99f, truck.state.resources.supply.fuel, 4);
+			// The target is full now: the loader wants no further cycle.
+			Assert.False(loader.primaryGunner.state.requiresAdditionalAction);
+
+			// Full target: the orders end and the truck's fuel stays where it is.
+			for (int i = 0; i < 2 * cycle; i++)
+				UnitsKit.InTick(() => { truck.ServerUpdate(); loader.ServerUpdate(); });
+			Assert.NotEqual(UnitCommandType.ExecuteFuelResupply, loader.primaryGunner.CurrentCommand.CommandType);
+			Assert.NotEqual(UnitCommandType.FuelResupply, truck.primaryGunner.CurrentCommand.CommandType);
+			Assert.Equal(0.99f, truck.state.resources.supply.fuel, 4);
+			Assert.False(loader.primaryGunner.state.requiresAdditionalAction);
 		}
 	}
 }
