@@ -328,7 +328,7 @@ public class PathDriver : DriverBase
             }
             else
             {
-                seg_param = seg_step / segments[segmentIdx].length;
+                seg_param = (seg_step - step) / segments[segmentIdx].length;
             }
             Vec2 p = Vec2.zero;
             Vec2 d = Vec2.zero;

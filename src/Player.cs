@@ -1250,11 +1250,11 @@ public class Player : MonoBehaviour
 			? MultiplayerPrototype.instance.captureTheFlag.maxPrestige - this.dominationAirSupport.CurrentBudgetThreshold
 			: MultiplayerPrototype.instance.captureTheFlag.maxPrestige;
 
+		int excess = this.prestige + value - maxAllowedPrestige;
 		this.prestige = Mathf.Clamp(this.prestige + value, 0, maxAllowedPrestige);
 
 		if (this.dominationAirSupport != null)
 		{
-			int excess = this.prestige + value - maxAllowedPrestige;
 			this.dominationAirSupport.AddPrestige(value, excess > 0 ? excess : 0);
 		}
 	}

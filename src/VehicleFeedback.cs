@@ -3063,7 +3063,7 @@ public class VehicleFeedback : UnitFeedbackBase
                     case SeatType.PrimaryGunner:
                     case SeatType.Gunner:
                         // Skips seat slots left null by gaps in gunner_NN numbering.
-                        for (int k = usedGunners, cnt = gunners.Count; k < cnt; k++)
+                        for (int k = usedGunners, cnt = gunners.Count; k < cnt && gunners[k] == null; k++)
                         {
                             if (gunners[k] == null)
                             {
