@@ -61,7 +61,7 @@ public class PropMap : ISerializationCallbackReceiver
 
     /// <summary>
     /// Cells are 2 world units wide. With a map 1024 wide this gives gridWidth 512, and offset 512
-    /// moves world position -1024 to cell 0.
+    /// moves world position -512 to cell 0.
     /// </summary>
     internal const int gridCellSize = 2;
 

@@ -1368,7 +1368,7 @@ public abstract class UnitFeedbackBase : MonoBehaviour
             while ( !endLine )
             {
                 // Clamp the distance step at the line's length
-                if ( currentDistance > distance )
+                if ( currentDistance >= distance )
                 {
                     endLine = true;
                     currentDistance = distance;
