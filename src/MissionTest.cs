@@ -801,7 +801,7 @@ public class MissionTest : MonoBehaviourSingleton<MissionTest> {
                 && (unit.prototype.ammoHE == 0 || unit.state.resources.GetAmmoCount(AmmoType.HE) >= unit.prototype.ammoHE * op.ammoMaxTrigger)
                 && (unit.prototype.ammoBullet == 0 || unit.state.resources.GetAmmoCount(AmmoType.Bullet) >= unit.prototype.ammoBullet * op.ammoMaxTrigger);
 
-            bool fullFuel = (unit.prototype.fuel > 0 && unit.state.resources.fuel >= op.fuelMaxTrigger);
+            bool fullFuel = (unit.prototype.fuel == 0 || unit.state.resources.fuel >= op.fuelMaxTrigger);
 
             // A unit leaves the depleted list once it reaches the max trigger or no supply of that
             // kind remains, or when it becomes unusable.
