@@ -14,11 +14,9 @@ public interface IConnectionManager
     Action<PeerId> ServerChanged { get; set; }
     Action<PeerId> PeerDisconnected { get; set; }
 
-    MatchInfo GetRelayInfo();
     NetworkMessageType RegisterMessageType(string name, NetworkChannelType channelType, Action<PeerId, PeerId, BinaryReader> handleMessage);
     void Disconnect();
     void Update();
-    PeerInfo GetPeer(PeerId peerId);
     IEnumerable<PeerInfo> ValidPeersIncludingLocal { get; }
     IEnumerable<PeerInfo> ValidPeers { get; }
     void SendMessage(NetworkMessageType messageType, PeerId targetPeerId, Action<BinaryWriter> messageSerializer = null);

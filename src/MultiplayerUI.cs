@@ -5,8 +5,8 @@ using UnityEngine.Networking.Match;
 /// <summary>
 /// The multiplayer and skirmish screen. Init opens it on a page (map choice, lobby or quick match)
 /// for a kind of game (skirmish, LAN or internet); while open it is the current panel, and Back
-/// closes it and returns to the main menu. LAN and internet pages list the matches found, host a
-/// match or join a listed one, and then show the lobby of Multiplayer.
+/// closes it and returns to the main menu. LAN and internet pages list the matches found, join a
+/// listed one, and then show the lobby of Multiplayer.
 /// </summary>
 public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 {
@@ -20,7 +20,6 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 	internal MPUIType uiType;
 	internal List<MatchInfo> matchList = new List<MatchInfo>();
 	IMatchmakingManager matchmaking;
-	IMatchmakingManager matchCreator;
 
 	internal void Init(MPUIState state, MPUIType uiType, bool withoutFade)
 	{
@@ -42,20 +41,20 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 
 	/// <summary>
 	/// LAN lists the matches broadcast on the network; the internet page lists the relay's matches
-	/// beside the LAN ones, and hosts new matches on the relay.
+	/// beside the LAN ones.
 	/// </summary>
 	void StartSearching()
 	{
 		StopSearching();
 		var lan = new MatchmakingManagerLan(MultiplayerVersion);
-		matchmaking = matchCreator = lan;
+		matchmaking = lan;
 		if (uiType == MPUIType.Internet)
 		{
 			NetworkMatch networkMatch = GetComponent<NetworkMatch>();
 			if (!networkMatch)
 				networkMatch = gameObject.AddComponent<NetworkMatch>();
 			var composite = new MatchmakingManagerComposite();
-			composite.Add(matchCreator = new MatchmakingManagerRelay(networkMatch, MultiplayerVersion));
+			composite.Add(new MatchmakingManagerRelay(networkMatch, MultiplayerVersion));
 			composite.Add(lan);
 			matchmaking = composite;
 		}
@@ -67,12 +66,6 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 	{
 		if (matchmaking != null)
 			matchmaking.StopSearchingForMatches();
-	}
-
-	internal void HostMatch(string playerName)
-	{
-		StopSearching();
-		matchCreator.CreateMatch(playerName, MaxPlayers, Multiplayer.instance.lobbySettings.password, (result, match) => OpenLobby(result, match, playerName));
 	}
 
 	internal void JoinMatch(MatchInfo matchInfo, string playerName)

@@ -19,8 +19,6 @@ public class TimedTrailRenderer : MonoBehaviour
 
 	readonly List<TrailPoint> points = new List<TrailPoint>();
 
-	internal int PointCount { get { return points.Count; } }
-
 	public void Update()
 	{
 		float now = Time.time;

@@ -7,6 +7,5 @@ namespace UnityEngine
 		public int frequency { get; internal set; } = 44100;
 		public int channels { get; internal set; } = 1;
 		public int samples => (int)(length * frequency);
-		public bool LoadAudioData() { return true; }
 	}
 }

@@ -9,6 +9,5 @@ namespace UnityEngine.Audio
 		public AudioMixerGroup outputAudioMixerGroup { get; set; }
 		public bool SetFloat(string name, float value) { values[name] = value; return true; }
 		public bool GetFloat(string name, out float value) { if (!values.TryGetValue(name, out value)) value = 0f; return true; }
-		public bool ClearFloat(string name) { return values.Remove(name); }
 	}
 }

@@ -4,6 +4,5 @@ namespace UnityEngine
 	public sealed class AudioSettings
 	{
 		public static double dspTime => Time.unscaledTime;
-		public static int outputSampleRate => 48000;
 	}
 }

@@ -7,19 +7,14 @@ namespace UnityEngine
 		public float volume { get; set; } = 1f;
 		public float pitch { get; set; } = 1f;
 		public bool loop { get; set; }
-		public bool mute { get; set; }
 		public bool playOnAwake { get; set; } = true;
 		public int priority { get; set; } = 128;
 		public float spatialBlend { get; set; }
-		public float panStereo { get; set; }
-		public float dopplerLevel { get; set; } = 1f;
 		public float spread { get; set; }
 		public float minDistance { get; set; } = 1f;
 		public float maxDistance { get; set; } = 500f;
 		public AudioRolloffMode rolloffMode { get; set; }
 		public bool ignoreListenerPause { get; set; }
-		public bool ignoreListenerVolume { get; set; }
-		public bool bypassEffects { get; set; }
 		public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 		readonly System.Collections.Generic.Dictionary<AudioSourceCurveType, AnimationCurve> curves = new System.Collections.Generic.Dictionary<AudioSourceCurveType, AnimationCurve>();
 
@@ -44,10 +39,7 @@ namespace UnityEngine
 		public void PlayOneShot(AudioClip clip, float volumeScale) { }
 		public void Stop() { playing = false; paused = false; }
 		public void Pause() { if (playing && !paused) { paused = true; pausedAt = Now; } }
-		public void UnPause() { if (paused) { startTime += Now - pausedAt; paused = false; } }
 		public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { curves[type] = curve; }
 		public AnimationCurve GetCustomCurve(AudioSourceCurveType type) { return curves.TryGetValue(type, out var c) ? c : null; }
-		public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
-		public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
 	}
 }

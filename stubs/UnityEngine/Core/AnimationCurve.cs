@@ -44,8 +44,6 @@ namespace UnityEngine
 			list.Insert(i, key);
 			return i;
 		}
-		public int MoveKey(int index, Keyframe key) { list.RemoveAt(index); int i = AddKey(key); return i < 0 ? index : i; }
-		public void RemoveKey(int index) => list.RemoveAt(index);
 		// Tangent from the neighbouring keys (what auto tangents give).
 		public void SmoothTangents(int index, float weight)
 		{

@@ -26,20 +26,13 @@ namespace UnityEngine
 		}
 		public static string dataPath => Root;
 		public static string persistentDataPath => Root;
-		public static string streamingAssetsPath => Root + "/StreamingAssets";
 		// Unity keeps this folder in existence, so it is made on first use.
 		public static string temporaryCachePath => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "game")).FullName.Replace('\\', '/');
-		public static string productName => "game";
-		public static string companyName => "";
 		public static string identifier => "";
 		public static string version => "1.0";
-		public static string unityVersion => "stand-in";
 		public static bool isPlaying => true;
 		public static bool isEditor => false;
-		public static bool isBatchMode => true;
 		public static bool isFocused => true;
-		public static bool isMobilePlatform => false;
-		public static bool isConsolePlatform => false;
 		public static RuntimePlatform platform
 		{
 			get
@@ -49,8 +42,6 @@ namespace UnityEngine
 				return RuntimePlatform.LinuxPlayer;
 			}
 		}
-		public static int targetFrameRate { get; set; } = -1;
-		public static bool runInBackground { get; set; } = true;
 		public static void Quit() => StandIn.Player.Quit();
 		public static void Quit(int exitCode) => StandIn.Player.Quit();
 		public static void OpenURL(string url) { }

@@ -10,7 +10,6 @@ namespace UnityEngine
 		public bool isDone => isDoneField;
 		public float progress { get; protected set; }
 		public int priority { get; set; }
-		public bool allowSceneActivation { get; set; } = true;
 		public event Action<AsyncOperation> completed
 		{
 			add { if (isDoneField) value?.Invoke(this); else completedHandlers += value; }

@@ -3,6 +3,5 @@ namespace UnityEngine
 {
 	public class CharacterJoint : Joint
 	{
-		public Vector3 swingAxis { get; set; } = Vector3.up;
 	}
 }

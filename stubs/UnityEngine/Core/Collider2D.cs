@@ -4,7 +4,6 @@ namespace UnityEngine
 	public class Collider2D : Behaviour
 	{
 		public Vector2 offset { get; set; }
-		public bool isTrigger { get; set; }
 		public virtual bool OverlapPoint(Vector2 point) => false;
 	}
 }

@@ -153,8 +153,6 @@ namespace UnityEngine
 		}
 
 		public static GameObject Find(string name) => Player.FindGameObject(name);
-		public static GameObject FindWithTag(string tag) { foreach (var g in Player.LiveGameObjects()) if (g.tagField == tag && g.activeInHierarchy) return g; return null; }
-		public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
 		public static GameObject[] FindGameObjectsWithTag(string tag)
 		{
 			var l = new List<GameObject>();

@@ -9,9 +9,6 @@ namespace UnityEngine
 		GradientColorKey[] colorKeysField = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
 		GradientAlphaKey[] alphaKeysField = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 		public GradientMode mode { get; set; }
-		public GradientColorKey[] colorKeys { get => (GradientColorKey[])colorKeysField.Clone(); set { colorKeysField = Sorted(value); } }
-		public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])alphaKeysField.Clone(); set { alphaKeysField = Sorted(value); } }
-		public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
 		static GradientColorKey[] Sorted(GradientColorKey[] k) { var c = (GradientColorKey[])(k ?? new GradientColorKey[0]).Clone(); Array.Sort(c, (a, b) => a.time.CompareTo(b.time)); return c; }
 		static GradientAlphaKey[] Sorted(GradientAlphaKey[] k) { var c = (GradientAlphaKey[])(k ?? new GradientAlphaKey[0]).Clone(); Array.Sort(c, (a, b) => a.time.CompareTo(b.time)); return c; }
 

@@ -14,11 +14,7 @@ namespace UnityEngine
 
 		public static Vector3 mousePosition => mousePos;
 		public static Vector2 mouseScrollDelta => scroll;
-		public static bool mousePresent => true;
-		public static string inputString => typed;
-		public static bool anyKey => held.Count > 0;
 		public static bool anyKeyDown => down.Count > 0;
-		public static int touchCount => 0;
 
 		public static bool GetKey(KeyCode key) => held.Contains(key);
 		public static bool GetKeyDown(KeyCode key) => down.Contains(key);
@@ -30,16 +26,12 @@ namespace UnityEngine
 		public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 		public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 		public static bool GetButton(string buttonName) => GetAxisRaw(buttonName) != 0f;
-		public static bool GetButtonDown(string buttonName) => false;
-		public static bool GetButtonUp(string buttonName) => false;
 		public static float GetAxis(string axisName) => GetAxisRaw(axisName);
 		public static float GetAxisRaw(string axisName)
 		{
 			if (axes.TryGetValue(axisName, out float v)) return v;
 			return axisName == "Mouse ScrollWheel" ? scroll.y : 0f;
 		}
-		public static string[] GetJoystickNames() => new string[0];
-		public static void ResetInputAxes() { axes.Clear(); held.Clear(); down.Clear(); up.Clear(); }
 
 		// "a", "space", "left shift", "[1]", "mouse 0" ... as Unity names keys.
 		static KeyCode KeyFromName(string name)

@@ -12,12 +12,9 @@ namespace UnityEngine
 		internal Action updateMsg, lateUpdateMsg, fixedUpdateMsg;
 		internal bool messagesBound;
 
-		public bool useGUILayout { get; set; } = true;
-		public bool runInEditMode { get; set; }
 		public static void print(object message) => Debug.Log(message);
 
 		public void Invoke(string methodName, float time) => Player.AddInvoke(this, methodName, time, -1f);
-		public void InvokeRepeating(string methodName, float time, float repeatRate) => Player.AddInvoke(this, methodName, time, repeatRate);
 		public void CancelInvoke() => Player.CancelInvoke(this, null);
 		public void CancelInvoke(string methodName) => Player.CancelInvoke(this, methodName);
 		public bool IsInvoking() => Player.IsInvoking(this, null);
@@ -32,10 +29,8 @@ namespace UnityEngine
 			object r = Player.Call(m, this, value == null ? null : new[] { value });
 			return r is IEnumerator e ? Player.StartCoroutine(this, e, methodName) : null;
 		}
-		public Coroutine StartCoroutine_Auto(IEnumerator routine) => StartCoroutine(routine);
 		public void StopCoroutine(IEnumerator routine) => Player.StopCoroutines(this, routine, null, null);
 		public void StopCoroutine(Coroutine routine) => Player.StopCoroutines(this, null, routine, null);
 		public void StopCoroutine(string methodName) => Player.StopCoroutines(this, null, null, methodName);
-		public void StopAllCoroutines() => Player.StopCoroutines(this, null, null, null, true);
 	}
 }

@@ -15,7 +15,6 @@ namespace UnityEngine
 
 		public virtual string name { get => objName; set => objName = value ?? ""; }
 		public HideFlags hideFlags { get; set; }
-		public int GetInstanceID() => instanceId;
 		public override int GetHashCode() => instanceId;
 		public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
 		public override string ToString() => destroyed ? "null" : name + " (" + GetType().FullName + ")";
@@ -49,8 +48,6 @@ namespace UnityEngine
 		}
 		public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) Player.DestroyNow(obj); }
 		public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
-		public static void DestroyObject(Object obj) => Destroy(obj);
-		public static void DestroyObject(Object obj, float t) => Destroy(obj, t);
 		public static void DontDestroyOnLoad(Object target) => Player.MarkDontDestroy(target);
 
 		public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));

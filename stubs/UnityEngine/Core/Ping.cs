@@ -7,6 +7,5 @@ namespace UnityEngine
 		public bool isDone => true;
 		public int time => -1;
 		public string ip { get; }
-		public void DestroyPing() { }
 	}
 }

@@ -32,7 +32,6 @@ namespace UnityEngine.StandIn
 
 		public static string ActiveScene { get; private set; } = "";
 		public static bool QuitRequested { get; private set; }
-		public static int SceneCount => buildOrder.Count;
 		public static IReadOnlyList<string> LoadedScenes => loaded;
 		public static event Action<string> SceneLoaded, SceneUnloaded;
 
@@ -165,7 +164,6 @@ namespace UnityEngine.StandIn
 		public static void SetMousePosition(Vector3 position) { Input.mousePos = position; }
 		public static void Scroll(Vector2 delta) { Input.scroll += delta; }
 		public static void SetAxis(string axisName, float value) { Input.axes[axisName] = value; }
-		public static void TypeText(string text) { Input.typed += text; }
 
 		// Assets Resources.Load returns for a path (e.g. built by the host), before any file or placeholder.
 		public static void RegisterResource(string path, Object asset) => Resources.Register(path, asset);

@@ -14,7 +14,6 @@ namespace UnityEngine
 			if (index >= pathCount) pathCount = index + 1;
 			paths[index] = points != null ? (Vector2[])points.Clone() : new Vector2[0];
 		}
-		public int GetTotalPointCount() { int n = 0; foreach (var p in paths) n += p.Length; return n; }
 		public override bool OverlapPoint(Vector2 point)
 		{
 			Vector3 l = transform.InverseTransformPoint(new Vector3(point.x, point.y, 0f));

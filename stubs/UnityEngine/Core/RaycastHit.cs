@@ -6,9 +6,6 @@ namespace UnityEngine
 		public Vector3 point { get; set; }
 		public Vector3 normal { get; set; }
 		public float distance { get; set; }
-		public Vector3 barycentricCoordinate { get; set; }
-		public int triangleIndex => -1;
-		public Vector2 textureCoord => Vector2.zero;
 		public Collider collider => null;
 		public Transform transform => null;
 		public Rigidbody rigidbody => null;

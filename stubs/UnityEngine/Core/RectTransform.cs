@@ -10,7 +10,6 @@ namespace UnityEngine
 
 		Vector2 anchorMinField = new Vector2(0.5f, 0.5f), anchorMaxField = new Vector2(0.5f, 0.5f);
 		Vector2 sizeDeltaField = new Vector2(100f, 100f), pivotField = new Vector2(0.5f, 0.5f);
-		public static event Action<RectTransform> reapplyDrivenProperties;
 
 		internal RectTransform() { }
 		public Vector2 anchorMin { get => anchorMinField; set { var p = anchoredPosition; anchorMinField = value; anchoredPosition = p; } }
@@ -101,6 +100,5 @@ namespace UnityEngine
 			GetLocalCorners(corners);
 			for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
 		}
-		public void ForceUpdateRectTransforms() { }
 	}
 }

@@ -91,7 +91,6 @@ namespace UnityEngine
 			foreach (var o in cache.Values) if (o && type.IsInstanceOfType(o) && !r.Contains(o)) r.Add(o);
 			return r.ToArray();
 		}
-		public static void UnloadAsset(Object assetToUnload) { }
 		public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation(true);
 	}
 }

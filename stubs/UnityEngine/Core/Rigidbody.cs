@@ -9,13 +9,9 @@ namespace UnityEngine
 		public float drag { get; set; }
 		public float angularDrag { get; set; } = 0.05f;
 		public bool isKinematic { get; set; }
-		public bool useGravity { get; set; } = true;
-		public bool detectCollisions { get; set; } = true;
 		public Vector3 centerOfMass { get; set; }
 		public Vector3 position { get => transform.position; set => transform.position = value; }
 		public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-		public void MovePosition(Vector3 p) => transform.position = p;
-		public void MoveRotation(Quaternion r) => transform.rotation = r;
 		public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
 		{
 			if (isKinematic) return;
@@ -27,7 +23,6 @@ namespace UnityEngine
 				default: velocity += force; break;
 			}
 		}
-		public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
 		// Pushes away from the explosion, fading linearly to zero at the radius; upwardsModifier lifts the apparent origin below the body.
 		public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
 		{
@@ -39,7 +34,5 @@ namespace UnityEngine
 			AddForce((dist > 0f ? d / dist : Vector3.up) * f, mode);
 		}
 		public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-		public void WakeUp() { }
-		public bool IsSleeping() => velocity == Vector3.zero;
 	}
 }

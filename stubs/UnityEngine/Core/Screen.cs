@@ -7,11 +7,8 @@ namespace UnityEngine
 		static int w = 1920, h = 1080, hz = 60;
 		public static int width => w;
 		public static int height => h;
-		public static float dpi => 96f;
 		public static bool fullScreen { get; set; } = true;
 		public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-		public static int sleepTimeout { get; set; }
-		public static Rect safeArea => new Rect(0f, 0f, w, h);
 		public static Resolution currentResolution => new Resolution { width = w, height = h, refreshRate = hz };
 		public static Resolution[] resolutions
 		{

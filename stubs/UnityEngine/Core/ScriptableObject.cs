@@ -20,6 +20,5 @@ namespace UnityEngine
 					if ((t.Name == className || t.FullName == className) && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
 			return null;
 		}
-		public void SetDirty() { }
 	}
 }

@@ -9,16 +9,10 @@ namespace UnityEngine
 		public static string operatingSystem => RuntimeInformation.OSDescription;
 		public static string processorType => RuntimeInformation.ProcessArchitecture.ToString();
 		public static int processorCount => Environment.ProcessorCount;
-		public static int systemMemorySize => 0;
 		public static string deviceModel => "PC";
-		public static string deviceName => Environment.MachineName;
-		public static string deviceUniqueIdentifier => "n/a";
 		public static string graphicsDeviceName => "Null Device";
 		public static string graphicsDeviceVendor => "n/a";
 		public static string graphicsDeviceVersion => "NULL 1.0";
 		public static int graphicsMemorySize => 0;
-		public static bool supportsComputeShaders => false;
-		public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
-		public static bool SupportsTextureFormat(TextureFormat format) => true;
 	}
 }

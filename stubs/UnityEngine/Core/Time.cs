@@ -10,22 +10,13 @@ namespace UnityEngine
 
 		public static float time => inFixed ? fixedTimeField : timeField;
 		public static float deltaTime => inFixed ? fixedDelta : deltaField;
-		public static float smoothDeltaTime => deltaField;
 		public static float unscaledTime => unscaledTimeField;
 		public static float unscaledDeltaTime => unscaledDeltaField;
-		public static float fixedTime => fixedTimeField;
-		public static float fixedUnscaledTime => fixedTimeField;
 		public static float fixedDeltaTime { get => fixedDelta; set => fixedDelta = value > 0.0001f ? value : 0.0001f; }
-		public static float fixedUnscaledDeltaTime => fixedDelta;
 		public static float timeScale { get => scale; set => scale = value < 0f ? 0f : value; }
 		public static int frameCount => frameCountField;
-		public static int renderedFrameCount => frameCountField;
 		public static float realtimeSinceStartup => unscaledTimeField;
-		public static double realtimeSinceStartupAsDouble => unscaledTimeField;
 		public static float timeSinceLevelLoad => timeField - levelLoadTime;
 		public static float maximumDeltaTime { get; set; } = 0.3333333f;
-		public static float maximumParticleDeltaTime { get; set; } = 0.03f;
-		public static int captureFramerate { get; set; }
-		public static bool inFixedTimeStep => inFixed;
 	}
 }

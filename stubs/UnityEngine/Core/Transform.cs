@@ -18,7 +18,6 @@ namespace UnityEngine
 		public Vector3 localPosition { get => localPos; set { localPos = value; hasChanged = true; } }
 		public Quaternion localRotation { get => localRot; set { localRot = value; hasChanged = true; } }
 		public Vector3 localScale { get => localScl; set { localScl = value; hasChanged = true; } }
-		public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
 		public Vector3 position
 		{
@@ -36,7 +35,6 @@ namespace UnityEngine
 		public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
 		public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 		public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-		public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
 		public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
 
 		public Matrix4x4 localToWorldMatrix => parentField == null ? Matrix4x4.TRS(localPos, localRot, localScl) : parentField.localToWorldMatrix * Matrix4x4.TRS(localPos, localRot, localScl);
@@ -126,7 +124,6 @@ namespace UnityEngine
 			if (p != null) go.sceneName = p.go.sceneName;
 			if (wasActive != go.activeInHierarchy) StandIn.Player.ActiveChanged(go, !wasActive);
 		}
-		public void DetachChildren() { foreach (var c in new List<Transform>(children)) c.SetParent(null, true); }
 		public Transform Find(string n)
 		{
 			Transform t = this;
@@ -140,7 +137,6 @@ namespace UnityEngine
 			}
 			return t;
 		}
-		public Transform FindChild(string n) => Find(n);
 		public int GetSiblingIndex() => parentField == null ? 0 : parentField.children.IndexOf(this);
 		public void SetSiblingIndex(int index)
 		{
@@ -148,8 +144,6 @@ namespace UnityEngine
 			var l = parentField.children; l.Remove(this);
 			l.Insert(Mathf.Clamp(index, 0, l.Count), this);
 		}
-		public void SetAsFirstSibling() => SetSiblingIndex(0);
-		public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
 		// Copies this transform's values and hierarchy into a new transform that takes its place (used when a RectTransform is added).
 		internal void ReplaceWith(Transform t)

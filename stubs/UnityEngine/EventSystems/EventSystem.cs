@@ -4,9 +4,6 @@ namespace UnityEngine.EventSystems
 	public class EventSystem : UIBehaviour
 	{
 		public static EventSystem current { get; set; }
-		public GameObject firstSelectedGameObject;
-		public bool sendNavigationEvents = true;
-		public int pixelDragThreshold = 10;
 		GameObject selected;
 
 		public GameObject currentSelectedGameObject => selected;
@@ -26,8 +23,6 @@ namespace UnityEngine.EventSystems
 		}
 
 		// No pointer device is attached, so the pointer is never over a UI object.
-		public bool IsPointerOverGameObject() { return false; }
-		public bool IsPointerOverGameObject(int pointerId) { return false; }
 
 		protected override void OnEnable() { current = this; }
 		protected override void OnDisable() { if (current == this) current = null; }

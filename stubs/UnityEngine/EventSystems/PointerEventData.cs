@@ -8,13 +8,6 @@ namespace UnityEngine.EventSystems
 		public InputButton button;
 		public Vector2 position;
 		public Vector2 delta;
-		public Vector2 pressPosition;
-		public int pointerId;
-		public int clickCount;
-		public float clickTime;
 		public bool dragging;
-		public GameObject pointerEnter;
-		public GameObject pointerPress;
-		public GameObject pointerDrag;
 	}
 }

@@ -10,8 +10,6 @@ namespace UnityEngine.Events
 		protected readonly List<Delegate> listeners = new List<Delegate>();
 		protected void Add(Delegate d) { if (d != null) listeners.Add(d); }
 		protected void Remove(Delegate d) { listeners.Remove(d); }
-		public void RemoveAllListeners() { listeners.Clear(); }
-		public int GetPersistentEventCount() { return 0; }
 		protected Delegate[] Snapshot() { return listeners.ToArray(); }
 	}
 }

@@ -7,14 +7,12 @@ namespace UnityEngine
 	{
 		readonly Dictionary<string, AnimationState> states = new Dictionary<string, AnimationState>();
 		public AnimationClip clip { get; set; }
-		public bool playAutomatically { get; set; } = true;
 		public WrapMode wrapMode { get; set; }
 		public AnimationCullingType cullingType { get; set; }
 		public AnimationState this[string name] => states.TryGetValue(name, out var s) ? s : null;
 		public bool isPlaying { get { foreach (var s in states.Values) if (s.enabled) return true; return false; } }
 		public bool IsPlaying(string name) => states.TryGetValue(name, out var s) && s.enabled;
 		public void AddClip(AnimationClip clip, string newName) { states[newName] = new AnimationState { name = newName, clip = clip }; }
-		public int GetClipCount() => states.Count;
 		public bool Play() => clip != null ? Play(clip.name) : false;
 		public bool Play(string animation)
 		{
@@ -24,11 +22,9 @@ namespace UnityEngine
 			return true;
 		}
 		public bool Play(PlayMode mode) => Play();
-		public void CrossFade(string animation, float fadeLength = 0.3f) => Play(animation);
 		public void Stop() { foreach (var s in states.Values) { s.enabled = false; s.time = 0f; } }
 		public void Stop(string name) { if (states.TryGetValue(name, out var s)) { s.enabled = false; s.time = 0f; } }
 		public System.Collections.IEnumerator GetEnumerator() => new List<AnimationState>(states.Values).GetEnumerator();
 		public void Sample() { }
-		public void Rewind() { foreach (var s in states.Values) s.time = 0f; }
 	}
 }

@@ -17,10 +17,7 @@ namespace UnityEngine
 		public AnimatorCullingMode cullingMode { get; set; }
 		public AnimatorUpdateMode updateMode { get; set; }
 		public float speed { get; set; } = 1f;
-		public bool applyRootMotion { get; set; }
-		public bool keepAnimatorControllerStateOnDisable { get; set; }
 		public bool isInitialized => runtimeAnimatorController != null;
-		public int layerCount => 1;
 
 		public static int StringToHash(string name)
 		{
@@ -36,7 +33,6 @@ namespace UnityEngine
 			if (!float.IsNegativeInfinity(normalizedTime)) { stateOffset = normalizedTime; stateStart = Now; }
 			else if (!same) { stateOffset = 0f; stateStart = Now; }
 		}
-		public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1) => Play(stateName, layer, 0f);
 		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
 		{
 			return new AnimatorStateInfo(stateHash, shortHash, stateOffset + (Now - stateStart) * speed, 1f);
@@ -49,7 +45,6 @@ namespace UnityEngine
 		public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
 		public void SetInteger(string name, int value) => ints[StringToHash(name)] = value;
 		public void SetInteger(int id, int value) => ints[id] = value;
-		public int GetInteger(string name) => ints.TryGetValue(StringToHash(name), out var v) ? v : 0;
 		public void SetBool(string name, bool value) => bools[StringToHash(name)] = value;
 		public void SetBool(int id, bool value) => bools[id] = value;
 		public bool GetBool(string name) => bools.TryGetValue(StringToHash(name), out var v) && v;

@@ -11,6 +11,5 @@ namespace UnityEngine
 		public int shortNameHash { get; }
 		public float normalizedTime { get; }
 		public float length { get; }
-		public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash || Animator.StringToHash(name) == fullPathHash;
 	}
 }

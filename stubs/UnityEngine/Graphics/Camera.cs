@@ -20,15 +20,10 @@ namespace UnityEngine
 		public DepthTextureMode depthTextureMode { get; set; }
 		public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
 		public RenderTexture targetTexture { get; set; }
-		public bool allowHDR { get; set; }
-		public bool allowMSAA { get; set; } = true;
-		public bool useOcclusionCulling { get; set; } = true;
 		public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
 		public int pixelWidth => targetTexture != null ? targetTexture.width : (int)(Screen.width * rect.width);
 		public int pixelHeight => targetTexture != null ? targetTexture.height : (int)(Screen.height * rect.height);
-		public Rect pixelRect => new Rect(rect.x * Screen.width, rect.y * Screen.height, pixelWidth, pixelHeight);
 		public float aspect { get => aspectField ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); set => aspectField = value; }
-		public void ResetAspect() { aspectField = null; }
 
 		public static Camera main
 		{
@@ -40,8 +35,6 @@ namespace UnityEngine
 		}
 		// Set only while a camera renders; nothing renders here.
 		public static Camera current => null;
-		public static Camera[] allCameras { get { var l = new List<Camera>(); foreach (var c in Object.FindObjectsOfType<Camera>()) if (c.isActiveAndEnabled) l.Add(c); return l.ToArray(); } }
-		public static int allCamerasCount => allCameras.Length;
 
 		public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
 		public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
@@ -72,8 +65,6 @@ namespace UnityEngine
 			return cameraToWorldMatrix.MultiplyPoint(local);
 		}
 		public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3((position.x - rect.x * Screen.width) / pixelWidth, (position.y - rect.y * Screen.height) / pixelHeight, position.z);
-		public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth + rect.x * Screen.width, position.y * pixelHeight + rect.y * Screen.height, position.z);
-		public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 		public Ray ViewportPointToRay(Vector3 position)
 		{
 			var near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
@@ -85,8 +76,6 @@ namespace UnityEngine
 		public void Render() { }
 		public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (!buffers.TryGetValue(evt, out var l)) buffers[evt] = l = new List<CommandBuffer>(); l.Add(buffer); }
 		public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (buffers.TryGetValue(evt, out var l)) l.Remove(buffer); }
-		public void RemoveCommandBuffers(CameraEvent evt) { buffers.Remove(evt); }
 		public void RemoveAllCommandBuffers() { buffers.Clear(); }
-		public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => buffers.TryGetValue(evt, out var l) ? l.ToArray() : new CommandBuffer[0];
 	}
 }

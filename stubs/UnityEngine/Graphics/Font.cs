@@ -6,6 +6,5 @@ namespace UnityEngine
 		public int fontSize { get; private set; } = 16;
 		public Font() { }
 		public Font(string name) { this.name = name; }
-		public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
 	}
 }

@@ -24,7 +24,6 @@ namespace UnityEngine
 		public static void Box(Rect position, GUIContent content) { }
 		public static void Box(Rect position, Texture image) { }
 		public static void Box(Rect position, GUIContent content, GUIStyle style) { }
-		public static void DrawTexture(Rect position, Texture image) { }
 		public static bool Button(Rect position, string text) => false;
 		public static bool Button(Rect position, GUIContent content) => false;
 		public static bool Button(Rect position, string text, GUIStyle style) => false;
@@ -32,11 +31,7 @@ namespace UnityEngine
 		public static bool RepeatButton(Rect position, GUIContent content) => false;
 		public static bool Toggle(Rect position, bool value, string text) => value;
 		public static bool Toggle(Rect position, bool value, GUIContent content) => value;
-		public static string TextField(Rect position, string text) => text;
-		public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
 		public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
 		public static void EndScrollView() { }
-		public static void BeginGroup(Rect position) { }
-		public static void EndGroup() { }
 	}
 }

@@ -9,16 +9,9 @@ namespace UnityEngine
 		public static bool Button(string text, params GUILayoutOption[] options) => false;
 		public static bool RepeatButton(string text, params GUILayoutOption[] options) => false;
 		public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-		public static string TextField(string text, params GUILayoutOption[] options) => text;
-		public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
 		public static void Space(float pixels) { }
-		public static void FlexibleSpace() { }
 		public static void BeginHorizontal(params GUILayoutOption[] options) { }
 		public static void EndHorizontal() { }
-		public static void BeginVertical(params GUILayoutOption[] options) { }
-		public static void EndVertical() { }
-		public static void BeginArea(Rect screenRect) { }
-		public static void EndArea() { }
 		public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
 		public static void EndScrollView() { }
 		public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);

@@ -6,14 +6,9 @@ namespace UnityEngine
 		Vector3[] points = new Vector3[0];
 		public float startWidth { get; set; } = 1f;
 		public float endWidth { get; set; } = 1f;
-		public Color startColor { get; set; } = Color.white;
-		public Color endColor { get; set; } = Color.white;
-		public bool useWorldSpace { get; set; } = true;
 		public bool loop { get; set; }
 		public int positionCount { get => points.Length; set { var p = new Vector3[value]; System.Array.Copy(points, p, System.Math.Min(value, points.Length)); points = p; } }
 		public void SetPosition(int index, Vector3 position) { points[index] = position; }
 		public Vector3 GetPosition(int index) => points[index];
-		public void SetPositions(Vector3[] positions) { positionCount = positions.Length; positions.CopyTo(points, 0); }
-		public int GetPositions(Vector3[] positions) { int n = System.Math.Min(positions.Length, points.Length); System.Array.Copy(points, positions, n); return n; }
 	}
 }

@@ -9,15 +9,11 @@ namespace UnityEngine
 		readonly HashSet<string> keywords = new HashSet<string>();
 		public Shader shader { get; set; }
 		public int renderQueue { get; set; } = -1;
-		public bool enableInstancing { get; set; }
 		public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
 		public Material(Material source) { CopyPropertiesFromMaterial(source); shader = source.shader; name = source.name; renderQueue = source.renderQueue; }
 
 		public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 		public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-		public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-		public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-		public string[] shaderKeywords { get { var a = new string[keywords.Count]; keywords.CopyTo(a); return a; } set { keywords.Clear(); foreach (var k in value) keywords.Add(k); } }
 		public int passCount => 1;
 
 		static int Id(string name) => Shader.PropertyToID(name);
@@ -37,23 +33,16 @@ namespace UnityEngine
 		public Color GetColor(int id) => props.Get(id, Color.white);
 		public void SetVector(string name, Vector4 value) => props.Set(Id(name), value);
 		public void SetVector(int id, Vector4 value) => props.Set(id, value);
-		public Vector4 GetVector(string name) => props.Get(Id(name), Vector4.zero);
-		public Vector4 GetVector(int id) => props.Get(id, Vector4.zero);
 		public void SetMatrix(string name, Matrix4x4 value) => props.Set(Id(name), value);
 		public void SetMatrix(int id, Matrix4x4 value) => props.Set(id, value);
-		public Matrix4x4 GetMatrix(string name) => props.Get(Id(name), Matrix4x4.identity);
 		public void SetTexture(string name, Texture value) => props.Set(Id(name), value);
 		public void SetTexture(int id, Texture value) => props.Set(id, value);
 		public Texture GetTexture(string name) => props.Get<Texture>(Id(name));
 		public Texture GetTexture(int id) => props.Get<Texture>(id);
 		public void SetTextureOffset(string name, Vector2 value) => props.Set(Id(name + "_ST.offset"), value);
-		public Vector2 GetTextureOffset(string name) => props.Get(Id(name + "_ST.offset"), Vector2.zero);
 		public void SetTextureScale(string name, Vector2 value) => props.Set(Id(name + "_ST.scale"), value);
-		public Vector2 GetTextureScale(string name) => props.Get(Id(name + "_ST.scale"), Vector2.one);
 		public void EnableKeyword(string keyword) => keywords.Add(keyword);
 		public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-		public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 		public void CopyPropertiesFromMaterial(Material mat) { props.CopyFrom(mat.props); keywords.Clear(); foreach (var k in mat.keywords) keywords.Add(k); }
-		public bool SetPass(int pass) => true;
 	}
 }

@@ -4,7 +4,6 @@ namespace UnityEngine
 	public sealed class MaterialPropertyBlock
 	{
 		internal readonly ShaderProperties props = new ShaderProperties();
-		public bool isEmpty => props.IsEmpty;
 		public void Clear() => props.Clear();
 		public void SetFloat(string name, float value) => props.Set(Shader.PropertyToID(name), value);
 		public void SetFloat(int id, float value) => props.Set(id, value);
@@ -18,14 +17,10 @@ namespace UnityEngine
 		public void SetMatrix(int id, Matrix4x4 value) => props.Set(id, value);
 		public void SetTexture(string name, Texture value) => props.Set(Shader.PropertyToID(name), value);
 		public void SetTexture(int id, Texture value) => props.Set(id, value);
-		public void SetFloatArray(string name, float[] values) => props.Set(Shader.PropertyToID(name), (float[])values.Clone());
-		public void SetVectorArray(string name, Vector4[] values) => props.Set(Shader.PropertyToID(name), (Vector4[])values.Clone());
 		public float GetFloat(string name) => props.Get(Shader.PropertyToID(name), 0f);
 		public float GetFloat(int id) => props.Get(id, 0f);
 		public int GetInt(string name) => (int)props.Get(Shader.PropertyToID(name), 0f);
 		public Color GetColor(string name) => props.Get(Shader.PropertyToID(name), Color.clear);
-		public Vector4 GetVector(string name) => props.Get(Shader.PropertyToID(name), Vector4.zero);
-		public Matrix4x4 GetMatrix(string name) => props.Get(Shader.PropertyToID(name), Matrix4x4.identity);
 		public Texture GetTexture(string name) => props.Get<Texture>(Shader.PropertyToID(name));
 	}
 }

@@ -16,7 +16,6 @@ namespace UnityEngine
 		public Color32[] colors32 { get { var c = new Color32[colors.Length]; for (int i = 0; i < c.Length; i++) c[i] = colors[i]; return c; } set { var c = new Color[value.Length]; for (int i = 0; i < c.Length; i++) c[i] = value[i]; colors = c; } }
 		public Bounds bounds { get; set; }
 		public Rendering.IndexFormat indexFormat { get; set; }
-		public bool isReadable => true;
 		public Mesh() { name = ""; }
 
 		public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { verts = (Vector3[])value.Clone(); RecalculateBounds(); } }
@@ -30,9 +29,6 @@ namespace UnityEngine
 		Vector2[] GetUV2(int ch) { if (!uvChannels.TryGetValue(ch, out var l)) return new Vector2[0]; var r = new Vector2[l.Count]; for (int i = 0; i < r.Length; i++) r[i] = l[i]; return r; }
 		void SetUV2(int ch, Vector2[] v) { var l = new List<Vector4>(); if (v != null) foreach (var x in v) l.Add(x); uvChannels[ch] = l; }
 		public Vector2[] uv { get => GetUV2(0); set => SetUV2(0, value); }
-		public Vector2[] uv2 { get => GetUV2(1); set => SetUV2(1, value); }
-		public Vector2[] uv3 { get => GetUV2(2); set => SetUV2(2, value); }
-		public Vector2[] uv4 { get => GetUV2(3); set => SetUV2(3, value); }
 
 		public void Clear() => Clear(true);
 		public void Clear(bool keepVertexLayout)
@@ -41,8 +37,6 @@ namespace UnityEngine
 			subMeshes.Clear(); topologies.Clear(); subMeshes.Add(new int[0]); topologies.Add(MeshTopology.Triangles); bounds = default;
 		}
 		public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-		public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(verts); }
-		public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
 		public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
 		public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
 		public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
@@ -61,9 +55,6 @@ namespace UnityEngine
 			subMeshes[submesh] = (int[])indices.Clone(); topologies[submesh] = topology;
 			if (calculateBounds) RecalculateBounds();
 		}
-		public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
-		public int[] GetIndices(int submesh) => (int[])subMeshes[submesh].Clone();
-		public MeshTopology GetTopology(int submesh) => topologies[submesh];
 
 		public void RecalculateBounds()
 		{
@@ -89,8 +80,6 @@ namespace UnityEngine
 			for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
 			normals = n;
 		}
-		public void RecalculateTangents() { }
-		public void MarkDynamic() { }
 		public void UploadMeshData(bool markNoLongerReadable) { }
 	}
 }

@@ -45,7 +45,6 @@ namespace UnityEngine
 			public MinMaxCurve rateOverDistance { get => ps.rateOverDistance; set => ps.rateOverDistance = value; }
 			public int burstCount => ps.bursts.Length;
 			public int GetBursts(Burst[] bursts) { int n = System.Math.Min(bursts.Length, ps.bursts.Length); System.Array.Copy(ps.bursts, bursts, n); return n; }
-			public void SetBursts(Burst[] bursts) { ps.bursts = (Burst[])bursts.Clone(); }
 		}
 
 		public struct ShapeModule
@@ -71,9 +70,7 @@ namespace UnityEngine
 		public EmissionModule emission => new EmissionModule(this);
 		public ShapeModule shape => new ShapeModule(this);
 		public uint randomSeed { get; set; }
-		public bool useAutoRandomSeed { get; set; } = true;
 		public float time { get; set; }
-		public int particleCount => 0;
 		public bool isPlaying => playing && !paused && (loop || Time.time - startTime < duration + startLifetime.constantMax);
 		public bool isEmitting => isPlaying && (loop || Time.time - startTime < duration);
 		public bool isPaused => paused;
@@ -84,7 +81,6 @@ namespace UnityEngine
 			if (withChildren) foreach (var c in Children()) if (c.IsAlive(false)) return true;
 			return false;
 		}
-		public bool isStopped => !isPlaying && !paused;
 		public void Play() => Play(true);
 		public void Play(bool withChildren) { playing = true; paused = false; startTime = Time.time - time; if (withChildren) foreach (var c in Children()) c.Play(false); }
 		public void Stop() => Stop(true);

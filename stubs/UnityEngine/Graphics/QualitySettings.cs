@@ -9,8 +9,5 @@ namespace UnityEngine
 		public static int masterTextureLimit { get; set; }
 		public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
 		public static int antiAliasing { get; set; }
-		public static float lodBias { get; set; } = 1f;
-		public static int GetQualityLevel() => 0;
-		public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) { }
 	}
 }

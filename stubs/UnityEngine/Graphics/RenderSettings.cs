@@ -7,11 +7,9 @@ namespace UnityEngine
 	{
 		public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f);
 		public static AmbientMode ambientMode { get; set; }
-		public static float ambientIntensity { get; set; } = 1f;
 		public static SphericalHarmonicsL2 ambientProbe { get; set; }
 		public static bool fog { get; set; }
 		public static Color fogColor { get; set; } = Color.gray;
-		public static float fogDensity { get; set; } = 0.01f;
 		public static float fogStartDistance { get; set; }
 		public static float fogEndDistance { get; set; } = 300f;
 		public static Material skybox { get; set; }

@@ -13,12 +13,7 @@ namespace UnityEngine
 		public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
 		public bool receiveShadows { get; set; } = true;
 		public string sortingLayerName { get; set; } = "Default";
-		public int sortingLayerID { get; set; }
 		public int sortingOrder { get; set; }
-		public int lightmapIndex { get; set; } = -1;
-		public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1, 1, 0, 0);
-		public LightProbeUsage lightProbeUsage { get; set; }
-		public ReflectionProbeUsage reflectionProbeUsage { get; set; }
 		public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
 		public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; } }
@@ -37,8 +32,6 @@ namespace UnityEngine
 			set { mats = (Material[])value.Clone(); owned = true; }
 		}
 		public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties == null ? null : Copy(properties); }
-		public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (block != null) dest.props.CopyFrom(block.props); }
-		public bool HasPropertyBlock() => block != null;
 		static MaterialPropertyBlock Copy(MaterialPropertyBlock p) { var b = new MaterialPropertyBlock(); b.props.CopyFrom(p.props); return b; }
 	}
 }

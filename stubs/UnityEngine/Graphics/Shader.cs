@@ -8,9 +8,6 @@ namespace UnityEngine
 		static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
 		static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
 		internal static readonly ShaderProperties globals = new ShaderProperties();
-		public static int globalMaximumLOD { get; set; } = int.MaxValue;
-		public int maximumLOD { get; set; }
-		public bool isSupported => true;
 
 		public static Shader Find(string name)
 		{
@@ -24,21 +21,13 @@ namespace UnityEngine
 		}
 		public static void SetGlobalFloat(string name, float value) { globals.Set(PropertyToID(name), value); }
 		public static void SetGlobalFloat(int id, float value) { globals.Set(id, value); }
-		public static void SetGlobalInt(string name, int value) { globals.Set(PropertyToID(name), (float)value); }
 		public static void SetGlobalVector(string name, Vector4 value) { globals.Set(PropertyToID(name), value); }
 		public static void SetGlobalVector(int id, Vector4 value) { globals.Set(id, value); }
 		public static void SetGlobalColor(string name, Color value) { globals.Set(PropertyToID(name), value); }
 		public static void SetGlobalColor(int id, Color value) { globals.Set(id, value); }
-		public static void SetGlobalMatrix(string name, Matrix4x4 value) { globals.Set(PropertyToID(name), value); }
-		public static void SetGlobalMatrix(int id, Matrix4x4 value) { globals.Set(id, value); }
 		public static void SetGlobalTexture(string name, Texture value) { globals.Set(PropertyToID(name), value); }
 		public static void SetGlobalTexture(int id, Texture value) { globals.Set(id, value); }
-		public static float GetGlobalFloat(string name) { return globals.Get(PropertyToID(name), 0f); }
-		public static Vector4 GetGlobalVector(string name) { return globals.Get(PropertyToID(name), Vector4.zero); }
-		public static Color GetGlobalColor(string name) { return globals.Get(PropertyToID(name), Color.clear); }
-		public static Texture GetGlobalTexture(string name) { return globals.Get<Texture>(PropertyToID(name)); }
 		public static void EnableKeyword(string keyword) { globals.Set(PropertyToID("keyword:" + keyword), true); }
 		public static void DisableKeyword(string keyword) { globals.Set(PropertyToID("keyword:" + keyword), false); }
-		public static bool IsKeywordEnabled(string keyword) { return globals.Get(PropertyToID("keyword:" + keyword), false); }
 	}
 }

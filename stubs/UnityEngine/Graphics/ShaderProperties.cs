@@ -6,7 +6,6 @@ namespace UnityEngine
 	internal sealed class ShaderProperties
 	{
 		readonly Dictionary<int, object> values = new Dictionary<int, object>();
-		public bool IsEmpty => values.Count == 0;
 		public void Set(int id, object value) { values[id] = value; }
 		public T Get<T>(int id, T fallback = default) { return values.TryGetValue(id, out var v) && v is T t ? t : fallback; }
 		public bool Has(int id) { return values.ContainsKey(id); }

@@ -5,8 +5,5 @@ namespace UnityEngine
 	{
 		public Mesh sharedMesh { get; set; }
 		public Transform[] bones { get; set; } = new Transform[0];
-		public Transform rootBone { get; set; }
-		public Bounds localBounds { get; set; }
-		public bool updateWhenOffscreen { get; set; }
 	}
 }

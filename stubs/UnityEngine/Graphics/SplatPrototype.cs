@@ -8,7 +8,6 @@ namespace UnityEngine
 		public Vector2 tileSize { get; set; } = new Vector2(15, 15);
 		public Vector2 tileOffset { get; set; }
 		public Color specular { get; set; }
-		public float metallic { get; set; }
 		public float smoothness { get; set; }
 	}
 }

@@ -7,12 +7,7 @@ namespace UnityEngine
 		public static Terrain activeTerrain => active != null ? active : (active = Object.FindObjectOfType<Terrain>());
 		public TerrainData terrainData { get; set; }
 		public bool drawHeightmap { get; set; } = true;
-		public bool drawTreesAndFoliage { get; set; } = true;
 		public float detailObjectDistance { get; set; } = 80f;
-		public float detailObjectDensity { get; set; } = 1f;
-		public float treeDistance { get; set; } = 5000f;
-		public float heightmapPixelError { get; set; } = 5f;
-		public Material materialTemplate { get; set; }
 		public Vector3 GetPosition() => transform.position;
 		public float SampleHeight(Vector3 worldPosition)
 		{

@@ -54,7 +54,6 @@ namespace UnityEngine
 		}
 
 		public TreeInstance[] treeInstances { get => trees.ToArray(); set { trees.Clear(); trees.AddRange(value); } }
-		public int treeInstanceCount => trees.Count;
 		public TreeInstance GetTreeInstance(int index) => trees[index];
 		public void SetTreeInstance(int index, TreeInstance instance) => trees[index] = instance;
 

@@ -4,6 +4,5 @@ namespace UnityEngine
 	public sealed class TreePrototype
 	{
 		public GameObject prefab { get; set; }
-		public float bendFactor { get; set; }
 	}
 }

@@ -6,8 +6,5 @@ namespace UnityEngine
 		public WindZoneMode mode { get; set; }
 		public float radius { get; set; } = 20f;
 		public float windMain { get; set; } = 1f;
-		public float windTurbulence { get; set; } = 1f;
-		public float windPulseMagnitude { get; set; } = 0.5f;
-		public float windPulseFrequency { get; set; } = 0.01f;
 	}
 }

@@ -21,9 +21,7 @@ namespace UnityEngine
 			if (string.IsNullOrEmpty(path) || !File.Exists(path)) { Debug.LogError("Unable to open archive file: " + path); return null; }
 			return new AssetBundle { name = Path.GetFileName(path) };
 		}
-		public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest(LoadFromFile(path));
 		public bool Contains(string name) => Find(name, typeof(Object)) != null;
-		public string[] GetAllAssetNames() => registered.TryGetValue(name, out var d) ? new List<string>(d.Keys).ToArray() : new string[0];
 		public string[] GetAllScenePaths() => new string[0];
 		public Object LoadAsset(string name) => Find(name, typeof(Object));
 		public T LoadAsset<T>(string name) where T : Object => (T)Find(name, typeof(T));

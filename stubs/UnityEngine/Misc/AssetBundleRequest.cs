@@ -4,7 +4,6 @@ namespace UnityEngine
 	public class AssetBundleRequest : AsyncOperation
 	{
 		public Object asset { get; }
-		public Object[] allAssets => asset != null ? new[] { asset } : new Object[0];
 		public AssetBundleRequest(Object asset) : base(true) { this.asset = asset; }
 	}
 }

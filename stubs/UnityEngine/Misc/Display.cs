@@ -5,10 +5,6 @@ namespace UnityEngine
 	{
 		public static Display[] displays { get; } = { new Display() };
 		public static Display main => displays[0];
-		public int renderingWidth => Screen.width;
-		public int renderingHeight => Screen.height;
-		public int systemWidth => Screen.width;
-		public int systemHeight => Screen.height;
 		public void Activate() { }
 	}
 }

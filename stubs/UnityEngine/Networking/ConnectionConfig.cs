@@ -9,9 +9,7 @@ namespace UnityEngine.Networking
 		public uint SendDelay { get; set; } = 10;
 		public uint DisconnectTimeout { get; set; } = 2000;
 		public uint ConnectTimeout { get; set; } = 2000;
-		public uint PingTimeout { get; set; } = 500;
 		public byte NetworkDropThreshold { get; set; } = 5;
-		public ushort PacketSize { get; set; } = 1440;
 		public int ChannelCount => channels.Count;
 		public byte AddChannel(QosType value) { channels.Add(value); return (byte)(channels.Count - 1); }
 		public QosType GetChannel(byte idx) => channels[idx];

@@ -115,7 +115,6 @@ namespace UnityEngine.Networking
 			broadcastTimer = null;
 			broadcastHostId = -1;
 		}
-		public static bool IsBroadcastDiscoveryRunning() => broadcastTimer != null;
 		public static void SetBroadcastCredentials(int hostId, int key, int version, int subversion, out byte error)
 		{
 			var h = Host(hostId, out error);

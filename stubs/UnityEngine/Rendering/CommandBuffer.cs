@@ -23,7 +23,5 @@ namespace UnityEngine.Rendering
 		public void SetGlobalTexture(string name, RenderTargetIdentifier value) => Record();
 		public void SetGlobalFloat(string name, float value) => Record();
 		public void SetGlobalVector(string name, Vector4 value) => Record();
-		public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer = 0, FilterMode filter = FilterMode.Point) => Record();
-		public void ReleaseTemporaryRT(int nameID) => Record();
 	}
 }

@@ -11,7 +11,6 @@ namespace UnityEngine.SceneManagement
 		public string path => sceneName == null ? null : "Assets/Scenes/" + sceneName + ".unity";
 		public int buildIndex => sceneName == null ? -1 : Player.SceneIndexOf(sceneName);
 		public bool isLoaded => sceneName != null && Player.IsSceneLoaded(sceneName);
-		public int rootCount => sceneName == null ? 0 : Player.RootObjects(sceneName).Length;
 		public bool IsValid() { return sceneName != null && (Player.HasScene(sceneName) || sceneName == "DontDestroyOnLoad"); }
 		public GameObject[] GetRootGameObjects() { return sceneName == null ? new GameObject[0] : Player.RootObjects(sceneName); }
 		public static bool operator ==(Scene a, Scene b) { return a.sceneName == b.sceneName; }

@@ -10,11 +10,8 @@ namespace UnityEngine.SceneManagement
 			public void Done() { Complete(); }
 		}
 
-		public static int sceneCount => Player.LoadedScenes.Count;
-		public static int sceneCountInBuildSettings => Player.SceneCount;
 		public static Scene GetActiveScene() { return new Scene(Player.ActiveScene); }
 		public static bool SetActiveScene(Scene scene) { return scene.name != null && Player.SetActiveScene(scene.name); }
-		public static Scene GetSceneAt(int index) { return new Scene(Player.LoadedScenes[index]); }
 		public static Scene GetSceneByName(string name)
 		{
 			foreach (var s in Player.LoadedScenes) if (s == name) return new Scene(s);

@@ -5,6 +5,5 @@ namespace UnityEngine.UI
 {
 	public abstract class BaseMeshEffect : UIBehaviour
 	{
-		public abstract void ModifyMesh(VertexHelper vh);
 	}
 }

@@ -40,9 +40,5 @@ namespace UnityEngine.UI
 			if (captionText != null) captionText.text = d != null ? d.text ?? "" : "";
 			if (captionImage != null) captionImage.sprite = d?.image;
 		}
-		public void AddOptions(List<OptionData> options) { optionList.AddRange(options); RefreshShownValue(); }
-		public void AddOptions(List<string> options) { foreach (var s in options) optionList.Add(new OptionData(s)); RefreshShownValue(); }
-		public void AddOptions(List<Sprite> options) { foreach (var s in options) optionList.Add(new OptionData(s)); RefreshShownValue(); }
-		public void ClearOptions() { optionList.Clear(); valueField = 0; RefreshShownValue(); }
 	}
 }

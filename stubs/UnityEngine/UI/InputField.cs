@@ -6,23 +6,18 @@ namespace UnityEngine.UI
 {
 	public class InputField : Selectable
 	{
-		public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
 		public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
 		[Serializable] public class OnChangeEvent : UnityEvent<string> { }
 		[Serializable] public class SubmitEvent : UnityEvent<string> { }
 		public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 		public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-		public ContentType contentType { get; set; }
-		public LineType lineType { get; set; }
 		public Text textComponent { get; set; }
 		public Graphic placeholder { get; set; }
 		public int characterLimit { get; set; }
-		public bool readOnly { get; set; }
 		public bool isFocused { get; private set; }
 		string textField = "";
 
 		public string text { get => textField; set => Set(value, true); }
-		public void SetTextWithoutNotify(string input) { Set(input, false); }
 		void Set(string input, bool sendCallback)
 		{
 			input = input ?? "";

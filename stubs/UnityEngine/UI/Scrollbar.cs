@@ -10,7 +10,6 @@ namespace UnityEngine.UI
 		[Serializable] public class ScrollEvent : UnityEvent<float> { }
 		public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
 		public Direction direction { get; set; }
-		public RectTransform handleRect { get; set; }
 		float sizeField = 0.2f, valueField;
 		public float size { get => sizeField; set => sizeField = Mathf.Clamp01(value); }
 		public int numberOfSteps { get; set; }

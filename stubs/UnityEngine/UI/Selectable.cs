@@ -14,7 +14,6 @@ namespace UnityEngine.UI
 		public Transition transition { get; set; } = Transition.ColorTint;
 		public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
 		public SpriteState spriteState { get; set; }
-		public AnimationTriggers animationTriggers { get; set; } = new AnimationTriggers();
 		public Graphic targetGraphic { get; set; }
 		public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
 		protected bool isPointerInside, isPointerDown, hasSelection;
@@ -25,10 +24,6 @@ namespace UnityEngine.UI
 			if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
 			EventSystem.current.SetSelectedGameObject(gameObject);
 		}
-		public Selectable FindSelectableOnUp() { return navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnUp : null; }
-		public Selectable FindSelectableOnDown() { return navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnDown : null; }
-		public Selectable FindSelectableOnLeft() { return navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnLeft : null; }
-		public Selectable FindSelectableOnRight() { return navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnRight : null; }
 
 		public virtual void OnPointerDown(PointerEventData eventData) { isPointerDown = true; if (IsInteractable()) Select(); }
 		public virtual void OnPointerUp(PointerEventData eventData) { isPointerDown = false; }

@@ -10,13 +10,9 @@ namespace UnityEngine.UI
 		[Serializable] public class SliderEvent : UnityEvent<float> { }
 		public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 		public Direction direction { get; set; }
-		public RectTransform fillRect { get; set; }
-		public RectTransform handleRect { get; set; }
 		float minField, maxField = 1f, valueField;
 		bool whole;
 
-		public float minValue { get => minField; set { minField = value; Set(valueField, true); } }
-		public float maxValue { get => maxField; set { maxField = value; Set(valueField, true); } }
 		public bool wholeNumbers { get => whole; set { whole = value; Set(valueField, true); } }
 		public virtual float value { get => whole ? Mathf.Round(valueField) : valueField; set => Set(value, true); }
 		public void SetValueWithoutNotify(float input) { Set(input, false); }

@@ -5,7 +5,6 @@ namespace UnityEngine.UI
 	{
 		public Sprite highlightedSprite { get; set; }
 		public Sprite pressedSprite { get; set; }
-		public Sprite selectedSprite { get; set; }
 		public Sprite disabledSprite { get; set; }
 	}
 }

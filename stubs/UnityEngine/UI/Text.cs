@@ -8,10 +8,6 @@ namespace UnityEngine.UI
 		public int fontSize { get; set; } = 14;
 		public FontStyle fontStyle { get; set; }
 		public TextAnchor alignment { get; set; }
-		public bool supportRichText { get; set; } = true;
-		public bool resizeTextForBestFit { get; set; }
-		public int resizeTextMinSize { get; set; } = 10;
-		public int resizeTextMaxSize { get; set; } = 40;
 		public float lineSpacing { get; set; } = 1f;
 		public float pixelsPerUnit => 1f;
 		readonly TextGenerator generator = new TextGenerator();

@@ -7,7 +7,6 @@ namespace UnityEngine
 	{
 		readonly List<UICharInfo> chars = new List<UICharInfo>();
 		public IList<UICharInfo> characters => chars;
-		public int characterCount => chars.Count;
 		public void Populate(string text, int fontSize, float lineSpacing)
 		{
 			chars.Clear();

@@ -21,7 +21,6 @@ namespace UnityEngine.UI
 			}
 		}
 		public bool AnyTogglesOn() { return toggles.Any(t => t.isOn); }
-		public IEnumerable<Toggle> ActiveToggles() { return toggles.Where(t => t.isOn); }
 		public void SetAllTogglesOff(bool sendCallback = true)
 		{
 			bool old = allowSwitchOff;

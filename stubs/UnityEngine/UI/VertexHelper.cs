@@ -8,7 +8,6 @@ namespace UnityEngine.UI
 		readonly List<UIVertex> verts = new List<UIVertex>();
 		readonly List<int> indices = new List<int>();
 		public int currentVertCount => verts.Count;
-		public int currentIndexCount => indices.Count;
 		public void Clear() { verts.Clear(); indices.Clear(); }
 		public void AddVert(UIVertex v) { verts.Add(v); }
 		public void AddVert(Vector3 position, Color32 color, Vector2 uv0) { verts.Add(new UIVertex { position = position, color = color, uv0 = uv0, normal = Vector3.back, tangent = new Vector4(1, 0, 0, -1) }); }
@@ -19,9 +18,6 @@ namespace UnityEngine.UI
 			foreach (var v in quad) verts.Add(v);
 			AddTriangle(s, s + 1, s + 2); AddTriangle(s + 2, s + 3, s);
 		}
-		public void PopulateUIVertex(ref UIVertex vertex, int i) { vertex = verts[i]; }
-		public void SetUIVertex(UIVertex vertex, int i) { verts[i] = vertex; }
-		public void GetUIVertexStream(List<UIVertex> stream) { stream.Clear(); foreach (var i in indices) stream.Add(verts[i]); }
 		public void Dispose() { Clear(); }
 	}
 }

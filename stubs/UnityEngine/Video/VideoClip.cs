@@ -4,6 +4,5 @@ namespace UnityEngine.Video
 	public sealed class VideoClip : Object
 	{
 		public double length { get; internal set; }
-		public string originalPath { get; internal set; }
 	}
 }

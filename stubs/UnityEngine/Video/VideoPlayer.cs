@@ -13,7 +13,6 @@ namespace UnityEngine.Video
 		public float playbackSpeed { get; set; } = 1f;
 		public RenderTexture targetTexture { get; set; }
 		public VideoRenderMode renderMode { get; set; } = VideoRenderMode.RenderTexture;
-		public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.AudioSource;
 		public bool isPrepared { get; private set; }
 		readonly System.Collections.Generic.Dictionary<ushort, AudioSource> audioTargets = new System.Collections.Generic.Dictionary<ushort, AudioSource>();
 		bool playing;
@@ -38,6 +37,5 @@ namespace UnityEngine.Video
 		public void Stop() { playing = false; isPrepared = false; }
 		public void Pause() { playing = false; }
 		public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { audioTargets[trackIndex] = source; }
-		public AudioSource GetTargetAudioSource(ushort trackIndex) { return audioTargets.TryGetValue(trackIndex, out var s) ? s : null; }
 	}
 }

@@ -3,6 +3,5 @@ namespace UnityEngine.AI
 {
 	public static class NavMesh
 	{
-		public const int AllAreas = -1;
 	}
 }

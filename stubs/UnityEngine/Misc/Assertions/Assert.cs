@@ -4,13 +4,10 @@ namespace UnityEngine.Assertions
 	public static class Assert
 	{
 		static void Fail(string what, string message) => throw new AssertionException(what, message);
-		public static void IsTrue(bool condition, string message = null) { if (!condition) Fail("Value was False", message); }
-		public static void IsFalse(bool condition, string message = null) { if (condition) Fail("Value was True", message); }
 		public static void IsNull<T>(T value, string message = null) where T : class { if (!IsNullish(value)) Fail("Value was not Null", message); }
 		public static void IsNotNull<T>(T value, string message = null) where T : class { if (IsNullish(value)) Fail("Value was Null", message); }
 		public static void AreEqual<T>(T expected, T actual, string message = null) { if (!Equals(expected, actual)) Fail("Values are not equal. Expected: " + expected + " == " + actual, message); }
 		public static void AreNotEqual<T>(T expected, T actual, string message = null) { if (Equals(expected, actual)) Fail("Values are equal. Expected: " + expected + " != " + actual, message); }
-		public static void AreApproximatelyEqual(float expected, float actual, float tolerance = 1E-05f, string message = null) { if (System.Math.Abs(expected - actual) > tolerance) Fail("Values are not close enough. Expected: " + expected + " == " + actual, message); }
 		static bool IsNullish(object o) => o == null || (o is Object u && u == null);
 	}
 }

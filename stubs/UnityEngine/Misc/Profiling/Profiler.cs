@@ -8,10 +8,5 @@ namespace UnityEngine.Profiling
 		public static void BeginSample(string name) { depth++; }
 		public static void BeginSample(string name, Object targetObject) { depth++; }
 		public static void EndSample() { if (depth > 0) depth--; }
-		public static long GetMonoUsedSizeLong() => System.GC.GetTotalMemory(false);
-		public static long GetMonoHeapSizeLong() => System.GC.GetTotalMemory(false);
-		public static long GetTotalAllocatedMemoryLong() => System.GC.GetTotalMemory(false);
-		public static long GetTotalReservedMemoryLong() => System.Diagnostics.Process.GetCurrentProcess().WorkingSet64;
-		public static long GetTotalUnusedReservedMemoryLong() => System.Math.Max(0, GetTotalReservedMemoryLong() - GetTotalAllocatedMemoryLong());
 	}
 }

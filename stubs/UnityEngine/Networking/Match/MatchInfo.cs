@@ -10,6 +10,5 @@ namespace UnityEngine.Networking.Match
 		public int domain { get; set; }
 		public NetworkID networkId { get; set; } = NetworkID.Invalid;
 		public NodeID nodeId { get; set; } = NodeID.Invalid;
-		public bool usingRelay { get; set; }
 	}
 }

@@ -13,11 +13,8 @@ namespace UnityEngine.Networking.Match
 			public string privateAddress { get; set; }
 		}
 		public NetworkID networkId { get; set; } = NetworkID.Invalid;
-		public NodeID hostNodeId { get; set; }
 		public string name { get; set; }
 		public int maxSize { get; set; }
-		public int currentSize { get; set; }
-		public bool isPrivate { get; set; }
 		public List<MatchInfoDirectConnectSnapshot> directConnectInfos { get; set; } = new List<MatchInfoDirectConnectSnapshot>();
 	}
 }
