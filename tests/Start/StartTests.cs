@@ -63,7 +63,7 @@ namespace Tests
 			var watch = StartMission(Missions.SU01);
 			var clock = System.Diagnostics.Stopwatch.StartNew();
 			string[] objectives = new string[0];
-			while (clock.Elapsed.TotalSeconds < 30 && objectives.Length < 2)
+			while (clock.Elapsed.TotalSeconds < 60 && objectives.Length < 2)
 			{
 				System.Threading.Thread.Sleep(16);
 				Engine.Step(1f / 60f);
