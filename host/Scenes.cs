@@ -34,7 +34,7 @@ static class Scenes
 		Engine.RegisterScene(MetaGame.loadingScene, Kit.Scene(Loading));
 		Engine.RegisterScene(MetaGame.briefingScene, Kit.Scene(Briefing));
 		foreach (Missions m in Enum.GetValues(typeof(Missions)))
-			if (m != Missions.NONE) { var name = m.ToString(); var build = Kit.Scene(() => MissionScene(name)); Engine.RegisterScene(name, () => { build(); NoUnitContent(); }); }
+			if (m != Missions.NONE) { var name = m.ToString(); var build = Kit.Scene(() => MissionScene(name)); Engine.RegisterScene(name, () => { build(); MissionContent.NoUnitContent(); }); }
 	}
 
 	static void Title()
@@ -55,14 +55,18 @@ static class Scenes
 		Root("MetaGame", "MetaGame");
 		Root("EventSystem", "EventSystem");
 		Root("CommonUI", "CommonUI", "Canvas");
-		foreach (var c in new[] { "Multiplayer", "Controller", "Localization", "MessageBoxUI", "InGameUI", "MusicLogic", "MenuMusicLogic",
+		foreach (var c in new[] { "Multiplayer", "Controller", "Localization", "MessageBoxUI", "MusicLogic", "MenuMusicLogic",
 			"AutoTestSystem", "AchievementSystem", "AchievementUI", "LeaderboardUI" })
 			Root(c, c);
+		// The in-game HUD is a UI object: its buttons and panels (rects InGameUI hit-tests the pointer against) are UI objects too.
 		// The in-game command panel: a toggle per default command button, with the parts InGameUI.Start looks up by name.
-		var inGame = GameObject.Find("InGameUI").GetComponent<InGameUI>();
+		var inGame = Kit.Obj("InGameUI", null, typeof(RectTransform), typeof(InGameUI)).GetComponent<InGameUI>();
 		inGame.commandPanel = Kit.Obj("CommandPanel", inGame.transform, typeof(RectTransform));
 		foreach (var b in Enum.GetNames(typeof(InGameUI.DefaultCommandButtonType)))
 			Views(inGame.commandPanel, b + ":Toggle,Image", b + "/NumBack/NumText:Text", b + "/PriceBack/PriceText:Text", b + "/CapBack/CapText:Text", b + "/Image", b + "/Pressed", b + "/Cooldown");
+		// The "waiting for data" box is hidden in the scene; InGameUI shows it while a multiplayer game waits for a peer.
+		inGame.waitingForDataMessageBox = Kit.Obj("WaitingForDataMessageBox", inGame.transform);
+		inGame.waitingForDataMessageBox.SetActive(false);
 		// The multiplayer state label sits in its own box, which InGameUI shows and hides.
 		inGame.multiplayerGameState = Kit.Child(inGame.gameObject, "MultiplayerGameState/Text", typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
 		// Objective marker materials (drawn as decals): a blank one with a blank texture per marker type, large then small.
@@ -161,18 +165,21 @@ static class Scenes
 	{
 		var mission = all.FirstOrDefault(x => x.Name == name && typeof(Mission).IsAssignableFrom(x));
 		if (mission == null) Debug.LogError("[host] the game has no Mission class " + name);
-		else Placeholders(Root("Mission", mission.Name), name);
+		else MissionContent.Placeholders(Root("Mission", mission.Name), name, all);
 		Root("GameLogic", "GameLogic", "VoiceSystem");
 		Root("MissionHelper", "MissionHelper");
 		// The camera rig: CameraControl on the root turns the camera's parent and reads the camera and listener below it.
 		var rig = Root("CameraControl", "CameraControl", "GameInput");
-		var cam = Kit.Child(rig, "CameraTarget/Main Camera", typeof(Camera), typeof(AudioListener));
+		// The listener is an object of its own, which CameraControl places between the focus point and the camera.
+		var cam = Kit.Child(rig, "CameraTarget/Main Camera", typeof(Camera));
+		Kit.Child(rig, "AudioListener", typeof(AudioListener));
 		cam.AddComponentNamed("MainCamera"); cam.AddComponentNamed("KitePostProcessing");
 		rig.GetComponent<CameraControl>().mainCamera = rig.GetComponent<CameraControl>().mainCamera3D = cam.GetComponent<Camera>();
 		Root("Directional light", "Light", "Sunlight");
 		foreach (var c in new[] { "TerrainManager", "VisibilitySystem", "LevelLimits", "WeatherControl", "DecalManager", "ClientFireManager", "FlockManager",
 			"CommandQueue", "SkillSystem", "EffectSystem", "TrackMarkManager", "SoundPool", "UnitRangeFeedbackManager", "UIColorPalettes" })
 			Root(c, c);
+		MissionContent.Palettes(Object.FindObjectOfType<UIColorPalettes>());
 		// The in-game UI the mission's scripts and events reach (InGameUI itself lives in the MetaGame scene).
 		var inGame = Object.FindObjectOfType<InGameUI>();
 		if (inGame && inGame.missionChatterPanel)
@@ -189,6 +196,7 @@ static class Scenes
 			var panel = c == "SettingsUI" ? Kit.Obj(c, ui.transform, typeof(Animator), typeof(CanvasGroup)) : Kit.Obj(c, ui.transform);
 			Views(panel, PanelViews(c).ToArray());
 			panel.AddComponentNamed(c);
+			if (c == "InfoPanelUI") InfoPanel.Slots(panel);
 		}
 		// The control group bar: a slot per group (ten, as ControlGroupUI cycles them), each with its backgrounds and icon;
 		// a blank icon sprite per unit kind it tells apart.
@@ -219,8 +227,9 @@ static class Scenes
 		miniMap.fow = (RectTransform)Kit.Obj("Fow", mini.transform, typeof(UnityEngine.UI.RawImage)).transform;
 		Kit.Fill(miniMap);
 		// The ground: a flat terrain centred on the origin (its data in the plainest form the stand-in keeps).
-		var terrain = Kit.Obj("Terrain", null, typeof(Terrain), typeof(MeshCollider));
-		terrain.GetComponent<Terrain>().terrainData = new TerrainData { heightmapResolution = 513, size = new Vector3(512, 100, 512) };
+		var terrain = Kit.Obj("Terrain", null, typeof(Terrain), typeof(TerrainCollider));
+		terrain.layer = LayerMask.NameToLayer("Terrain");
+		terrain.GetComponent<Terrain>().terrainData = terrain.GetComponent<TerrainCollider>().terrainData = new TerrainData { heightmapResolution = 513, size = new Vector3(512, 100, 512) };
 		terrain.transform.position = new Vector3(-256, 0, -256);
 		Object.FindObjectOfType<WeatherControl>().weatherSetups.Add(new WeatherControl.WeatherSetup());
 		Object.FindObjectOfType<LevelLimits>().limits = new[] { new LevelLimits.LevelRect { minX = -250, maxX = 250, minZ = -250, maxZ = 250 } };
@@ -270,73 +279,6 @@ static class Scenes
 				t = next;
 			}
 		}
-	}
-
-	// The scene's named objects the mission's scripts (its class and its NAME_* classes) look up, found in their string
-	// literals: "L_…" locations (under the mission object, where GameLogic finds them), "G_…" unit groups and the units
-	// named to Mission.GetUnitByName (in the UnitStore), these as placeholders of a blank prototype, for the content is not here.
-	static void Placeholders(GameObject design, string mission)
-	{
-		var store = Kit.Obj("UnitStore");
-		var proto = Kit.Asset<UnitPrototype>();
-		proto.name = "(placeholder)";
-		proto.unitSkeleton = Kit.Prefab("(placeholder)", typeof(DummyFeedback));
-		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_"))))
-		{
-			if (call == "GetUnitByName") { if (!store.transform.Find(text)) Kit.Obj(text, store.transform, typeof(Unit), typeof(DummyFeedback)).GetComponent<Unit>().prototype = proto; }
-			else if (text.StartsWith("L_") && !design.transform.Find(text)) Kit.Obj(text, design.transform).AddComponent<Location>();
-			else if (text.StartsWith("G_") && !store.transform.Find(text))
-			{
-				// A group's units are scene content: each group gets ONE blank placeholder unit, for the scripts that read a
-				// group's units; it belongs to the player the group's name gives ("G_p2_…": Player2), else to Player1.
-				var group = Kit.Obj(text, store.transform).AddComponent<UnitGroup>();
-				var unit = Kit.Obj(text + " (placeholder)", group.transform, typeof(Unit), typeof(DummyFeedback)).GetComponent<Unit>();
-				unit.prototype = proto;
-				var p = System.Text.RegularExpressions.Regex.Match(text, "_p([1-8])(_|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-				unit.state = new UnitState { player = p.Success ? (PlayerId)(p.Groups[1].Value[0] - '1') : PlayerId.Player1 };
-			}
-		}
-	}
-
-	// Each string a type's methods load (ldstr), with the name of a Mission method called right after it, if any.
-	static System.Collections.Generic.IEnumerable<(string, string)> Literals(System.Collections.Generic.IEnumerable<Type> types)
-	{
-		var codes = typeof(System.Reflection.Emit.OpCodes).GetFields().Select(f => (System.Reflection.Emit.OpCode)f.GetValue(null)).ToDictionary(o => (ushort)o.Value);
-		foreach (var t in types)
-			foreach (var m in t.GetMethods(System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
-			{
-				var il = m.GetMethodBody()?.GetILAsByteArray();
-				string text = null;
-				for (int i = 0; il != null && i < il.Length;)
-				{
-					ushort v = il[i] == 0xFE ? (ushort)(0xFE00 | il[i + 1]) : il[i];
-					if (!codes.TryGetValue(v, out var op)) break;
-					int at = i + op.Size;
-					int token = at + 4 <= il.Length ? BitConverter.ToInt32(il, at) : 0;
-					string call = null;
-					if (op.OperandType == System.Reflection.Emit.OperandType.InlineMethod)
-						try { var callee = m.Module.ResolveMethod(token); if (typeof(Mission).IsAssignableFrom(callee.DeclaringType)) call = callee.Name; } catch (ArgumentException) { }
-					if (text != null) yield return (text, call);
-					text = op == System.Reflection.Emit.OpCodes.Ldstr ? m.Module.ResolveString(token) : null;
-					i = at + op.OperandType switch
-					{
-						System.Reflection.Emit.OperandType.InlineNone => 0,
-						System.Reflection.Emit.OperandType.ShortInlineBrTarget or System.Reflection.Emit.OperandType.ShortInlineI or System.Reflection.Emit.OperandType.ShortInlineVar => 1,
-						System.Reflection.Emit.OperandType.InlineVar => 2,
-						System.Reflection.Emit.OperandType.InlineI8 or System.Reflection.Emit.OperandType.InlineR => 8,
-						System.Reflection.Emit.OperandType.InlineSwitch => 4 + 4 * BitConverter.ToInt32(il, at),
-						_ => 4
-					};
-				}
-			}
-	}
-
-	// Unit and weapon prototypes are the missions' content (models, weapons, crews), which is not here: a blank one the
-	// inspector fill made is no prototype, so it is removed and the script's references to it read as missing.
-	static void NoUnitContent()
-	{
-		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>()) if (p.name != "(placeholder)") Object.DestroyImmediate(p);
-		foreach (var p in Resources.FindObjectsOfTypeAll<WeaponPrototype>()) Object.DestroyImmediate(p);
 	}
 
 	static Component AddComponentNamed(this GameObject go, string type)

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: RaycastHit (never filled: the stand-in's raycasts hit nothing).
+// Stand-in for the Unity engine: RaycastHit, what a physics query (Physics, Collider.Raycast) found.
 namespace UnityEngine
 {
 	public struct RaycastHit
@@ -6,8 +6,8 @@ namespace UnityEngine
 		public Vector3 point { get; set; }
 		public Vector3 normal { get; set; }
 		public float distance { get; set; }
-		public Collider collider => null;
-		public Transform transform => null;
-		public Rigidbody rigidbody => null;
+		public Collider collider { get; internal set; }
+		public Transform transform => collider != null ? collider.transform : null;
+		public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
 	}
 }

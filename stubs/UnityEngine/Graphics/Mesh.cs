@@ -21,6 +21,7 @@ namespace UnityEngine
 		public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { verts = (Vector3[])value.Clone(); RecalculateBounds(); } }
 		public int vertexCount => verts.Length;
 		public int[] triangles { get => (int[])subMeshes[0].Clone(); set { subMeshes.Clear(); topologies.Clear(); subMeshes.Add((int[])value.Clone()); topologies.Add(MeshTopology.Triangles); } }
+		public int[] GetTriangles(int submesh) => topologies[submesh] == MeshTopology.Triangles ? (int[])subMeshes[submesh].Clone() : new int[0];
 		public int subMeshCount
 		{
 			get => subMeshes.Count;

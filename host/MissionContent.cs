@@ -1,0 +1,121 @@
+// The mission scene's unit content, which lives only in each mission's Unity scene and is not in the repository: the named
+// locations, unit groups and units its scripts look up, as plainest working placeholders made from the game's own types.
+using System;
+using System.Linq;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+static class MissionContent
+{
+	const string Placeholder = "(placeholder)";
+
+	// The scene's named objects the mission's scripts (its class and its NAME_* classes) look up, found in their string
+	// literals: "L_…" locations (under the mission object, where GameLogic finds them), "G_…" unit groups and the units
+	// named to Mission.GetUnitByName (in the UnitStore). A group holds one placeholder unit, which belongs to the player the
+	// group's name gives ("G_p2_…": Player2), else to Player1, as a named unit does. The player's units stand near the
+	// camera's start (the origin), the others' apart, each at its own point.
+	public static void Placeholders(GameObject design, string mission, Type[] all)
+	{
+		var store = Kit.Obj("UnitStore");
+		var skeleton = Prototype();
+		int mine = 0, theirs = 0;
+		void Place(string name, Transform parent, PlayerId player)
+		{
+			var unit = Object.Instantiate(skeleton, parent).GetComponent<Unit>();
+			unit.name = name;
+			unit.state = new UnitState { player = player };
+			unit.transform.position = player == PlayerId.Player1 ? new Vector3(8f * mine++ - 12f, 0f, 0f) : new Vector3(40f * theirs++ - 60f, 0f, 120f);
+		}
+		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_"))))
+		{
+			if (call == "GetUnitByName") { if (!store.transform.Find(text)) Place(text, store.transform, PlayerId.Player1); }
+			else if (text.StartsWith("L_") && !design.transform.Find(text)) Kit.Obj(text, design.transform).AddComponent<Location>();
+			else if (text.StartsWith("G_") && !store.transform.Find(text))
+			{
+				var group = Kit.Obj(text, store.transform).AddComponent<UnitGroup>();
+				var p = System.Text.RegularExpressions.Regex.Match(text, "_p([1-8])(_|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+				Place(text + " " + Placeholder, group.transform, p.Success ? (PlayerId)(p.Groups[1].Value[0] - '1') : PlayerId.Player1);
+			}
+		}
+	}
+
+	// The placeholder prototype, an asset as the engine loads one (Kit.Asset), with the fewest values the game's code needs
+	// to select, move, see, shoot and take damage: a rifleman on foot with one rifle. Its skeleton is the unit prefab (the
+	// unit, the infantry feedback and its animator) and its art is blank: a model with one renderer and the gun point the
+	// feedback attaches the weapon to. GameLogic gives it its server model from the feedback, as for any prototype.
+	static GameObject Prototype()
+	{
+		var proto = Kit.Asset<UnitPrototype>();
+		proto.name = Placeholder;
+		proto.type = proto.feedback.unitType = UnitType.Infantry;
+		proto.subtype = Subtype.Rifle;
+		proto.hp = 100;
+		proto.sight = 60f;
+		proto.ammoBullet = 100;
+		proto.unitSkeleton = Kit.Prefab(Placeholder, typeof(Unit), typeof(InfantryFeedback), typeof(Animator));
+		proto.unitSkeleton.GetComponent<Unit>().prototype = proto;
+		proto.feedback.model = Kit.Prefab(Placeholder + " model", typeof(MeshRenderer));
+		Kit.Obj("gun_right", proto.feedback.model.transform);
+		proto.feedback.weaponModel = Kit.Prefab(Placeholder + " rifle", typeof(MeshRenderer));
+		proto.feedback.animatorController = new RuntimeAnimatorController();
+		proto.feedback.avatar = new Avatar();
+		proto.drivers = new[] { new DriverInfo { properties = new DriverProperties { type = DriverType.PathDriver, moveSpeed = 6f } } };
+		var rifle = Kit.Asset<WeaponPrototype>();
+		rifle.name = Placeholder;
+		rifle.gunnerType = GunnerType.DirectFire;
+		rifle.minRange = 0f;
+		rifle.maxRange = 50f;
+		rifle.projectiles = new[] { new ProjectilePrototype { projectileType = ProjectileType.Bullet, ammo = AmmoType.Bullet, damage = 10, primaryTarget = UnitType.Infantry | UnitType.Vehicle } };
+		proto.gunners = new[] { new GunnerInfo { weapon = rifle, properties = new GunnerProperties() } };
+		return proto.unitSkeleton;
+	}
+
+	// Each string a type's methods load (ldstr), with the name of a Mission method called right after it, if any.
+	static System.Collections.Generic.IEnumerable<(string, string)> Literals(System.Collections.Generic.IEnumerable<Type> types)
+	{
+		var codes = typeof(System.Reflection.Emit.OpCodes).GetFields().Select(f => (System.Reflection.Emit.OpCode)f.GetValue(null)).ToDictionary(o => (ushort)o.Value);
+		foreach (var t in types)
+			foreach (var m in t.GetMethods(System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+			{
+				var il = m.GetMethodBody()?.GetILAsByteArray();
+				string text = null;
+				for (int i = 0; il != null && i < il.Length;)
+				{
+					ushort v = il[i] == 0xFE ? (ushort)(0xFE00 | il[i + 1]) : il[i];
+					if (!codes.TryGetValue(v, out var op)) break;
+					int at = i + op.Size;
+					int token = at + 4 <= il.Length ? BitConverter.ToInt32(il, at) : 0;
+					string call = null;
+					if (op.OperandType == System.Reflection.Emit.OperandType.InlineMethod)
+						try { var callee = m.Module.ResolveMethod(token); if (typeof(Mission).IsAssignableFrom(callee.DeclaringType)) call = callee.Name; } catch (ArgumentException) { }
+					if (text != null) yield return (text, call);
+					text = op == System.Reflection.Emit.OpCodes.Ldstr ? m.Module.ResolveString(token) : null;
+					i = at + op.OperandType switch
+					{
+						System.Reflection.Emit.OperandType.InlineNone => 0,
+						System.Reflection.Emit.OperandType.ShortInlineBrTarget or System.Reflection.Emit.OperandType.ShortInlineI or System.Reflection.Emit.OperandType.ShortInlineVar => 1,
+						System.Reflection.Emit.OperandType.InlineVar => 2,
+						System.Reflection.Emit.OperandType.InlineI8 or System.Reflection.Emit.OperandType.InlineR => 8,
+						System.Reflection.Emit.OperandType.InlineSwitch => 4 + 4 * BitConverter.ToInt32(il, at),
+						_ => 4
+					};
+				}
+			}
+	}
+
+	// The unit colours (scene data): one palette per colour-blind mode, as the palettes are indexed by it.
+	public static void Palettes(UIColorPalettes palettes)
+	{
+		int modes = Enum.GetValues(typeof(MetaGame).Assembly.GetType("GameplaySettings+ColorBlindMode")).Length;
+		palettes.fourCMPalettes = Enumerable.Range(0, modes).Select(_ => new UIColorPalettes.FourColorModePalette { name = "", ownUnitColor = Color.green, allyUnitColor = Color.blue, enemyUnitColor = Color.red, neutralUnitColor = Color.gray }).ToArray();
+		palettes.nineCMPalettes = Enumerable.Range(0, modes).Select(_ => new UIColorPalettes.NineColorModePalette { name = "", playerColors = Enumerable.Repeat(Color.gray, UIColorPalettes.NineColorModePalette.colorCount).ToArray() }).ToArray();
+	}
+
+	// Unit and weapon prototypes are the missions' content (models, weapons, crews), which is not here: a blank one the
+	// inspector fill made is no prototype, so it is removed and the script's references to it read as missing.
+	public static void NoUnitContent()
+	{
+		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>()) if (p.name != Placeholder) Object.DestroyImmediate(p);
+		foreach (var p in Resources.FindObjectsOfTypeAll<WeaponPrototype>()) if (p.name != Placeholder) Object.DestroyImmediate(p);
+	}
+}
