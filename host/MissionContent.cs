@@ -67,6 +67,11 @@ static class MissionContent
 		rifle.maxRange = 50f;
 		rifle.projectiles = new[] { new ProjectilePrototype { projectileType = ProjectileType.Bullet, ammo = AmmoType.Bullet, damage = 10, primaryTarget = UnitType.Infantry | UnitType.Vehicle } };
 		proto.gunners = new[] { new GunnerInfo { weapon = rifle, properties = new GunnerProperties() } };
+		// Its footsteps: a blank sound for each step sound group the infantry feedback plays.
+		var steps = MetaGame.instance.terrainEffectTable.records;
+		foreach (var group in new[] { "infantry_step_sound", "infantry_step_sound_rain", "infantry_step_sound_winter" })
+			if (!steps.Exists(r => r.effectGroupName == group))
+				steps.Add(new TerrainEffectTable.EffectRecord { effectGroupName = group, defaultPrefab = Kit.Prefab(Placeholder + " " + group, typeof(AudioSource), typeof(SoundContainer)) });
 		return proto.unitSkeleton;
 	}
 

@@ -170,9 +170,10 @@ static class Scenes
 		Root("MissionHelper", "MissionHelper");
 		// The camera rig: CameraControl on the root turns the camera's parent and reads the camera and listener below it.
 		var rig = Root("CameraControl", "CameraControl", "GameInput");
-		// The listener is an object of its own, which CameraControl places between the focus point and the camera.
+		// The listener is an object of its own ("Listener", as the infantry's step sounds find it), which CameraControl places
+		// between the focus point and the camera.
 		var cam = Kit.Child(rig, "CameraTarget/Main Camera", typeof(Camera));
-		Kit.Child(rig, "AudioListener", typeof(AudioListener));
+		Kit.Child(rig, "Listener", typeof(AudioListener));
 		cam.AddComponentNamed("MainCamera"); cam.AddComponentNamed("KitePostProcessing");
 		rig.GetComponent<CameraControl>().mainCamera = rig.GetComponent<CameraControl>().mainCamera3D = cam.GetComponent<Camera>();
 		Root("Directional light", "Light", "Sunlight");
