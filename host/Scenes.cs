@@ -9,6 +9,7 @@ using Object = UnityEngine.Object;
 
 static class Scenes
 {
+	public static bool debugMenu;
 	static readonly Type[] all = typeof(MetaGame).Assembly.GetTypes().Concat(typeof(GameObject).Assembly.GetTypes()).ToArray();
 
 	static Type T(string name)
@@ -30,7 +31,8 @@ static class Scenes
 	{
 		Engine.RegisterScene(MetaGame.titleScene, Kit.Scene(Title));
 		Engine.RegisterScene("MetaGame", Kit.Scene(Meta));
-		Engine.RegisterScene(MetaGame.mainMenuScene, Kit.Scene(MainMenu));
+		var mainMenu = Kit.Scene(MainMenu);
+		Engine.RegisterScene(MetaGame.mainMenuScene, () => { mainMenu(); Closed(GameObject.Find("MainMenuUI").transform, screens); });
 		Engine.RegisterScene(MetaGame.loadingScene, Kit.Scene(Loading));
 		Engine.RegisterScene(MetaGame.briefingScene, Kit.Scene(Briefing));
 		foreach (Missions m in Enum.GetValues(typeof(Missions)))
@@ -52,15 +54,27 @@ static class Scenes
 	// Lives across scene loads: the state machine and what the menus and missions share.
 	static void Meta()
 	{
-		Root("MetaGame", "MetaGame");
+		Root("MetaGame", "MetaGame").GetComponent<MetaGame>().debugMainMenuEnabled = debugMenu;
 		Root("EventSystem", "EventSystem");
 		Root("CommonUI", "CommonUI", "Canvas");
 		foreach (var c in new[] { "Multiplayer", "Controller", "Localization", "MessageBoxUI", "InGameUI", "MusicLogic", "MenuMusicLogic",
 			"AutoTestSystem", "AchievementSystem", "AchievementUI", "LeaderboardUI" })
 			Root(c, c);
-		// The in-game command panel: a toggle per default command button, with the parts InGameUI.Start looks up by name.
+		// The message box: its panel holds the text, buttons and input field, shown while a message is up.
+		var box = GameObject.Find("MessageBoxUI").GetComponent<MessageBoxUI>();
+		box.panel.panel = Kit.Obj("Panel", box.transform, typeof(RectTransform));
+		box.panel.text = Kit.Obj("Text", box.panel.panel.transform, typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
+		box.panel.yesButton = Kit.Obj("YesButton", box.panel.panel.transform, typeof(UnityEngine.UI.Button)).GetComponent<UnityEngine.UI.Button>();
+		box.panel.yesText = Kit.Obj("Text", box.panel.yesButton.transform, typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
+		box.panel.noButton = Kit.Obj("NoButton", box.panel.panel.transform, typeof(UnityEngine.UI.Button)).GetComponent<UnityEngine.UI.Button>();
+		box.panel.noText = Kit.Obj("Text", box.panel.noButton.transform, typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
+		box.panel.inputField = Kit.Obj("InputField", box.panel.panel.transform, typeof(UnityEngine.UI.InputField)).GetComponent<UnityEngine.UI.InputField>();
+		// The in-game UI sits in a group that is transparent until a mission's UI starts (InGameUI sets its alpha to 1 there).
 		var inGame = GameObject.Find("InGameUI").GetComponent<InGameUI>();
-		inGame.commandPanel = Kit.Obj("CommandPanel", inGame.transform, typeof(RectTransform));
+		inGame.hideInCutsceneCanvasGroup = Kit.Obj("HideInCutscene", inGame.transform, typeof(CanvasGroup)).GetComponent<CanvasGroup>();
+		inGame.hideInCutsceneCanvasGroup.alpha = 0f;
+		// The in-game command panel: a toggle per default command button, with the parts InGameUI.Start looks up by name.
+		inGame.commandPanel = Kit.Obj("CommandPanel", inGame.hideInCutsceneCanvasGroup.transform, typeof(RectTransform));
 		foreach (var b in Enum.GetNames(typeof(InGameUI.DefaultCommandButtonType)))
 			Views(inGame.commandPanel, b + ":Toggle,Image", b + "/NumBack/NumText:Text", b + "/PriceBack/PriceText:Text", b + "/CapBack/CapText:Text", b + "/Image", b + "/Pressed", b + "/Cooldown");
 		// The multiplayer state label sits in its own box, which InGameUI shows and hides.
@@ -80,6 +94,17 @@ static class Scenes
 		}
 	}
 
+	// The main menu's screens, each opened and closed by its own code.
+	static readonly string[] screens = { "MissionMenuUI", "GeneralPanelUI", "NewsMenuUI", "MissionExtrasUI", "CampaignMenuUI", "DiaryMenuUI", "SelectDLC",
+		"ModsUI", "MultiplayerUI", "BonusMissionsUI", "LoadSaveUI2", "CreditsUI", "LayoutsUI", "MainMenuDebugUI", "SettingsUI" };
+
+	// A screen's animated panels start in their closed state ("FadeOut"), as the scene's animators do, until the game opens them.
+	static void Closed(Transform parent, string[] names)
+	{
+		foreach (var n in names)
+			foreach (var a in parent.Find(n).GetComponentsInChildren<Animator>(true)) a.Play("FadeOut");
+	}
+
 	static void MainMenu()
 	{
 		var go = Kit.Obj("MainMenuUI", null, typeof(RectTransform), typeof(Canvas));
@@ -94,14 +119,15 @@ static class Scenes
 		var buttons = Kit.Child(p.panel, "Menu");
 		for (int i = 0; i < 10; i++) Kit.Obj("Text", Kit.Obj("Button" + i, buttons.transform, T("MenuButtonUI"), typeof(UnityEngine.UI.Button)).transform, typeof(UnityEngine.UI.Text));
 		p.buttonPanel = Kit.Obj("ButtonPanel", t, typeof(Animator));
-		p.backButton = Kit.Obj("BackButton", t, typeof(MenuButton));
-		p.loadButton = Kit.Obj("LoadButton", t, typeof(MenuButton));
+		// The back and load buttons, their clicks wired as the scene wires them to MainMenuUI.Back and OpenLoadMenu.
+		p.backButton = Kit.Obj("BackButton", t, typeof(MenuButton), typeof(UnityEngine.UI.Button));
+		p.backButton.GetComponent<UnityEngine.UI.Button>().onClick.AddListener(menu.Back);
+		p.loadButton = Kit.Obj("LoadButton", t, typeof(MenuButton), typeof(UnityEngine.UI.Button));
+		p.loadButton.GetComponent<UnityEngine.UI.Button>().onClick.AddListener(menu.OpenLoadMenu);
 		menu.mainMenuPanel = p;
 		Kit.Fill(menu);
 		Kit.Obj("Main Camera", null, typeof(Camera));
-		foreach (var c in new[] { "MissionMenuUI", "GeneralPanelUI", "NewsMenuUI", "MissionExtrasUI", "CampaignMenuUI", "DiaryMenuUI", "SelectDLC",
-			"ModsUI", "MultiplayerUI", "BonusMissionsUI", "LoadSaveUI2", "CreditsUI", "LayoutsUI", "MainMenuDebugUI", "SettingsUI" })
-			Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
+		foreach (var c in screens) Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
 		// The general panel: a button and a banner per GeneralType, a blank hero image per campaign and general.
 		int generals = Enum.GetValues(typeof(GeneralType)).Length, campaigns = Enum.GetValues(typeof(Campaign)).Length;
 		var gp = t.Find("GeneralPanelUI").GetComponent<GeneralPanelUI>();
