@@ -49,6 +49,7 @@ static class Scenes
 		Kit.Obj("MovieUI", title.canvas.transform, typeof(UnityEngine.Video.VideoPlayer), typeof(AudioSource));
 		Kit.Fill(title);
 		Kit.Obj("Main Camera", null, typeof(Camera));
+		Kit.Obj("AssetBundleManager", null, typeof(AssetBundleManager));
 	}
 
 	// Lives across scene loads: the state machine and what the menus and missions share.
@@ -147,8 +148,7 @@ static class Scenes
 		var scroll = Kit.Obj("ScrollRect", saves, typeof(UnityEngine.UI.ScrollRect));
 		Kit.Obj("Grid", scroll.transform);
 		Kit.Set(saves.GetComponent<LoadSaveUI2>(), "scrollRectHelper", scroll.AddComponent<ScrollRectHelper>());
-		var extras = t.Find("MissionExtrasUI").GetComponent(T("MissionExtrasUI") ?? typeof(Transform));
-		Kit.Set(extras, "panel", Kit.Child(extras.gameObject, "Panel/Movie", typeof(UnityEngine.UI.RawImage), typeof(UnityEngine.Video.VideoPlayer)).transform.parent.gameObject);
+		MainMenuScreens.Build(menu);
 	}
 
 	static void Loading()

@@ -54,6 +54,7 @@ public class BonusMissionsUI : MonoBehaviourSingleton<BonusMissionsUI>
 			return;
 		Close();
 		MonoBehaviourSingleton<MainMenuUI>.instance.BackToMainMenu();
+		MonoBehaviourSingleton<MainMenuUI>.instance.SelectMainMenuButtons();
 		MetaGameSingleton<CommonUI>.instance.PlayClickSound();
 	}
 

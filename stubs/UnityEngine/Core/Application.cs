@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: Application. Data folders come from the environment variable GAME_DATA_DIR
-// (default ~/.local/share/game); Quit asks StandIn.Player to stop; log events are raised by Debug.
+// (default ~/.local/share/game); Quit asks StandIn.Player to stop; log events are raised by Debug; there is no browser, so
+// OpenURL prints the address it would open.
 using System;
 using System.IO;
 
@@ -44,6 +45,6 @@ namespace UnityEngine
 		}
 		public static void Quit() => StandIn.Player.Quit();
 		public static void Quit(int exitCode) => StandIn.Player.Quit();
-		public static void OpenURL(string url) { }
+		public static void OpenURL(string url) => Console.WriteLine("OpenURL " + url);
 	}
 }
