@@ -55,7 +55,7 @@ static class Commands
 		}
 	}
 
-	static void Run(string line)
+	internal static void Run(string line)
 	{
 		var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 		string Rest(int from) => string.Join(" ", words.Skip(from));

@@ -37,6 +37,8 @@ public class NewsMenuUI : MonoBehaviourSingleton<NewsMenuUI>
 	internal void ClientStart()
 	{
 		newsEnabled = false;
+		InitListBox();
+		RemoteSettings.Updated += RemoteSettingsUpdated;
 	}
 
 	void RemoteSettingsUpdated()

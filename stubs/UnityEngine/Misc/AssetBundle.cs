@@ -1,6 +1,8 @@
 // Stand-in for the Unity engine: AssetBundle; bundle files cannot be read here: a missing file gives null, a present one a bundle
-// holding only the assets the host registered for that file name (StandIn.Player.RegisterBundleAsset).
+// holding only the assets the host registered for that file name (StandIn.Player.RegisterBundleAsset); its scenes are the
+// registered names that end in ".unity".
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 
 namespace UnityEngine
@@ -22,7 +24,7 @@ namespace UnityEngine
 			return new AssetBundle { name = Path.GetFileName(path) };
 		}
 		public bool Contains(string name) => Find(name, typeof(Object)) != null;
-		public string[] GetAllScenePaths() => new string[0];
+		public string[] GetAllScenePaths() => registered.TryGetValue(name, out var d) ? d.Keys.Where(k => k.EndsWith(".unity")).ToArray() : new string[0];
 		public Object LoadAsset(string name) => Find(name, typeof(Object));
 		public T LoadAsset<T>(string name) where T : Object => (T)Find(name, typeof(T));
 		public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest(Find(name, typeof(T)));
