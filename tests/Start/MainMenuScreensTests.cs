@@ -138,5 +138,32 @@ namespace Tests
 			Assert.True(news.isActive);
 			Assert.Empty(errors);
 		}
+
+		[Fact]
+		public void AfterAVictoryTheMenuOpensTheDiaryWithTheTextsOfTheStarsEarned()
+		{
+			StartTests.StartGame();
+			OpenMainMenu();
+			// As the results screen leaves a won mission with two stars: back to the menu with the diary pending.
+			var meta = MetaGameSingleton<MetaGame>.instance;
+			meta.currentMission = Missions.GE02;
+			meta.showDiary = true;
+			MetaGameSingleton<PlayerProfile>.instance.lastEarnedStar = 1;
+			meta.gameState = MetaGame.GameState.CampaignMenu;
+			Engine.LoadScene(MetaGame.mainMenuScene);
+			var menu = MenuUp();
+
+			var diary = MonoBehaviourSingleton<DiaryMenuUI>.instance;
+			Assert.True(diary.isActive);
+			Assert.False(menu.mainMenuPanel.menu.activeSelf);
+			Assert.Equal("GE02_Block02_two_stars_Desc", diary.block2.text);
+			Engine.Step(1f / 60f);
+			Assert.Empty(errors);
+			Type("click DiaryMenuUI/Next");
+			Assert.False(diary.isActive);
+			Assert.False(meta.showDiary);
+			Assert.True(menu.mainMenuPanel.menu.activeSelf);
+			Assert.True(MonoBehaviourSingleton<CampaignMenuUI>.instance.isActive);
+		}
 	}
 }
