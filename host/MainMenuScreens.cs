@@ -104,7 +104,9 @@ static class MainMenuScreens
 	{
 		ui.scrollContent = (RectTransform)ui.scrollRectHelper.transform.Find("Grid");
 		var saved = Kit.Prefab("SavedGame", typeof(Toggle), typeof(SavedGameUI));
-		saved.GetComponent<SavedGameUI>().toggle = saved.GetComponent<Toggle>();
+		var row = saved.GetComponent<SavedGameUI>();
+		row.toggle = saved.GetComponent<Toggle>();
+		row.missionText = Label(saved.transform, "missionText"); // first, so that the row reads as its mission
 		ui.savedGameUIPrefab = saved;
 		ui.noSavesUIPrefab = Kit.Prefab("NoSaves", typeof(Text));
 		ui.noSavesUIPrefab.GetComponent<Text>().text = "NoSaves";

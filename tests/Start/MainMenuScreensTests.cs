@@ -165,5 +165,35 @@ namespace Tests
 			Assert.True(menu.mainMenuPanel.menu.activeSelf);
 			Assert.True(MonoBehaviourSingleton<CampaignMenuUI>.instance.isActive);
 		}
+
+		[Fact]
+		public void LoadListShowsTheSavesNewestFirstAndAnUnreadableOneAsIncompatible()
+		{
+			StartTests.StartGame();
+			string saves = GameLogic.GetSaveGameDirectory();
+			System.IO.Directory.CreateDirectory(saves + "/old");
+			System.IO.File.WriteAllBytes(saves + "/old/Broken.savegame", new byte[] { 9, 9 });
+			System.IO.File.SetLastWriteTimeUtc(saves + "/old/Broken.savegame", new DateTime(2019, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+			var info = new SaveGameSerializer.SavedGameInfo
+			{
+				mission = "GE02", difficulty = "Normal", date = new DateTime(2020, 1, 1, 12, 0, 0, DateTimeKind.Local), timePlayed = TimeSpan.FromMinutes(3),
+				version = GameParams.finalVersionText, screenshot = new byte[480 * 270 * 3]
+			};
+			using (var writer = new System.IO.BinaryWriter(System.IO.File.Create(GameLogic.GetSaveGameFilePath("20200101120000000")))) info.Serialize(writer);
+
+			OpenMainMenu();
+			Type("click BackButton", "click LoadButton");
+			var rows = MonoBehaviourSingleton<LoadSaveUI2>.instance.scrollContent.GetComponentsInChildren<SavedGameUI>();
+			Assert.Equal(new[] { "GE02_Title", "Broken" }, rows.Select(r => r.missionText.text));
+			Assert.Equal(new[] { false, true }, rows.Select(r => r.incompatiblePanel.activeSelf));
+			Assert.True(rows[0].toggle.isOn);
+
+			// The unreadable one only tells so; the list stays open.
+			Type("click Broken", "click Accept");
+			Assert.Equal("SaveIncompatiblePopup", MonoBehaviourSingleton<MessageBoxUI>.instance.panel.text.text);
+			Type("key Escape");
+			Assert.Equal(MonoBehaviourSingleton<LoadSaveUI2>.instance.gameObject, MetaGameSingleton<CommonUI>.instance.currentPanel);
+			Assert.Empty(errors);
+		}
 	}
 }
