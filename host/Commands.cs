@@ -125,7 +125,8 @@ static class Commands
 	static void Show()
 	{
 		var controls = Controls().ToList();
-		var labels = new HashSet<Text>(controls.SelectMany(c => c.GetComponentsInChildren<Text>()));
+		// A control's texts other than its label (a list's shown option, a key) are shown texts of their own; a dropdown's are its value.
+		var labels = new HashSet<Text>(controls.SelectMany(c => c is Dropdown ? c.GetComponentsInChildren<Text>() : c.GetComponentsInChildren<Text>().Where(x => Shown(x) && x.text != "").Take(1)));
 		foreach (var c in controls)
 		{
 			string kind = c.GetType().Name.ToLowerInvariant(), value = Value(c);

@@ -128,6 +128,7 @@ static class Scenes
 		Kit.Fill(menu);
 		Kit.Obj("Main Camera", null, typeof(Camera));
 		foreach (var c in screens) Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
+		SettingsScreens.Build(t);
 		// The general panel: a button and a banner per GeneralType, a blank hero image per campaign and general.
 		int generals = Enum.GetValues(typeof(GeneralType)).Length, campaigns = Enum.GetValues(typeof(Campaign)).Length;
 		var gp = t.Find("GeneralPanelUI").GetComponent<GeneralPanelUI>();
@@ -216,6 +217,7 @@ static class Scenes
 			Views(panel, PanelViews(c).ToArray());
 			panel.AddComponentNamed(c);
 		}
+		SettingsScreens.Build(ui.transform);
 		// The control group bar: a slot per group (ten, as ControlGroupUI cycles them), each with its backgrounds and icon;
 		// a blank icon sprite per unit kind it tells apart.
 		var groups = ui.GetComponentInChildren<ControlGroupUI>();

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: UnityEvent; Invoke calls every listener in order.
+// Stand-in for the Unity engine: UnityEvent; Invoke calls the persistent calls, then every listener in order.
 using System;
 
 namespace UnityEngine.Events
@@ -7,6 +7,6 @@ namespace UnityEngine.Events
 	public class UnityEvent : UnityEventBase
 	{
 		public void AddListener(UnityAction call) { Add(call); }
-		public void Invoke() { foreach (UnityAction a in Snapshot()) a(); }
+		public void Invoke() { InvokePersistent(Type.EmptyTypes, null); foreach (UnityAction a in Snapshot()) a(); }
 	}
 }
