@@ -107,9 +107,10 @@ static class SettingsScreens
 		l.ps4Panel = Kit.Obj("PS4Panel", go.transform, typeof(Image));
 		l.xboxPanel = Kit.Obj("XboxPanel", go.transform, typeof(Image));
 		l.closeControllerButton = Button(l.xboxPanel, "CloseButton", l.Close).gameObject;
-		// The mouse and keyboard layout: two tabs (the command panel, the list of commands), the defaults and the edit buttons.
+		// The mouse and keyboard layout: two tabs (the command panel, the list of commands; their labels are set on every
+		// opening, so they stay out of the panel that is hidden for the controller layouts), the defaults and the edit buttons.
+		l.tabButtons = new[] { Tab(go, "BasicTab", () => l.ChangeTab(0)), Tab(go, "AdvancedTab", () => l.ChangeTab(1)) };
 		var mk = l.mouseKeyboardPanel = Kit.Obj("MouseKeyboardPanel", go.transform);
-		l.tabButtons = new[] { Tab(mk, "BasicTab", () => l.ChangeTab(0)), Tab(mk, "AdvancedTab", () => l.ChangeTab(1)) };
 		l.defaultsDropdown = Kit.Obj("DefaultsDropdown", mk.transform, typeof(Dropdown)).GetComponent<Dropdown>();
 		l.defaultsDropdown.captionText = Label(l.defaultsDropdown.gameObject, "Label");
 		foreach (var scheme in Enum.GetNames(typeof(KeyboardLayoutScheme))) l.defaultsDropdown.options.Add(new Dropdown.OptionData(scheme));
