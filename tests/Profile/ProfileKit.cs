@@ -58,6 +58,21 @@ namespace Tests
 			return StartProfile(MetaGameSingleton<MetaGame>.instance.currentMission);
 		}
 
+		// The program started as the host starts it (its scene builders, the title, then frames) up to the main menu taking
+		// clicks; given the data folder of a former start, it is the next start of the program.
+		public static MainMenuUI StartMainMenu(string data)
+		{
+			StartTests.StartGame(data);
+			ForgetPlayerPrefs();
+			Engine.LoadScene(MetaGame.titleScene);
+			for (int frame = 0, ready = 0; frame < 1200 && ready < 30; frame++)
+			{
+				Engine.Step(1f / 60f);
+				if (MonoBehaviourSingleton<MainMenuUI>.instance) ready++;
+			}
+			return MonoBehaviourSingleton<MainMenuUI>.instance;
+		}
+
 		public static T Spawn<T>(string name, Action<T> beforeAwake = null) where T : Component
 		{
 			var go = new GameObject(name);

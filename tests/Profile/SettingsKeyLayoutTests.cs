@@ -1,6 +1,9 @@
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 using K = KeyboardCommand;
+using Engine = UnityEngine.StandIn.Player;
 
 namespace Tests
 {
@@ -42,6 +45,41 @@ namespace Tests
 			KeyboardLayoutSchemes.SetKeyBindOverrideExisting(K.CommandPanel02, KeyCode.J);
 			KeyboardLayoutSchemes.SetToDefault();
 			Assert.True(KeyboardLayoutSchemes.IsCurrentBindingsTheDefault());
+		}
+
+		// The main menu's key layout screen as the host builds it, opened from its settings entry.
+		static LayoutsUI OpenLayouts(MainMenuUI menu)
+		{
+			menu.OnClick((int)MenuType.Settings);
+			menu.OnClick((int)MenuType.MouseAndKeyboard);
+			return MonoBehaviourSingleton<LayoutsUI>.instance;
+		}
+		static Text KeyOf(LayoutsUI layouts, string button) => layouts.commandPanelGrid.transform.Find(button + "/Key").GetComponent<Text>();
+
+		[Fact]
+		public void AKeyReboundOnTheLayoutScreenIsKeptByTheNextStart()
+		{
+			string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "layout-restart-" + System.Guid.NewGuid().ToString("N"));
+			ControlSettings.keyboardLayoutScheme = KeyboardLayoutScheme.Classic;
+			var layouts = OpenLayouts(ProfileKit.StartMainMenu(data));
+			Assert.Equal("KeyS", KeyOf(layouts, "Button0").text);
+
+			// A click on the first command button, then a key: J leaves the command that held it (SignalDefense) unbound.
+			var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+			layouts.commandPanelGrid.transform.Find("Button0").GetComponent<LayoutKeybindingButton>().OnPointerClick(click);
+			Assert.True(layouts.pressAKey.activeSelf);
+			Engine.PressKey(KeyCode.J);
+			Engine.Step(1f / 60f);
+			Engine.ReleaseKey(KeyCode.J);
+			Assert.Equal("KeyJ", KeyOf(layouts, "Button0").text);
+			Assert.Equal(KeyCode.None, KeyboardLayoutSchemes.GetHotKey(K.SignalDefense));
+			Assert.True(layouts.warningTxt.activeSelf);
+			layouts.acceptButton.GetComponent<Button>().onClick.Invoke();
+
+			layouts = OpenLayouts(ProfileKit.StartMainMenu(data));
+			Assert.Equal("KeyJ", KeyOf(layouts, "Button0").text);
+			Assert.Equal(KeyCode.J, KeyboardLayoutSchemes.GetHotKey(K.CommandPanel01));
+			Engine.Reset();
 		}
 
 		[Fact]

@@ -1,8 +1,10 @@
 using System.IO;
 using UnityEngine;
 using UnityEngine.Audio;
+using UnityEngine.UI;
 using Xunit;
 using S = SettingsUI.SettingType;
+using Engine = UnityEngine.StandIn.Player;
 
 namespace Tests
 {
@@ -12,33 +14,46 @@ namespace Tests
 
 		static SettingsUI NewSettingsUI() => ProfileKit.Spawn<SettingsUI>("SettingsUI", ui => ui.audioMixer = new AudioMixer());
 
+		// The main menu's settings screen as the host builds it, opened at a page as its menu entry opens it.
+		static SettingsUI OpenPage(MainMenuUI menu, MenuType page)
+		{
+			menu.OnClick((int)MenuType.Settings);
+			menu.OnClick((int)page);
+			return MonoBehaviourSingleton<SettingsUI>.instance;
+		}
+		static GameObject Row(S type) => Item(type).gameObject;
+
 		[Fact]
 		public void ChangedSettingsAreSavedAndLoadedBackByTheNextStart()
 		{
-			string dir = ProfileKit.FreshWorld();
-			var ui = NewSettingsUI();
-			ui.ResetToDefaults(false, false);
-			ui.OnValueChanged(S.MousePanSensitivity, 0.75f);
-			ui.OnValueChanged(S.PlaySoundInBackground, 1f);
-			ui.OnValueChanged(S.OverallQuality, (float)GraphicsSettings.OverallQualityLevel.Low);
-			ControlSettings.keyboardLayoutScheme = KeyboardLayoutScheme.SuddenStrike;
-			ui.Save();
-			Assert.True(File.Exists(System.IO.Path.Combine(dir, "PlayerPrefs.txt")));
+			string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "settings-restart-" + System.Guid.NewGuid().ToString("N"));
+			var menu = ProfileKit.StartMainMenu(data);
+			var ui = OpenPage(menu, MenuType.Sound);
+			ui.ResetToDefaults(false, false); // as a new process has them (the settings live in static memory)
+			Row(S.MasterVolume).GetComponentInChildren<Slider>().value = 0.4f;
+			ui.settingsPanel.acceptButton.onClick.Invoke();
+			ui = OpenPage(menu, MenuType.Graphics);
+			Row(S.OverallQuality).transform.Find("Left").GetComponent<Button>().onClick.Invoke();
+			Assert.Equal(1, GraphicsSettings.shadowDetail);
+			ui.settingsPanel.acceptButton.onClick.Invoke();
+			// A change left with Back is put back as it was.
+			ui = OpenPage(menu, MenuType.Sound);
+			Row(S.MusicVolume).GetComponentInChildren<Slider>().value = 0.1f;
+			ui.settingsPanel.backButton.onClick.Invoke();
+			Assert.Equal(1f, Item(S.MusicVolume).value);
+			Assert.True(File.Exists(System.IO.Path.Combine(data, "PlayerPrefs.txt")));
 
-			// A new start: the values in memory go back to their defaults, the prefs are read from the file.
-			Object.DestroyImmediate(ui.gameObject);
+			// The next start: the values in memory begin at their defaults, the accepted ones are read from the file.
 			ui.ResetToDefaults(false, false);
-			ProfileKit.ForgetPlayerPrefs();
-			Assert.Equal(KeyboardLayoutScheme.Classic, ControlSettings.keyboardLayoutScheme);
-			NewSettingsUI();
-
-			Assert.Equal(1.4f, ControlSettings.mousePanSensitivity, 3);
-			Assert.True(SoundSettings.playSoundInBackground);
-			Assert.Equal(KeyboardLayoutScheme.SuddenStrike, ControlSettings.keyboardLayoutScheme);
-			Assert.Equal(GraphicsSettings.OverallQualityLevel.Low, GraphicsSettings.overallQualityLevel);
-			Assert.Equal(0, GraphicsSettings.shadowDetail);
+			menu = ProfileKit.StartMainMenu(data);
+			OpenPage(menu, MenuType.Sound);
+			Assert.Equal(0.4f, Row(S.MasterVolume).GetComponentInChildren<Slider>().value, 3);
+			ui = OpenPage(menu, MenuType.Graphics);
+			Assert.Equal("MEDIUM", Row(S.OverallQuality).transform.Find("Text").GetComponent<Text>().text);
+			Assert.Equal(GraphicsSettings.OverallQualityLevel.Medium, GraphicsSettings.overallQualityLevel);
 			Assert.True(Item(S.ShadowDetail).isGreyedOut);
-			MonoBehaviourSingleton<SettingsUI>.instance.ResetToDefaults(false, false);
+			ui.ResetToDefaults(false, false);
+			Engine.Reset();
 		}
 
 		[Fact]

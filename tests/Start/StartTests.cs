@@ -34,11 +34,15 @@ namespace Tests
 			Engine.Reset();
 		}
 
-		// A fresh process as far as the game can tell: an empty data folder and no asset bundles loaded yet.
-		static string StartGame()
+		// A fresh process as far as the game can tell: no asset bundles loaded yet, and an empty data folder unless one is
+		// given (the folder a former start left).
+		internal static string StartGame(string data = null)
 		{
-			string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-start-test");
-			if (Directory.Exists(data)) Directory.Delete(data, true);
+			if (data == null)
+			{
+				data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-start-test");
+				if (Directory.Exists(data)) Directory.Delete(data, true);
+			}
 			Environment.SetEnvironmentVariable("GAME_DATA_DIR", data);
 			Engine.Reset();
 			foreach (string field in new[] { "assetBundles", "languageBundles" })
