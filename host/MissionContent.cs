@@ -12,8 +12,8 @@ static class MissionContent
 	// The scene's named objects the mission's scripts (its class and its NAME_* classes) look up, found in their string
 	// literals: "L_…" locations (under the mission object, where GameLogic finds them), "G_…" unit groups and the units
 	// named to Mission.GetUnitByName (in the UnitStore). A group holds one placeholder unit, which belongs to the player the
-	// group's name gives ("G_p2_…": Player2), else to Player1, as a named unit does. The player's units stand near the
-	// camera's start (the origin), the others' apart, each at its own point.
+	// group's name gives ("G_p2_…": Player2), else to Player1, as a named unit does; it is placed with a full load of
+	// bullets. The player's units stand near the camera's start (the origin), the others' apart, each at its own point.
 	public static void Placeholders(GameObject design, string mission, Type[] all)
 	{
 		var store = Kit.Obj("UnitStore");
@@ -24,7 +24,8 @@ static class MissionContent
 			var unit = Object.Instantiate(skeleton, parent).GetComponent<Unit>();
 			unit.name = name;
 			unit.state = new UnitState { player = player };
-			unit.transform.position = player == PlayerId.Player1 ? new Vector3(8f * mine++ - 12f, 0f, 0f) : new Vector3(40f * theirs++ - 60f, 0f, 120f);
+			unit.state.resources.ammoBullet = 1f;
+			unit.transform.position = player == PlayerId.Player1 ? new Vector3(8f * mine++ - 12f, 0f, 0f) : new Vector3(40f * theirs++ - 60f, 0f, 90f);
 		}
 		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_"))))
 		{
@@ -42,10 +43,12 @@ static class MissionContent
 	// The placeholder prototype, an asset as the engine loads one (Kit.Asset), with the fewest values the game's code needs
 	// to select, move, see, shoot and take damage: a rifleman on foot with one rifle. Its skeleton is the unit prefab (the
 	// unit, the infantry feedback and its animator) and its art is blank: a model with one renderer and the gun point the
-	// feedback attaches the weapon to. GameLogic gives it its server model from the feedback, as for any prototype.
+	// feedback attaches the weapon to and one body part (a bone's resting rigidbody, as models carry them), a rifle model
+	// with the muzzle its shots start from, and a ragdoll of that one body part for its fall when it dies. GameLogic gives it its server model from the feedback, as for any prototype.
 	static GameObject Prototype()
 	{
-		var proto = Kit.Asset<UnitPrototype>();
+		var proto = NoArt(Kit.Asset<UnitPrototype>());
+		NoArt(proto.feedback);
 		proto.name = Placeholder;
 		proto.type = proto.feedback.unitType = UnitType.Infantry;
 		proto.subtype = Subtype.Rifle;
@@ -56,16 +59,20 @@ static class MissionContent
 		proto.unitSkeleton.GetComponent<Unit>().prototype = proto;
 		proto.feedback.model = Kit.Prefab(Placeholder + " model", typeof(MeshRenderer));
 		Kit.Obj("gun_right", proto.feedback.model.transform);
+		Kit.Obj("body_root", proto.feedback.model.transform, typeof(Rigidbody)).GetComponent<Rigidbody>().isKinematic = true;
+		proto.ragdollPrefab = Kit.Prefab(Placeholder + " ragdoll");
+		Kit.Obj("body_root", proto.ragdollPrefab.transform, typeof(Rigidbody));
 		proto.feedback.weaponModel = Kit.Prefab(Placeholder + " rifle", typeof(MeshRenderer));
+		Kit.Obj("gun_01_muzzle", proto.feedback.weaponModel.transform);
 		proto.feedback.animatorController = new RuntimeAnimatorController();
 		proto.feedback.avatar = new Avatar();
-		proto.drivers = new[] { new DriverInfo { properties = new DriverProperties { type = DriverType.PathDriver, moveSpeed = 6f } } };
-		var rifle = Kit.Asset<WeaponPrototype>();
+		proto.drivers = new[] { new DriverInfo { properties = new DriverProperties { type = DriverType.PathDriver, moveSpeed = 12f } } };
+		var rifle = NoArt(Kit.Asset<WeaponPrototype>());
 		rifle.name = Placeholder;
 		rifle.gunnerType = GunnerType.DirectFire;
 		rifle.minRange = 0f;
 		rifle.maxRange = 50f;
-		rifle.projectiles = new[] { new ProjectilePrototype { projectileType = ProjectileType.Bullet, ammo = AmmoType.Bullet, damage = 10, primaryTarget = UnitType.Infantry | UnitType.Vehicle } };
+		rifle.projectiles = new[] { new ProjectilePrototype { projectileType = ProjectileType.Bullet, ammo = AmmoType.Bullet, damage = 20, primaryTarget = UnitType.Infantry | UnitType.Vehicle } };
 		proto.gunners = new[] { new GunnerInfo { weapon = rifle, properties = new GunnerProperties() } };
 		// Its footsteps: a blank sound for each step sound group the infantry feedback plays.
 		var steps = MetaGame.instance.terrainEffectTable.records;
@@ -106,6 +113,13 @@ static class MissionContent
 					};
 				}
 			}
+	}
+
+	// Art the placeholder has none of: its prefab references (models, effects, shells) are empty, as in an asset that sets none.
+	static T NoArt<T>(T asset)
+	{
+		foreach (var f in asset.GetType().GetFields()) if (f.FieldType == typeof(GameObject)) f.SetValue(asset, null);
+		return asset;
 	}
 
 	// The unit colours (scene data): one palette per colour-blind mode, as the palettes are indexed by it.

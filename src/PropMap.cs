@@ -81,7 +81,10 @@ public class PropMap : ISerializationCallbackReceiver
         // width only because the cell size is 2.
         offset = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.mapWidth / gridCellSize;
 
+        // Each cell starts empty, as the stored map holds it (its serializer keeps no null cell).
         propMap = new PropGrid[gridSize];
+        for (int i = 0; i < gridSize; i++)
+            propMap[i] = new PropGrid();
     }
 
     public void OnBeforeSerialize()
