@@ -136,5 +136,7 @@ static class MissionContent
 	{
 		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>()) if (p.name != Placeholder) Object.DestroyImmediate(p);
 		foreach (var p in Resources.FindObjectsOfTypeAll<WeaponPrototype>()) if (p.name != Placeholder) Object.DestroyImmediate(p);
+		// The infantry's effects (blood, welding, loading) are art as well: none.
+		NoArt(Object.FindObjectOfType<GameLogic>().feedbackPrototype.infantyEffects);
 	}
 }
