@@ -13,7 +13,8 @@ static class MissionContent
 	// literals: "L_…" locations (under the mission object, where GameLogic finds them), "G_…" unit groups and the units
 	// named to Mission.GetUnitByName (in the UnitStore). A group holds one placeholder unit, which belongs to the player the
 	// group's name gives ("G_p2_…": Player2), else to Player1, as a named unit does; it is placed with a full load of
-	// bullets. The player's units stand near the camera's start (the origin), the others' apart, each at its own point.
+	// bullets. The player's units stand in rows 8 m apart around the camera's start (the origin), the others' in rows 30 m
+	// apart from 90 m out, each at its own point.
 	public static void Placeholders(GameObject design, string mission, Type[] all)
 	{
 		var store = Kit.Obj("UnitStore");
@@ -25,7 +26,7 @@ static class MissionContent
 			unit.name = name;
 			unit.state = new UnitState { player = player };
 			unit.state.resources.ammoBullet = 1f;
-			unit.transform.position = player == PlayerId.Player1 ? new Vector3(8f * mine++ - 12f, 0f, 0f) : new Vector3(40f * theirs++ - 60f, 0f, 90f);
+			unit.transform.position = player == PlayerId.Player1 ? Point(mine++, 8f, 0f, -8f) : Point(theirs++, 30f, 90f, 30f);
 		}
 		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_"))))
 		{
@@ -38,6 +39,13 @@ static class MissionContent
 				Place(text + " " + Placeholder, group.transform, p.Success ? (PlayerId)(p.Groups[1].Value[0] - '1') : PlayerId.Player1);
 			}
 		}
+	}
+
+	// The i-th point of rows of fifteen, spaced apart, each row filled from its middle outwards: 0, +1, -1, +2 … spaces.
+	static Vector3 Point(int i, float space, float firstRow, float rowStep)
+	{
+		int k = i % 15;
+		return new Vector3(space * ((k + 1) / 2) * (k % 2 == 1 ? 1 : -1), 0f, firstRow + rowStep * (i / 15));
 	}
 
 	// The placeholder prototype, an asset as the engine loads one (Kit.Asset), with the fewest values the game's code needs
@@ -73,7 +81,7 @@ static class MissionContent
 		rifle.minRange = 0f;
 		rifle.maxRange = 50f;
 		rifle.projectiles = new[] { new ProjectilePrototype { projectileType = ProjectileType.Bullet, ammo = AmmoType.Bullet, damage = 20, primaryTarget = UnitType.Infantry | UnitType.Vehicle } };
-		proto.gunners = new[] { new GunnerInfo { weapon = rifle, properties = new GunnerProperties() } };
+		proto.gunners = new[] { new GunnerInfo { weapon = rifle, properties = new GunnerProperties { turretSpeed = 360f } } };
 		// Its footsteps: a blank sound for each step sound group the infantry feedback plays.
 		var steps = MetaGame.instance.terrainEffectTable.records;
 		foreach (var group in new[] { "infantry_step_sound", "infantry_step_sound_rain", "infantry_step_sound_winter" })

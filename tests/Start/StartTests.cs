@@ -52,7 +52,7 @@ namespace Tests
 			return data;
 		}
 
-		static MissionWatch StartMission(Missions mission)
+		internal static MissionWatch StartMission(Missions mission)
 		{
 			StartGame();
 			var watch = new MissionWatch(mission);
