@@ -37,6 +37,7 @@ static class Scenes
 		Engine.RegisterScene(MetaGame.briefingScene, Kit.Scene(Briefing));
 		foreach (Missions m in Enum.GetValues(typeof(Missions)))
 			if (m != Missions.NONE) { var name = m.ToString(); var build = Kit.Scene(() => MissionScene(name)); Engine.RegisterScene(name, () => { build(); NoUnitContent(); }); }
+		CampaignScreens.SceneBundles();
 	}
 
 	static void Title()
@@ -128,25 +129,13 @@ static class Scenes
 		Kit.Fill(menu);
 		Kit.Obj("Main Camera", null, typeof(Camera));
 		foreach (var c in screens) Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
-		// The general panel: a button and a banner per GeneralType, a blank hero image per campaign and general.
-		int generals = Enum.GetValues(typeof(GeneralType)).Length, campaigns = Enum.GetValues(typeof(Campaign)).Length;
-		var gp = t.Find("GeneralPanelUI").GetComponent<GeneralPanelUI>();
-		var gpp = gp.generalPanel;
-		gpp.generalButtons = new GameObject[generals];
-		gpp.generalBanners = new GameObject[generals];
-		for (int i = 0; i < generals; i++)
-		{
-			gpp.generalButtons[i] = Kit.Obj("General" + i, gp.transform, typeof(UnityEngine.UI.Toggle), typeof(UnityEngine.UI.Image));
-			Kit.Obj("ImagePushed", gpp.generalButtons[i].transform, typeof(UnityEngine.UI.Image));
-			gpp.generalBanners[i] = Kit.Obj("Banner" + i, gp.transform);
-		}
-		gp.generalPanel = gpp;
-		gp.heroImages = Enumerable.Range(0, generals * campaigns).Select(_ => Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f))).ToArray();
+		CampaignScreens.Build(menu);
 		// The save list scrolls its "Grid".
 		var saves = t.Find("LoadSaveUI2");
 		var scroll = Kit.Obj("ScrollRect", saves, typeof(UnityEngine.UI.ScrollRect));
 		Kit.Obj("Grid", scroll.transform);
 		Kit.Set(saves.GetComponent<LoadSaveUI2>(), "scrollRectHelper", scroll.AddComponent<ScrollRectHelper>());
+		SaveScreen.Build(saves.GetComponent<LoadSaveUI2>());
 		var extras = t.Find("MissionExtrasUI").GetComponent(T("MissionExtrasUI") ?? typeof(Transform));
 		Kit.Set(extras, "panel", Kit.Child(extras.gameObject, "Panel/Movie", typeof(UnityEngine.UI.RawImage), typeof(UnityEngine.Video.VideoPlayer)).transform.parent.gameObject);
 	}
@@ -178,7 +167,7 @@ static class Scenes
 			Kit.Obj("NumberText", b.transform, typeof(UnityEngine.UI.Text));
 			Kit.Obj("Text", b.transform, typeof(UnityEngine.UI.Text));
 		}
-		Kit.Fill(go.AddComponent<BriefingUI>());
+		CampaignScreens.Briefing(Kit.Add<BriefingUI>(go));
 		Kit.Obj("Main Camera", null, typeof(Camera));
 	}
 
@@ -228,6 +217,7 @@ static class Scenes
 		var tutorial = ui.GetComponentInChildren<TutorialSystemUI>();
 		tutorial.tutorialPopup = Kit.Obj("TutorialPopup", tutorial.transform, typeof(Animator)).GetComponent<Animator>();
 		Kit.Obj("Continue", tutorial.tutorialPopup.transform, typeof(UnityEngine.UI.Button)).GetComponent<UnityEngine.UI.Button>().onClick.AddListener(tutorial.ContinueButton);
+		InGameScreens.Build(ui);
 		var results = ui.GetComponentInChildren<ResultsMenuUI>();
 		UnityEngine.UI.Image Star(string n, int i) => Kit.Obj(n + i, results.transform, typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.UI.Image>();
 		results.stars = Enumerable.Range(0, 3).Select(i => Star("Star", i).gameObject).ToArray();
@@ -304,9 +294,8 @@ static class Scenes
 	static void Placeholders(GameObject design, string mission)
 	{
 		var store = Kit.Obj("UnitStore");
-		var proto = Kit.Asset<UnitPrototype>();
-		proto.name = "(placeholder)";
-		proto.unitSkeleton = Kit.Prefab("(placeholder)", typeof(DummyFeedback));
+		var proto = Resources.FindObjectsOfTypeAll<UnitPrototype>().FirstOrDefault(p => p.name == "(placeholder)");   // one asset, loaded once for all scenes
+		if (proto == null) { proto = Kit.Asset<UnitPrototype>(); proto.name = "(placeholder)"; proto.unitSkeleton = Kit.Prefab("(placeholder)", typeof(Unit), typeof(DummyFeedback)); }
 		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_"))))
 		{
 			if (call == "GetUnitByName") { if (!store.transform.Find(text)) Kit.Obj(text, store.transform, typeof(Unit), typeof(DummyFeedback)).GetComponent<Unit>().prototype = proto; }

@@ -3,7 +3,8 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// The campaign screen: one button per mission of the current campaign, named after the mission.
+/// The campaign screen: one button per mission of the current campaign, named after the mission; the panel
+/// fades in and out as the other menu panels do.
 /// A mission opens once the one before it in the campaign has earned a star or a silver star;
 /// choosing one makes it the current mission and opens the mission menu.
 /// </summary>
@@ -28,8 +29,9 @@ public class CampaignMenuUI : MonoBehaviourSingleton<CampaignMenuUI>
 		if (isActive == state)
 			return;
 		isActive = state;
-		if (campaignPanel.panel)
-			campaignPanel.panel.SetActive(state);
+		Animator animator = campaignPanel.panel ? campaignPanel.panel.GetComponent<Animator>() : null;
+		if (animator)
+			animator.Play(state ? "FadeIn" : "FadeOut");
 		if (state)
 			UpdateCampaignPanel();
 	}
@@ -41,9 +43,12 @@ public class CampaignMenuUI : MonoBehaviourSingleton<CampaignMenuUI>
 		bool previousDone = true;
 		foreach (Missions mission in Enum.GetValues(typeof(Missions)))
 		{
+			Transform button = campaignPanel.panel ? FindDeep(campaignPanel.panel.transform, mission.ToString()) : null;
+			// The map shows the current campaign's missions only.
+			if (button)
+				button.gameObject.SetActive(MetaGame.GetMissionCampaign(mission) == campaign);
 			if (MetaGame.GetMissionCampaign(mission) != campaign)
 				continue;
-			Transform button = campaignPanel.panel ? FindDeep(campaignPanel.panel.transform, mission.ToString()) : null;
 			if (button)
 			{
 				Selectable selectable = button.GetComponent<Selectable>();
@@ -68,7 +73,7 @@ public class CampaignMenuUI : MonoBehaviourSingleton<CampaignMenuUI>
 			return;
 		MetaGameSingleton<MetaGame>.instance.currentMission = mission;
 		SetAtive(false);
-		MonoBehaviourSingleton<MissionMenuUI>.instance.SetActive(true);
+		MonoBehaviourSingleton<MissionMenuUI>.instance.SelectMission(missionName);
 	}
 
 	/// <summary>

@@ -341,10 +341,13 @@ public class MetaGame : MetaGameSingleton<MetaGame>
 
 		if (loadParam != null)
 		{
-			// The level starts its server first; the save is then fitted into it.
+			// The level starts its server first; the save is then fitted into it, the server held
+			// still (paused) while its state is swapped.
 			while (!MonoBehaviourSingleton<GameLogic>.instance || !MonoBehaviourSingleton<GameLogic>.instance.initializedSucceeded)
 				yield return null;
+			PauseGame(false);
 			yield return MonoBehaviourSingleton<GameLogic>.instance.LoadGame(loadParam);
+			ResumeGame();
 			IsLoadingSaveGame = false;
 		}
 	}

@@ -169,6 +169,7 @@ namespace UnityEngine.StandIn
 		public static void RegisterResource(string path, Object asset) => Resources.Register(path, asset);
 		// An asset a bundle file holds (by the bundle's file name and the asset's path in it), as AssetBundle.LoadAsset returns it.
 		public static void RegisterBundleAsset(string bundle, string assetName, Object asset) => AssetBundle.Register(bundle, assetName, asset);
+		public static void RegisterBundleScene(string bundle, string scenePath) => AssetBundle.RegisterScene(bundle, scenePath);
 
 		// ---- registry and lifecycle (used by Object, GameObject, Behaviour, ScriptableObject)
 		internal static void Register(GameObject g) { g.sceneName = buildingScene ?? ActiveScene; gameObjects.Add(g); }

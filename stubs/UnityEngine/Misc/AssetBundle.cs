@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: AssetBundle; bundle files cannot be read here: a missing file gives null, a present one a bundle
-// holding only the assets the host registered for that file name (StandIn.Player.RegisterBundleAsset).
+// holding only the assets and scenes the host registered for that file name (StandIn.Player.RegisterBundleAsset, RegisterBundleScene).
 using System.Collections.Generic;
 using System.IO;
 
@@ -13,6 +13,12 @@ namespace UnityEngine
 			if (!registered.TryGetValue(bundle, out var d)) registered[bundle] = d = new Dictionary<string, Object>();
 			d[assetName] = asset;
 		}
+		static readonly Dictionary<string, List<string>> scenes = new Dictionary<string, List<string>>();
+		internal static void RegisterScene(string bundle, string scenePath)
+		{
+			if (!scenes.TryGetValue(bundle, out var l)) scenes[bundle] = l = new List<string>();
+			if (!l.Contains(scenePath)) l.Add(scenePath);
+		}
 		Object Find(string name, System.Type type) =>
 			name != null && registered.TryGetValue(this.name, out var d) && d.TryGetValue(name, out var o) && o && type.IsInstanceOfType(o) ? o : null;
 
@@ -22,7 +28,7 @@ namespace UnityEngine
 			return new AssetBundle { name = Path.GetFileName(path) };
 		}
 		public bool Contains(string name) => Find(name, typeof(Object)) != null;
-		public string[] GetAllScenePaths() => new string[0];
+		public string[] GetAllScenePaths() => scenes.TryGetValue(name, out var l) ? l.ToArray() : new string[0];
 		public Object LoadAsset(string name) => Find(name, typeof(Object));
 		public T LoadAsset<T>(string name) where T : Object => (T)Find(name, typeof(T));
 		public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest(Find(name, typeof(T)));
