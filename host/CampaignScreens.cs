@@ -31,19 +31,6 @@ static class CampaignScreens
 
 	static Sprite Blank() => Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
 
-	// The install's scene bundles of the three base campaigns (blank placeholder files, as Kit.Install makes them), each
-	// holding its missions' scenes ("GE01"… in campaigngerman), which the host builds; the game asks them whether a
-	// saved mission's scene is there.
-	public static void SceneBundles()
-	{
-		foreach (var (bundle, prefix) in new[] { ("campaigngerman", "GE"), ("campaignallied", "AL"), ("campaignsoviet", "SU") })
-		{
-			if (!System.IO.File.Exists("AssetBundles/" + bundle)) System.IO.File.WriteAllBytes("AssetBundles/" + bundle, new byte[0]);
-			foreach (var m in Enum.GetNames(typeof(Missions)))
-				if (m.StartsWith(prefix) && !m.Contains("_")) UnityEngine.StandIn.Player.RegisterBundleScene(bundle, "Assets/Scenes/" + m + "/" + m + ".unity");
-		}
-	}
-
 	// The main menu scene's campaign screens (under the menu's canvas, made by Scenes.MainMenu).
 	public static void Build(MainMenuUI menu)
 	{

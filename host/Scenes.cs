@@ -37,7 +37,6 @@ static class Scenes
 		Engine.RegisterScene(MetaGame.briefingScene, Kit.Scene(Briefing));
 		foreach (Missions m in Enum.GetValues(typeof(Missions)))
 			if (m != Missions.NONE) { var name = m.ToString(); var build = Kit.Scene(() => MissionScene(name)); Engine.RegisterScene(name, () => { build(); NoUnitContent(); }); }
-		CampaignScreens.SceneBundles();
 	}
 
 	static void Title()
@@ -50,6 +49,7 @@ static class Scenes
 		Kit.Obj("MovieUI", title.canvas.transform, typeof(UnityEngine.Video.VideoPlayer), typeof(AudioSource));
 		Kit.Fill(title);
 		Kit.Obj("Main Camera", null, typeof(Camera));
+		Kit.Obj("AssetBundleManager", null, typeof(AssetBundleManager));
 	}
 
 	// Lives across scene loads: the state machine and what the menus and missions share.
@@ -129,15 +129,14 @@ static class Scenes
 		Kit.Fill(menu);
 		Kit.Obj("Main Camera", null, typeof(Camera));
 		foreach (var c in screens) Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
+		SettingsScreens.Build(t);
 		CampaignScreens.Build(menu);
 		// The save list scrolls its "Grid".
 		var saves = t.Find("LoadSaveUI2");
 		var scroll = Kit.Obj("ScrollRect", saves, typeof(UnityEngine.UI.ScrollRect));
 		Kit.Obj("Grid", scroll.transform);
 		Kit.Set(saves.GetComponent<LoadSaveUI2>(), "scrollRectHelper", scroll.AddComponent<ScrollRectHelper>());
-		SaveScreen.Build(saves.GetComponent<LoadSaveUI2>());
-		var extras = t.Find("MissionExtrasUI").GetComponent(T("MissionExtrasUI") ?? typeof(Transform));
-		Kit.Set(extras, "panel", Kit.Child(extras.gameObject, "Panel/Movie", typeof(UnityEngine.UI.RawImage), typeof(UnityEngine.Video.VideoPlayer)).transform.parent.gameObject);
+		MainMenuScreens.Build(menu);
 	}
 
 	static void Loading()
@@ -205,6 +204,7 @@ static class Scenes
 			Views(panel, PanelViews(c).ToArray());
 			panel.AddComponentNamed(c);
 		}
+		SettingsScreens.Build(ui.transform);
 		// The control group bar: a slot per group (ten, as ControlGroupUI cycles them), each with its backgrounds and icon;
 		// a blank icon sprite per unit kind it tells apart.
 		var groups = ui.GetComponentInChildren<ControlGroupUI>();
