@@ -23,14 +23,14 @@ namespace Tests
 		}
 		void Log(string text, string stack, LogType type) { if (type == LogType.Exception || text.Contains("has no receiver")) errors.Add(text); }
 
-		static MainMenuUI OpenMainMenu()
+		internal static MainMenuUI OpenMainMenu()
 		{
 			Engine.LoadScene(MetaGame.titleScene);
 			return MenuUp();
 		}
 
 		// Frames pass until the menu has set itself up and takes input.
-		static MainMenuUI MenuUp()
+		internal static MainMenuUI MenuUp()
 		{
 			for (int frame = 0; frame < 600; frame++)
 			{
@@ -42,7 +42,7 @@ namespace Tests
 		}
 
 		// Each line as typed: a command, or a key pressed for a frame; then a frame passes.
-		static void Type(params string[] lines)
+		internal static void Type(params string[] lines)
 		{
 			foreach (string line in lines)
 			{

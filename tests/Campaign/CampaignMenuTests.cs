@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Engine = UnityEngine.StandIn.Player;
+using Object = UnityEngine.Object;
+using static Tests.MainMenuScreensTests;
+
+namespace Tests
+{
+	// A campaign played from the main menu as the host builds its scenes, with the user's typed commands.
+	public class CampaignMenuTests : IDisposable
+	{
+		readonly List<string> errors = new List<string>();
+
+		public CampaignMenuTests() { Application.logMessageReceived += Log; }
+		public void Dispose() { Application.logMessageReceived -= Log; Engine.Reset(); }
+		void Log(string text, string stack, LogType type) { if (text.Contains("has no receiver")) errors.Add(text); }
+
+		// Frames pass in real time (the server keeps time by the wall clock) until the condition holds, for a minute at most.
+		internal static void Until(Func<bool> done)
+		{
+			var clock = System.Diagnostics.Stopwatch.StartNew();
+			while (!done() && clock.Elapsed.TotalSeconds < 60)
+			{
+				System.Threading.Thread.Sleep(16);
+				Engine.Step(1f / 60f);
+			}
+			Assert.True(done());
+		}
+
+		internal static string[] Objectives() =>
+			MonoBehaviourSingleton<Mission>.instance ? MonoBehaviourSingleton<Mission>.instance.objectives.Where(o => o?.objective != null).Select(o => o.objective.text).ToArray() : new string[0];
+
+		[Fact]
+		public void ACampaignMissionChosenWithAGeneralStartsFromItsBriefing()
+		{
+			StartTests.StartGame();
+			OpenMainMenu();
+			Type("click SOVIETCAMPAIGN");
+			var campaign = MonoBehaviourSingleton<CampaignMenuUI>.instance;
+			Assert.True(campaign.isActive);
+			// The map shows the campaign's missions: the first open, the next locked until the one before has a star.
+			Button Mission(string name) => campaign.transform.Find("Map/" + name).GetComponent<Button>();
+			Assert.True(Mission("SU01").interactable && Mission("SU01").gameObject.activeSelf);
+			Assert.False(Mission("SU02").interactable);
+			Assert.False(Mission("GE01").gameObject.activeSelf);
+			Type("click SU02");
+			Assert.False(MonoBehaviourSingleton<MissionMenuUI>.instance.isActive);
+
+			Type("click SU01");
+			Assert.True(MonoBehaviourSingleton<MissionMenuUI>.instance.isActive);
+			Assert.Equal("SU01_InGameTitle", MonoBehaviourSingleton<MissionMenuUI>.instance.mission.title.text);
+			Type("click CONTINUE", "click Support");
+			Assert.Equal("Soviet_Support_Name", MonoBehaviourSingleton<GeneralPanelUI>.instance.generalPanel.heroName.text);
+			Type("click ACCEPT");
+			Assert.Equal(GeneralType.Support, MetaGameSingleton<PlayerProfile>.instance.GetSelectedGeneral());
+			Assert.Equal(MetaGame.briefingScene, Engine.ActiveScene);
+
+			Type("wait 1", "click Start Mission");
+			Until(() => Objectives().Length == 2);
+			Assert.Equal(new[] { "su01_obj01", "su01_obj02" }, Objectives());
+			Assert.Equal(Missions.SU01, MetaGameSingleton<MetaGame>.instance.currentMission);
+			Assert.False(Engine.IsSceneLoaded(MetaGame.briefingScene));
+			Assert.Empty(errors);
+		}
+	}
+}
