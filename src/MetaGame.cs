@@ -355,16 +355,23 @@ public class MetaGame : MetaGameSingleton<MetaGame>
 	IEnumerator EnterGamePlay()
 	{
 		gameState = GameState.GamePlay;
+		Scene missionScene = GetLoadedMissionScene();
+		if (missionScene.IsValid())
+			SceneManager.SetActiveScene(missionScene);
+		isServerStartDisabled = false;
+		// The menu scenes, the loading screen among them, stay until the level's server has had its
+		// start, so what waits for the loading screen to go does not run on a level not yet set up.
+		GameLogic logic = MonoBehaviourSingleton<GameLogic>.instance;
+		while (logic && logic.isActiveAndEnabled && logic.startGameDelay > 0)
+			yield return null;
+		if (logic && logic.isActiveAndEnabled && !logic.initializedSucceeded)
+			yield return null;
 		foreach (string menuScene in new[] { loadingScene, briefingScene, mainMenuScene })
 		{
 			Scene scene = SceneManager.GetSceneByName(menuScene);
 			if (scene.IsValid() && scene.isLoaded)
 				yield return SceneManager.UnloadSceneAsync(scene);
 		}
-		Scene missionScene = GetLoadedMissionScene();
-		if (missionScene.IsValid())
-			SceneManager.SetActiveScene(missionScene);
-		isServerStartDisabled = false;
 		if (autoTestState != AutoTestState.Off)
 			MetaGameSingleton<AutoTestSystem>.instance.RunAutoTest();
 	}

@@ -16,7 +16,7 @@ namespace Tests
 
 		public SaveLoadMenuTests() { Application.logMessageReceived += Log; }
 		public void Dispose() { Application.logMessageReceived -= Log; Engine.Reset(); }
-		void Log(string text, string stack, LogType type) { if (text.Contains("has no receiver") || text.StartsWith("SaveGame failed")) errors.Add(text); }
+		void Log(string text, string stack, LogType type) { if (type == LogType.Exception || text.Contains("has no receiver") || text.StartsWith("SaveGame failed")) errors.Add(text); }
 
 		[Fact]
 		public void ASaveMadeInTheMissionLoadsBackFromTheMainMenuIntoTheSameMission()
