@@ -1,6 +1,8 @@
 // The mission canvas's menus as the mission scenes hold them: the in-game menu (InGameMenuUI, the screen object that
 // InGameUI opens as its game menu panel), the save/load screen (the main menu's list, with the new save and quick save
 // slots of save mode), and each panel in the state its code expects before it is opened (closed, inactive, faded out).
+using System;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -33,6 +35,8 @@ static class InGameScreens
 		screen.quickSaveUIPrefab = Slot("QuickSaveSlot", false);
 		saves.GetComponent<Animator>().Play("FadeOut");
 
+		Results(canvas.GetComponentInChildren<ResultsMenuUI>(true), canvas.transform);
+
 		canvas.GetComponentInChildren<TutorialSystemUI>(true).tutorialPopup.Play("FadeOut");
 		canvas.GetComponentInChildren<SettingsUI>(true).GetComponent<Animator>().Play("FadeOut");
 		var chat = canvas.GetComponentInChildren<InGameChatUI>(true);
@@ -53,5 +57,42 @@ static class InGameScreens
 		slot.quickSaveLabel.text = "QuickSave";
 		slot.quickSaveObject.SetActive(!isNew);
 		return go;
+	}
+
+	// The results screen: the screen object is its own panel (the one CommonUI updates while it is up), faded out until
+	// Show fades it in; its in-game star bar and stars sit in the HUD. Per star an animator and its silver overlay, a badge
+	// per BadgeType, a destroyed and lost count per DestroyedUnitType, the tabs and the continue, replay and load buttons.
+	static void Results(ResultsMenuUI results, Transform hud)
+	{
+		results.panel = results.gameObject;
+		results.gameObject.AddComponent<Animator>();
+		results.barMidIngame.transform.parent.parent.SetParent(hud, false);
+		foreach (var s in results.starsIngame.Concat(results.starsSilverIngame)) s.transform.SetParent(hud, false);
+		results.starAnimators = results.stars.Select(s => { Kit.Obj("ImageSilver", s.transform, typeof(Image)); return s.AddComponent<Animator>(); }).ToArray();
+		results.badges = Enum.GetNames(typeof(BadgeType)).Select(b =>
+		{
+			var badge = Kit.Obj(b, Kit.Child(results.gameObject, "Badges").transform, typeof(Toggle), typeof(Image));
+			Kit.Obj("Selected", badge.transform, typeof(Image));
+			Kit.Child(badge, "Background/Text", typeof(Text));
+			return badge;
+		}).ToArray();
+		var rows = Enum.GetNames(typeof(DestroyedUnitType));
+		results.destroyedTexts = rows.Select(r => Kit.Child(results.gameObject, "Summary/" + r + "/Destroyed", typeof(Text)).GetComponent<Text>()).ToArray();
+		results.lostTexts = rows.Select(r => Kit.Child(results.gameObject, "Summary/" + r + "/Lost", typeof(Text)).GetComponent<Text>()).ToArray();
+		results.badgeButtonImage = Tab(results, "Badges", results.OnBadgeButton);
+		results.summaryButtonImage = Tab(results, "Summary", results.OnSummaryButton);
+		results.teamButtonImage = Tab(results, "Teams", results.OnTeamButton);
+		CampaignScreens.Button(results.transform, "Continue", "Continue", results.Next);
+		results.replayButton = CampaignScreens.Button(results.transform, "Replay", "Replay", results.ReplayGame).gameObject;
+		results.loadButton = CampaignScreens.Button(results.transform, "Load", "Load", results.OpenLoadMenu).gameObject;
+		foreach (var b in new[] { results.replayButton, results.loadButton }) Kit.Add<MenuButton>(b);
+		results.GetComponent<Animator>().Play("FadeOut");
+	}
+
+	static Image Tab(ResultsMenuUI results, string name, UnityEngine.Events.UnityAction click)
+	{
+		var tab = CampaignScreens.Button(results.transform, name + "Tab", name, click);
+		Kit.Add<MenuButton>(tab.gameObject);
+		return tab.GetComponent<Image>();
 	}
 }

@@ -185,7 +185,7 @@ static class Scenes
 		rig.GetComponent<CameraControl>().mainCamera = rig.GetComponent<CameraControl>().mainCamera3D = cam.GetComponent<Camera>();
 		Root("Directional light", "Light", "Sunlight");
 		foreach (var c in new[] { "TerrainManager", "VisibilitySystem", "LevelLimits", "WeatherControl", "DecalManager", "ClientFireManager", "FlockManager",
-			"CommandQueue", "SkillSystem", "EffectSystem", "TrackMarkManager", "SoundPool", "UnitRangeFeedbackManager", "UIColorPalettes" })
+			"CommandQueue", "SkillSystem", "StatisticsSystem", "EffectSystem", "TrackMarkManager", "SoundPool", "UnitRangeFeedbackManager", "UIColorPalettes" })
 			Root(c, c);
 		// The in-game UI the mission's scripts and events reach (InGameUI itself lives in the MetaGame scene).
 		var inGame = Object.FindObjectOfType<InGameUI>();
@@ -217,7 +217,6 @@ static class Scenes
 		var tutorial = ui.GetComponentInChildren<TutorialSystemUI>();
 		tutorial.tutorialPopup = Kit.Obj("TutorialPopup", tutorial.transform, typeof(Animator)).GetComponent<Animator>();
 		Kit.Obj("Continue", tutorial.tutorialPopup.transform, typeof(UnityEngine.UI.Button)).GetComponent<UnityEngine.UI.Button>().onClick.AddListener(tutorial.ContinueButton);
-		InGameScreens.Build(ui);
 		var results = ui.GetComponentInChildren<ResultsMenuUI>();
 		UnityEngine.UI.Image Star(string n, int i) => Kit.Obj(n + i, results.transform, typeof(UnityEngine.UI.Image)).GetComponent<UnityEngine.UI.Image>();
 		results.stars = Enumerable.Range(0, 3).Select(i => Star("Star", i).gameObject).ToArray();
@@ -226,6 +225,7 @@ static class Scenes
 		// The in-game star bar: its pieces in a bar inside a group, which ResultsMenuUI shows or hides.
 		results.barMidIngame = Kit.Child(results.gameObject, "StarBarIngame/Bar/BarMidIngame", typeof(UnityEngine.UI.Image));
 		results.barRightIngame = Kit.Child(results.gameObject, "StarBarIngame/Bar/BarRightIngame", typeof(UnityEngine.UI.Image));
+		InGameScreens.Build(ui);
 		var objectives = Kit.Obj("ObjectiveUI", null, typeof(RectTransform), typeof(AudioSource));
 		Kit.Obj("Top", objectives.transform); Kit.Obj("Bottom", objectives.transform);
 		objectives.AddComponentNamed("ObjectiveUI");
