@@ -37,7 +37,7 @@ static class InGameScreens
 
 		Results(canvas.GetComponentInChildren<ResultsMenuUI>(true), canvas.transform);
 
-		canvas.GetComponentInChildren<TutorialSystemUI>(true).tutorialPopup.Play("FadeOut");
+		Tutorial(canvas.GetComponentInChildren<TutorialSystemUI>(true), canvas.transform);
 		canvas.GetComponentInChildren<SettingsUI>(true).GetComponent<Animator>().Play("FadeOut");
 		var chat = canvas.GetComponentInChildren<InGameChatUI>(true);
 		chat.inputField = Kit.Obj("inputField", chat.transform, typeof(InputField)).GetComponent<InputField>();
@@ -87,6 +87,30 @@ static class InGameScreens
 		results.loadButton = CampaignScreens.Button(results.transform, "Load", "Load", results.OpenLoadMenu).gameObject;
 		foreach (var b in new[] { results.replayButton, results.loadButton }) Kit.Add<MenuButton>(b);
 		results.GetComponent<Animator>().Play("FadeOut");
+	}
+
+	// The tutorial: its popup is the screen object itself (the panel CommonUI updates while it is up, faded out until a
+	// popup fades it in) with the popup's text, movie, replay and continue; the hint box sits in the HUD, shown while a
+	// hint is up, with its white (hardcore) and black text boxes and its close button.
+	static void Tutorial(TutorialSystemUI tutorial, Transform hud)
+	{
+		var popup = tutorial.tutorialPopup.transform;
+		var next = popup.Find("Continue");
+		next.SetParent(tutorial.transform, false);
+		Kit.Obj("Text", next, typeof(Text)).GetComponent<Text>().text = "Continue";
+		Object.DestroyImmediate(popup.gameObject);
+		tutorial.tutorialPopup = tutorial.gameObject.AddComponent<Animator>();
+		tutorial.tutorialPopupText = Kit.Obj("PopupText", tutorial.transform, typeof(Text)).GetComponent<Text>();
+		tutorial.videoPlayer = Kit.Obj("Movie", tutorial.transform, typeof(RawImage), typeof(UnityEngine.Video.VideoPlayer)).GetComponent<UnityEngine.Video.VideoPlayer>();
+		tutorial.replayButton = CampaignScreens.Button(tutorial.transform, "Replay", "Replay", tutorial.ReplayButton).gameObject;
+		tutorial.tutorialPopup.Play("FadeOut");
+		tutorial.panel = Kit.Obj("TutorialHint", hud);
+		tutorial.whiteBackground = Kit.Obj("WhiteBackground", tutorial.panel.transform, typeof(Image));
+		tutorial.whiteText = Kit.Obj("Text", tutorial.whiteBackground.transform, typeof(Text)).GetComponent<Text>();
+		tutorial.blackBackground = Kit.Obj("BlackBackground", tutorial.panel.transform, typeof(Image));
+		tutorial.blackText = Kit.Obj("Text", tutorial.blackBackground.transform, typeof(Text)).GetComponent<Text>();
+		tutorial.button = CampaignScreens.Button(tutorial.panel.transform, "Close", "Close", tutorial.ToggleEvent).gameObject;
+		tutorial.panel.SetActive(false);
 	}
 
 	static Image Tab(ResultsMenuUI results, string name, UnityEngine.Events.UnityAction click)
