@@ -16,8 +16,9 @@ static class Program
 		for (int i = 0; i < args.Length; i++)
 		{
 			if (args[i] == "--frames" && i + 1 < args.Length && int.TryParse(args[++i], out int n)) frames = n;
+			else if (args[i] == "--debug-menu") Scenes.debugMenu = true;
 			else if (args[i] == "--mission" && i + 1 < args.Length && Enum.TryParse(args[++i], out Missions m) && Enum.IsDefined(typeof(Missions), m)) mission = m;
-			else { Console.Error.WriteLine("usage: host [--mission NAME] [--frames N]   (NAME: a Missions name, e.g. GE01)"); return 2; }
+			else { Console.Error.WriteLine("usage: host [--mission NAME] [--debug-menu] [--frames N]   (NAME: a Missions name, e.g. GE01)"); return 2; }
 		}
 
 		Kit.Install();

@@ -9,6 +9,7 @@ using Object = UnityEngine.Object;
 
 static class Scenes
 {
+	public static bool debugMenu; // --debug-menu: the MetaGame scene's debugMainMenuEnabled is on
 	static readonly Type[] all = typeof(MetaGame).Assembly.GetTypes().Concat(typeof(GameObject).Assembly.GetTypes()).ToArray();
 
 	static Type T(string name)
@@ -58,6 +59,7 @@ static class Scenes
 		foreach (var c in new[] { "Multiplayer", "Controller", "Localization", "MessageBoxUI", "InGameUI", "MusicLogic", "MenuMusicLogic",
 			"AutoTestSystem", "AchievementSystem", "AchievementUI", "LeaderboardUI" })
 			Root(c, c);
+		DebugMenuScene.Build();
 		// The in-game command panel: a toggle per default command button, with the parts InGameUI.Start looks up by name.
 		var inGame = GameObject.Find("InGameUI").GetComponent<InGameUI>();
 		inGame.commandPanel = Kit.Obj("CommandPanel", inGame.transform, typeof(RectTransform));
@@ -162,6 +164,7 @@ static class Scenes
 		var mission = all.FirstOrDefault(x => x.Name == name && typeof(Mission).IsAssignableFrom(x));
 		if (mission == null) Debug.LogError("[host] the game has no Mission class " + name);
 		else Placeholders(Root("Mission", mission.Name), name);
+		MissionTestScene.Add(name);
 		Root("GameLogic", "GameLogic", "VoiceSystem");
 		Root("MissionHelper", "MissionHelper");
 		// The camera rig: CameraControl on the root turns the camera's parent and reads the camera and listener below it.
@@ -190,6 +193,9 @@ static class Scenes
 			Views(panel, PanelViews(c).ToArray());
 			panel.AddComponentNamed(c);
 		}
+		var gameMenu = ui.GetComponentInChildren<InGameMenuUI>();
+		gameMenu.panel = gameMenu.gameObject; // the menu is its own panel (CommonUI sends it ClientUpdate)
+		gameMenu.backButton = Kit.Obj("BackButton", gameMenu.transform, typeof(MenuButton));
 		// The control group bar: a slot per group (ten, as ControlGroupUI cycles them), each with its backgrounds and icon;
 		// a blank icon sprite per unit kind it tells apart.
 		var groups = ui.GetComponentInChildren<ControlGroupUI>();
@@ -231,6 +237,7 @@ static class Scenes
 	{
 		if (panel == "InGameMenuUI")
 			for (int i = 0; i < 6; i++) { yield return "Menu/Button" + i + ":MenuButtonUI,Button"; yield return "Menu/Button" + i + "/Text:Text"; }
+		if (panel == "InGameMenuUI") yield return "BackgroundShadow";
 		if (panel == "InfoPanelUI")
 		{
 			yield return "Panel:Image,Animator";
@@ -281,7 +288,7 @@ static class Scenes
 		var proto = Kit.Asset<UnitPrototype>();
 		proto.name = "(placeholder)";
 		proto.unitSkeleton = Kit.Prefab("(placeholder)", typeof(DummyFeedback));
-		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_"))))
+		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_") || t == MissionTestScene.Of(mission))))
 		{
 			if (call == "GetUnitByName") { if (!store.transform.Find(text)) Kit.Obj(text, store.transform, typeof(Unit), typeof(DummyFeedback)).GetComponent<Unit>().prototype = proto; }
 			else if (text.StartsWith("L_") && !design.transform.Find(text)) Kit.Obj(text, design.transform).AddComponent<Location>();

@@ -278,7 +278,7 @@ public class AutoTestSystem : MetaGameSingleton<AutoTestSystem>
             {
                 state = AutoTestState.None;
                 // Opens the finished report with the program the system associates with CSV files.
-                Process.Start(reportFileName);
+                Process.Start(new ProcessStartInfo(reportFileName) { UseShellExecute = true });
             }
         }
     }

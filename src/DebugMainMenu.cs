@@ -37,9 +37,8 @@ public class DebugMainMenu : MetaGameSingleton<DebugMainMenu>
 
 	public SkirmishAutoTestManager.SkirmishAutoTestMode SkirmishTestMode{
 		get{
-			// Index is value-1, so dropdown entry 0 maps to no mode and selecting it throws. Each
-			// entry's text must equal an enum name for Enum.Parse.
-			string modeString = skirmishTestDropdown.options[skirmishTestDropdown.value-1].text;
+			// Each entry's text must equal an enum name for Enum.Parse.
+			string modeString = skirmishTestDropdown.options[skirmishTestDropdown.value].text;
 			return (SkirmishAutoTestManager.SkirmishAutoTestMode) Enum.Parse (typeof(SkirmishAutoTestManager.SkirmishAutoTestMode), modeString);
 		}
 
