@@ -1,7 +1,8 @@
 // The MetaGame scene's debug front end (DebugMainMenu): its camera and canvas (hidden until the game opens the menu),
 // the skirmish button prototype in its grid, the option fields and dropdowns with their labels, the plus/minus buttons
 // and the buttons of the menu and of AutoTestSystem, each wired to the public handler as the scene's listeners are.
-// The MetaGame's inspector switch debugMainMenuEnabled follows the host's --debug-menu.
+// The MetaGame's inspector switch debugMainMenuEnabled follows the host's --debug-menu; the achievements debug overlay
+// (AchievementUI, drawn with OnGUI) is left off, as nothing in the game turns it on.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -13,6 +14,7 @@ static class DebugMenuScene
 	public static void Build()
 	{
 		GameObject.Find("MetaGame").GetComponent<MetaGame>().debugMainMenuEnabled = Scenes.debugMenu;
+		GameObject.Find("AchievementUI").GetComponent<AchievementUI>().enabled = false;
 		var auto = GameObject.Find("AutoTestSystem").GetComponent<AutoTestSystem>();
 		var go = Kit.Obj("DebugMainMenu");
 		var menu = go.AddComponent<DebugMainMenu>();

@@ -73,6 +73,42 @@ namespace Tests
         }
 
         [Fact]
+        public void ChainLoadingFromADebugMenuMapButtonWritesARowPerLoadClosesTheReportAndReturnsToTheMenu()
+        {
+            // As a user starts it with --debug-menu: the title, then the debug front end in place of the main menu.
+            Scenes.debugMenu = true;
+            try
+            {
+                string dir = StartTests.StartGame();
+                Engine.LoadScene(MetaGame.titleScene);
+                for (int i = 0; i < 600 && !(MetaGameSingleton<DebugMainMenu>.instance?.canvas.gameObject.activeInHierarchy ?? false); i++) Engine.Step(1f / 60f);
+                DebugMainMenu menu = MetaGameSingleton<DebugMainMenu>.instance;
+                Assert.True(menu.canvas.gameObject.activeInHierarchy);
+
+                menu.testModeDropdown.value = menu.testModeDropdown.options.FindIndex(o => o.text == "ChainLoading");
+                menu.maxLoadsInputField.text = "2";
+                menu.maxLoadsInputField.onEndEdit.Invoke("2");
+                Missions map = GameParams.skirmishMissions[0];
+                GameObject.Find("SkirmishButton_" + map).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Assert.Equal(AutoTestState.ChainLoading, MetaGameSingleton<AutoTestSystem>.instance.state);
+                for (int i = 0; i < 3000 && MetaGameSingleton<AutoTestSystem>.instance.state != AutoTestState.None; i++) Engine.Step(1f / 60f);
+
+                string[] lines = File.ReadAllLines(Directory.GetFiles(dir, "*_ChainLoading_*.csv").Single());
+                Assert.Equal(new[] { "sep=,", "Mission,Result,Time,Seed,Logs" }, lines.Take(2));
+                Assert.Equal(2, lines.Count(l => l.StartsWith(map + ",Success,"))); // Logs may span lines
+                Assert.Equal("Test completed.,,", lines.Last());
+                for (int i = 0; i < 10; i++) Engine.Step(1f / 60f);
+                Assert.Equal(MetaGame.GameState.MainMenuDebug, MetaGameSingleton<MetaGame>.instance.gameState);
+                Assert.True(menu.canvas.gameObject.activeInHierarchy);
+            }
+            finally
+            {
+                Scenes.debugMenu = false;
+                Engine.Reset();
+            }
+        }
+
+        [Fact]
         public void MissingMissionTestIsNotImplementedAndBenchmarkLeavesARunningTestAlone()
         {
             string dir = NewDataDir();

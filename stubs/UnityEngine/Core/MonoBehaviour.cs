@@ -9,7 +9,7 @@ namespace UnityEngine
 	public class MonoBehaviour : Behaviour
 	{
 		internal bool awoken, started, startQueued, onEnableCalled;
-		internal Action updateMsg, lateUpdateMsg, fixedUpdateMsg;
+		internal Action updateMsg, lateUpdateMsg, fixedUpdateMsg, onGuiMsg;
 		internal bool messagesBound;
 
 		public static void print(object message) => Debug.Log(message);

@@ -112,7 +112,7 @@ namespace UnityEngine.StandIn
 			Time.frameCountField = 0; Time.timeScale = 1f;
 		}
 
-		// One frame: Start, FixedUpdate (as many fixed steps as the time allows), Update, coroutines, Invokes, LateUpdate, end of frame, deferred Destroy.
+		// One frame: Start, FixedUpdate (as many fixed steps as the time allows), Update, coroutines, Invokes, LateUpdate, OnGUI, end of frame, deferred Destroy.
 		public static void Step(float deltaTime)
 		{
 			if (inStep) throw new InvalidOperationException("Player.Step called from inside a frame.");
@@ -140,6 +140,9 @@ namespace UnityEngine.StandIn
 				RunCoroutines(Phase.Update);
 				RunInvokes();
 				foreach (var mb in new List<MonoBehaviour>(behaviours)) if (mb.lateUpdateMsg != null && mb.started && Live(mb)) Run(mb.lateUpdateMsg);
+				Gui.BeginFrame();
+				foreach (var mb in new List<MonoBehaviour>(behaviours)) if (mb.onGuiMsg != null && mb.started && Live(mb)) Run(mb.onGuiMsg);
+				Gui.EndFrame();
 				RunCoroutines(Phase.EndOfFrame);
 				for (int i = 0; i < destroyQueue.Count; i++)
 				{
@@ -250,7 +253,7 @@ namespace UnityEngine.StandIn
 		{
 			if (mb.messagesBound) return;
 			mb.messagesBound = true;
-			mb.updateMsg = Bind(mb, "Update"); mb.lateUpdateMsg = Bind(mb, "LateUpdate"); mb.fixedUpdateMsg = Bind(mb, "FixedUpdate");
+			mb.updateMsg = Bind(mb, "Update"); mb.lateUpdateMsg = Bind(mb, "LateUpdate"); mb.fixedUpdateMsg = Bind(mb, "FixedUpdate"); mb.onGuiMsg = Bind(mb, "OnGUI");
 		}
 		static Action Bind(MonoBehaviour mb, string name)
 		{
