@@ -135,6 +135,9 @@ static class Commands
 		foreach (var root in Engine.LoadedScenes.Append("DontDestroyOnLoad").Distinct().SelectMany(Engine.RootObjects))
 			foreach (var text in root.GetComponentsInChildren<Text>())
 				if (!labels.Contains(text) && text.text != "" && Shown(text)) Console.WriteLine("[show] text " + Path(text.transform) + " \"" + text.text + "\"");
+		// What the game's OnGUI overlays drew in the last frame.
+		foreach (var g in UnityEngine.StandIn.Gui.Shown)
+			Console.WriteLine("[show] gui " + g.kind + " \"" + g.text + "\"" + (g.value.HasValue ? " = " + (g.value.Value ? "on" : "off") : ""));
 	}
 
 	static string Value(Selectable c) => c switch
@@ -168,6 +171,9 @@ static class Commands
 	// nearest object (the control or a parent) that has one.
 	static void Click(string target)
 	{
+		// A button or toggle an OnGUI overlay drew (and no UI control of that label) is pressed in its next OnGUI.
+		var gui = UnityEngine.StandIn.Gui.Shown.FirstOrDefault(g => (g.kind == "button" || g.kind == "toggle") && string.Equals(g.text, target, StringComparison.OrdinalIgnoreCase));
+		if (gui != null && !Controls().Any(c => string.Equals(Label(c), target, StringComparison.OrdinalIgnoreCase))) { UnityEngine.StandIn.Gui.Click(gui.text); return; }
 		var go = Find(target).gameObject;
 		var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = Input.mousePosition };
 		Send<IPointerEnterHandler>(go, h => h.OnPointerEnter(data));
