@@ -1,7 +1,8 @@
 // The MetaGame scene's debug front end (DebugMainMenu): its camera and canvas (hidden until the game opens the menu),
 // the skirmish button prototype in its grid, the option fields and dropdowns with their labels, the plus/minus buttons
 // and the buttons of the menu and of AutoTestSystem, each wired to the public handler as the scene's listeners are.
-// The achievements debug overlay (AchievementUI, drawn with OnGUI) is left off, as nothing in the game turns it on.
+// The achievements debug overlay (AchievementUI, drawn with OnGUI) is left off, as nothing in the game turns it on; the
+// in-game UI's skirmish debug panel is built beside it (SkirmishDebugPanel).
 using System;
 using System.Linq;
 using UnityEngine;
@@ -13,6 +14,7 @@ static class DebugMenuScene
 	public static void Build()
 	{
 		GameObject.Find("AchievementUI").GetComponent<AchievementUI>().enabled = false;
+		SkirmishDebugPanel.Build(GameObject.Find("InGameUI").GetComponent<InGameUI>());
 		var auto = GameObject.Find("AutoTestSystem").GetComponent<AutoTestSystem>();
 		var go = Kit.Obj("DebugMainMenu");
 		var menu = go.AddComponent<DebugMainMenu>();
@@ -48,7 +50,7 @@ static class DebugMenuScene
 		Button(buttons, "StartFullSkirmishTest", "Full skirmish test", auto.StartFullSkirmishTest);
 	}
 
-	static Button Button(Transform parent, string name, string label, UnityAction onClick)
+	internal static Button Button(Transform parent, string name, string label, UnityAction onClick)
 	{
 		var b = Kit.Obj(name, parent, typeof(Image), typeof(Button)).GetComponent<Button>();
 		Kit.Obj("Text", b.transform, typeof(Text)).GetComponent<Text>().text = label;

@@ -110,6 +110,10 @@ public class SkirmishDebugUI : MonoBehaviourSingleton<SkirmishDebugUI>
             Reset();
             Hide();
         }
+        else if (!gameEnds && !isInitialized)
+        {
+            Initialize();
+        }
     }
 
     /// <summary>
