@@ -115,13 +115,14 @@ public class Multiplayer : MetaGameSingleton<Multiplayer>
 
 	/// <summary>
 	/// Called as the level's server starts: lists the human players of a multiplayer game and
-	/// listens for their messages.
+	/// listens for their messages. A game that is not (yet) one has none: the skirmish auto test
+	/// makes its level a multiplayer game of computer players only after this, in the mission's start.
 	/// </summary>
 	internal void ServerStart()
 	{
 		if (!IsMultiplayerGame)
 		{
-			networkHumanPlayers = null;
+			networkHumanPlayers = new List<NetworkHumanPlayer>();
 			return;
 		}
 		var players = new List<NetworkHumanPlayer>();
