@@ -1149,15 +1149,14 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
     }
 
     /// <summary>
-    /// Used on quit and destroy. The thread is aborted rather than waited on, and the flag is left
-    /// set.
+    /// Used on quit and destroy. The runtime cannot abort a thread, so the flag (left set) stops it
+    /// and it is waited on.
     /// </summary>
     void AbortServerThread()
     {
         if (serverThread != null)
         {
             serverUpdateShutdownThreadFlag = true;
-            serverThread.Abort();
             serverThread.Join();
         }
     }
