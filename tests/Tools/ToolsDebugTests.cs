@@ -101,6 +101,12 @@ namespace Tests
             Assert.Equal(AutoTestState.ChainLoading, auto.state);
             Assert.Equal(Missions.AL02, meta.currentMission);
             Assert.Single(Directory.GetFiles(dir, "*_ChainLoading_*.csv"));
+
+            // The skirmish test mode is the entry the dropdown shows.
+            menu.skirmishTestDropdown = Add<Dropdown>("SkirmishTestMode");
+            menu.skirmishTestDropdown.options = Enum.GetNames(typeof(SkirmishAutoTestManager.SkirmishAutoTestMode)).Select(n => new Dropdown.OptionData(n)).ToList();
+            menu.skirmishTestDropdown.value = (int)SkirmishAutoTestManager.SkirmishAutoTestMode.ClassicOnly;
+            Assert.Equal(SkirmishAutoTestManager.SkirmishAutoTestMode.ClassicOnly, menu.SkirmishTestMode);
         }
 
         [Fact]
