@@ -42,7 +42,8 @@ static class Commands
 	public static void Frame()
 	{
 		if (steps.Count > 0) { steps.Dequeue()(); return; }
-		if (Engine.ActiveScene == MetaGame.titleScene || Engine.ActiveScene == "") return;
+		// (The debug front end, back from a level, shows with no scene loaded, only the objects kept across loads.)
+		if (Engine.ActiveScene == MetaGame.titleScene) return;
 		if (settleFrames > 0) { settleFrames--; return; }
 		if (waitFrames > 0) { waitFrames--; return; }
 		while (steps.Count == 0 && waitFrames == 0 && typed.TryDequeue(out string line))
