@@ -42,7 +42,8 @@ static class Commands
 	public static void Frame()
 	{
 		if (steps.Count > 0) { steps.Dequeue()(); return; }
-		if (Engine.ActiveScene == MetaGame.titleScene || Engine.ActiveScene == "") return;
+		// (The debug front end, back from a level, shows with no scene loaded, only the objects kept across loads.)
+		if (Engine.ActiveScene == MetaGame.titleScene) return;
 		if (settleFrames > 0) { settleFrames--; return; }
 		if (waitFrames > 0) { waitFrames--; return; }
 		while (steps.Count == 0 && waitFrames == 0 && typed.TryDequeue(out string line))
@@ -135,6 +136,9 @@ static class Commands
 		foreach (var root in Engine.LoadedScenes.Append("DontDestroyOnLoad").Distinct().SelectMany(Engine.RootObjects))
 			foreach (var text in root.GetComponentsInChildren<Text>())
 				if (!labels.Contains(text) && text.text != "" && Shown(text)) Console.WriteLine("[show] text " + Path(text.transform) + " \"" + text.text + "\"");
+		// What the game's OnGUI overlays drew in the last frame.
+		foreach (var g in UnityEngine.StandIn.Gui.Shown)
+			Console.WriteLine("[show] gui " + g.kind + " \"" + g.text + "\"" + (g.value.HasValue ? " = " + (g.value.Value ? "on" : "off") : ""));
 	}
 
 	static string Value(Selectable c) => c switch
@@ -168,6 +172,9 @@ static class Commands
 	// nearest object (the control or a parent) that has one.
 	static void Click(string target)
 	{
+		// A button or toggle an OnGUI overlay drew (and no UI control of that label) is pressed in its next OnGUI.
+		var gui = UnityEngine.StandIn.Gui.Shown.FirstOrDefault(g => (g.kind == "button" || g.kind == "toggle") && string.Equals(g.text, target, StringComparison.OrdinalIgnoreCase));
+		if (gui != null && !Controls().Any(c => string.Equals(Label(c), target, StringComparison.OrdinalIgnoreCase))) { UnityEngine.StandIn.Gui.Click(gui.text); return; }
 		var go = Find(target).gameObject;
 		var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = Input.mousePosition };
 		Send<IPointerEnterHandler>(go, h => h.OnPointerEnter(data));

@@ -1,5 +1,5 @@
-// The mission canvas's menus as the mission scenes hold them: the in-game menu (InGameMenuUI, the screen object that
-// InGameUI opens as its game menu panel), the save/load screen (the main menu's list, with the new save and quick save
+// The mission canvas's menus as the mission scenes hold them: the in-game menu (InGameMenuUI, its own panel, which
+// InGameUI opens as its game menu panel; its back button), the save/load screen (the main menu's list, with the new save and quick save
 // slots of save mode), and each panel in the state its code expects before it is opened (closed, inactive, faded out).
 using System;
 using System.Linq;
@@ -16,10 +16,9 @@ static class InGameScreens
 		Object.FindObjectOfType<CameraControl>().mainCamera.gameObject.tag = "MainCamera";
 
 		var menu = canvas.GetComponentInChildren<InGameMenuUI>(true);
-		menu.panel = menu.gameObject;
-		Kit.Obj("BackgroundShadow", menu.transform, typeof(Image));
-		menu.backButton = CampaignScreens.Button(menu.transform, "Back", "Back", menu.Back).gameObject;
-		Kit.Add<MenuButton>(menu.backButton);
+		menu.backButton.AddComponent<Image>();
+		menu.backButton.AddComponent<Button>().onClick.AddListener(menu.Back);
+		Kit.Obj("Text", menu.backButton.transform, typeof(Text)).GetComponent<Text>().text = "Back";
 		if (inGame) inGame.gameMenuPanel = menu.gameObject;
 		// The short message line (e.g. "GameSaved"), shown for a while by InGameUI.ShowMessage.
 		if (inGame) Kit.Child(inGame.messagePanel, "Text", typeof(Text)).transform.parent.gameObject.SetActive(false);
