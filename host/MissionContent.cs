@@ -9,7 +9,7 @@ static class MissionContent
 {
 	const string Placeholder = "(placeholder)";
 
-	// The scene's named objects the mission's scripts (its class and its NAME_* classes) look up, found in their string
+	// The scene's named objects the mission's scripts (its class, its NAME_* classes and its test script) look up, found in their string
 	// literals: "L_…" locations (under the mission object, where GameLogic finds them), "G_…" unit groups and the units
 	// named to Mission.GetUnitByName (in the UnitStore). A group holds one placeholder unit, which belongs to the player the
 	// group's name gives ("G_p2_…": Player2), else to Player1, as a named unit does; it is placed with a full load of
@@ -18,7 +18,8 @@ static class MissionContent
 	public static void Placeholders(GameObject design, string mission, Type[] all)
 	{
 		var store = Kit.Obj("UnitStore");
-		var skeleton = Prototype();
+		// One asset, loaded once for all scenes (GameLogic registers prototypes by name, once each).
+		var skeleton = Resources.FindObjectsOfTypeAll<UnitPrototype>().FirstOrDefault(p => p.name == Placeholder)?.unitSkeleton ?? Prototype();
 		int mine = 0, theirs = 0;
 		void Place(string name, Transform parent, PlayerId player)
 		{
@@ -28,7 +29,7 @@ static class MissionContent
 			unit.state.resources.ammoBullet = 1f;
 			unit.transform.position = player == PlayerId.Player1 ? Point(mine++, 8f, 0f, -8f) : Point(theirs++, 30f, 90f, 30f);
 		}
-		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_"))))
+		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_") || t == MissionTestScene.Of(mission))))
 		{
 			if (call == "GetUnitByName") { if (!store.transform.Find(text)) Place(text, store.transform, PlayerId.Player1); }
 			else if (text.StartsWith("L_") && !design.transform.Find(text)) Kit.Obj(text, design.transform).AddComponent<Location>();

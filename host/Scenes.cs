@@ -61,6 +61,9 @@ static class Scenes
 		foreach (var c in new[] { "Multiplayer", "Controller", "Localization", "MessageBoxUI", "MusicLogic", "MenuMusicLogic",
 			"AutoTestSystem", "AchievementSystem", "AchievementUI", "LeaderboardUI" })
 			Root(c, c);
+		// The in-game HUD is a UI object: its buttons and panels (rects InGameUI hit-tests the pointer against) are UI objects too.
+		var inGame = Kit.Obj("InGameUI", null, typeof(RectTransform), typeof(InGameUI)).GetComponent<InGameUI>();
+		DebugMenuScene.Build();
 		// The message box: its panel holds the text, buttons and input field, shown while a message is up.
 		var box = GameObject.Find("MessageBoxUI").GetComponent<MessageBoxUI>();
 		box.panel.panel = Kit.Obj("Panel", box.transform, typeof(RectTransform));
@@ -71,8 +74,6 @@ static class Scenes
 		box.panel.noText = Kit.Obj("Text", box.panel.noButton.transform, typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
 		box.panel.inputField = Kit.Obj("InputField", box.panel.panel.transform, typeof(UnityEngine.UI.InputField)).GetComponent<UnityEngine.UI.InputField>();
 		// The in-game UI sits in a group that is transparent until a mission's UI starts (InGameUI sets its alpha to 1 there).
-		// The in-game HUD is a UI object: its buttons and panels (rects InGameUI hit-tests the pointer against) are UI objects too.
-		var inGame = Kit.Obj("InGameUI", null, typeof(RectTransform), typeof(InGameUI)).GetComponent<InGameUI>();
 		inGame.hideInCutsceneCanvasGroup = Kit.Obj("HideInCutscene", inGame.transform, typeof(CanvasGroup)).GetComponent<CanvasGroup>();
 		inGame.hideInCutsceneCanvasGroup.alpha = 0f;
 		// The in-game command panel: a toggle per default command button, with the parts InGameUI.Start looks up by name.
@@ -134,20 +135,7 @@ static class Scenes
 		Kit.Obj("Main Camera", null, typeof(Camera));
 		foreach (var c in screens) Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
 		SettingsScreens.Build(t);
-		// The general panel: a button and a banner per GeneralType, a blank hero image per campaign and general.
-		int generals = Enum.GetValues(typeof(GeneralType)).Length, campaigns = Enum.GetValues(typeof(Campaign)).Length;
-		var gp = t.Find("GeneralPanelUI").GetComponent<GeneralPanelUI>();
-		var gpp = gp.generalPanel;
-		gpp.generalButtons = new GameObject[generals];
-		gpp.generalBanners = new GameObject[generals];
-		for (int i = 0; i < generals; i++)
-		{
-			gpp.generalButtons[i] = Kit.Obj("General" + i, gp.transform, typeof(UnityEngine.UI.Toggle), typeof(UnityEngine.UI.Image));
-			Kit.Obj("ImagePushed", gpp.generalButtons[i].transform, typeof(UnityEngine.UI.Image));
-			gpp.generalBanners[i] = Kit.Obj("Banner" + i, gp.transform);
-		}
-		gp.generalPanel = gpp;
-		gp.heroImages = Enumerable.Range(0, generals * campaigns).Select(_ => Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f))).ToArray();
+		CampaignScreens.Build(menu);
 		// The save list scrolls its "Grid".
 		var saves = t.Find("LoadSaveUI2");
 		var scroll = Kit.Obj("ScrollRect", saves, typeof(UnityEngine.UI.ScrollRect));
@@ -183,7 +171,7 @@ static class Scenes
 			Kit.Obj("NumberText", b.transform, typeof(UnityEngine.UI.Text));
 			Kit.Obj("Text", b.transform, typeof(UnityEngine.UI.Text));
 		}
-		Kit.Fill(go.AddComponent<BriefingUI>());
+		CampaignScreens.Briefing(Kit.Add<BriefingUI>(go));
 		Kit.Obj("Main Camera", null, typeof(Camera));
 	}
 
@@ -193,6 +181,7 @@ static class Scenes
 		var mission = all.FirstOrDefault(x => x.Name == name && typeof(Mission).IsAssignableFrom(x));
 		if (mission == null) Debug.LogError("[host] the game has no Mission class " + name);
 		else MissionContent.Placeholders(Root("Mission", mission.Name), name, all);
+		MissionTestScene.Add(name);
 		Root("GameLogic", "GameLogic", "VoiceSystem");
 		Root("MissionHelper", "MissionHelper");
 		// The camera rig: CameraControl on the root turns the camera's parent and reads the camera and listener below it.
@@ -205,7 +194,7 @@ static class Scenes
 		rig.GetComponent<CameraControl>().mainCamera = rig.GetComponent<CameraControl>().mainCamera3D = cam.GetComponent<Camera>();
 		Root("Directional light", "Light", "Sunlight");
 		foreach (var c in new[] { "TerrainManager", "VisibilitySystem", "LevelLimits", "WeatherControl", "DecalManager", "ClientFireManager", "FlockManager",
-			"CommandQueue", "SkillSystem", "EffectSystem", "TrackMarkManager", "SoundPool", "UnitRangeFeedbackManager", "UIColorPalettes" })
+			"CommandQueue", "SkillSystem", "StatisticsSystem", "EffectSystem", "TrackMarkManager", "SoundPool", "UnitRangeFeedbackManager", "UIColorPalettes" })
 			Root(c, c);
 		MissionContent.Palettes(Object.FindObjectOfType<UIColorPalettes>());
 		// The in-game UI the mission's scripts and events reach (InGameUI itself lives in the MetaGame scene).
@@ -226,6 +215,9 @@ static class Scenes
 			panel.AddComponentNamed(c);
 			if (c == "InfoPanelUI") InfoPanel.Slots(panel);
 		}
+		var gameMenu = ui.GetComponentInChildren<InGameMenuUI>();
+		gameMenu.panel = gameMenu.gameObject; // the menu is its own panel (CommonUI sends it ClientUpdate)
+		gameMenu.backButton = Kit.Obj("BackButton", gameMenu.transform, typeof(MenuButton));
 		SettingsScreens.Build(ui.transform);
 		// The control group bar: a slot per group (ten, as ControlGroupUI cycles them), each with its backgrounds and icon;
 		// a blank icon sprite per unit kind it tells apart.
@@ -247,6 +239,7 @@ static class Scenes
 		// The in-game star bar: its pieces in a bar inside a group, which ResultsMenuUI shows or hides.
 		results.barMidIngame = Kit.Child(results.gameObject, "StarBarIngame/Bar/BarMidIngame", typeof(UnityEngine.UI.Image));
 		results.barRightIngame = Kit.Child(results.gameObject, "StarBarIngame/Bar/BarRightIngame", typeof(UnityEngine.UI.Image));
+		InGameScreens.Build(ui);
 		var objectives = Kit.Obj("ObjectiveUI", null, typeof(RectTransform), typeof(AudioSource));
 		Kit.Obj("Top", objectives.transform); Kit.Obj("Bottom", objectives.transform);
 		objectives.AddComponentNamed("ObjectiveUI");
@@ -269,6 +262,7 @@ static class Scenes
 	{
 		if (panel == "InGameMenuUI")
 			for (int i = 0; i < 6; i++) { yield return "Menu/Button" + i + ":MenuButtonUI,Button"; yield return "Menu/Button" + i + "/Text:Text"; }
+		if (panel == "InGameMenuUI") yield return "BackgroundShadow";
 		if (panel == "InfoPanelUI")
 		{
 			yield return "Panel:Image,Animator";
