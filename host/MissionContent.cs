@@ -29,10 +29,9 @@ static class MissionContent
 			unit.state.resources.ammoBullet = 1f;
 			unit.transform.position = player == PlayerId.Player1 ? Point(mine++, 8f, 0f, -8f) : Point(theirs++, 30f, 90f, 30f);
 		}
-		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_") || t == MissionTestScene.Of(mission))))
+		void Named(string text)
 		{
-			if (call == "GetUnitByName") { if (!store.transform.Find(text)) Place(text, store.transform, PlayerId.Player1); }
-			else if (text.StartsWith("L_") && !design.transform.Find(text)) Kit.Obj(text, design.transform).AddComponent<Location>();
+			if (text.StartsWith("L_") && !design.transform.Find(text)) Kit.Obj(text, design.transform).AddComponent<Location>();
 			else if (text.StartsWith("G_") && !store.transform.Find(text))
 			{
 				var group = Kit.Obj(text, store.transform).AddComponent<UnitGroup>();
@@ -40,7 +39,16 @@ static class MissionContent
 				Place(text + " " + Placeholder, group.transform, p.Success ? (PlayerId)(p.Groups[1].Value[0] - '1') : PlayerId.Player1);
 			}
 		}
+		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_") || t == MissionTestScene.Of(mission))))
+		{
+			if (call == "GetUnitByName") { if (!store.transform.Find(text)) Place(text, store.transform, PlayerId.Player1); }
+			// A name the script builds at run time from the literal and a number ("L_CamPos" + n): the names with 0 to 15.
+			else if (call == Numbered) for (int n = 0; n <= 15; n++) Named(text + n);
+			else Named(text);
+		}
 	}
+
+	const string Numbered = "+ number";
 
 	// The i-th point of rows of fifteen, spaced apart, each row filled from its middle outwards: 0, +1, -1, +2 … spaces.
 	static Vector3 Point(int i, float space, float firstRow, float rowStep)
@@ -91,7 +99,8 @@ static class MissionContent
 		return proto.unitSkeleton;
 	}
 
-	// Each string a type's methods load (ldstr), with the name of a Mission method called right after it, if any.
+	// Each string a type's methods load (ldstr), with the name of a Mission method called right after it, if any; again with
+	// Numbered when the first call after it turns a number into text (the number the code appends to it).
 	static System.Collections.Generic.IEnumerable<(string, string)> Literals(System.Collections.Generic.IEnumerable<Type> types)
 	{
 		var codes = typeof(System.Reflection.Emit.OpCodes).GetFields().Select(f => (System.Reflection.Emit.OpCode)f.GetValue(null)).ToDictionary(o => (ushort)o.Value);
@@ -99,7 +108,7 @@ static class MissionContent
 			foreach (var m in t.GetMethods(System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
 			{
 				var il = m.GetMethodBody()?.GetILAsByteArray();
-				string text = null;
+				string text = null, joined = null;
 				for (int i = 0; il != null && i < il.Length;)
 				{
 					ushort v = il[i] == 0xFE ? (ushort)(0xFE00 | il[i + 1]) : il[i];
@@ -108,9 +117,15 @@ static class MissionContent
 					int token = at + 4 <= il.Length ? BitConverter.ToInt32(il, at) : 0;
 					string call = null;
 					if (op.OperandType == System.Reflection.Emit.OperandType.InlineMethod)
-						try { var callee = m.Module.ResolveMethod(token); if (typeof(Mission).IsAssignableFrom(callee.DeclaringType)) call = callee.Name; } catch (ArgumentException) { }
+					{
+						System.Reflection.MethodBase callee = null;
+						try { callee = m.Module.ResolveMethod(token); if (typeof(Mission).IsAssignableFrom(callee.DeclaringType)) call = callee.Name; } catch (ArgumentException) { }
+						if (joined != null && callee != null && callee.Name == "ToString" && callee.DeclaringType.IsPrimitive) yield return (joined, Numbered);
+						joined = null;
+					}
 					if (text != null) yield return (text, call);
 					text = op == System.Reflection.Emit.OpCodes.Ldstr ? m.Module.ResolveString(token) : null;
+					joined = text ?? joined;
 					i = at + op.OperandType switch
 					{
 						System.Reflection.Emit.OperandType.InlineNone => 0,

@@ -7,13 +7,14 @@ using Engine = UnityEngine.StandIn.Player;
 
 namespace Tests
 {
-	// GE01 as the host starts it, up to the moment its script hands the player the controls: the placeholder units stand at
-	// their points and take their orders from the mouse, as the user gives them.
-	public sealed class GE01Battle : IDisposable
+	// SU05 as the host starts it, up to the moment its script hands the player the controls with its first objective: the
+	// placeholder units stand at their points and take their orders from the mouse, as the user gives them. (GE01, the
+	// tutorial, hands them over step by step, each step restricting what may be ordered.)
+	public sealed class SU05Battle : IDisposable
 	{
-		readonly MissionWatch watch = StartTests.StartMission(Missions.GE01);
+		readonly MissionWatch watch = StartTests.StartMission(Missions.SU05);
 
-		public GE01Battle()
+		public SU05Battle()
 		{
 			Engine.SetMousePosition(new Vector3(960, 540));
 			Frames(() => MonoBehaviourSingleton<Mission>.instance && MonoBehaviourSingleton<Mission>.instance.objectives.Count > 0
@@ -64,18 +65,18 @@ namespace Tests
 		public void Dispose() => Engine.Reset();
 	}
 
-	public class BattleOrdersTests : IClassFixture<GE01Battle>
+	public class BattleOrdersTests : IClassFixture<SU05Battle>
 	{
-		readonly GE01Battle battle;
-		public BattleOrdersTests(GE01Battle battle) { this.battle = battle; }
+		readonly SU05Battle battle;
+		public BattleOrdersTests(SU05Battle battle) { this.battle = battle; }
 
 		static bool Moving(Unit u) => u.serverUnit.state.currentCommandType == UnitCommandType.MoveToPoint || u.serverUnit.state.currentCommandType == UnitCommandType.MoveToPointWithDir;
 
 		[Fact]
 		public void LeftClickSelectsTheUnitUnderThePointerAndARightClickOnTheGroundWalksItThere()
 		{
-			var core = battle.Unit("G_player_Core");
-			var gun = battle.Unit("G_ATGun");
+			var core = battle.Unit("G_player1_Core");
+			var gun = battle.Unit("G_player1_Tank");
 			Vector3 start = core.serverUnit.ServerPosition, target = start + new Vector3(10f, 0f, 20f);
 
 			// A left click on bare ground selects nobody; a right click then orders nobody.
@@ -103,12 +104,12 @@ namespace Tests
 		[Fact]
 		public void ARightClickOnAnEnemyOrdersTheSelectedUnitsToAttackItUntilItsGroupIsWipedOut()
 		{
-			var mine = new[] { battle.Unit("G_player_Core"), battle.Unit("G_ATGun") };
-			var enemy = battle.Unit("G_p2_TankAttack");
+			var mine = new[] { battle.Unit("G_player1_Core"), battle.Unit("G_player1_Tank") };
+			var enemy = battle.Unit("G_p2_Def_1");
 			var group = enemy.serverUnit.unitGroup;
 
 			// A drag around both of the player's units selects them.
-			var corners = mine.Select(u => GE01Battle.Screen(u.transform.position)).ToArray();
+			var corners = mine.Select(u => SU05Battle.Screen(u.transform.position)).ToArray();
 			battle.Drag(Vector3.Min(corners[0], corners[1]) - new Vector3(40f, 40f), Vector3.Max(corners[0], corners[1]) + new Vector3(40f, 40f));
 			Assert.All(mine, u => Assert.True(u.isSelected));
 
