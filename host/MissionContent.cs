@@ -11,7 +11,7 @@ static class MissionContent
 
 	// The scene's named objects the mission's scripts (its class, its NAME_* classes and its test script) look up, found in their string
 	// literals: "L_…" locations (under the mission object, where GameLogic finds them), "G_…" unit groups and the units
-	// named to Mission.GetUnitByName (in the UnitStore). A group holds one placeholder unit, which belongs to the player the
+	// named to GetUnitByName (Mission's or an objective's; in the UnitStore). A group holds one placeholder unit, which belongs to the player the
 	// group's name gives ("G_p2_…": Player2), else to Player1, as a named unit does; it is placed with a full load of
 	// bullets. The player's units stand in rows 8 m apart around the camera's start (the origin), the others' in rows 30 m
 	// apart from 90 m out, each at its own point.
@@ -99,7 +99,7 @@ static class MissionContent
 		return proto.unitSkeleton;
 	}
 
-	// Each string a type's methods load (ldstr), with the name of a Mission method called right after it, if any; again with
+	// Each string a type's methods load (ldstr), with the name of a Mission or ObjectiveLogic method called right after it, if any; again with
 	// Numbered when the first call after it turns a number into text (the number the code appends to it).
 	static System.Collections.Generic.IEnumerable<(string, string)> Literals(System.Collections.Generic.IEnumerable<Type> types)
 	{
@@ -119,7 +119,7 @@ static class MissionContent
 					if (op.OperandType == System.Reflection.Emit.OperandType.InlineMethod)
 					{
 						System.Reflection.MethodBase callee = null;
-						try { callee = m.Module.ResolveMethod(token); if (typeof(Mission).IsAssignableFrom(callee.DeclaringType)) call = callee.Name; } catch (ArgumentException) { }
+						try { callee = m.Module.ResolveMethod(token); if (typeof(Mission).IsAssignableFrom(callee.DeclaringType) || typeof(ObjectiveLogic).IsAssignableFrom(callee.DeclaringType)) call = callee.Name; } catch (ArgumentException) { }
 						if (joined != null && callee != null && callee.Name == "ToString" && callee.DeclaringType.IsPrimitive) yield return (joined, Numbered);
 						joined = null;
 					}

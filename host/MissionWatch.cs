@@ -51,7 +51,8 @@ sealed class MissionWatch
 		else popupFrames = 0;
 		var m = MonoBehaviourSingleton<Mission>.instance;
 		if (m)
-			foreach (ObjectiveLogic logic in m.objectives)
+			// (The server thread adds and removes objectives as the frames run: a copy is read.)
+			foreach (ObjectiveLogic logic in m.objectives.ToArray())
 			{
 				var o = logic?.objective;
 				if (o == null) continue;

@@ -17,7 +17,7 @@ namespace Tests
 		{
 			var watch = StartTests.StartMission(Missions.GE01);
 			Engine.SetMousePosition(new Vector3(960, 540));
-			bool Reached() { var m = MonoBehaviourSingleton<Mission>.instance; return m && m.objectives.OfType<GE01_Obj3>().Any(); }
+			bool Reached() { var m = MonoBehaviourSingleton<Mission>.instance; return m && m.objectives.ToArray().OfType<GE01_Obj3>().Any(); }
 			var clock = Stopwatch.StartNew();
 			while (!Reached() && clock.Elapsed.TotalSeconds < 90)
 			{
