@@ -31,6 +31,19 @@ namespace Tests
 			Assert.True(done());
 		}
 
+		// A mission loaded as the menu's choice loads it; the loading screen's "press any key" answered with Space, pressed
+		// and let go by turns; until its script has set up the objectives.
+		internal static void StartMission(Missions mission, int objectives)
+		{
+			MetaGameSingleton<MetaGame>.instance.LoadMission(mission);
+			bool down = false;
+			Until(() =>
+			{
+				if (down = !down && MonoBehaviourSingleton<LoadingUI>.instance) Engine.PressKey(KeyCode.Space); else Engine.ReleaseKey(KeyCode.Space);
+				return Objectives().Length == objectives;
+			});
+		}
+
 		internal static string[] Objectives() =>
 			MonoBehaviourSingleton<Mission>.instance ? MonoBehaviourSingleton<Mission>.instance.objectives.Where(o => o?.objective != null).Select(o => o.objective.text).ToArray() : new string[0];
 
@@ -64,6 +77,36 @@ namespace Tests
 			Assert.Equal(new[] { "su01_obj01", "su01_obj02" }, Objectives());
 			Assert.Equal(Missions.SU01, MetaGameSingleton<MetaGame>.instance.currentMission);
 			Assert.False(Engine.IsSceneLoaded(MetaGame.briefingScene));
+			Assert.Empty(errors);
+		}
+
+		[Fact]
+		public void AWonMissionsResultsLeadBackToTheCampaignWithTheNextMissionOpenAlsoAfterARestart()
+		{
+			string data = StartTests.StartGame();
+			OpenMainMenu();
+			StartMission(Missions.SU01, 2);
+			MonoBehaviourSingleton<Mission>.instance.Victory();   // as the script's RatingsAndVictory ends it
+			var results = MonoBehaviourSingleton<ResultsMenuUI>.instance;
+			Until(() => results.isActive);
+			Assert.Equal("Victory!", results.title.text);
+			Assert.Equal(results.gameObject, MetaGameSingleton<CommonUI>.instance.currentPanel);
+			Assert.Equal(1, MetaGameSingleton<PlayerProfile>.instance.missionProgress[(int)Missions.SU01].star);
+
+			Type("click Continue");
+			Until(() => MonoBehaviourSingleton<MainMenuUI>.instance && (bool)Kit.Get(MonoBehaviourSingleton<MainMenuUI>.instance, "initialized"));
+			MenuUp();
+			Type("click DiaryMenuUI/Next");
+			Assert.True(MonoBehaviourSingleton<CampaignMenuUI>.instance.isActive);
+			Assert.True(MonoBehaviourSingleton<CampaignMenuUI>.instance.transform.Find("Map/SU02").GetComponent<Button>().interactable);
+
+			// The progress is the profile's, kept in the data folder: a new start shows the next mission open.
+			StartTests.StartGame(data);
+			OpenMainMenu();
+			Type("click SOVIETCAMPAIGN");
+			var map = MonoBehaviourSingleton<CampaignMenuUI>.instance.transform.Find("Map");
+			Assert.True(map.Find("SU02").GetComponent<Button>().interactable);
+			Assert.False(map.Find("SU03").GetComponent<Button>().interactable);
 			Assert.Empty(errors);
 		}
 	}

@@ -24,14 +24,7 @@ namespace Tests
 			StartTests.StartGame();
 			OpenMainMenu();
 			var meta = MetaGameSingleton<MetaGame>.instance;
-			meta.LoadMission(Missions.SU01);   // as the menu's choice loads it (see CampaignMenuTests for the way there)
-			// The loading screen's "press any key" is answered with Space, pressed and let go by turns.
-			bool down = false;
-			Until(() =>
-			{
-				if (down = !down && MonoBehaviourSingleton<LoadingUI>.instance) Engine.PressKey(KeyCode.Space); else Engine.ReleaseKey(KeyCode.Space);
-				return Objectives().Length == 2;
-			});
+			StartMission(Missions.SU01, 2);   // as the menu's choice loads it (see CampaignMenuTests for the way there)
 
 			// The first Escape drops the command input holds at the start; the second opens the menu.
 			Type("key Escape", "key Escape", "click SAVE");
