@@ -40,7 +40,7 @@ namespace Tests
 		{
 			if (data == null)
 			{
-				data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-start-test");
+				data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-start-test-" + Environment.ProcessId);   // each test run its own, as runs may share the machine
 				if (Directory.Exists(data)) Directory.Delete(data, true);
 			}
 			Environment.SetEnvironmentVariable("GAME_DATA_DIR", data);
