@@ -337,15 +337,16 @@ public class MetaGame : MetaGameSingleton<MetaGame>
 		}
 
 		isLoading = false;
+		// A save is fitted into the level once its server has started; the server is held still
+		// (paused) from the start until then, so it takes no step before the saved state is in.
+		if (loadParam != null)
+			PauseGame(false);
 		yield return EnterGamePlay();
 
 		if (loadParam != null)
 		{
-			// The level starts its server first; the save is then fitted into it, the server held
-			// still (paused) while its state is swapped.
 			while (!MonoBehaviourSingleton<GameLogic>.instance || !MonoBehaviourSingleton<GameLogic>.instance.initializedSucceeded)
 				yield return null;
-			PauseGame(false);
 			yield return MonoBehaviourSingleton<GameLogic>.instance.LoadGame(loadParam);
 			ResumeGame();
 			IsLoadingSaveGame = false;

@@ -79,7 +79,8 @@ namespace KiteSerializer
 
         /// <summary>
         /// The instance fields written for a type, base fields first. The walk stops at a type
-        /// listed in FieldsNonSerialized or at an engine class; static, [Transient] and transient-typed fields are left out.
+        /// listed in FieldsNonSerialized or at an engine class (not an engine struct); static, [Transient] and transient-typed
+        /// fields are left out.
         /// [Obsolete] fields are included so that reading can fill them; writing skips them.
         /// </summary>
         internal static FieldInfo[] GetFields(Type type)
@@ -92,8 +93,9 @@ namespace KiteSerializer
             var chain = new List<Type>();
             for (Type t = type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
             {
-                // Engine base classes (Object, Component, MonoBehaviour...) keep no game state.
-                if (FieldsNonSerialized.Contains(t) || t.Namespace == "UnityEngine") break;
+                // Engine base classes (Object, Component, MonoBehaviour...) keep no game state; the engine's
+                // value types (Vector3, Quaternion, Color...) are values like any struct.
+                if (FieldsNonSerialized.Contains(t) || (t.Namespace == "UnityEngine" && !t.IsValueType)) break;
                 chain.Insert(0, t);
             }
             var fields = new List<FieldInfo>();

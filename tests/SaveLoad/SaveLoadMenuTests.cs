@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 using Engine = UnityEngine.StandIn.Player;
@@ -18,6 +19,9 @@ namespace Tests
 		public void Dispose() { Application.logMessageReceived -= Log; Engine.Reset(); }
 		void Log(string text, string stack, LogType type) { if (type == LogType.Exception || text.Contains("has no receiver") || text.StartsWith("SaveGame failed")) errors.Add(text); }
 
+		static Dictionary<string, Vector3> Positions() =>
+			UnityEngine.Object.FindObjectsOfType<Unit>().Where(u => u.serverUnit != null).ToDictionary(u => u.name, u => u.serverUnit.ServerPosition);
+
 		[Fact]
 		public void ASaveMadeInTheMissionLoadsBackFromTheMainMenuIntoTheSameMission()
 		{
@@ -25,6 +29,9 @@ namespace Tests
 			OpenMainMenu();
 			var meta = MetaGameSingleton<MetaGame>.instance;
 			StartMission(Missions.SU01, 2);   // as the menu's choice loads it (see CampaignMenuTests for the way there)
+
+			var stood = Positions();
+			Assert.NotEmpty(stood);
 
 			// The first Escape drops the command input holds at the start; the second opens the menu.
 			Type("key Escape", "key Escape", "click SAVE");
@@ -45,6 +52,10 @@ namespace Tests
 			Type("click SU01_Title", "click LoadSaveUI2/Accept");
 			Until(() => !meta.IsLoadingSaveGame && Objectives().Length == 2);
 			Assert.Equal(new[] { "su01_obj01", "su01_obj02" }, Objectives());
+			// The units stand where they stood when the game was saved.
+			var now = Positions();
+			Assert.Equal(stood.Keys.OrderBy(k => k), now.Keys.OrderBy(k => k));
+			foreach (var u in stood) Assert.True((now[u.Key] - u.Value).magnitude < 0.5f, u.Key + " at " + now[u.Key] + ", saved at " + u.Value);
 			Assert.Equal(Missions.SU01, meta.currentMission);
 			Assert.Equal(MetaGame.GameState.GamePlay, meta.gameState);
 			Assert.Empty(errors);
