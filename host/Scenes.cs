@@ -35,6 +35,7 @@ static class Scenes
 		Engine.RegisterScene(MetaGame.briefingScene, Kit.Scene(Briefing));
 		foreach (Missions m in Enum.GetValues(typeof(Missions)))
 			if (m != Missions.NONE) { var name = m.ToString(); var build = Kit.Scene(() => MissionScene(name)); Engine.RegisterScene(name, () => { build(); NoUnitContent(); }); }
+		SkirmishMapScene.Register();
 	}
 
 	static void Title()
@@ -102,6 +103,7 @@ static class Scenes
 		foreach (var c in new[] { "MissionMenuUI", "GeneralPanelUI", "NewsMenuUI", "MissionExtrasUI", "CampaignMenuUI", "DiaryMenuUI", "SelectDLC",
 			"ModsUI", "MultiplayerUI", "BonusMissionsUI", "LoadSaveUI2", "CreditsUI", "LayoutsUI", "MainMenuDebugUI", "SettingsUI" })
 			Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
+		SkirmishPage.Build(t.Find("MultiplayerUI").GetComponent<MultiplayerUI>());
 		// The general panel: a button and a banner per GeneralType, a blank hero image per campaign and general.
 		int generals = Enum.GetValues(typeof(GeneralType)).Length, campaigns = Enum.GetValues(typeof(Campaign)).Length;
 		var gp = t.Find("GeneralPanelUI").GetComponent<GeneralPanelUI>();
@@ -156,10 +158,10 @@ static class Scenes
 		Kit.Obj("Main Camera", null, typeof(Camera));
 	}
 
-	// A mission scene: the game logic, the mission's own class (named as the scene) and the systems it finds.
-	static void MissionScene(string name)
+	// A mission scene: the game logic, the mission's own class (named as the scene, or the script given) and the systems it finds.
+	internal static void MissionScene(string name, string script = null)
 	{
-		var mission = all.FirstOrDefault(x => x.Name == name && typeof(Mission).IsAssignableFrom(x));
+		var mission = all.FirstOrDefault(x => x.Name == (script ?? name) && typeof(Mission).IsAssignableFrom(x));
 		if (mission == null) Debug.LogError("[host] the game has no Mission class " + name);
 		else Placeholders(Root("Mission", mission.Name), name);
 		Root("GameLogic", "GameLogic", "VoiceSystem");

@@ -860,6 +860,26 @@ public class MissionHelper : MonoBehaviourSingleton<MissionHelper>
 				SetupPlayer((PlayerId)i, i % 2 == 0 ? TeamId.Team1 : TeamId.Team2, Player.ControlType.Computer, id);
 			}
 		}
+		else if (MetaGameSingleton<MetaGame>.instance.autoTestState != AutoTestState.SkirmishTest)
+		{
+			// A game set up in the lobby: each slot's player with its team, general and difficulty;
+			// the players of the other slots (open, closed, disabled, neutral) take no part.
+			MultiplayerLobby lobby = Multiplayer.instance.lobbySettings;
+			for (int i = 0; i < lobby.slots.Length; ++i)
+			{
+				if (lobby.IsHuman(i) || lobby.IsComputer(i))
+				{
+					Player player = SetupPlayer((PlayerId)i, lobby.slots[i].team, lobby.IsHuman(i) ? Player.ControlType.Human : Player.ControlType.Computer, lobby.slots[i].selectedGeneralID);
+					if (lobby.IsComputer(i))
+						player.aiStrength = (Player.AIStrength)(lobby.slots[i].state - MultiplayerLobby.SlotState.ComputerEasy);
+				}
+			}
+			foreach (Player player in MonoBehaviourSingleton<GameLogic>.instance.players)
+			{
+				if ((int)player.ident >= lobby.slots.Length || !(lobby.IsHuman((int)player.ident) || lobby.IsComputer((int)player.ident)))
+					player.control = Player.ControlType.Neutral;
+			}
+		}
 
 		// Create units for each player
 		for (int i = 0, max = 8; i < max; ++i)

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking.Match;
+using UnityEngine.UI;
 
 /// <summary>
 /// The multiplayer and skirmish screen. Init opens it on a page (map choice, lobby or quick match)
@@ -35,6 +37,7 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 		}
 		MetaGameSingleton<CommonUI>.instance.currentPanel = gameObject;
 		UpdateControllerState();
+		ShowSkirmishPage(uiType == MPUIType.Skirmish);
 		if (uiType != MPUIType.Skirmish)
 			StartSearching();
 	}
@@ -113,4 +116,201 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 		if (Input.GetKeyDown(KeyCode.Escape) || MonoBehaviourSingleton<Controller>.instance.IsJoystick1Button1Up())
 			Back();
 	}
+
+	#region Skirmish page
+	/// <summary>
+	/// The views of one player slot: who plays it (the user, a computer of a difficulty, open or
+	/// closed), its team and its general.
+	/// </summary>
+	[System.Serializable]
+	public class SkirmishSlotViews
+	{
+		public GameObject root;
+		public Dropdown state;
+		public Dropdown team;
+		public Dropdown general;
+	}
+
+	// What a slot other than the user's can hold, in the order its dropdown offers them.
+	static readonly MultiplayerLobby.SlotState[] skirmishSlotStates =
+	{
+		MultiplayerLobby.SlotState.Open, MultiplayerLobby.SlotState.Closed,
+		MultiplayerLobby.SlotState.ComputerEasy, MultiplayerLobby.SlotState.ComputerNormal, MultiplayerLobby.SlotState.ComputerHard
+	};
+	// The game types a map has a slot table for.
+	static readonly GameType[] skirmishGameTypes = { GameType.Normal, GameType.Classic };
+
+	[Header("Skirmish")]
+	public GameObject skirmishPage;
+	public MultiplayerGeneralUI generals;
+	public Dropdown mapDropdown;
+	public Dropdown gameTypeDropdown;
+	public Dropdown defeatTimeDropdown;
+	public Dropdown zeppelinTimeDropdown;
+	public SkirmishSlotViews[] skirmishSlots;
+
+	readonly List<Missions> skirmishMaps = new List<Missions>();
+	readonly List<MultiplayerGeneralUI.GeneralData> skirmishGenerals = new List<MultiplayerGeneralUI.GeneralData>();
+	bool skirmishListenersAdded;
+
+	static Dictionary<Missions, int> SkirmishSlotLimits(GameType gameType)
+	{
+		return gameType == GameType.Classic ? GameParams.classicMultiplayerSlotLimits : GameParams.multiplayerSlotLimits;
+	}
+
+	static bool IsPlayable(CampaignPack pack)
+	{
+		return MetaGameSingleton<PlayerProfile>.instance.GetAddonState((int)pack) == PlayerProfile.AddonVisibilityState.Playable;
+	}
+
+	static string Localized(string key)
+	{
+		return MonoBehaviourSingleton<Localization>.instance ? MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(key) : key;
+	}
+
+	/// <summary>
+	/// Opens the page on the lobby that is set up (as a return from a skirmish leaves it), or on a
+	/// new one: the user in the first slot against a computer in the second, on the first map.
+	/// </summary>
+	void ShowSkirmishPage(bool show)
+	{
+		if (skirmishPage)
+			skirmishPage.SetActive(show);
+		if (!show)
+			return;
+		skirmishGenerals.Clear();
+		if (generals)
+			skirmishGenerals.AddRange(generals.generals.Where(g => IsPlayable(g.uiInfo.availability)));
+		var lobby = Multiplayer.instance.lobbySettings;
+		if (!skirmishGameTypes.Contains(lobby.gameType))
+			lobby.gameType = GameType.Normal;
+		UpdateSkirmishMaps();
+		if (lobby.slots[0].state != MultiplayerLobby.SlotState.Human || !skirmishMaps.Contains(lobby.mission))
+		{
+			int general = skirmishGenerals.Count > 0 ? skirmishGenerals[0].GID : 0;
+			lobby.InitAsServer(MaxPlayers, Localized(MultiplayerLobby.SlotState.Human.ToString()), string.Empty, general);
+			foreach (var slot in lobby.slots)
+				slot.selectedGeneralID = general;
+			lobby.slots[1].state = MultiplayerLobby.SlotState.ComputerNormal;
+			lobby.mission = skirmishMaps.FirstOrDefault();
+		}
+		UpdateSkirmishSlotCount();
+		AddSkirmishListeners();
+		UpdateSkirmishPage();
+	}
+
+	void UpdateSkirmishMaps()
+	{
+		var limits = SkirmishSlotLimits(Multiplayer.instance.lobbySettings.gameType);
+		skirmishMaps.Clear();
+		skirmishMaps.AddRange(GameParams.skirmishMissions.Where(m => limits.ContainsKey(m) && IsPlayable(MetaGame.GetMissionCampaignPack(m))));
+	}
+
+	// The map's slot count for the game type: the slots past it are Disabled, those within it that were are Open.
+	void UpdateSkirmishSlotCount()
+	{
+		var lobby = Multiplayer.instance.lobbySettings;
+		int count;
+		if (!SkirmishSlotLimits(lobby.gameType).TryGetValue(lobby.mission, out count))
+			count = 0;
+		for (int i = 1; i < lobby.slots.Length; i++)
+		{
+			if (i >= count)
+				lobby.slots[i].state = MultiplayerLobby.SlotState.Disabled;
+			else if (lobby.slots[i].state == MultiplayerLobby.SlotState.Disabled)
+				lobby.slots[i].state = MultiplayerLobby.SlotState.Open;
+		}
+	}
+
+	void AddSkirmishListeners()
+	{
+		if (skirmishListenersAdded)
+			return;
+		skirmishListenersAdded = true;
+		if (mapDropdown)
+			mapDropdown.onValueChanged.AddListener(OnSkirmishMapChanged);
+		if (gameTypeDropdown)
+			gameTypeDropdown.onValueChanged.AddListener(OnSkirmishGameTypeChanged);
+		if (defeatTimeDropdown)
+			defeatTimeDropdown.onValueChanged.AddListener(i => Multiplayer.instance.lobbySettings.timeUntilDefeat = i);
+		if (zeppelinTimeDropdown)
+			zeppelinTimeDropdown.onValueChanged.AddListener(i => Multiplayer.instance.lobbySettings.timeUntilCaptureZeppelin = i);
+		for (int i = 0; skirmishSlots != null && i < skirmishSlots.Length; i++)
+		{
+			int slot = i;
+			var views = skirmishSlots[i];
+			if (views.state && slot > 0)
+				views.state.onValueChanged.AddListener(v => Multiplayer.instance.lobbySettings.slots[slot].state = skirmishSlotStates[v]);
+			if (views.team)
+				views.team.onValueChanged.AddListener(v => Multiplayer.instance.lobbySettings.slots[slot].team = (TeamId)v);
+			if (views.general)
+				views.general.onValueChanged.AddListener(v => Multiplayer.instance.lobbySettings.slots[slot].selectedGeneralID = skirmishGenerals[v].GID);
+		}
+	}
+
+	void OnSkirmishMapChanged(int index)
+	{
+		Multiplayer.instance.lobbySettings.mission = skirmishMaps[index];
+		UpdateSkirmishSlotCount();
+		UpdateSkirmishPage();
+	}
+
+	// A map without a slot table for the new game type gives way to the first map that has one.
+	void OnSkirmishGameTypeChanged(int index)
+	{
+		var lobby = Multiplayer.instance.lobbySettings;
+		lobby.gameType = skirmishGameTypes[index];
+		UpdateSkirmishMaps();
+		if (!skirmishMaps.Contains(lobby.mission))
+			lobby.mission = skirmishMaps.FirstOrDefault();
+		UpdateSkirmishSlotCount();
+		UpdateSkirmishPage();
+	}
+
+	static void ShowOptions(Dropdown dropdown, IEnumerable<string> labels, int value)
+	{
+		if (!dropdown)
+			return;
+		dropdown.options = labels.Select(l => new Dropdown.OptionData(l)).ToList();
+		dropdown.SetValueWithoutNotify(value);
+		dropdown.RefreshShownValue();
+	}
+
+	// Shows the lobby: the maps, game type and times, and each slot the map has.
+	void UpdateSkirmishPage()
+	{
+		var lobby = Multiplayer.instance.lobbySettings;
+		ShowOptions(mapDropdown, skirmishMaps.Select(m => m.ToString()), skirmishMaps.IndexOf(lobby.mission));
+		ShowOptions(gameTypeDropdown, skirmishGameTypes.Select(t => Localized(t.ToString())), System.Array.IndexOf(skirmishGameTypes, lobby.gameType));
+		ShowOptions(defeatTimeDropdown, GameParams.multiplayerTimeUntilDefeat.Select(m => m + " min"), lobby.timeUntilDefeat);
+		ShowOptions(zeppelinTimeDropdown, GameParams.multiplayerTimeUntilCaptureZeppelin.Select(m => m + " min"), lobby.timeUntilCaptureZeppelin);
+		if (zeppelinTimeDropdown)
+			zeppelinTimeDropdown.gameObject.SetActive(lobby.gameType == GameType.Classic);
+		for (int i = 0; skirmishSlots != null && i < skirmishSlots.Length && i < lobby.slots.Length; i++)
+		{
+			var slot = lobby.slots[i];
+			var views = skirmishSlots[i];
+			if (views.root)
+				views.root.SetActive(slot.state != MultiplayerLobby.SlotState.Disabled);
+			if (i == 0)
+				ShowOptions(views.state, new[] { Localized(slot.state.ToString()) }, 0);
+			else
+				ShowOptions(views.state, skirmishSlotStates.Select(s => Localized(s.ToString())), System.Array.IndexOf(skirmishSlotStates, slot.state));
+			ShowOptions(views.team, new[] { "Team 1", "Team 2" }, (int)slot.team);
+			ShowOptions(views.general, skirmishGenerals.Select(g => Localized(g.uiInfo.nameBase)), skirmishGenerals.FindIndex(g => g.GID == slot.selectedGeneralID));
+		}
+	}
+
+	/// <summary>
+	/// START: plays the map against the computer players as the lobby is set up.
+	/// </summary>
+	public void StartSkirmish()
+	{
+		if (!isActive || uiType != MPUIType.Skirmish || skirmishMaps.Count == 0)
+			return;
+		isActive = false;
+		MetaGameSingleton<CommonUI>.instance.PlayClickSound();
+		Multiplayer.instance.ReplaySkirmish();
+	}
+	#endregion
 }

@@ -1,0 +1,192 @@
+// The skirmish maps' scenes (MP01…): Unity scenes the repository does not hold. Each is built as a mission scene whose
+// script is the game's MP, with the plainest placeholder content the game's code looks up there: a start point
+// (L_p1_Starter…) for each of the eight slots, the capture flags of domination and the zeppelins of the classic
+// game, and the MultiplayerPrototype asset whose generals hold each player's starting and purchasable units.
+// Every unit is one blank placeholder prototype (a rifleman, a flag, a zeppelin): models, weapons and stats are
+// content that is not here. The generals are the menu's too (MultiplayerGeneralUI), so the skirmish page offers them.
+using System.Linq;
+using UnityEngine;
+using Engine = UnityEngine.StandIn.Player;
+using Object = UnityEngine.Object;
+
+static class SkirmishMapScene
+{
+	static MultiplayerPrototype prototype;
+	static MultiplayerGeneralUI generalsUI;
+	static UnitPrototype rifleman, flag, zeppelin;
+	static Transform content;
+
+	public static MultiplayerGeneralUI GeneralsUI { get { Content(); return generalsUI; } }
+
+	public static void Register()
+	{
+		foreach (var m in GameParams.skirmishMissions)
+		{
+			var name = m.ToString();
+			var build = Kit.Scene(() => Build(name));
+			Engine.RegisterScene(name, () => { build(); NoOtherUnitContent(); Ground(); });
+		}
+	}
+
+	static void Build(string name)
+	{
+		Scenes.MissionScene(name, "MP");
+		Content();
+		Object.FindObjectOfType<GameLogic>().multiplayerPrototype = prototype;
+		PlayerPanel();
+		var design = Object.FindObjectOfType<Mission>().transform;
+		// The start points: the even slots (team 1 as the lobby seats them) on the west, the odd ones on the east, facing the
+		// middle; each player's aircraft come in over the map's edge behind it.
+		for (int i = 0; i < 8; i++)
+		{
+			float side = i % 2 == 0 ? -1f : 1f;
+			Location("L_p" + (i + 1) + "_Starter", new Vector3(190f * side, 0f, -90f + 60f * (i / 2)), side < 0 ? 90f : 270f, design);
+			Location("P" + (i + 1) + "_AirStartLocation", new Vector3(245f * side, 0f, -90f + 60f * (i / 2)), side < 0 ? 90f : 270f, design);
+		}
+		// The flags of domination and the zeppelins of the classic game, neutral at the start; the game keeps the kind its game type uses.
+		var store = GameObject.Find("UnitStore").transform;
+		var flags = new[] { new Vector3(-110f, 0f, 0f), new Vector3(110f, 0f, 0f), new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, -120f), new Vector3(0f, 0f, 120f) };
+		for (int i = 0; i < flags.Length; i++)
+		{
+			Placed("Flag_" + (char)('A' + i), flag, flags[i], store);
+			Placed("Zeppelin_" + (char)('A' + i), zeppelin, flags[i] + new Vector3(0f, 0f, 10f), store);
+		}
+	}
+
+	// A location takes its place as it wakes.
+	static void Location(string name, Vector3 at, float yaw, Transform design)
+	{
+		var go = Kit.Obj(name, design);
+		go.transform.position = at;
+		go.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+		go.AddComponent<Location>();
+	}
+
+	// The in-game UI's player panel (in the MetaGame scene) that a multiplayer game shows: a box per slot with its icon and name.
+	static void PlayerPanel()
+	{
+		var ui = MetaGameSingleton<InGameUI>.instance;
+		if (!ui.multiPanel) ui.multiPanel = Kit.Obj("MultiPanel", ui.transform);
+		for (int i = 1; i <= 8; i++)
+			if (!ui.multiPanel.transform.Find("Player" + i))
+			{
+				var box = Kit.Obj("Player" + i, ui.multiPanel.transform, typeof(UnityEngine.UI.Image));
+				Kit.Obj("Image", box.transform, typeof(UnityEngine.UI.Image));
+				Kit.Obj("Text", box.transform, typeof(UnityEngine.UI.Text));
+			}
+		Sprite Icon(int _) => Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
+		if (ui.fourColorModeStarters == null || ui.fourColorModeStarters.Length < 3) ui.fourColorModeStarters = Enumerable.Range(0, 3).Select(Icon).ToArray();
+		if (ui.nineColorModeStarters == null || ui.nineColorModeStarters.Length < 8) ui.nineColorModeStarters = Enumerable.Range(0, 8).Select(Icon).ToArray();
+	}
+
+	static void Placed(string name, UnitPrototype proto, Vector3 at, Transform store)
+	{
+		var go = Kit.Obj(name, store);
+		go.transform.position = at;
+		var unit = go.AddComponent<Unit>();
+		unit.prototype = proto;
+		unit.state = new UnitState { player = PlayerId.Neutral };
+		go.AddComponent<DummyFeedback>();
+	}
+
+	// The ground as a level's baked surface map holds it: sized to the terrain, every prop cell there (and empty).
+	static void Ground()
+	{
+		var ground = MonoBehaviourSingletonEditMode<TerrainManager>.Instance;
+		Kit.Call(ground, "PrepareTerrain");
+		ground.PrepareSurfaceMap();
+		var cells = ground.surfaceMapAsset.propMap.propMap;
+		for (int i = 0; i < cells.Length; i++) cells[i] = (PropGrid)System.Activator.CreateInstance(typeof(PropGrid), true);
+	}
+
+	// The map's blank content made by the inspector fill (a prototype field of a scene component) is no content: removed,
+	// as the mission scenes do, so that the game registers only the placeholders.
+	static void NoOtherUnitContent()
+	{
+		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>()) if (p != rifleman && p != flag && p != zeppelin) Object.DestroyImmediate(p);
+		foreach (var p in Resources.FindObjectsOfTypeAll<WeaponPrototype>()) Object.DestroyImmediate(p);
+	}
+
+	// The assets, made once as the engine loads them once: kept under an inactive holder that outlives the scenes.
+	static void Content()
+	{
+		if (prototype != null) return;
+		content = Kit.Prefab("(skirmish content)").transform;
+		rifleman = Unit("(skirmish) rifleman", UnitType.Infantry, Subtype.None, DriverType.PathDriver);
+		flag = Unit("(skirmish) flag", UnitType.Dummy, Subtype.Captureable, null);
+		flag.prestigeAmount = 5;
+		zeppelin = Unit("(skirmish) zeppelin", UnitType.ClassicZeppelin, Subtype.None, null);
+
+		var ai = Kit.Filled(ScriptableObject.CreateInstance<SkirmishAIPrototype>(), content);
+		ai.mainUnitGroupPrefab = Group("MainGroup", UnitGroup.UnitGroupType.Freelancer);
+		ai.supportUnitGroupPrefab = Group("SupportGroup", UnitGroup.UnitGroupType.Support);
+		ai.scoutUnitGroupPrefab = Group("ScoutGroup", UnitGroup.UnitGroupType.Scout);
+		ai.defenderUnitGroupPrefab = Group("DefenderGroup", UnitGroup.UnitGroupType.Defender);
+		// One behaviour per difficulty: in domination each tier buys infantry for the main group.
+		foreach (Player.AIStrength strength in new[] { Player.AIStrength.Easy, Player.AIStrength.Normal, Player.AIStrength.Hard })
+		{
+			var domination = Kit.Filled(new DominationAIBehaviour(), content);
+			domination.purchaseTiers = new System.Collections.Generic.List<DominationAIBehaviour.PurchaseTierAIDescriptor>
+			{
+				new DominationAIBehaviour.PurchaseTierAIDescriptor { mainGroupPreferences = { new DominationUnitPreference { type = SkirmishOrderPrototype.SkirmishUnitType.Infantry } } }
+			};
+			ai.aiBehaviourContainers.Add(new SkirmishAIPrototype.SkirmishAIBehaviourContainer { aiStrength = strength, domination = domination, classic = Kit.Filled(new ClassicAIBehaviour(), content) });
+		}
+
+		prototype = Kit.Filled(ScriptableObject.CreateInstance<MultiplayerPrototype>(), content);
+		prototype.name = "(skirmish) MultiplayerPrototype";
+		prototype.secondsInStartTime = 5;
+		prototype.captureTheFlag.prestigeTime = 1f;
+		prototype.captureTheFlag.maxPrestige = 1000;
+		prototype.startLocationPrefab = Kit.Prefab("StartLocation", typeof(Location));
+		prototype.capturerUnitGroupPrefab = Group("CapturerGroup", UnitGroup.UnitGroupType.Freelancer);
+		prototype.supplyUnitGroupPrefab = Group("SupplyGroup", UnitGroup.UnitGroupType.Support);
+		prototype.helpRequest.helperUnitGroupPrefab = Group("HelperGroup", UnitGroup.UnitGroupType.Freelancer);
+		// A general per nation, each starting with four riflemen and buying more at ten prestige each.
+		var nations = new[] { (Nation.German, Country.Germany), (Nation.Allied, Country.UnitedStates), (Nation.Russian, Country.SovietUnion) };
+		prototype.generals = nations.Select((n, i) =>
+		{
+			var g = Kit.Filled(ScriptableObject.CreateInstance<MultiplayerGeneral>(), content);
+			g.name = n.Item1 + "General";
+			g.GID = i + 1;
+			g.nation = n.Item1;
+			g.country = n.Item2;
+			g.uiInfo.nameBase = n.Item1.ToString();
+			g.skirmishAI = ai;
+			g.startingUnits = List(new MultiplayerUnitList.UnitListMember { prototype = rifleman, count = 4 });
+			g.startingSpecialUnits = List();
+			g.factoryBase = List(new MultiplayerUnitList.UnitListMember { prototype = rifleman, count = 1, price = 10 });
+			g.factorySpecial = List();
+			g.paratrooperSquad = List();
+			return g;
+		}).ToArray();
+		generalsUI = ScriptableObject.CreateInstance<MultiplayerGeneralUI>();
+		generalsUI.generals = prototype.generals.Select(g => new MultiplayerGeneralUI.GeneralData { GID = g.GID, uiInfo = g.uiInfo, units = new MultiplayerGeneralUI.UnitData[0], skills = new SkillType[0] }).ToArray();
+	}
+
+	static UnitPrototype Unit(string name, UnitType type, Subtype subtype, DriverType? driver)
+	{
+		var p = ScriptableObject.CreateInstance<UnitPrototype>();
+		p.name = name;
+		p.type = type;
+		p.subtype = subtype;
+		p.unitSkeleton = Kit.Obj(name, content, typeof(Unit), typeof(DummyFeedback));
+		p.drivers = driver == null ? new DriverInfo[0] : new[] { new DriverInfo { properties = new DriverProperties { type = driver.Value } } };
+		return Kit.Filled(p, content);
+	}
+
+	static GameObject Group(string name, UnitGroup.UnitGroupType type)
+	{
+		var go = Kit.Obj(name, content, typeof(UnitGroup));
+		go.GetComponent<UnitGroup>().type = type;
+		return go;
+	}
+
+	static MultiplayerUnitList List(params MultiplayerUnitList.UnitListMember[] units)
+	{
+		foreach (var u in units) u.crew = new MultiplayerUnitList.UnitData[0];
+		var list = ScriptableObject.CreateInstance<MultiplayerUnitList>();
+		list.units = units;
+		return list;
+	}
+}

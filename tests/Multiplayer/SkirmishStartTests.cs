@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Engine = UnityEngine.StandIn.Player;
+using Object = UnityEngine.Object;
+
+namespace Tests
+{
+	// A skirmish as the user starts it: the main menu's SKIRMISH entry opens MultiplayerUI's page, the page sets up
+	// the lobby, START loads the map (the host's placeholder skirmish map) and the game sets up its players.
+	public class SkirmishStartTests : IDisposable
+	{
+		public void Dispose() { Engine.Reset(); }
+
+		// The game started as the host starts it, stepped (in real time, as the server keeps time by the clock) until the condition holds.
+		static bool Until(Func<bool> done, double seconds = 60)
+		{
+			var clock = System.Diagnostics.Stopwatch.StartNew();
+			while (clock.Elapsed.TotalSeconds < seconds)
+			{
+				System.Threading.Thread.Sleep(16);
+				if (MonoBehaviourSingleton<LoadingUI>.instance && Time.frameCount % 2 == 0) Engine.PressKey(KeyCode.Space);
+				else Engine.ReleaseKey(KeyCode.Space);
+				Engine.Step(1f / 60f);
+				if (done()) return true;
+			}
+			return false;
+		}
+
+		static MultiplayerUI OpenSkirmishPage()
+		{
+			string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-skirmish-test");
+			if (Directory.Exists(data)) Directory.Delete(data, true);
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", data);
+			Engine.Reset();
+			foreach (string field in new[] { "assetBundles", "languageBundles" })
+				typeof(AssetBundleManager).GetField(field, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).SetValue(null, null);
+			Kit.Install();
+			Scenes.Register();
+			Engine.LoadScene(MetaGame.titleScene);
+			Assert.True(Until(() => Object.FindObjectOfType<MainMenuUI>() && (bool)Kit.Get(MainMenuUI.instance, "initialized") && (int)Kit.Get(MainMenuUI.instance, "startInputDelay") <= 0), "no main menu");
+			// The first start opens the campaign menu: back to the top menu, then its SKIRMISH entry.
+			MainMenuUI.instance.Back();
+			Engine.Step(1f / 60f);
+			var skirmish = MainMenuUI.instance.GetComponentsInChildren<MenuButtonUI>().First(b => b.GetComponentInChildren<Text>().text == "SKIRMISH");
+			skirmish.GetComponent<Button>().onClick.Invoke();
+			Engine.Step(1f / 60f);
+			return MultiplayerUI.instance;
+		}
+
+		static Dropdown Field(MultiplayerUI ui, string path) => ui.skirmishPage.transform.Find(path).GetComponent<Dropdown>();
+
+		static void Choose(Dropdown d, string label) => d.value = d.options.FindIndex(o => o.text == label);
+
+		[Fact]
+		public void SkirmishPageSetsUpTheLobbyAndStartLoadsTheMapWithTheComputerPlayers()
+		{
+			var ui = OpenSkirmishPage();
+			Assert.True(ui.skirmishPage.activeInHierarchy);
+			Choose(Field(ui, "Map"), "MP02");
+			Choose(Field(ui, "Slot2/State"), "ComputerHard");
+			ui.skirmishPage.transform.Find("Start").GetComponent<Button>().onClick.Invoke();
+
+			var lobby = Multiplayer.instance.lobbySettings;
+			Assert.Equal(Missions.MP02, lobby.mission);
+			Assert.True(Until(() => MonoBehaviourSingleton<GameLogic>.instance && MonoBehaviourSingleton<GameLogic>.instance.initializedSucceeded && MonoBehaviourSingleton<GameLogic>.instance.frameCount > 10), "the map did not start");
+			var logic = MonoBehaviourSingleton<GameLogic>.instance;
+			Assert.Equal("MP02", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+			// MP02 has four slots for domination: the user, the hard computer on the other team, two taking no part.
+			Assert.Equal(new[] { MultiplayerLobby.SlotState.Human, MultiplayerLobby.SlotState.ComputerHard, MultiplayerLobby.SlotState.Open, MultiplayerLobby.SlotState.Open, MultiplayerLobby.SlotState.Disabled }, lobby.slots.Take(5).Select(s => s.state));
+			Assert.Equal(GameType.Normal, lobby.gameType);
+			Assert.Equal(new[] { Player.ControlType.Human, Player.ControlType.Computer, Player.ControlType.Neutral }, logic.players.Take(3).Select(p => p.control));
+			Assert.All(logic.players.Skip(2), p => Assert.Equal(Player.ControlType.Neutral, p.control));
+			var computer = logic.players[1];
+			Assert.Equal((TeamId.Team2, Player.AIStrength.Hard), (computer.team, computer.aiStrength));
+			Assert.IsType<NormalSkirmishAI>(computer.SkirmishAI);
+			Assert.NotNull(computer.DominationAIBehaviour);
+			Assert.Null(logic.players[0].SkirmishAI);
+			// Each player's general's starting units stand at its start point.
+			foreach (var p in logic.players.Take(2))
+			{
+				var start = logic.GetLocation("L_p" + ((int)p.ident + 1) + "_Starter").position;
+				var own = logic.activeServerUnits.Where(u => u.state.player == p.ident).ToList();
+				Assert.Equal(4, own.Count);
+				Assert.All(own, u => Assert.True((u.ServerPosition - start).magnitude < 20f));
+			}
+		}
+	}
+}
