@@ -1,7 +1,8 @@
 // The main menu scene's views of the skirmish page of MultiplayerUI (its SKIRMISH entry): a dropdown for the map, the
 // game type and the times, one row of dropdowns per player slot, and the START and BACK buttons wired as the scene
-// wires them to MultiplayerUI.StartSkirmish and MultiplayerUI.Back. The page lies in the screen's panel, hidden
-// until MultiplayerUI opens it; the generals it offers are the placeholder generals of the skirmish maps.
+// wires them to MultiplayerUI.StartSkirmish and MultiplayerUI.Back. The page lies in the screen's panel (the screen
+// itself, which its animator fades in as MultiplayerUI opens it); the generals it offers are the placeholder generals
+// of the skirmish maps.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -10,8 +11,7 @@ static class SkirmishPage
 {
 	public static void Build(MultiplayerUI ui)
 	{
-		if (!ui.panel) ui.panel = Kit.Obj("Panel", ui.transform);
-		ui.panel.SetActive(false);
+		if (!ui.panel) ui.panel = ui.gameObject;
 		var page = ui.skirmishPage = Kit.Obj("Skirmish", ui.panel.transform);
 		ui.generals = SkirmishMapScene.GeneralsUI;
 		ui.mapDropdown = Dropdown(page.transform, "Map");
