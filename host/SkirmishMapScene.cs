@@ -49,7 +49,15 @@ static class SkirmishMapScene
 		for (int i = 0; i < flags.Length; i++)
 		{
 			Placed("Flag_" + (char)('A' + i), flag, flags[i], store);
-			Placed("Zeppelin_" + (char)('A' + i), zeppelin, flags[i] + new Vector3(0f, 0f, 10f), store);
+			// Each zeppelin is a reinforcement group of its own: whoever takes it gets the reinforcements of its kind,
+			// the far ones bringing more.
+			var group = Kit.Obj("ZeppelinGroup_" + (char)('A' + i), store).AddComponent<UnitGroup>();
+			group.reinforcement = i < 2 ? ReinforcementType.ClassicEasy : i < 3 ? ReinforcementType.ClassicMedium : ReinforcementType.ClassicHard;
+			group.reinforcementCategory = GeneralType.Infantry;
+			group.reinforcementGroupIndex = i;
+			group.capturePriorityPerTeam = new[] { 10 * (int)group.reinforcement, 10 * (int)group.reinforcement, 0, 0 };
+			group.defensePriorityPerTeam = new[] { 10 * (int)group.reinforcement, 10 * (int)group.reinforcement, 0, 0 };
+			Placed("Zeppelin_" + (char)('A' + i), zeppelin, flags[i] + new Vector3(0f, 0f, 10f), group.transform);
 		}
 	}
 
@@ -112,10 +120,10 @@ static class SkirmishMapScene
 	{
 		if (prototype != null) return;
 		content = Kit.Prefab("(skirmish content)").transform;
-		rifleman = Unit("(skirmish) rifleman", UnitType.Infantry, Subtype.None, DriverType.PathDriver);
-		flag = Unit("(skirmish) flag", UnitType.Dummy, Subtype.Captureable, null);
+		rifleman = Unit("Rifleman", UnitType.Infantry, Subtype.None, DriverType.PathDriver);
+		flag = Unit("Flag", UnitType.Dummy, Subtype.Captureable, null);
 		flag.prestigeAmount = 5;
-		zeppelin = Unit("(skirmish) zeppelin", UnitType.ClassicZeppelin, Subtype.None, null);
+		zeppelin = Unit("Zeppelin", UnitType.ClassicZeppelin, Subtype.None, null);
 
 		var ai = Kit.Filled(ScriptableObject.CreateInstance<SkirmishAIPrototype>(), content);
 		ai.mainUnitGroupPrefab = Group("MainGroup", UnitGroup.UnitGroupType.Freelancer);
@@ -142,7 +150,8 @@ static class SkirmishMapScene
 		prototype.capturerUnitGroupPrefab = Group("CapturerGroup", UnitGroup.UnitGroupType.Freelancer);
 		prototype.supplyUnitGroupPrefab = Group("SupplyGroup", UnitGroup.UnitGroupType.Support);
 		prototype.helpRequest.helperUnitGroupPrefab = Group("HelperGroup", UnitGroup.UnitGroupType.Freelancer);
-		// A general per nation, each starting with four riflemen and buying more at ten prestige each.
+		// A general per nation, each starting with four riflemen, buying more at ten prestige each in domination and
+		// reinforced by two, three or four of them as a zeppelin is taken in the classic game.
 		var nations = new[] { (Nation.German, Country.Germany), (Nation.Allied, Country.UnitedStates), (Nation.Russian, Country.SovietUnion) };
 		prototype.generals = nations.Select((n, i) =>
 		{
@@ -158,6 +167,7 @@ static class SkirmishMapScene
 			g.factoryBase = List(new MultiplayerUnitList.UnitListMember { prototype = rifleman, count = 1, price = 10 });
 			g.factorySpecial = List();
 			g.paratrooperSquad = List();
+			g.zeppelinReinforcementsInfantry = new[] { 2, 3, 4 }.Select(n => List(new MultiplayerUnitList.UnitListMember { prototype = rifleman, count = n })).ToArray();
 			return g;
 		}).ToArray();
 		generalsUI = ScriptableObject.CreateInstance<MultiplayerGeneralUI>();
