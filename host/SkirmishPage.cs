@@ -1,17 +1,21 @@
 // The main menu scene's views of the skirmish page of MultiplayerUI (its SKIRMISH entry): a dropdown for the map, the
 // game type and the times, one row of dropdowns per player slot, and the START and BACK buttons wired as the scene
-// wires them to MultiplayerUI.StartSkirmish and MultiplayerUI.Back. The page lies in the screen's panel (the screen
-// itself, which its animator fades in as MultiplayerUI opens it); the generals it offers are the placeholder generals
-// of the skirmish maps.
+// wires them to MultiplayerUI.StartSkirmish and MultiplayerUI.Back. The page lies in the screen's panel, which starts
+// hidden and which MultiplayerUI.Init and Back show and hide (the object holding MultiplayerUI is no animated panel of
+// its own); the generals it offers are the placeholder generals of the skirmish maps.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 static class SkirmishPage
 {
 	public static void Build(MultiplayerUI ui)
 	{
-		if (!ui.panel) ui.panel = ui.gameObject;
+		var animator = ui.GetComponent<Animator>();
+		if (animator) Object.DestroyImmediate(animator);
+		ui.panel = Kit.Child(ui.gameObject, "panel");
+		ui.panel.SetActive(false);
 		var page = ui.skirmishPage = Kit.Obj("Skirmish", ui.panel.transform);
 		ui.generals = SkirmishMapScene.GeneralsUI;
 		ui.mapDropdown = Dropdown(page.transform, "Map");
