@@ -13,7 +13,7 @@ static class SkirmishMapScene
 {
 	static MultiplayerPrototype prototype;
 	static MultiplayerGeneralUI generalsUI;
-	static UnitPrototype rifleman, flag, zeppelin;
+	static UnitPrototype rifleman, flag, zeppelin, station;
 	static Transform content;
 
 	public static MultiplayerGeneralUI GeneralsUI { get { Content(); return generalsUI; } }
@@ -46,6 +46,9 @@ static class SkirmishMapScene
 		// The flags of domination and the zeppelins of the classic game, neutral at the start; the game keeps the kind its game type uses.
 		var store = GameObject.Find("UnitStore").transform;
 		var flags = new[] { new Vector3(-110f, 0f, 0f), new Vector3(110f, 0f, 0f), new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, -120f), new Vector3(0f, 0f, 120f) };
+		// A railway station behind each side's start, where domination's purchases arrive by train.
+		Placed("Station_West", station, new Vector3(-170f, 0f, 60f), store);
+		Placed("Station_East", station, new Vector3(170f, 0f, 60f), store);
 		for (int i = 0; i < flags.Length; i++)
 		{
 			Placed("Flag_" + (char)('A' + i), flag, flags[i], store);
@@ -111,7 +114,7 @@ static class SkirmishMapScene
 	// as the mission scenes do, so that the game registers only the placeholders.
 	static void NoOtherUnitContent()
 	{
-		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>()) if (p != rifleman && p != flag && p != zeppelin) Object.DestroyImmediate(p);
+		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>()) if (p != rifleman && p != flag && p != zeppelin && p != station) Object.DestroyImmediate(p);
 		foreach (var p in Resources.FindObjectsOfTypeAll<WeaponPrototype>()) Object.DestroyImmediate(p);
 	}
 
@@ -124,6 +127,8 @@ static class SkirmishMapScene
 		flag = Unit("Flag", UnitType.Dummy, Subtype.Captureable, null);
 		flag.prestigeAmount = 5;
 		zeppelin = Unit("Zeppelin", UnitType.ClassicZeppelin, Subtype.None, null);
+		station = Unit("Station", UnitType.Dummy, Subtype.Captureable, null);
+		station.factoryType = FactoryType.CTFArmor;
 
 		var ai = Kit.Filled(ScriptableObject.CreateInstance<SkirmishAIPrototype>(), content);
 		ai.mainUnitGroupPrefab = Group("MainGroup", UnitGroup.UnitGroupType.Freelancer);

@@ -43,8 +43,10 @@ internal class LocomotorBase
 	{
 	}
 
+	// A reset starts the locomotion proxy afresh (no velocity, no distance cap, the unit's heading), as PhysicalLocomotion's does.
 	internal virtual void Reset(DriverBase driver)
 	{
+		driver.currentState.locomotionProxy.Reset(driver.unit.ServerYaw);
 	}
 
 	internal virtual void DebugDraw(DriverBase driver)

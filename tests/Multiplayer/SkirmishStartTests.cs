@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -32,14 +31,7 @@ namespace Tests
 
 		static MultiplayerUI OpenSkirmishPage()
 		{
-			string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-skirmish-test");
-			if (Directory.Exists(data)) Directory.Delete(data, true);
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", data);
-			Engine.Reset();
-			foreach (string field in new[] { "assetBundles", "languageBundles" })
-				typeof(AssetBundleManager).GetField(field, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).SetValue(null, null);
-			Kit.Install();
-			Scenes.Register();
+			StartTests.StartGame();
 			Engine.LoadScene(MetaGame.titleScene);
 			Assert.True(Until(() => Object.FindObjectOfType<MainMenuUI>() && (bool)Kit.Get(MainMenuUI.instance, "initialized") && (int)Kit.Get(MainMenuUI.instance, "startInputDelay") <= 0), "no main menu");
 			// The first start opens the campaign menu: back to the top menu, then its SKIRMISH entry.
@@ -87,6 +79,29 @@ namespace Tests
 				Assert.Equal(4, own.Count);
 				Assert.All(own, u => Assert.True((u.ServerPosition - start).magnitude < 20f));
 			}
+		}
+
+		[Fact]
+		public void ComputerTakesAFlagAndBuysAtItsStationWithThePrestigeTheFlagsPay()
+		{
+			OpenSkirmishPage().skirmishPage.transform.Find("Start").GetComponent<Button>().onClick.Invoke();
+			Assert.True(Until(() => MonoBehaviourSingleton<GameLogic>.instance && MonoBehaviourSingleton<GameLogic>.instance.initializedSucceeded), "the map did not start");
+			var logic = MonoBehaviourSingleton<GameLogic>.instance;
+			logic.gameSpeed = 4; // as the skirmish auto test runs the server
+			var computer = logic.players[1];
+			var ai = Assert.IsType<NormalSkirmishAI>(computer.SkirmishAI);
+			var station = logic.activeServerUnits.Single(u => u.name == "Station_East");
+
+			// The computer's main group goes for the nearest flag, takes it, and the flag pays its team prestige.
+			Assert.True(Until(() => ai.NumOfOwnedRealFlags > 0 && computer.prestige > 0, 90), "the computer took no flag");
+			var flag = logic.activeServerUnits.First(u => u.name.StartsWith("Flag_") && u.state.player == computer.ident);
+			Assert.Equal(1f, flag.state.captureState);
+			// With the station taken too, it buys a rifleman for its main group, paid from that prestige.
+			Assert.True(Until(() => ai.buyingPreferenceInfos[computer].purchases > 0, 90), "the computer bought nothing");
+			Assert.Equal(PlayerId.Player2, station.state.player);
+			var bought = logic.activeServerUnits.Where(u => u.state.player == computer.ident && u.prototype.name == "Rifleman").ToList();
+			Assert.Equal(5, bought.Count);
+			Assert.Contains(bought, u => (u.ServerPosition - station.ServerPosition).magnitude < 5f);
 		}
 	}
 }

@@ -35,7 +35,7 @@ namespace Tests
 		}
 
 		// A fresh process as far as the game can tell: an empty data folder and no asset bundles loaded yet.
-		static string StartGame()
+		internal static string StartGame()
 		{
 			string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-start-test");
 			if (Directory.Exists(data)) Directory.Delete(data, true);

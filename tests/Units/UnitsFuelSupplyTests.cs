@@ -23,9 +23,10 @@ namespace Tests
 			var loader = Assert.Single(truck.ownedFuelLoaderUnits);
 			Assert.Equal(UnitCommandType.ExecuteFuelResupply, loader.currentCommand.commandType);
 
-			// One cycle: the counter is armed, runs down by 0.05 a tick, then fuel moves from the truck.
+			// The loader steps out of the truck (walking to its unload point); then one cycle: the counter is armed, runs down
+			// by 0.05 a tick, then fuel moves from the truck.
 			int cycle = (int)(DamageSystemPrototype.instance.resupplyTime / 0.05f) + 1;
-			for (int i = 0; i < cycle; i++)
+			for (int i = 0; i < 10 * cycle && tank.state.resources.fuel < 1f; i++)
 				UnitsKit.InTick(() => { truck.ServerUpdate(); loader.ServerUpdate(); });
 			Assert.Equal(1f, tank.state.resources.fuel);
 			Assert.Equal(0.99f, truck.state.resources.supply.fuel, 4);
