@@ -50,6 +50,7 @@ static class Scenes
 		Kit.Obj("MovieUI", title.canvas.transform, typeof(UnityEngine.Video.VideoPlayer), typeof(AudioSource));
 		Kit.Fill(title);
 		Kit.Obj("Main Camera", null, typeof(Camera));
+		Kit.Obj("AssetBundleManager", null, typeof(AssetBundleManager));
 	}
 
 	// Lives across scene loads: the state machine and what the menus and missions share.
@@ -129,6 +130,7 @@ static class Scenes
 		Kit.Fill(menu);
 		Kit.Obj("Main Camera", null, typeof(Camera));
 		foreach (var c in screens) Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
+		SettingsScreens.Build(t);
 		SkirmishPage.Build(t.Find("MultiplayerUI").GetComponent<MultiplayerUI>());
 		// The general panel: a button and a banner per GeneralType, a blank hero image per campaign and general.
 		int generals = Enum.GetValues(typeof(GeneralType)).Length, campaigns = Enum.GetValues(typeof(Campaign)).Length;
@@ -149,8 +151,7 @@ static class Scenes
 		var scroll = Kit.Obj("ScrollRect", saves, typeof(UnityEngine.UI.ScrollRect));
 		Kit.Obj("Grid", scroll.transform);
 		Kit.Set(saves.GetComponent<LoadSaveUI2>(), "scrollRectHelper", scroll.AddComponent<ScrollRectHelper>());
-		var extras = t.Find("MissionExtrasUI").GetComponent(T("MissionExtrasUI") ?? typeof(Transform));
-		Kit.Set(extras, "panel", Kit.Child(extras.gameObject, "Panel/Movie", typeof(UnityEngine.UI.RawImage), typeof(UnityEngine.Video.VideoPlayer)).transform.parent.gameObject);
+		MainMenuScreens.Build(menu);
 	}
 
 	static void Loading()
@@ -218,6 +219,7 @@ static class Scenes
 			Views(panel, PanelViews(c).ToArray());
 			panel.AddComponentNamed(c);
 		}
+		SettingsScreens.Build(ui.transform);
 		// The control group bar: a slot per group (ten, as ControlGroupUI cycles them), each with its backgrounds and icon;
 		// a blank icon sprite per unit kind it tells apart.
 		var groups = ui.GetComponentInChildren<ControlGroupUI>();
