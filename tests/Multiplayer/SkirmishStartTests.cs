@@ -79,6 +79,12 @@ namespace Tests
 				Assert.Equal(4, own.Count);
 				Assert.All(own, u => Assert.True((u.ServerPosition - start).magnitude < 20f));
 			}
+
+			// Leaving the match (the in-game menu's EXITMATCH, confirmed) reopens the skirmish page on the same lobby.
+			MetaGameSingleton<InGameUI>.instance.ReturnToMainMenuButtonEvent();
+			Assert.True(Until(() => MultiplayerUI.instance && MultiplayerUI.instance.isActive && MultiplayerUI.instance.skirmishPage.activeInHierarchy), "the skirmish page did not reopen");
+			Assert.Equal("MP02", Field(MultiplayerUI.instance, "Map").captionText.text);
+			Assert.Equal("ComputerHard", Field(MultiplayerUI.instance, "Slot2/State").captionText.text);
 		}
 
 		[Fact]
