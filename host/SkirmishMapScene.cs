@@ -34,6 +34,7 @@ static class SkirmishMapScene
 		Content();
 		Object.FindObjectOfType<GameLogic>().multiplayerPrototype = prototype;
 		PlayerPanel();
+		ResultsScreen.Views(Object.FindObjectOfType<ResultsMenuUI>());
 		var design = Object.FindObjectOfType<Mission>().transform;
 		// The start points: the even slots (team 1 as the lobby seats them) on the west, the odd ones on the east, facing the
 		// middle; each player's aircraft come in over the map's edge behind it.
@@ -73,11 +74,13 @@ static class SkirmishMapScene
 		go.AddComponent<Location>();
 	}
 
-	// The in-game UI's player panel (in the MetaGame scene) that a multiplayer game shows: a box per slot with its icon and name.
+	// The in-game UI's views (in the MetaGame scene) that a multiplayer game shows: a box per slot with its icon and name.
 	static void PlayerPanel()
 	{
 		var ui = MetaGameSingleton<InGameUI>.instance;
 		if (!ui.multiPanel) ui.multiPanel = Kit.Obj("MultiPanel", ui.transform);
+		// The box it shows while a multiplayer game waits for a peer's data, hidden in the scene.
+		if (!ui.waitingForDataMessageBox) { ui.waitingForDataMessageBox = Kit.Obj("WaitingForDataMessageBox", ui.transform); ui.waitingForDataMessageBox.SetActive(false); }
 		for (int i = 1; i <= 8; i++)
 			if (!ui.multiPanel.transform.Find("Player" + i))
 			{
@@ -166,6 +169,7 @@ static class SkirmishMapScene
 			g.nation = n.Item1;
 			g.country = n.Item2;
 			g.uiInfo.nameBase = n.Item1.ToString();
+			g.uiInfo.shortRoleName = "Infantry";
 			g.skirmishAI = ai;
 			g.startingUnits = List(new MultiplayerUnitList.UnitListMember { prototype = rifleman, count = 4 });
 			g.startingSpecialUnits = List();

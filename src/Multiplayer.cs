@@ -332,13 +332,13 @@ public class Multiplayer : MetaGameSingleton<Multiplayer>
 	}
 
 	/// <summary>
-	/// Plays the same skirmish map again against the same computer players, with a new seed.
+	/// Sets up the same skirmish again against the same computer players, with a new seed; the
+	/// caller then loads the map (the results screen's replay through InGameUI.ReplayButtonEvent).
 	/// </summary>
 	internal void ReplaySkirmish()
 	{
 		IsMultiplayerGame = true;
 		type = MultiplayerGameType.Skirmish;
 		lobbySettings.seed = (int)DateTime.Now.Ticks;
-		MetaGameSingleton<MetaGame>.instance.LoadMission(lobbySettings.mission);
 	}
 }

@@ -311,6 +311,7 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 		isActive = false;
 		MetaGameSingleton<CommonUI>.instance.PlayClickSound();
 		Multiplayer.instance.ReplaySkirmish();
+		MetaGameSingleton<MetaGame>.instance.LoadMission(Multiplayer.instance.lobbySettings.mission);
 	}
 	#endregion
 }

@@ -109,5 +109,32 @@ namespace Tests
 			Assert.Equal(5, bought.Count);
 			Assert.Contains(bought, u => (u.ServerPosition - station.ServerPosition).magnitude < 5f);
 		}
+
+		[Fact]
+		public void ClassicMatchEndsByTheDefeatTimerAndReplayStartsTheMapAgain()
+		{
+			var ui = OpenSkirmishPage();
+			Choose(Field(ui, "GameType"), "Classic");
+			Choose(Field(ui, "DefeatTime"), "1 min");
+			ui.skirmishPage.transform.Find("Start").GetComponent<Button>().onClick.Invoke();
+			Assert.True(Until(() => MonoBehaviourSingleton<GameLogic>.instance && MonoBehaviourSingleton<GameLogic>.instance.initializedSucceeded), "the map did not start");
+			var logic = MonoBehaviourSingleton<GameLogic>.instance;
+			logic.gameSpeed = 4;
+			var results = MonoBehaviourSingleton<ResultsMenuUI>.instance;
+			Assert.True(Until(() => results.isActive, 120), "the match did not end");
+			// The computer took a zeppelin; the user's team held none for the minute, so it lost.
+			Assert.Equal(MetaGame.GameState.Defeat, MetaGame.instance.gameState);
+			Assert.Equal("Defeat!", results.title.text);
+			var shown = results.slots.Where(s => s.activeSelf).Select(s => s.transform.Find("Name").GetComponent<Text>().text + " " + s.transform.Find("Doctrine").GetComponent<Text>().text);
+			Assert.Equal(new[] { "Human Infantry", "ComputerNormal Infantry" }, shown);
+
+			// REPLAY plays the same map again against the same computer, with a new seed.
+			int seed = Multiplayer.instance.lobbySettings.seed;
+			results.replayButton.GetComponent<Button>().onClick.Invoke();
+			Assert.True(Until(() => MonoBehaviourSingleton<GameLogic>.instance && MonoBehaviourSingleton<GameLogic>.instance != logic && MonoBehaviourSingleton<GameLogic>.instance.initializedSucceeded), "the map did not start again");
+			Assert.Equal(Missions.MP01, MetaGame.instance.currentMission);
+			Assert.NotEqual(seed, Multiplayer.instance.lobbySettings.seed);
+			Assert.IsType<ClassicSkirmishAI>(MonoBehaviourSingleton<GameLogic>.instance.players[1].SkirmishAI);
+		}
 	}
 }
