@@ -37,24 +37,24 @@ static class SkirmishMapScene
 		ResultsScreen.Views(Object.FindObjectOfType<ResultsMenuUI>());
 		var design = Object.FindObjectOfType<Mission>().transform;
 		// The start points: the even slots (team 1 as the lobby seats them) on the west, the odd ones on the east, facing the
-		// middle; each player's aircraft come in over the map's edge behind it.
+		// middle, which each side sees from its start; each player's aircraft come in over the map's edge behind it.
 		for (int i = 0; i < 8; i++)
 		{
 			float side = i % 2 == 0 ? -1f : 1f;
-			Location("L_p" + (i + 1) + "_Starter", new Vector3(190f * side, 0f, -90f + 60f * (i / 2)), side < 0 ? 90f : 270f, design);
-			Location("P" + (i + 1) + "_AirStartLocation", new Vector3(245f * side, 0f, -90f + 60f * (i / 2)), side < 0 ? 90f : 270f, design);
+			Location("L_p" + (i + 1) + "_Starter", new Vector3(100f * side, 0f, -90f + 60f * (i / 2)), side < 0 ? 90f : 270f, design);
+			Location("P" + (i + 1) + "_AirStartLocation", new Vector3(240f * side, 0f, -90f + 60f * (i / 2)), side < 0 ? 90f : 270f, design);
 		}
 		// The flags of domination and the zeppelins of the classic game, neutral at the start; the game keeps the kind its game type uses.
 		var store = GameObject.Find("UnitStore").transform;
-		var flags = new[] { new Vector3(-110f, 0f, 0f), new Vector3(110f, 0f, 0f), new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, -120f), new Vector3(0f, 0f, 120f) };
+		var flags = new[] { new Vector3(0f, 0f, -60f), new Vector3(-60f, 0f, 30f), new Vector3(60f, 0f, 30f), new Vector3(0f, 0f, 90f), new Vector3(0f, 0f, -150f) };
 		// A railway station behind each side's start, where domination's purchases arrive by train.
-		Placed("Station_West", station, new Vector3(-170f, 0f, 60f), store);
-		Placed("Station_East", station, new Vector3(170f, 0f, 60f), store);
+		Placed("Station_West", station, new Vector3(-150f, 0f, -50f), store);
+		Placed("Station_East", station, new Vector3(150f, 0f, -50f), store);
 		for (int i = 0; i < flags.Length; i++)
 		{
 			Placed("Flag_" + (char)('A' + i), flag, flags[i], store);
-			// Each zeppelin is a reinforcement group of its own: whoever takes it gets the reinforcements of its kind,
-			// the far ones bringing more.
+			// Each zeppelin is a reinforcement group of its own: whoever takes it gets the reinforcements of its kind
+			// (easy, medium or hard: two, three or four riflemen).
 			var group = Kit.Obj("ZeppelinGroup_" + (char)('A' + i), store).AddComponent<UnitGroup>();
 			group.reinforcement = i < 2 ? ReinforcementType.ClassicEasy : i < 3 ? ReinforcementType.ClassicMedium : ReinforcementType.ClassicHard;
 			group.reinforcementCategory = GeneralType.Infantry;
@@ -118,7 +118,7 @@ static class SkirmishMapScene
 	static void NoOtherUnitContent()
 	{
 		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>()) if (p != rifleman && p != flag && p != zeppelin && p != station) Object.DestroyImmediate(p);
-		foreach (var p in Resources.FindObjectsOfTypeAll<WeaponPrototype>()) Object.DestroyImmediate(p);
+		foreach (var p in Resources.FindObjectsOfTypeAll<WeaponPrototype>()) if (!rifleman.gunners.Any(g => g.weapon == p)) Object.DestroyImmediate(p);
 	}
 
 	// The assets, made once as the engine loads them once: kept under an inactive holder that outlives the scenes.
