@@ -1,5 +1,5 @@
-// The mission scene's results screen (ResultsMenuUI) as the scene holds it: its panel (animated, hidden until the
-// game shows it) with the title, the badge, summary and team tabs, a box per badge, a slot per player of a
+// The mission scene's results screen (ResultsMenuUI) as the scene holds it: its panel (the screen itself, animated and
+// hidden until the game shows it) with the title, the badge, summary and team tabs, a box per badge, a slot per player of a
 // multiplayer game with the parts ResultsMenuUI.Show fills, and the REPLAY and NEXT buttons wired as the scene wires
 // them to ResultsMenuUI.ReplayGame and ResultsMenuUI.Next; the stars it shows get their silver image.
 using System;
@@ -12,8 +12,9 @@ static class ResultsScreen
 	public static void Views(ResultsMenuUI r)
 	{
 		if (r.panel) return;
-		var panel = r.panel = Kit.Obj("Panel", r.transform, typeof(Animator));
-		panel.SetActive(false);
+		// The screen is its own panel, as CommonUI sends the shown panel ClientUpdate; faded out until the game shows it.
+		var panel = r.panel = r.gameObject;
+		panel.AddComponent<Animator>().Play("FadeOut");
 		r.title = Kit.Obj("Title", panel.transform, typeof(Text)).GetComponent<Text>();
 		foreach (var star in r.stars) Kit.Child(star, "ImageSilver", typeof(Image));
 		Image Tab(string name)
