@@ -133,20 +133,7 @@ static class Scenes
 		foreach (var c in screens) Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
 		SettingsScreens.Build(t);
 		SkirmishPage.Build(t.Find("MultiplayerUI").GetComponent<MultiplayerUI>());
-		// The general panel: a button and a banner per GeneralType, a blank hero image per campaign and general.
-		int generals = Enum.GetValues(typeof(GeneralType)).Length, campaigns = Enum.GetValues(typeof(Campaign)).Length;
-		var gp = t.Find("GeneralPanelUI").GetComponent<GeneralPanelUI>();
-		var gpp = gp.generalPanel;
-		gpp.generalButtons = new GameObject[generals];
-		gpp.generalBanners = new GameObject[generals];
-		for (int i = 0; i < generals; i++)
-		{
-			gpp.generalButtons[i] = Kit.Obj("General" + i, gp.transform, typeof(UnityEngine.UI.Toggle), typeof(UnityEngine.UI.Image));
-			Kit.Obj("ImagePushed", gpp.generalButtons[i].transform, typeof(UnityEngine.UI.Image));
-			gpp.generalBanners[i] = Kit.Obj("Banner" + i, gp.transform);
-		}
-		gp.generalPanel = gpp;
-		gp.heroImages = Enumerable.Range(0, generals * campaigns).Select(_ => Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f))).ToArray();
+		CampaignScreens.Build(menu);
 		// The save list scrolls its "Grid".
 		var saves = t.Find("LoadSaveUI2");
 		var scroll = Kit.Obj("ScrollRect", saves, typeof(UnityEngine.UI.ScrollRect));
@@ -182,7 +169,7 @@ static class Scenes
 			Kit.Obj("NumberText", b.transform, typeof(UnityEngine.UI.Text));
 			Kit.Obj("Text", b.transform, typeof(UnityEngine.UI.Text));
 		}
-		Kit.Fill(go.AddComponent<BriefingUI>());
+		CampaignScreens.Briefing(Kit.Add<BriefingUI>(go));
 		Kit.Obj("Main Camera", null, typeof(Camera));
 	}
 
@@ -202,7 +189,7 @@ static class Scenes
 		rig.GetComponent<CameraControl>().mainCamera = rig.GetComponent<CameraControl>().mainCamera3D = cam.GetComponent<Camera>();
 		Root("Directional light", "Light", "Sunlight");
 		foreach (var c in new[] { "TerrainManager", "VisibilitySystem", "LevelLimits", "WeatherControl", "DecalManager", "ClientFireManager", "FlockManager",
-			"CommandQueue", "SkillSystem", "EffectSystem", "TrackMarkManager", "SoundPool", "UnitRangeFeedbackManager", "UIColorPalettes" })
+			"CommandQueue", "SkillSystem", "StatisticsSystem", "EffectSystem", "TrackMarkManager", "SoundPool", "UnitRangeFeedbackManager", "UIColorPalettes" })
 			Root(c, c);
 		// The in-game UI the mission's scripts and events reach (InGameUI itself lives in the MetaGame scene).
 		var inGame = Object.FindObjectOfType<InGameUI>();
@@ -245,6 +232,7 @@ static class Scenes
 		// The in-game star bar: its pieces in a bar inside a group, which ResultsMenuUI shows or hides.
 		results.barMidIngame = Kit.Child(results.gameObject, "StarBarIngame/Bar/BarMidIngame", typeof(UnityEngine.UI.Image));
 		results.barRightIngame = Kit.Child(results.gameObject, "StarBarIngame/Bar/BarRightIngame", typeof(UnityEngine.UI.Image));
+		InGameScreens.Build(ui);
 		var objectives = Kit.Obj("ObjectiveUI", null, typeof(RectTransform), typeof(AudioSource));
 		Kit.Obj("Top", objectives.transform); Kit.Obj("Bottom", objectives.transform);
 		objectives.AddComponentNamed("ObjectiveUI");
@@ -314,9 +302,8 @@ static class Scenes
 	static void Placeholders(GameObject design, string mission)
 	{
 		var store = Kit.Obj("UnitStore");
-		var proto = Kit.Asset<UnitPrototype>();
-		proto.name = "(placeholder)";
-		proto.unitSkeleton = Kit.Prefab("(placeholder)", typeof(DummyFeedback));
+		var proto = Resources.FindObjectsOfTypeAll<UnitPrototype>().FirstOrDefault(p => p.name == "(placeholder)");   // one asset, loaded once for all scenes
+		if (proto == null) { proto = Kit.Asset<UnitPrototype>(); proto.name = "(placeholder)"; proto.unitSkeleton = Kit.Prefab("(placeholder)", typeof(Unit), typeof(DummyFeedback)); }
 		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_") || t == MissionTestScene.Of(mission))))
 		{
 			if (call == "GetUnitByName") { if (!store.transform.Find(text)) Kit.Obj(text, store.transform, typeof(Unit), typeof(DummyFeedback)).GetComponent<Unit>().prototype = proto; }

@@ -34,7 +34,7 @@ static class SkirmishMapScene
 		Content();
 		Object.FindObjectOfType<GameLogic>().multiplayerPrototype = prototype;
 		PlayerPanel();
-		ResultsScreen.Views(Object.FindObjectOfType<ResultsMenuUI>());
+		TeamResults(Object.FindObjectOfType<ResultsMenuUI>());
 		var design = Object.FindObjectOfType<Mission>().transform;
 		// The start points: the even slots (team 1 as the lobby seats them) on the west, the odd ones on the east, facing the
 		// middle, which each side sees from its start; each player's aircraft come in over the map's edge behind it.
@@ -91,6 +91,19 @@ static class SkirmishMapScene
 		Sprite Icon(int _) => Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
 		if (ui.fourColorModeStarters == null || ui.fourColorModeStarters.Length < 3) ui.fourColorModeStarters = Enumerable.Range(0, 3).Select(Icon).ToArray();
 		if (ui.nineColorModeStarters == null || ui.nineColorModeStarters.Length < 8) ui.nineColorModeStarters = Enumerable.Range(0, 8).Select(Icon).ToArray();
+	}
+
+	// The results screen's team tab, which a multiplayer game shows: a slot per player with the parts ResultsMenuUI.Show fills.
+	static void TeamResults(ResultsMenuUI results)
+	{
+		results.team = Kit.Child(results.gameObject, "Team");
+		results.slots = Enumerable.Range(1, 8).Select(i =>
+		{
+			var slot = Kit.Obj("Slot" + i, results.team.transform);
+			Kit.Obj("Icon", slot.transform, typeof(UnityEngine.UI.Image));
+			foreach (var n in new[] { "Name", "Doctrine", "DestroyedUnits", "LostUnits", "Score" }) Kit.Obj(n, slot.transform, typeof(UnityEngine.UI.Text));
+			return slot;
+		}).ToArray();
 	}
 
 	static void Placed(string name, UnitPrototype proto, Vector3 at, Transform store)

@@ -31,7 +31,7 @@ namespace Tests
 
 		static MultiplayerUI OpenSkirmishPage()
 		{
-			StartTests.StartGame();
+			StartTests.StartGame(System.IO.Directory.CreateTempSubdirectory("game-skirmish-").FullName);
 			Engine.LoadScene(MetaGame.titleScene);
 			Assert.True(Until(() => Object.FindObjectOfType<MainMenuUI>() && (bool)Kit.Get(MainMenuUI.instance, "initialized") && (int)Kit.Get(MainMenuUI.instance, "startInputDelay") <= 0), "no main menu");
 			// The first start opens the campaign menu: back to the top menu, then its SKIRMISH entry.
