@@ -139,11 +139,15 @@ static class SkirmishMapScene
 	{
 		if (prototype != null) return;
 		content = Kit.Prefab("(skirmish content)").transform;
-		rifleman = Unit("Rifleman", UnitType.Infantry, Subtype.None, DriverType.PathDriver);
-		flag = Unit("Flag", UnitType.Dummy, Subtype.Captureable, null);
+		// The rifleman is the mission scenes' working placeholder (MissionContent), as an asset of its own name; it sees the
+		// middle of the map from its start.
+		rifleman = MissionContent.Prototype().GetComponent<Unit>().prototype;
+		rifleman.name = "Rifleman";
+		rifleman.sight = 150f;
+		flag = Unit("Flag", UnitType.Dummy, Subtype.Captureable);
 		flag.prestigeAmount = 5;
-		zeppelin = Unit("Zeppelin", UnitType.ClassicZeppelin, Subtype.None, null);
-		station = Unit("Station", UnitType.Dummy, Subtype.Captureable, null);
+		zeppelin = Unit("Zeppelin", UnitType.ClassicZeppelin, Subtype.None);
+		station = Unit("Station", UnitType.Dummy, Subtype.Captureable);
 		station.factoryType = FactoryType.CTFArmor;
 
 		var ai = Kit.Filled(ScriptableObject.CreateInstance<SkirmishAIPrototype>(), content);
@@ -196,14 +200,14 @@ static class SkirmishMapScene
 		generalsUI.generals = prototype.generals.Select(g => new MultiplayerGeneralUI.GeneralData { GID = g.GID, uiInfo = g.uiInfo, units = new MultiplayerGeneralUI.UnitData[0], skills = new SkillType[0] }).ToArray();
 	}
 
-	static UnitPrototype Unit(string name, UnitType type, Subtype subtype, DriverType? driver)
+	static UnitPrototype Unit(string name, UnitType type, Subtype subtype)
 	{
 		var p = ScriptableObject.CreateInstance<UnitPrototype>();
 		p.name = name;
 		p.type = type;
 		p.subtype = subtype;
 		p.unitSkeleton = Kit.Obj(name, content, typeof(Unit), typeof(DummyFeedback));
-		p.drivers = driver == null ? new DriverInfo[0] : new[] { new DriverInfo { properties = new DriverProperties { type = driver.Value } } };
+		p.drivers = new DriverInfo[0];
 		return Kit.Filled(p, content);
 	}
 
