@@ -37,7 +37,7 @@ static class SkirmishMapScene
 		TeamResults(Object.FindObjectOfType<ResultsMenuUI>());
 		var design = Object.FindObjectOfType<Mission>().transform;
 		// The start points: the even slots (team 1 as the lobby seats them) on the west, the odd ones on the east, facing the
-		// middle, which each side sees from its start; each player's aircraft come in over the map's edge behind it.
+		// middle; each player's aircraft come in over the map's edge behind it.
 		for (int i = 0; i < 8; i++)
 		{
 			float side = i % 2 == 0 ? -1f : 1f;
@@ -139,11 +139,9 @@ static class SkirmishMapScene
 	{
 		if (prototype != null) return;
 		content = Kit.Prefab("(skirmish content)").transform;
-		// The rifleman is the mission scenes' working placeholder (MissionContent), as an asset of its own name; it sees the
-		// middle of the map from its start.
+		// The rifleman is the mission scenes' working placeholder (MissionContent), as an asset of its own name.
 		rifleman = MissionContent.Prototype().GetComponent<Unit>().prototype;
 		rifleman.name = "Rifleman";
-		rifleman.sight = 150f;
 		flag = Unit("Flag", UnitType.Dummy, Subtype.Captureable);
 		flag.prestigeAmount = 5;
 		zeppelin = Unit("Zeppelin", UnitType.ClassicZeppelin, Subtype.None);
