@@ -1,5 +1,6 @@
 public interface IMatchmakingManager
 {
+    void CreateMatch(string matchName, int maxPlayers, string matchPassword, OnCreateMatchDelegate onCreateMatch);
     void JoinMatch(MatchInfo match, string matchPassword, OnJoinMatchDelegate onJoinMatchDelegate);
     void StartSearchingForMatches(OnMatchListDelegate onMatchListDelegate);
     void StopSearchingForMatches();

@@ -6,7 +6,7 @@ using UnityEngine.UI;
 /// <summary>
 /// The chat of a multiplayer game. Messages waiting in Multiplayer.chatBuffer are shown each
 /// ClientUpdate; team messages only to the sender's team. SetChatMode opens the input for
-/// everyone or the team, Return sends the typed text into the buffer and Escape closes it. Lines
+/// everyone or the team, Return sends the typed text to every player and Escape closes it. Lines
 /// fade out after lineLifetime seconds and at most maxLines are kept.
 /// </summary>
 public class InGameChatUI : MonoBehaviourChatUISingleton<InGameChatUI>
@@ -109,7 +109,7 @@ public class InGameChatUI : MonoBehaviourChatUISingleton<InGameChatUI>
 			{
 				GameLogic gameLogic = MonoBehaviourSingleton<GameLogic>.instance;
 				PlayerId local = gameLogic ? gameLogic.localPlayer : PlayerId.Player1;
-				buffer.Add(new Multiplayer.ChatMsgData
+				Multiplayer.instance.SendChatMessage(new Multiplayer.ChatMsgData
 				{
 					sender = local,
 					text = text,

@@ -38,6 +38,9 @@ public class Multiplayer : MetaGameSingleton<Multiplayer>
 	NetworkMessageType minimapWarningMessage;
 	NetworkMessageType joinLobbyMessage;
 	NetworkMessageType lobbyMessage;
+	NetworkMessageType readyMessage;
+	NetworkMessageType chatMessage;
+	NetworkMessageType startMessage;
 
 	internal bool IsConnected
 	{
@@ -124,6 +127,12 @@ public class Multiplayer : MetaGameSingleton<Multiplayer>
 			networkHumanPlayers = null;
 			return;
 		}
+		if (connectionManager != null && MonoBehaviourSingleton<GameLogic>.instance)
+			MonoBehaviourSingleton<GameLogic>.instance.localPlayer = lobbySettings.GetPlayerId(LocalPeer);
+		// A match's players are listed as it starts (HandleStartMessage), so that what a faster peer
+		// sends while this one still loads its level is kept.
+		if (connectionManager != null && networkHumanPlayers != null)
+			return;
 		var players = new List<NetworkHumanPlayer>();
 		for (int i = 0; i < lobbySettings.slots.Length; i++)
 		{
@@ -155,15 +164,24 @@ public class Multiplayer : MetaGameSingleton<Multiplayer>
 		this.match = match;
 		this.type = type;
 		connectionManager = match.connectionManager;
+		networkHumanPlayers = null;
+		chatBuffer.Clear();
 		joinLobbyMessage = connectionManager.RegisterMessageType("JoinLobby", NetworkChannelType.ReliableSequenced, HandleJoinLobbyMessage);
 		lobbyMessage = connectionManager.RegisterMessageType("Lobby", NetworkChannelType.ReliableSequenced, (source, target, reader) => lobbySettings = MultiplayerLobby.Deserialize(reader));
+		readyMessage = connectionManager.RegisterMessageType("Ready", NetworkChannelType.ReliableSequenced, HandleReadyMessage);
+		chatMessage = connectionManager.RegisterMessageType("Chat", NetworkChannelType.ReliableSequenced, HandleChatMessage);
+		startMessage = connectionManager.RegisterMessageType("Start", NetworkChannelType.ReliableSequenced, HandleStartMessage);
 		if (IsServer)
+		{
 			lobbySettings.InitAsServer(maxPlayers, playerName, playerName, 0);
+			lobbySettings.mission = GameParams.skirmishMissions[0];
+			lobbySettings.timeUntilDefeat = lobbySettings.timeUntilCaptureZeppelin = 1;
+		}
 		else
 			lobbySettings.InitAsClient();
 		connectionManager.LocalPeerIdRecieved = () => connectionManager.SendMessage(joinLobbyMessage, PeerId.Server, writer => { writer.Write(playerName); writer.Write(playerName); });
 		connectionManager.PeerDisconnectedFromServer = peer => { if (IsServer && lobbySettings.RemovePeer(peer)) SendLobby(); };
-		connectionManager.DisconnectedFromServer = reason => Debug.Log("Disconnected from the match: " + reason);
+		connectionManager.DisconnectedFromServer = OnDisconnectedFromServer;
 		connectionManager.ServerChanged = connectionManager.PeerDisconnected = peer => { };
 	}
 
@@ -175,9 +193,99 @@ public class Multiplayer : MetaGameSingleton<Multiplayer>
 			connectionManager.SendDisconnectMessage(source, DisconnectReason.ServerFull);
 	}
 
-	void SendLobby()
+	/// <summary>
+	/// The host sends the lobby as it now stands to the others.
+	/// </summary>
+	internal void SendLobby()
 	{
 		connectionManager.SendMessageToAllOthers(lobbyMessage, lobbySettings.Serialize);
+	}
+
+	/// <summary>
+	/// A joined player tells the host whether it is ready; the host's own slot is always ready.
+	/// </summary>
+	internal void SetReady(bool ready)
+	{
+		if (connectionManager != null && !IsServer && IsConnected)
+			connectionManager.SendMessage(readyMessage, PeerId.Server, writer => writer.Write(ready));
+	}
+
+	void HandleReadyMessage(PeerId source, PeerId target, BinaryReader reader)
+	{
+		var slot = lobbySettings.GetSlot(source);
+		if (!IsServer || slot == null || lobbySettings.gameLocked)
+			return;
+		slot.ready = reader.ReadBoolean();
+		SendLobby();
+	}
+
+	/// <summary>
+	/// Every human slot must be ready. The host locks the lobby (no one joins or changes it any
+	/// more) and every peer starts the match with the lobby's settings and seed.
+	/// </summary>
+	internal bool StartMatch()
+	{
+		if (!IsServer || connectionManager == null || lobbySettings.gameLocked)
+			return false;
+		for (int i = 0; i < lobbySettings.slots.Length; i++)
+		{
+			if (lobbySettings.IsHuman(i) && !lobbySettings.slots[i].ready)
+				return false;
+		}
+		lobbySettings.gameLocked = true;
+		connectionManager.ConnectionsLocked = true;
+		match.Hide();
+		SendLobby();
+		connectionManager.SendMessageToAll(startMessage);
+		return true;
+	}
+
+	void HandleStartMessage(PeerId source, PeerId target, BinaryReader reader)
+	{
+		IsMultiplayerGame = true;
+		ServerStart();
+		MetaGameSingleton<MetaGame>.instance.LoadMission(lobbySettings.mission);
+	}
+
+	/// <summary>
+	/// Sends a chat line to every player, the sender included; each shows it from chatBuffer.
+	/// </summary>
+	internal void SendChatMessage(ChatMsgData message)
+	{
+		if (connectionManager == null || chatMessage == null)
+		{
+			chatBuffer.Add(message);
+			return;
+		}
+		connectionManager.SendMessageToAll(chatMessage, writer =>
+		{
+			writer.Write((int)message.sender);
+			writer.Write(message.text);
+			writer.Write((int)message.type);
+			writer.Write((int)message.team);
+			writer.Write((int)message.target);
+		});
+	}
+
+	void HandleChatMessage(PeerId source, PeerId target, BinaryReader reader)
+	{
+		chatBuffer.Add(new ChatMsgData { sender = (PlayerId)reader.ReadInt32(), text = reader.ReadString(), type = (ChatType)reader.ReadInt32(), team = (TeamId)reader.ReadInt32(), target = (PlayerId)reader.ReadInt32() });
+	}
+
+	/// <summary>
+	/// The host is gone or turned this peer away: the lobby or the game ends with the reason shown,
+	/// and a game returns to the menu.
+	/// </summary>
+	void OnDisconnectedFromServer(DisconnectReason reason)
+	{
+		Debug.Log("Disconnected from the match: " + reason);
+		Disconnect();
+		var messageBox = MonoBehaviourSingleton<MessageBoxUI>.instance;
+		if (!messageBox)
+			return;
+		messageBox.SetActive(true, MessageBoxUI.MessageBoxType.Ok, reason.ToString(), true);
+		if (IsMultiplayerGame && MonoBehaviourSingleton<GameLogic>.instance)
+			messageBox.selectAction = MetaGameSingleton<InGameUI>.instance.ReturnToMainMenuButtonEvent;
 	}
 
 	void Update()
@@ -252,6 +360,7 @@ public class Multiplayer : MetaGameSingleton<Multiplayer>
 		var player = FindPlayer(source);
 		if (player == null)
 			return;
+		Debug.Log(GetPlayerName(player.playerId) + " left the game after frame " + lastFrame);
 		lock (networkHumanPlayers)
 		{
 			player.confirmedLastFrame = lastFrame;
@@ -317,7 +426,7 @@ public class Multiplayer : MetaGameSingleton<Multiplayer>
 			connectionManager.Disconnect();
 		connectionManager = null;
 		match = null;
-		gameMessage = leaveGameMessage = minimapWarningMessage = joinLobbyMessage = lobbyMessage = null;
+		gameMessage = leaveGameMessage = minimapWarningMessage = joinLobbyMessage = lobbyMessage = readyMessage = chatMessage = startMessage = null;
 		if (networkHumanPlayers != null)
 		{
 			lock (networkHumanPlayers)

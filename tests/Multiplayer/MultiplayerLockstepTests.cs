@@ -140,5 +140,38 @@ namespace Tests
             logic.frameCount = 6;
             Assert.True(queue.IsEveryPacketReceived());
         }
+
+        class HearingMission : Mission
+        {
+            internal readonly List<int> heardAt = new List<int>();
+            internal override void OnChatterEnded() => heardAt.Add(MonoBehaviourSingleton<GameLogic>.instance.frameCount);
+        }
+
+        [Fact]
+        public void OrdersTheHostSendsWhileThisPeerStillLoadsAreRunAtTheSameFrameOnceItsLevelStarts()
+        {
+            var mission = new GameObject("Mission").AddComponent<HearingMission>();
+            logic.autotestEnabled = false;
+            // The host's level is up first: its frames 0..4 arrive, frame 2 with an order, before this peer's level starts.
+            for (int frame = 0; frame < 5; frame++)
+            {
+                if (frame == 2) queue.IssueCommand(UnitCommandType.ChatterEnded, 7);
+                server.SendGameMessageToAll(frame, EmptyPacket());
+            }
+            var hostAtClient = Of(client, PlayerId.Player1);
+            Assert.True(MultiplayerLanTests.Until(() => hostAtClient.maxReceivedFrameCount == 4, serverCm.Update, clientCm.Update));
+
+            client.ServerStart(); // as GameLogic.ServerStart calls it when this peer's level starts
+            Assert.Equal(PlayerId.Player2, logic.localPlayer);
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, Of(client, PlayerId.Player1).receivedPackets.Keys);
+            for (int frame = 0; frame < 8; frame++)
+            {
+                logic.frameCount = frame;
+                Assert.True(queue.IsEveryPacketReceived());
+                queue.ServerUpdate();
+            }
+            // Frame 2's order runs at frame 2 + latency, as it does on the host.
+            Assert.Equal(new[] { 7 }, mission.heardAt);
+        }
     }
 }

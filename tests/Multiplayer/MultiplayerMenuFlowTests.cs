@@ -57,5 +57,61 @@ namespace Tests
             Assert.True(MultiplayerLanTests.Until(() => host.lobbySettings.GetPlayerId(PeerId.Peer1) == PlayerId.Invalid, hosted.connectionManager.Update), "the host kept the leaver's seat");
             Assert.Equal(MultiplayerLobby.SlotState.Open, host.lobbySettings.slots[1].state);
         }
+    
+        [Fact]
+        public void LanPageHostsATypedMatchAndStartWaitsForTheJoinerThenLoadsTheMapOnBothWithOneSeed()
+        {
+            new GameObject("Controller").AddComponent<Controller>();
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            var common = new GameObject("CommonUI");
+            common.AddComponent<CommonUI>().audioSource = common.AddComponent<AudioSource>();
+            var meta = new GameObject("MetaGame").AddComponent<MetaGame>();
+            meta.gameState = MetaGame.GameState.MainMenu;
+            var loaded = new List<string>();
+            Engine.RegisterScene(MetaGame.loadingScene, () => loaded.Add(MetaGame.loadingScene));
+            var local = new GameObject("Multiplayer").AddComponent<Multiplayer>();
+            var ui = new GameObject("MultiplayerUI").AddComponent<MultiplayerUI>();
+            ui.matchNameField = new GameObject("MatchName").AddComponent<UnityEngine.UI.InputField>();
+            ui.playerNameField = new GameObject("PlayerName").AddComponent<UnityEngine.UI.InputField>();
+            var guestSide = new GameObject("Guest");
+            guestSide.SetActive(false);
+            var guest = guestSide.AddComponent<Multiplayer>();
+            cleanup.Add(() => { local.Disconnect(); guest.Disconnect(); });
+
+            ui.Init(MPUIState.LobbyMenu, MPUIType.LAN, true);
+            ui.matchNameField.text = "Hill 112";
+            ui.playerNameField.text = "Anna";
+            ui.CreateMatch();
+            Assert.NotNull(local.match);
+            Assert.True(local.IsServer);
+
+            var seeker = new MatchmakingManagerLan(1);
+            List<MatchInfo> found = null;
+            seeker.StartSearchingForMatches((r, list) => found = list.ToList());
+            cleanup.Add(seeker.StopSearchingForMatches);
+            Assert.True(MultiplayerLanTests.Until(() => found != null && found.Any(m => m.name == "Hill 112"), seeker.Update), "the created match was not listed");
+            seeker.JoinMatch(found.First(), "", (r, m) => guest.OpenLobby(m, MultiplayerGameType.LAN, "Ben", 8));
+            Action pump = () => { guest.connectionManager.Update(); Engine.Step(0.01f); };
+            Assert.True(MultiplayerLanTests.Until(() => guest.lobbySettings.GetPlayerName(PeerId.Peer1) == "Ben", pump), "the joiner got no seat");
+            Assert.Equal(new[] { "Anna", "Ben" }, guest.lobbySettings.slots.Take(2).Select(s => s.playerName));
+
+            // The joiner is not ready yet: START does nothing.
+            ui.StartMatch();
+            Assert.False(local.lobbySettings.gameLocked);
+            guest.SetReady(true);
+            Assert.True(MultiplayerLanTests.Until(() => local.lobbySettings.slots[1].ready, pump));
+            ui.StartMatch();
+            Assert.True(MultiplayerLanTests.Until(() => guest.IsMultiplayerGame, pump), "the joiner's match did not start");
+
+            Assert.True(local.IsMultiplayerGame);
+            Assert.True(guest.lobbySettings.gameLocked);
+            Assert.True(local.connectionManager.ConnectionsLocked);
+            Assert.Equal(local.lobbySettings.seed, guest.lobbySettings.seed);
+            Assert.Equal(local.lobbySettings.mission, guest.lobbySettings.mission);
+            Assert.Equal(local.lobbySettings.mission, meta.currentMission);
+            Assert.Equal(new[] { MetaGame.loadingScene }, loaded);
+            foreach (var mp in new[] { local, guest })
+                Assert.Equal(new[] { (PlayerId.Player1, PeerId.Server), (PlayerId.Player2, PeerId.Peer1) }, mp.networkHumanPlayers.Select(p => (p.playerId, p.peerId)));
+        }
     }
 }
