@@ -102,6 +102,7 @@ static class Scenes
 		foreach (var c in new[] { "MissionMenuUI", "GeneralPanelUI", "NewsMenuUI", "MissionExtrasUI", "CampaignMenuUI", "DiaryMenuUI", "SelectDLC",
 			"ModsUI", "MultiplayerUI", "BonusMissionsUI", "LoadSaveUI2", "CreditsUI", "LayoutsUI", "MainMenuDebugUI", "SettingsUI" })
 			Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
+		MultiplayerScreens.Build(t.Find("MultiplayerUI").GetComponent<MultiplayerUI>());
 		// The general panel: a button and a banner per GeneralType, a blank hero image per campaign and general.
 		int generals = Enum.GetValues(typeof(GeneralType)).Length, campaigns = Enum.GetValues(typeof(Campaign)).Length;
 		var gp = t.Find("GeneralPanelUI").GetComponent<GeneralPanelUI>();

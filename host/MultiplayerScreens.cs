@@ -1,0 +1,57 @@
+// The multiplayer screen's LAN and internet pages, as the main menu scene holds them under MultiplayerUI: the match list
+// page (your name, a match name, CREATE, a button per listed match made from a hidden template) and the lobby page (a
+// text per slot, the match settings, READY, START, the chat and its input), with BACK; the buttons wired to
+// MultiplayerUI's public handlers as the scene's listeners are. The panel starts hidden: MultiplayerUI.Init opens it.
+using UnityEngine;
+using UnityEngine.UI;
+
+static class MultiplayerScreens
+{
+	public static void Build(MultiplayerUI ui)
+	{
+		var panel = Kit.Child(ui.gameObject, "panel");
+		ui.panel = panel;
+		panel.SetActive(false);
+
+		var list = Kit.Obj("MatchList", panel.transform);
+		ui.matchListPage = list;
+		ui.playerNameField = Field(list, "PlayerName");
+		ui.matchNameField = Field(list, "MatchName");
+		Button(list, "Create", "CREATE").onClick.AddListener(ui.CreateMatch);
+		ui.matchListRoot = Kit.Obj("Matches", list.transform).transform;
+		ui.matchButtonPrefab = Button(list, "MatchButton", "");
+		ui.matchButtonPrefab.gameObject.SetActive(false);
+
+		var lobby = Kit.Obj("Lobby", panel.transform);
+		ui.lobbyPage = lobby;
+		lobby.SetActive(false);
+		ui.slotTexts = new Text[8];
+		for (int i = 0; i < ui.slotTexts.Length; i++)
+			ui.slotTexts[i] = Kit.Obj("Slot" + (i + 1), lobby.transform, typeof(Text)).GetComponent<Text>();
+		ui.lobbySettingsText = Kit.Obj("Settings", lobby.transform, typeof(Text)).GetComponent<Text>();
+		ui.readyToggle = Kit.Obj("Ready", lobby.transform, typeof(Toggle)).GetComponent<Toggle>();
+		Kit.Obj("Label", ui.readyToggle.transform, typeof(Text)).GetComponent<Text>().text = "READY";
+		ui.readyToggle.onValueChanged.AddListener(ui.SetReady);
+		ui.startButton = Button(lobby, "Start", "START");
+		ui.startButton.onClick.AddListener(ui.StartMatch);
+		ui.chatText = Kit.Obj("Chat", lobby.transform, typeof(Text)).GetComponent<Text>();
+		ui.chatField = Field(lobby, "ChatInput");
+		ui.chatField.onEndEdit.AddListener(ui.SendChat);
+
+		Button(panel, "Back", "BACK").onClick.AddListener(ui.Back);
+	}
+
+	static Button Button(GameObject parent, string name, string label)
+	{
+		var button = Kit.Obj(name, parent.transform, typeof(Button)).GetComponent<Button>();
+		Kit.Obj("Text", button.transform, typeof(Text)).GetComponent<Text>().text = label;
+		return button;
+	}
+
+	static InputField Field(GameObject parent, string name)
+	{
+		var field = Kit.Obj(name, parent.transform, typeof(InputField)).GetComponent<InputField>();
+		field.textComponent = Kit.Obj("Text", field.transform, typeof(Text)).GetComponent<Text>();
+		return field;
+	}
+}
