@@ -1,7 +1,8 @@
 // The multiplayer screen's LAN and internet pages, as the main menu scene holds them under MultiplayerUI: the match list
 // page (your name, a match name, CREATE, a button per listed match made from a hidden template) and the lobby page (a
 // text per slot, the match settings, READY, START, the chat and its input), with BACK; the buttons wired to
-// MultiplayerUI's public handlers as the scene's listeners are. The panel starts hidden: MultiplayerUI.Init opens it.
+// MultiplayerUI's public handlers as the scene's listeners are. The screen is its panel, which starts hidden and which
+// MultiplayerUI.Init and Back show and hide (the object holding MultiplayerUI is no animated panel of its own).
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -9,6 +10,7 @@ static class MultiplayerScreens
 {
 	public static void Build(MultiplayerUI ui)
 	{
+		Object.DestroyImmediate(ui.GetComponent<Animator>());
 		var panel = Kit.Child(ui.gameObject, "panel");
 		ui.panel = panel;
 		panel.SetActive(false);
