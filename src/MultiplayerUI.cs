@@ -221,6 +221,8 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 		bool lobby = mp.match != null;
 		if (inLobby && !lobby)
 			StartSearching();
+		if (!inLobby && lobby && readyToggle)
+			readyToggle.SetIsOnWithoutNotify(false);
 		inLobby = lobby;
 		if (matchListPage)
 			matchListPage.SetActive(!lobby);

@@ -23,13 +23,18 @@ namespace Tests
             Engine.Reset();
         }
 
-        [Fact]
-        public void LanPageListsAHostedMatchJoinsItAndTheHostSeatsThePlayerUntilItLeaves()
+        static void MenuObjects()
         {
             new GameObject("Controller").AddComponent<Controller>();
             new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             var common = new GameObject("CommonUI");
             common.AddComponent<CommonUI>().audioSource = common.AddComponent<AudioSource>();
+        }
+
+        [Fact]
+        public void LanPageListsAHostedMatchJoinsItAndTheHostSeatsThePlayerUntilItLeaves()
+        {
+            MenuObjects();
             var local = new GameObject("Multiplayer").AddComponent<Multiplayer>();
             var ui = new GameObject("MultiplayerUI").AddComponent<MultiplayerUI>();
             var hostSide = new GameObject("Host");
@@ -61,10 +66,7 @@ namespace Tests
         [Fact]
         public void LanPageHostsATypedMatchAndStartWaitsForTheJoinerThenLoadsTheMapOnBothWithOneSeed()
         {
-            new GameObject("Controller").AddComponent<Controller>();
-            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
-            var common = new GameObject("CommonUI");
-            common.AddComponent<CommonUI>().audioSource = common.AddComponent<AudioSource>();
+            MenuObjects();
             var meta = new GameObject("MetaGame").AddComponent<MetaGame>();
             meta.gameState = MetaGame.GameState.MainMenu;
             var loaded = new List<string>();
