@@ -10,7 +10,8 @@ static class MultiplayerScreens
 {
 	public static void Build(MultiplayerUI ui)
 	{
-		Object.DestroyImmediate(ui.GetComponent<Animator>());
+		var animator = ui.GetComponent<Animator>();
+		if (animator) Object.DestroyImmediate(animator);
 		var panel = Kit.Child(ui.gameObject, "panel");
 		ui.panel = panel;
 		panel.SetActive(false);
@@ -41,6 +42,15 @@ static class MultiplayerScreens
 		ui.chatField.onEndEdit.AddListener(ui.SendChat);
 
 		Button(panel, "Back", "BACK").onClick.AddListener(ui.Back);
+	}
+
+	// The in-game UI's match-start countdown: a panel, hidden until CountdownTimer shows it, with the animator it fades out
+	// with and the text it counts down in.
+	public static void InGame(InGameUI inGame)
+	{
+		inGame.countDownPanel = Kit.Obj("CountDownPanel", inGame.transform, typeof(Animator));
+		Kit.Obj("Text", inGame.countDownPanel.transform, typeof(Text));
+		inGame.countDownPanel.SetActive(false);
 	}
 
 	static Button Button(GameObject parent, string name, string label)

@@ -79,6 +79,7 @@ static class Scenes
 			Views(inGame.commandPanel, b + ":Toggle,Image", b + "/NumBack/NumText:Text", b + "/PriceBack/PriceText:Text", b + "/CapBack/CapText:Text", b + "/Image", b + "/Pressed", b + "/Cooldown");
 		// The multiplayer state label sits in its own box, which InGameUI shows and hides.
 		inGame.multiplayerGameState = Kit.Child(inGame.gameObject, "MultiplayerGameState/Text", typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
+		MultiplayerScreens.InGame(inGame);
 		// Objective marker materials (drawn as decals): a blank one with a blank texture per marker type, large then small.
 		inGame.objectiveMarkerMaterials = Enumerable.Range(0, 2 * Enum.GetValues(typeof(MarkerType)).Length).Select(_ => new Material((Shader)null) { mainTexture = new Texture2D(64, 64) }).ToArray();
 		// The music players' channels: one silent source (a blank clip) per channel mode.
