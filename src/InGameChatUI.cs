@@ -119,6 +119,9 @@ public class InGameChatUI : MonoBehaviourChatUISingleton<InGameChatUI>
 				});
 			}
 			DeactivateinputField();
+			// The game's input drops this frame, so the same Return does not open the chat again.
+			if (MonoBehaviourSingleton<GameInput>.instance)
+				MonoBehaviourSingleton<GameInput>.instance.skipNextUpdateBecauseOfUIEvent = true;
 		}
 
 		int count = lines.Count;
