@@ -61,6 +61,17 @@ namespace Tests
             local.Disconnect();
             Assert.True(MultiplayerLanTests.Until(() => host.lobbySettings.GetPlayerId(PeerId.Peer1) == PlayerId.Invalid, hosted.connectionManager.Update), "the host kept the leaver's seat");
             Assert.Equal(MultiplayerLobby.SlotState.Open, host.lobbySettings.slots[1].state);
+
+            // With every other slot closed the match is full: the joiner is turned away, sees why, and the page lists again.
+            var box = new GameObject("MessageBoxUI").AddComponent<MessageBoxUI>();
+            box.panel.text = new GameObject("Text").AddComponent<UnityEngine.UI.Text>();
+            for (int i = 1; i < 4; i++) host.lobbySettings.slots[i].state = MultiplayerLobby.SlotState.Closed;
+            Assert.True(MultiplayerLanTests.Until(() => ui.matchList.Any(m => m.name == "Hill 112"), () => Engine.Step(0.01f)), "the page did not list again");
+            ui.JoinMatch(ui.matchList.First(m => m.name == "Hill 112"), "Ben");
+            Assert.True(MultiplayerLanTests.Until(() => box.isActive, hosted.connectionManager.Update, () => Engine.Step(0.01f)), "the full match did not turn the joiner away");
+            Assert.Equal("ServerFull", box.panel.text.text);
+            Assert.Null(local.match);
+            Assert.True(MultiplayerLanTests.Until(() => ui.matchList.Any(m => m.name == "Hill 112"), () => Engine.Step(0.01f)), "the page did not list again");
         }
     
         [Fact]
