@@ -61,6 +61,7 @@ static class Scenes
 		foreach (var c in new[] { "Multiplayer", "Controller", "Localization", "MessageBoxUI", "InGameUI", "MusicLogic", "MenuMusicLogic",
 			"AutoTestSystem", "AchievementSystem", "AchievementUI", "LeaderboardUI" })
 			Root(c, c);
+		DebugMenuScene.Build();
 		// The message box: its panel holds the text, buttons and input field, shown while a message is up.
 		var box = GameObject.Find("MessageBoxUI").GetComponent<MessageBoxUI>();
 		box.panel.panel = Kit.Obj("Panel", box.transform, typeof(RectTransform));
@@ -191,6 +192,7 @@ static class Scenes
 		var mission = all.FirstOrDefault(x => x.Name == name && typeof(Mission).IsAssignableFrom(x));
 		if (mission == null) Debug.LogError("[host] the game has no Mission class " + name);
 		else Placeholders(Root("Mission", mission.Name), name);
+		MissionTestScene.Add(name);
 		Root("GameLogic", "GameLogic", "VoiceSystem");
 		Root("MissionHelper", "MissionHelper");
 		// The camera rig: CameraControl on the root turns the camera's parent and reads the camera and listener below it.
@@ -219,6 +221,9 @@ static class Scenes
 			Views(panel, PanelViews(c).ToArray());
 			panel.AddComponentNamed(c);
 		}
+		var gameMenu = ui.GetComponentInChildren<InGameMenuUI>();
+		gameMenu.panel = gameMenu.gameObject; // the menu is its own panel (CommonUI sends it ClientUpdate)
+		gameMenu.backButton = Kit.Obj("BackButton", gameMenu.transform, typeof(MenuButton));
 		SettingsScreens.Build(ui.transform);
 		// The control group bar: a slot per group (ten, as ControlGroupUI cycles them), each with its backgrounds and icon;
 		// a blank icon sprite per unit kind it tells apart.
@@ -261,6 +266,7 @@ static class Scenes
 	{
 		if (panel == "InGameMenuUI")
 			for (int i = 0; i < 6; i++) { yield return "Menu/Button" + i + ":MenuButtonUI,Button"; yield return "Menu/Button" + i + "/Text:Text"; }
+		if (panel == "InGameMenuUI") yield return "BackgroundShadow";
 		if (panel == "InfoPanelUI")
 		{
 			yield return "Panel:Image,Animator";
@@ -311,7 +317,7 @@ static class Scenes
 		var proto = Kit.Asset<UnitPrototype>();
 		proto.name = "(placeholder)";
 		proto.unitSkeleton = Kit.Prefab("(placeholder)", typeof(DummyFeedback));
-		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_"))))
+		foreach (var (text, call) in Literals(all.Where(t => t.Name == mission || t.Name.StartsWith(mission + "_") || t == MissionTestScene.Of(mission))))
 		{
 			if (call == "GetUnitByName") { if (!store.transform.Find(text)) Kit.Obj(text, store.transform, typeof(Unit), typeof(DummyFeedback)).GetComponent<Unit>().prototype = proto; }
 			else if (text.StartsWith("L_") && !design.transform.Find(text)) Kit.Obj(text, design.transform).AddComponent<Location>();
