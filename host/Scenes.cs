@@ -86,6 +86,7 @@ static class Scenes
 		inGame.waitingForDataMessageBox.SetActive(false);
 		// The multiplayer state label sits in its own box, which InGameUI shows and hides.
 		inGame.multiplayerGameState = Kit.Child(inGame.gameObject, "MultiplayerGameState/Text", typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
+		MultiplayerScreens.InGame(inGame);
 		// Objective marker materials (drawn as decals): a blank one with a blank texture per marker type, large then small.
 		inGame.objectiveMarkerMaterials = Enumerable.Range(0, 2 * Enum.GetValues(typeof(MarkerType)).Length).Select(_ => new Material((Shader)null) { mainTexture = new Texture2D(64, 64) }).ToArray();
 		// The music players' channels: one silent source (a blank clip) per channel mode.
@@ -135,6 +136,7 @@ static class Scenes
 		Kit.Fill(menu);
 		Kit.Obj("Main Camera", null, typeof(Camera));
 		foreach (var c in screens) Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
+		MultiplayerScreens.Build(t.Find("MultiplayerUI").GetComponent<MultiplayerUI>());
 		SettingsScreens.Build(t);
 		SkirmishPage.Build(t.Find("MultiplayerUI").GetComponent<MultiplayerUI>());
 		CampaignScreens.Build(menu);
