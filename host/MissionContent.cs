@@ -54,7 +54,7 @@ static class MissionContent
 	// unit, the infantry feedback and its animator) and its art is blank: a model with one renderer and the gun point the
 	// feedback attaches the weapon to and one body part (a bone's resting rigidbody, as models carry them), a rifle model
 	// with the muzzle its shots start from, and a ragdoll of that one body part for its fall when it dies. GameLogic gives it its server model from the feedback, as for any prototype.
-	static GameObject Prototype()
+	internal static GameObject Prototype()
 	{
 		var proto = NoArt(Kit.Asset<UnitPrototype>());
 		NoArt(proto.feedback);

@@ -37,6 +37,7 @@ static class Scenes
 		Engine.RegisterScene(MetaGame.briefingScene, Kit.Scene(Briefing));
 		foreach (Missions m in Enum.GetValues(typeof(Missions)))
 			if (m != Missions.NONE) { var name = m.ToString(); var build = Kit.Scene(() => MissionScene(name)); Engine.RegisterScene(name, () => { build(); MissionContent.NoUnitContent(); }); }
+		SkirmishMapScene.Register();
 	}
 
 	static void Title()
@@ -85,6 +86,7 @@ static class Scenes
 		inGame.waitingForDataMessageBox.SetActive(false);
 		// The multiplayer state label sits in its own box, which InGameUI shows and hides.
 		inGame.multiplayerGameState = Kit.Child(inGame.gameObject, "MultiplayerGameState/Text", typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
+		MultiplayerScreens.InGame(inGame);
 		// Objective marker materials (drawn as decals): a blank one with a blank texture per marker type, large then small.
 		inGame.objectiveMarkerMaterials = Enumerable.Range(0, 2 * Enum.GetValues(typeof(MarkerType)).Length).Select(_ => new Material((Shader)null) { mainTexture = new Texture2D(64, 64) }).ToArray();
 		// The music players' channels: one silent source (a blank clip) per channel mode.
@@ -134,7 +136,9 @@ static class Scenes
 		Kit.Fill(menu);
 		Kit.Obj("Main Camera", null, typeof(Camera));
 		foreach (var c in screens) Kit.Obj(c, t, typeof(Animator), typeof(CanvasGroup)).AddComponentNamed(c);
+		MultiplayerScreens.Build(t.Find("MultiplayerUI").GetComponent<MultiplayerUI>());
 		SettingsScreens.Build(t);
+		SkirmishPage.Build(t.Find("MultiplayerUI").GetComponent<MultiplayerUI>());
 		CampaignScreens.Build(menu);
 		// The save list scrolls its "Grid".
 		var saves = t.Find("LoadSaveUI2");
@@ -175,10 +179,10 @@ static class Scenes
 		Kit.Obj("Main Camera", null, typeof(Camera));
 	}
 
-	// A mission scene: the game logic, the mission's own class (named as the scene) and the systems it finds.
-	static void MissionScene(string name)
+	// A mission scene: the game logic, the mission's own class (named as the scene, or the script given) and the systems it finds.
+	internal static void MissionScene(string name, string script = null)
 	{
-		var mission = all.FirstOrDefault(x => x.Name == name && typeof(Mission).IsAssignableFrom(x));
+		var mission = all.FirstOrDefault(x => x.Name == (script ?? name) && typeof(Mission).IsAssignableFrom(x));
 		if (mission == null) Debug.LogError("[host] the game has no Mission class " + name);
 		else MissionContent.Placeholders(Root("Mission", mission.Name), name, all);
 		MissionTestScene.Add(name);
