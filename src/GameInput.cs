@@ -59,7 +59,7 @@ public class GameInput : MonoBehaviourSingleton<GameInput>
 
 	internal bool commandQueueOn;
 
-	internal UnitCommandType selectedCommand;
+	internal UnitCommandType selectedCommand = UnitCommandType.Stop;
 
 	internal Unit targetUnit;
 

@@ -33,8 +33,7 @@ namespace Tests
 			var stood = Positions();
 			Assert.NotEmpty(stood);
 
-			// The first Escape drops the command input holds at the start; the second opens the menu.
-			Type("key Escape", "key Escape", "click SAVE");
+			Type("key Escape", "click SAVE");
 			Assert.True(MonoBehaviourSingleton<LoadSaveUI2>.instance.isActive);
 			Type("wait 1", "click NewSave", "click LoadSaveUI2/Accept");
 			Assert.False(MonoBehaviourSingleton<LoadSaveUI2>.instance.isActive);
