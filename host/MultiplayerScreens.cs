@@ -1,8 +1,9 @@
 // The multiplayer screen's LAN and internet pages, as the main menu scene holds them under MultiplayerUI: the match list
 // page (your name, a match name, CREATE, a button per listed match made from a hidden template) and the lobby page (a
-// text per slot, the match settings, READY, START, the chat and its input), with BACK; the buttons wired to
-// MultiplayerUI's public handlers as the scene's listeners are. The screen is its panel, which starts hidden and which
-// MultiplayerUI.Init and Back show and hide (the object holding MultiplayerUI is no animated panel of its own).
+// text per slot, the match settings, READY, the chat and its input), with BACK; the buttons wired to MultiplayerUI's
+// public handlers as the scene's listeners are. The host sets the lobby up and starts it on the skirmish page
+// (SkirmishPage). The screen is its panel, which starts hidden and which MultiplayerUI.Init and Back show and hide (the
+// object holding MultiplayerUI is no animated panel of its own).
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -35,8 +36,6 @@ static class MultiplayerScreens
 		ui.readyToggle = Kit.Obj("Ready", lobby.transform, typeof(Toggle)).GetComponent<Toggle>();
 		Kit.Obj("Label", ui.readyToggle.transform, typeof(Text)).GetComponent<Text>().text = "READY";
 		ui.readyToggle.onValueChanged.AddListener(ui.SetReady);
-		ui.startButton = Button(lobby, "Start", "START");
-		ui.startButton.onClick.AddListener(ui.StartMatch);
 		ui.chatText = Kit.Obj("Chat", lobby.transform, typeof(Text)).GetComponent<Text>();
 		ui.chatField = Field(lobby, "ChatInput");
 		ui.chatField.onEndEdit.AddListener(ui.SendChat);

@@ -302,7 +302,7 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 			var views = skirmishSlots[i];
 			if (views.root)
 				views.root.SetActive(slot.state != MultiplayerLobby.SlotState.Disabled);
-			if (i == 0)
+			if (lobby.IsHuman(i))
 				ShowOptions(views.state, new[] { Localized(slot.state.ToString()) }, 0);
 			else
 				ShowOptions(views.state, skirmishSlotStates.Select(s => Localized(s.ToString())), System.Array.IndexOf(skirmishSlotStates, slot.state));
@@ -312,12 +312,18 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 	}
 
 	/// <summary>
-	/// START: plays the map against the computer players as the lobby is set up.
+	/// START: plays the map against the computer players as the lobby is set up; in the lobby of
+	/// a LAN or internet match, the host starts the match.
 	/// </summary>
 	public void StartSkirmish()
 	{
-		if (!isActive || uiType != MPUIType.Skirmish || skirmishMaps.Count == 0)
+		if (!isActive || skirmishMaps.Count == 0)
 			return;
+		if (uiType != MPUIType.Skirmish)
+		{
+			StartMatch();
+			return;
+		}
 		isActive = false;
 		MetaGameSingleton<CommonUI>.instance.PlayClickSound();
 		Multiplayer.instance.ReplaySkirmish();
@@ -337,13 +343,13 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 	public Text[] slotTexts = new Text[0];
 	public Text lobbySettingsText;
 	public Toggle readyToggle;
-	public Button startButton;
 	public Text chatText;
 	public InputField chatField;
 
 	readonly List<Button> matchButtons = new List<Button>();
 	List<MatchInfo> shownMatches;
 	bool inLobby;
+	byte[] shownLobby = new byte[0];
 	readonly List<string> chatLines = new List<string>();
 
 	string PlayerName
@@ -386,7 +392,7 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 		Multiplayer.instance.SetReady(ready);
 	}
 
-	public void StartMatch()
+	void StartMatch()
 	{
 		if (!Multiplayer.instance.StartMatch())
 			Debug.Log("The match cannot start: not every player is ready.");
@@ -405,8 +411,9 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 
 	/// <summary>
 	/// Shows the match list until a match is created or joined, then its lobby; when the lobby
-	/// ends (turned away, the host gone) the list is searched again. The lobby closes the screen
-	/// once the match starts loading.
+	/// ends (turned away, the host gone) the list is searched again. The host sets the lobby up on
+	/// the skirmish page's views, and what it changes goes to the others. The lobby closes the
+	/// screen once the match starts loading.
 	/// </summary>
 	void UpdateMatchPages()
 	{
@@ -423,6 +430,8 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 			StartSearching();
 		if (!inLobby && lobby && readyToggle)
 			readyToggle.SetIsOnWithoutNotify(false);
+		if (inLobby != lobby)
+			ShowSkirmishPage(lobby && mp.IsServer);
 		inLobby = lobby;
 		if (matchListPage)
 			matchListPage.SetActive(!lobby);
@@ -436,19 +445,37 @@ public class MultiplayerUI : MonoBehaviourSingleton<MultiplayerUI>
 			return;
 		}
 		MultiplayerLobby settings = mp.lobbySettings;
+		// Each slot plays one of the generals the page offers, a joiner's seat too.
+		foreach (var slot in settings.slots)
+		{
+			if (mp.IsServer && skirmishGenerals.Count > 0 && !skirmishGenerals.Exists(g => g.GID == slot.selectedGeneralID))
+				slot.selectedGeneralID = skirmishGenerals[0].GID;
+		}
+		var stream = new System.IO.MemoryStream();
+		settings.Serialize(new System.IO.BinaryWriter(stream));
+		byte[] now = stream.ToArray();
+		if (!now.SequenceEqual(shownLobby))
+		{
+			shownLobby = now;
+			if (mp.IsServer)
+			{
+				mp.SendLobby();
+				UpdateSkirmishPage();
+			}
+		}
 		for (int i = 0; i < slotTexts.Length && i < settings.slots.Length; i++)
 		{
 			var slot = settings.slots[i];
 			slotTexts[i].gameObject.SetActive(slot.state != MultiplayerLobby.SlotState.Disabled);
 			string name = settings.IsHuman(i) || settings.IsComputer(i) ? mp.GetPlayerOrComputerName((PlayerId)i) : MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(slot.state.ToString());
-			slotTexts[i].text = (i + 1) + ". " + name + (settings.IsHuman(i) || settings.IsComputer(i) ? "  " + slot.team + "  General " + slot.selectedGeneralID : string.Empty) + (settings.IsHuman(i) && slot.ready ? "  READY" : string.Empty);
+			var general = generals ? System.Array.Find(generals.generals, g => g.GID == slot.selectedGeneralID) : null;
+			string playing = "  Team " + ((int)slot.team + 1) + "  " + (general != null ? Localized(general.uiInfo.nameBase) : string.Empty);
+			slotTexts[i].text = (i + 1) + ". " + name + (settings.IsHuman(i) || settings.IsComputer(i) ? playing : string.Empty) + (settings.IsHuman(i) && slot.ready ? "  READY" : string.Empty);
 		}
 		if (lobbySettingsText)
-			lobbySettingsText.text = settings.mission + "  " + settings.gameType + "  " + GameParams.multiplayerTimeUntilDefeat[Mathf.Clamp(settings.timeUntilDefeat, 0, GameParams.multiplayerTimeUntilDefeat.Length - 1)] + " min";
+			lobbySettingsText.text = settings.mission + "  " + Localized(settings.gameType.ToString()) + "  " + GameParams.multiplayerTimeUntilDefeat[Mathf.Clamp(settings.timeUntilDefeat, 0, GameParams.multiplayerTimeUntilDefeat.Length - 1)] + " min";
 		if (readyToggle)
 			readyToggle.gameObject.SetActive(!mp.IsServer);
-		if (startButton)
-			startButton.gameObject.SetActive(mp.IsServer);
 		if (mp.chatBuffer.Count > 0)
 		{
 			foreach (var message in mp.chatBuffer)

@@ -78,6 +78,8 @@ namespace Tests
         public void LanPageHostsATypedMatchAndStartWaitsForTheJoinerThenLoadsTheMapOnBothWithOneSeed()
         {
             MenuObjects();
+            Environment.SetEnvironmentVariable("GAME_DATA_DIR", System.IO.Directory.CreateTempSubdirectory("lan-menu-test").FullName);
+            new GameObject("PlayerProfile").AddComponent<PlayerProfile>(); // the skirmish page, where the host sets the lobby up, offers the maps it can play
             var meta = new GameObject("MetaGame").AddComponent<MetaGame>();
             meta.gameState = MetaGame.GameState.MainMenu;
             var loaded = new List<string>();
@@ -108,12 +110,12 @@ namespace Tests
             Assert.True(MultiplayerLanTests.Until(() => guest.lobbySettings.GetPlayerName(PeerId.Peer1) == "Ben", pump), "the joiner got no seat");
             Assert.Equal(new[] { "Anna", "Ben" }, guest.lobbySettings.slots.Take(2).Select(s => s.playerName));
 
-            // The joiner is not ready yet: START does nothing.
-            ui.StartMatch();
+            // The joiner is not ready yet: the host's START does nothing.
+            ui.StartSkirmish();
             Assert.False(local.lobbySettings.gameLocked);
             guest.SetReady(true);
             Assert.True(MultiplayerLanTests.Until(() => local.lobbySettings.slots[1].ready, pump));
-            ui.StartMatch();
+            ui.StartSkirmish();
             Assert.True(MultiplayerLanTests.Until(() => guest.IsMultiplayerGame, pump), "the joiner's match did not start");
 
             Assert.True(local.IsMultiplayerGame);
