@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 using Engine = UnityEngine.StandIn.Player;
@@ -18,23 +19,21 @@ namespace Tests
 		public void Dispose() { Application.logMessageReceived -= Log; Engine.Reset(); }
 		void Log(string text, string stack, LogType type) { if (type == LogType.Exception || text.Contains("has no receiver") || text.StartsWith("SaveGame failed")) errors.Add(text); }
 
+		static Dictionary<string, Vector3> Positions() =>
+			UnityEngine.Object.FindObjectsOfType<Unit>().Where(u => u.serverUnit != null).ToDictionary(u => u.name, u => u.serverUnit.ServerPosition);
+
 		[Fact]
 		public void ASaveMadeInTheMissionLoadsBackFromTheMainMenuIntoTheSameMission()
 		{
 			StartTests.StartGame();
 			OpenMainMenu();
 			var meta = MetaGameSingleton<MetaGame>.instance;
-			meta.LoadMission(Missions.SU01);   // as the menu's choice loads it (see CampaignMenuTests for the way there)
-			// The loading screen's "press any key" is answered with Space, pressed and let go by turns.
-			bool down = false;
-			Until(() =>
-			{
-				if (down = !down && MonoBehaviourSingleton<LoadingUI>.instance) Engine.PressKey(KeyCode.Space); else Engine.ReleaseKey(KeyCode.Space);
-				return Objectives().Length == 2;
-			});
+			StartMission(Missions.SU01, 2);   // as the menu's choice loads it (see CampaignMenuTests for the way there)
 
-			// The first Escape drops the command input holds at the start; the second opens the menu.
-			Type("key Escape", "key Escape", "click SAVE");
+			var stood = Positions();
+			Assert.NotEmpty(stood);
+
+			Type("key Escape", "click SAVE");
 			Assert.True(MonoBehaviourSingleton<LoadSaveUI2>.instance.isActive);
 			Type("wait 1", "click NewSave", "click LoadSaveUI2/Accept");
 			Assert.False(MonoBehaviourSingleton<LoadSaveUI2>.instance.isActive);
@@ -52,6 +51,10 @@ namespace Tests
 			Type("click SU01_Title", "click LoadSaveUI2/Accept");
 			Until(() => !meta.IsLoadingSaveGame && Objectives().Length == 2);
 			Assert.Equal(new[] { "su01_obj01", "su01_obj02" }, Objectives());
+			// The units stand where they stood when the game was saved.
+			var now = Positions();
+			Assert.Equal(stood.Keys.OrderBy(k => k), now.Keys.OrderBy(k => k));
+			foreach (var u in stood) Assert.True((now[u.Key] - u.Value).magnitude < 0.5f, u.Key + " at " + now[u.Key] + ", saved at " + u.Value);
 			Assert.Equal(Missions.SU01, meta.currentMission);
 			Assert.Equal(MetaGame.GameState.GamePlay, meta.gameState);
 			Assert.Empty(errors);
