@@ -50,6 +50,7 @@ static class SkirmishMapScene
 		// A railway station behind each side's start, where domination's purchases arrive by train.
 		Placed("Station_West", station, new Vector3(-150f, 0f, -50f), store);
 		Placed("Station_East", station, new Vector3(150f, 0f, -50f), store);
+		PurchasePanelScreens.Stations(store);
 		for (int i = 0; i < flags.Length; i++)
 		{
 			Placed("Flag_" + (char)('A' + i), flag, flags[i], store);
