@@ -110,6 +110,64 @@ namespace Tests
 			Assert.Contains(bought, u => (u.ServerPosition - station.ServerPosition).magnitude < 5f);
 		}
 
+		// A click on a command panel button as the event system sends it.
+		static void Click(string button)
+		{
+			var toggle = MetaGameSingleton<InGameUI>.instance.commandPanel.transform.Find(button);
+			Assert.True(toggle.gameObject.activeInHierarchy, button + " is not shown");
+			foreach (var h in toggle.GetComponents<UnityEngine.EventSystems.IPointerClickHandler>()) h.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+		}
+
+		[Fact]
+		public void UserBuysRiflemenAtTheStationFromThePurchasePanel()
+		{
+			OpenSkirmishPage().skirmishPage.transform.Find("Start").GetComponent<Button>().onClick.Invoke();
+			Assert.True(Until(() => MonoBehaviourSingleton<GameLogic>.instance && MonoBehaviourSingleton<GameLogic>.instance.initializedSucceeded), "the map did not start");
+			var logic = MonoBehaviourSingleton<GameLogic>.instance;
+			logic.gameSpeed = 4;
+			Assert.True(Until(() => logic.frameCount > logic.endCountDownFrame), "the start countdown did not end");
+			var user = logic.players[0];
+			var station = logic.activeServerUnits.Single(u => u.name == "Station_West");
+			var order = station.state.preparedOrderByPlayer[(int)user.ident];
+			int Riflemen() => logic.activeServerUnits.Count(u => u.state.player == user.ident && u.prototype.name == "Rifleman");
+			// The user's riflemen have taken the station, and the flags have paid 100 prestige.
+			station.state.player = user.ident;
+			station.state.captureState = 1f;
+			user.prestige = 100;
+
+			// A click on the station selects it, and the command panel becomes its purchase panel: the general's rifleman at 10.
+			var client = logic.activeClientUnits.Single(u => u.name == "Station_West");
+			Engine.SetMousePosition(new Vector3(Screen.width / 2, Screen.height / 2)); // off the screen's edges, where the camera would scroll
+			MonoBehaviourSingleton<CameraControl>.instance.TeleportTo(station.ServerPosition);
+			Until(() => false, 0.3);
+			var at = CameraControl.main.WorldToScreenPoint(client.transform.position);
+			Engine.SetMousePosition(new Vector3(at.x, at.y));
+			Until(() => false, 0.2);
+			Engine.PressKey(KeyCode.Mouse0);
+			Engine.Step(1f / 60f);
+			Engine.ReleaseKey(KeyCode.Mouse0);
+			Assert.True(Until(() => client.isSelected && MetaGameSingleton<InGameUI>.instance.commandPanel.transform.Find("Button00").gameObject.activeSelf, 5), "the station's purchase panel did not open");
+			Assert.Equal("10", MetaGameSingleton<InGameUI>.instance.commandPanel.transform.Find("Button00/PriceBack/PriceText").GetComponent<Text>().text);
+
+			// Each click puts a rifleman in the station's order and pays for it; a train holds four, so the fifth is refused.
+			for (int i = 0; i < 5; i++) Click("Button00");
+			Assert.True(Until(() => order.items.Count == 4 && user.prestige == 60, 5), "the order holds " + order.items.Count + ", prestige " + user.prestige);
+			Until(() => false, 0.5);
+			Assert.Equal((4, 60), (order.items.Count, user.prestige));
+
+			// Confirm sends the order to the station: four riflemen more for the user, paid for already.
+			Assert.Equal(4, Riflemen());
+			Click("Button14");
+			Assert.True(Until(() => Riflemen() == 8, 5), "the order was not bought");
+			Assert.Equal((0, 60), (order.items.Count, user.prestige));
+
+			// Short of prestige, a click buys nothing.
+			user.prestige = 5;
+			Click("Button00");
+			Until(() => false, 0.5);
+			Assert.Equal((0, 5), (order.items.Count, user.prestige));
+		}
+
 		[Fact]
 		public void ClassicMatchEndsByTheDefeatTimerAndReplayStartsTheMapAgain()
 		{
