@@ -155,11 +155,18 @@ namespace Tests
 			Until(() => false, 0.5);
 			Assert.Equal((4, 60), (order.items.Count, user.prestige));
 
-			// Confirm sends the order to the station: four riflemen more for the user, paid for already.
+			// Cancel empties the order and gives its prestige back.
+			Click("Button13");
+			Assert.True(Until(() => order.items.Count == 0 && user.prestige == 100, 5), "the order was not cancelled");
+
+			// Confirm sends the order to the station: two riflemen more for the user, paid for already.
+			Click("Button00");
+			Click("Button00");
+			Assert.True(Until(() => order.items.Count == 2, 5), "the order holds " + order.items.Count);
 			Assert.Equal(4, Riflemen());
 			Click("Button14");
-			Assert.True(Until(() => Riflemen() == 8, 5), "the order was not bought");
-			Assert.Equal((0, 60), (order.items.Count, user.prestige));
+			Assert.True(Until(() => Riflemen() == 6, 5), "the order was not bought");
+			Assert.Equal((0, 80), (order.items.Count, user.prestige));
 
 			// Short of prestige, a click buys nothing.
 			user.prestige = 5;
