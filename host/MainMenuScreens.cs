@@ -107,6 +107,9 @@ static class MainMenuScreens
 		var row = saved.GetComponent<SavedGameUI>();
 		row.toggle = saved.GetComponent<Toggle>();
 		row.missionText = Label(saved.transform, "missionText"); // first, so that the row reads as its mission
+		// The quick save's mark, shown on its row.
+		row.quickSaveObject = Kit.Obj("quickSaveObject", saved.transform);
+		row.quickSaveLabel = Label(row.quickSaveObject.transform, "quickSaveLabel", "QuickSave");
 		ui.savedGameUIPrefab = saved;
 		ui.noSavesUIPrefab = Kit.Prefab("NoSaves", typeof(Text));
 		ui.noSavesUIPrefab.GetComponent<Text>().text = "NoSaves";

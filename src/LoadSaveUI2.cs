@@ -435,6 +435,7 @@ public class LoadSaveUI2 : MonoBehaviourSingleton<LoadSaveUI2>
         {
             // remove save
             selectedSavedGame.savedGameInfo.loadParam.Delete();
+            MetaGameSingleton<CommonUI>.instance.currentPanel = gameObject;
             UpdateButtons();
             InitSavedGamesList();
             scrollRectHelper.ResetScroll();

@@ -359,6 +359,9 @@ public class MetaGame : MetaGameSingleton<MetaGame>
 		Scene missionScene = GetLoadedMissionScene();
 		if (missionScene.IsValid())
 			SceneManager.SetActiveScene(missionScene);
+		// The in-game UI (kept across levels) sets itself up anew for this level, once its server has started.
+		if (MetaGameSingleton<InGameUI>.instance)
+			MetaGameSingleton<InGameUI>.instance.initialized = false;
 		isServerStartDisabled = false;
 		// The menu scenes, the loading screen among them, stay until the level's server has had its
 		// start, so what waits for the loading screen to go does not run on a level not yet set up.

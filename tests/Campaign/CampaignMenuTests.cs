@@ -31,11 +31,17 @@ namespace Tests
 			Assert.True(done());
 		}
 
-		// A mission loaded as the menu's choice loads it; the loading screen's "press any key" answered with Space, pressed
-		// and let go by turns; until its script has set up the objectives.
+		// A mission loaded as the menu's choice loads it.
 		internal static void StartMission(Missions mission, int objectives)
 		{
 			MetaGameSingleton<MetaGame>.instance.LoadMission(mission);
+			Loaded(objectives);
+		}
+
+		// The loading screen's "press any key" answered with Space, pressed and let go by turns; until the mission's script
+		// has set up the objectives.
+		internal static void Loaded(int objectives)
+		{
 			bool down = false;
 			Until(() =>
 			{
@@ -107,6 +113,23 @@ namespace Tests
 			var map = MonoBehaviourSingleton<CampaignMenuUI>.instance.transform.Find("Map");
 			Assert.True(map.Find("SU02").GetComponent<Button>().interactable);
 			Assert.False(map.Find("SU03").GetComponent<Button>().interactable);
+			Assert.Empty(errors);
+		}
+
+		// RESTART, confirmed, loads the mission anew: its script starts over and its opening chatter, which the in-game UI
+		// plays out, sets up the objectives again.
+		[Fact]
+		public void RestartFromTheInGameMenuPlaysTheMissionFromItsStart()
+		{
+			StartTests.StartGame();
+			OpenMainMenu();
+			StartMission(Missions.SU01, 2);
+			var first = MonoBehaviourSingleton<Mission>.instance;
+			Type("key Escape", "click RESTART", "click YesButton");
+			Until(() => !first);
+			Loaded(2);
+			Assert.Equal(new[] { "su01_obj01", "su01_obj02" }, Objectives());
+			Assert.Equal(MetaGame.GameState.GamePlay, MetaGameSingleton<MetaGame>.instance.gameState);
 			Assert.Empty(errors);
 		}
 	}

@@ -59,5 +59,57 @@ namespace Tests
 			Assert.Equal(MetaGame.GameState.GamePlay, meta.gameState);
 			Assert.Empty(errors);
 		}
+
+		static string[] Saves() => Directory.GetFiles(GameLogic.GetSaveGameDirectory(), "*.savegame2");
+
+		// The quick save key (F7, as the keyboard layout binds it) writes the quick save; the in-game menu's LOAD lists it
+		// and loads it back into the running mission, which goes on from the saved frame with its objectives.
+		[Fact]
+		public void TheQuickSaveLoadsBackFromTheInGameMenu()
+		{
+			StartTests.StartGame();
+			OpenMainMenu();
+			StartMission(Missions.SU01, 2);
+			var mission = MonoBehaviourSingleton<Mission>.instance;
+			Type("key F7");
+			int saved = MonoBehaviourSingleton<GameLogic>.instance.frameCount;
+			Assert.True(Assert.Single(Saves()).EndsWith("QuickSave.savegame2"));
+			Until(() => MonoBehaviourSingleton<GameLogic>.instance.frameCount > saved + 60);
+
+			Type("key Escape", "click LOAD");
+			var row = MonoBehaviourSingleton<LoadSaveUI2>.instance.scrollContent.GetComponentInChildren<SavedGameUI>();
+			Assert.True(row.savedGameInfo.loadParam.IsQuickSave && row.quickSaveObject.activeSelf);
+			Type("click SU01_Title", "click LoadSaveUI2/Accept");
+			Until(() => !mission && !MetaGameSingleton<MetaGame>.instance.IsLoadingSaveGame && Objectives().Length == 2);
+			Assert.InRange(MonoBehaviourSingleton<GameLogic>.instance.frameCount, saved - 5, saved + 40);
+			Assert.Equal(new[] { "su01_obj01", "su01_obj02" }, Objectives());
+			Assert.Empty(errors);
+		}
+
+		// Delete asks first ("ConfirmDelete2"): No keeps the save, Yes deletes it; the list stays in use after, and its
+		// Accept loads the save that is left.
+		[Fact]
+		public void ASaveIsDeletedOnlyOnceConfirmedAndTheListStaysInUse()
+		{
+			StartTests.StartGame();
+			OpenMainMenu();
+			StartMission(Missions.SU01, 2);
+			var mission = MonoBehaviourSingleton<Mission>.instance;
+			Type("key F7", "key Escape", "click SAVE", "wait 1", "click NewSave", "click LoadSaveUI2/Accept");
+			Assert.Equal(2, Saves().Length);
+
+			Type("click LOAD", "wait 1", "click LoadSaveUI2/Delete");
+			var box = MonoBehaviourSingleton<MessageBoxUI>.instance;
+			Assert.True(box.isActive);
+			Assert.Equal("ConfirmDelete2", box.panel.text.text);
+			Type("click NoButton");
+			Assert.Equal(2, Saves().Length);
+			Type("click LoadSaveUI2/Delete", "click YesButton");
+			Assert.True(Assert.Single(Saves()).EndsWith("QuickSave.savegame2"));   // the newest, selected first, is gone
+
+			Type("wait 1", "click LoadSaveUI2/Accept");
+			Until(() => !mission && !MetaGameSingleton<MetaGame>.instance.IsLoadingSaveGame && Objectives().Length == 2);
+			Assert.Empty(errors);
+		}
 	}
 }
