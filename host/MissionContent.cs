@@ -140,7 +140,7 @@ static class MissionContent
 	}
 
 	// Art the placeholder has none of: its prefab references (models, effects, shells) are empty, as in an asset that sets none.
-	static T NoArt<T>(T asset)
+	internal static T NoArt<T>(T asset)
 	{
 		foreach (var f in asset.GetType().GetFields()) if (f.FieldType == typeof(GameObject)) f.SetValue(asset, null);
 		return asset;

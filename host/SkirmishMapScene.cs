@@ -13,7 +13,7 @@ static class SkirmishMapScene
 {
 	static MultiplayerPrototype prototype;
 	static MultiplayerGeneralUI generalsUI;
-	static UnitPrototype rifleman, flag, zeppelin, station;
+	static UnitPrototype rifleman, flag, zeppelin, station, truck;
 	static Transform content;
 
 	public static MultiplayerGeneralUI GeneralsUI { get { Content(); return generalsUI; } }
@@ -50,6 +50,8 @@ static class SkirmishMapScene
 		// A railway station behind each side's start, where domination's purchases arrive by train.
 		Placed("Station_West", station, new Vector3(-150f, 0f, -50f), store);
 		Placed("Station_East", station, new Vector3(150f, 0f, -50f), store);
+		SkirmishRailway.Rails("Station_West", new Vector3(-150f, 0f, -50f), design);
+		SkirmishRailway.Rails("Station_East", new Vector3(150f, 0f, -50f), design);
 		for (int i = 0; i < flags.Length; i++)
 		{
 			Placed("Flag_" + (char)('A' + i), flag, flags[i], store);
@@ -130,7 +132,9 @@ static class SkirmishMapScene
 	// as the mission scenes do, so that the game registers only the placeholders.
 	static void NoOtherUnitContent()
 	{
-		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>()) if (p != rifleman && p != flag && p != zeppelin && p != station) Object.DestroyImmediate(p);
+		var train = prototype.trainSetup;
+		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>())
+			if (p != rifleman && p != flag && p != zeppelin && p != station && p != truck && p != train.locomotive && p != train.coalCar && p != train.conflat) Object.DestroyImmediate(p);
 		foreach (var p in Resources.FindObjectsOfTypeAll<WeaponPrototype>()) if (!rifleman.gunners.Any(g => g.weapon == p)) Object.DestroyImmediate(p);
 	}
 
@@ -147,6 +151,7 @@ static class SkirmishMapScene
 		zeppelin = Unit("Zeppelin", UnitType.ClassicZeppelin, Subtype.None);
 		station = Unit("Station", UnitType.Dummy, Subtype.Captureable);
 		station.factoryType = FactoryType.CTFArmor;
+		truck = SkirmishRailway.Truck(rifleman, content);
 
 		var ai = Kit.Filled(ScriptableObject.CreateInstance<SkirmishAIPrototype>(), content);
 		ai.mainUnitGroupPrefab = Group("MainGroup", UnitGroup.UnitGroupType.Freelancer);
@@ -173,6 +178,8 @@ static class SkirmishMapScene
 		prototype.capturerUnitGroupPrefab = Group("CapturerGroup", UnitGroup.UnitGroupType.Freelancer);
 		prototype.supplyUnitGroupPrefab = Group("SupplyGroup", UnitGroup.UnitGroupType.Support);
 		prototype.helpRequest.helperUnitGroupPrefab = Group("HelperGroup", UnitGroup.UnitGroupType.Freelancer);
+		prototype.trainSetup = SkirmishRailway.Train(content);
+		prototype.trainCooldownTime = 30f;
 		// A general per nation, each starting with four riflemen, buying more at ten prestige each in domination and
 		// reinforced by two, three or four of them as a zeppelin is taken in the classic game.
 		var nations = new[] { (Nation.German, Country.Germany), (Nation.Allied, Country.UnitedStates), (Nation.Russian, Country.SovietUnion) };
@@ -188,7 +195,7 @@ static class SkirmishMapScene
 			g.skirmishAI = ai;
 			g.startingUnits = List(new MultiplayerUnitList.UnitListMember { prototype = rifleman, count = 4 });
 			g.startingSpecialUnits = List();
-			g.factoryBase = List(new MultiplayerUnitList.UnitListMember { prototype = rifleman, count = 1, price = 10 });
+			g.factoryBase = List(new MultiplayerUnitList.UnitListMember { prototype = truck, count = 1, price = 10, crew = new[] { new MultiplayerUnitList.UnitData { prototype = rifleman, count = 3 } } });
 			g.factorySpecial = List();
 			g.paratrooperSquad = List();
 			g.zeppelinReinforcementsInfantry = new[] { 2, 3, 4 }.Select(n => List(new MultiplayerUnitList.UnitListMember { prototype = rifleman, count = n })).ToArray();
@@ -218,7 +225,7 @@ static class SkirmishMapScene
 
 	static MultiplayerUnitList List(params MultiplayerUnitList.UnitListMember[] units)
 	{
-		foreach (var u in units) u.crew = new MultiplayerUnitList.UnitData[0];
+		foreach (var u in units) u.crew = u.crew ?? new MultiplayerUnitList.UnitData[0];
 		var list = ScriptableObject.CreateInstance<MultiplayerUnitList>();
 		list.units = units;
 		return list;

@@ -88,7 +88,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ComputerTakesAFlagAndBuysAtItsStationWithThePrestigeTheFlagsPay()
+		public void ComputerTakesAFlagBuysWithThePrestigeAndATrainDeliversToItsGroup()
 		{
 			OpenSkirmishPage().skirmishPage.transform.Find("Start").GetComponent<Button>().onClick.Invoke();
 			Assert.True(Until(() => MonoBehaviourSingleton<GameLogic>.instance && MonoBehaviourSingleton<GameLogic>.instance.initializedSucceeded), "the map did not start");
@@ -102,12 +102,21 @@ namespace Tests
 			Assert.True(Until(() => ai.NumOfOwnedRealFlags > 0 && computer.prestige > 0, 90), "the computer took no flag");
 			var flag = logic.activeServerUnits.First(u => u.name.StartsWith("Flag_") && u.state.player == computer.ident);
 			Assert.Equal(1f, flag.state.captureState);
-			// With the station taken too, it buys a rifleman for its main group, paid from that prestige.
+			// With the station taken too, it buys a truck of riflemen for its main group, paid from that prestige.
 			Assert.True(Until(() => ai.buyingPreferenceInfos[computer].purchases > 0, 90), "the computer bought nothing");
 			Assert.Equal(PlayerId.Player2, station.state.player);
-			var bought = logic.activeServerUnits.Where(u => u.state.player == computer.ident && u.prototype.name == "Rifleman").ToList();
-			Assert.Equal(5, bought.Count);
-			Assert.Contains(bought, u => (u.ServerPosition - station.ServerPosition).magnitude < 5f);
+			// A train brings it from the map's edge along the station's in-route, the truck on a flat car.
+			var train = logic.activeServerUnits.First(u => u.prototype == MultiplayerPrototype.instance.trainSetup.locomotive);
+			var truck = logic.activeServerUnits.First(u => u.prototype.name == "Truck");
+			Assert.Equal("Conflat", truck.ownerUnit?.prototype.name);
+			Assert.True((train.ServerPosition - station.ServerPosition).magnitude > 100f);
+			// At the station the train unloads it; it joins the computer's main group with its driver and three riflemen aboard.
+			var main = ai.TryGetMainGroupInfoOfPlayer(computer).unitGroup;
+			Assert.True(Until(() => truck.ownerUnit == null && truck.unitGroup == main, 90), "the truck was not delivered");
+			Assert.True((truck.ServerPosition - station.ServerPosition).magnitude < 40f);
+			Assert.Equal(Enumerable.Repeat("Rifleman", 4), truck.crewManager.units.Select(u => u.prototype.name));
+			// The train leaves by the out-route and is gone.
+			Assert.True(Until(() => train.isDestroyed, 60), "the train did not leave");
 		}
 
 		[Fact]
