@@ -2,8 +2,8 @@
 // script is the game's MP, with the plainest placeholder content the game's code looks up there: a start point
 // (L_p1_Starter…) for each of the eight slots, the capture flags of domination and the zeppelins of the classic
 // game, and the MultiplayerPrototype asset whose generals hold each player's starting and purchasable units.
-// Every unit is one blank placeholder prototype (a rifleman, a flag, a zeppelin): models, weapons and stats are
-// content that is not here. The generals are the menu's too (MultiplayerGeneralUI), so the skirmish page offers them.
+// Every unit is one blank placeholder prototype (a rifleman, a flag, a zeppelin; the station's truck and the train, with
+// the rails, are SkirmishRailway's): models, weapons and stats are content that is not here. The generals are the menu's too (MultiplayerGeneralUI), so the skirmish page offers them.
 using System.Linq;
 using UnityEngine;
 using Engine = UnityEngine.StandIn.Player;

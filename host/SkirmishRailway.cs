@@ -3,7 +3,8 @@
 // "<station>_RouteIn_0", from the map's edge to the platform, and "<station>_RouteOut_0", from the platform to the other
 // edge. The MultiplayerPrototype's train (TrainSetup) is a locomotive, a coal car and flat cars, and what the station sells
 // is a truck with riflemen aboard: all plainest placeholder vehicles (a blank model with the parts the game's vehicle
-// model reads: a body, four wheels, a towing hook; a flat car's cargo mounts and the exit its cargo drives off by).
+// model reads: a body, four wheels, a towing hook and a coupling; a flat car's cargo mounts and the exit its cargo drives
+// off by).
 using UnityEngine;
 
 static class SkirmishRailway
@@ -27,15 +28,15 @@ static class SkirmishRailway
 
 	public static TrainSetup Train(Transform content) => new TrainSetup
 	{
-		locomotive = Vehicle("Locomotive", Subtype.None, AuxiliaryType.Train, TowingMode.Normal, 0, content),
-		coalCar = Vehicle("CoalCar", Subtype.None, AuxiliaryType.Train, TowingMode.Cascade, 0, content),
-		conflat = Vehicle("Conflat", Subtype.None, AuxiliaryType.Train, TowingMode.Cascade, 2, content),
+		locomotive = Vehicle("Locomotive", Subtype.None, AuxiliaryType.Train, TowingMode.Normal, 0, 60f, content),
+		coalCar = Vehicle("CoalCar", Subtype.None, AuxiliaryType.Train, TowingMode.Cascade, 0, 60f, content),
+		conflat = Vehicle("Conflat", Subtype.None, AuxiliaryType.Train, TowingMode.Cascade, 2, 60f, content),
 	};
 
 	// The truck the station sells: a driver of the given crew type and room for three passengers.
 	public static UnitPrototype Truck(UnitPrototype crew, Transform content)
 	{
-		var truck = Vehicle("Truck", Subtype.Transporter, AuxiliaryType.None, TowingMode.Normal, 0, content);
+		var truck = Vehicle("Truck", Subtype.Transporter, AuxiliaryType.None, TowingMode.Normal, 0, 40f, content);
 		truck.crewType = crew;
 		truck.crewNumber = truck.driverCrew = 1;
 		truck.passengerNumber = 3;
@@ -43,8 +44,8 @@ static class SkirmishRailway
 	}
 
 	// A vehicle as the placeholder rifleman is made (MissionContent.Prototype): an asset with a unit and vehicle feedback
-	// skeleton, blank art, and a model 10 m long whose cargo mounts stand along its middle and whose exit is on its right.
-	static UnitPrototype Vehicle(string name, Subtype subtype, AuxiliaryType aux, TowingMode towing, int mounts, Transform content)
+	// skeleton, a driver of the given speed (km/h), blank art, and a model 10 m long whose cargo mounts stand along its middle and whose exit is on its right.
+	static UnitPrototype Vehicle(string name, Subtype subtype, AuxiliaryType aux, TowingMode towing, int mounts, float kph, Transform content)
 	{
 		var proto = MissionContent.NoArt(Kit.Asset<UnitPrototype>());
 		MissionContent.NoArt(proto.feedback);
@@ -71,7 +72,7 @@ static class SkirmishRailway
 		Part(VehicleServerModel.couplingName, model, 0f, 0.5f, -5f);
 		for (int i = 1; i <= mounts; i++) Part("vehicle_mount_" + i.ToString("00"), model, 0f, 1.5f, 5f - 10f * i / (mounts + 1));
 		if (mounts > 0) Part("entrance_01", model, 2f, 0f, 0f).transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
-		proto.drivers = new[] { new DriverInfo { properties = new DriverProperties { type = DriverType.PathDriver, moveSpeed = 20f } } };
+		proto.drivers = new[] { new DriverInfo { properties = new DriverProperties { type = DriverType.PathDriver, moveSpeed = kph } } };
 		proto.gunners = new GunnerInfo[0];
 		return proto;
 	}
