@@ -18,6 +18,9 @@ static class PurchasePanelScreens
 		var icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
 		icon.name = "def_building_001";
 		UnityEngine.StandIn.Player.RegisterResource("UI/InGameUI/Units/infopanel_misc/" + icon.name, icon);
+		// The cooldown clock's frames a button shows while the station waits for its next train: blank ones.
+		inGame.cooldowns = new Sprite[11];
+		for (int i = 0; i < inGame.cooldowns.Length; i++) inGame.cooldowns[i] = icon;
 		foreach (var toggle in inGame.commandPanel.GetComponentsInChildren<Toggle>(true))
 		{
 			var button = toggle;

@@ -2,8 +2,8 @@
 // script is the game's MP, with the plainest placeholder content the game's code looks up there: a start point
 // (L_p1_Starter…) for each of the eight slots, the capture flags of domination and the zeppelins of the classic
 // game, and the MultiplayerPrototype asset whose generals hold each player's starting and purchasable units.
-// Every unit is one blank placeholder prototype (a rifleman, a flag, a zeppelin): models, weapons and stats are
-// content that is not here. The generals are the menu's too (MultiplayerGeneralUI), so the skirmish page offers them.
+// Every unit is one blank placeholder prototype (a rifleman, a flag, a zeppelin; the station's truck and the train, with
+// the rails, are SkirmishRailway's): models, weapons and stats are content that is not here. The generals are the menu's too (MultiplayerGeneralUI), so the skirmish page offers them.
 using System.Linq;
 using UnityEngine;
 using Engine = UnityEngine.StandIn.Player;
@@ -13,7 +13,7 @@ static class SkirmishMapScene
 {
 	static MultiplayerPrototype prototype;
 	static MultiplayerGeneralUI generalsUI;
-	static UnitPrototype rifleman, flag, zeppelin, station;
+	static UnitPrototype rifleman, flag, zeppelin, station, truck;
 	static Transform content;
 
 	public static MultiplayerGeneralUI GeneralsUI { get { Content(); return generalsUI; } }
@@ -51,6 +51,8 @@ static class SkirmishMapScene
 		Placed("Station_West", station, new Vector3(-150f, 0f, -50f), store);
 		Placed("Station_East", station, new Vector3(150f, 0f, -50f), store);
 		PurchasePanelScreens.Stations(store);
+		SkirmishRailway.Rails("Station_West", new Vector3(-150f, 0f, -50f), design);
+		SkirmishRailway.Rails("Station_East", new Vector3(150f, 0f, -50f), design);
 		for (int i = 0; i < flags.Length; i++)
 		{
 			Placed("Flag_" + (char)('A' + i), flag, flags[i], store);
@@ -131,7 +133,9 @@ static class SkirmishMapScene
 	// as the mission scenes do, so that the game registers only the placeholders.
 	static void NoOtherUnitContent()
 	{
-		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>()) if (p != rifleman && p != flag && p != zeppelin && p != station) Object.DestroyImmediate(p);
+		var train = prototype.trainSetup;
+		foreach (var p in Resources.FindObjectsOfTypeAll<UnitPrototype>())
+			if (p != rifleman && p != flag && p != zeppelin && p != station && p != truck && p != train.locomotive && p != train.coalCar && p != train.conflat) Object.DestroyImmediate(p);
 		foreach (var p in Resources.FindObjectsOfTypeAll<WeaponPrototype>()) if (!rifleman.gunners.Any(g => g.weapon == p)) Object.DestroyImmediate(p);
 	}
 
@@ -148,6 +152,7 @@ static class SkirmishMapScene
 		zeppelin = Unit("Zeppelin", UnitType.ClassicZeppelin, Subtype.None);
 		station = Unit("Station", UnitType.Dummy, Subtype.Captureable);
 		station.factoryType = FactoryType.CTFArmor;
+		truck = SkirmishRailway.Truck(rifleman, content);
 
 		var ai = Kit.Filled(ScriptableObject.CreateInstance<SkirmishAIPrototype>(), content);
 		ai.mainUnitGroupPrefab = Group("MainGroup", UnitGroup.UnitGroupType.Freelancer);
@@ -174,6 +179,8 @@ static class SkirmishMapScene
 		prototype.capturerUnitGroupPrefab = Group("CapturerGroup", UnitGroup.UnitGroupType.Freelancer);
 		prototype.supplyUnitGroupPrefab = Group("SupplyGroup", UnitGroup.UnitGroupType.Support);
 		prototype.helpRequest.helperUnitGroupPrefab = Group("HelperGroup", UnitGroup.UnitGroupType.Freelancer);
+		prototype.trainSetup = SkirmishRailway.Train(content);
+		prototype.trainCooldownTime = 30f;
 		// A general per nation, each starting with four riflemen, buying more at ten prestige each in domination and
 		// reinforced by two, three or four of them as a zeppelin is taken in the classic game.
 		var nations = new[] { (Nation.German, Country.Germany), (Nation.Allied, Country.UnitedStates), (Nation.Russian, Country.SovietUnion) };
@@ -189,7 +196,7 @@ static class SkirmishMapScene
 			g.skirmishAI = ai;
 			g.startingUnits = List(new MultiplayerUnitList.UnitListMember { prototype = rifleman, count = 4 });
 			g.startingSpecialUnits = List();
-			g.factoryBase = List(new MultiplayerUnitList.UnitListMember { prototype = rifleman, count = 1, price = 10 });
+			g.factoryBase = List(new MultiplayerUnitList.UnitListMember { prototype = truck, count = 1, price = 10, crew = new[] { new MultiplayerUnitList.UnitData { prototype = rifleman, count = 3 } } });
 			g.factorySpecial = List();
 			g.paratrooperSquad = List();
 			g.zeppelinReinforcementsInfantry = new[] { 2, 3, 4 }.Select(n => List(new MultiplayerUnitList.UnitListMember { prototype = rifleman, count = n })).ToArray();
@@ -219,7 +226,7 @@ static class SkirmishMapScene
 
 	static MultiplayerUnitList List(params MultiplayerUnitList.UnitListMember[] units)
 	{
-		foreach (var u in units) u.crew = new MultiplayerUnitList.UnitData[0];
+		foreach (var u in units) u.crew = u.crew ?? new MultiplayerUnitList.UnitData[0];
 		var list = ScriptableObject.CreateInstance<MultiplayerUnitList>();
 		list.units = units;
 		return list;

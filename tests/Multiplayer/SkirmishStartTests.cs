@@ -88,7 +88,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ComputerTakesAFlagAndBuysAtItsStationWithThePrestigeTheFlagsPay()
+		public void ComputerTakesAFlagBuysWithThePrestigeAndATrainDeliversToItsGroup()
 		{
 			OpenSkirmishPage().skirmishPage.transform.Find("Start").GetComponent<Button>().onClick.Invoke();
 			Assert.True(Until(() => MonoBehaviourSingleton<GameLogic>.instance && MonoBehaviourSingleton<GameLogic>.instance.initializedSucceeded), "the map did not start");
@@ -102,24 +102,33 @@ namespace Tests
 			Assert.True(Until(() => ai.NumOfOwnedRealFlags > 0 && computer.prestige > 0, 90), "the computer took no flag");
 			var flag = logic.activeServerUnits.First(u => u.name.StartsWith("Flag_") && u.state.player == computer.ident);
 			Assert.Equal(1f, flag.state.captureState);
-			// With the station taken too, it buys a rifleman for its main group, paid from that prestige.
+			// With the station taken too, it buys a truck of riflemen for its main group, paid from that prestige.
 			Assert.True(Until(() => ai.buyingPreferenceInfos[computer].purchases > 0, 90), "the computer bought nothing");
 			Assert.Equal(PlayerId.Player2, station.state.player);
-			var bought = logic.activeServerUnits.Where(u => u.state.player == computer.ident && u.prototype.name == "Rifleman").ToList();
-			Assert.Equal(5, bought.Count);
-			Assert.Contains(bought, u => (u.ServerPosition - station.ServerPosition).magnitude < 5f);
+			// A train brings it from the map's edge along the station's in-route, the truck on a flat car.
+			var train = logic.activeServerUnits.First(u => u.prototype == MultiplayerPrototype.instance.trainSetup.locomotive);
+			var truck = logic.activeServerUnits.First(u => u.prototype.name == "Truck");
+			Assert.Equal("Conflat", truck.ownerUnit?.prototype.name);
+			Assert.True((train.ServerPosition - station.ServerPosition).magnitude > 100f);
+			// At the station the train unloads it; it joins the computer's main group with its driver and three riflemen aboard.
+			var main = ai.TryGetMainGroupInfoOfPlayer(computer).unitGroup;
+			Assert.True(Until(() => truck.ownerUnit == null && truck.unitGroup == main, 90), "the truck was not delivered");
+			Assert.True((truck.ServerPosition - station.ServerPosition).magnitude < 40f);
+			Assert.Equal(Enumerable.Repeat("Rifleman", 4), truck.crewManager.units.Select(u => u.prototype.name));
+			// The train leaves by the out-route and is gone.
+			Assert.True(Until(() => train.isDestroyed, 60), "the train did not leave");
 		}
 
 		// A click on a command panel button as the event system sends it.
 		static void Click(string button)
 		{
 			var toggle = MetaGameSingleton<InGameUI>.instance.commandPanel.transform.Find(button);
-			Assert.True(toggle.gameObject.activeInHierarchy, button + " is not shown");
+			Assert.True(Until(() => toggle.gameObject.activeInHierarchy, 5), button + " is not shown");
 			foreach (var h in toggle.GetComponents<UnityEngine.EventSystems.IPointerClickHandler>()) h.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
 		}
 
 		[Fact]
-		public void UserBuysRiflemenAtTheStationFromThePurchasePanel()
+		public void UserBuysTrucksAtTheStationFromThePurchasePanel()
 		{
 			OpenSkirmishPage().skirmishPage.transform.Find("Start").GetComponent<Button>().onClick.Invoke();
 			Assert.True(Until(() => MonoBehaviourSingleton<GameLogic>.instance && MonoBehaviourSingleton<GameLogic>.instance.initializedSucceeded), "the map did not start");
@@ -129,13 +138,13 @@ namespace Tests
 			var user = logic.players[0];
 			var station = logic.activeServerUnits.Single(u => u.name == "Station_West");
 			var order = station.state.preparedOrderByPlayer[(int)user.ident];
-			int Riflemen() => logic.activeServerUnits.Count(u => u.state.player == user.ident && u.prototype.name == "Rifleman");
+			int Trucks() => logic.activeServerUnits.Count(u => u.state.player == user.ident && u.prototype.name == "Truck");
 			// The user's riflemen have taken the station, and the flags have paid 100 prestige.
 			station.state.player = user.ident;
 			station.state.captureState = 1f;
 			user.prestige = 100;
 
-			// A click on the station selects it, and the command panel becomes its purchase panel: the general's rifleman at 10.
+			// A click on the station selects it, and the command panel becomes its purchase panel: the general's truck at 10.
 			var client = logic.activeClientUnits.Single(u => u.name == "Station_West");
 			Engine.SetMousePosition(new Vector3(Screen.width / 2, Screen.height / 2)); // off the screen's edges, where the camera would scroll
 			MonoBehaviourSingleton<CameraControl>.instance.TeleportTo(station.ServerPosition);
@@ -149,7 +158,7 @@ namespace Tests
 			Assert.True(Until(() => client.isSelected && MetaGameSingleton<InGameUI>.instance.commandPanel.transform.Find("Button00").gameObject.activeSelf, 5), "the station's purchase panel did not open");
 			Assert.Equal("10", MetaGameSingleton<InGameUI>.instance.commandPanel.transform.Find("Button00/PriceBack/PriceText").GetComponent<Text>().text);
 
-			// Each click puts a rifleman in the station's order and pays for it; a train holds four, so the fifth is refused.
+			// Each click puts a truck in the station's order and pays for it; a train holds four, so the fifth is refused.
 			for (int i = 0; i < 5; i++) Click("Button00");
 			Assert.True(Until(() => order.items.Count == 4 && user.prestige == 60, 5), "the order holds " + order.items.Count + ", prestige " + user.prestige);
 			Until(() => false, 0.5);
@@ -159,13 +168,13 @@ namespace Tests
 			Click("Button13");
 			Assert.True(Until(() => order.items.Count == 0 && user.prestige == 100, 5), "the order was not cancelled");
 
-			// Confirm sends the order to the station: two riflemen more for the user, paid for already.
+			// Confirm sends the order to the station: two trucks for the user, paid for already.
 			Click("Button00");
 			Click("Button00");
 			Assert.True(Until(() => order.items.Count == 2, 5), "the order holds " + order.items.Count);
-			Assert.Equal(4, Riflemen());
+			Assert.Equal(0, Trucks());
 			Click("Button14");
-			Assert.True(Until(() => Riflemen() == 6, 5), "the order was not bought");
+			Assert.True(Until(() => Trucks() == 2, 5), "the order was not bought");
 			Assert.Equal((0, 80), (order.items.Count, user.prestige));
 
 			// Short of prestige, a click buys nothing.
