@@ -38,6 +38,9 @@ static class Commands
 		reader.Start();
 	}
 
+	// True when no typed command is left to run or still under way.
+	public static bool Done => steps.Count == 0 && waitFrames == 0 && typed.IsEmpty;
+
 	// Called between frames.
 	public static void Frame()
 	{

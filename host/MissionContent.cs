@@ -10,11 +10,13 @@ static class MissionContent
 	const string Placeholder = "(placeholder)";
 
 	// The scene's named objects the mission's scripts (its class, its NAME_* classes and its test script) look up, found in their string
-	// literals: "L_…" locations (under the mission object, where GameLogic finds them), "G_…" unit groups and the units
+	// literals: "L_…" locations and "P_…" paths (under the mission object, where GameLogic finds them), "G_…" unit groups (and any
+	// name given to GetUnitGroup) and the units
 	// named to GetUnitByName (Mission's or an objective's; in the UnitStore). A group holds one placeholder unit, which belongs to the player the
 	// group's name gives ("G_p2_…": Player2), else to Player1, as a named unit does; it is placed with a full load of
-	// bullets. The player's units stand in rows 8 m apart around the camera's start (the origin), the others' in rows 30 m
-	// apart from 90 m out, each at its own point.
+	// bullets. The player's units stand in rows 8 m apart around the camera's start (the origin), the others' in rows of five
+	// 90 m apart, from 70 m out, each row 65 m behind the one before and shifted half a space: each at its own point, out of a
+	// rifleman's sight from beside the next (the scene's groups stand apart and are fought one by one), all in the camera's view.
 	public static void Placeholders(GameObject design, string mission, Type[] all)
 	{
 		var store = Kit.Obj("UnitStore");
@@ -27,14 +29,22 @@ static class MissionContent
 			unit.name = name;
 			unit.state = new UnitState { player = player };
 			unit.state.resources.ammoBullet = 1f;
-			unit.transform.position = player == PlayerId.Player1 ? Point(mine++, 8f, 0f, -8f) : Point(theirs++, 30f, 90f, 30f);
+			unit.transform.position = player == PlayerId.Player1 ? Point(mine++, 15, 8f, 0f, -8f, 0f) : Point(theirs++, 5, 90f, 70f, 65f, 45f);
 		}
-		void Named(string text)
+		void Named(string text, string call = null)
 		{
 			if (text.StartsWith("L_") && !design.transform.Find(text)) Kit.Obj(text, design.transform).AddComponent<Location>();
-			else if (text.StartsWith("G_") && !store.transform.Find(text))
+			else if (text.StartsWith("P_") && !design.transform.Find(text))
+			{
+				// A path: a spline of two nodes, from the others' first row (70 m out) to the origin, where the locations are.
+				var spline = Kit.Obj(text, design.transform).AddComponent<Spline>();
+				Kit.Obj("Node0", spline.transform, typeof(SplineNode)).transform.position = new Vector3(0f, 0f, 70f);
+				Kit.Obj("Node1", spline.transform, typeof(SplineNode));
+			}
+			else if ((text.StartsWith("G_") || call == "GetUnitGroup") && !store.transform.Find(text))
 			{
 				var group = Kit.Obj(text, store.transform).AddComponent<UnitGroup>();
+				group.helperGroups = new System.Collections.Generic.List<UnitGroup>();   // its serialized list, empty as the scene loads it
 				var p = System.Text.RegularExpressions.Regex.Match(text, "_p([1-8])(_|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 				Place(text + " " + Placeholder, group.transform, p.Success ? (PlayerId)(p.Groups[1].Value[0] - '1') : PlayerId.Player1);
 			}
@@ -44,17 +54,18 @@ static class MissionContent
 			if (call == "GetUnitByName") { if (!store.transform.Find(text)) Place(text, store.transform, PlayerId.Player1); }
 			// A name the script builds at run time from the literal and a number ("L_CamPos" + n): the names with 0 to 15.
 			else if (call == Numbered) for (int n = 0; n <= 15; n++) Named(text + n);
-			else Named(text);
+			else Named(text, call);
 		}
 	}
 
 	const string Numbered = "+ number";
 
-	// The i-th point of rows of fifteen, spaced apart, each row filled from its middle outwards: 0, +1, -1, +2 … spaces.
-	static Vector3 Point(int i, float space, float firstRow, float rowStep)
+	// The i-th point of rows of the given length, spaced apart, each row filled from its middle outwards: 0, +1, -1, +2 … spaces,
+	// every second row shifted sideways by the given amount.
+	static Vector3 Point(int i, int row, float space, float firstRow, float rowStep, float shift)
 	{
-		int k = i % 15;
-		return new Vector3(space * ((k + 1) / 2) * (k % 2 == 1 ? 1 : -1), 0f, firstRow + rowStep * (i / 15));
+		int k = i % row;
+		return new Vector3(space * ((k + 1) / 2) * (k % 2 == 1 ? 1 : -1) + shift * (i / row % 2), 0f, firstRow + rowStep * (i / row));
 	}
 
 	// The placeholder prototype, an asset as the engine loads one (Kit.Asset), with the fewest values the game's code needs

@@ -1,5 +1,6 @@
 // With --mission: once MetaGame has entered its first state, starts the mission through MetaGame's own loading, presses a key on
-// the loading screen as the player would, and prints the mission's objectives as they change and how it ends.
+// the loading screen as the player would, and prints the mission's objectives as they change and how it ends (the run then
+// ends once no typed command is left).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,7 +11,7 @@ using Engine = UnityEngine.StandIn.Player;
 sealed class MissionWatch
 {
 	readonly Missions mission;
-	bool started;
+	bool started, ended;
 	int popupFrames;
 	readonly Dictionary<object, string> seen = new Dictionary<object, string>();
 
@@ -60,11 +61,12 @@ sealed class MissionWatch
 				if (!seen.TryGetValue(o, out string was) || was != now) { seen[o] = now; Console.WriteLine("[objective] " + now); }
 			}
 		var state = Kit.Get(meta, "gameState").ToString();
-		if (state == "Victory" || state == "Defeat")
+		if (!ended && (state == "Victory" || state == "Defeat"))
 		{
+			ended = true;
 			Console.WriteLine("[host] mission " + mission + " ended: " + state);
-			return true;
 		}
-		return false;
+		// Once it has ended, the run goes on while typed commands are left (the results screen, its Continue).
+		return ended && Commands.Done;
 	}
 }

@@ -81,6 +81,8 @@ static class Scenes
 		inGame.commandPanel = Kit.Obj("CommandPanel", inGame.hideInCutsceneCanvasGroup.transform, typeof(RectTransform));
 		foreach (var b in Enum.GetNames(typeof(InGameUI.DefaultCommandButtonType)))
 			Views(inGame.commandPanel, b + ":Toggle,Image", b + "/NumBack/NumText:Text", b + "/PriceBack/PriceText:Text", b + "/CapBack/CapText:Text", b + "/Image", b + "/Pressed", b + "/Cooldown");
+		// The air support tabs' flash animators, one per aircraft type in its order (InGameUI indexes them by the type).
+		for (int i = 0; i < (int)AircraftType.COUNT; i++) Kit.Obj("FlashImage", inGame.commandPanel.transform, typeof(Animator));
 		// The "waiting for data" box is hidden in the scene; InGameUI shows it while a multiplayer game waits for a peer.
 		inGame.waitingForDataMessageBox = Kit.Obj("WaitingForDataMessageBox", inGame.transform);
 		inGame.waitingForDataMessageBox.SetActive(false);

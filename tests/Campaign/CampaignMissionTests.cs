@@ -28,7 +28,9 @@ namespace Tests
 		public void Dispose() { UnityEngine.StandIn.Player.Reset(); }
 
 		// The objects a running campaign mission looks up, as its scene and the meta game scene hold them.
-		static Mission MissionScene(Missions which, int score)
+		static Mission MissionScene(Missions which, int score) => MissionScene<Mission>(which, score);
+
+		static T MissionScene<T>(Missions which, int score) where T : Mission
 		{
 			var meta = CampaignRig.Add<MetaGame>();
 			meta.currentMission = which;
@@ -59,7 +61,7 @@ namespace Tests
 				r.panel.AddComponent<Animator>();
 				r.barMidIngame.transform.SetParent(CampaignRig.Child(r, "IngameBar/Bars").transform, false);
 			});
-			return CampaignRig.Add<Mission>(m => { m.secondStarThreshold = 500; m.thirdStarThreshold = 1000; });
+			return CampaignRig.Add<T>(m => { m.secondStarThreshold = 500; m.thirdStarThreshold = 1000; });
 		}
 
 		// One server frame, as GameLogic.ServerUpdate runs the mission's part of it.
@@ -91,6 +93,34 @@ namespace Tests
 			var results = MonoBehaviourSingleton<ResultsMenuUI>.instance;
 			Assert.Equal("700", results.score.text);
 			Assert.Equal("2", results.star.text);
+		}
+
+		[Fact]
+		public void SU05sLastGroupWipedOutWinsOnceItsChatterEndsAndTheProfileKeepsTheWin()
+		{
+			var mission = MissionScene<SU05>(Missions.SU05, 0);
+			CampaignRig.Add<LevelLimits>(l => l.limits = new LevelLimits.LevelRect[1]);   // the scene's one limit: nothing to widen
+			var chatter = MonoBehaviourSingleton<InGameUI>.instance.missionChatterPanel;   // where the commander's lines show
+			CampaignRig.Child(chatter.transform, "Hero", typeof(Image));
+			CampaignRig.Child(chatter.transform, "Text", typeof(Text));
+			var logic = MonoBehaviourSingleton<GameLogic>.instance;
+			logic.voiceSystem = logic.gameObject.AddComponent<VoiceSystem>();
+			LocalizationConfig.instance.availableUILanguages = new[] { "English" };
+			var last = mission.CreateObjective<SU05_Obj4>("su05_obj04");
+			var group = CampaignRig.Add<UnitGroup>(g => g.name = "G_p2_Def_Final");
+			mission.UnitGroupWipedOut(group);
+			Assert.Equal(Objective.ObjectiveState.Success, last.state);
+			Assert.NotEqual(MetaGame.GameState.Victory, MetaGameSingleton<MetaGame>.instance.gameState);
+
+			mission.ChatterEnded();   // its commander's line ends: ratings and victory
+
+			Assert.Equal(MetaGame.GameState.Victory, MetaGameSingleton<MetaGame>.instance.gameState);
+			Assert.True(MonoBehaviourSingleton<ResultsMenuUI>.instance.isActive);
+			var profile = MetaGameSingleton<PlayerProfile>.instance;
+			Assert.Equal(1, profile.missionProgress[(int)Missions.SU05].star);
+			profile.missionProgress[(int)Missions.SU05].star = 0;
+			profile.Load();   // as the next start reads it
+			Assert.Equal(1, profile.missionProgress[(int)Missions.SU05].star);
 		}
 
 		[Fact]
