@@ -29,7 +29,6 @@ static class CampaignScreens
 		trigger.triggers.Add(entry);
 	}
 
-	static Sprite Blank() => Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
 
 	// The main menu scene's campaign screens (under the menu's canvas, made by Scenes.MainMenu).
 	public static void Build(MainMenuUI menu)
@@ -58,8 +57,8 @@ static class CampaignScreens
 		mp.stars = Enumerable.Range(0, 6).Select(i => Kit.Child(missions.gameObject, "Stars/Star" + i + "/Star/ImageSilver").transform.parent.parent.gameObject).ToArray();
 		mp.starAnimators = mp.stars.Select(s => s.AddComponent<Animator>()).ToArray();
 		mp.desc = Kit.Child(missions.gameObject, "Description/Text", typeof(Text)).GetComponent<Text>();
-		mp.medalIcons = Enum.GetValues(typeof(Campaign)).Cast<object>().Select(_ => Blank()).ToArray();
-		mp.medalIconsFinished = Enum.GetValues(typeof(Campaign)).Cast<object>().Select(_ => Blank()).ToArray();
+		mp.medalIcons = Kit.BlankSprites(Enum.GetValues(typeof(Campaign)).Length);
+		mp.medalIconsFinished = Kit.BlankSprites(Enum.GetValues(typeof(Campaign)).Length);
 		mp.continueButton = Button(missions.transform, "Continue", "CONTINUE", missions.Next, () => missionAnim.Play("FadeOut"));
 		mp.backButton = Button(missions.transform, "Back", "BACK", missions.Back);
 		mp.diaryutton = Button(missions.transform, "Diary", "DIARY", missions.Diary);
@@ -89,7 +88,7 @@ static class CampaignScreens
 			gp.generalBanners[i] = Kit.Obj("Banner" + i, general.transform);
 			gp.generalButtons[i].SetActive(i <= (int)GeneralType.Support);
 		}
-		general.heroImages = Enumerable.Range(0, generals * campaigns).Select(_ => Blank()).ToArray();
+		general.heroImages = Kit.BlankSprites(generals * campaigns);
 		int skills = typeof(SkillSystemPrototype.SkillTree).GetFields().Length;
 		gp.skillButtons = new Toggle[skills];
 		for (int i = 0; i < skills; i++)

@@ -26,9 +26,8 @@ static class InfoPanel
 				Kit.Child(card, part, typeof(Image));
 		}
 		var info = panel.GetComponent<InfoPanelUI>();
-		info.backgrounds = Blank(Enum.GetValues(typeof(Country)).Length);
-		info.seats = Blank(Enum.GetValues(typeof(SeatType)).Length);
+		info.backgrounds = Kit.BlankSprites(Enum.GetValues(typeof(Country)).Length);
+		info.seats = Kit.BlankSprites(Enum.GetValues(typeof(SeatType)).Length);
 	}
 
-	static Sprite[] Blank(int n) => Enumerable.Range(0, n).Select(_ => Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f))).ToArray();
 }

@@ -15,12 +15,11 @@ static class PurchasePanelScreens
 	public static void InGame(InGameUI inGame)
 	{
 		// The info panel's icon for a building (a selected station shows it): a blank sprite in its atlas.
-		var icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
+		var icon = Kit.BlankSprites(1)[0];
 		icon.name = "def_building_001";
 		UnityEngine.StandIn.Player.RegisterResource("UI/InGameUI/Units/infopanel_misc/" + icon.name, icon);
 		// The cooldown clock's frames a button shows while the station waits for its next train: blank ones.
-		inGame.cooldowns = new Sprite[11];
-		for (int i = 0; i < inGame.cooldowns.Length; i++) inGame.cooldowns[i] = icon;
+		inGame.cooldowns = Kit.BlankSprites(11);
 		foreach (var toggle in inGame.commandPanel.GetComponentsInChildren<Toggle>(true))
 		{
 			var button = toggle;

@@ -231,7 +231,7 @@ static class Scenes
 		var groups = ui.GetComponentInChildren<ControlGroupUI>();
 		groups.groups = Enumerable.Range(0, 10).Select(i => Kit.Obj("Group" + i, groups.transform)).ToArray();
 		foreach (var g in groups.groups) Views(g, "Background", "BackgroundInactive", "Icon");
-		groups.sprites = Enumerable.Range(0, 11).Select(_ => Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f))).ToArray();
+		groups.sprites = Kit.BlankSprites(11);
 		groups.groupAnim = Kit.Obj("GroupAnim", groups.transform);
 		Views(groups.groupAnim, "Image:Image,Animator");
 		// The tutorial popup, with the Continue button the scene wires to TutorialSystemUI.ContinueButton.

@@ -48,11 +48,12 @@ static class SkirmishMapScene
 		var store = GameObject.Find("UnitStore").transform;
 		var flags = new[] { new Vector3(0f, 0f, -60f), new Vector3(-60f, 0f, 30f), new Vector3(60f, 0f, 30f), new Vector3(0f, 0f, 90f), new Vector3(0f, 0f, -150f) };
 		// A railway station behind each side's start, where domination's purchases arrive by train.
-		Placed("Station_West", station, new Vector3(-150f, 0f, -50f), store);
-		Placed("Station_East", station, new Vector3(150f, 0f, -50f), store);
+		foreach (var (stationName, at) in new[] { ("Station_West", new Vector3(-150f, 0f, -50f)), ("Station_East", new Vector3(150f, 0f, -50f)) })
+		{
+			Placed(stationName, station, at, store);
+			SkirmishRailway.Rails(stationName, at, design);
+		}
 		PurchasePanelScreens.Stations(store);
-		SkirmishRailway.Rails("Station_West", new Vector3(-150f, 0f, -50f), design);
-		SkirmishRailway.Rails("Station_East", new Vector3(150f, 0f, -50f), design);
 		for (int i = 0; i < flags.Length; i++)
 		{
 			Placed("Flag_" + (char)('A' + i), flag, flags[i], store);
@@ -91,9 +92,8 @@ static class SkirmishMapScene
 				Kit.Obj("Image", box.transform, typeof(UnityEngine.UI.Image));
 				Kit.Obj("Text", box.transform, typeof(UnityEngine.UI.Text));
 			}
-		Sprite Icon(int _) => Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
-		if (ui.fourColorModeStarters == null || ui.fourColorModeStarters.Length < 3) ui.fourColorModeStarters = Enumerable.Range(0, 3).Select(Icon).ToArray();
-		if (ui.nineColorModeStarters == null || ui.nineColorModeStarters.Length < 8) ui.nineColorModeStarters = Enumerable.Range(0, 8).Select(Icon).ToArray();
+		if (ui.fourColorModeStarters == null || ui.fourColorModeStarters.Length < 3) ui.fourColorModeStarters = Kit.BlankSprites(3);
+		if (ui.nineColorModeStarters == null || ui.nineColorModeStarters.Length < 8) ui.nineColorModeStarters = Kit.BlankSprites(8);
 	}
 
 	// The results screen's team tab, which a multiplayer game shows: a slot per player with the parts ResultsMenuUI.Show fills.
