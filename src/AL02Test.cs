@@ -13,6 +13,7 @@ public class AL02Test : MissionTest
     private List<Location> markerLocations;
     private ServerUnit dozer1;
     private ServerUnit dozer2;
+    private bool reinforcementsAdded;
 
     private enum ObjectiveState
     {
@@ -78,7 +79,7 @@ public class AL02Test : MissionTest
                 this.CallAirStrike(AircraftType.HeavyBomber, this.GetLocation("L_obj3_2"));
             });
             List<ServerUnit> squad = new List<ServerUnit>();
-            squad = this.player1Infantry;
+            squad.AddRange(this.player1Infantry);
             squad.AddRange(this.player1CombatVehicles);
             this.AttackMoveToPoint(squad, this.GetLocation("L_autotestGather4").position, false, null, new UnitGroup.CommandDelegate(this.AssaultEncampment2), 5f);
         }
@@ -88,8 +89,9 @@ public class AL02Test : MissionTest
     {
         // This fires only for a G_p1_Reinf2 unit entering L_starter. Reinf1 and Reinf2 are both
         // added to the role lists at that moment.
-        if (locationName == "L_starter" && unit.unitGroup != null && unit.unitGroup.name == "G_p1_Reinf2")
+        if (locationName == "L_starter" && unit.unitGroup != null && unit.unitGroup.name == "G_p1_Reinf2" && !this.reinforcementsAdded)
         {
+            this.reinforcementsAdded = true;
             List<ServerUnit> units = this.GetUnitGroup("G_p1_Reinf2").units;
             List<ServerUnit> units2 = this.GetUnitGroup("G_p1_Reinf1").units;
             this.player1CombatVehicles.AddRange(this.GetTanksFromList(units2));
@@ -233,7 +235,7 @@ public class AL02Test : MissionTest
             case 4:
             {
                 List<ServerUnit> combinedUnits = new List<ServerUnit>();
-                combinedUnits = this.player1Infantry;
+                combinedUnits.AddRange(this.player1Infantry);
                 combinedUnits.AddRange(this.player1CombatVehicles);
 
                 UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
@@ -268,7 +270,7 @@ public class AL02Test : MissionTest
     private void AssaultEncampment(UnitGroup unitGroup)
     {
         List<ServerUnit> combinedUnits = new List<ServerUnit>();
-        combinedUnits = this.player1Infantry;
+        combinedUnits.AddRange(this.player1Infantry);
         combinedUnits.AddRange(this.player1CombatVehicles);
 
         UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
@@ -296,7 +298,7 @@ public class AL02Test : MissionTest
     private void AssaultSecondAA(UnitGroup unitGroup)
     {
         List<ServerUnit> squad = new List<ServerUnit>();
-        squad = this.player1Infantry;
+        squad.AddRange(this.player1Infantry);
         squad.AddRange(this.player1CombatVehicles);
         UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
         UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.Demolish);
@@ -320,7 +322,7 @@ public class AL02Test : MissionTest
     private void AssaultEncampment2(UnitGroup unitGroup)
     {
         List<ServerUnit> combinedUnits = new List<ServerUnit>();
-        combinedUnits = this.player1Infantry;
+        combinedUnits.AddRange(this.player1Infantry);
         combinedUnits.AddRange(this.player1CombatVehicles);
 
         UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
