@@ -30,6 +30,8 @@ public class AL05Test : MissionTest
     /// </summary>
     private bool grenadesCanBeThrown;
 
+    private bool reinf1Arrived;
+
     protected override void OnServerStart()
     {
         player1Infantry = new List<ServerUnit>();
@@ -196,8 +198,9 @@ public class AL05Test : MissionTest
 
     internal override void OnUnitEnteredLocation(string locationName, ServerUnit unit)
     {
-        if (locationName == "L_Reinf1_Arrive" && unit.unitGroup != null && unit.unitGroup.name == "G_p1Reinf1")
+        if (!reinf1Arrived && locationName == "L_Reinf1_Arrive" && unit.unitGroup != null && unit.unitGroup.name == "G_p1Reinf1")
         {
+            reinf1Arrived = true;
             // Grenades are switched off once the first reinforcements arrive.
             grenadesCanBeThrown = false;
             List<ServerUnit> reinf1 = new List<ServerUnit>();
