@@ -62,7 +62,7 @@ public class AL05_Obj2 : ObjectiveLogic
 		}
 		// Success needs all three bunker groups; with Def2a counted at start, only two wipes are
 		// still needed.
-		if (objectivesCompleted == 3)
+		if (objectivesCompleted == 3 && objState == 0)
 		{
 			SetObjectiveSuccess();
 			objState++;
