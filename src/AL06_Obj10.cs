@@ -42,6 +42,7 @@ public class AL06_Obj10 : ObjectiveLogic
 			{
 				this.stateObj10 = -1;
 				this.markerObj10.Destroy();
+				this.SetObjectiveSuccess();
 				this.MissionChatter(Portrait.US_Commander, "al06_cmdr07", 0f, 2f, MissionVoiceMode.Normal);
 			}
 		}
