@@ -145,7 +145,7 @@ public class AL06_Obj9 : ObjectiveLogic
 				}
 			}
 			// tankTimer is a schedule clock and each branch fires on one exact value. If a convoy
-			// vehicle is already dead, its branch adds 7, 10 or 16 to skip ahead. That shifts
+			// vehicle is already dead, its branch adds 3, 7, 10 or 16 to skip ahead. That shifts
 			// which later values the clock will hit, so changing any step or skip can make later
 			// branches unreachable. The westAllMovedOut and eastAllMovedOut flags silence a whole
 			// front once its lead vehicle dies.
@@ -248,7 +248,7 @@ public class AL06_Obj9 : ObjectiveLogic
 					}
 					else
 					{
-						this.tankTimer += 16;
+						this.tankTimer += Obj9DelayAtom;
 					}
 					this.CreateGeInfantryWave("G_W_inf4", "L_wcVehicleID10infSpawn");
 					this.AttackMoveToLocation("G_W_inf4", "L_W_infTarget", MoveMode.Normal, null);
