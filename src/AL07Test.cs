@@ -16,6 +16,7 @@ public class AL07Test : MissionTest
     private List<ServerUnit> player1Artillery;
     private List<ServerUnit> player1Infantry2;
     private bool grenadesCanBeThrown;
+    private bool reinf2Gathered;
 
     private enum ObjectiveState
     {
@@ -154,10 +155,10 @@ public class AL07Test : MissionTest
     internal override void OnUnitEnteredLocation(string locationName, ServerUnit unit)
     {
         // The group check stops any other unit passing through L_Reinf2_Arrived from starting this
-        // sequence; every Reinf2 unit that enters will pass it, though, so the lists can take
-        // duplicates.
-        if ((locationName == "L_Reinf2_Arrived") && unit.unitGroup != null && unit.unitGroup.name == "G_p1_Reinf2")
+        // sequence; only the first Reinf2 unit to enter starts it, so the lists take the group once.
+        if ((locationName == "L_Reinf2_Arrived") && unit.unitGroup != null && unit.unitGroup.name == "G_p1_Reinf2" && !reinf2Gathered)
         {
+            reinf2Gathered = true;
             List<ServerUnit> unitList = GetUnitGroup("G_p1_Reinf2").units;
 
             player1Infantry2.AddRange(GetInfantryFromList(unitList));
