@@ -34,7 +34,7 @@ public class AL07_Obj3 : ObjectiveLogic
     /// <summary>
     /// Starts at 2 for the two repair units. Sinking is counted in OnServerUpdate and death in
     /// OnUnitDied, and the objective fails at 0. A unit that sinks and later dies before the bridge
-    /// is complete is counted by both paths.
+    /// is complete is counted only once.
     /// </summary>
     private int repairAlive = 2;
 
@@ -272,7 +272,7 @@ public class AL07_Obj3 : ObjectiveLogic
         {
             // Deaths after the bridge is complete do not count toward failure, since the repair
             // units are no longer needed.
-            if (!bridgeCompleted)
+            if (!bridgeCompleted && !(unit.name == "US_repair" ? repair1Sinked : repair2Sinked))
             {
                 repairAlive--;
             }
