@@ -132,8 +132,8 @@ public class AL07_Obj4 : ObjectiveLogic
         }
 
         // This success can only happen once, because each group name is wiped out once and
-        // wipedCount hits 2 exactly once.
-        if (wipedCount == 2)
+        // only the wipe of a defender group that brings wipedCount to 2 reaches it.
+        if (wipedCount == 2 && (wipedGroup.name == "G_p2_Def4_1" || wipedGroup.name == "G_p2_Def4_2"))
         {
             SetObjectiveSuccess();
             MissionChatter(Portrait.US_Commander, "al07_cmdr9", 0, 2, MissionVoiceMode.Normal);
