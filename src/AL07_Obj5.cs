@@ -43,9 +43,8 @@ public class AL07_Obj5 : ObjectiveLogic
 
     public override void OnServerUpdate()
     {
-        // Unlike Obj3, this check does not look at timerStarted. The relief countdown therefore
-        // starts at OnStart, not when combat begins.
-        if (m.serverFrameCount % 20 == 0)
+        // The relief countdown only runs while timerStarted is set, so it starts when combat begins.
+        if (timerStarted && m.serverFrameCount % 20 == 0)
         {
             if (timer % 20 == 0)
             {
@@ -152,9 +151,10 @@ public class AL07_Obj5 : ObjectiveLogic
         }
 
         // The two conditions can be met in either order, so success is checked on every wipe-out.
-        // It will fire again if a later wipe-out happens after both are true.
+        // It fires only once.
         if (castleSecured && reinfDefeated)
         {
+            castleSecured = false;
             markerObj5.Destroy();
             SetObjectiveSuccess();
             MissionChatter(Portrait.US_Commander, "al07_cmdr10", 0, 2, MissionVoiceMode.Normal);
