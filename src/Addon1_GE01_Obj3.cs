@@ -222,7 +222,7 @@ public class Addon1_GE01_Obj3 : ObjectiveLogic
                     // The escaping unit is removed either way, but only the first escape fails the
                     // objective.
                     this.RemoveUnit(unit);
-                    if(obj3State >= 0)
+                    if(obj3State == 0)
                     {
                         this.obj3State = -1;
                         this.SetObjectiveFailed();
