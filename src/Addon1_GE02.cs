@@ -740,9 +740,8 @@ public class Addon1_GE02 : Mission
         }
 
         /// <summary>
-        /// Ordering rule: armor first, then vehicles, then higher front armor, then lower hp. The
-        /// checks only test the first argument, so Compare(a, b) and Compare(b, a) can both return
-        /// -1; the resulting order depends on how List.Sort pairs elements.
+        /// Ordering rule: armor first, then vehicles, then higher front armor, then lower hp. Each
+        /// check is applied in both directions, so Compare(a, b) and Compare(b, a) agree.
         /// </summary>
         public int Compare(ServerUnit unit, ServerUnit otherUnit)
         {
@@ -751,14 +750,29 @@ public class Addon1_GE02 : Mission
                 return -1;
             }
 
+            if (otherUnit.prototype.type == UnitType.Armor && unit.prototype.type != UnitType.Armor)
+            {
+                return 1;
+            }
+
             if (unit.prototype.type == UnitType.Vehicle && otherUnit.prototype.type != UnitType.Vehicle)
             {
                 return -1;
             }
 
+            if (otherUnit.prototype.type == UnitType.Vehicle && unit.prototype.type != UnitType.Vehicle)
+            {
+                return 1;
+            }
+
             if (unit.prototype.frontArmor > otherUnit.prototype.frontArmor)
             {
                 return -1;
+            }
+
+            if (unit.prototype.frontArmor < otherUnit.prototype.frontArmor)
+            {
+                return 1;
             }
 
             return unit.state.hp.CompareTo(otherUnit.state.hp);
