@@ -274,9 +274,9 @@ public class Addon3_FI01_Suomussalmi : Mission {
 
         if (unit.state.player == PlayerId.Player2)
         {
-            // Entering the north area starts objective 3 only if it has not begun; Obj3.OnStart
-            // sets obj3started.
-            if (locationName == "L_obj_3_north" && obj3started == false)
+            // Entering the north area starts objective 3 only if it has not begun (Obj3.OnStart
+            // sets obj3started) and the first wreck has not died, which opens objective 4 instead.
+            if (locationName == "L_obj_3_north" && obj3started == false && obj3TankDied == false)
             {
                 // Disabled first so later units entering cannot create a second objective 3.
                 DisableLocation(locationName);
