@@ -125,7 +125,11 @@ public class Addon3_FI01_Suomussalmi_Obj4 : ObjectiveLogic
 		if (MonoBehaviourSingleton<MissionHelper>.instance.lastChatter.chatterCode == "a3_fin01_cmdr_04")
 		{
 			base.CreateObjective<Addon3_FI01_Suomussalmi_Obj5>("a3_fin01_obj_05", new object[0]);
-			this.m.markerObjAirplaneSpot_2.Destroy();
+			if (!this.m.airplaneSpotPosDone2)
+			{
+				this.m.markerObjAirplaneSpot_2.Destroy();
+				this.m.airplaneSpotPosDone2 = true;
+			}
 			this.HideObjective();
 			this.DestroyObjective();
 		}
