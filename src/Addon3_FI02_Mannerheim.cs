@@ -246,7 +246,7 @@ public class Addon3_FI02_Mannerheim : Mission
 		this.GetUnitGroup("G_player1_Infantry").ShowUnitGroup(false);
 		foreach (UnitGroup group in GameLogic.instance.unitGroups.Values)
 		{
-			if (group.GetActiveUnitCount(true, false) <= 0 || group.units[0].state.player != PlayerId.Player3)
+			if (group.GetActiveUnitCount(true, false) <= 0 || group.units[0].state.player == PlayerId.Player3)
 			{
 				if (group.name.Contains("Reinforcement"))
 				{
