@@ -595,10 +595,12 @@ public class Addon3_FI02_Mannerheim_MissionTest : MissionTest
             // works if the marker sits exactly on that location.
             if (marker.position == GetLocation("L_obj3_leftBunker").position)
             {
-                // Takes the last two infantry as the KV-1 crew. After the merge at moveTo_29 those
-                // can be objective 2 squad units.
-                ServerUnit inf2 = player1AllInfantry.units[player1AllInfantry.units.Count - 1];
-                ServerUnit inf1 = player1AllInfantry.units[player1AllInfantry.units.Count - 2];
+                // Takes the last two infantry not yet on their way into a vehicle as the KV-1
+                // crew. The rescue crews sent by InitRescueOperaton stay in the list until they
+                // board (TestControlGroup.Update drops them then), so they are skipped here.
+                List<ServerUnit> freeInfantry = player1AllInfantry.units.Where(u => u.state.currentCommandType != UnitCommandType.LoadUnit).ToList();
+                ServerUnit inf2 = freeInfantry[freeInfantry.Count - 1];
+                ServerUnit inf1 = freeInfantry[freeInfantry.Count - 2];
                 LoadUnitsIntoUnit(new List<ServerUnit> { inf2, inf1 }, GetUnitByName("SU_KV-1_autoTest_rescue_4"), false);
                 ServerUnit rescueVehicle = GetUnitByName("SU_Recovery_Voroshilovets_autoTest_rescue");
                 UnitCommand towTank = new UnitCommand(UnitCommandType.RequestRescueTow);
