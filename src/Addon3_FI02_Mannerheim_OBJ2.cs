@@ -102,12 +102,12 @@ public class Addon3_FI02_Mannerheim_OBJ2 : ObjectiveLogic
 		Dictionary<ServerUnit, int> rightBuildings = GetBuildingsInLocation("L_obj2_rightSideBuildings");
 		Dictionary<ServerUnit, int> leftBuildings = GetBuildingsInLocation("L_obj2_leftSideBuildings");
 
-		// Total free capacity is counted from current occupancy, e.g. two buildings with 1 and 0
-		// occupants count as 1. Units beyond it spill to the right side.
+		// Total free capacity is each building's crew capacity minus its current occupancy,
+		// summed. Units beyond it spill to the right side.
 		int leftBuildingCapacity = 0;
 		foreach (KeyValuePair<ServerUnit, int> pair in leftBuildings)
 		{
-			leftBuildingCapacity += pair.Value;
+			leftBuildingCapacity += pair.Key.GetCrewNumber() - pair.Value;
 		}
 
 		List<ServerUnit> leftSideUnits = new List<ServerUnit>();
