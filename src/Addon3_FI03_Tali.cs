@@ -396,17 +396,17 @@ public class Addon3_FI03_Tali : Mission
 
                 if (line3RandomLocation == 1)
                 {
-                    // SpawnLocations holds five entries, while the third line has only three
-                    // points; index 0 to 2 therefore spawns the wave at West, West and Center.
-                    SpawnWave(SpawnLocations[line3Location], thirdDefenseLinePaths[line3Location] + "_1");
+                    // FinalSpawnLocations holds three entries, one for each point of the third
+                    // line; index 0 to 2 therefore spawns the wave at West, Center and East.
+                    SpawnWave(FinalSpawnLocations[line3Location], thirdDefenseLinePaths[line3Location] + "_1");
                 }
                 else if (line3RandomLocation == 2)
                 {
-                    SpawnWave(SpawnLocations[line3Location], thirdDefenseLinePaths[line3Location] + "_2");
+                    SpawnWave(FinalSpawnLocations[line3Location], thirdDefenseLinePaths[line3Location] + "_2");
                 }
                 else
                 {
-                    SpawnWave(SpawnLocations[line3Location], thirdDefenseLinePaths[line3Location]);
+                    SpawnWave(FinalSpawnLocations[line3Location], thirdDefenseLinePaths[line3Location]);
                 }
                 
                 SendMinimapWarning(MinimapWarningType.Normal, thirdDefenseLineBreaches[line3Location]);
