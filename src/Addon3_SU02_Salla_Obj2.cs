@@ -298,7 +298,7 @@ public class Addon3_SU02_Salla_Obj2 : ObjectiveLogic
             stateObj2 = 3;
             MissionChatter(Portrait.SU_Commander, "a3_su02_cmdr05", 0, 2, MissionVoiceMode.Normal);
         }
-        if (stateObj2 == 3)
+        else if (stateObj2 == 3)
         {
             stateObj2 = 4;
             CreateObjective<Addon3_SU02_Salla_Obj3>("a3_su02_obj3");
