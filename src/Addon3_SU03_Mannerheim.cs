@@ -44,7 +44,7 @@ public class Addon3_SU03_Mannerheim : Mission
         "P_minePath_1", 25, GetLocation("L_mineOperation_Fallback_1"));
 
 		mineOperation2 = new MineOperation(GetUnitByName("MinerTruck_2"), GetUnitByName("Miner_2"),
-        "P_minePath_1", 25, GetLocation("L_mineOperation_Fallback_1"));
+        "P_minePath_2", 25, GetLocation("L_mineOperation_Fallback_2"));
 
 		SetPlayerTeam(PlayerId.Player1, TeamId.Team1);
 		SetPlayerTeam(PlayerId.Player2, TeamId.Team2);
