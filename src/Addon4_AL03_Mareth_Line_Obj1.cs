@@ -59,7 +59,7 @@ public class Addon4_AL03_Mareth_Line_Obj1 : ObjectiveLogic
 		{
 			return;
 		}
-		if (!obj1Failed)
+		if (!obj1Failed && !obj1LineBreaked)
 		{
 			CheckSnipersObj1();
 		}
