@@ -542,11 +542,12 @@ public class Addon4_AX01_Sidi : Mission
             }
             // Trucks are regrouped one frame later so they have finished unloading before the
             // regroup.
+            UnitGroup starterGroup = unit.unitGroup;
             DelayCallNextFrame(() =>
             {
-                for (int i = unit.unitGroup.units.Count - 1; i >= 0; i--)
+                for (int i = starterGroup.units.Count - 1; i >= 0; i--)
                 {
-                    ServerUnit unit2 = unit.unitGroup.units[i];
+                    ServerUnit unit2 = starterGroup.units[i];
                     if (unit2.prototype.subtype == Subtype.Transporter)
                     {
                         SetUnitGroup(unit2, "G_player3_SouthTeam_trucks");
