@@ -297,7 +297,7 @@ public class AssetBundleManager : MonoBehaviour
                 {
                     continue;
                 }
-                string assetPath = path + "/" + files[i].Name;
+                string assetPath = files[i].FullName;
                 var assets = AssetBundle.LoadFromFile(assetPath);
                 if (assets == null)
                 {
