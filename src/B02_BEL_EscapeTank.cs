@@ -149,9 +149,9 @@ public class B02_BEL_EscapeTank : ObjectiveLogic
         }
 
         bool inCombat = IsEscapeTankAreaInCombat();
-        // Only changes of combat status touch the text and neutrality, so the crew is not
-        // rewritten every five seconds.
-        if (lastKnownCombatStatus != inCombat)
+        // Only changes of combat status, or a tank whose neutrality does not match it, touch the
+        // text and neutrality, so the crew is not rewritten every five seconds.
+        if (lastKnownCombatStatus != inCombat || m.escapeTank.state.isNeutralTarget == inCombat)
         {
             lastKnownCombatStatus = inCombat;
             string localization = lastKnownCombatStatus ? "b02_02_outofcombat" : "b02_02";
