@@ -679,7 +679,7 @@ public class B03_DesertRaid_Obj13 : ObjectiveLogic
     {
         // The lead unit reaching L_obj12mark is moved to L_obj13mark and state 6 is set; the sgt12
         // radio line that follows triggers the final barrage.
-        if (unit == m.coreGroup.units[0] && locationName == "L_obj12mark")
+        if (stateObj13 == 5 && unit == m.coreGroup.units[0] && locationName == "L_obj12mark")
         {
             m.cutsceneCamera.UnfollowUnits();
             m.coreGroup.units[0].Teleport(GetLocation("L_obj13mark").position);
