@@ -377,6 +377,10 @@ public class BriefingUI : MonoBehaviourSingleton<BriefingUI>
         {
             loading.SetActive(false);
             loadProgress.SetActive(false);
+            start.SetActive(true);
+            startController.SetActive(true);
+            if (Controller.instance)
+                Controller.instance.InitButtons(gameObject);
         }
 
 		// A new video starts only when the voice timer is 0, and ClientUpdate is the only code
