@@ -143,7 +143,7 @@ public class BuildingDriver : DriverBase
                     ? this.currentCommand.command.targetPoint
                     : this.currentCommand.command.targetUnit.ServerPosition;
 
-                var alignment = new Angle();
+                var alignment = Angle.FromDir((Vec2)(target - this.unit.ServerPosition));
                 var needToAlign = false;
                 if (this.currentCommand.command.IncludesAlignment())
                 {
