@@ -194,11 +194,11 @@ public class BuildingFeedback : UnitFeedbackBase
             int number;
             // Uses the same two-digit numbering as the gunners, so "window_02..." goes to gunner
             // slot 1. Windows with no matching gunner slot are ignored.
-            if (mapTablesindex >= 0 && int.TryParse(name.Substring(mapTablesindex + "window_".Length, 2), out number))
+            if (mapTablesindex >= 0 && name.Length >= mapTablesindex + "window_".Length + 2 && int.TryParse(name.Substring(mapTablesindex + "window_".Length, 2), out number))
 			{
 				int arrayIndex = number - 1;
 				Window.Props props = Window.Props.None;
-				if (arrayIndex < gunners.Count)
+				if (arrayIndex < gunners.Count && gunners[arrayIndex] != null)
 				{
 					float direction = 1.0f;
 					// Outer windows swing the other way; a left-side window flips the direction
@@ -618,8 +618,8 @@ public class BuildingFeedback : UnitFeedbackBase
   {
     for (int i = 0, count = gunners.Count; i < count; ++i)
     {
-      // Assumes every slot is filled. A null gap left by the gunner numbering would throw here.
-      if (gunners[i].crew == crew) return i;
+      // Null gaps left by the gunner numbering are skipped.
+      if (gunners[i] != null && gunners[i].crew == crew) return i;
     }
     return -1;
   }
@@ -686,7 +686,7 @@ public class BuildingFeedback : UnitFeedbackBase
 				if (flags[i].gameObject)
 					flags[i].gameObject.SetActive(false);
 			}
-			else
+			else if (flags[i].gameObject)
 			{
 				flags[i].gameObject.SetActive(true);
 				// The flag rises with capture progress: at |captureState| 0 it sits at -5, and at
