@@ -334,7 +334,10 @@ public class BuildingServerModel : ServerModel
 			int count = this.gunners.Count;
 			for (int i = 0; i < count; i++)
 			{
-				this.gunners[i].crew = null;
+				if (this.gunners[i] != null)
+				{
+					this.gunners[i].crew = null;
+				}
 			}
 		}
 		else
@@ -343,7 +346,7 @@ public class BuildingServerModel : ServerModel
 			int count1 = this.gunners.Count;
 			while (num < count1)
 			{
-				if (this.gunners[num].crew != null)
+				if (this.gunners[num] != null && this.gunners[num].crew != null)
 				{
 					if (this.unit.crewManager.units.FindIndex((ServerUnit u) => u == this.gunners[num].crew) >= 0)
 					{
@@ -392,7 +395,10 @@ public class BuildingServerModel : ServerModel
 		int num1 = this.gunners.Count;
 		for (int k = 0; k < num1; k++)
 		{
-			this.gunners[k].requiredCrew = null;
+			if (this.gunners[k] != null)
+			{
+				this.gunners[k].requiredCrew = null;
+			}
 		}
 		this.OnCrewChanged();
 	}
@@ -475,7 +481,7 @@ public class BuildingServerModel : ServerModel
 		int count = this.gunners.Count;
 		for (int i = 0; i < count; i++)
 		{
-			if (this.gunners[i].crew == crew)
+			if (this.gunners[i] != null && this.gunners[i].crew == crew)
 			{
 				return i;
 			}
@@ -497,7 +503,7 @@ public class BuildingServerModel : ServerModel
 		int length = (int)serverUnitArray.Length;
 		for (int i = 0; i < length; i++)
 		{
-			serverUnitArray[i] = this.gunners[i].crew;
+			serverUnitArray[i] = (this.gunners[i] != null ? this.gunners[i].crew : null);
 		}
 		this.unit.AddEvent(new OnSetupBuildingCrew(serverUnitArray));
 	}
@@ -508,7 +514,7 @@ public class BuildingServerModel : ServerModel
 		int count = this.gunners.Count;
 		for (int i = 0; i < count; i++)
 		{
-			if (this.gunners[i].crew == crew)
+			if (this.gunners[i] != null && this.gunners[i].crew == crew)
 			{
 				num = i;
 				break;
