@@ -417,7 +417,7 @@ public class CargoManager
         // leaving. That expression is the last cargo not yet unloading.
         ServerUnit cargo = units[units.Count - unloadingUnits.Count - 1];
         if (cargo == null || cargo.isDead) {
-            CompleteCargoUnload(unit, null);
+            CompleteCargoUnload(cargo, null);
             return;
         }
 
