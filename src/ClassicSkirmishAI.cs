@@ -174,10 +174,10 @@ public class ClassicSkirmishAI: SkirmishAI {
     }
 
     private void InitCapturerGroups() {
+        int capturerGroupCount = numberOfCapturerGroups;
         if (AIStrength == Player.AIStrength.Easy) {
-            // Easy lowers the shared static count, which also holds for any AI created later in
-            // the same run.
-            numberOfCapturerGroups = 2;
+            // Easy lowers the count for this AI only.
+            capturerGroupCount = 2;
         }
         // Player id for the capturer groups are based on main groups.
         List<PlayerId> mainGroupPlayerIds = new List<PlayerId>();
@@ -193,7 +193,7 @@ public class ClassicSkirmishAI: SkirmishAI {
         }
         int mainGroupPlayerIdIdx = 0;
 
-        for (int i = 0; i < numberOfCapturerGroups; ++i) {
+        for (int i = 0; i < capturerGroupCount; ++i) {
             // The name holds team, player id and a number from 1 so each capturer group's name is
             // unique.
             string groupName = "UG_" + this.Team + "_" + mainGroupPlayerIds[mainGroupPlayerIdIdx] + "_Capturer_" + (i + 1);
@@ -887,7 +887,7 @@ public class ClassicSkirmishAI: SkirmishAI {
         }
         GroupInfo capturerGroup = GetCapturerGroup(capturableUnit);
         // GetCapturerGroup returns null when there are no main or capturer groups.
-        if (capturerGroup.groupType == SkirmishGroupType.Main || capturerGroup.groupType == SkirmishGroupType.Capturer) {
+        if (capturerGroup != null && (capturerGroup.groupType == SkirmishGroupType.Main || capturerGroup.groupType == SkirmishGroupType.Capturer)) {
             Debug.Log("LeaveUnitsAtCapturedUnit from group: " + capturerGroup.unitGroup.name);
             AddGuardToGroup(capturerGroup, guardGroup);
         }
