@@ -453,10 +453,10 @@ public class ClientWeapon {
 		// When left is not below right, the allowed arc crosses the angle wrap, so either bound
 		// alone is enough.
 		if (turretLeft < turretRight) {
-			return (angleToPoint.degrees + gunnerInfo.baseRotation >= turretLeft && angleToPoint.degrees <= turretRight);
+			return (angleToPoint.degrees >= turretLeft && angleToPoint.degrees <= turretRight);
 		}
 		else {
-			return (angleToPoint.degrees + gunnerInfo.baseRotation >= turretLeft || angleToPoint.degrees <= turretRight);
+			return (angleToPoint.degrees >= turretLeft || angleToPoint.degrees <= turretRight);
 		}
 	}
 	
