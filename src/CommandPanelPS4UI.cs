@@ -236,12 +236,16 @@ public class CommandPanelPS4UI : MonoBehaviourSingleton<CommandPanelPS4UI> {
                 if (pair.Value.image && button.image) {
                     pair.Value.image.sprite = button.image.sprite;
                 }
-                pair.Value.imagePressed.sprite = button.imagePressed.sprite;
+                if (pair.Value.imagePressed && button.imagePressed) {
+                    pair.Value.imagePressed.sprite = button.imagePressed.sprite;
+                }
             }
             if (pair.Value.currentType != button.currentType) {
                 pair.Value.currentType = button.currentType;
                 pair.Value.imageDefault.sprite = button.imageDefault.sprite;
-                pair.Value.imagePressed.sprite = button.imagePressed.sprite;
+                if (pair.Value.imagePressed && button.imagePressed) {
+                    pair.Value.imagePressed.sprite = button.imagePressed.sprite;
+                }
                 pair.Value.button.spriteState = button.button.spriteState;
             }
 
@@ -265,7 +269,7 @@ public class CommandPanelPS4UI : MonoBehaviourSingleton<CommandPanelPS4UI> {
             }
             // Cooldown is driven by the main button; the mirror gets no cooldown sprite when the
             // main button has none.
-            if (button.cooldown) {
+            if (button.cooldown && pair.Value.cooldown) {
                 if (button.cooldown.enabled) {
                     pair.Value.cooldown.enabled = true;
                     pair.Value.cooldown.sprite = button.cooldown.sprite;
