@@ -189,7 +189,7 @@ public abstract class ConnectionManager<TAddressInfo> : IConnectionManager
                 case NetworkEventType.DataEvent:
                     if (peer == null && localPeerId != PeerId.Server)
                         peer = TryToIdentifyConnection(connectionId);
-                    if (peer != null)
+                    if (peer != null && (peer.peerId == PeerId.Server || (PeerId)recBuffer[0] == peer.peerId))
                         OnDataEvent(channelId, dataSize);
                     break;
             }
