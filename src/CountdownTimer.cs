@@ -43,6 +43,7 @@ public class CountdownTimer : MonoBehaviour
 	internal void StopCountDownRoutine()
 	{
         if (countDownRoutine != null) StopCoroutine(countDownRoutine);
+		countDownRoutine = null;
 	}
     
 	IEnumerator CountDownRoutine()
