@@ -1055,7 +1055,7 @@ public class CrewManager
             var crewMember = units[i];
             if (i < unit.GetCrewNumber())
                 continue;
-            if (!unit.IsAlive())
+            if (!unit.IsAlive() || !crewMember.IsAlive())
                 continue;
             if (MonoBehaviourSingleton<GameLogic>.instance.isCountingDown)
                 UnloadWithFormation(crewMember, targetPoint, targetPoint != Vector3.zero, true);
