@@ -117,7 +117,7 @@ public class DPadPanelPS4UI : MonoBehaviourSingleton<DPadPanelPS4UI>
 			{
 				b.Value.prototype = actual.prototype;
 				b.Value.image.sprite = actual.image.sprite;
-				b.Value.imageDefault.sprite = actual.imageDefault.sprite;
+				if (b.Value.imageDefault) b.Value.imageDefault.sprite = actual.imageDefault.sprite;
 				b.Value.imagePressed.sprite = actual.imagePressed.sprite;
 			}
 		}
