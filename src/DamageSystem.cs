@@ -296,8 +296,8 @@ public class DamageSystem
     }
 
     /// <summary>
-    /// Bleeds one HP point per sufferHPLoseTime. Death events fire only on the tick that crosses
-    /// below zero, not on later ticks at 0.
+    /// Bleeds one HP point per sufferHPLoseTime. Death events fire only on the tick that reaches
+    /// zero, not on later ticks at 0.
     /// </summary>
     private void Suffering()
     {
@@ -310,7 +310,7 @@ public class DamageSystem
             {
                 unit.state.hp -= (1f / unit.GetFullHP());
             }
-            if (unit.state.hp < 0f)
+            if (unit.state.hp <= 0f)
             {
                 if (wasHpGreaterThanZero)
                 {
@@ -545,7 +545,7 @@ public class DamageSystem
 
         // Only the fractional carry-over is kept. A total of 2.3 leaves 0.3, so one lucky shot
         // cannot bank several future hits.
-        while (weapon.controlledRandom > 1f)
+        while (weapon.controlledRandom >= 1f)
         {
             weapon.controlledRandom--;
         }
@@ -615,6 +615,13 @@ public class DamageSystem
         var f = Mathf.Max(distToTarget - weapon.weaponInfo.minRange, 0) / (weapon.gunner.GetMaxRange() - weapon.weaponInfo.minRange);
 
         minScatter = Mathf.Min(weapon.weaponInfo.minScatter, weapon.gunner.Scatter);
+
+        if (weapon.weaponInfo.gunnerType == GunnerType.IndirectFire &&
+            MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(unit.state.player, SkillType.PrecisionAttack, unit.prototype.subtype))
+        {
+            minScatter = minScatter * SkillSystemPrototype.instance.skillParams.precisionAttack * 0.01f;
+        }
+
         maxScatter = minScatter + f * (weapon.gunner.Scatter - minScatter);
 
         var startScatter = minScatter;
@@ -629,12 +636,6 @@ public class DamageSystem
             MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(unit.state.player, SkillType.ArmyTelemeter, unit.prototype.subtype))
         {
             shotCount = shotCount * SkillSystemPrototype.instance.skillParams.armyTelemeter * 0.01f;
-        }
-
-        if (weapon.weaponInfo.gunnerType == GunnerType.IndirectFire &&
-            MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(unit.state.player, SkillType.PrecisionAttack, unit.prototype.subtype))
-        {
-            minScatter = minScatter * SkillSystemPrototype.instance.skillParams.precisionAttack * 0.01f;
         }
 
         // Changing the aim point, or losing sight of the target, resets the zeroing counter, so
