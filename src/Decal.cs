@@ -99,7 +99,7 @@ public class Decal : MonoBehaviour
 		}
 
 		// Link up with main material.
-		if (materialClone == null && material != null)
+		if (materialClone == null && genericPropeties.material != null)
 		{
 			material = genericPropeties.material;
 			materialClone = new Material(material);
@@ -399,6 +399,7 @@ public class DecalManager : MonoBehaviourSingletonEditMode<DecalManager>
 				camera.Key.RemoveCommandBuffer(CameraEvent.BeforeReflections, camera.Value);
             }
 		}
+		cameras.Clear();
 	}
 
 	private Mesh CreateGridMeshWithPadding(int width, int height)
