@@ -239,6 +239,9 @@ public class DefenseGroup
                 if (reserveGroup.helpedGroup != null)
                     continue;
 
+                if (incomingReinforcement.Contains(reserveGroup))
+                    continue;
+
                 if (reserveGroup.isGroupInCombat)
                     continue;
 
