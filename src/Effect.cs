@@ -199,7 +199,7 @@ public class Effect : MonoBehaviour
 			ParticleSystemRenderer component = particleSystems[i].GetComponent<ParticleSystemRenderer>();
 			// Any renderer with this shader is disabled on naval levels. A disabled renderer is
 			// then also skipped for bounds and durations.
-			if (MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel && component.sharedMaterial.shader.name == "Kite/FX/Kite Bump Distortion")
+			if ((bool)MonoBehaviourSingletonEditMode<TerrainManager>.Instance && MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel && component.sharedMaterial.shader.name == "Kite/FX/Kite Bump Distortion")
 			{
 				component.enabled = false;
 			}
@@ -313,9 +313,9 @@ public class Effect : MonoBehaviour
 		switch (minMaxCurve.mode)
 		{
 		case ParticleSystemCurveMode.Curve:
-			return GetMaxValue(minMaxCurve.curve);
+			return GetMaxValue(minMaxCurve.curve) * minMaxCurve.curveMultiplier;
 		case ParticleSystemCurveMode.TwoCurves:
-			return Mathf.Max(GetMaxValue(minMaxCurve.curveMin), GetMaxValue(minMaxCurve.curveMax));
+			return Mathf.Max(GetMaxValue(minMaxCurve.curveMin), GetMaxValue(minMaxCurve.curveMax)) * minMaxCurve.curveMultiplier;
 		case ParticleSystemCurveMode.Constant:
 			return minMaxCurve.constant;
 		case ParticleSystemCurveMode.TwoConstants:
