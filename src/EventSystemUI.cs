@@ -78,7 +78,7 @@ public class EventSystemUI : MonoBehaviourSingleton<EventSystemUI>
 				color = Color.green;
 				break;
 			case ObjectiveEventType.ObjectiveFailed:
-				sprite = objectiveCompleted;
+				sprite = objectiveFailed;
 				message = "ObjectiveFailed";
 				color = Color.red;
 				break;
