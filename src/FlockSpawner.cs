@@ -46,12 +46,12 @@ public class FlockSpawner {
         loc.y = Random.Range(-flock.startSpread, flock.startSpread);
         loc.z = Random.Range(-flock.startSpread, flock.startSpread);
 
-        // Aligned before adding the goal offset, so this uses the ground at the local offset, not
-        // at the spawn point.
+        // Aligned after adding the goal offset, so this uses the ground at the spawn point.
+        loc += (Vector3)flock.CurrentGoalPosition;
         if (flock.followTerrain)
             loc = TerrainManager.AlignToGround(loc);
 
-        return loc + (Vector3)flock.CurrentGoalPosition;
+        return loc;
     }
 
     void ApplyRandomScale(GameObject model) {
