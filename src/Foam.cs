@@ -208,9 +208,13 @@ public class Foam : MonoBehaviour
         }
 
         // Segment count per node span, e.g. length 7.4 at resolution 2 gives 4 samples. A span
-        // shorter than half the resolution rounds to 0, step becomes infinite, and no vertebrae
-        // are added for it.
+        // other than the last that is shorter than half the resolution rounds to 0, step becomes
+        // infinite, and no vertebrae are added for it; the last span keeps at least one segment.
         int perNodeSegs = Mathf.RoundToInt(l01 / resolution);
+        if (i == pointCount - 2)
+        {
+            perNodeSegs = Mathf.Max(perNodeSegs, 1);
+        }
         float step = 1f / perNodeSegs;
         FoamNode node = GetNode(i).GetComponent<FoamNode>();
         // Only the last span includes t = 1; other spans leave it out so the shared node is not
