@@ -225,6 +225,7 @@ public class Forest : MonoBehaviour
         List<TreePrototype> treePrototypes = new List<TreePrototype>();
         int totalModelCount = 0;
         bool error = false;
+        List<Forest> bakedForests = new List<Forest>();
 
         // Process and add prototypes
         foreach (Forest forest in forests)
@@ -311,7 +312,7 @@ public class Forest : MonoBehaviour
             }
 
             totalModelCount += forest.models.Length;
-            forest.enabled = false; // switched off so once baked it doesnt get baked again
+            bakedForests.Add(forest);
         }
 
         if (error)
@@ -320,5 +321,10 @@ public class Forest : MonoBehaviour
         }
 
         MonoBehaviourSingletonEditMode<TerrainManager>.Instance.SetTrees(treePrototypes.ToArray(), treeInstances.ToArray());
+
+        foreach (Forest forest in bakedForests)
+        {
+            forest.enabled = false; // switched off so once baked it doesnt get baked again
+        }
     }
 }
