@@ -269,11 +269,12 @@ public class GE02Test : MissionTest
             // find new bridgeBuilder if last one died BEFORE bridge is built
             foreach (ServerUnit u in player1Support.units)
             {
-                if (u.prototype.subtype == Subtype.Repair)
+                if (u.prototype.subtype == Subtype.Repair && !ReferenceEquals(u, unit))
                 {
                     bridgeBuilder = u;
                     UnitGroup pg = GetUnitGroup("PontoonSouth");
                     DeployBridge(bridgeBuilder, pg.units[0], false);
+                    break;
                 }
             }
          }
