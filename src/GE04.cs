@@ -76,6 +76,7 @@ public class GE04 : Mission
     private UInt64 startDelay = 0;            // this mission second will start mission chatter
     private int startingChatState = 0;
     private bool finalWords;                // finally comander at the end of the game
+    private bool finalWordsStarted = false; // final chatter already started once
     private bool firstShotFired = false;
     private bool weatherChanged = false;    // weather already changed after enough platoon AND front wipeouts
 
@@ -246,10 +247,11 @@ public class GE04 : Mission
                 MissionChatter(Portrait.GE_Commander, "ge04_cmdr01");
             }
 
-            // Both flags stay true once set, and finalWords is cleared only when a chatter ends,
-            // so this chatter may start again every second until then.
-            if (frontWiped && platoonsWiped)
+            // Both flags stay true once set, so finalWordsStarted keeps this chatter from
+            // starting more than once.
+            if (!finalWordsStarted && frontWiped && platoonsWiped)
             {
+                finalWordsStarted = true;
                 finalWords = true;
                 MissionChatter(Portrait.GE_Commander, "ge04_cmdr08");
             }
