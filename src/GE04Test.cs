@@ -25,6 +25,7 @@ public class GE04Test : MissionTest
 	private int reconPlanesCalled;
 	public List<Vector3> attackPositions = new List<Vector3>();
 	private Vector3 firstAttackPos;
+	private bool firstAttackDone;
 	public List<Vector3> frontTargetList;
 
 	private void InitControlGroups()
@@ -143,9 +144,8 @@ public class GE04Test : MissionTest
 		{
 			attackPositions.Add (pos);
 			// Once six points are known, train and airfield are added, making eight, and the
-			// lowest z point becomes the opening target; every further marker adds three entries
-			// again.
-			if (attackPositions.Count >= 6) {
+			// lowest z point becomes the opening target; every further marker adds only itself.
+			if (attackPositions.Count == 6) {
 				attackPositions.Add (GetLocation ("L_train").position);
 				attackPositions.Add (GetLocation ("L_airfield").position);
 				firstAttackPos = attackPositions.OrderBy (v => v.z).First ();
@@ -173,8 +173,9 @@ public class GE04Test : MissionTest
 		Vector3 nextTarget;
 		// With eight or more targets the first attack goes to the lowest z point; after that the
 		// nearest remaining one is taken.
-		if (attackPositions.Count >= 8) {
+		if (!firstAttackDone && attackPositions.Count >= 8) {
 			nextTarget = firstAttackPos;
+			firstAttackDone = true;
 		} else {
 			nextTarget = GetNearestTarget (attackPositions, GetUnitListCenter (player1All.units));
 		}
