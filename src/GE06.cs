@@ -455,7 +455,9 @@ public class GE06_Obj3 : ObjectiveLogic {
             DestroyObjective();
         } else if (chatter == "cmd_generic05") {
             CreateObjective<GE06_Obj4>("ge06_obj04");
-            DestroyObjective();
+            if (m.obj3completed) {
+                DestroyObjective();
+            }
         } else if (chatter == "ge06_cmdr09") {
             CreateObjective<GE06_Obj4>("ge06_obj04");
         } else if (chatter == "ge06_cmdr03") {
