@@ -294,7 +294,11 @@ public class GE07Test : MissionTest
     /// </summary>
     void AttackObj2NextMilitaryPosition()
     {
-        // Expects obj2AttackPositions to be non-null and non-empty when called.
+        // Does nothing when obj2AttackPositions is null or empty.
+        if (obj2AttackPositions == null || obj2AttackPositions.Count == 0)
+        {
+            return;
+        }
         AttackMoveToPoint(player1All.units, GetObj2NearestTarget(obj2AttackPositions, GetUnitListCenter(player1All.units)), groupCompletionDelegate: delegate
         {
             if (obj2AttackPositions.Count > 0)
