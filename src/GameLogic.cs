@@ -2688,7 +2688,7 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
                 int count = u.GetLimitedCount(playerCount, false);
                 // Air strikes are recorded per aircraft type only for entries with no unit
                 // prototype and a type in range.
-                if (u.prototype == null && u.airSupport < AircraftType.None && u.airSupport > AircraftType.Fighter && count > 0)
+                if (u.prototype == null && u.airSupport < AircraftType.None && u.airSupport >= AircraftType.Fighter && count > 0)
                 {
                     reinforcementSource.reinforcementAirStrikes[(int)u.airSupport] = count;
                 }
@@ -2789,7 +2789,7 @@ public class GameLogic : MonoBehaviourSingleton<GameLogic>
             {
                 var mainGroupToReinforce = ai.GetMainGroupToReinforce(p);
 
-                if (mainGroupToReinforce != null)
+                if (mainGroupToReinforce != null && reinforcementSource.reinforcementLists[playerIdx] != null)
                 {
                     // Repair and supply units go to a support group if one exists. Otherwise
                     // everything joins the main group.
