@@ -85,7 +85,9 @@ public static class Ghost {
             prototype = unit.prototype;
 
 		// Only the heavy-gun branch can leave prototype null, when the deployer weapon is missing;
-		// this dereference then throws.
+		// nothing is drawn then.
+		if (prototype == null)
+			return;
 		MeshFilter[] meshFilters = prototype.feedback.model.GetComponentsInChildren<MeshFilter>(true);
 		for (int i = 0; i < meshFilters.Length; ++i) {
 			MeshFilter mf = meshFilters[i];
