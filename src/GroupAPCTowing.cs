@@ -159,8 +159,8 @@ public class GroupAPCTowing
 
     public ServerUnit TryGetClosestFreeTowable(ServerUnit tractor)
     {
-        // Returns null when the free list is empty.
-        return freeTowables.OrderBy(ft => 
+        // Returns null when no free towable passes the towing check.
+        return freeTowables.Where(ft => ServerUnit.CheckTowing(tractor, ft)).OrderBy(ft => 
                 Vector3.SqrMagnitude(tractor.ServerPosition - ft.ServerPosition)).FirstOrDefault();
     }
     
