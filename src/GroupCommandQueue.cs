@@ -36,8 +36,8 @@ class GroupCommandQueue
     // List of commands executed one frame late (when we have the target cached locally).
     List<QueueRecord> commandQueue = new List<QueueRecord>();
     /// <summary>
-    /// Units already claimed by a newer queued record this frame. It is rebuilt on every
-    /// ServerUpdate so older records do not start on units that newer ones still wait for.
+    /// Units already claimed by an older queued record this frame. It is rebuilt on every
+    /// ServerUpdate so newer records do not start on units that older ones still wait for.
     /// </summary>
     HashSet<ServerUnit> busyUnits = new HashSet<ServerUnit>();
 
@@ -386,7 +386,7 @@ class GroupCommandQueue
                     if (queueRecord.command.IsSingularGroupActionType())
                     {
                         // A singular action needs only one member that is idle and not claimed by
-                        // a newer record. The first such member ends the scan.
+                        // an older record. The first such member ends the scan.
                         actedOnSelective = isIdle && !busyUnits.Contains(unit);
                         canRemove = false; // do not remove at this point (need to check for all selected units)
 
@@ -397,11 +397,11 @@ class GroupCommandQueue
                     }
                     else
                     {
-                        if (!isIdle) // If any of the units is busy, the group is still busy
+                        if (!isIdle || busyUnits.Contains(unit)) // If any of the units is busy, the group is still busy
                         {
                             canRemove = false;
                         }
-                        // Claiming the units here keeps older records that share them waiting
+                        // Claiming the units here keeps newer records that share them waiting
                         // until this one has run.
                         busyUnits.Add(unit);
                     }
