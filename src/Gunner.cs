@@ -2263,7 +2263,7 @@ public class Gunner
             nearTargets = primaryTarget.crewManager.units;
 
         if (IsSelfTargetingGunner())
-            nearTargets.Add(unit);
+            nearTargets = new List<ServerUnit>(nearTargets) { unit };
 
         if (gunnerInfo.targetingMode == TargetingMode.TargetArea)
         {
