@@ -94,9 +94,9 @@ internal class IRCClient {
             // suffix.
             writer.WriteLine(USER.Replace("__NAME_HERE__", GetUserName()));
             writer.Flush();
-            // Registers with the plain prefix regardless of away state; SetAway sends the prefixed
+            // Registers with the nick matching the current away state; SetAway sends the other
             // variant once called.
-            writer.WriteLine("NICK " + nickPrefix + nick);
+            writer.WriteLine("NICK " + GetUserName());
             writer.Flush();
             writer.WriteLine("JOIN " + channel);
             writer.Flush();
