@@ -272,6 +272,7 @@ public class InGameMenuUI : MonoBehaviourSingleton<InGameMenuUI> {
 			return;
 		}
 		
+		isActive = true;
 		OpenGameMenu();
 	}
 
