@@ -183,11 +183,17 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 
     internal void FlashUIButtonEvent(CommandButtonType type, bool state)
     {
-        buttons[(int)type].flash = state;
+        if (!GetUIPositions().ContainsKey(type))
+        {
+            return;
+        }
+
+        int index = GetUIPositions()[type];
+        buttons[index].flash = state;
         // Ending a flash restores full opacity, so the button is not left part-faded.
         if (!state)
         {
-            Image i = buttons[(int)type].image;
+            Image i = buttons[index].image;
             Color c = i.color;
             c.a = 1;
             i.color = c;
