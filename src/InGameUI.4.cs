@@ -53,7 +53,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 
         foreach (Unit unit in MonoBehaviourSingleton<GameLogic>.instance.selectedClientUnits)
         {
-            if (unit.team != player.team)
+            if (!player || unit.team != player.team)
                 continue;
 
             // A factory counts only once capture is exactly 1, meaning fully captured. The first
