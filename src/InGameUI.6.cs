@@ -888,12 +888,12 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 			}
 			else if (heavyGunType != HeavyGunType.None && !foundOccupiedBuilding)
 			{
-				// When the deploy heavy gun command is already armed in GameInput, this refresh
-				// issues Stop instead of showing the button. That cancels the pending order as a
-				// side effect of redrawing the panel.
+				// When the deploy heavy gun command is already armed in GameInput, the button is
+				// shown held down so the pending order stays in place.
 				if (foundDeployHeavyGunCancel)
 				{
-					MonoBehaviourSingleton<CommandQueue>.instance.IssueCommand(UnitCommandType.Stop);
+					this.ShowButton(CommandButtonType.DeployHeavyGunButton, 0f);
+					this.StuckButton(CommandButtonType.DeployHeavyGunButton);
 				}
 				else
 				{
