@@ -566,10 +566,13 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 			primaryDirectionArrow = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(directionArrowMaterial, Vec2.zero, angle, hiddenCenter ? 0.0001f : 2.5f, false, 120f, false, true, true);
 			directionArrows.Add(new DirectionArrow(primaryDirectionArrow));
 		}
-		// A new formation line mesh and property block are made on every call, even when no arrow
-		// is added.
-		formationLineMesh = new Mesh();
-		formationLineMesh.name = "FormationLineMesh";
+		// The formation line mesh is made once and reused; a new property block is made on every
+		// call, even when no arrow is added.
+		if (!formationLineMesh)
+		{
+			formationLineMesh = new Mesh();
+			formationLineMesh.name = "FormationLineMesh";
+		}
 		materialProperties = new MaterialPropertyBlock();
 		materialProperties.SetFloat("_Alpha", 1f);
 	}
@@ -659,6 +662,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 				MonoBehaviourSingletonEditMode<DecalManager>.Instance.RemoveDecal(directionArrow.marker);
 			}
 			directionArrows.Clear();
+			rangeConeArrowOfHighlightedDeployedHeavyGuns.Clear();
 		}
 		foreach (Unit selectedClientUnit in MonoBehaviourSingleton<GameLogic>.instance.selectedClientUnits)
 		{
