@@ -490,21 +490,21 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 				// per world unit.
 				uvs.Add(new Vector2(0.5f, dist));
 
-				// Vertices are chained in pairs for MeshTopology.Lines; vertIndex is not advanced
-				// after a segment's end vertex, so the next segment's first vertex overwrites that
-				// index and the segments join without a gap.
-				if (vertIndex > 0)
+				// Vertices are chained in pairs for MeshTopology.Lines; each segment's first vertex
+				// sits on the previous segment's end point and is not linked back to it, so the
+				// segments join without a gap.
+				if (overdraw > 0)
 				{
 					indices.Add(vertIndex - 1);
 					indices.Add(vertIndex);
 				}
+				vertIndex++;
 
 				if (toEnd)
 				{
 					break;
 				}
 				overdraw++;
-				vertIndex++;
 			}
 			lastPos = pos;
 		}
