@@ -1734,9 +1734,8 @@ public class InfantryFeedback : UnitFeedbackBase {
 
                 GameLogic.instance.clientUnitByIndex.TryGetValue(unit.state.targetUnit, out targUnit);
 
-                // Assumes the target is in the client unit table; if TryGetValue fails, targUnit
-                // is null and this line throws.
-                float distanceToTarget = (unit.ServerPosition - targUnit.ServerPosition).magnitude;
+                // A target missing from the client unit table counts as far away.
+                float distanceToTarget = targUnit != null ? (unit.ServerPosition - targUnit.ServerPosition).magnitude : float.MaxValue;
 
                 if (distanceToTarget < 30f) {
                     animSpeedMultipler = animator.GetFloat("BanzaiRunningSpeed");
@@ -1935,14 +1934,14 @@ public class InfantryFeedback : UnitFeedbackBase {
             ServerHeavyGunDeployer weapon = unit.serverUnit.TryGetHeavyGunDeployerWeapon();
 
             // The packed gun shows on the back until it is deployed. If the deployer weapon is
-            // null, the else branch reads its state and throws.
+            // null, the packed gun is left as it is.
             if (weapon != null && !unit.HasMasterUnit() && weapon.CurrentState != ServerHeavyGunDeployer.State.Deployed) {
                 GameObject packedWeaponModel = weapon.GetPackedWeaponModel();
 
                 if (packedWeaponModel != null) {
                     ShowPackedWeapon(packedWeaponModel, spineTransform);
                 }
-            } else if (weapon.CurrentState == ServerHeavyGunDeployer.State.Deployed) {
+            } else if (weapon != null && weapon.CurrentState == ServerHeavyGunDeployer.State.Deployed) {
                 HidePackedWeapon();
             }
         } else if (packedWeapon != null) {
@@ -1967,7 +1966,7 @@ public class InfantryFeedback : UnitFeedbackBase {
         if (!isDead && unit.isDead) {
             isDead = true;
 
-            if (!unit.HasOwner() && ragdollEnabled) {
+            if (!unit.HasOwner() && InitRagdoll()) {
                 // The infantryman must have a ragdoll death in him: activating pre-generated rigidbodies 
                 // and colliders in places of his bones
                 ActivateRagdoll();
