@@ -53,9 +53,10 @@ public class IngameIntroUI : MonoBehaviourSingleton<IngameIntroUI> {
 		}
 		animationStarted = true;
 
-		panelAnimator.Play("Start");
-
 		gameObject.SetActive(true);
+
+		panelAnimator.Play("Start");
+		panelAnimator.Update(0f);
 
 		AnimatorStateInfo animState = panelAnimator.GetCurrentAnimatorStateInfo(0);
 		// Remembers the state entered by Play so ClientUpdate can tell when the animator has moved

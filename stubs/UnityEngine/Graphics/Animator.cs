@@ -37,6 +37,7 @@ namespace UnityEngine
 		{
 			return new AnimatorStateInfo(stateHash, shortHash, stateOffset + (Now - stateStart) * speed, 1f);
 		}
+		public void Update(float deltaTime) { }
 		public void Rebind() { stateHash = shortHash = 0; stateStart = Now; stateOffset = 0f; }
 
 		public void SetFloat(string name, float value) => floats[StringToHash(name)] = value;
