@@ -738,7 +738,7 @@ public class Addon2_JP03_Bataan : Mission
         {
             // The third objective is stored here. The fourth sets its own field from its objective
             // logic.
-            thirdObjective = CreateObjective<Addon2_JP03_Bataan_Obj3>("a2_jp03_obj2", 0, 0);
+            thirdObjective = CreateObjective<Addon2_JP03_Bataan_Obj3>("a2_jp03_obj3", 0, 0);
             return;
         }
 
