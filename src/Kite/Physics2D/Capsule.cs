@@ -64,7 +64,11 @@ namespace Kite.Physics2D {
 			penetration = radius + other.radius; //maximum penetration
 			//1st check: center lines intersect
 			if(this.segment.SegmentIntersection(other.segment, out intersection)) {
-				direction = other.segment.Direction.normalized;
+				Vec2 mid = (this.segment.P1 + this.segment.P2) * 0.5f;
+				direction = (mid - other.segment.ClosestPointOnSegment(mid)).normalized;
+				// A middle that lies on the other centre line gives no side; the push is then square to it.
+				if(direction == Vec2.zero)
+					direction = Vec2.Perpendicular(other.segment.Direction.normalized);
                 return true;
 			}
 
