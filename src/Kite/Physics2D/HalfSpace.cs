@@ -60,8 +60,8 @@ namespace Kite.Physics2D
                 // so a capsule end above the surface gives a positive distance.
                 float dist1 = hsAngle > 135 ? hs.boundary.z - ca.p1.z : ca.p1.z - hs.boundary.z;
                 float dist2 = hsAngle > 135 ? hs.boundary.z - ca.p2.z : ca.p2.z - hs.boundary.z;
-                // The capsule end nearer the boundary is used; a tie goes to p2.
-                if (Mathf.Abs(dist1) < Mathf.Abs(dist2))
+                // The capsule end deeper below the boundary is used; a tie goes to p2.
+                if (dist1 < dist2)
                     return GenerateCapsuleContact(a, b ,ca, hs, ca.p1, hs.direction.ToDir(), dist1);
                 else
                     return GenerateCapsuleContact(a, b, ca, hs, ca.p2, hs.direction.ToDir(), dist2);
@@ -73,7 +73,7 @@ namespace Kite.Physics2D
                 // sign.
                 float dist1 = hs.direction.degrees < 0 ? hs.boundary.x - ca.p1.x : ca.p1.x - hs.boundary.x;
                 float dist2 = hs.direction.degrees < 0 ? hs.boundary.x - ca.p2.x : ca.p2.x - hs.boundary.x;
-                if (Mathf.Abs(dist1) < Mathf.Abs(dist2))
+                if (dist1 < dist2)
                     return GenerateCapsuleContact(a, b, ca, hs, ca.p1, hs.direction.ToDir(), dist1);
                 else
                     return GenerateCapsuleContact(a, b, ca, hs, ca.p2, hs.direction.ToDir(), dist2);
@@ -82,13 +82,13 @@ namespace Kite.Physics2D
 
         private static ContactManifold GenerateCapsuleContact(Body a, Body b, Capsule ca, HalfSpace hs, Vec2 closePoint, Vec2 reflection, float distance)
         {
-            // Contact only when the end's centre lies within one radius of the boundary; a
-            // negative distance still counts while its magnitude is within the radius.
-            if (Mathf.Abs(distance) <= ca.radius)
+            // Contact only when the end's centre lies within one radius above the boundary or
+            // anywhere below it.
+            if (distance <= ca.radius)
             {
-                // Example: distance 0.3, radius 0.5 gives 0.3 + (0.3 - 0.5) * 0.5 = 0.2 along the
+                // Example: distance 0.3, radius 0.5 gives 0.3 + (0.5 - 0.3) * 0.5 = 0.4 against the
                 // normal from the end point.
-                Vec2 cp = closePoint + reflection * (distance + (distance - ca.radius) * 0.5f);
+                Vec2 cp = closePoint - reflection * (distance + (ca.radius - distance) * 0.5f);
                 // Penetration is distance minus radius, so it is negative while overlapping; the
                 // normal is the half-space direction.
                 return new ContactManifold(a, b, new Vec2[] { cp }, reflection, distance - ca.radius);
