@@ -126,6 +126,7 @@ public class KiteTrailRenderer : MonoBehaviour {
 	void OnDisable() {
 		Destroy(trailObject);
 		Destroy(mesh);
+		Destroy(gradientTexture);
 	}
 
 	void Update() {
@@ -151,6 +152,7 @@ public class KiteTrailRenderer : MonoBehaviour {
 	/// </summary>
 	internal void Restart() {
 		emit = true;
+		lastEmit = true;
 		lastPosition = transform.position;
 		CreateInitialSegments();
 	}
@@ -259,8 +261,10 @@ public class KiteTrailRenderer : MonoBehaviour {
 				bounds.Encapsulate(_segment.point);
 		}
 
-		// Ages, alpha and width above still update while the trail is idle. lastEmit and
-		// lastPosition are kept as they were.
+		// Ages, alpha and width above still update while the trail is idle. lastPosition is
+		// kept as it was; lastEmit records that emission stopped.
+		if(!emit)
+			lastEmit = false;
 		if(!emit || (position - lastPosition).sqrMagnitude < Mathf.Epsilon)
 			return;
 		// Ensures at least two segments, so index - 1 below is valid.
