@@ -320,13 +320,14 @@ public class LayoutsUI : MonoBehaviourSingleton<LayoutsUI>
             return;
         }
 
-        // Every KeyCode is polled; if several are pressed in the same frame, each is applied in
-        // turn.
+        // Every KeyCode is polled; if several are pressed in the same frame, only the first is
+        // applied.
         foreach (var kcd in Enum.GetValues(typeof(KeyCode)))
         {
             if (Input.GetKeyDown((KeyCode)kcd))
             {
                 ApplyKey((KeyCode)kcd);
+                break;
             }
         }
     }
