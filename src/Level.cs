@@ -119,8 +119,9 @@ public class Level : Mission
 
     internal override void OnUnitEnteredLocation(string locationName, ServerUnit unit)
     {
-        // Any unit entering any location is handed to Player1 before the location name is checked.
-        unit.state.player = PlayerId.Player1;
+        // Only Player1 units entering a location are considered before the location name is checked.
+        if (unit.state.player != PlayerId.Player1)
+            return;
         if (locationName == "Target Location 3")
         {
             Debug.Log("OnUnitEnteredLocation");
