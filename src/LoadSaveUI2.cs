@@ -360,6 +360,7 @@ public class LoadSaveUI2 : MonoBehaviourSingleton<LoadSaveUI2>
                     Back();
                 };
                 MonoBehaviourSingleton<MessageBoxUI>.instance.backAction = BackToLoadSave;
+                return;
             }
             else
             {
@@ -373,12 +374,12 @@ public class LoadSaveUI2 : MonoBehaviourSingleton<LoadSaveUI2>
                 {
                     MonoBehaviourSingleton<MessageBoxUI>.instance.SetActive( true, MessageBoxUI.MessageBoxType.Ok, "NoMoreSaveSlots" );
                     MonoBehaviourSingleton<MessageBoxUI>.instance.selectAction = BackToLoadSave;
+                    return;
                 }
             }
         }
 
-        // Runs on every path that reaches here, so the panel closes even while a message box is
-        // showing.
+        // Reached only when no message box was opened, so the panel closes after the action.
         Back();
     }
 

@@ -115,6 +115,7 @@ public class MessageBoxUI : MonoBehaviourSingleton<MessageBoxUI>
 		Close();
 		if (action != null)
 			action();
+		SkipNextUpdate();
 	}
 
 	/// <summary>
@@ -133,6 +134,7 @@ public class MessageBoxUI : MonoBehaviourSingleton<MessageBoxUI>
 		Close();
 		if (action != null)
 			action();
+		SkipNextUpdate();
 	}
 
 	void Close()
@@ -147,11 +149,19 @@ public class MessageBoxUI : MonoBehaviourSingleton<MessageBoxUI>
 		{
 			if (commonUI.currentPanel == gameObject)
 				commonUI.currentPanel = parent;
-			commonUI.skipNextUpdateBecauseOfUIEvent = true;
 		}
 		parent = null;
 		selectAction = null;
 		backAction = null;
+	}
+
+	/// <summary>
+	/// Set after the answer's action has run, so an action that closes its own panel still can.
+	/// </summary>
+	static void SkipNextUpdate()
+	{
+		if (MetaGameSingleton<CommonUI>.instance)
+			MetaGameSingleton<CommonUI>.instance.skipNextUpdateBecauseOfUIEvent = true;
 	}
 
 	static string Localize(string text)
