@@ -90,7 +90,7 @@ public class LoadingUI : MonoBehaviourSingleton<LoadingUI>
         if (MetaGameSingleton<MetaGame>.instance && MetaGameSingleton<MetaGame>.instance.gameState == MetaGame.GameState.BackToMainMenu)
             autoContinue = true;
 
-        if (Multiplayer.instance.IsAnotherPlayerConnected)
+        if (Multiplayer.instance && Multiplayer.instance.IsAnotherPlayerConnected)
             isSpaceDown = true;
 
         if (Localization.instance)
