@@ -308,9 +308,9 @@ public class LocalAvoidance : DriverPostProcessor
 
         if (speed > pullEpsilon || passive)
         {
-            // Always 72 because the base is the pull direction itself, so attraction peaks in the
-            // center bin.
-            int pullBaseIdx = AngleToFieldIndex(pullDir, pullDir);
+            // Relative to the unit's yaw, the same base the deflection bins use, so attraction
+            // peaks at the pull direction's bin.
+            int pullBaseIdx = AngleToFieldIndex(pullDir, unit.ServerYaw);
             if (speed > pullEpsilon)
                 FillFieldRange(speed, pullBaseIdx, AttractionSpan, FF_HalfResolution, 0.95f, 1f, ref attractionField);
 
@@ -344,8 +344,8 @@ public class LocalAvoidance : DriverPostProcessor
                 giveUpTimer = 0f;
                 // Moves only 20% of the way from the last chosen direction each tick, to damp
                 // jitter.
-                var dir = Angle.Lerp(FieldIndexToAngle(prevDirIdx, prevBaseAngle), FieldIndexToAngle(idx, pullDir), dirChangeFactor);
-                prevBaseAngle = pullDir;
+                var dir = Angle.Lerp(FieldIndexToAngle(prevDirIdx, prevBaseAngle), FieldIndexToAngle(idx, unit.ServerYaw), dirChangeFactor);
+                prevBaseAngle = unit.ServerYaw;
                 prevDirIdx = idx;
                 targetRotation = Angle.Lerp(dir, driver.currentState.driverProxy.rotation, invRatio);
                 driver.currentState.locomotionProxy.targetVelocity = dir.ToDir() * mag;
