@@ -34,9 +34,8 @@ public class Localization : MonoBehaviourSingleton<Localization>
             return;
         }
 
-        // Splits on any line-ending style, so Windows files also produce empty lines between
-        // entries.
-        string[] lines = Regex.Split( textAsset.text, "\n|\r|\r\n" );
+        // Splits on any line-ending style, treating a Windows line ending as a single break.
+        string[] lines = Regex.Split( textAsset.text, "\r\n|\n|\r" );
         string lastTerm = string.Empty;
         foreach ( string line in lines )
         {
