@@ -118,7 +118,14 @@ public class MatchmakingManagerRelay : IMatchmakingManager
 			{
 				if (isSearchingForMatches)
 				{
-					matchListDelegate(CommunicationResult.Success, matchList.ConvertAll((MatchInfoSnapshot input) => (MatchInfo)input));
+					if (success && matchList != null)
+					{
+						matchListDelegate(CommunicationResult.Success, matchList.ConvertAll((MatchInfoSnapshot input) => (MatchInfo)input));
+					}
+					else
+					{
+						matchListDelegate(CommunicationResult.ServiceError, new List<MatchInfo>());
+					}
 				}
 			});
 			nextMatchSearchTime = Time.realtimeSinceStartup + 2f;
