@@ -62,8 +62,7 @@ public class MinimalServerModel : ServerModel
 		Vector3 serverPosition = this.unit.ServerPosition;
 		if (this.expliciteElevation)
 		{
-			serverPosition.y = this.elevation;
-			this.unit.ServerPosition = serverPosition;
+			this.unit.ServerPosition = new Vector3(serverPosition.x, this.elevation, serverPosition.z);
 		}
 		else if (!Utils.HasFlag<AuxiliaryType>(this.prototype.auxType, AuxiliaryType.AquaticObject))
 		{
