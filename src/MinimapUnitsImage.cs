@@ -76,9 +76,9 @@ public class MinimapUnitsImage : Image
 			{
 				Unit unit = MonoBehaviourSingleton<GameLogic>.instance.activeClientUnits[i];
 
-				if(pass != 1 && (unit.IsZeppelin() || unit.IsOutlineHighlighted))
+				if((pass == 1) != (unit.IsZeppelin() || unit.IsOutlineHighlighted))
 				{
-					// zeppelins and highlighted units wait for the last pass
+					// zeppelins and highlighted units wait for the last pass, other units only use the first
 					continue;
 				}
 
