@@ -551,11 +551,11 @@ public class Mission : MonoBehaviourSingleton<Mission>
     private void UpdateTimeEvents()
     {
         // Walks backwards so that RemoveAt does not shift entries that have not been visited yet.
-        // An event fires only when frameCount equals its target exactly, so a target frame that
-        // ServerUpdate never sees is never fired or removed.
+        // An event fires once frameCount reaches or passes its target, so a target frame that
+        // ServerUpdate never sees exactly still fires on the next check.
         for (int i = timeEvents.Count - 1; i >= 0; i--)
         {
-            if (timeEvents[i].frameCount == frameCount)
+            if (timeEvents[i].frameCount <= frameCount)
             {
                 // The timer's own delegate runs before the mission and objectives get TimerEnded.
                 // That broadcast catches its own exceptions, but an exception in the delegate
@@ -2699,7 +2699,7 @@ public class Mission : MonoBehaviourSingleton<Mission>
     {
         // Delay is turned into a server frame number at 20 frames per second and truncated, so 1.5
         // s started at frame 100 ends at frame 130 and 0.04 s rounds down to the current frame. A
-        // timer fires only when the frame count is equal to this value.
+        // timer fires once the frame count reaches or passes this value.
         timeEvents.Add(new TimeEvent(name, (int)(frameCount + (time * 20f)), endDelegate));
     }
 

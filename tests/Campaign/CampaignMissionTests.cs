@@ -177,15 +177,17 @@ namespace Tests
 			mission.CreateObjective<Timers>("Timers");
 			var timers = (Timers)mission.objectives[0];
 
-			// 0.04 s rounds down to the frame it started on, which the next update never sees; 2 s from frame 100 ends at 140.
-			for (int i = 0; i < 39; i++) ServerFrame(mission);
-			Assert.Empty(timers.ended);
+			// 0.04 s rounds down to the frame it started on, already past, so the next update ends it; 2 s from frame 100 ends at 140.
 			ServerFrame(mission);
-			Assert.Equal(new[] { "DelayCall_2s" }, timers.ended);
+			Assert.Equal(new[] { "short" }, timers.ended);
+			for (int i = 1; i < 39; i++) ServerFrame(mission);
+			Assert.Equal(new[] { "short" }, timers.ended);
+			ServerFrame(mission);
+			Assert.Equal(new[] { "short", "DelayCall_2s" }, timers.ended);
 			Assert.Null(mission.objectives[0]);
 			ServerFrame(mission);
 			Assert.Empty(mission.objectives);
-			Assert.Single(mission.timeEvents);   // the short timer is never fired nor removed
+			Assert.Empty(mission.timeEvents);   // both timers fired and removed
 		}
 	}
 }
