@@ -215,10 +215,10 @@ public class MissionExtrasUI : MonoBehaviourSingleton<MissionExtrasUI>
 
 				extra.fileName = "Assets/Movies/Extras/" + extraPrefix + ".mp4";
 
-				// Buttons receive the slot number i, while extras holds only found slots in order;
-				// with a gap in the keys the button index and the list position differ, and
+				// Buttons receive the position in extras, which holds only found slots in order,
+				// so the button index matches the list position even with a gap in the keys, and
 				// OnSelect indexes extras by the button index.
-				CreateExtraButton(i, extra.text.ToUpper());
+				CreateExtraButton(extras.Count, extra.text.ToUpper());
 				extras.Add(extra);
 			}
 		}
