@@ -14,15 +14,27 @@ public class MissionHelper : MonoBehaviourSingleton<MissionHelper>
 			{
 				return -1;
 			}
+			else if (unit.prototype.type != UnitType.Armor && otherUnit.prototype.type == UnitType.Armor)
+			{
+				return 1;
+			}
 			else if (unit.prototype.type == UnitType.Vehicle && otherUnit.prototype.type != UnitType.Vehicle)
 			{
 				return -1;
+			}
+			else if (unit.prototype.type != UnitType.Vehicle && otherUnit.prototype.type == UnitType.Vehicle)
+			{
+				return 1;
 			}
 
 			// Among units with equal type priority, higher front armor sorts first, then lower hp.
 			if (unit.prototype.frontArmor > otherUnit.prototype.frontArmor)
 			{
 				return -1;
+			}
+			else if (unit.prototype.frontArmor < otherUnit.prototype.frontArmor)
+			{
+				return 1;
 			}
 
 			float hp1 = unit.state.hp;
@@ -68,7 +80,7 @@ public class MissionHelper : MonoBehaviourSingleton<MissionHelper>
 				return 1;
 			}
 
-			return 1;
+			return 0;
 		}
 	}
 
