@@ -189,7 +189,7 @@ public class ralrera_testmap_Obj1 : ObjectiveLogic
 		UpdateObjectiveText("su01_obj01", new object[]{(m.convoyWaveCountMax * 5), ((m.convoyWaveCountMax * 5) - m.convoyDestroyableCount), m.convoyDestroyed, m.convoyArrived});
 
 		// Success needs exactly 70 arrivals under the default values. Arrivals counted through
-		// L_convoy_end_short do not run this check.
+		// L_convoy_end_short run the same check.
 		if (m.convoyArrived == (m.convoyWaveCountMax * 5) - m.convoyDestroyableCount)
 		{
 			SetObjectiveSuccess();
@@ -225,6 +225,11 @@ public class ralrera_testmap_Obj1 : ObjectiveLogic
 				RemoveUnit(unit);
 
 				UpdateObjectiveText("su01_obj01", new object[]{(m.convoyWaveCountMax * 5), ((m.convoyWaveCountMax * 5) - m.convoyDestroyableCount), m.convoyDestroyed, m.convoyArrived});
+
+				if (m.convoyArrived == (m.convoyWaveCountMax * 5) - m.convoyDestroyableCount)
+				{
+					SetObjectiveSuccess();
+				}
 			}
 		}
 	}
@@ -631,7 +636,7 @@ public class ralrera_testmap_Obj3 : ObjectiveLogic
 		{
 			Debug.Log("* * * PONTON ARTILLERY TRIGGER * * * \n");
 			this.markerObj3[2].Destroy();
-			this.MoveToLocation("G_p2_towed_artilerry_1", "L_obj_3_ponton_artillery", MoveMode.Normal);
+			this.MoveToLocation("G_p2_towed_artillery_1", "L_obj_3_ponton_artillery", MoveMode.Normal);
 			this.DisableLocation("L_obj_3_ponton_artillery_trigger");
 		}
 
@@ -640,7 +645,7 @@ public class ralrera_testmap_Obj3 : ObjectiveLogic
 		if (locationName == "L_obj_3_ponton_artillery" && unit.name == "GE_transport_artillery_1" )
 		{
 			this.UnHitch(unitTransporterToTow);
-			this.MoveToLocation("G_p2_towed_artilerry_1", "L_obj_3_ponton_artillery_goway", MoveMode.Normal);
+			this.MoveToLocation("G_p2_towed_artillery_1", "L_obj_3_ponton_artillery_goway", MoveMode.Normal);
 			this.DisableLocation("L_obj_3_ponton_artillery");
 		}
 	
