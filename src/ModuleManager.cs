@@ -115,8 +115,8 @@ public class ModuleManager
             else
             {
                 // Modules are snapped to their attach point every update so they move with the
-                // unit.
-                AttachModule(serverUnit, i);
+                // unit; a satchel charge to the satchel mount, not to its list index.
+                AttachModule(serverUnit, serverUnit.prototype.type == UnitType.SatchelCharge ? unit.serverModel.satchelChargeModuleID : i);
                 serverUnit.ServerUpdate();
             }
         }
