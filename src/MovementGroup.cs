@@ -903,14 +903,15 @@ internal class MovementGroup
 		Kite.Vec2 fwd = order_dir.normalized;
 
 		float sumYawDegrees = 0f;
+		Kite.Vec2 sumYawDir = Kite.Vec2.zero;
 		for (int i = 0, count = memberList.Count; i < count; i++)
 		{
 			ServerUnit u = memberList[i].unit;
-			sumYawDegrees += u.ServerYaw.degrees;
+			sumYawDir += u.ServerYaw.ToDir();
 		}
-		// Headings are averaged as plain degrees, so values near the ±180 wrap can average toward
-		// the opposite direction. An empty memberList divides by zero.
-		sumYawDegrees /= memberList.Count;
+		// Headings are averaged as direction vectors, so values near the ±180 wrap stay on the
+		// correct side.
+		sumYawDegrees = Kite.Angle.FromDir(sumYawDir).degrees;
 
 		// Reversing applies only to short moves (under 15 units) toward a point more than 90°
 		// behind the group's facing.
@@ -1909,10 +1910,8 @@ internal class MovementGroup
 					if (pathSpeedModifier > 0f && pathSpeed > 0f)
 					{
 						limitingMaxSpeed = Mathf.Min(limitingMaxSpeed, pathSpeed);
-						// This takes the minimum against limitingMaxSpeed, not
-						// limitingMaxSpeedModified, so it holds only the last member's modified
-						// speed.
-						limitingMaxSpeedModified = Mathf.Min(limitingMaxSpeed, pathSpeed * pathSpeedModifier);
+						// This holds the lowest modified speed over all members.
+						limitingMaxSpeedModified = Mathf.Min(limitingMaxSpeedModified, pathSpeed * pathSpeedModifier);
 						averageSpeedModifier += pathSpeedModifier;
 						nMembers++;
 						if (memberAcceleration > 0f)
@@ -2309,7 +2308,7 @@ internal class MovementGroup
 			if (i1 > 0)
 			{
 				var spv0 = spline.GetVertebra(i1 - 1);
-				retDist = (spv1.distance2D - spv0.distance2D) * f1;
+				retDist = (spv1.distance2D - spv0.distance2D) * (1f - f1);
 			}
 			var spv3 = spline.GetVertebra(i2 - 1);
 			retDist += (spv2.distance2D - spv3.distance2D) * f2;
@@ -2338,6 +2337,7 @@ internal class MovementGroup
 				var nextPoint = rpr(nextIndex);
 				
 				var seg = new Segment(prev_point, nextPoint);
+				var segStart = prev_point;
 				prev_point = nextPoint;
 
 				if (seg.SegmentLength > 0f)
@@ -2356,7 +2356,7 @@ internal class MovementGroup
 						// x-----x-----x---->
 						//<-------> dist = length of normal
 						//  around here
-						float startDist = (prev_point - startPoint).magnitude;
+						float startDist = (segStart - startPoint).magnitude;
 						float endDist = (nextPoint - startPoint).magnitude;
 						if (whereIsStart < 0f)
 						{
