@@ -222,9 +222,9 @@ public class MultiplayerGeneral : ScriptableObject
                 int[] strikeCount = new int[(int)AircraftType.COUNT];
                 foreach(var unit in toReinforce.units)
                 {
-                    // A member with no prototype and an air-support value between 1 and COUNT-1
-                    // counts as an air strike; value 0 is never counted this way.
-                    if(unit.prototype == null && (int)unit.airSupport < (int)AircraftType.COUNT && (int)unit.airSupport > 0)
+                    // A member with no prototype and an air-support value between 0 and COUNT-1
+                    // counts as an air strike.
+                    if(unit.prototype == null && (int)unit.airSupport < (int)AircraftType.COUNT && (int)unit.airSupport >= 0)
                     {
                         strikeCount[(int)unit.airSupport] += unit.GetLimitedCount(playerCount); //isAirSupport
                         continue;
