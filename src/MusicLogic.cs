@@ -220,7 +220,7 @@ public class MusicLogic : MetaGameSingleton<MusicLogic>
 	{
 		Reset();
 		Setup();
-		for (int i = 0; i < 3; i++)
+		for (int i = 0; i < 4; i++)
 		{
 			channels[i].enabled = true;
 		}
