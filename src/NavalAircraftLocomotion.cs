@@ -232,8 +232,8 @@ internal class NavalAircraftLocomotion : AircraftLocomotion
     {
         float rayCastDist = 0.25f;
         float forwardSpeed = driver.currentState.locomotionProxy.targetVelocity.magnitude;
-        // Divides by target speed; a zero target velocity makes this infinite or NaN.
-        float forwardAcceleration = driver.syncState.acceleration / forwardSpeed * rayCastDist;
+        // Divides by target speed; a zero target velocity gives no acceleration.
+        float forwardAcceleration = forwardSpeed > 0f ? driver.syncState.acceleration / forwardSpeed * rayCastDist : 0f;
         driver.syncState.acceleration = forwardAcceleration;
         driver.syncState.movementSpeed += forwardAcceleration * this.moveThreshold;
         driver.syncState.velocity = Vec2.Rotate(new Vec2(0f, driver.syncState.movementSpeed), driver.unit.ServerYaw.degrees);
