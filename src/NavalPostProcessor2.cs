@@ -147,6 +147,10 @@ public class NavalPostProcessor2 : DriverPostProcessor
                     physicsBody.SetIgnore(Body.BodyClass.World);
                 }
             }
+            else if (physicsBody != null)
+            {
+                physicsBody.SetIgnore(Body.BodyClass.None);
+            }
             proxyGhost.SetIgnore(flags);
             Angle ghostHeading = driver.currentState.driverProxy.separateSteering ? targetHeading : driver.currentState.locomotionProxy.targetRotation;
             UpdateGhost(driver,
