@@ -156,10 +156,10 @@ public class Ocean : MonoBehaviourSingletonEditMode<Ocean>
 				}
 				else
 				{
-					// With amplitudes all 1 and every remapped value 0.5, this gives 4 - 1 = 3,
-					// because the -1 is subtracted once and not per wave as in the secondary
+					// With amplitudes all 1 and every remapped value 0.5, this gives 0,
+					// because the -1 is subtracted per wave as in the secondary
 					// branch.
-					height = Vector4.Dot(xx, 2 * amplitudes) - 1f;
+					height = Vector4.Dot(xx * 2f - Vector4.one, amplitudes);
 				}
 
 			}
