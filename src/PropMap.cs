@@ -354,7 +354,7 @@ public class PropMap : ISerializationCallbackReceiver
 
         int xc = c.x - span;
         int yc = c.y - span;
-        // The loop covers 2*span cells from c-span, so it stops one cell short of c+span.
+        // The loop covers 2*span+1 cells from c-span, so it reaches c+span.
         span *= 2; // span for 2 directions
 
         if (xc <= 0 || xc + span >= gridWidth || yc <= 0 || yc + span >= gridWidth)
@@ -365,12 +365,12 @@ public class PropMap : ISerializationCallbackReceiver
         // overlap the circle are still searched.
         float dr = Utils.Sqr(radius + gridCellSize * Mathf.Sqrt(2) * 0.5f);
 
-        for (int x = 0; x < span; ++x) {
-            for (int y = 0; y < span; ++y) {
+        for (int x = 0; x <= span; ++x) {
+            for (int y = 0; y <= span; ++y) {
                 int i = (yc + y) * gridWidth + xc + x;
 
                 Vec2 cellPos = GridToPos(new Utils.Coordinates{x = xc + x, y = yc + y});
-                float d1 = (position - cellPos).sqrMagnitude;
+                float d1 = (position - cellPos - new Vec2(gridCellSize * 0.5f, gridCellSize * 0.5f)).sqrMagnitude;
                 if (d1 > dr)
                     continue;
 
