@@ -458,7 +458,10 @@ public class PropObject
 
 	private void ProcessDamageEffect(int destructionLevel)
 	{
-		WriteDamageToSurface(dynamics, destructionLevel, MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap);
+		if (dynamics.heightMaps != null)
+		{
+			WriteDamageToSurface(dynamics, destructionLevel, MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap);
+		}
 	}
 
 	internal static void WriteDamageToSurface(PropDynamics dynamics, int destructionLevel, SurfaceMap target)
