@@ -324,8 +324,8 @@ public class Road : MonoBehaviour {
             }
 
             // Segment count comes from chord length over resolution. A chord shorter than half the
-            // resolution rounds to 0, which makes lt infinite.
-            int spineSegmentCount = Mathf.RoundToInt(l01 / resolution);
+            // resolution still gets one segment, which keeps lt finite.
+            int spineSegmentCount = Mathf.Max(Mathf.RoundToInt(l01 / resolution), 1);
             float lt = 1f / spineSegmentCount;
 
             RoadNode ret = GetNode(i).GetComponent<RoadNode>();
