@@ -64,7 +64,7 @@ public class RolloffCorrection : MonoBehaviour
 			// Gain is ((d-max)/(min-max))², which is 1 at minDistance and 0 at maxDistance. For
 			// example, at d=125 it is 0.25.
 			float value = 1f / ((minDistance - maxDistance) * (minDistance - maxDistance)) * ((num3 - maxDistance) * (num3 - maxDistance));
-			animationCurve.AddKey(num3, value);
+			animationCurve.AddKey(num3 / maxDistance, value);
 		}
 		return animationCurve;
 	}
