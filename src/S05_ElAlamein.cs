@@ -90,9 +90,9 @@ public class Addon4_AL02_Elalamein_Obj1 : ObjectiveLogic
                 if (artiKilledInOneBarrage > 0)
                 {
                     // The chatter line depends on how many guns the last barrage killed, 1 to
-                    // ArtiNum. More than ArtiNum kills in one window plays no line but still
-                    // resets the count.
-                    if (artiKilledInOneBarrage == ArtiNum)
+                    // ArtiNum. More than ArtiNum kills in one window play the ArtiNum line and
+                    // reset the count.
+                    if (artiKilledInOneBarrage >= ArtiNum)
                         MissionChatter(Portrait.GB_Commander_desert, "a4al02commanderExtra01");
                     else if (artiKilledInOneBarrage == ArtiNum - 1)
                         MissionChatter(Portrait.GB_Commander_desert, "a4al02commanderExtra02");
