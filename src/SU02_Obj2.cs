@@ -104,9 +104,9 @@ public class SU02_Obj2 : ObjectiveLogic
 			{
 				int playerUnitCount = this.GetPlayerUnitCount(PlayerId.Player1, "L_Obj2_Def");
 				int playerUnitCount2 = this.GetPlayerUnitCount(PlayerId.Player2, "L_Obj2_Def");
-				// The obj2State >= 0 check keeps the failure from firing twice. After the first
+				// The obj2State == 0 check keeps the failure from firing twice or after a win. After the first
 				// failure obj2State is -1.
-				if (this.obj2State >= 0 && MonoBehaviourSingleton<MissionHelper>.instance.playerDefeatEnabled && playerUnitCount == 0 && playerUnitCount2 > 0)
+				if (this.obj2State == 0 && MonoBehaviourSingleton<MissionHelper>.instance.playerDefeatEnabled && playerUnitCount == 0 && playerUnitCount2 > 0)
 				{
 					this.MissionChatter(Portrait.SU_Commander, "su02_cmdr18", 0f, 2f, MissionVoiceMode.Normal);
 					this.SetObjectiveFailed();
