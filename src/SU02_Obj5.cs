@@ -164,7 +164,7 @@ public class SU02_Obj5 : ObjectiveLogic
 		});
 		// Success requires every convoy unit to have been spawned and then either destroyed or
 		// escaped.
-		if (this.actualConvoy.Count <= 0 && this.convoyUnitsCreated >= this.maxConvoyUnits)
+		if (this.actualConvoy.Count <= 0 && this.convoyUnitsCreated >= this.maxConvoyUnits && this.convoyEscaped <= this.maxEscapedConvoy && !this.obj5failed)
 		{
 			this.enter.Destroy();
 			this.exit.Destroy();
@@ -221,7 +221,7 @@ public class SU02_Obj5 : ObjectiveLogic
 				this.destroyedConvoyUnits,
 				this.convoyEscaped
 			});
-			if (this.actualConvoy.Count <= 0 && this.convoyUnitsCreated >= this.maxConvoyUnits)
+			if (this.actualConvoy.Count <= 0 && this.convoyUnitsCreated >= this.maxConvoyUnits && !this.obj5failed)
 			{
 				this.enter.Destroy();
 				this.exit.Destroy();
