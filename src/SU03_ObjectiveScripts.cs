@@ -249,7 +249,7 @@ public class Addon3_SU03_Mannerheim_OBJ2 : ObjectiveLogic
     public override void OnUnitGroupCalledAirSupport(UnitGroup callerGroup)
     {
         // The counter stops at 2: after the second call, air support is removed from the help
-        // types every station group may request, leaving only artillery and air support flags set
+        // types every station group may request, leaving only the artillery flag set
         // here.
         if (airSupportCounter < 2 && trainStationGroups.Contains(callerGroup)) // Prevent spam of calling in air support
         {
@@ -258,7 +258,7 @@ public class Addon3_SU03_Mannerheim_OBJ2 : ObjectiveLogic
             {
                 foreach (UnitGroup u in trainStationGroups)
                 {
-                    u.possibleHelpTypes = UnitGroup.HelpType.Artillery | UnitGroup.HelpType.AirSupport;
+                    u.possibleHelpTypes = UnitGroup.HelpType.Artillery;
                 }
                 UnityEngine.Debug.Log("Calling airsupport has been disabled for the train station");
             }
