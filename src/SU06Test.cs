@@ -627,8 +627,12 @@ public class SU06Test : MissionTest
             //Unload transports
             foreach (ServerUnit unit in MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits)
             {
-                // Unlike Objective2, this loop does not check the owning player, and it also
+                // Like Objective2, this loop only unloads player 1 units, and it also
                 // unloads towed anti-tank guns.
+                if (unit.state.player != PlayerId.Player1)
+                {
+                    continue;
+                }
                 if (unit.IsBuilding())
                 {
                     UnitCommand cmd = new UnitCommand(UnitCommandType.UnloadAllUnit);
