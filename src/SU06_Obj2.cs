@@ -142,7 +142,7 @@ public class SU06_Obj2 : ObjectiveLogic
 			// arrival.
 			SetUnitGroup( tank, "G_obj3_rightVillage_2" );
 		}		
-		if ( tank.unitGroup && tank.unitGroup.name.Contains( "midVillage" ) && tank.unitGroup.units.Count <= 0)
+		if ( tank.unitGroup && tank.unitGroup.name.Contains( "midVillage" ) && tank.unitGroup.units.Count > 0)
 		{
 			tank.unitGroup.type = UnitGroup.UnitGroupType.Defender;
 		}
