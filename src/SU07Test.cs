@@ -13,6 +13,7 @@ public class SU07Test : MissionTest
     private List<ServerUnit> player1Support;
     private List<ServerUnit> player1Artillery;
     bool grenadesCanBeThrown;
+    bool reinf3Handled;
 
     public SU07Test() { }
 
@@ -171,8 +172,9 @@ public class SU07Test : MissionTest
     {
         // Only units of G_p1_Reinf3 entering L_Reinf3 trigger this, and a unit with no group is
         // ignored before its name is read.
-        if (locationName != "L_Reinf3" || unit.unitGroup == null || unit.unitGroup.name != "G_p1_Reinf3")
+        if (locationName != "L_Reinf3" || unit.unitGroup == null || unit.unitGroup.name != "G_p1_Reinf3" || reinf3Handled)
             return;
+        reinf3Handled = true;
 
         var allVehicles = new List<ServerUnit>();
         allVehicles.AddRange(player1CombatVehicles);
@@ -187,8 +189,8 @@ public class SU07Test : MissionTest
             transport.crewManager.UnloadPassengers(null);
         }
 
-        // This handler fires for every qualifying unit that enters, so each entry unloads and
-        // appends the group again.
+        // Only the first qualifying unit that enters runs this, so the group is unloaded and
+        // appended once.
         DelayCall(1.0f, delegate ()
         {
             player1CombatVehicles.AddRange(GetCombatVehiclesFromList(reinfUnits, true, true, false, true, false, false));
