@@ -51,6 +51,8 @@ public class SavedGameUI : MonoBehaviour, ISelectHandler
 	
 	public Action<SavedGameUI> selected = delegate { };
 
+	private bool hasSavedGameInfo;
+
 	void OnEnable()
 	{
 		Localization.instance.LocalizeText(quickSaveLabel);
@@ -60,7 +62,8 @@ public class SavedGameUI : MonoBehaviour, ISelectHandler
 		Localization.instance.LocalizeText(dateLabel);
 		Localization.instance.LocalizeText(timePlayedLabel);
 		Localization.instance.LocalizeText(incompatibleText);
-		isCompatible = true;
+		if (!hasSavedGameInfo)
+			isCompatible = true;
 	}
 
 	void OnDestroy()
@@ -84,6 +87,7 @@ public class SavedGameUI : MonoBehaviour, ISelectHandler
 	public void SetSavedGameInfo(SaveGameSerializer.SavedGameInfo info)
 	{
 		savedGameInfo = info;
+		hasSavedGameInfo = true;
 
 		// The version string "incompatible" marks data that could not be read; any other value is
 		// treated as readable until a step below throws.
