@@ -190,10 +190,10 @@ public class SelectionCircle : MonoBehaviourSingleton<SelectionCircle>
                 // 0.505 gives 0.5.
                 lengthFactor = ((lengthFactor - 0.01f) / 0.99f);
 
-                // The stick counts as straight when x or z is positive and larger than the other's
-                // magnitude. All other directions use the diagonal range.
-                if (Controller.instance.lStickDir.x > Mathf.Abs(Controller.instance.lStickDir.z) ||
-                    Controller.instance.lStickDir.z > Mathf.Abs(Controller.instance.lStickDir.x))
+                // The stick counts as straight when the magnitude of x or z is larger than the
+                // other's magnitude. All other directions use the diagonal range.
+                if (Mathf.Abs(Controller.instance.lStickDir.x) > Mathf.Abs(Controller.instance.lStickDir.z) ||
+                    Mathf.Abs(Controller.instance.lStickDir.z) > Mathf.Abs(Controller.instance.lStickDir.x))
                 {
                     // interpret the up/down and left/right movements with the maximum size
                     float maxSize = 2.0f;
