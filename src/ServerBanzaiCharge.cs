@@ -13,8 +13,9 @@ public class ServerBanzaiCharge : ServerWeapon {
         ServerPreUpdate();
 
         if( gunner.state.nextShotTime == 0f && IsOperational() && gunner.CurrentCommand.IsValid() ) {
-            // Runs before the null check below, so a null target here throws.
-            unit.state.targetUnit = gunner.CurrentCommand.TargetUnit.unitIdx;
+            // Runs before the null check below, so only a present target is recorded here.
+            if( gunner.CurrentCommand.TargetUnit != null )
+                unit.state.targetUnit = gunner.CurrentCommand.TargetUnit.unitIdx;
             // A running counter lets the charge finish even after IsReadyToShoot turns false.
             if( IsReadyToShoot() || gunner.state.actionCounter > 0f ) {
                 ServerUnit targetUnit = gunner.CurrentCommand.TargetUnit;
