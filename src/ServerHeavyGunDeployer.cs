@@ -85,7 +85,7 @@ public sealed class ServerHeavyGunDeployer : ServerDeployableUnitDeployer
 		// Prefers the placed gun's weapon info and falls back to the prototype's first gunner.
 		if (deployedUnit != null && deployedUnit.gunners.Length > 0)
 			return deployedUnit.gunners[0].weaponInfo.packedWeaponModel;
-		else if (GetDeployableUnitPrototype().gunners.Length > 0)
+		else if (GetDeployableUnitPrototype() != null && GetDeployableUnitPrototype().gunners.Length > 0)
 			return GetDeployableUnitPrototype().gunners[0].weapon.packedWeaponModel;
 		else
 			return null;
