@@ -93,8 +93,8 @@ public class ServerMedicineHealManager : ServerWeapon {
 
         // Another healer, or another truck's nurse, already holds the target, so this truck gives
         // up instead of sharing it.
-        if (target.healerUnit != null ||
-            target.medicineHealerUnit != null && target.medicineHealerUnit != gunner.ownedNurseUnit) {
+        if (target != null && (target.healerUnit != null ||
+            target.medicineHealerUnit != null && target.medicineHealerUnit != gunner.ownedNurseUnit)) {
             Stop();
             return;
         }
@@ -169,6 +169,9 @@ public class ServerMedicineHealManager : ServerWeapon {
             nurseUnit.ExecuteCommand(command, true);
 
             gunner.CurrentCommand.supplyProcessed = true;
+
+            if (currentTarget != null && currentTarget != target && currentTarget.medicineHealerUnit == nurseUnit)
+                currentTarget.medicineHealerUnit = null;
 
             target.medicineHealerUnit = nurseUnit;
 
