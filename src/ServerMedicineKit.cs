@@ -34,6 +34,7 @@ public class ServerMedicineKit : ServerWeapon {
             
         if (!IsOperational() || !gunner.CurrentCommand.IsValid()) {
             gunner.state.actionCounter = 0f;
+            currentState = State.None;
 
             return;
         }
