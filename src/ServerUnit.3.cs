@@ -55,6 +55,7 @@ public partial class ServerUnit
 			}
 		}
 		primaryGunner = g;
+		nextPrimaryGunner = null;
 	}
 
 	internal void OnWeaponChangeStarted(ServerUnit executor, UnitCommand command)
