@@ -164,7 +164,7 @@ public partial class ServerUnit
 				{
 					unitCommandType = UnitCommandType.FuelResupply;
 				}
-				else if (targetUnit.prototype.type == UnitType.Mine)
+				else if (!HasGunner(GunnerType.MineDetector) && targetUnit.prototype.type == UnitType.Mine)
 				{
 					unitCommandType = UnitCommandType.AttackUnit;
 				}
