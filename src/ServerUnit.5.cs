@@ -95,9 +95,8 @@ public partial class ServerUnit
             // there is no current order.
             bool bypassQueue = cmd.CanBypassQueue() &&
                 (currentCommand == null || currentCommand.AllowsQueueBypass());
-            // currentCommand is dereferenced without a null check here, so this path relies on
-            // currentCommand being non-null whenever the queue flag is set.
-            if (currentCommand.commandType != UnitCommandType.None && !bypassQueue)
+            // With no current order there is nothing to queue behind, so the order runs at once.
+            if (currentCommand != null && currentCommand.commandType != UnitCommandType.None && !bypassQueue)
             {
                 // The supply approach order is issued before queueing, so the unit can start
                 // moving toward the supplier while the queued order waits.
@@ -747,8 +746,8 @@ public partial class ServerUnit
                 }
                 break;
             case UnitCommandType.UndeployHeavyGun:
-                // A repeated undeploy order is ignored. currentCommand must be non-null here.
-                if (currentCommand.commandType == UnitCommandType.UndeployHeavyGun)
+                // A repeated undeploy order is ignored.
+                if (currentCommand?.commandType == UnitCommandType.UndeployHeavyGun)
                 {
                     break;
                 }
