@@ -893,8 +893,8 @@ public partial class ServerUnit
     {
         if (MonoBehaviourSingleton<Mission>.instance.aircraftlistener != null)
         {
-            // The listener replaces any existing completion delegate rather than adding to it.
-            ucmd.CompletionDelegate = ServerUnit.aircraftCommandDelegate;
+            // The listener is added to any existing completion delegate.
+            ucmd.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(ucmd.CompletionDelegate, ServerUnit.aircraftCommandDelegate);
         }
     }
 
@@ -902,7 +902,7 @@ public partial class ServerUnit
     {
         if (MonoBehaviourSingleton<Mission>.instance.aircraftActionlistener != null)
         {
-            ucmd.CompletionDelegate = ServerUnit.aircraftActionDelegate;
+            ucmd.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(ucmd.CompletionDelegate, ServerUnit.aircraftActionDelegate);
         }
     }
 
