@@ -679,9 +679,10 @@ public partial class ServerUnit
             {
                 UnitPrototype prototype = factoryItem.prototype;
                 // The limit is checked again for each item at creation time. Reaching it stops the
-                // remaining items, and prestige already taken for them is not returned here.
+                // remaining items, and prestige already taken for them is returned here.
                 if (!MonoBehaviourSingleton<GameLogic>.instance.ServerCheckAgainstUnitLimit(buyingOrder.playerId, prototype.crewNumber + factoryItem.crewPrototypes.Length))
                 {
+                    player.prestige += buyingOrder.items.Skip(list.Count).Sum((MultiplayerPrototype.FactoryItem f) => f.price);
                     break;
                 }
                 ServerUnit serverUnit = MonoBehaviourSingleton<GameLogic>.instance.CreateUnit(prototype, serverPosition, this.ServerRotation, buyingOrder.playerId);
@@ -690,9 +691,9 @@ public partial class ServerUnit
                 player.RegisterUnits(UnitLimitType.Personnel, prototype.crewNumber + factoryItem.crewPrototypes.Length);
                 for (int i = 0; i < factoryItem.crewPrototypes.Length; i++)
                 {
-                    // Extra crew are created for the factory's owner, state.player, not for the
-                    // buyer, and are loaded into the vehicle right away.
-                    ServerUnit serverUnit2 = MonoBehaviourSingleton<GameLogic>.instance.CreateUnit(factoryItem.crewPrototypes[i], serverUnit.ServerPosition, serverUnit.ServerRotation, this.state.player);
+                    // Extra crew are created for the buyer and are loaded into the vehicle right
+                    // away.
+                    ServerUnit serverUnit2 = MonoBehaviourSingleton<GameLogic>.instance.CreateUnit(factoryItem.crewPrototypes[i], serverUnit.ServerPosition, serverUnit.ServerRotation, buyingOrder.playerId);
                     serverUnit.crewManager.AddUnit(serverUnit2);
                     serverUnit.AddEvent(new OnLoadUnit(serverUnit2));
                     MonoBehaviourSingleton<SkillSystem>.instance.UnitCreated(serverUnit2);
