@@ -267,7 +267,7 @@ public partial class ServerUnit
             deployedUnit.ExecuteCommand(new UnitCommand(UnitCommandType.UndeployHeavyGun));
             heavyGunnerAIState = HeavyGunnerAIState.PreparingForGroupMove;
         }
-        else if(heavyGunnerAIState == HeavyGunnerAIState.PreparingForGroupMove && !deployedUnit.state.isBusy && nakedUnit != null)
+        else if(heavyGunnerAIState == HeavyGunnerAIState.PreparingForGroupMove && (deployedUnit == null || !deployedUnit.state.isBusy) && nakedUnit != null)
         {
             nakedUnit.unitGroup.ExecuteCurrentCommandOnNewUnit(nakedUnit); //이동합니다.
             heavyGunnerAIState = HeavyGunnerAIState.None;
@@ -320,12 +320,12 @@ public partial class ServerUnit
     private UnitGroup GetBestCapturingUnitGroup(Dictionary<UnitGroup, int> unitGroupWeights)
     {
         UnitGroup bestCaptureGroup = null;
-        int bestWeight = int.MaxValue;
+        int bestWeight = int.MinValue;
 
         //selecting best group to capture
         foreach (var pair in unitGroupWeights)
         {
-            if (pair.Value < bestWeight)
+            if (pair.Value > bestWeight)
             {
                 bestWeight = pair.Value;
                 bestCaptureGroup = pair.Key;
