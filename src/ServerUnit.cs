@@ -356,6 +356,7 @@ public partial class ServerUnit
         Angle yaw = ServerYaw;
         if (((BuildingServerModel)ownerUnit.serverModel).GetWindowInfo(this, ref p, ref yaw))
         {
+            point = p;
             heading = yaw.ToDir();
             return true;
         }
@@ -831,7 +832,7 @@ public partial class ServerUnit
         }
 
         // inform driver how far he should consider target positions relevant
-        for (int i = 0; i < numProtoGunners; ++i)
+        for (int i = extraGunnerCountHighPriority; i < extraGunnerCountHighPriority + numProtoGunners; ++i)
         {
             float rangeSqr = gunners[i].GetMaxOperationRangeSqr();
             if (gunners[i].IsFriendlyGunner())
