@@ -30,6 +30,13 @@ public class SilhouetteRenderer : MonoBehaviour
     void OnDestroy()
     {
         ReleaseResources();
+        if (commandBuffer != null)
+        {
+            if (CameraControl.main3D)
+                CameraControl.main3D.RemoveCommandBuffer(CameraEvent.BeforeReflections, commandBuffer);
+            commandBuffer.Release();
+            commandBuffer = null;
+        }
     }
 
     void Init()
