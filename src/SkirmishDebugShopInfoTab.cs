@@ -51,9 +51,9 @@ public class SkirmishDebugShopInfoTab : SkirmishDebugDominationTabBase {
             skirmishAI = player.SkirmishAI as NormalSkirmishAI;
 
             if(skirmishAI == null) {
-                // A player without a NormalSkirmishAI ends the whole refresh, not just this
-                // player's rows, and SortRowsByPlayer is skipped for that frame.
-                return;
+                // A player without a NormalSkirmishAI is skipped; the other players' rows are
+                // still updated and sorted.
+                continue;
             }
 
             // Player info row
@@ -106,6 +106,7 @@ public class SkirmishDebugShopInfoTab : SkirmishDebugDominationTabBase {
             // Create delivery rows for each delivery that contains deliveries for the player
             foreach(var playerDelivery in existingDeliveriesForThePlayer) {
                 bool doShowDelivery = currentTeamDeliveries.Contains(playerDelivery);            // Pending deliveries are always shown, completed ones only if the toggle is checked.                                          
+                int deliveryIndex = 0;
 
                 foreach(var delivery in playerDelivery.deliveries.Where(del => del.OrderingPlayer == player)) { // Each delivery row corresponds to one delivery
 
@@ -115,10 +116,10 @@ public class SkirmishDebugShopInfoTab : SkirmishDebugDominationTabBase {
                         String.Format("{0}:{1:00}", (int)delivery.OrderTime / 60, (int)delivery.OrderTime % 60)
                     };
 
-                    // The row id is the order time text, so two deliveries ordered at exactly the
-                    // same time by different players share one row, and the later one overwrites
-                    // the first.
-                    SkirmishDebugRow deliveryRow = AddUpdateRow(delivery.OrderTime.ToString(), deliveryRecordValues, player, RowType.DeliveryInfo, rowProto);
+                    // The row id combines the player, the delivery info, the order time and the
+                    // position of the delivery, so deliveries ordered at the same time keep their own rows.
+                    string deliveryRowID = String.Format("{0}_{1}_{2}_{3}", player.ident, cachedDeliveries.IndexOf(playerDelivery), delivery.OrderTime, deliveryIndex++);
+                    SkirmishDebugRow deliveryRow = AddUpdateRow(deliveryRowID, deliveryRecordValues, player, RowType.DeliveryInfo, rowProto);
                     // A delivery row is visible if it is still pending, or if completed deliveries
                     // are enabled; completed rows are greyed.
                     bool fitsFilter = doShowDelivery || showCompletedDeliveries;
@@ -244,9 +245,13 @@ public class SkirmishDebugShopInfoTab : SkirmishDebugDominationTabBase {
             return;
         }
 
-        // Assumes the player has a NormalSkirmishAI and an entry in buyingPreferenceInfos;
-        // otherwise the cast result or the indexer throws.
-        string buyingPreferenceInfos  = ((player.SkirmishAI as NormalSkirmishAI).buyingPreferenceInfos[player]).ToString();
+        // Assumes the player has a NormalSkirmishAI; otherwise the cast result throws.
+        // Without an entry in buyingPreferenceInfos no tooltip is shown.
+        var preferenceInfos = (player.SkirmishAI as NormalSkirmishAI).buyingPreferenceInfos;
+        if(!preferenceInfos.ContainsKey(player)) {
+            return;
+        }
+        string buyingPreferenceInfos  = (preferenceInfos[player]).ToString();
 
         MonoBehaviourSingleton<SkirmishDebugUI>.instance.tooltip.ShowTooltip(buyingPreferenceInfos, GetTooltipPositionByRowLabel(label));
 
