@@ -83,6 +83,7 @@ public class SkirmishDebugUI : MonoBehaviourSingleton<SkirmishDebugUI>
     bool isInitialized;
     bool areComponentsInitialized;
     CanvasGroup canvasGroup;
+    UnitGroup trackedUnitGroup;
 
     const string debugKeyPrefix = "KiteDebug_";
     const string alphaLevelKey = "SkirmishUIAlphaLevel";
@@ -205,10 +206,14 @@ public class SkirmishDebugUI : MonoBehaviourSingleton<SkirmishDebugUI>
 
     void OnTrackedUnitGroupChanged(UnitGroup newTrackedUnitGroup)
     {
-        // The units are still read from the group on the next line even when it is null.
+        // When the group is null, the units of the previously tracked group are un-flagged instead.
         var isFlaggingUnits = newTrackedUnitGroup != null;
+        var group = isFlaggingUnits ? newTrackedUnitGroup : trackedUnitGroup;
+        trackedUnitGroup = newTrackedUnitGroup;
+        if (group == null)
+            return;
 
-        foreach (ServerUnit unit in newTrackedUnitGroup.units)
+        foreach (ServerUnit unit in group.units)
         {
             // marking debugged units
             if (isFlaggingUnits)
