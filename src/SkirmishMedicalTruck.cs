@@ -16,6 +16,7 @@ public class SkirmishMedicalTruck
     public SkirmishMedicalTruckGroup Group { get { return UnitGroup.SkirmishMedicalGroup; } }
 
     private Action<SkirmishMedicalTruck> healFinishedCallback;
+    private bool patientCommandRestored;
 
     public SkirmishMedicalTruck(UnitGroup unitGroup, ServerUnit medicalTruck)
     {
@@ -56,9 +57,10 @@ public class SkirmishMedicalTruck
             return;
         }
 
-        if (UnitBeingHealed.unitGroup != null)
+        if (!patientCommandRestored && UnitBeingHealed.unitGroup != null)
         {
             UnitBeingHealed.unitGroup.ExecuteCurrentCommandOnNewUnit(UnitBeingHealed);
+            patientCommandRestored = true;
         }
 
         OnHealingFinished();
@@ -78,6 +80,7 @@ public class SkirmishMedicalTruck
         this.healFinishedCallback = healFinishedCallback;
         
         UnitBeingHealed = unit;
+        patientCommandRestored = false;
         RemoveFromUnitGroup(Unit.unitGroup, Unit);
 
         UnitCommand command = new UnitCommand { commandType = UnitCommandType.MedicineHeal, targetUnit = unit };
