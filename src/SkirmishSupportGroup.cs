@@ -186,6 +186,7 @@ public class SkirmishSupportGroup
             return null;
         }
 
+        unitsWaitingForSupport.Remove(target);
         availableSupportUnitInfo.SendToSupport(target, OnSupportUnitFinishedSupport);
         return availableSupportUnitInfo;
     }
