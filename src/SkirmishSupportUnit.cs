@@ -157,7 +157,9 @@ public class SkirmishSupportUnit {
 			// The callback runs before Reset, so the callback can still read Target.
 			this.finishCallback(this);
 		}
-		this.Reset();
+		if (!this.IsSupportInProgress) {
+			this.Reset();
+		}
 	}
 
 	///////////
