@@ -142,7 +142,7 @@ public class SkirmishTeamRequest
         if (isWaitingForCaptureFinish)
             UpdateCaptureCheck();
 
-        if (CheckInterruption())
+        if (IsRequestActive() && CheckInterruption())
             CancelRequest();
 
         if (IsWaiting)
@@ -167,7 +167,7 @@ public class SkirmishTeamRequest
             }
         }
 
-        if (response == TeamRequestResponseType.HelperGroupSent)
+        if (IsRequestActive() && response == TeamRequestResponseType.HelperGroupSent)
         {
             // If every unit lent to the helper group is lost, the request can no longer be served.
             if (requesterHelperGroup.GetActiveUnitCount() == 0)
@@ -178,7 +178,7 @@ public class SkirmishTeamRequest
 
         // A responder group whose remaining units are all dead or suffering counts as unable to
         // respond. This is a wider test than CheckInterruption, which only looks at dead units.
-        if (responderGroup.units.Any(u => !u.IsDeadOrDestroyed && !u.state.isSuffering) == false)
+        if (IsRequestActive() && responderGroup.units.Any(u => !u.IsDeadOrDestroyed && !u.state.isSuffering) == false)
             CancelRequest();
 
         // The cooldown only advances after the request ends, and it is never reset here. Each new
@@ -263,6 +263,11 @@ public class SkirmishTeamRequest
         bool allGroupsDestroyed = responderGroup.units.Any(u => !u.IsDeadOrDestroyed) == false;
 
         return allGroupsDestroyed;
+    }
+
+    private bool IsRequestActive()
+    {
+        return CurrentState == State.ExecutingCommand || CurrentState == State.PendingNextCommandExecution;
     }
 
     void UpdateTransferToAttackMove()
@@ -357,7 +362,7 @@ public class SkirmishTeamRequest
         ProceedToNextCommand();
         executeSuccessful = true;
 
-        if (executeSuccessful)
+        if (executeSuccessful && CurrentState != State.Finished)
         {
             requester.currentTeamRequest = this;
         }
@@ -367,6 +372,8 @@ public class SkirmishTeamRequest
 
     public void CancelRequest()
     {
+        if (response == TeamRequestResponseType.HelperGroupSent)
+            RejoinHelperGroup();
         response = TeamRequestResponseType.Cancelled;
         ProvideTeamResponseFeedback(this, requester.team);
         FinalizeRequest();
@@ -395,8 +402,7 @@ public class SkirmishTeamRequest
 
     void FinalizeRequest()
     {
-        // Clears the requester's link to this request and releases the responder group. This can
-        // run more than once, for example when several cancel checks pass in the same tick.
+        // Clears the requester's link to this request and releases the responder group.
         requester.currentTeamRequest = null;
 
         responderGroup.IsRespondingToTeamRequest = false;
@@ -727,6 +733,7 @@ public class SkirmishTeamRequest
         List<ServerUnit> units = GetHelperUnits(sourceGroup, infantryOnly);
         if (units == null)
             return false;
+        this.sourceGroup = sourceGroup;
 
         foreach (ServerUnit unit in units)
         {
@@ -769,7 +776,7 @@ public class SkirmishTeamRequest
             return;
 
         // Only paratroopers recorded for this airstrike are taken into the helper group.
-        if (!airstrikeCommand.arrivingParachuters.Contains(arrivingUnit))
+        if (airstrikeCommand == null || !airstrikeCommand.arrivingParachuters.Contains(arrivingUnit))
         {
             return;
         }
