@@ -95,8 +95,12 @@ public class SoundContainer : UnityEngine.MonoBehaviour
 	{
 		if (soundSource && randomizer.IsValid())
 		{
-			// Each play claims a monitor slot. If it is not resigned, the old slot stays pointing
-			// at this container.
+			// Each play claims a monitor slot. An earlier slot still held by this container is
+			// resigned first.
+			if (monitorIndex >= 0 && soundsToMonitor[monitorIndex] == this)
+			{
+				ResignMonitoring(monitorIndex);
+			}
 			monitorIndex = RequestMonitoring(this);
 			soundSource.clip = randomizer.GetNextClip();
 			soundSource.pitch = basePitch * UnityEngine.Random.Range(minPitch, maxPitch);
