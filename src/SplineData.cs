@@ -295,11 +295,11 @@ public class SplineData
 		}
 
 		// Samples per segment come from the chord length, for example 10 units at resolution 2
-		// gives 5; a chord shorter than half the resolution rounds to 0 and makes step infinite.
-		int vertebraCount = Mathf.RoundToInt(l01 / resolution);
+		// gives 5; a chord shorter than half the resolution still gets one sample.
+		int vertebraCount = Mathf.Max(1, Mathf.RoundToInt(l01 / resolution));
 		float step = 1f / vertebraCount;
-		// Only the final segment samples its end point, so shared node points are not duplicated.
-		int vc = i < pointCount - 2 ? vertebraCount : vertebraCount + 1; // add 1 vertebra at the last point
+		// Only the final segment (the closing one of a loop) samples its end point, so shared node points are not duplicated.
+		int vc = i < (genericPropeties.loop ? pointCount - 1 : pointCount - 2) ? vertebraCount : vertebraCount + 1; // add 1 vertebra at the last point
 		for (int j = 0; j < vc; j++)
 		{
 			float s = j * step;
@@ -321,7 +321,7 @@ public class SplineData
 		}
 
 		// The closing vertebra sits on the last node, so it takes that node's index.
-		if (i == pointCount - 2) // marca ultimo ponto
+		if (!genericPropeties.loop && i == pointCount - 2) // marca ultimo ponto
 		{
 			Vertebra v = spine[spine.Count - 1];
 			v.nodeIndex = pointCount - 1;
