@@ -296,9 +296,9 @@ public partial class SurfaceArea : MonoBehaviour
         // where node spacing is uneven.
         m0 = (p1 - pprev) * l01 / (lprev + l01);
         m1 = (pnext - p0) * l01 / (l01 + lnext);
-        // This rounds to zero when a segment is shorter than half the resolution, so the step
-        // below becomes infinite.
-        int segCount = Mathf.RoundToInt(l01 / resolution);
+        // A segment shorter than half the resolution still gets one step, so the step below
+        // stays finite.
+        int segCount = Mathf.Max(1, Mathf.RoundToInt(l01 / resolution));
         float t = 1.0f / segCount;
 		// Only the segment at index pointCount-2 adds its end point.
 		int iCount = ( ( i < ( pointCount - 2 ) ) ? ( segCount ) : ( segCount + 1 ) );
