@@ -2432,7 +2432,7 @@ public class TerrainManager : MonoBehaviourSingletonEditMode<TerrainManager>
         if (rnd > 0.3f)
         {
             rnd = (rnd - 0.3f) / 0.7f;
-            if (Random.Range(0f, 1f) > rnd)
+            if (Random.Range(0f, 1f) < rnd)
             {
                 return false;
             }
