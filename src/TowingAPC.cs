@@ -203,8 +203,9 @@ public class TowingAPC
     /// </summary>
     private void Reset()
     {
-        Towable = null;
         ApcOnWayToTowable = false;
+        Towable = null;
+        isTemporaryCombatDetach = false;
         if (APC != null)
         {
             APC.State.behaviour = UnitState.Behaviour.Offensive;
