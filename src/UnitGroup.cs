@@ -699,7 +699,7 @@ public partial class UnitGroup : MonoBehaviour
 		}
 		else
 		{
-			SetBaseLocation(targetPoint, false, moveMode, direction);
+			SetBaseLocation(targetPoint, false, moveMode, direction, completionDelegate);
 		}
 	}
 
@@ -3231,6 +3231,11 @@ public partial class UnitGroup : MonoBehaviour
 
 			foreach (UnitGroup newGroup in MonoBehaviourSingleton<GameLogic>.instance.unitGroups.Values)
 			{
+				if (newGroup.GetPlayer().team != GetPlayer().team || !newGroup.CheckSupportRange(this))
+				{
+					continue;
+				}
+
 				CalcSupportValue(newGroup, ref bestSupportValue, ref bestSupportGroup, false);
 			}
 
