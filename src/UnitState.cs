@@ -529,6 +529,7 @@ public class UnitState
         dest.isCurrentCommandImprovedHEAttack = this.isCurrentCommandImprovedHEAttack;
         dest.isCurrentCommandImprovedFirePower2Attack = this.isCurrentCommandImprovedFirePower2Attack;
         dest.isCurrentCommandActiveSegment = this.isCurrentCommandActiveSegment;
+        dest.currentCommandRepeatProgress = this.currentCommandRepeatProgress;
         dest.currentCommandTargetPoint = this.currentCommandTargetPoint;
         dest.currentCommandFlags = this.currentCommandFlags;
         dest.currentCommandFlags2 = this.currentCommandFlags2;
