@@ -7,6 +7,7 @@ public class Water : MonoBehaviour {
 	internal MaterialPropertyBlock materialProperties;
 
 	bool updatedThisFrame = false;
+	Camera updatedCamera;
 
 	void OnEnable () {
 		SetShaderKeywords();
@@ -26,14 +27,15 @@ public class Water : MonoBehaviour {
 	}
 
 	void UpdateMaterialProperties () {
-		if (updatedThisFrame) {
+		if (updatedThisFrame && Camera.current == updatedCamera) {
 			return;
 		}
 		if (Camera.current) {
-			// Only the first camera rendering water in a frame sets the direction; later cameras
-			// in the same frame reuse it.
+			// Each camera rendering water in a frame sets its own direction; tiles rendered
+			// again by the same camera reuse it.
 			materialProperties.SetVector("_WorldCameraDir", Camera.current.transform.forward);
 		}
+		updatedCamera = Camera.current;
 		updatedThisFrame = true;
 	}
 
