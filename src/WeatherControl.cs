@@ -513,18 +513,21 @@ public class WeatherControl : MonoBehaviourSingletonEditMode<WeatherControl>
 			// The base material always comes from setupA. Blending between the two setups happens
 			// in the interpolated material through _Factor.
 			currentWeatherSetup.skyboxMaterial = setupA.skyboxMaterial;
-			if ( !currentWeatherSetup.interpolatedSkyboxMaterial )
-				currentWeatherSetup.interpolatedSkyboxMaterial = new Material( interpolatedSkyboxShader );
+			if ( setupA.skyboxMaterial && setupB.skyboxMaterial )
+			{
+				if ( !currentWeatherSetup.interpolatedSkyboxMaterial )
+					currentWeatherSetup.interpolatedSkyboxMaterial = new Material( interpolatedSkyboxShader );
 
-			// Both textures are read from each setup's "_Tex". setupB's texture goes into "_Tex2"
-			// on the blended material.
-			currentWeatherSetup.interpolatedSkyboxMaterial.SetTexture( "_Tex", setupA.skyboxMaterial.GetTexture( "_Tex" ) );
-			currentWeatherSetup.interpolatedSkyboxMaterial.SetTexture( "_Tex2", setupB.skyboxMaterial.GetTexture( "_Tex" ) );
+				// Both textures are read from each setup's "_Tex". setupB's texture goes into "_Tex2"
+				// on the blended material.
+				currentWeatherSetup.interpolatedSkyboxMaterial.SetTexture( "_Tex", setupA.skyboxMaterial.GetTexture( "_Tex" ) );
+				currentWeatherSetup.interpolatedSkyboxMaterial.SetTexture( "_Tex2", setupB.skyboxMaterial.GetTexture( "_Tex" ) );
 
-			currentWeatherSetup.interpolatedSkyboxMaterial.SetColor( "_Tint", Color.Lerp( setupA.skyboxMaterial.GetColor( "_Tint" ), setupB.skyboxMaterial.GetColor( "_Tint" ), factor ) );
-			currentWeatherSetup.interpolatedSkyboxMaterial.SetFloat( "_Exposure", Mathf.Lerp( setupA.skyboxMaterial.GetFloat( "_Exposure" ), setupB.skyboxMaterial.GetFloat( "_Exposure" ), factor ) );
-			currentWeatherSetup.interpolatedSkyboxMaterial.SetFloat( "_Rotation", Mathf.Lerp( setupA.skyboxMaterial.GetFloat( "_Rotation" ), setupB.skyboxMaterial.GetFloat( "_Rotation" ), factor ) );
-			currentWeatherSetup.interpolatedSkyboxMaterial.SetFloat( "_Factor", factor );
+				currentWeatherSetup.interpolatedSkyboxMaterial.SetColor( "_Tint", Color.Lerp( setupA.skyboxMaterial.GetColor( "_Tint" ), setupB.skyboxMaterial.GetColor( "_Tint" ), factor ) );
+				currentWeatherSetup.interpolatedSkyboxMaterial.SetFloat( "_Exposure", Mathf.Lerp( setupA.skyboxMaterial.GetFloat( "_Exposure" ), setupB.skyboxMaterial.GetFloat( "_Exposure" ), factor ) );
+				currentWeatherSetup.interpolatedSkyboxMaterial.SetFloat( "_Rotation", Mathf.Lerp( setupA.skyboxMaterial.GetFloat( "_Rotation" ), setupB.skyboxMaterial.GetFloat( "_Rotation" ), factor ) );
+				currentWeatherSetup.interpolatedSkyboxMaterial.SetFloat( "_Factor", factor );
+			}
 		}
 
 		currentWeatherSetup.sunlightColor				= Color.Lerp( setupA.sunlightColor, setupB.sunlightColor, factor );
