@@ -46,6 +46,7 @@ public class WeatherDependentEffectCollection : MonoBehaviour
                 changeTimes.Add(Single.MaxValue);
             }
         }
+        lastIsRaining = isRaining;
     }
 
     void Update()
