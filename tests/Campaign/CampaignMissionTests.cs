@@ -123,6 +123,46 @@ namespace Tests
 			Assert.Equal(1, profile.missionProgress[(int)Missions.SU05].star);
 		}
 
+		// AL06's last objective: a reserve group found empty by the five-second poll, with no wipe-out
+		// event, completes the objective as the wipe-out does.
+		[Fact]
+		public void AL06ReserveGroupFoundEmptyByThePollCompletesTheLastObjective()
+		{
+			var mission = MissionScene<AL06>(Missions.AL06, 0);
+			var reserve = CampaignRig.Add<UnitGroup>(g => g.name = "G_reserve");
+			MonoBehaviourSingleton<GameLogic>.instance.unitGroups["G_reserve"] = reserve;   // its units all gone
+			var objective = mission.CreateObjective<AL06_Obj10>("al06_obj10");
+			for (int i = 0; i < 100; i++) ServerFrame(mission);   // mission second 5: the poll's turn
+
+			Assert.Equal(Objective.ObjectiveState.Success, objective.state);
+		}
+
+		// Mareth Line's first objective: the last TNT breaches the line; with no TNT left the next
+		// checks, before the success line ends, leave the done objective done.
+		[Fact]
+		public void MarethLineBreachedWithTheLastTntStaysDone()
+		{
+			var mission = MissionScene<Addon4_AL03_Mareth_Line>(Missions.Addon4_AL03_Mareth_Line, 0);
+			var chatter = MonoBehaviourSingleton<InGameUI>.instance.missionChatterPanel;
+			CampaignRig.Child(chatter.transform, "Hero", typeof(Image));
+			CampaignRig.Child(chatter.transform, "Text", typeof(Text));
+			var logic = MonoBehaviourSingleton<GameLogic>.instance;
+			logic.voiceSystem = logic.gameObject.AddComponent<VoiceSystem>();
+			LocalizationConfig.instance.availableUILanguages = new[] { "English" };
+			var breach = new GameObject("Loc_Obj1_0").AddComponent<Location>();   // a marked breach spot at the origin
+			logic.locations["Loc_Obj1_0"] = breach;
+			var blast = BattleFixture.Unit(UnitType.Vehicle);   // stands for the scene's charge that shows the blast: it refuses the order
+			blast.name = "TNT_1";
+			blast.state.player = PlayerId.Neutral;
+			logic.activeServerUnits.Add(blast);
+			var objective = mission.CreateObjective<Addon4_AL03_Mareth_Line_Obj1>("A4_AL03_Obj_01");
+			mission.UnitDied(BattleFixture.Unit(UnitType.TNT));   // the player's last TNT, set off on the spot
+
+			for (int i = 0; i < 60; i++) ServerFrame(mission);   // three checks of the objective
+
+			Assert.Equal(Objective.ObjectiveState.Success, objective.state);
+		}
+
 		[Fact]
 		public void FailedObjectiveLosesTheMissionAndRecordsNoProgress()
 		{
