@@ -202,6 +202,71 @@ namespace Tests
 			Assert.Equal("3", results.star.text);
 		}
 
+		// GE06: the hill defenders get into combat while the town attackers still live. When the tank commander's
+		// lines end the hill objective opens beside the town defence, which must stay open so that wiping out the
+		// town attackers still completes it (Obj5 waits on that).
+		[Fact]
+		public void GE06TownDefenceStaysOpenWhenTheHillFightStartsFirst()
+		{
+			var mission = MissionScene<GE06>(Missions.GE06, 0);
+			var chatter = MonoBehaviourSingleton<InGameUI>.instance.missionChatterPanel;
+			CampaignRig.Child(chatter.transform, "Hero", typeof(Image));
+			CampaignRig.Child(chatter.transform, "Text", typeof(Text));
+			var logic = MonoBehaviourSingleton<GameLogic>.instance;
+			logic.voiceSystem = logic.gameObject.AddComponent<VoiceSystem>();
+			LocalizationConfig.instance.availableUILanguages = new[] { "English" };
+			UnitGroup Group(string name)
+			{
+				var g = CampaignRig.Add<UnitGroup>(u => u.name = name);
+				logic.AddUnitGroup(name, g);
+				return g;
+			}
+			Group("G_player1_midVillage");
+			Group("G_obj4hillAttackers");
+			Group("G_obj4hillAttackers_big");
+			var townAttackers = Group("G_obj3attackers");
+			var hillDefender = new ServerUnit { name = "hillDefender", state = new UnitState() };
+			hillDefender.state.unitGroup = Group("G_obj4defenders_1");
+			mission.CreateObjective<GE06_Obj3>("ge06_obj03");
+
+			mission.UnitGotInCombat(hillDefender);   // the tank commander's line, then the commander's
+			mission.ChatterEnded();
+			mission.ChatterEnded();   // the hill objective opens
+
+			Assert.Contains(mission.objectives, o => o is GE06_Obj4);
+			Assert.Contains(mission.objectives, o => o is GE06_Obj3);
+			mission.UnitGroupWipedOut(townAttackers);
+			Assert.True(mission.obj3completed);
+		}
+
+		// Suomussalmi: the first wreck is destroyed before objective 3 began, which opens objective 4 instead. An
+		// enemy reaching the north area afterwards must not start objective 3 for the dead tank.
+		[Fact]
+		public void SuomussalmiNorthAreaStartsNoTankObjectiveOnceTheWreckIsDestroyed()
+		{
+			var mission = MissionScene<Addon3_FI01_Suomussalmi>(Missions.Addon3_FI01_Suomussalmi, 0);
+			var chatter = MonoBehaviourSingleton<InGameUI>.instance.missionChatterPanel;
+			CampaignRig.Child(chatter.transform, "Hero", typeof(Image));
+			CampaignRig.Child(chatter.transform, "Text", typeof(Text));
+			var logic = MonoBehaviourSingleton<GameLogic>.instance;
+			logic.voiceSystem = logic.gameObject.AddComponent<VoiceSystem>();
+			LocalizationConfig.instance.availableUILanguages = new[] { "English" };
+			foreach (var name in new[] { "G_p2_reinf_5", "G_p2_reinf_6", "G_p2_reinf_7", "G_p2_reinf_8" })   // objective 4's waves
+				logic.AddUnitGroup(name, CampaignRig.Add<UnitGroup>(g => g.name = name));
+			var wreck = new ServerUnit { name = "SU_T-26_wreck_1", state = new UnitState() };
+			wreck.state.player = PlayerId.Player2;
+			mission.wreckTank_1 = wreck;
+			var enemy = new ServerUnit { name = "SU_rifle_north", state = new UnitState() };
+			enemy.state.player = PlayerId.Player2;
+			enemy.state.unitGroup = CampaignRig.Add<UnitGroup>(g => g.name = "G_p2_north");
+
+			mission.UnitDied(wreck);
+			Assert.Contains(mission.objectives, o => o is Addon3_FI01_Suomussalmi_Obj4);
+			mission.UnitEnteredLocation("L_obj_3_north", enemy);
+
+			Assert.DoesNotContain(mission.objectives, o => o is Addon3_FI01_Suomussalmi_Obj3);
+		}
+
 		class Timers : ObjectiveLogic
 		{
 			public readonly System.Collections.Generic.List<string> ended = new System.Collections.Generic.List<string>();
