@@ -70,8 +70,9 @@ public class GE08_Obj9 : ObjectiveLogic
                 int aiUnitcount = GetPlayerUnitCount(PlayerId.Player2, "L_Obj5");
 
                 // The objective fails only after the player has reached L_Obj5 and then lost it to
-                // Player2. Setting state to -1 blocks the wave script and any second failure.
-                if (obj9state >= 0 && aiUnitcount > 0 && player1CoreUnitCount == 0)
+                // Player2, and only while the state is 0, so not after the win (state 1). Setting
+                // state to -1 blocks the wave script and any second failure.
+                if (obj9state == 0 && aiUnitcount > 0 && player1CoreUnitCount == 0)
                 {
                     MissionChatter(Portrait.GE_Commander, "ge08_cmdr25", 0f, 2f, MissionVoiceMode.Normal);
                     SetObjectiveFailed();
