@@ -269,9 +269,9 @@ public class MissionTest : MonoBehaviourSingleton<MissionTest> {
 
     private void UpdateTimeEvents() {
         for (int i = timeEvents.Count - 1; i >= 0; i--) {
-            // Matches the frame exactly. An event whose frame is already in the past never fires
-            // and stays in the list.
-            if (timeEvents[i].frameCount == MonoBehaviourSingleton<GameLogic>.instance.frameCount) {
+            // Fires once the frame is reached or passed, so an event whose frame is already in the
+            // past still fires on the next check.
+            if (timeEvents[i].frameCount <= MonoBehaviourSingleton<GameLogic>.instance.frameCount) {
                 // The subclass hook runs before the event's own delegate, and the event is removed
                 // afterwards.
                 OnTimerEnd(timeEvents[i].name);
