@@ -106,6 +106,38 @@ namespace Tests
 			Assert.NotEqual(UnitCommandType.Repair, truck.primaryGunner.CurrentCommand.CommandType);
 		}
 
+		// The skirmish AI's support group: a truck freed from one target goes on to the one waiting for it.
+		[Fact]
+		public void SkirmishRepairTruckGoesOnToTheWaitingTankAndClearsItsMarkWhenDone()
+		{
+			World();
+			var truckProto = Vehicle(Subtype.Repair, GunnerType.RepairManager, AmmoType.SupplyParts);
+			truckProto.engineerCrewType = Armed(UnitType.Infantry, Subtype.Engineer, GunnerType.Repairkit, AmmoType.SupplyParts);
+			var truck = UnitsKit.Create(truckProto, Vector3.zero);
+			var tankProto = Vehicle(Subtype.MediumTank, GunnerType.DirectFire, AmmoType.AP);
+			var first = UnitsKit.Create(tankProto, new Vector3(5, 0, 0));
+			var second = UnitsKit.Create(tankProto, new Vector3(-5, 0, 0));
+			first.state.trackDamaged = second.state.trackDamaged = true;
+			var group = new SkirmishSupportGroup(null);
+			group.AddSupportUnit(truck);
+			var support = group.TryGetSupportUnitInfoByUnit(truck);
+
+			Assert.Same(support, group.FindAssignSupportUnitToTarget(first));
+			Assert.Null(group.FindAssignSupportUnitToTarget(second)); // the only truck is busy: the second tank waits
+
+			// The first tank mended: the truck comes back and is sent on to the waiting tank.
+			first.state.trackDamaged = false;
+			support.ReturnToSupportGroup();
+			Assert.Null(first.state.incomingSkirmishSupportUnit);
+			Assert.Same(second, support.Target);
+			Assert.True(support.IsSupportInProgress);
+
+			// Mended too: the truck's return clears the second tank's mark, so it can be served again later.
+			second.state.trackDamaged = false;
+			support.ReturnToSupportGroup();
+			Assert.Null(second.state.incomingSkirmishSupportUnit);
+		}
+
 		[Fact]
 		public void SupplyTransferSendsOnlyTheLoaderThatIsNeededAndStopsWhenTheTargetIsFull()
 		{
