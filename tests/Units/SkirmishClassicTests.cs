@@ -7,14 +7,14 @@ namespace Tests
 	// The classic skirmish AI (ClassicSkirmishAI) sorting a minimal level's groups when it takes them over.
 	public class SkirmishClassicTests
 	{
-		static UnitGroup Group(string name, UnitGroup.UnitGroupType type, Vector3 at, UnitPrototype proto, int count)
+		static UnitGroup Group(string name, UnitGroup.UnitGroupType type, Vector3 at, UnitPrototype proto, int count, PlayerId player = PlayerId.Player2)
 		{
 			var g = new GameObject(name).AddComponent<UnitGroup>();
 			g.name = name;
 			g.type = type;
 			g.transform.position = at;
 			for (int i = 0; i < count; i++)
-				g.AddUnit(UnitsKit.Create(proto, at + new Vector3(3 * i, 0, 3), PlayerId.Player2), false);
+				g.AddUnit(UnitsKit.Create(proto, at + new Vector3(3 * i, 0, 3), player), false);
 			return g;
 		}
 
@@ -54,6 +54,28 @@ namespace Tests
 			}
 			Assert.Equal(UnitGroup.UnitGroupType.Support, support.type);
 			Assert.Equal(4, ai.allGroups.Count); // main, two guards, support: the scout group is not one of its own
+		}
+
+		[Fact]
+		public void AnEasyComputerOnOneTeamLeavesTheHardOneOnTheOtherItsFourCapturerGroups()
+		{
+			var logic = UnitsKit.LiveWorld();
+			logic.multiplayerPrototype = ScriptableObject.CreateInstance<MultiplayerPrototype>();
+			logic.multiplayerPrototype.capturerUnitGroupPrefab = new GameObject("Capturers", typeof(UnitGroup));
+			ClassicSkirmishAI.numberOfCapturerGroups = 4; // as a classic match sets it at its start
+			logic.OnCreatePlayer(PlayerId.Player3);
+			var (hard, easy) = (logic.players[1], logic.players[2]);
+			(hard.aiStrength, easy.aiStrength, easy.team) = (Player.AIStrength.Hard, Player.AIStrength.Easy, TeamId.Team1);
+			var rifle = UnitsKit.Prototype(UnitType.Infantry);
+			var easyAI = new ClassicSkirmishAI(TeamId.Team1, new System.Collections.Generic.List<UnitGroup> { Group("EasyMain", UnitGroup.UnitGroupType.Freelancer, new Vector3(-40, 0, -40), rifle, 1, easy.ident) });
+			var hardAI = new ClassicSkirmishAI(TeamId.Team2, new System.Collections.Generic.List<UnitGroup> { Group("HardMain", UnitGroup.UnitGroupType.Freelancer, new Vector3(40, 0, 40), rifle, 1) });
+
+			easyAI.ServerStart();
+			hardAI.ServerStart();
+
+			int Capturers(ClassicSkirmishAI ai) => ai.allGroups.Count(g => g.groupType == ClassicSkirmishAI.SkirmishGroupType.Capturer);
+			Assert.Equal((Player.AIStrength.Easy, 2), (easyAI.AIStrength, Capturers(easyAI)));
+			Assert.Equal((Player.AIStrength.Hard, 4), (hardAI.AIStrength, Capturers(hardAI)));
 		}
 	}
 }
