@@ -3,7 +3,8 @@ using Xunit;
 
 namespace Tests
 {
-	// Crews (CrewManager): the default crew a vehicle is made with, elite crews, leaving and entering.
+	// Crews (CrewManager): the default crew a vehicle is made with, elite crews, leaving and entering; and cargo
+	// (CargoManager) unloaded from a transport.
 	public class UnitsCrewTests
 	{
 		// A tank whose prototype asks for three tank crewmen, one of them its driver.
@@ -59,6 +60,46 @@ namespace Tests
 			UnitsKit.InTick(() => tank.crewManager.LoadUnit(crew[1], -1, false));
 			Assert.False(tank.state.elite);
 			Assert.False(tank.crewManager.CanStoreThisUnit(tank));
+		}
+
+		// A crewless vehicle whose model has the named parts.
+		static UnitPrototype Vehicle(params string[] parts)
+		{
+			var p = UnitsKit.Prototype(UnitType.Vehicle, subtype: Subtype.Transporter);
+			p.feedback.model = new GameObject("model");
+			foreach (var n in parts)
+				new GameObject(n).transform.parent = p.feedback.model.transform;
+			p.serverModel = new VehicleServerModel();
+			p.serverModel.InitModel(p);
+			return p;
+		}
+
+		[Fact]
+		public void TransportUnloadsPastACargoVehicleDestroyedOnBoardAndReportsTheUnloadDone()
+		{
+			UnitsKit.LiveWorld();
+			var transport = UnitsKit.Create(Vehicle("body", "vehicle_mount_01", "vehicle_mount_02"), new Vector3(0, 0, 0));
+			var truck = Vehicle("body");
+			var alive = UnitsKit.Create(truck, new Vector3(20, 0, 0));
+			var wreck = UnitsKit.Create(truck, new Vector3(30, 0, 0));
+			transport.cargoManager.AddUnit(alive);
+			transport.cargoManager.AddUnit(wreck);
+
+			// The cargo to leave first was destroyed on board: it is taken off, and the next one drives out.
+			UnitsKit.InTick(() => wreck.OnDie());
+			Assert.True(wreck.isDead);
+			int done = 0;
+			UnitsKit.InTick(() => transport.cargoManager.UnloadCargo((su, c) => done++));
+			Assert.DoesNotContain(wreck, transport.cargoManager.units);
+			Assert.Contains(alive, transport.cargoManager.unloadingUnits);
+			var move = alive.currentCommand;
+			Assert.Equal(UnitCommandType.MoveToPoint, move.commandType);
+
+			// Once it has driven out (its move completes), the unload is reported done.
+			UnitsKit.InTick(() => move.CompletionDelegate(alive, move));
+			Assert.Null(alive.ownerUnit);
+			Assert.Empty(transport.cargoManager.units);
+			Assert.Equal(1, done);
 		}
 	}
 }

@@ -79,5 +79,25 @@ namespace Tests
 			Move(queue, units, 10f, -60f);
 			Assert.All(units, u => Assert.False(u.currentCommand.useLineFormation));
 		}
+
+		[Fact]
+		public void AiGroupMovedToAPointReportsItsArrival()
+		{
+			// A computer group (not a scripted Dumb one) walked to a point by the mission, which waits for the call.
+			var logic = UnitsKit.LiveWorld();
+			var group = new GameObject("Attackers").AddComponent<UnitGroup>();
+			group.type = UnitGroup.UnitGroupType.Freelancer;
+			var proto = UnitsKit.Prototype(UnitType.Infantry);
+			group.AddUnit(UnitsKit.Create(proto, new Vector3(-10, 0, 0), PlayerId.Player2), false);
+			int arrived = 0;
+			group.MoveToPoint(new Vector3(10, 0, 0), g => arrived++);
+			for (int i = 0; i < 2000 && arrived == 0; i++)
+			{
+				UnitsKit.InTick(logic.ServerUpdateGroupMovements);
+				UnitsKit.Step(1);
+			}
+			Assert.Equal(1, arrived);
+			Assert.InRange(group.units[0].ServerPosition.x, 9f, 11f);
+		}
 	}
 }
