@@ -90,7 +90,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void IdleTransporterJoiningTheMainGroupIsRefusedAHeavyGunAndThenSentToTheClosestOther()
+		public void IdleTransporterJoiningTheMainGroupPassesOverAHeavyGunForTheClosestOther()
 		{
 			World();
 			var heavy = Unit(Subtype.TowedArtillery, -5, cls: TowingClass.Heavy);
@@ -103,16 +103,14 @@ namespace Tests
 			main.AddUnit(Unit(Subtype.MediumTank, 10));
 			Assert.Empty(towing.towingAPCs);
 
-			// The closest free gun is heavy: refused, so the transporter is registered without a gun.
+			// The closest free gun is heavy, which it cannot tow: it goes for the closest gun it can tow.
 			var apc = Unit(Subtype.Transporter, 0);
 			main.AddUnit(apc);
 			var pair = Assert.Single(towing.towingAPCs);
 			Assert.Same(apc, pair.APC);
-			Assert.Null(pair.Towable);
-			Assert.Equal(-1f, pair.GetSqrDistanceBetweenAPCAndTowable());
-			Assert.Equal(3, towing.freeTowables.Count);
+			Assert.Same(near, pair.Towable);
 
-			// Next update it goes for the closest gun it can tow.
+			// The next update keeps it on that gun.
 			towing.Update();
 			Assert.Same(near, pair.Towable);
 			Assert.True(pair.ApcOnWayToTowable);
