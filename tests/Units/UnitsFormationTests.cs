@@ -99,5 +99,22 @@ namespace Tests
 			Assert.Equal(1, arrived);
 			Assert.InRange(group.units[0].ServerPosition.x, 9f, 11f);
 		}
+
+		[Fact]
+		public void ShortMoveAheadOfUnitsFacingAcrossTheWrapIsNotReversed()
+		{
+			var (queue, units) = Squad(out _);
+			// Two of them face south, one just either side of the ±180° wrap; the order is 10 m straight ahead.
+			var pair = units.GetRange(0, 2);
+			pair[0].ServerYaw = Kite.Angle.FromDegrees(179f);
+			pair[1].ServerYaw = Kite.Angle.FromDegrees(-179f);
+			var target = new Vector3(-29, 0, -40);
+			var order = new CommandQueue.Command { commandType = UnitCommandType.MoveToPoint, targetPoint = target, inputReleasePoint = target };
+			pair.ForEach(u => order.unitIndices.Add(u.unitIdx));
+			queue.IssueCommand(order);
+			queue.ServerUpdate();
+
+			Assert.All(pair, u => Assert.NotEqual(ReverseMode.ForceReverse, u.currentCommand.reverseMode));
+		}
 	}
 }
