@@ -125,6 +125,31 @@ namespace Tests
         }
 
         [Fact]
+        public void CrossingCapsulesArePushedApartAcrossTheOtherCapsule()
+        {
+            // a runs along z through the origin; b runs along x at z 1 and crosses it there.
+            var a = new Capsule(Vec2.zero, Angle.Zero, new Vector3(2f, 1f, 10f));
+            var b = new Capsule(new Vec2(0f, 1f), Angle.FromDegrees(90f), new Vector3(2f, 1f, 10f));
+            Assert.True(a.Intersects(b, out _, out Vec2 normal, out _));
+            Near(0f, normal.x);
+            Near(-1f, normal.z);
+        }
+
+        [Fact]
+        public void CapsuleEndSunkDeeperThanItsRadiusStillTouchesTheHalfSpace()
+        {
+            var bp = new BodyPrototype { shape = Shape.ShapeType.Capsule, size = new Vector3(1f, 1f, 3f), density = 1000f };
+            var ground = new BodyPrototype { shape = Shape.ShapeType.HalfSpace };
+            // Radius 0.5, segment from z -0.7 to 1.3: the lower end's centre is 0.7 below the floor.
+            var capsule = new Body(bp, null, new Vec2(0f, 0.3f), Angle.Zero);
+            var floor = new Body(ground, null, Vec2.zero, Angle.Zero);
+
+            ContactManifold contact = Shape.CalculateCollision(capsule, floor);
+            Assert.True(contact.hasContact);
+            Near(-1.2f, contact.Penetration);
+        }
+
+        [Fact]
         public void DragScalesWithTheCrossSectionOfEachSide()
         {
             var bp = new BodyPrototype
