@@ -133,6 +133,12 @@ namespace Tests
             Assert.True(a.Intersects(b, out _, out Vec2 normal, out _));
             Near(0f, normal.x);
             Near(-1f, normal.z);
+
+            // Crossing at a's middle, the push is square to b.
+            var atMiddle = new Capsule(Vec2.zero, Angle.FromDegrees(90f), new Vector3(2f, 1f, 10f));
+            Assert.True(a.Intersects(atMiddle, out _, out normal, out _));
+            Near(0f, normal.x);
+            Near(1f, Mathf.Abs(normal.z));
         }
 
         [Fact]
