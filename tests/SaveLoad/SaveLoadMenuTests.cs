@@ -111,5 +111,42 @@ namespace Tests
 			Until(() => !mission && !MetaGameSingleton<MetaGame>.instance.IsLoadingSaveGame && Objectives().Length == 2);
 			Assert.Empty(errors);
 		}
+
+		// Accept on a save that is there asks first ("OverWrite2") with the list still open under the question: No goes back
+		// to the list, still in use; Yes overwrites the save and closes the list.
+		[Fact]
+		public void OverwritingASaveAsksFirstWithTheListStillOpen()
+		{
+			StartTests.StartGame();
+			OpenMainMenu();
+			StartMission(Missions.SU01, 2);
+			// SAVE first readies the save in the background; Save (Accept) shows once that is done.
+			Type("key Escape", "click SAVE");
+			Until(() => !SaveGameSerializer.IsSerialising());
+			Type("wait 1", "click NewSave", "click LoadSaveUI2/Accept");
+			Until(() => !SaveGameSerializer.IsSerialising());
+			string saved = Assert.Single(Saves());
+
+			var list = MonoBehaviourSingleton<LoadSaveUI2>.instance;
+			var box = MonoBehaviourSingleton<MessageBoxUI>.instance;
+			Type("click SAVE");
+			Until(() => !SaveGameSerializer.IsSerialising());
+			Type("wait 1", "click SU01_Title", "click LoadSaveUI2/Accept");
+			Assert.True(box.isActive);
+			Assert.Equal("OverWrite2", box.panel.text.text);
+			Assert.True(list.isActive);
+			Type("click NoButton");
+			Assert.True(list.isActive);
+			Assert.Equal(list.gameObject, MetaGameSingleton<CommonUI>.instance.currentPanel);
+			Assert.Equal(saved, Assert.Single(Saves()));
+
+			var written = File.GetLastWriteTimeUtc(saved);
+			Type("wait 1", "click LoadSaveUI2/Accept", "click YesButton");
+			Until(() => !SaveGameSerializer.IsSerialising());
+			Assert.Equal(saved, Assert.Single(Saves()));
+			Assert.True(File.GetLastWriteTimeUtc(saved) > written);
+			Assert.False(list.isActive);
+			Assert.Empty(errors);
+		}
 	}
 }
