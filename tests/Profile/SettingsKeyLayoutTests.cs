@@ -82,6 +82,29 @@ namespace Tests
 			Engine.Reset();
 		}
 
+		// Two keys that go down in the same frame while the screen waits for one: the first (J) is bound, the other (K)
+		// keeps its command (ResetCamera).
+		[Fact]
+		public void OfTwoKeysPressedTogetherOnlyTheFirstIsBound()
+		{
+			string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "layout-twokeys-" + System.Guid.NewGuid().ToString("N"));
+			ControlSettings.keyboardLayoutScheme = KeyboardLayoutScheme.Classic;
+			var layouts = OpenLayouts(ProfileKit.StartMainMenu(data));
+			Assert.Equal(KeyCode.K, KeyboardLayoutSchemes.GetHotKey(K.ResetCamera));
+
+			var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+			layouts.commandPanelGrid.transform.Find("Button0").GetComponent<LayoutKeybindingButton>().OnPointerClick(click);
+			Engine.PressKey(KeyCode.J);
+			Engine.PressKey(KeyCode.K);
+			Engine.Step(1f / 60f);
+			Engine.ReleaseKey(KeyCode.J);
+			Engine.ReleaseKey(KeyCode.K);
+			Assert.Equal("KeyJ", KeyOf(layouts, "Button0").text);
+			Assert.Equal(KeyCode.K, KeyboardLayoutSchemes.GetHotKey(K.ResetCamera));
+			Assert.Equal(K.ResetCamera, KeyboardLayoutSchemes.GetCommandByKeyCode(KeyCode.K));
+			Engine.Reset();
+		}
+
 		[Fact]
 		public void FactoryKeysCannotBeReboundAndKeepTheirSharedKeys()
 		{
