@@ -143,13 +143,13 @@ public class ServerProjectile
 			// The flare climbs under full gravity until it reaches 60% of the height difference,
 			// and after that it slows down. Example: a height difference of 100 gives a slowdown
 			// at 40 and sqrt(2*g*60) as the climb speed, which is then scaled by 0.4.
-			float num = this.targetPos.y - this.launchPos.y;
-			this.flareSlowdownHeight = 0.4f * num;
-			float num2 = 2f * this.prototype.baseGravity * (num - this.flareSlowdownHeight);
+			float heightDiff = this.targetPos.y - this.launchPos.y;
+			this.flareSlowdownHeight = 0.4f * heightDiff;
+			float climbSpeedSqr = 2f * this.prototype.baseGravity * (heightDiff - this.flareSlowdownHeight);
 			this.speedVector = Vector3.zero;
-			if (num2 > 0f)
+			if (climbSpeedSqr > 0f)
 			{
-				this.speedVector.y = Mathf.Sqrt(num2);
+				this.speedVector.y = Mathf.Sqrt(climbSpeedSqr);
 			}
 			this.speedVector.y = this.speedVector.y * 0.4f;
 			// The horizontal speed of a flare is the whole offset to the target, not a unit vector
@@ -187,13 +187,13 @@ public class ServerProjectile
 		}
 		if (this.prototype.muzzleSpeedInheritance > 0f && this.attackerUnit != null && this.attackerUnit.currentDriver != null)
 		{
-			Vector3 b = (Vector3)this.attackerUnit.currentDriver.syncState.velocity * this.prototype.muzzleSpeedInheritance;
-			this.speedVector += b;
+			Vector3 inheritedVelocity = (Vector3)this.attackerUnit.currentDriver.syncState.velocity * this.prototype.muzzleSpeedInheritance;
+			this.speedVector += inheritedVelocity;
 		}
 		if (this.prototype.muzzleVerticalSpeedInheritance > 0f && this.attackerUnit != null && this.attackerUnit.currentDriver != null)
 		{
-			float d = this.attackerUnit.currentDriver.syncState.verticalSpeed * this.prototype.muzzleVerticalSpeedInheritance;
-			this.speedVector.y += d;
+			float inheritedVerticalSpeed = this.attackerUnit.currentDriver.syncState.verticalSpeed * this.prototype.muzzleVerticalSpeedInheritance;
+			this.speedVector.y += inheritedVerticalSpeed;
 		}
 		if (this.targetUnit != null)
 		{
@@ -264,23 +264,23 @@ public class ServerProjectile
 
 	private void UpdateRocketFire()
 	{
-		Vector3 a;
+		Vector3 direction;
 		if (this.targetUnit != null)
 		{
-			a = this.targetUnit.ServerPosition - this.serverState.position;
+			direction = this.targetUnit.ServerPosition - this.serverState.position;
 		}
 		else
 		{
-			a = this.targetPos - this.serverState.position;
+			direction = this.targetPos - this.serverState.position;
 		}
-		a.Normalize();
+		direction.Normalize();
 		// A rocket moves straight at its target by one 0.05 s step each tick and snaps onto the
 		// target once it is closer than one step.
-		float d = this.prototype.speed * 0.05f;
-		this.serverState.position = this.serverState.position + a * d;
-		this.serverState.rotation = Quaternion.FromToRotation(Vector3.forward, a);
+		float step = this.prototype.speed * 0.05f;
+		this.serverState.position = this.serverState.position + direction * step;
+		this.serverState.rotation = Quaternion.FromToRotation(Vector3.forward, direction);
 		float magnitude = (((this.targetUnit != null) ? this.targetUnit.ServerPosition : this.targetPos) - this.serverState.position).magnitude;
-		if (magnitude < d)
+		if (magnitude < step)
 		{
 			if (this.targetUnit != null)
 			{
@@ -300,28 +300,28 @@ public class ServerProjectile
 
 	private void UpdateIndirectFire()
 	{
-		Kite.Vec2 vec;
-		vec = new Kite.Vec2();
-		Vector3 vector = Vector3.zero;
+		Kite.Vec2 toTarget;
+		toTarget = new Kite.Vec2();
+		Vector3 aimOffset = Vector3.zero;
 		if (this.targetUnit != null)
 		{
-			vector += Vector3.up * this.heightOffset + this.randomOffset;
-			Vector3 vector2 = this.targetUnit.ServerPosition + vector;
+			aimOffset += Vector3.up * this.heightOffset + this.randomOffset;
+			Vector3 aimPoint = this.targetUnit.ServerPosition + aimOffset;
 			if (this.weaponPrototype.gunnerType == GunnerType.DirectFire)
 			{
-				vector2 = Gunner.GetPredictedTargetPosition(this.targetUnit, this.serverState.position, this.invSpeed, 1f) + vector;
+				aimPoint = Gunner.GetPredictedTargetPosition(this.targetUnit, this.serverState.position, this.invSpeed, 1f) + aimOffset;
 			}
 			// The distance is taken to the old targetPos before any re-aim. The arrival test below
 			// compares this value against one step of travel.
-			vec = this.targetPos - this.serverState.position;
+			toTarget = this.targetPos - this.serverState.position;
 			// The trajectory is re-solved only when the tracked aim point has moved. A -180..180
 			// angle range means the clamp never applies, so baseGravity is kept for the new arc.
-			if (Vector3.Distance(vector2, this.targetPos) > Mathf.Epsilon)
+			if (Vector3.Distance(aimPoint, this.targetPos) > Mathf.Epsilon)
 			{
-				this.targetPos = vector2;
+				this.targetPos = aimPoint;
 				this.trajectory = ServerProjectile.CalculateTrajectory(this.serverState.position, this.targetPos, -180f, 180f, this.prototype.speed, this.trajectory.gravity);
-				vec = this.targetPos - this.serverState.position;
-				Kite.Vec2 normalized = vec.normalized;
+				toTarget = this.targetPos - this.serverState.position;
+				Kite.Vec2 normalized = toTarget.normalized;
 				this.speedVector.x = normalized.x * this.prototype.speed;
 				this.speedVector.z = normalized.z * this.prototype.speed;
 				this.speedVector.y = this.trajectory.vSpeed;
@@ -334,8 +334,8 @@ public class ServerProjectile
 		this.speedVector.y = this.speedVector.y - this.trajectory.gravity * 0.05f;
 		if (this.prototype.stabilizationSpeed > 0f)
 		{
-			Quaternion b = Quaternion.FromToRotation(Vector3.forward, this.speedVector.normalized);
-			this.serverState.rotation = Quaternion.RotateTowards(this.serverState.rotation, b, this.prototype.stabilizationSpeed * 0.05f);
+			Quaternion stabilizedRotation = Quaternion.FromToRotation(Vector3.forward, this.speedVector.normalized);
+			this.serverState.rotation = Quaternion.RotateTowards(this.serverState.rotation, stabilizedRotation, this.prototype.stabilizationSpeed * 0.05f);
 		}
 		else
 		{
@@ -344,47 +344,47 @@ public class ServerProjectile
 		this.serverState.rotation = this.serverState.rotation * Quaternion.AngleAxis(this.additionalRotation, Vector3.right);
 		this.additionalRotation += this.prototype.additionalRotationPerFrame;
 		float surfaceHeight = TerrainManager.GetSurfaceHeight(this.serverState.position);
-		int num = this.prototype.damage;
+		int damage = this.prototype.damage;
 		if (this.improvedHEDamage)
 		{
-			num += (int)((float)num * 0.01f * (float)DamageSystemPrototype.instance.improvedHEDamageIncrease);
+			damage += (int)(damage * 0.01f * DamageSystemPrototype.instance.improvedHEDamageIncrease);
 		}
 		if (this.critDamage)
 		{
-			num += (int)((float)num * DamageSystemPrototype.instance.critDamageMultiplier);
+			damage += (int)(damage * DamageSystemPrototype.instance.critDamageMultiplier);
 		}
 		if (this.attackerUnit != null && this.attackerUnit.IsAircraft() && this.prototype.ammo != AmmoType.Bullet && MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(this.attackerUnit.state.player, SkillType.ExtraPayload))
 		{
-			num += (int)((float)num * 0.01f * SkillSystemPrototype.instance.addon2SkillParams.improvedExtraPayloadDamageIncrease);
+			damage += (int)(damage * 0.01f * SkillSystemPrototype.instance.addon2SkillParams.improvedExtraPayloadDamageIncrease);
 		}
 		SpecialDamageType specialDamageType = (!this.critDamage) ? SpecialDamageType.None : SpecialDamageType.CriticalDamage;
-		bool flag = true;
+		bool checkGroundImpact = true;
 		if (this.targetUnit != null)
 		{
 			// The arrival test uses the horizontal distance only. The projectile arrives once it
 			// is closer than one step, speed * 0.05.
-			float magnitude = vec.magnitude;
-			float num2 = this.prototype.speed * 0.05f;
-			if (magnitude < num2)
+			float magnitude = toTarget.magnitude;
+			float step = this.prototype.speed * 0.05f;
+			if (magnitude < step)
 			{
-				this.serverState.position = this.targetUnit.ServerPosition + vector;
+				this.serverState.position = this.targetUnit.ServerPosition + aimOffset;
 				// An owned unit, such as infantry inside a vehicle or building, passes collision
 				// and area damage on to its owner, while TakeDamage still goes to the targeted
 				// unit itself.
 				ServerUnit serverUnit = (!this.targetUnit.HasOwner()) ? this.targetUnit : this.targetUnit.ownerUnit;
-				bool flag2 = false;
+				bool hitsActiveOwnedInfantry = false;
 				if (this.prototype.projectileDamage)
 				{
-					this.targetUnit.damageSystem.TakeDamage(this.attackerUnit, this.attackerUnit.ServerPosition, this.damageType, num, this.prototype.projectileType, DamageSystem.AttackerDirection.Side, this.prototype.highExplosiveRadius, specialDamageType, this.apcrDamage ? AmmoType.AmmoAP : this.prototype.ammo, ExplosionForceType.NoExplosion);
-					Vector3 vector3;
+					this.targetUnit.damageSystem.TakeDamage(this.attackerUnit, this.attackerUnit.ServerPosition, this.damageType, damage, this.prototype.projectileType, DamageSystem.AttackerDirection.Side, this.prototype.highExplosiveRadius, specialDamageType, this.apcrDamage ? AmmoType.AmmoAP : this.prototype.ammo, ExplosionForceType.NoExplosion);
+					Vector3 modelHitPoint;
 					// The model is tested along the segment from two ticks back to now. Using this
 					// longer segment avoids missing thin models that a single fast step would pass
 					// through.
-					if (serverUnit.serverModel.IntersectLine(this.evenEarlierLastServerState.position, this.serverState.position, out vector3))
+					if (serverUnit.serverModel.IntersectLine(this.evenEarlierLastServerState.position, this.serverState.position, out modelHitPoint))
 					{
-						DamageSystem.AreaDamage(this.attackerUnit, this.prototype, vector3, serverUnit, null, specialDamageType, this.weaponPrototype.explosionForceType);
-						this.lastServerState.position = vector3;
-						this.serverState.position = vector3;
+						DamageSystem.AreaDamage(this.attackerUnit, this.prototype, modelHitPoint, serverUnit, null, specialDamageType, this.weaponPrototype.explosionForceType);
+						this.lastServerState.position = modelHitPoint;
+						this.serverState.position = modelHitPoint;
 					}
 					else
 					{
@@ -394,15 +394,15 @@ public class ServerProjectile
 				}
 				else if (this.damageType == DamageSystem.DamageType.Hit && this.targetUnit.GetUnitType() == UnitType.Infantry && this.targetUnit.HasOwner())
 				{
-					flag2 = this.targetUnit.isActive;
+					hitsActiveOwnedInfantry = this.targetUnit.isActive;
 				}
 				else
 				{
-					Vector3 vector4;
-					if (serverUnit.serverModel.IntersectLine(this.evenEarlierLastServerState.position, this.serverState.position, out vector4))
+					Vector3 modelHitPoint;
+					if (serverUnit.serverModel.IntersectLine(this.evenEarlierLastServerState.position, this.serverState.position, out modelHitPoint))
 					{
-						this.lastServerState.position = vector4;
-						this.serverState.position = vector4;
+						this.lastServerState.position = modelHitPoint;
+						this.serverState.position = modelHitPoint;
 					}
 				}
 				if (this.damageType == DamageSystem.DamageType.Deflect)
@@ -410,7 +410,7 @@ public class ServerProjectile
 					this.deflect = true;
 					this.deflectUnit = this.targetUnit;
 				}
-				else if (serverUnit != null && serverUnit.IsBuilding() && !flag2)
+				else if (serverUnit != null && serverUnit.IsBuilding() && !hitsActiveOwnedInfantry)
 				{
 					this.destroyProjectile = true;
 					if (serverUnit.GetUnitType() == UnitType.Trench)
@@ -422,7 +422,7 @@ public class ServerProjectile
 						this.hitBuilding = true;
 					}
 				}
-				else if (this.targetUnit.GetUnitType() == UnitType.Infantry && (!this.targetUnit.HasOwner() || flag2))
+				else if (this.targetUnit.GetUnitType() == UnitType.Infantry && (!this.targetUnit.HasOwner() || hitsActiveOwnedInfantry))
 				{
 					this.destroyProjectile = true;
 					if (this.prototype.ammo == AmmoType.Bullet)
@@ -465,15 +465,15 @@ public class ServerProjectile
 			}
 			// A projectile that homes on a unit never checks for terrain impact. Only the
 			// untargeted path falls through to the ground test.
-			flag = false;
+			checkGroundImpact = false;
 		}
 		else
 		{
 			// The distances below are squared so they can be compared with sqrMagnitude. The best
 			// hit starts at float.MaxValue so that any valid candidate beats it.
-			float num3 = Utils.Sqr(DamageSystemPrototype.instance.missShootCollisionLimit);
-			float num4 = Utils.Sqr(this.minImpactRange);
-			float num5 = 3.40282347E+38f;
+			float missLimitSqr = Utils.Sqr(DamageSystemPrototype.instance.missShootCollisionLimit);
+			float minImpactRangeSqr = Utils.Sqr(this.minImpactRange);
+			float bestDistSqr = float.MaxValue;
 			GameLogic.IntersectHit intersectHit = default(GameLogic.IntersectHit);
 			ServerUnit.HitFlags hitFlags = ServerUnit.HitFlags.Default;
 			if (this.prototype.ValidatePrimaryTargetType(UnitType.Aircraft) && this.gunnerType == GunnerType.IndirectFire)
@@ -483,31 +483,31 @@ public class ServerProjectile
 			// The shooter, its owner and the unit that last deflected this projectile are
 			// excluded, so the projectile cannot hit itself or at once hit the unit it just
 			// bounced off.
-			GameLogic.IntersectHit[] array = MonoBehaviourSingleton<GameLogic>.instance.IntersectTargets(this.evenEarlierLastServerState.position, this.serverState.position, new ServerUnit[]
+			GameLogic.IntersectHit[] hits = MonoBehaviourSingleton<GameLogic>.instance.IntersectTargets(this.evenEarlierLastServerState.position, this.serverState.position, new ServerUnit[]
 			{
 				this.attackerUnit,
 				this.attackerUnit.ownerUnit,
 				this.deflectUnit
 			}, hitFlags);
-			foreach (GameLogic.IntersectHit intersectHit2 in array)
+			foreach (GameLogic.IntersectHit candidate in hits)
 			{
-				float num6 = (intersectHit2.hitPoint - this.attackerUnit.ServerPosition).sqrMagnitude;
+				float distSqr = (candidate.hitPoint - this.attackerUnit.ServerPosition).sqrMagnitude;
 				// A hit counts if it is a prop or terrain (no unit), a building or a huge unit, or
 				// a unit that lies both beyond minImpactRange from the shooter and within
 				// missShootCollisionLimit of the aim point. Of these, the hit closest to the
 				// shooter is kept.
-				if (!(intersectHit2.hitUnit != null) || intersectHit2.hitUnit.IsBuilding() || intersectHit2.hitUnit.IsHugeUnit() || (num6 >= num4 && (intersectHit2.hitPoint - this.targetPos).sqrMagnitude <= num3))
+				if (!(candidate.hitUnit != null) || candidate.hitUnit.IsBuilding() || candidate.hitUnit.IsHugeUnit() || (distSqr >= minImpactRangeSqr && (candidate.hitPoint - this.targetPos).sqrMagnitude <= missLimitSqr))
 				{
-					if (num6 < num5)
+					if (distSqr < bestDistSqr)
 					{
-						num5 = num6;
-						intersectHit = intersectHit2;
+						bestDistSqr = distSqr;
+						intersectHit = candidate;
 					}
 				}
 			}
 			// The bitwise | binds tighter than &&, so the test reads: any hits exist and the
 			// chosen hit is a unit or a prop. A default IntersectHit has neither and is ignored.
-			if (array.Length > 0 && intersectHit.hitUnit != null | intersectHit.propObject != null)
+			if (hits.Length > 0 && intersectHit.hitUnit != null | intersectHit.propObject != null)
 			{
 				// A torpedo that strikes a unit or prop while still airborne is removed without
 				// dealing damage.
@@ -518,7 +518,7 @@ public class ServerProjectile
 				}
 				if (intersectHit.propObject != null)
 				{
-					intersectHit.propObject.DirectInteract(PropInteractionClass.Impact, this.evenEarlierLastServerState.position, num);
+					intersectHit.propObject.DirectInteract(PropInteractionClass.Impact, this.evenEarlierLastServerState.position, damage);
 				}
 				else if (this.prototype.projectileDamage)
 				{
@@ -533,7 +533,7 @@ public class ServerProjectile
 						{
 							damageType = DamageSystem.DamageType.Deflect;
 						}
-						intersectHit.hitUnit.damageSystem.TakeDamage(this.attackerUnit, this.attackerUnit.ServerPosition, damageType, num, this.prototype.projectileType, DamageSystem.AttackerDirection.Side, this.prototype.highExplosiveRadius, (this.deflectUnit != null) ? SpecialDamageType.DeflectedProjectile : specialDamageType, (!this.apcrDamage) ? this.prototype.ammo : AmmoType.AmmoAP, ExplosionForceType.NoExplosion);
+						intersectHit.hitUnit.damageSystem.TakeDamage(this.attackerUnit, this.attackerUnit.ServerPosition, damageType, damage, this.prototype.projectileType, DamageSystem.AttackerDirection.Side, this.prototype.highExplosiveRadius, (this.deflectUnit != null) ? SpecialDamageType.DeflectedProjectile : specialDamageType, (!this.apcrDamage) ? this.prototype.ammo : AmmoType.AmmoAP, ExplosionForceType.NoExplosion);
 						if (damageType == DamageSystem.DamageType.Deflect)
 						{
 							this.deflectUnit = intersectHit.hitUnit;
@@ -542,7 +542,7 @@ public class ServerProjectile
 					}
 					else
 					{
-						intersectHit.hitUnit.damageSystem.TakeDamage(this.attackerUnit, this.attackerUnit.ServerPosition, DamageSystem.DamageType.Hit, num, this.prototype.projectileType, DamageSystem.AttackerDirection.Top, this.prototype.highExplosiveRadius, (this.prototype.projectileType != ProjectileType.Flame) ? specialDamageType : SpecialDamageType.FireDamage, AmmoType.Bullet, ExplosionForceType.NoExplosion);
+						intersectHit.hitUnit.damageSystem.TakeDamage(this.attackerUnit, this.attackerUnit.ServerPosition, DamageSystem.DamageType.Hit, damage, this.prototype.projectileType, DamageSystem.AttackerDirection.Top, this.prototype.highExplosiveRadius, (this.prototype.projectileType != ProjectileType.Flame) ? specialDamageType : SpecialDamageType.FireDamage, AmmoType.Bullet, ExplosionForceType.NoExplosion);
 					}
 				}
 				if (this.improvedFirePower2Damage)
@@ -565,8 +565,8 @@ public class ServerProjectile
 				{
 					if (intersectHit.hitUnit != null && intersectHit.hitUnit.prototype.feedback.canSatchelChargeAttached && !intersectHit.hitUnit.IsBuilding())
 					{
-						ServerUnit serverUnit2 = MonoBehaviourSingleton<GameLogic>.instance.CreateUnit(DamageSystemPrototype.instance.satchelChargePrototypeAttached, this.serverState.position, default(Quaternion), this.attackerUnit.state.player);
-						intersectHit.hitUnit.moduleManager.AttachSatchelCharge(serverUnit2);
+						ServerUnit attachedCharge = MonoBehaviourSingleton<GameLogic>.instance.CreateUnit(DamageSystemPrototype.instance.satchelChargePrototypeAttached, this.serverState.position, default(Quaternion), this.attackerUnit.state.player);
+						intersectHit.hitUnit.moduleManager.AttachSatchelCharge(attachedCharge);
 					}
 					else
 					{
@@ -592,44 +592,44 @@ public class ServerProjectile
 				{
 					this.hitVehicle = true;
 				}
-				flag = false;
+				checkGroundImpact = false;
 			}
 			// The ground point under the current position is recorded each tick so that the next
 			// tick can intersect the flight segment with the ground segment.
 			this.serverState.terrainPoint = this.serverState.position;
 			this.serverState.terrainPoint.y = surfaceHeight;
 		}
-		if (flag && this.serverState.position.y < surfaceHeight)
+		if (checkGroundImpact && this.serverState.position.y < surfaceHeight)
 		{
-			Vector3 zero = Vector3.zero;
-			Vector3 vector5 = Vector3.zero;
+			Vector3 flightPoint = Vector3.zero;
+			Vector3 groundPoint = Vector3.zero;
 			// The impact point is estimated as the closest approach between the ground path and
 			// the flight path over the last tick. If the lines are parallel, the impact falls back
 			// to targetPos.
-			if (Utils.ClosestPointsOnTwoLines(out vector5, out zero, this.lastServerState.terrainPoint, (this.serverState.terrainPoint - this.lastServerState.terrainPoint).normalized, this.lastServerState.position, (this.serverState.position - this.lastServerState.position).normalized))
+			if (Utils.ClosestPointsOnTwoLines(out groundPoint, out flightPoint, this.lastServerState.terrainPoint, (this.serverState.terrainPoint - this.lastServerState.terrainPoint).normalized, this.lastServerState.position, (this.serverState.position - this.lastServerState.position).normalized))
 			{
-				this.serverState.position = vector5;
+				this.serverState.position = groundPoint;
 			}
 			else
 			{
 				this.serverState.position = this.targetPos;
 			}
-			bool flag3 = false;
-			SurfaceTypes.TerrainType terrain2 = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetSurfaceInfo(this.serverState.position, true).terrain;
+			bool explodes = false;
+			SurfaceTypes.TerrainType groundTerrain = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetSurfaceInfo(this.serverState.position, true).terrain;
 			// The terrain is below the water line here. Area effects go off only in shallow water,
 			// while deep water absorbs them.
 			if (TerrainManager.GetHeight(this.serverState.position) < TerrainManager.GetWaterHeight(this.serverState.position))
 			{
 				this.hitWater = true;
-				if (TerrainTypeHelper.IsShallowWater(terrain2))
+				if (TerrainTypeHelper.IsShallowWater(groundTerrain))
 				{
-					flag3 = true;
+					explodes = true;
 				}
 			}
 			else
 			{
-				flag3 = true;
-				switch (terrain2)
+				explodes = true;
+				switch (groundTerrain)
 				{
 				case SurfaceTypes.TerrainType.InfantryOnlyFord:
 				case SurfaceTypes.TerrainType.Swamp:
@@ -654,7 +654,7 @@ public class ServerProjectile
 					this.hitEffectOffset = Vector3.up * -0.4f;
 					// Deep water and riverbed impacts show the splash lowered by 0.4 and never set
 					// off area damage.
-					flag3 = false;
+					explodes = false;
 					break;
 				case SurfaceTypes.TerrainType.DeepSand:
 					this.hitSand = true;
@@ -664,7 +664,7 @@ public class ServerProjectile
 					break;
 				}
 			}
-			if (flag3)
+			if (explodes)
 			{
 				if (this.improvedFirePower2Damage)
 				{
@@ -728,20 +728,20 @@ public class ServerProjectile
 		{
 			this.speedVector.y = this.speedVector.y - 0.1f * this.trajectory.gravity * 0.05f;
 		}
-		float num = (this.speedVector.y <= 0f) ? 0.4f : 0.5f;
+		float swayFactor = (this.speedVector.y <= 0f) ? 0.4f : 0.5f;
 		// Sideways sway depends on height and vertical speed, and it only acts above 10% of the
 		// slowdown height over the ground.
 		if (this.serverState.position.y > height + 0.1f * this.flareSlowdownHeight)
 		{
-			float num2 = Mathf.Abs(this.speedVector.y) * num * Mathf.Sin(0.5f * this.serverState.position.y);
-			float num3 = Mathf.Abs(this.speedVector.y) * num * Mathf.Sin(0.25f * this.serverState.position.y);
+			float swayX = Mathf.Abs(this.speedVector.y) * swayFactor * Mathf.Sin(0.5f * this.serverState.position.y);
+			float swayZ = Mathf.Abs(this.speedVector.y) * swayFactor * Mathf.Sin(0.25f * this.serverState.position.y);
 			if (this.speedVector.y > 0f)
 			{
-				num2 *= Mathf.Sin(10f * this.serverState.position.y);
-				num3 *= Mathf.Sin(10f * this.serverState.position.y);
+				swayX *= Mathf.Sin(10f * this.serverState.position.y);
+				swayZ *= Mathf.Sin(10f * this.serverState.position.y);
 			}
-			this.serverState.position.x = this.serverState.position.x + num2 * 0.05f;
-			this.serverState.position.z = this.serverState.position.z + num3 * 0.05f;
+			this.serverState.position.x = this.serverState.position.x + swayX * 0.05f;
+			this.serverState.position.z = this.serverState.position.z + swayZ * 0.05f;
 		}
 		this.serverState.rotation = Quaternion.FromToRotation(Vector3.forward, this.speedVector.normalized);
 		this.serverState.rotation = this.serverState.rotation * Quaternion.AngleAxis(this.additionalRotation, Vector3.right);
@@ -768,7 +768,7 @@ public class ServerProjectile
 		int mapWidth = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.mapWidth;
 		// Anything farther than half the map width from the origin on any axis is removed. This
 		// includes altitude, which is also limited to the same bound.
-		if (Mathf.Abs(this.serverState.position.x) > (float)(mapWidth / 2) || Mathf.Abs(this.serverState.position.y) > (float)(mapWidth / 2) || Mathf.Abs(this.serverState.position.z) > (float)(mapWidth / 2))
+		if (Mathf.Abs(this.serverState.position.x) > mapWidth / 2 || Mathf.Abs(this.serverState.position.y) > mapWidth / 2 || Mathf.Abs(this.serverState.position.z) > mapWidth / 2)
 		{
 			this.destroyProjectile = true;
 		}
@@ -798,7 +798,7 @@ public class ServerProjectile
 			this.DestroyProjectile();
 			return;
 		}
-		bool flag = false;
+		bool deflectedThisTick = false;
 		if (this.deflect)
 		{
 			// A hard projectile ricochets sideways by 45 to 135 degrees to a random side and tilts
@@ -806,21 +806,21 @@ public class ServerProjectile
 			// deflecting unit instead.
 			if ((this.prototype.properties & ProjectileProperties.Soft) == ProjectileProperties.None)
 			{
-				flag = true;
+				deflectedThisTick = true;
 				this.isDeflected = true;
 				MonoBehaviourSingleton<GameLogic>.instance.AddEvent(new OnDeflectProjectileEvent(this, this.serverState.position, this.serverState.rotation));
-				Kite.Vec2 vec = this.speedVector;
+				Kite.Vec2 horizontalVelocity = this.speedVector;
 				if (Kite.ServerRandom.Range(0, 2) == 0)
 				{
-					vec = Kite.Vec2.Rotate(vec, Kite.ServerRandom.Range(45f, 135f));
+					horizontalVelocity = Kite.Vec2.Rotate(horizontalVelocity, Kite.ServerRandom.Range(45f, 135f));
 				}
 				else
 				{
-					vec = Kite.Vec2.Rotate(vec, Kite.ServerRandom.Range(-135f, -45f));
+					horizontalVelocity = Kite.Vec2.Rotate(horizontalVelocity, Kite.ServerRandom.Range(-135f, -45f));
 				}
-				Vector3 vector = vec.normalized;
-				vector.y = -Kite.ServerRandom.Range(0.05f, 0.1f);
-				this.speedVector = vector.normalized * this.speedVector.magnitude;
+				Vector3 newDirection = horizontalVelocity.normalized;
+				newDirection.y = -Kite.ServerRandom.Range(0.05f, 0.1f);
+				this.speedVector = newDirection.normalized * this.speedVector.magnitude;
 			}
 			else
 			{
@@ -873,7 +873,7 @@ public class ServerProjectile
 		// begins at the point of the bounce.
 		if (this.isDeflected)
 		{
-			if (flag)
+			if (deflectedThisTick)
 			{
 				this.serverTransformDeflected.SetPositionAndRotation(this.lastServerState.position, this.serverState.rotation);
 				this.serverTransformDeflected.ServerStart();
@@ -890,15 +890,14 @@ public class ServerProjectile
 
 	private void UpdateUnderWater()
 	{
-		float num = TerrainManager.GetWaterHeightWithWaves(this.serverState.position, 1f);
-		float num2 = num - this.prototype.underwaterDepth;
-		Quaternion quaternion = Quaternion.AngleAxis(Kite.Angle.FromDir(this.horizontalDir).degrees, Vector3.up);
+		float waterHeight = TerrainManager.GetWaterHeightWithWaves(this.serverState.position, 1f);
+		float runDepth = waterHeight - this.prototype.underwaterDepth;
+		Quaternion headingRotation = Quaternion.AngleAxis(Kite.Angle.FromDir(this.horizontalDir).degrees, Vector3.up);
 		float maxRadiansDelta = this.prototype.underwaterTurningSpeed * 0.05f;
-		this.serverState.rotation = Quaternion.RotateTowards(this.serverState.rotation, quaternion, maxRadiansDelta);
+		this.serverState.rotation = Quaternion.RotateTowards(this.serverState.rotation, headingRotation, maxRadiansDelta);
 		// Leveling starts once the torpedo drops below the run depth by more than levelThreshold.
 		// It then stays on and pulls the depth toward that level at levelSpeed.
-		bool flag = this.serverState.position.y < num2 - this.prototype.levelThreshold;
-		if (flag)
+		if (this.serverState.position.y < runDepth - this.prototype.levelThreshold)
 		{
 			this.leveling = true;
 		}
@@ -907,38 +906,38 @@ public class ServerProjectile
 		if (this.leveling)
 		{
 			float maxDistanceDelta = this.prototype.levelSpeed * 0.05f;
-			this.serverState.position.y = Mathf.MoveTowards(this.serverState.position.y, num2, maxDistanceDelta);
+			this.serverState.position.y = Mathf.MoveTowards(this.serverState.position.y, runDepth, maxDistanceDelta);
 		}
-		float num3 = 3.40282347E+38f;
+		float bestDistSqr = float.MaxValue;
 		GameLogic.IntersectHit intersectHit = default(GameLogic.IntersectHit);
-		GameLogic.IntersectHit[] array = MonoBehaviourSingleton<GameLogic>.instance.IntersectTargets(this.evenEarlierLastServerState.position, this.serverState.position, new ServerUnit[]
+		GameLogic.IntersectHit[] hits = MonoBehaviourSingleton<GameLogic>.instance.IntersectTargets(this.evenEarlierLastServerState.position, this.serverState.position, new ServerUnit[]
 		{
 			this.attackerUnit,
 			this.attackerUnit.ownerUnit,
 			this.deflectUnit
 		}, ServerUnit.HitFlags.Default);
-		foreach (GameLogic.IntersectHit intersectHit2 in array)
+		foreach (GameLogic.IntersectHit candidate in hits)
 		{
 			// Underwater hits are ranked by distance from the launch point rather than from the
 			// shooter.
-			float sqrMagnitude = (intersectHit2.hitPoint - this.launchPos).sqrMagnitude;
-			if (sqrMagnitude < num3)
+			float sqrMagnitude = (candidate.hitPoint - this.launchPos).sqrMagnitude;
+			if (sqrMagnitude < bestDistSqr)
 			{
-				num3 = sqrMagnitude;
-				intersectHit = intersectHit2;
+				bestDistSqr = sqrMagnitude;
+				intersectHit = candidate;
 			}
 		}
-		if (array.Length > 0 && intersectHit.hitUnit != null | intersectHit.propObject != null)
+		if (hits.Length > 0 && intersectHit.hitUnit != null | intersectHit.propObject != null)
 		{
-			int num4 = this.prototype.damage;
+			int damage = this.prototype.damage;
 			SpecialDamageType specialDamageType = (!this.critDamage) ? SpecialDamageType.None : SpecialDamageType.CriticalDamage;
 			if (intersectHit.propObject != null)
 			{
-				intersectHit.propObject.DirectInteract(PropInteractionClass.Impact, this.evenEarlierLastServerState.position, num4);
+				intersectHit.propObject.DirectInteract(PropInteractionClass.Impact, this.evenEarlierLastServerState.position, damage);
 			}
 			else if (this.prototype.projectileDamage)
 			{
-				intersectHit.hitUnit.damageSystem.TakeDamage(this.attackerUnit, this.attackerUnit.ServerPosition, DamageSystem.DamageType.Hit, num4, this.prototype.projectileType, DamageSystem.AttackerDirection.Top, this.prototype.highExplosiveRadius, (this.prototype.projectileType != ProjectileType.Flame) ? specialDamageType : SpecialDamageType.FireDamage, AmmoType.Bullet, ExplosionForceType.NoExplosion);
+				intersectHit.hitUnit.damageSystem.TakeDamage(this.attackerUnit, this.attackerUnit.ServerPosition, DamageSystem.DamageType.Hit, damage, this.prototype.projectileType, DamageSystem.AttackerDirection.Top, this.prototype.highExplosiveRadius, (this.prototype.projectileType != ProjectileType.Flame) ? specialDamageType : SpecialDamageType.FireDamage, AmmoType.Bullet, ExplosionForceType.NoExplosion);
 			}
 			if (this.prototype.projectileDamage)
 			{
@@ -972,36 +971,36 @@ public class ServerProjectile
 	/// </summary>
 	internal static ServerProjectile.TrajectoryParams CalculateTrajectory(Vector3 launchPos, Vector3 targetPos, float minAngle, float maxAngle, float speed, float baseGravity)
 	{
-		Kite.Vec2 vec = launchPos;
-		Kite.Vec2 vec2 = targetPos;
-		float magnitude = (vec2 - vec).magnitude;
-		float num = targetPos.y - launchPos.y;
+		Kite.Vec2 launch2D = launchPos;
+		Kite.Vec2 target2D = targetPos;
+		float magnitude = (target2D - launch2D).magnitude;
+		float heightDiff = targetPos.y - launchPos.y;
 		// Speed must be non-zero here; a zero speed divides by zero and yields infinities or NaN
 		// that flow into the returned trajectory.
-		float num2 = magnitude / speed;
+		float flightTime = magnitude / speed;
 		// Solves the flat-distance ballistic equation: flight time t = horizontal distance /
 		// speed, and vertical launch speed v = (dy + g*t*t/2) / t. Example: distance 100, speed
 		// 50, dy 0, g 10 gives t = 2, v = 10 and an angle of about 11.3 degrees.
-		float num3 = (num + 0.5f * baseGravity * Utils.Sqr(num2)) / num2;
-		float num4 = Mathf.Atan2(num3, speed) * 57.29578f;
-		float num5 = baseGravity;
+		float verticalSpeed = (heightDiff + 0.5f * baseGravity * Utils.Sqr(flightTime)) / flightTime;
+		float angle = Mathf.Atan2(verticalSpeed, speed) * 57.29578f;
+		float effectiveGravity = baseGravity;
 		// When the ideal angle is out of range, the angle is clamped to the nearer limit and
 		// gravity is solved again so that the arc still reaches the target in the same flight time
 		// t.
-		if (num4 < minAngle || num4 > maxAngle)
+		if (angle < minAngle || angle > maxAngle)
 		{
-			num4 = ((num4 >= minAngle) ? maxAngle : minAngle);
-			num3 = Mathf.Tan(num4 * 0.017453292f) * speed;
+			angle = ((angle >= minAngle) ? maxAngle : minAngle);
+			verticalSpeed = Mathf.Tan(angle * Mathf.Deg2Rad) * speed;
 			// From dy = v*t - g*t*t/2 it follows that g = -2*(dy - v*t)/t^2. A clamped angle can
 			// therefore produce a gravity that differs from baseGravity, and it can even be
 			// negative.
-			num5 = -2f * ((num - num3 * num2) / Utils.Sqr(num2));
+			effectiveGravity = -2f * ((heightDiff - verticalSpeed * flightTime) / Utils.Sqr(flightTime));
 		}
 		return new ServerProjectile.TrajectoryParams
 		{
-			launchAngle = num4,
-			vSpeed = num3,
-			gravity = num5
+			launchAngle = angle,
+			vSpeed = verticalSpeed,
+			gravity = effectiveGravity
 		};
 	}
 
