@@ -85,7 +85,7 @@ public class ServerWeapon
 		controlledRandom = ServerRandom.Range(0f, 1f);
 		// Uses the base burstCount, not the randomised currentBurstCount, so shotProgress can run
 		// past 1 on bursts longer than the base.
-		burstDuration = (float)weaponInfo.burstCount * weaponInfo.burstInterval;
+		burstDuration = weaponInfo.burstCount * weaponInfo.burstInterval;
 		preShotTime = GetPreshotDelay();
 		playPreShotSound = true;
 	}
@@ -130,41 +130,41 @@ public class ServerWeapon
 
 	internal bool IsOperational()
 	{
-		bool flag = false;
-		bool flag2 = false;
-		bool flag3 = false;
-		bool flag4 = false;
+		bool apcrAttack = false;
+		bool improvedHEAttack = false;
+		bool improvedFirePower2Attack = false;
+		bool reinforceCommand = false;
 		if (gunner.CurrentCommand != null)
 		{
-			flag = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsAPCRAttack()));
-			flag2 = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsImprovedHEAttack()));
-			flag3 = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsImprovedFirePower2Attack()));
-			flag4 = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsReinforceCommand()));
+			apcrAttack = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsAPCRAttack()));
+			improvedHEAttack = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsImprovedHEAttack()));
+			improvedFirePower2Attack = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsImprovedFirePower2Attack()));
+			reinforceCommand = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsReinforceCommand()));
 		}
 		// Only one special-ammo command is checked, in this order; a weapon with such a command is
 		// not operational while that ammo is empty, even if other ammo remains.
-		if (flag)
+		if (apcrAttack)
 		{
 			if (GetAmmoCount(AmmoType.APCR) <= 0)
 			{
 				return false;
 			}
 		}
-		else if (flag2)
+		else if (improvedHEAttack)
 		{
 			if (GetAmmoCount(AmmoType.ImprovedHE) <= 0)
 			{
 				return false;
 			}
 		}
-		else if (flag3)
+		else if (improvedFirePower2Attack)
 		{
 			if (GetAmmoCount(AmmoType.ImprovedFirePower2) <= 0)
 			{
 				return false;
 			}
 		}
-		else if (flag4)
+		else if (reinforceCommand)
 		{
 			if (GetAmmoCount(AmmoType.Reinforce) <= 0)
 			{
@@ -201,13 +201,13 @@ public class ServerWeapon
 		{
 			return 1;
 		}
-		int num = 0;
+		int total = 0;
 		int i = 0;
-		for (int num2 = weaponInfo.projectiles.Length; i < num2; i++)
+		for (int count = weaponInfo.projectiles.Length; i < count; i++)
 		{
-			num += GetAmmoCount(weaponInfo.projectiles[i].ammo);
+			total += GetAmmoCount(weaponInfo.projectiles[i].ammo);
 		}
-		return num;
+		return total;
 	}
 
 	/// <summary>
@@ -251,7 +251,7 @@ public class ServerWeapon
 				// Progress through the current burst, 0 to 1. With burstInterval 0.1, burstCount 5
 				// (burstDuration 0.5), burstCounter 2 and nextShotTime 0.04, it reads (0.2 + 0.1 -
 				// 0.04) / 0.5 = 0.52.
-				gunner.state.shotProgress = ((float)burstCounter * weaponInfo.burstInterval + weaponInfo.burstInterval - gunner.state.nextShotTime) / burstDuration;
+				gunner.state.shotProgress = (burstCounter * weaponInfo.burstInterval + weaponInfo.burstInterval - gunner.state.nextShotTime) / burstDuration;
 			}
 			if (isReloading)
 			{
@@ -306,9 +306,9 @@ public class ServerWeapon
 				unit.Unlock();
 			}
 		}
-		bool flag = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsAPCRAttack()));
-		bool flag2 = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsImprovedHEAttack()));
-		bool flag3 = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsImprovedFirePower2Attack()));
+		bool apcrAttack = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsAPCRAttack()));
+		bool improvedHEAttack = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsImprovedHEAttack()));
+		bool improvedFirePower2Attack = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsImprovedFirePower2Attack()));
 		if (IsOperational() && IsArmed() && gunner.CurrentCommand.HasValidShootTarget() && IsReadyToShoot())
 		{
 			// preShotTime equals the full delay only before the first countdown tick, so this
@@ -348,10 +348,10 @@ public class ServerWeapon
 					UnitGroup unitGroup = unit.unitGroup;
 					if (unitGroup != null && player != null)
 					{
-						float num2 = ((player.aiStrength == Player.AIStrength.Easy) ? SkillSystemPrototype.instance.equipmentUsageEasyPlayerDelay : SkillSystemPrototype.instance.equipmentUsageNormalPlayerDelay);
+						float delay = ((player.aiStrength == Player.AIStrength.Easy) ? SkillSystemPrototype.instance.equipmentUsageEasyPlayerDelay : SkillSystemPrototype.instance.equipmentUsageNormalPlayerDelay);
 						// Frames are counted at 20 per second, so a delay of 1.5 seconds pushes
 						// the group gate forward by 30 frames.
-						unitGroup.nextPossibleDelayedShootFrameCount = MonoBehaviourSingleton<GameLogic>.instance.frameCount + (int)(num2 * 20f);
+						unitGroup.nextPossibleDelayedShootFrameCount = MonoBehaviourSingleton<GameLogic>.instance.frameCount + (int)(delay * 20f);
 					}
 				}
 			}
@@ -372,38 +372,38 @@ public class ServerWeapon
 				// Ammo choice follows command priority: special ammo attacks first, then naval
 				// deployments, ground attack, unit target, and finally manual fire with index 0. A
 				// -1 result means nothing can be fired and the shot is skipped this tick.
-				int num3 = -1;
-				if (flag)
+				int projectileIdx = -1;
+				if (apcrAttack)
 				{
-					num3 = GetProjectileIdx(ProjectileType.AP, AmmoType.APCR);
+					projectileIdx = GetProjectileIdx(ProjectileType.AP, AmmoType.APCR);
 				}
-				else if (flag2)
+				else if (improvedHEAttack)
 				{
-					num3 = GetProjectileIdx(ProjectileType.HE, AmmoType.ImprovedHE);
+					projectileIdx = GetProjectileIdx(ProjectileType.HE, AmmoType.ImprovedHE);
 				}
-				else if (flag3)
+				else if (improvedFirePower2Attack)
 				{
-					num3 = GetProjectileIdx(ProjectileType.HE, AmmoType.ImprovedFirePower2);
+					projectileIdx = GetProjectileIdx(ProjectileType.HE, AmmoType.ImprovedFirePower2);
 				}
 				else if (gunner.CurrentCommand.CommandType == UnitCommandType.DeployFighter || gunner.CurrentCommand.CommandType == UnitCommandType.DeployBomber || gunner.CurrentCommand.CommandType == UnitCommandType.DeployTorpedoBomber)
 				{
-					num3 = GetNavalProjectile(gunner.CurrentCommand.CommandType);
+					projectileIdx = GetNavalProjectile(gunner.CurrentCommand.CommandType);
 				}
 				else if (gunner.CurrentCommand.IsAttackingPoint())
 				{
-					num3 = GetBestAreaProjectileIdx();
+					projectileIdx = GetBestAreaProjectileIdx();
 				}
 				else if (gunner.CurrentCommand.TargetUnit != null)
 				{
-					num3 = GetBestProjectileIdx(gunner.CurrentCommand.TargetUnit.prototype.type);
+					projectileIdx = GetBestProjectileIdx(gunner.CurrentCommand.TargetUnit.prototype.type);
 				}
 				else if (gunner.CurrentCommand.IsManual())
 				{
-					num3 = 0;
+					projectileIdx = 0;
 				}
-				if (num3 > -1)
+				if (projectileIdx > -1)
 				{
-					Shoot(num3);
+					Shoot(projectileIdx);
 				}
 			}
 		}
@@ -460,51 +460,51 @@ public class ServerWeapon
 	{
 		// Distances here and in the range checks are compared squared on the horizontal plane, so
 		// height difference is ignored and no square root is needed.
-		float num = Utils.Sqr(gunner.Scatter);
+		float scatterSqr = Utils.Sqr(gunner.Scatter);
 		float sqrMagnitude = ((Vec2)pos - (Vec2)targetPos).sqrMagnitude;
-		return sqrMagnitude < num;
+		return sqrMagnitude < scatterSqr;
 	}
 
 	private ServerUnit GetRandomTargetForMissShoot(ServerUnit targetUnit, int fragment)
 	{
 		ServerUnit result = null;
-		List<ServerUnit> list = new List<ServerUnit>();
-		float num = 0f;
+		List<ServerUnit> candidates = new List<ServerUnit>();
+		float totalSize = 0f;
 		for (int i = 0; i < unit.proximity.proximityUnits.Count; i++)
 		{
 			ServerUnit serverUnit = unit.proximity.proximityUnits[i];
 			// Only units near the original target, within scatter of it, can take a stray hit.
 			if (!ReferenceEquals(serverUnit, targetUnit) && IsInScatterRange(targetUnit.ServerPosition, serverUnit.ServerPosition))
 			{
-				num += serverUnit.prototype.size;
-				list.Add(serverUnit);
+				totalSize += serverUnit.prototype.size;
+				candidates.Add(serverUnit);
 			}
 		}
-		if (list.Count > 0)
+		if (candidates.Count > 0)
 		{
-			int num2 = DamageSystemPrototype.instance.missedBurstShootSections;
+			int sections = DamageSystemPrototype.instance.missedBurstShootSections;
 			if (fragment > 1)
 			{
-				num2 = DamageSystemPrototype.instance.missedBurstShootSectionsForFragment;
+				sections = DamageSystemPrototype.instance.missedBurstShootSectionsForFragment;
 			}
 			// A stray hit happens with chance min(candidates, sections - 1) / sections. With 5
 			// sections and 2 nearby units that is 2 × 20 = 40 percent; even with many units it is
 			// capped at 80 percent, so a miss can still hit nothing.
-			float num3 = 100f / (float)num2;
-			int num4 = Mathf.Min(list.Count, num2 - 1);
-			float num5 = ServerRandom.Range(0, 100);
-			if (num5 < (float)num4 * num3)
+			float sectionChance = 100f / sections;
+			int strayChances = Mathf.Min(candidates.Count, sections - 1);
+			float roll = ServerRandom.Range(0, 100);
+			if (roll < strayChances * sectionChance)
 			{
 				// The stray victim is picked with probability proportional to its prototype size,
 				// using a running total over the candidate list.
-				num5 = ServerRandom.Range(0f, num);
-				float num6 = 0f;
-				for (int j = 0; j < list.Count; j++)
+				roll = ServerRandom.Range(0f, totalSize);
+				float runningSize = 0f;
+				for (int j = 0; j < candidates.Count; j++)
 				{
-					num6 += list[j].prototype.size;
-					if (num6 > num5)
+					runningSize += candidates[j].prototype.size;
+					if (runningSize > roll)
 					{
-						result = list[j];
+						result = candidates[j];
 						break;
 					}
 				}
@@ -550,7 +550,7 @@ public class ServerWeapon
 		bool apcrDamage = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsAPCRAttack()));
 		bool improveHEDamage = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsImprovedHEAttack()));
 		bool improvedFirePower2Damage = gunner.CurrentCommand.QueryCommand(new Gunner.GunnerCommand.CommandQuery((UnitCommand cmd) => cmd.IsImprovedFirePower2Attack()));
-		bool flag = unit.state.isOutOfCombat && unit.state.isInStealth && MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(unit.state.player, SkillType.AmbushTactics, unit.prototype.subtype);
+		bool ambushCrit = unit.state.isOutOfCombat && unit.state.isInStealth && MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(unit.state.player, SkillType.AmbushTactics, unit.prototype.subtype);
 		ProjectilePrototype projectilePrototype = weaponInfo.projectiles[projectileIdx];
 		if (projectilePrototype != null && !unit.IsWarshipModule())
 		{
@@ -588,21 +588,21 @@ public class ServerWeapon
 				{
 					// improvedHEDamageIncrease is a percentage: with 100 damage and 25 it adds 25,
 					// giving 125. Integer truncation drops fractions.
-					damage += (int)((float)damage * 0.01f * DamageSystemPrototype.instance.improvedHEDamageIncrease);
+					damage += (int)(damage * 0.01f * DamageSystemPrototype.instance.improvedHEDamageIncrease);
 				}
-				if (flag)
+				if (ambushCrit)
 				{
 					// The ambush crit bonus is added on top of the HE bonus, since it scales the
 					// already increased damage.
-					damage += (int)((float)damage * DamageSystemPrototype.instance.critDamageMultiplier);
+					damage += (int)(damage * DamageSystemPrototype.instance.critDamageMultiplier);
 				}
 				if (!projectilePrototype.projectileDamage)
 				{
 					if (weaponInfo.gunnerType == GunnerType.IndirectFire)
 					{
-						Vec2 vec = ServerRandom.PosAround(default(Vec2), 0f, scatter);
-						Vector3 point = targetUnit.ServerPosition + (Vector3)vec;
-						DamageSystem.AreaDamage(unit, projectilePrototype, point, null, null, SpecialDamageType.Normal, ExplosionForceType.NoExplosion);
+						Vec2 scatterOffset = ServerRandom.PosAround(default(Vec2), 0f, scatter);
+						Vector3 scatterPoint = targetUnit.ServerPosition + (Vector3)scatterOffset;
+						DamageSystem.AreaDamage(unit, projectilePrototype, scatterPoint, null, null, SpecialDamageType.Normal, ExplosionForceType.NoExplosion);
 					}
 					else if (weaponInfo.gunnerType == GunnerType.Mine)
 					{
@@ -635,11 +635,11 @@ public class ServerWeapon
 						// (effects, muzzle advance, event); the rest only create projectiles.
 						if (i == 0)
 						{
-							ShootProjectile(targetUnit, targetPoint, projectilePrototype, projectileIdx, damageType, playEffect, playShells, soundMode, apcrDamage, improveHEDamage, improvedFirePower2Damage, flag, fragment: true);
+							ShootProjectile(targetUnit, targetPoint, projectilePrototype, projectileIdx, damageType, playEffect, playShells, soundMode, apcrDamage, improveHEDamage, improvedFirePower2Damage, ambushCrit, fragment: true);
 						}
 						else
 						{
-							CreateProjectile(targetUnit, targetPoint, projectilePrototype, projectileIdx, damageType, apcrDamage, improveHEDamage, improvedFirePower2Damage, flag, fragment: false);
+							CreateProjectile(targetUnit, targetPoint, projectilePrototype, projectileIdx, damageType, apcrDamage, improveHEDamage, improvedFirePower2Damage, ambushCrit, fragment: false);
 						}
 					}
 				}
@@ -656,19 +656,19 @@ public class ServerWeapon
 			damageType = unit.damageSystem.Shoot(this, targetPoint, projectilePrototype);
 			if (!projectilePrototype.projectileDamage && weaponInfo.gunnerType == GunnerType.IndirectFire)
 			{
-				Vec2 vec2 = ServerRandom.PosAround(default(Vec2), 0f, scatter);
-				Vector3 point2 = targetPoint + (Vector3)vec2;
-				DamageSystem.AreaDamage(unit, projectilePrototype, point2, null, null, SpecialDamageType.Normal, ExplosionForceType.NoExplosion);
+				Vec2 scatterOffset = ServerRandom.PosAround(default(Vec2), 0f, scatter);
+				Vector3 scatterPoint = targetPoint + (Vector3)scatterOffset;
+				DamageSystem.AreaDamage(unit, projectilePrototype, scatterPoint, null, null, SpecialDamageType.Normal, ExplosionForceType.NoExplosion);
 			}
 		}
 		// Barrels that fire together each launch one projectile, and each call advances
 		// muzzleCounter.
-		int num2 = (gunnerInfo.simultaneousShotBarrels ? unit.serverModel.GetWeaponMuzzleCount(weaponId) : 1);
+		int barrelCount = (gunnerInfo.simultaneousShotBarrels ? unit.serverModel.GetWeaponMuzzleCount(weaponId) : 1);
 		if (projectilePrototype.fragment == 1)
 		{
-			for (int j = 0; j < num2; j++)
+			for (int j = 0; j < barrelCount; j++)
 			{
-				ShootProjectile(targetUnit, targetPoint, projectilePrototype, projectileIdx, damageType, playEffect, playShells, soundMode, apcrDamage, improveHEDamage, improvedFirePower2Damage, flag, fragment: false);
+				ShootProjectile(targetUnit, targetPoint, projectilePrototype, projectileIdx, damageType, playEffect, playShells, soundMode, apcrDamage, improveHEDamage, improvedFirePower2Damage, ambushCrit, fragment: false);
 			}
 		}
 	}
@@ -684,17 +684,17 @@ public class ServerWeapon
 	/// <param name="projectileIdx">Index in the weaponInfo.projectiles array for the projectile to be shot</param>
 	internal virtual void ShootProjectile(ServerUnit targetUnit, Vector3 targetPoint, ProjectilePrototype projectilePrototype, int projectileIdx, DamageSystem.DamageType damageType, bool playEffect, bool playShells, ClientWeapon.WeaponSoundMode soundMode, bool apcrDamage, bool improveHEDamage, bool improvedFirePower2Damage, bool critDamage, bool fragment)
 	{
-		bool flag = true;
+		bool withinShotAngle = true;
 		if (gunnerInfo.validShotAngle > 0f)
 		{
-			Angle angle = Angle.FromDegrees(gunner.CurrentCommand.Command.direction) - unit.ServerYaw;
-			Angle angle2 = angle;
-			Gunner.ClampAngleToLimitsWithExclusion(ref angle2, gunnerInfo, null);
+			Angle commandedAngle = Angle.FromDegrees(gunner.CurrentCommand.Command.direction) - unit.ServerYaw;
+			Angle reachableAngle = commandedAngle;
+			Gunner.ClampAngleToLimitsWithExclusion(ref reachableAngle, gunnerInfo, null);
 			// The shot is allowed only if the commanded direction lies within validShotAngle
 			// degrees of the nearest angle the mount can reach.
-			flag = Mathf.Abs(angle.degrees - angle2.degrees) < gunnerInfo.validShotAngle;
+			withinShotAngle = Mathf.Abs(commandedAngle.degrees - reachableAngle.degrees) < gunnerInfo.validShotAngle;
 		}
-		if (flag)
+		if (withinShotAngle)
 		{
 			ServerProjectile serverProjectile = CreateProjectile(targetUnit, targetPoint, projectilePrototype, projectileIdx, damageType, apcrDamage, improveHEDamage, improvedFirePower2Damage, critDamage, fragment);
 			unit.serverModel.OnWeaponShoot(weaponId, muzzleCounter);
@@ -745,13 +745,13 @@ public class ServerWeapon
 			else
 			{
 				serverProjectile.targetPos = targetPoint + ((targetUnit == null) ? Vector3.zero : targetUnit.prototype.aimOffset);
-				Vector3 vector = Vector3.zero;
+				Vector3 scatterOffset = Vector3.zero;
 				if (weaponInfo.gunnerType == GunnerType.DirectFire && weaponInfo.burstCount <= 1 && targetUnit != null)
 				{
 					Vector3 normalized = (serverProjectile.targetPos - gunner.GetAimPivot()).normalized;
 					prevScatterVec = (Vector3)Utils.CalculateScatterVector(weaponInfo.scatter);
 					prevWeaponPos = position;
-					vector = prevScatterVec;
+					scatterOffset = prevScatterVec;
 					// Missed single direct shots land past the target along the line of fire by
 					// the extra-range amount, not short of it.
 					serverProjectile.targetPos.x += normalized.x * DamageSystemPrototype.instance.missedDirectShootImpackExtraRange;
@@ -759,31 +759,31 @@ public class ServerWeapon
 				}
 				else if (gunnerInfo.barrelScatter == ScatterMode.FanBarrelsNoScatter)
 				{
-					Vec2 vec = (Vec2)(rotation * Vector3.left);
-					float num = weaponInfo.scatter * 0.5f;
+					Vec2 barrelLeft = (Vec2)(rotation * Vector3.left);
+					float halfWidth = weaponInfo.scatter * 0.5f;
 					// Fan mode spreads muzzles evenly across the scatter width. With scatter 4 and
 					// 4 muzzles the offsets are -2, -1, 0 and 1 along the barrel's left axis.
-					float num2 = weaponInfo.scatter / Mathf.Max(unit.serverModel.GetWeaponMuzzleCount(weaponId), 1);
-					vector = (Vector3)(vec * ((float)muzzleCounter * num2 - num));
+					float spacing = weaponInfo.scatter / Mathf.Max(unit.serverModel.GetWeaponMuzzleCount(weaponId), 1);
+					scatterOffset = (Vector3)(barrelLeft * (muzzleCounter * spacing - halfWidth));
 				}
 				else if (gunnerInfo.barrelScatter == ScatterMode.LowDevianceBarrels && muzzleCounter != 0)
 				{
 					// Low-deviance mode keeps the previous scatter offset and shifts it by how far
 					// this muzzle is from the previous one, with extra random spread only as big
 					// as that distance; muzzle 0 starts a new random offset.
-					Vector3 vector2 = position - prevWeaponPos;
+					Vector3 muzzleShift = position - prevWeaponPos;
 					prevWeaponPos = position;
-					vector = prevScatterVec + vector2;
-					prevScatterVec = vector;
-					vector += (Vector3)Utils.CalculateScatterVector(vector2.magnitude);
+					scatterOffset = prevScatterVec + muzzleShift;
+					prevScatterVec = scatterOffset;
+					scatterOffset += (Vector3)Utils.CalculateScatterVector(muzzleShift.magnitude);
 				}
 				else
 				{
 					prevScatterVec = (Vector3)Utils.CalculateScatterVector(scatter);
 					prevWeaponPos = position;
-					vector = prevScatterVec;
+					scatterOffset = prevScatterVec;
 				}
-				serverProjectile.targetPos += vector;
+				serverProjectile.targetPos += scatterOffset;
 			}
 			serverProjectile.launchPos = position;
 			serverProjectile.gunnerType = weaponInfo.gunnerType;
@@ -821,22 +821,22 @@ public class ServerWeapon
 			return;
 		}
 		ServerProjectile.TrajectoryParams trajectoryParams = ServerProjectile.CalculateTrajectory(position, target, gunnerInfo.elevationMin, gunnerInfo.elevationMax, testProjectile.speed, testProjectile.baseGravity);
-		Quaternion quaternion = Quaternion.AngleAxis(unit.ServerYaw.degrees, Vector3.up);
-		Quaternion quaternion2 = unit.ServerTilt * quaternion;
-		Quaternion quaternion3 = Quaternion.AngleAxis(turretDir.degrees, Vector3.up);
-		Quaternion quaternion4 = Quaternion.AngleAxis(0f - trajectoryParams.launchAngle, Vector3.right);
-		Vector3 vector = quaternion * quaternion3 * quaternion4 * Vector3.forward;
-		Vector3 vector2 = quaternion2 * quaternion3 * Vector3.forward;
-		Vector3 left = quaternion * quaternion3 * Vector3.left;
-		float num = Vector3.Angle(vector2, vector);
-		Vector3 lhs = Vector3.Cross(vector2, vector);
+		Quaternion yawRotation = Quaternion.AngleAxis(unit.ServerYaw.degrees, Vector3.up);
+		Quaternion tiltedYawRotation = unit.ServerTilt * yawRotation;
+		Quaternion turretRotation = Quaternion.AngleAxis(turretDir.degrees, Vector3.up);
+		Quaternion launchPitch = Quaternion.AngleAxis(0f - trajectoryParams.launchAngle, Vector3.right);
+		Vector3 launchDir = yawRotation * turretRotation * launchPitch * Vector3.forward;
+		Vector3 barrelBaseDir = tiltedYawRotation * turretRotation * Vector3.forward;
+		Vector3 left = yawRotation * turretRotation * Vector3.left;
+		float elevationAngle = Vector3.Angle(barrelBaseDir, launchDir);
+		Vector3 lhs = Vector3.Cross(barrelBaseDir, launchDir);
 		// Vector3.Angle has no sign; the cross product tested against the turret's left axis gives
 		// the sign, relative to the hull tilt.
 		if (Vector3.Dot(lhs, left) < 0f)
 		{
-			num *= -1f;
+			elevationAngle *= -1f;
 		}
-		elevation.degrees = Mathf.Clamp(Angle.MoveTowards(elevation, Angle.FromDegrees(num), gunnerInfo.elevationSpeed * 0.05f).degrees, gunnerInfo.elevationMin, gunnerInfo.elevationMax);
+		elevation.degrees = Mathf.Clamp(Angle.MoveTowards(elevation, Angle.FromDegrees(elevationAngle), gunnerInfo.elevationSpeed * 0.05f).degrees, gunnerInfo.elevationMin, gunnerInfo.elevationMax);
 	}
 
 	internal void ResetElevation()
@@ -895,7 +895,7 @@ public class ServerWeapon
 		}
 		if (result == -1)
 		{
-			int num = -1;
+			int validTypeIdx = -1;
 			for (int j = 0; j < weaponInfo.projectiles.Length; j++)
 			{
 				if (GetAmmoCount(weaponInfo.projectiles[j].ammo) == 0)
@@ -905,16 +905,16 @@ public class ServerWeapon
 				result = j;
 				if (weaponInfo.projectiles[j].ValidateTargetType(targetType))
 				{
-					num = j;
+					validTypeIdx = j;
 					if (weaponInfo.projectiles[j].projectileType == ProjectileType.HE)
 					{
 						break;
 					}
 				}
 			}
-			if (num != -1)
+			if (validTypeIdx != -1)
 			{
-				result = num;
+				result = validTypeIdx;
 			}
 		}
 		return result;
@@ -927,7 +927,7 @@ public class ServerWeapon
 	internal int GetBestAreaProjectileIdx()
 	{
 		int result = -1;
-		float num = 0f;
+		float bestRadius = 0f;
 		for (int i = 0; i < weaponInfo.projectiles.Length; i++)
 		{
 			if (GetAmmoCount(weaponInfo.projectiles[i].ammo) == 0)
@@ -936,10 +936,10 @@ public class ServerWeapon
 			}
 			// A strict comparison keeps the earliest projectile on ties, and a radius of 0 is
 			// never chosen, so a weapon without area rounds gets -1.
-			if (weaponInfo.projectiles[i].highExplosiveRadius > num)
+			if (weaponInfo.projectiles[i].highExplosiveRadius > bestRadius)
 			{
 				result = i;
-				num = weaponInfo.projectiles[i].highExplosiveRadius;
+				bestRadius = weaponInfo.projectiles[i].highExplosiveRadius;
 			}
 		}
 		return result;
@@ -1108,8 +1108,8 @@ public class ServerWeapon
 			angle += parentGunner.GetTurretDir();
 		}
 		Vector3 aimPivot = gunner.GetAimPivot();
-		Angle a = Angle.FromDir((Vec2)(targetPos - aimPivot)) - unit.ServerYaw;
-		return Angle.Abs(a - angle).degrees < gunnerInfo.alignmentTolerance;
+		Angle targetAngle = Angle.FromDir((Vec2)(targetPos - aimPivot)) - unit.ServerYaw;
+		return Angle.Abs(targetAngle - angle).degrees < gunnerInfo.alignmentTolerance;
 	}
 
 	/// <summary>
@@ -1131,22 +1131,22 @@ public class ServerWeapon
 				targetPoint = unit.state.patrolPosition + (Vector3)Vec2.Rotate(gunnerInfo.targetOffset, unit.state.patrolDir);
 				return true;
 			}
-			Vec2 vec = (Vec2)unit.ServerPosition;
-			Vec2 vec2 = (Vec2)unit.currentCommand.targetPoint;
-			Vec2 vec3 = Vec2.Rotate(Vec2.forward, unit.currentCommand.direction);
+			Vec2 unitPos = (Vec2)unit.ServerPosition;
+			Vec2 linePoint = (Vec2)unit.currentCommand.targetPoint;
+			Vec2 lineDir = Vec2.Rotate(Vec2.forward, unit.currentCommand.direction);
 			// During a patrol the muzzle is moved onto the patrol line (the projection of the unit
 			// onto the line through targetPoint along direction), and the pitch is kept while the
 			// yaw is turned to the patrol direction.
-			Vec2 vec4 = vec2 + vec3 * Vec2.Dot(vec3, vec - vec2);
-			position += (Vector3)(vec4 - vec);
-			Vector3 vector = (rotation * Vector3.forward).normalized;
-			Vec2 vec5 = ((Vec2)vector).normalized;
-			float num = Vector3.Angle((Vector3)vec5, vector);
-			if (Vec2.Dot(vec3, vec5) < 0f)
+			Vec2 projectedPos = linePoint + lineDir * Vec2.Dot(lineDir, unitPos - linePoint);
+			position += (Vector3)(projectedPos - unitPos);
+			Vector3 barrelDir = (rotation * Vector3.forward).normalized;
+			Vec2 barrelDir2D = ((Vec2)barrelDir).normalized;
+			float pitch = Vector3.Angle((Vector3)barrelDir2D, barrelDir);
+			if (Vec2.Dot(lineDir, barrelDir2D) < 0f)
 			{
-				num = 180f - num;
+				pitch = 180f - pitch;
 			}
-			rotation = Quaternion.AngleAxis(unit.currentCommand.direction, Vector3.up) * Quaternion.AngleAxis(num, Vector3.right);
+			rotation = Quaternion.AngleAxis(unit.currentCommand.direction, Vector3.up) * Quaternion.AngleAxis(pitch, Vector3.right);
 		}
 		// Passive fire aims at a point 200 units along the barrel.
 		targetPoint = position + rotation * (Vector3.forward * 200f);
