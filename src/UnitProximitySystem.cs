@@ -140,130 +140,130 @@ internal class UnitProximitySystem
 			unit.state.canBeHeardForFeedbackByTeams = TeamIdFlag.None;
 			unit.state.detectedByTeams = TeamIdFlag.None;
 			unit.state.identifiedByTeams = TeamIdFlag.None;
-			int num = (int)team;
-			bool flag = unit.damageSystem.IsShooting();
-			float num2 = Utils.Sqr(100f);
+			int teamIdx = (int)team;
+			bool isShooting = unit.damageSystem.IsShooting();
+			float hearingRangeSqr = Utils.Sqr(100f);
 			float identificationRange = unit.GetIdentificationRange();
-			Vec2 vec = (Vec2)unit.ServerPosition;
+			Vec2 ownPos = (Vec2)unit.ServerPosition;
 			// Scan radius is larger on naval maps; any sight, hearing or gunner range beyond it
 			// has no effect here.
-			float num3 = (MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel ? 350f : 100f);
-			float num4 = num3 * num3;
-			// Grid bounds of the square around the unit with half-size num3, clamped to the grid.
+			float scanRadius = (MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel ? 350f : 100f);
+			float scanRadiusSqr = scanRadius * scanRadius;
+			// Grid bounds of the square around the unit with half-size scanRadius, clamped to the grid.
 			// The upper bounds are exclusive: with a 64-wide cell, x offset 200 and radius 100,
 			// columns 1 through 4 are scanned.
-			int num5 = Mathf.Max(Mathf.FloorToInt((vec.x + ps.halfMapWidth - num3) * ps.proximityGridCellWidthInv), 0);
-			int num6 = Mathf.Min(Mathf.CeilToInt((vec.x + ps.halfMapWidth + num3) * ps.proximityGridCellWidthInv), ps.proximityGridWidth);
-			int num7 = Mathf.Max(Mathf.FloorToInt((vec.z + ps.halfMapWidth - num3) * ps.proximityGridCellWidthInv), 0);
-			int num8 = Mathf.Min(Mathf.CeilToInt((vec.z + ps.halfMapWidth + num3) * ps.proximityGridCellWidthInv), ps.proximityGridWidth);
-			List<UnitGridRecord>[] array = MonoBehaviourSingleton<GameLogic>.instance.proximitySystem.proximityGrid;
-			float num9 = detectionRange * detectionRange;
-			float num10 = identificationRange * identificationRange;
+			int minX = Mathf.Max(Mathf.FloorToInt((ownPos.x + ps.halfMapWidth - scanRadius) * ps.proximityGridCellWidthInv), 0);
+			int maxX = Mathf.Min(Mathf.CeilToInt((ownPos.x + ps.halfMapWidth + scanRadius) * ps.proximityGridCellWidthInv), ps.proximityGridWidth);
+			int minZ = Mathf.Max(Mathf.FloorToInt((ownPos.z + ps.halfMapWidth - scanRadius) * ps.proximityGridCellWidthInv), 0);
+			int maxZ = Mathf.Min(Mathf.CeilToInt((ownPos.z + ps.halfMapWidth + scanRadius) * ps.proximityGridCellWidthInv), ps.proximityGridWidth);
+			List<UnitGridRecord>[] grid = MonoBehaviourSingleton<GameLogic>.instance.proximitySystem.proximityGrid;
+			float detectionRangeSqr = detectionRange * detectionRange;
+			float identificationRangeSqr = identificationRange * identificationRange;
 			float maxFriendlyGunnerRangeSqr = unit.GetMaxFriendlyGunnerRangeSqr();
 			float maxHostileGunnerRangeSqr = unit.GetMaxHostileGunnerRangeSqr();
-			for (int i = num7; i < num8; i++)
+			for (int i = minZ; i < maxZ; i++)
 			{
-				for (int j = num5; j < num6; j++)
+				for (int j = minX; j < maxX; j++)
 				{
-					foreach (UnitGridRecord item in array[j + i * ps.proximityGridWidth])
+					foreach (UnitGridRecord item in grid[j + i * ps.proximityGridWidth])
 					{
-						ServerUnit unit = item.unit;
+						ServerUnit other = item.unit;
 						RecordType type = item.type;
 						// A patrol-point record stands for the same aircraft at its patrol
 						// position, so distance is measured from there; such records only affect
 						// the team flags below, never the proximity or gunner lists.
-						Vec2 vec2 = (Vec2)((type != RecordType.PatrolPoint) ? unit.ServerPosition : unit.state.patrolPosition);
-						if (unit == this.unit)
+						Vec2 otherPos = (Vec2)((type != RecordType.PatrolPoint) ? other.ServerPosition : other.state.patrolPosition);
+						if (other == this.unit)
 						{
 							continue;
 						}
-						float num11 = (vec2 - vec).sqrMagnitude;
-						if (num11 >= num4)
+						float distSqr = (otherPos - ownPos).sqrMagnitude;
+						if (distSqr >= scanRadiusSqr)
 						{
 							continue;
 						}
-						bool flag2 = unit.IsAbandoned();
-						bool flag3 = flag2 || unit.IsDestroyableObject() || !unit.IsTargetable();
+						bool otherAbandoned = other.IsAbandoned();
+						bool untargetable = otherAbandoned || other.IsDestroyableObject() || !other.IsTargetable();
 						if (type != RecordType.PatrolPoint)
 						{
-							proximityUnits.Add(unit);
+							proximityUnits.Add(other);
 						}
-						TeamId team2 = unit.team;
-						if (!flag3 && type != RecordType.PatrolPoint)
+						TeamId otherTeam = other.team;
+						if (!untargetable && type != RecordType.PatrolPoint)
 						{
-							if (team == team2)
+							if (team == otherTeam)
 							{
-								if (num11 < maxFriendlyGunnerRangeSqr)
+								if (distSqr < maxFriendlyGunnerRangeSqr)
 								{
-									gunnerProximityFriends.Add(unit);
+									gunnerProximityFriends.Add(other);
 								}
 							}
-							else if (num11 < maxHostileGunnerRangeSqr)
+							else if (distSqr < maxHostileGunnerRangeSqr)
 							{
-								gunnerProximityEnemies.Add(unit);
+								gunnerProximityEnemies.Add(other);
 							}
 						}
-						float sightRange = unit.GetSightRange(false);
+						float sightRange = other.GetSightRange(false);
 						if (sightRange <= 0f)
 						{
 							continue;
 						}
 						if (this.unit.GetUnitType() == UnitType.Mine && GameLogic.IsAlternativeProjectileSystemEnabled())
 						{
-							Player player = unit.GetPlayer();
+							Player player = other.GetPlayer();
 							if (player.control != 0 && (!Multiplayer.instance.IsMultiplayerGame || player.aiStrength != Player.AIStrength.Hard))
 							{
 								continue;
 							}
 						}
-						if (this.unit.GetUnitType() == UnitType.Mine && unit.prototype.subtype != Subtype.Rifle)
+						if (this.unit.GetUnitType() == UnitType.Mine && other.prototype.subtype != Subtype.Rifle)
 						{
 							continue;
 						}
-						if (this.unit.prototype.auxType == AuxiliaryType.HiddenReserveCave && unit.prototype.type != UnitType.Infantry)
+						if (this.unit.prototype.auxType == AuxiliaryType.HiddenReserveCave && other.prototype.type != UnitType.Infantry)
 						{
 							continue;
 						}
 						// A negative detection range means any observer within the scan radius
 						// sees this unit. Otherwise it must be inside detection range, or inside
 						// the observer's sight range while it has binoculars.
-						if (detectionRange < 0f || num11 < num9 || (unit.HasActiveBinoculars() && num11 < sightRange * sightRange))
+						if (detectionRange < 0f || distSqr < detectionRangeSqr || (other.HasActiveBinoculars() && distSqr < sightRange * sightRange))
 						{
-							int num12 = (int)team2;
-							SetTeamIdFlag(ref this.unit.state.canBeSeenByTeams, team2);
-							if (team != team2 && !CheckTeamIdFlag(this.unit.state.detectedByTeams, team2))
+							int otherTeamIdx = (int)otherTeam;
+							SetTeamIdFlag(ref this.unit.state.canBeSeenByTeams, otherTeam);
+							if (team != otherTeam && !CheckTeamIdFlag(this.unit.state.detectedByTeams, otherTeam))
 							{
-								float num13 = Utils.Sqr(unit.prototype.sight);
+								float baseSightSqr = Utils.Sqr(other.prototype.sight);
 								// Detection also needs the observer's player to have this point
 								// visible and the observer's base prototype sight to reach it.
-								if (MonoBehaviourSingletonEditMode<VisibilitySystem>.Instance.IsPointVisibleByPlayer((Vec2)this.unit.ServerPosition, unit.state.player) && num11 < num13)
+								if (MonoBehaviourSingletonEditMode<VisibilitySystem>.Instance.IsPointVisibleByPlayer((Vec2)this.unit.ServerPosition, other.state.player) && distSqr < baseSightSqr)
 								{
-									SetTeamIdFlag(ref this.unit.state.detectedByTeams, team2);
+									SetTeamIdFlag(ref this.unit.state.detectedByTeams, otherTeam);
 									// Abandoned units and neutral targets can still be flagged as
 									// detected but never mark the team matrix or raise the event.
-									if (!this.unit.IsAbandoned() && !flag2 && !this.unit.state.isNeutralTarget)
+									if (!this.unit.IsAbandoned() && !otherAbandoned && !this.unit.state.isNeutralTarget)
 									{
 										// Row is the observing team and column this unit's team.
-										ps.teamDetectionMatrix[num12, num] = true;
-										if (!CheckTeamIdFlag(detectedByTeams, team2))
+										ps.teamDetectionMatrix[otherTeamIdx, teamIdx] = true;
+										if (!CheckTeamIdFlag(detectedByTeams, otherTeam))
 										{
-											unit.AddEvent(new OnUnitDetected(this.unit));
+											other.AddEvent(new OnUnitDetected(this.unit));
 										}
 									}
 								}
 							}
-							if (num11 < num10)
+							if (distSqr < identificationRangeSqr)
 							{
-								SetTeamIdFlag(ref this.unit.state.identifiedByTeams, team2);
+								SetTeamIdFlag(ref this.unit.state.identifiedByTeams, otherTeam);
 							}
 						}
-						if (flag && num11 < num2)
+						if (isShooting && distSqr < hearingRangeSqr)
 						{
-							SetTeamIdFlag(ref this.unit.state.heardByTeams, team2);
+							SetTeamIdFlag(ref this.unit.state.heardByTeams, otherTeam);
 						}
-						if (num11 < num2 && unit.CanHearForFeedback())
+						if (distSqr < hearingRangeSqr && other.CanHearForFeedback())
 						{
-							SetTeamIdFlag(ref this.unit.state.canBeHeardForFeedbackByTeams, team2);
+							SetTeamIdFlag(ref this.unit.state.canBeHeardForFeedbackByTeams, otherTeam);
 						}
 					}
 				}
@@ -280,16 +280,16 @@ internal class UnitProximitySystem
 			{
 				if (Utils.HasFlag(hugeUnit.prototype.auxType, AuxiliaryType.AircraftDetector))
 				{
-					TeamId team3 = hugeUnit.team;
+					TeamId detectorTeam = hugeUnit.team;
 					// Skipped when the detector's team already sees this unit, so the event is not
 					// raised twice in one pass.
-					if (team3 != team && !CheckTeamIdFlag(this.unit.state.canBeSeenByTeams, team3))
+					if (detectorTeam != team && !CheckTeamIdFlag(this.unit.state.canBeSeenByTeams, detectorTeam))
 					{
-						Vec2 vec3 = (Vec2)hugeUnit.ServerPosition;
-						float num14 = (vec3 - vec).sqrMagnitude;
-						if (num14 < airborneDetectionRadius)
+						Vec2 detectorPos = (Vec2)hugeUnit.ServerPosition;
+						float detectorDistSqr = (detectorPos - ownPos).sqrMagnitude;
+						if (detectorDistSqr < airborneDetectionRadius)
 						{
-							SetTeamIdFlag(ref this.unit.state.canBeSeenByTeams, team3);
+							SetTeamIdFlag(ref this.unit.state.canBeSeenByTeams, detectorTeam);
 							hugeUnit.AddEvent(new OnUnitDetected(this.unit));
 						}
 					}
@@ -393,7 +393,7 @@ internal class UnitProximitySystem
 		private void CollectUnitsToWatch(Vec2 pos)
 		{
 			proximityUnits.Clear();
-			float num = collectionRadius * collectionRadius;
+			float radiusSqr = collectionRadius * collectionRadius;
 			UnitGrid.Enumerator unitsInAround = MonoBehaviourSingleton<GameLogic>.instance.unitGrid.GetUnitsInAround(pos, collectionRadius);
 			while (unitsInAround.MoveNext())
 			{
@@ -407,8 +407,8 @@ internal class UnitProximitySystem
 				{
 					continue;
 				}
-				float num2 = ((Vec2)unit.ServerPosition - pos).sqrMagnitude;
-				if (!proximityUnits.Contains(unit) && num2 < num && unit.CanHearForFeedback())
+				float distSqr = ((Vec2)unit.ServerPosition - pos).sqrMagnitude;
+				if (!proximityUnits.Contains(unit) && distSqr < radiusSqr && unit.CanHearForFeedback())
 				{
 					proximityUnits.Add(unit);
 				}
@@ -424,12 +424,12 @@ internal class UnitProximitySystem
 			{
 				CollectUnitsToWatch((Vec2)projectile.serverState.position);
 			}
-			float num = Utils.Sqr(100f);
+			float hearingRangeSqr = Utils.Sqr(100f);
 			Vec2 position = (Vec2)projectile.serverState.position;
 			foreach (ServerUnit proximityUnit in proximityUnits)
 			{
-				float num2 = ((Vec2)proximityUnit.ServerPosition - position).sqrMagnitude;
-				if (num2 < num)
+				float distSqr = ((Vec2)proximityUnit.ServerPosition - position).sqrMagnitude;
+				if (distSqr < hearingRangeSqr)
 				{
 					// The flag is only ever set here, never cleared.
 					projectile.isDetectedByLocalPlayer = true;
@@ -512,13 +512,13 @@ internal class UnitProximitySystem
 
 	private void AddUnitToGrid(ServerUnit serverUnit, Vector3 position, RecordType rType)
 	{
-		int num = (int)((position.x + halfMapWidth) * proximityGridCellWidthInv);
-		int num2 = (int)((position.z + halfMapWidth) * proximityGridCellWidthInv);
+		int cellX = (int)((position.x + halfMapWidth) * proximityGridCellWidthInv);
+		int cellZ = (int)((position.z + halfMapWidth) * proximityGridCellWidthInv);
 		// Positions outside the map are dropped rather than clamped, so such units appear in no
 		// cell.
-		if (num >= 0 && num < proximityGridWidth && num2 >= 0 && num2 < proximityGridWidth)
+		if (cellX >= 0 && cellX < proximityGridWidth && cellZ >= 0 && cellZ < proximityGridWidth)
 		{
-			proximityGrid[num + num2 * proximityGridWidth].Add(new UnitGridRecord
+			proximityGrid[cellX + cellZ * proximityGridWidth].Add(new UnitGridRecord
 			{
 				unit = serverUnit,
 				type = rType
@@ -531,7 +531,7 @@ internal class UnitProximitySystem
 		SortUnitsIntoTheGrid();
 		// The detection matrix is cleared only when phase wraps to 0, so across a full ten-phase
 		// cycle it collects every unit's result before being reset.
-		phase = (phase + 1) % 10;
+		phase = (phase + 1) % phaseCount;
 		if (phase == 0)
 		{
 			for (int i = 0; i < 4; i++)
@@ -552,7 +552,7 @@ internal class UnitProximitySystem
 			// Each alive unit is recomputed once every 10 frames, picked by unitIdx modulo 10; on
 			// the very first frame every unit is computed, dead or alive, so no state is left
 			// unset.
-			if (serverUnit.unitIdx % 10 == phase && serverUnit.IsAlive() || !initialized)
+			if (serverUnit.unitIdx % phaseCount == phase && serverUnit.IsAlive() || !initialized)
 			{
 				serverUnit.proximity.ServerUpdate(this);
 			}
