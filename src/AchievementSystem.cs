@@ -316,7 +316,7 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 	/// </summary>
 	private int GetNumberOfUnlockedBaseGameAchievements()
 	{
-		int num = 0;
+		int unlockedCount = 0;
 		for (int i = 0; i < achievements.Length; i++)
 		{
 			if (i >= 26)
@@ -325,10 +325,10 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 			}
 			if (achievements[i].achieved)
 			{
-				num++;
+				unlockedCount++;
 			}
 		}
-		return num;
+		return unlockedCount;
 	}
 
 	/// <summary>
@@ -411,13 +411,12 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 		// Exactly one pack flag can be true, so pack-specific achievements only progress while
 		// their own pack is the active one. The commander, badge and first-mission checks below
 		// are not gated.
-		bool flag = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.BaseGame;
-		bool flag2 = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon1;
-		bool flag3 = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon3;
-		bool flag4 = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon4;
-		bool flag5 = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon2;
-		Achievement[] array = achievements;
-		foreach (Achievement achievement in array)
+		bool baseGamePack = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.BaseGame;
+		bool addon1Pack = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon1;
+		bool addon3Pack = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon3;
+		bool addon4Pack = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon4;
+		bool addon2Pack = MetaGameSingleton<MetaGame>.instance.campaignPack == CampaignPack.Addon2;
+		foreach (Achievement achievement in achievements)
 		{
 			// Achieved entries are skipped, so an unlock is never re-evaluated or reverted by
 			// lower counts later.
@@ -428,19 +427,19 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 			switch (achievement.id)
 			{
 			case AchievementID.Earn28StarsInTheGermanCampaign:
-				if (flag)
+				if (baseGamePack)
 				{
 					UpdateAchievement(achievement, GetPercent(starsEarnedInTheGermanCampaign, 28));
 				}
 				break;
 			case AchievementID.Earn28StarsInTheSovietCampaign:
-				if (flag)
+				if (baseGamePack)
 				{
 					UpdateAchievement(achievement, GetPercent(starsEarnedInTheSovietCampaign, 28));
 				}
 				break;
 			case AchievementID.Earn28StarsInTheAlliedCampaign:
-				if (flag)
+				if (baseGamePack)
 				{
 					UpdateAchievement(achievement, GetPercent(starsEarnedInTheAlliedCampaign, 28));
 				}
@@ -448,19 +447,19 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 			case AchievementID.CompleteTheGermanCampaign:
 				// A base campaign counts as complete at 7 missions. Stars use a separate threshold
 				// of 28 per campaign.
-				if (flag)
+				if (baseGamePack)
 				{
 					UpdateAchievement(achievement, GetPercent(missionsCompletedInTheGermanCampaign, 7));
 				}
 				break;
 			case AchievementID.CompleteTheSovietCampaign:
-				if (flag)
+				if (baseGamePack)
 				{
 					UpdateAchievement(achievement, GetPercent(missionsCompletedInTheSovietCampaign, 7));
 				}
 				break;
 			case AchievementID.CompleteTheAlliedCampaign:
-				if (flag)
+				if (baseGamePack)
 				{
 					UpdateAchievement(achievement, GetPercent(missionsCompletedInTheAlliedCampaign, 7));
 				}
@@ -552,31 +551,31 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 			case AchievementID.LastStand:
 				// Each of these unlocks on a single mission, as soon as it holds at least one
 				// earned star.
-				if (flag2 && MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_AL01) > 0)
+				if (addon1Pack && MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_AL01) > 0)
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.ExtractionPoint:
-				if (flag2 && MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_AL02) > 0)
+				if (addon1Pack && MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_AL02) > 0)
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.Encirclement:
-				if (flag2 && MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_GE01) > 0)
+				if (addon1Pack && MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_GE01) > 0)
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.RelentlessAssault:
-				if (flag2 && MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_GE02) > 0)
+				if (addon1Pack && MetaGameSingleton<PlayerProfile>.instance.GetEarnedStar(Missions.Addon1_GE02) > 0)
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.Historian:
-				if (flag2)
+				if (addon1Pack)
 				{
 					// Combined progress over both sides of the pack. For example, 3 German plus 1
 					// Allied gives 4 of 4, which is 100.
@@ -585,14 +584,14 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 				}
 				break;
 			case AchievementID.HeroOfDunkirk:
-				if (flag2)
+				if (addon1Pack)
 				{
 					int val2 = addon1StarsEarnedInTheGermanCampaign + addon1StarsEarnedInTheAlliedCampaign;
 					UpdateAchievement(achievement, GetPercent(val2, 16));
 				}
 				break;
 			case AchievementID.AlphaUrsaeMinoris:
-				if (flag3)
+				if (addon3Pack)
 				{
 					// A combined star total across both sides of the pack, so the stars may come
 					// from either side in any split.
@@ -601,20 +600,20 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 				}
 				break;
 			case AchievementID.ArcticTrip:
-				if (flag3)
+				if (addon3Pack)
 				{
 					int val4 = addon3MissionsCompletedInTheFinnishCampaign + addon3MissionsCompletedInTheSovietCampaign;
 					UpdateAchievement(achievement, GetPercent(val4, 6));
 				}
 				break;
 			case AchievementID.NordicDefiance:
-				if (flag3)
+				if (addon3Pack)
 				{
 					UpdateAchievement(achievement, GetPercent(addon3MissionsCompletedOnNormalInTheFinnishCampaign, 3));
 				}
 				break;
 			case AchievementID.WinterMarch:
-				if (flag3)
+				if (addon3Pack)
 				{
 					UpdateAchievement(achievement, GetPercent(addon3MissionsCompletedOnNormalInTheSovietCampaign, 3));
 				}
@@ -622,123 +621,123 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 			case AchievementID.Grounded:
 				// These unlock per mission once its challenge mode is completed, with no star or
 				// count threshold.
-				if (flag3 && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_FI01_Suomussalmi))
+				if (addon3Pack && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_FI01_Suomussalmi))
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.PainAndSuffering:
-				if (flag3 && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_FI02_Mannerheim))
+				if (addon3Pack && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_FI02_Mannerheim))
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.FinalCountdown:
-				if (flag3 && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_FI03_Tali))
+				if (addon3Pack && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_FI03_Tali))
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.HungrySnipers:
-				if (flag3 && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_SU01_Suomussalmi))
+				if (addon3Pack && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_SU01_Suomussalmi))
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.TrueHunters:
-				if (flag3 && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_SU02_Salla))
+				if (addon3Pack && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_SU02_Salla))
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.Scavenger:
-				if (flag3 && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_SU03_Mannerheim))
+				if (addon3Pack && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon3_SU03_Mannerheim))
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.HowlsOfSirocco:
-				if (flag4)
+				if (addon4Pack)
 				{
 					int val5 = addon4StarsEarnedInTheAxisCampaign + addon4StarsEarnedInTheAlliedCampaign;
 					UpdateAchievement(achievement, GetPercent(val5, 24));
 				}
 				break;
 			case AchievementID.WhenDustSettles:
-				if (flag4)
+				if (addon4Pack)
 				{
 					int val6 = addon4MissionsCompletedInTheAxisCampaign + addon4MissionsCompletedInTheAlliedCampaign;
 					UpdateAchievement(achievement, GetPercent(val6, 6));
 				}
 				break;
 			case AchievementID.AfricaCorps:
-				if (flag4)
+				if (addon4Pack)
 				{
 					UpdateAchievement(achievement, GetPercent(addon4MissionsCompletedOnNormalInTheAxisCampaign, 3));
 				}
 				break;
 			case AchievementID.DesertRats:
-				if (flag4)
+				if (addon4Pack)
 				{
 					UpdateAchievement(achievement, GetPercent(addon4MissionsCompletedOnNormalInTheAlliedCampaign, 3));
 				}
 				break;
 			case AchievementID.NoFlyBoys:
-				if (flag4 && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AX01_Sidi))
+				if (addon4Pack && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AX01_Sidi))
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.AngryStings:
-				if (flag4 && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AX02_Tobruk))
+				if (addon4Pack && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AX02_Tobruk))
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.FreeLootDenied:
-				if (flag4 && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AX03_Kasserine))
+				if (addon4Pack && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AX03_Kasserine))
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.StandingAlone:
-				if (flag4 && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AL01_Sidi))
+				if (addon4Pack && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AL01_Sidi))
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.EliteArmy:
-				if (flag4 && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AL02_Elalamein))
+				if (addon4Pack && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AL02_Elalamein))
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.NoIronbirds:
-				if (flag4 && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AL03_Mareth_Line))
+				if (addon4Pack && MetaGameSingleton<PlayerProfile>.instance.IsChallangeModeCompleted(Missions.Addon4_AL03_Mareth_Line))
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.SemperFidelis:
-				if (flag5)
+				if (addon2Pack)
 				{
 					UpdateAchievement(achievement, GetPercent(addon2StarsEarnedInTheUSCampaign, 20));
 				}
 				break;
 			case AchievementID.NeverSurrender:
-				if (flag5)
+				if (addon2Pack)
 				{
 					UpdateAchievement(achievement, GetPercent(addon2StarsEarnedInTheJapanieseCampaign, 20));
 				}
 				break;
 			case AchievementID.FinalTour:
-				if (flag5)
+				if (addon2Pack)
 				{
 					UpdateAchievement(achievement, GetPercent(addon2MissionsCompletedInTheUSCampaign, 5));
 				}
 				break;
 			case AchievementID.DavidAgainstGoliath:
-				if (flag5)
+				if (addon2Pack)
 				{
 					UpdateAchievement(achievement, GetPercent(addon2MissionsCompletedInTheJapanieseCampaign, 5));
 				}
@@ -746,19 +745,19 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 			case AchievementID.FieldCommand:
 				// FieldCommand reads the tank counter and FleetCommand the infantry counter. Keep
 				// this mapping if the cases are rearranged.
-				if (flag5)
+				if (addon2Pack)
 				{
 					UpdateAchievement(achievement, GetPercent(addon2MissionsCompletedWithTankCommander, 5));
 				}
 				break;
 			case AchievementID.FleetCommand:
-				if (flag5)
+				if (addon2Pack)
 				{
 					UpdateAchievement(achievement, GetPercent(addon2MissionsCompletedWithInfantryCommander, 5));
 				}
 				break;
 			case AchievementID.AuxiliaryCommand:
-				if (flag5)
+				if (addon2Pack)
 				{
 					UpdateAchievement(achievement, GetPercent(addon2MissionsCompletedWithSupportCommander, 5));
 				}
@@ -766,13 +765,13 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 			case AchievementID.JungleWarfare:
 				// Requires 3 completed challenges in this campaign. The per-campaign challenge
 				// count is read into the field above.
-				if (flag5 && addon2ChallangeMissionsCompletedInTheUSCampaign >= 3)
+				if (addon2Pack && addon2ChallangeMissionsCompletedInTheUSCampaign >= 3)
 				{
 					UnlockAchievement(achievement);
 				}
 				break;
 			case AchievementID.PushingToTheLimit:
-				if (flag5 && addon2ChallangeMissionsCompletedInTheJapanieseCampaign >= 3)
+				if (addon2Pack && addon2ChallangeMissionsCompletedInTheJapanieseCampaign >= 3)
 				{
 					UnlockAchievement(achievement);
 				}
@@ -790,8 +789,7 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 		{
 			return;
 		}
-		Achievement[] array = achievements;
-		foreach (Achievement achievement in array)
+		foreach (Achievement achievement in achievements)
 		{
 			if (achievement.achieved)
 			{
