@@ -12,9 +12,8 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 			return;
 		}
 		this.tooltipPanel.gameObject.SetActive(true);
-		Text componentInChildren = toggle.GetComponentInChildren<Text>(true);
-		string key = componentInChildren.text;
-		bool flag = true;
+		string key = toggle.GetComponentInChildren<Text>(true).text;
+		bool appendHotkey = true;
 		// The toggle's GameObject name must exactly match a DefaultCommandButtonType member, or
 		// Enum.Parse throws; the parsed value is the slot index into buttons.
 		InGameUI.DefaultCommandButtonType defaultCommandButtonType = (InGameUI.DefaultCommandButtonType)((int)Enum.Parse(typeof(InGameUI.DefaultCommandButtonType), toggle.gameObject.name));
@@ -24,17 +23,16 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		if (this.IsAirSupportButton(type) && MonoBehaviourSingletonEditMode<WeatherControl>.Instance && MonoBehaviourSingletonEditMode<WeatherControl>.Instance.currentWeatherSetup != null && MonoBehaviourSingletonEditMode<WeatherControl>.Instance.currentWeatherSetup.airSupportDisabled)
 		{
 			key = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText("AirSupportUnavailable");
-			flag = false;
+			appendHotkey = false;
 		}
 		else if (!this.IsFactoryButton(type))
 		{
 			key = MonoBehaviourSingleton<Localization>.instance.GetLocalizedText(type.ToString());
 		}
-		if (flag)
+		if (appendHotkey)
 		{
 			// The result reads as "<text> (<hotkey>)", for example "Stop (S)".
-			string str = " (" + KeyboardLayoutSchemes.GetHotkey(type).ToString() + ")";
-			key += str;
+			key += " (" + KeyboardLayoutSchemes.GetHotkey(type).ToString() + ")";
 		}
 		this.tooltipPanel.GetComponentInChildren<Text>().text = key;
 		// selectedTooltip is kept until pointer exit, so other code can see which toggle the
@@ -56,18 +54,18 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		}
 		// Each minimap button needs a child named "TooltipPanel"; if it is absent, Find returns
 		// null and the next line throws.
-		GameObject gameObject = button.transform.Find("TooltipPanel").gameObject;
-		string text = gameObject.GetComponentInChildren<Text>().text;
+		GameObject tooltip = button.transform.Find("TooltipPanel").gameObject;
+		string tooltipText = tooltip.GetComponentInChildren<Text>().text;
 		// The hotkey suffix is stripped before a new one is added, so repeated hovers don't stack
 		// suffixes. With "Ping (G)", IndexOf("(") is 5, and taking 4 characters leaves "Ping",
 		// which also drops the space before the bracket.
-		if (text.Contains("("))
+		if (tooltipText.Contains("("))
 		{
-			text = text.Substring(0, text.IndexOf("(") - 1);
+			tooltipText = tooltipText.Substring(0, tooltipText.IndexOf("(") - 1);
 		}
-		text += this.GetMinimapBtnTooltip(button);
-		gameObject.GetComponentInChildren<Text>().text = text;
-		gameObject.gameObject.SetActive(true);
+		tooltipText += this.GetMinimapBtnTooltip(button);
+		tooltip.GetComponentInChildren<Text>().text = tooltipText;
+		tooltip.SetActive(true);
 	}
 
 	/// <summary>
@@ -76,7 +74,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 	/// </summary>
 	private string GetMinimapBtnTooltip(Button button)
 	{
-		string text = string.Empty;
+		string tooltipSuffix = string.Empty;
 		KeyboardCommand keyboardCommand = KeyboardCommand.None;
 		// Contains is checked in order. A name containing "PingButton" wins first, so
 		// "PingAttackButton" and "PingDefenseButton" only match their own branches because
@@ -104,9 +102,9 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		string localizationForKeyCommand = KeyboardLayoutSchemes.GetLocalizationForKeyCommand(keyboardCommand);
 		if (localizationForKeyCommand != string.Empty)
 		{
-			text = text + " (" + localizationForKeyCommand + ")";
+			tooltipSuffix = tooltipSuffix + " (" + localizationForKeyCommand + ")";
 		}
-		return text;
+		return tooltipSuffix;
 	}
 
 	public void MinimapButtonPointerExit(Button button)
@@ -117,10 +115,10 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 
 	internal bool ColorModeButtonHit()
 	{
-		GameObject[] array = this.colorModeButtons;
-		for (int i = 0; i < array.Length; i++)
+		GameObject[] colorButtons = this.colorModeButtons;
+		for (int i = 0; i < colorButtons.Length; i++)
 		{
-			GameObject obj = array[i];
+			GameObject obj = colorButtons[i];
 			if (this.CheckHit(obj))
 			{
 				return true;
@@ -141,19 +139,19 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 	/// </summary>
 	internal bool CheckHit(GameObject obj)
 	{
-		Vector3[] array = new Vector3[4];
-		obj.GetComponent<RectTransform>().GetWorldCorners(array);
+		Vector3[] corners = new Vector3[4];
+		obj.GetComponent<RectTransform>().GetWorldCorners(corners);
 		// In overlay mode the world corners are already pixel coordinates. Camera and world-space
 		// canvases need projecting through worldCamera, which must be set for those modes.
 		if (this.canvas.renderMode != RenderMode.ScreenSpaceOverlay)
 		{
 			for (int i = 0; i < 4; i++)
 			{
-				array[i] = this.canvas.worldCamera.WorldToScreenPoint(array[i]);
+				corners[i] = this.canvas.worldCamera.WorldToScreenPoint(corners[i]);
 			}
 		}
 		Vector2 mousePosition = Input.mousePosition;
-		return mousePosition.x >= array[0].x && mousePosition.x < array[2].x && mousePosition.y >= array[0].y && mousePosition.y < array[2].y;
+		return mousePosition.x >= corners[0].x && mousePosition.x < corners[2].x && mousePosition.y >= corners[0].y && mousePosition.y < corners[2].y;
 	}
 
 	/// <summary>
@@ -171,8 +169,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		{
 			return false;
 		}
-		InGameUI.CommandButton[] array = this.buttons;
-		foreach (InGameUI.CommandButton commandButton in array)
+		foreach (InGameUI.CommandButton commandButton in this.buttons)
 		{
 			// Only buttons marked visible are tested; hidden slots still have rects and would
 			// otherwise block clicks.
@@ -280,10 +277,10 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		// Any pending targeted command is cleared first, so pressing a new button always replaces
 		// the previous one.
 		MonoBehaviourSingleton<GameInput>.instance.ClearCommand(false);
-		bool flag = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) || Input.GetKey(KeyCode.Joystick1Button4);
-		// Holding Shift, or joystick button 4, sets flag value 8 on instant orders. Targeted
+		bool shiftHeld = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) || Input.GetKey(KeyCode.Joystick1Button4);
+		// Holding Shift, or joystick button 4, sets EnqueueBack on instant orders. Targeted
 		// orders set through SetCommand don't carry it here.
-		CommandFlags commandFlags = (CommandFlags)((!flag) ? 0 : 8);
+		CommandFlags commandFlags = (!shiftHeld) ? CommandFlags.None : CommandFlags.EnqueueBack;
 		InGameUI.CommandButtonType commandButtonTypeByToggle = this.GetCommandButtonTypeByToggle(toggle);
 		switch (commandButtonTypeByToggle)
 		{
@@ -652,62 +649,62 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		{
 			return;
 		}
-		int num = this.GetUIPositions()[button];
+		int index = this.GetUIPositions()[button];
 		// Non-factory buttons drop any unit prototype left from a factory button that used the
 		// same slot.
 		if (!this.IsFactoryButton(button))
 		{
-			this.buttons[num].prototype = null;
+			this.buttons[index].prototype = null;
 		}
 		// Icons and counters are reset only when the slot changes type or is first used, so
 		// calling this every frame keeps the number, price and stuck state it already has.
-		if (this.buttons[num].type != button || !this.buttons[num].initialized)
+		if (this.buttons[index].type != button || !this.buttons[index].initialized)
 		{
-			this.buttons[num].type = button;
+			this.buttons[index].type = button;
 			if (this.commandIcons.ContainsKey(button.ToString()))
 			{
-				this.buttons[num].imageDefault.sprite = this.commandIcons[button.ToString()];
+				this.buttons[index].imageDefault.sprite = this.commandIcons[button.ToString()];
 				// When the base icon exists, its "_pushed" and "_hl" variants must exist too, or
 				// the dictionary lookup throws.
-				this.buttons[num].imagePressed.sprite = this.commandIcons[button.ToString() + "_pushed"];
+				this.buttons[index].imagePressed.sprite = this.commandIcons[button.ToString() + "_pushed"];
 				SpriteState spriteState = default(SpriteState);
 				spriteState.highlightedSprite = this.commandIcons[button.ToString() + "_hl"];
 				spriteState.pressedSprite = this.commandIcons[button.ToString() + "_pushed"];
-				this.buttons[num].button.spriteState = spriteState;
+				this.buttons[index].button.spriteState = spriteState;
 			}
 			else
 			{
-				this.buttons[num].imageDefault.sprite = MonoBehaviourSingleton<InfoPanelUI>.instance.missingIcon;
+				this.buttons[index].imageDefault.sprite = MonoBehaviourSingleton<InfoPanelUI>.instance.missingIcon;
 			}
-			this.buttons[num].numBack.SetActive(false);
-			this.buttons[num].num = -1;
-			this.buttons[num].priceBack.SetActive(false);
-			if (this.buttons[num].capBack)
+			this.buttons[index].numBack.SetActive(false);
+			this.buttons[index].num = -1;
+			this.buttons[index].priceBack.SetActive(false);
+			if (this.buttons[index].capBack)
 			{
-				this.buttons[num].capBack.SetActive(false);
+				this.buttons[index].capBack.SetActive(false);
 			}
-			this.buttons[num].button.interactable = true;
-			this.buttons[num].cooldown.enabled = false;
-			this.buttons[num].stuck = false;
-			this.buttons[num].initialized = true;
+			this.buttons[index].button.interactable = true;
+			this.buttons[index].cooldown.enabled = false;
+			this.buttons[index].stuck = false;
+			this.buttons[index].initialized = true;
 		}
 		if (cooldown > 0f)
 		{
-			this.buttons[num].button.interactable = false;
-			this.buttons[num].cooldown.enabled = true;
-			int num2 = this.cooldowns.Length - 1;
-			// Cooldown maps linearly onto the frame list from last to first. With 11 frames, num2
+			this.buttons[index].button.interactable = false;
+			this.buttons[index].cooldown.enabled = true;
+			int lastFrame = this.cooldowns.Length - 1;
+			// Cooldown maps linearly onto the frame list from last to first. With 11 frames, lastFrame
 			// is 10, so cooldown 1 picks frame 0, 0.5 picks frame 5, and near 0 picks frame 9. A
 			// cooldown above 1 gives a negative index and throws.
-			int num3 = (int)((float)num2 - cooldown * (float)num2);
-			this.buttons[num].cooldown.sprite = this.cooldowns[num3];
+			int frame = (int)(lastFrame - cooldown * lastFrame);
+			this.buttons[index].cooldown.sprite = this.cooldowns[frame];
 		}
 		else
 		{
-			this.buttons[num].button.interactable = true;
-			this.buttons[num].cooldown.enabled = false;
+			this.buttons[index].button.interactable = true;
+			this.buttons[index].cooldown.enabled = false;
 		}
-		this.buttons[num].visible = true;
+		this.buttons[index].visible = true;
 	}
 
 	/// <summary>
@@ -726,18 +723,18 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 	/// </summary>
 	private void StuckButton(InGameUI.CommandButtonType button, float cooldown)
 	{
-		int num = this.GetUIPositions()[button];
+		int index = this.GetUIPositions()[button];
 		if (cooldown > 0f)
 		{
-			int num2 = this.cooldowns.Length - 1;
-			int num3 = (int)((float)num2 - cooldown * (float)num2);
-			this.buttons[num].cooldown.enabled = true;
-			this.buttons[num].cooldown.sprite = this.cooldowns[num3];
+			int lastFrame = this.cooldowns.Length - 1;
+			int frame = (int)(lastFrame - cooldown * lastFrame);
+			this.buttons[index].cooldown.enabled = true;
+			this.buttons[index].cooldown.sprite = this.cooldowns[frame];
 		}
 		else
 		{
-			this.buttons[num].button.interactable = true;
-			this.buttons[num].cooldown.enabled = false;
+			this.buttons[index].button.interactable = true;
+			this.buttons[index].cooldown.enabled = false;
 		}
 		this.buttonsStucked[(int)button] = true;
 	}
@@ -749,10 +746,10 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		{
 			return;
 		}
-		int num2 = this.GetUIPositions()[button];
+		int index = this.GetUIPositions()[button];
 		// The counter is rewritten only when the value changes, which avoids rebuilding the text
 		// every refresh.
-		if (this.buttons[num2].num == num)
+		if (this.buttons[index].num == num)
 		{
 			return;
 		}
@@ -767,15 +764,15 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		{
 			s = string.Empty;
 		}
-		if (this.buttons[num2].numBack)
+		if (this.buttons[index].numBack)
 		{
-			this.buttons[num2].numBack.SetActive(num > -1);
+			this.buttons[index].numBack.SetActive(num > -1);
 		}
-		if (this.buttons[num2].numText)
+		if (this.buttons[index].numText)
 		{
-			this.buttons[num2].numText.text = s;
+			this.buttons[index].numText.text = s;
 		}
-		this.buttons[num2].num = num;
+		this.buttons[index].num = num;
 	}
 
 	private void ShowButton(InGameUI.CommandButtonType button, UnitPrototype prototype, int queueCount, int passengerCount, int price, float cooldown, int num)
