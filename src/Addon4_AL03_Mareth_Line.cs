@@ -253,31 +253,31 @@ public class Addon4_AL03_Mareth_Line : Mission
 	{
 		foreach (ServerUnit item in infUnit)
 		{
-			int num = trenches.Count;
-			int num2 = -1;
-			float num3 = 999f;
-			while (num > 0)
+			int trenchIdx = trenches.Count;
+			int bestIdx = -1;
+			float bestDist = 999f;
+			while (trenchIdx > 0)
 			{
-				num--;
+				trenchIdx--;
 				// A trench held by another player is skipped even if it has room, so cover never
 				// mixes owners.
-				if (trenches[num].crewManager.GetAvailableCrewAndPassangerSlots() <= 0 || (!trenches[num].IsAbandoned() && trenches[num].state.player != item.state.player))
+				if (trenches[trenchIdx].crewManager.GetAvailableCrewAndPassangerSlots() <= 0 || (!trenches[trenchIdx].IsAbandoned() && trenches[trenchIdx].state.player != item.state.player))
 				{
 					continue;
 				}
-				float num4 = Vector3.Distance(item.ServerPosition, trenches[num].ServerPosition);
-				if (num4 < (float)range && num4 < num3)
+				float dist = Vector3.Distance(item.ServerPosition, trenches[trenchIdx].ServerPosition);
+				if (dist < range && dist < bestDist)
 				{
-					num3 = num4;
-					num2 = num;
+					bestDist = dist;
+					bestIdx = trenchIdx;
 				}
 			}
-			if (num2 > -1)
+			if (bestIdx > -1)
 			{
-				LoadUnit(item, trenches[num2]);
+				LoadUnit(item, trenches[bestIdx]);
 				// This sets only the loop's local count; it has no effect on the next unit, which
 				// starts a fresh scan.
-				num = 0;
+				trenchIdx = 0;
 			}
 		}
 	}
@@ -291,7 +291,7 @@ public class Addon4_AL03_Mareth_Line : Mission
 		infUnitsInRange = new List<ServerUnit>();
 		foreach (ServerUnit activeServerUnit in MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits)
 		{
-			if (activeServerUnit.state.player == PlayerId.Player2 && activeServerUnit.prototype.IsInfantry() && !activeServerUnit.IsInBuilding() && Vector3.Distance(coord, activeServerUnit.ServerPosition) < (float)range)
+			if (activeServerUnit.state.player == PlayerId.Player2 && activeServerUnit.prototype.IsInfantry() && !activeServerUnit.IsInBuilding() && Vector3.Distance(coord, activeServerUnit.ServerPosition) < range)
 			{
 				infUnitsInRange.Add(activeServerUnit);
 			}
@@ -310,22 +310,22 @@ public class Addon4_AL03_Mareth_Line : Mission
 			return;
 		}
 		// Iterates backwards because entries are removed during the loop.
-		for (int num = airBombers.Count - 1; num >= 0; num--)
+		for (int bomberIdx = airBombers.Count - 1; bomberIdx >= 0; bomberIdx--)
 		{
 			// Height is dropped so aircraft altitude does not keep the distance above range.
-			Vector2 vector = new Vector2(airBombers[num].ServerPosition.x, airBombers[num].ServerPosition.z);
-			Vector2 vector2 = new Vector2(airBombers[num].state.patrolPosition.x, airBombers[num].state.patrolPosition.z);
-			if (!(Vector2.Distance(vector, vector2) < (float)range))
+			Vector2 bomberPos = new Vector2(airBombers[bomberIdx].ServerPosition.x, airBombers[bomberIdx].ServerPosition.z);
+			Vector2 patrolPos = new Vector2(airBombers[bomberIdx].state.patrolPosition.x, airBombers[bomberIdx].state.patrolPosition.z);
+			if (!(Vector2.Distance(bomberPos, patrolPos) < range))
 			{
 				continue;
 			}
 			List<ServerUnit> infUnitsInRange = new List<ServerUnit>();
-			GetInfantryUnitsInRange(airBombers[num].state.patrolPosition, 50, out infUnitsInRange);
+			GetInfantryUnitsInRange(airBombers[bomberIdx].state.patrolPosition, 50, out infUnitsInRange);
 			if (infUnitsInRange.Count > 0)
 			{
 				GetTrenchForCover(infUnitsInRange, 40);
 			}
-			airBombers.Remove(airBombers[num]);
+			airBombers.Remove(airBombers[bomberIdx]);
 		}
 	}
 
