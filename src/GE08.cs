@@ -53,36 +53,36 @@ public class GE08 : Mission
 	{
 		// Enemy stock is set as a fraction of full, drawn from 0.35 to 0.45, or 0.19 to 0.25 on
 		// the First challenge.
-		float num = 0.35f;
-		float num2 = 0.45f;
+		float minFraction = 0.35f;
+		float maxFraction = 0.45f;
 		if (GetCurrentChallenge() == ChallengeType.First)
 		{
-			num = 0.19f;
-			num2 = 0.25f;
+			minFraction = 0.19f;
+			maxFraction = 0.25f;
 		}
 		// A fresh random draw is made for each resource, so AP, HE, bullets and fuel can differ
 		// within the same range.
-		float num3 = Kite.ServerRandom.Range(num, num2);
+		float fraction = Kite.ServerRandom.Range(minFraction, maxFraction);
 		// Only resources the prototype carries are set, so units without a kind of ammo are not
 		// given any.
 		if (unit.prototype.ammoAP > 0)
 		{
-			unit.state.resources.ammoAP = num3;
+			unit.state.resources.ammoAP = fraction;
 		}
-		num3 = Kite.ServerRandom.Range(num, num2);
+		fraction = Kite.ServerRandom.Range(minFraction, maxFraction);
 		if (unit.prototype.ammoHE > 0)
 		{
-			unit.state.resources.ammoHE = num3;
+			unit.state.resources.ammoHE = fraction;
 		}
-		num3 = Kite.ServerRandom.Range(num, num2);
+		fraction = Kite.ServerRandom.Range(minFraction, maxFraction);
 		if (unit.prototype.ammoBullet > 0)
 		{
-			unit.state.resources.ammoBullet = num3;
+			unit.state.resources.ammoBullet = fraction;
 		}
-		num3 = Kite.ServerRandom.Range(num, num2);
+		fraction = Kite.ServerRandom.Range(minFraction, maxFraction);
 		if (unit.prototype.fuel > 0)
 		{
-			unit.state.resources.fuel = num3;
+			unit.state.resources.fuel = fraction;
 		}
 	}
 
@@ -93,14 +93,14 @@ public class GE08 : Mission
 	/// </summary>
 	private void addGrenadeToGroup(UnitGroup unitGroup)
 	{
-		int num = 0;
-		int num2 = 0;
+		int grenadeCount = 0;
+		int smgCount = 0;
 		foreach (ServerUnit unit in unitGroup.units)
 		{
 			if (unit.prototype.subtype == Subtype.SMG)
 			{
-				num2++;
-				if (num2 % 2 == 0)
+				smgCount++;
+				if (smgCount % 2 == 0)
 				{
 					unit.state.resources.grenadeAT = 1;
 				}
@@ -108,8 +108,8 @@ public class GE08 : Mission
 			// SMGs count toward both tallies, so one SMG can receive both kinds of grenade.
 			if (unit.prototype.subtype == Subtype.Rifle || unit.prototype.subtype == Subtype.SMG)
 			{
-				num++;
-				if (num % 3 == 0)
+				grenadeCount++;
+				if (grenadeCount % 3 == 0)
 				{
 					unit.state.resources.grenade = 1;
 				}
