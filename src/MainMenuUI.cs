@@ -489,7 +489,7 @@ public class MainMenuUI : MonoBehaviourSingleton<MainMenuUI>
         {
             return;
         }
-        bool flag = false;
+        bool addonStateChanged = false;
         // Indices 0 to 4 match the DLC numbers that GetDLCIndex returns, with 0 for the main
         // campaign. The array size of 5 must grow if another addon index is added.
         for (int i = 0, count = this.addonVisibilities.Length; i < count; i++)
@@ -500,11 +500,11 @@ public class MainMenuUI : MonoBehaviourSingleton<MainMenuUI>
             // was created with.
             if(this.addonVisibilities[i] != MetaGameSingleton<PlayerProfile>.instance.GetAddonState(i))
             {
-                flag = true;
+                addonStateChanged = true;
             }
             this.addonVisibilities[i] = MetaGameSingleton<PlayerProfile>.instance.GetAddonState(i);
         }
-        if (flag)
+        if (addonStateChanged)
         {
             this.SelectMainMenuButtons();
         }

@@ -21,14 +21,14 @@ public class MenuMusicLogic : MetaGameSingleton<MenuMusicLogic>
 	private bool prevInGame;
 	private void Start()
 	{
-		MenuMusicChannel[] array = GetComponentsInChildren<MenuMusicChannel>();
-		for (int i = 0; i < array.Length; i++)
+		MenuMusicChannel[] menuChannels = GetComponentsInChildren<MenuMusicChannel>();
+		for (int i = 0; i < menuChannels.Length; i++)
 		{
 			// Each child must map to a distinct channelMode in 0..3, or a slot stays null and
 			// later indexing throws.
-			channels[(int)array[i].channelMode] = array[i].gameObject.GetComponent<UnityEngine.AudioSource>();
-			channels[(int)array[i].channelMode].volume = 1f;
-			channels[(int)array[i].channelMode].loop = false;
+			channels[(int)menuChannels[i].channelMode] = menuChannels[i].gameObject.GetComponent<UnityEngine.AudioSource>();
+			channels[(int)menuChannels[i].channelMode].volume = 1f;
+			channels[(int)menuChannels[i].channelMode].loop = false;
 		}
 		// Segment switching is timed against the clip on channel 0, so every channel is assumed to
 		// carry a clip of the same length.
@@ -139,26 +139,26 @@ public class MenuMusicLogic : MetaGameSingleton<MenuMusicLogic>
 	private void UpdateAction()
 	{
 		// The action layer fades out on these screens and fades in on all the others.
-		float num = FadeToAmbient() ? fadeOutRatio : fadeInRatio;
+		float fadeRatio = FadeToAmbient() ? fadeOutRatio : fadeInRatio;
 		// Both action channels are driven from channel 1's volume so they stay equal.
-		float num2 = channels[1].volume;
-		channels[1].volume = UnityEngine.Mathf.Clamp(num2 + num * UnityEngine.Time.deltaTime, 0f, 1f);
-		channels[3].volume = UnityEngine.Mathf.Clamp(num2 + num * UnityEngine.Time.deltaTime, 0f, 1f);
+		float actionVolume = channels[1].volume;
+		channels[1].volume = UnityEngine.Mathf.Clamp(actionVolume + fadeRatio * UnityEngine.Time.deltaTime, 0f, 1f);
+		channels[3].volume = UnityEngine.Mathf.Clamp(actionVolume + fadeRatio * UnityEngine.Time.deltaTime, 0f, 1f);
 	}
 	private void UpdateInGame()
 	{
 		if (channels[0].enabled)
 		{
-			float a = UnityEngine.Mathf.Clamp(channels[0].volume + fadeOutRatio * UnityEngine.Time.deltaTime, 0f, 1f);
-			float num = UnityEngine.Mathf.Clamp(channels[1].volume + fadeOutRatio * UnityEngine.Time.deltaTime, 0f, 1f);
+			float ambientVolume = UnityEngine.Mathf.Clamp(channels[0].volume + fadeOutRatio * UnityEngine.Time.deltaTime, 0f, 1f);
+			float actionVolume = UnityEngine.Mathf.Clamp(channels[1].volume + fadeOutRatio * UnityEngine.Time.deltaTime, 0f, 1f);
 			// Once the fade reaches zero, all four channels are stopped and disabled.
 			// ReturnFromGame re-enables them.
-			if (a > 0f)
+			if (ambientVolume > 0f)
 			{
-				channels[0].volume = a;
-				channels[2].volume = a;
-				channels[1].volume = num;
-				channels[3].volume = num;
+				channels[0].volume = ambientVolume;
+				channels[2].volume = ambientVolume;
+				channels[1].volume = actionVolume;
+				channels[3].volume = actionVolume;
 			}
 			else
 			{

@@ -255,13 +255,13 @@ public class PropDamageModel
                     int numLen = 2; //2 character code is expected
                     if (numPos + numLen <= root.name.Length) {
                         string numStr = root.name.Substring(numPos, numLen);
-                        int num = 0;
-                        if (int.TryParse(numStr, out num)) {
+                        int level = 0;
+                        if (int.TryParse(numStr, out level)) {
                             // A damage tag can never target the last (ruin) level. Larger numbers
                             // are ignored without any warning.
-                            if (num < damageLevels - 1) {
+                            if (level < damageLevels - 1) {
                                 //first "model" is for level 0, which is not tagged in model name
-                                models[num].Add(root);
+                                models[level].Add(root);
                             }
                         }
                     }
@@ -394,10 +394,10 @@ public class PropDamageModel
                 //disable the wreck
                 if (destruction.ruinMode == RuinMode.Sink ||
                      /**/ destruction.ruinMode == RuinMode.SinkAndRise) {
-                    int num = damageModels.Count - 2;
-                    if (damageModels[num].Count > 0) {
-                        for (int i = 0, c = damageModels[num].Count; i < c; ++i) {
-                            damageModels[num][i].SetActive(false);
+                    int wreckLevel = damageModels.Count - 2;
+                    if (damageModels[wreckLevel].Count > 0) {
+                        for (int i = 0, c = damageModels[wreckLevel].Count; i < c; ++i) {
+                            damageModels[wreckLevel][i].SetActive(false);
                         }
                     }
                     else {
@@ -409,16 +409,16 @@ public class PropDamageModel
                 // Sink motion begins only once dieTimer reaches fallStart, 0.7 s after the start.
                 // A Fall timer of 4.65 is already below that value, so falling starts at once.
                 if (dieTimer <= fallStart) {
-                    int num = damageModels.Count - 2;
+                    int wreckLevel = damageModels.Count - 2;
                     if (destruction.ruinMode == RuinMode.Sink ||
                          destruction.ruinMode == RuinMode.SinkAndRise) {
-                        if (damageModels[num].Count > 0) {
-                            for (int i = 0, c = damageModels[num].Count; i < c; ++i) {
-                                damageModels[num][i].transform.position =
-                                    new Vector3(damageModels[num][i].transform.position.x,
-                                        damageModels[num][i].transform.position.y -
+                        if (damageModels[wreckLevel].Count > 0) {
+                            for (int i = 0, c = damageModels[wreckLevel].Count; i < c; ++i) {
+                                damageModels[wreckLevel][i].transform.position =
+                                    new Vector3(damageModels[wreckLevel][i].transform.position.x,
+                                        damageModels[wreckLevel][i].transform.position.y -
                                          dieParam * Time.deltaTime,
-                                        damageModels[num][i].transform.position.z);
+                                        damageModels[wreckLevel][i].transform.position.z);
                             }
                         }
                         else {
@@ -453,10 +453,10 @@ public class PropDamageModel
                         // ends about 90 degrees from where it started.
                         dieParam = FallWithBounceParameter(4.65f - dieTimer, 0, 90f, 4.65f);
 
-                        if (damageModels[num].Count > 0) {
-                            for (int i = 0, c = damageModels[num].Count; i < c; ++i) {
-                                damageModels[num][i].transform.rotation =
-                                    Quaternion.AngleAxis(dieParam - p_, dieAxis) * damageModels[num][i].transform.rotation;
+                        if (damageModels[wreckLevel].Count > 0) {
+                            for (int i = 0, c = damageModels[wreckLevel].Count; i < c; ++i) {
+                                damageModels[wreckLevel][i].transform.rotation =
+                                    Quaternion.AngleAxis(dieParam - p_, dieAxis) * damageModels[wreckLevel][i].transform.rotation;
                             }
                         }
                         else {
