@@ -77,12 +77,12 @@ public class Addon2_US03_Saipan : Mission
 			}
 			if (unitGroup.name.Contains("G_obj3_bunker_"))
 			{
-				string text = "G_obj3_bunker_";
-				int num = unitGroup.name.IndexOf(text);
-				if (num != -1)
+				string prefix = "G_obj3_bunker_";
+				int suffixStart = unitGroup.name.IndexOf(prefix);
+				if (suffixStart != -1)
 				{
-					string str = unitGroup.name.Substring(num + text.Length);
-					this.TeleportGroupInUnit(unitGroup.name, this.GetUnitByName("Obj3_Bunker_" + str), false);
+					string bunkerSuffix = unitGroup.name.Substring(suffixStart + prefix.Length);
+					this.TeleportGroupInUnit(unitGroup.name, this.GetUnitByName("Obj3_Bunker_" + bunkerSuffix), false);
 				}
 			}
 		}
@@ -364,12 +364,12 @@ public class Addon2_US03_Saipan : Mission
 	{
 		// A roll below 33 gives a rifleman, 33 to 65 gives a machine gunner, and anything else
 		// gives an SMG.
-		int num = Kite.ServerRandom.Range(0, 100);
-		if (num >= 0 && num < 33)
+		int roll = Kite.ServerRandom.Range(0, 100);
+		if (roll >= 0 && roll < 33)
 		{
 			return this.JPrifle;
 		}
-		if (num >= 33 && num < 66)
+		if (roll >= 33 && roll < 66)
 		{
 			return this.JPmg;
 		}
@@ -384,8 +384,8 @@ public class Addon2_US03_Saipan : Mission
 		list.RemoveAll((ServerUnit u) => u.prototype != this.JPHiddenHole || u.crewManager.units.Count > 0);
 		// The count is truncated. For example, 10 empty holes at 50 % gives 5 holes, and 3 holes
 		// at 50 % gives 1. With no eligible holes, nothing is filled.
-		int num = (int)((float)list.Count * (float)percentOfHolesToFill / 100f);
-		for (int i = 0; i < num; i++)
+		int holesToFill = (int)((float)list.Count * (float)percentOfHolesToFill / 100f);
+		for (int i = 0; i < holesToFill; i++)
 		{
 			int index = Kite.ServerRandom.Range(0, list.Count);
 			ServerUnit unit = list[index];

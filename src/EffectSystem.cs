@@ -48,8 +48,7 @@ public class EffectSystem : MonoBehaviourSingleton<EffectSystem>
 		{
 			return;
 		}
-		Effect[] array = Object.FindObjectsOfType<Effect>();
-		foreach (Effect effect in array)
+		foreach (Effect effect in Object.FindObjectsOfType<Effect>())
 		{
 			if (effect.transform.parent == null || !effect.transform.parent.GetComponent<Effect>())
 			{
@@ -88,10 +87,10 @@ public class EffectSystem : MonoBehaviourSingleton<EffectSystem>
 		}
 		value.Push(effect);
 		effect.gameObject.SetActive(false);
-		int num = activeEffects.FindIndex((Effect e) => e == effect);
-		if (num >= 0)
+		int index = activeEffects.FindIndex((Effect e) => e == effect);
+		if (index >= 0)
 		{
-			activeEffects.RemoveAt(num);
+			activeEffects.RemoveAt(index);
 		}
 	}
 
@@ -178,11 +177,11 @@ public class EffectSystem : MonoBehaviourSingleton<EffectSystem>
 	{
 		// Iterates backwards because an effect's update may push it to the pool, which removes it
 		// from this list.
-		for (int num = activeEffects.Count - 1; num >= 0; num--)
+		for (int i = activeEffects.Count - 1; i >= 0; i--)
 		{
-			if ((bool)activeEffects[num])
+			if ((bool)activeEffects[i])
 			{
-				activeEffects[num].ClientUpdate();
+				activeEffects[i].ClientUpdate();
 			}
 		}
 	}

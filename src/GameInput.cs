@@ -1388,18 +1388,17 @@ public class GameInput : MonoBehaviourSingleton<GameInput>
 		bool foundRepair = MetaGameSingleton<InGameUI>.instance.foundRepair;
 		bool deployBridgeMode = foundRepair && this.dragMode == GameInput.DragMode.Command && this.selectedCommand == UnitCommandType.DeployBridge;
 		bool demolishMode = this.dragMode == GameInput.DragMode.Command && this.selectedCommand == UnitCommandType.Demolish;
-		RaycastHit[] array = Physics.RaycastAll(ray, 300f, layerMask);
-		if (array != null)
+		RaycastHit[] hits = Physics.RaycastAll(ray, 300f, layerMask);
+		if (hits != null)
 		{
-			RaycastHit[] array2 = array;
-			for (int i = 0; i < array2.Length; i++)
+			for (int i = 0; i < hits.Length; i++)
 			{
-				RaycastHit raycastHit = array2[i];
-				GameObject gameObject = raycastHit.collider.gameObject;
-				while (gameObject)
+				RaycastHit raycastHit = hits[i];
+				GameObject hitObject = raycastHit.collider.gameObject;
+				while (hitObject)
 				{
-					Unit component = gameObject.GetComponent<Unit>();
-					if (component && !component.isDead)
+					Unit hitUnit = hitObject.GetComponent<Unit>();
+					if (hitUnit && !hitUnit.isDead)
 					{
 						// The skip rules work as follows. Repairable bridges are ignored unless a
 						// repairer is present. In bridge mode, only units with a deployable
@@ -1407,31 +1406,31 @@ public class GameInput : MonoBehaviourSingleton<GameInput>
 						// count. Otherwise, only buildings, repairable bridges and zeppelins can
 						// be picked through this raycast. Capturable units not in use in the
 						// current game mode are always skipped.
-						bool skip = (!foundRepair && component.IsRepairableBridge())
-							|| (deployBridgeMode && !component.HasDeployablePontoonSegment())
-							|| (demolishMode && !component.IsDemolishableObstacle())
-							|| (!deployBridgeMode && !demolishMode && !component.IsBuilding() && !component.IsRepairableBridge() && !component.IsZeppelin())
-							|| (component.IsCaptureable() && !component.IsOperationalInCurrentGameMode());
+						bool skip = (!foundRepair && hitUnit.IsRepairableBridge())
+							|| (deployBridgeMode && !hitUnit.HasDeployablePontoonSegment())
+							|| (demolishMode && !hitUnit.IsDemolishableObstacle())
+							|| (!deployBridgeMode && !demolishMode && !hitUnit.IsBuilding() && !hitUnit.IsRepairableBridge() && !hitUnit.IsZeppelin())
+							|| (hitUnit.IsCaptureable() && !hitUnit.IsOperationalInCurrentGameMode());
 						if (!skip)
 						{
 							// A trench gets a fixed score of 1 instead of a ray distance. Any
 							// later candidate that scores below 1 replaces it, and it replaces
 							// anything scoring worse than 1.
-							if (component.GetUnitType() == UnitType.Trench && bestDistance > 1f)
+							if (hitUnit.GetUnitType() == UnitType.Trench && bestDistance > 1f)
 							{
-								result = component;
+								result = hitUnit;
 								bestDistance = 1f;
 							}
 							else
 							{
-								this.CheckSelectionRayDistance(component, component.ServerPosition, ray, ref result, ref hitPoint, ref bestDistance);
+								this.CheckSelectionRayDistance(hitUnit, hitUnit.ServerPosition, ray, ref result, ref hitPoint, ref bestDistance);
 							}
 							// The walk up the parents stops at the first non-skipped Unit, so each
 							// collider contributes at most one candidate.
 							break;
 						}
 					}
-					gameObject = ((gameObject.transform.parent != null) ? gameObject.transform.parent.gameObject : null);
+					hitObject = ((hitObject.transform.parent != null) ? hitObject.transform.parent.gameObject : null);
 				}
 			}
 		}

@@ -54,7 +54,7 @@ public class InfantryServerModel : ServerModel
 			this.terrainInteractionState.PrepareUpdate();
 			this.terrainInteractionState.AllowSink = true;
 			Vector3 serverPosition = this.unit.ServerPosition;
-			bool flag = InfantryServerModel.IsDependingCommand(this.unit.currentCommand) && this.unit.currentCommand.auxTarget.cargoManager.AlignToPlatform(ref serverPosition);
+			bool onPlatform = InfantryServerModel.IsDependingCommand(this.unit.currentCommand) && this.unit.currentCommand.auxTarget.cargoManager.AlignToPlatform(ref serverPosition);
 			SurfaceTypes.SurfaceType surfaceInfo = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetSurfaceInfo(this.serverSkeleton.position, true);
 			// A soldier lying down or suffering on non-sink ground is treated as standing on plain
 			// field.
@@ -66,7 +66,7 @@ public class InfantryServerModel : ServerModel
 			{
 				this.terrainInteractionState.UpdateSurface(SurfaceTypes.instance.field);
 			}
-			if (flag)
+			if (onPlatform)
 			{
 				this.unit.state.sinkState = UnitState.SinkState.OnPlatform;
 			}
@@ -89,7 +89,7 @@ public class InfantryServerModel : ServerModel
 					this.unit.SinkKill();
 				}
 			}
-			if (!flag)
+			if (!onPlatform)
 			{
 				// The sink offset is added to the ground or water height; units on a platform keep
 				// the height the platform gives them.
@@ -129,20 +129,20 @@ public class InfantryServerModel : ServerModel
 	{
 		// Muzzle offsets are in unit-local space (x right, y up, z forward), rotated by yaw;
 		// grenades are also pitched up by the weapon elevation.
-		Quaternion quaternion = Quaternion.AngleAxis(this.unit.ServerYaw.degrees, Vector3.up);
-		weaponRotation = quaternion;
-		Vector3 vector3 = Vector3.zero;
-		bool flag = this.unit.GetGunner(weaponId).weaponInfo.gunnerType == GunnerType.Grenade;
-		bool flag1 = this.unit.prototype.subtype == Subtype.Mortar;
-		if (flag)
+		Quaternion yawRotation = Quaternion.AngleAxis(this.unit.ServerYaw.degrees, Vector3.up);
+		weaponRotation = yawRotation;
+		Vector3 muzzleOffset = Vector3.zero;
+		bool isGrenade = this.unit.GetGunner(weaponId).weaponInfo.gunnerType == GunnerType.Grenade;
+		bool isMortar = this.unit.prototype.subtype == Subtype.Mortar;
+		if (isGrenade)
 		{
-			weaponRotation = quaternion * Quaternion.AngleAxis(-this.unit.GetGunner(weaponId).GetWeaponElevation().degrees, Vector3.right);
+			weaponRotation = yawRotation * Quaternion.AngleAxis(-this.unit.GetGunner(weaponId).GetWeaponElevation().degrees, Vector3.right);
 		}
-		if (flag1)
+		if (isMortar)
 		{
-			vector3.x = 0.47f;
-			vector3.y = 1.21f;
-			vector3.z = 0.82f;
+			muzzleOffset.x = 0.47f;
+			muzzleOffset.y = 1.21f;
+			muzzleOffset.z = 0.82f;
 		}
 		else
 		{
@@ -152,50 +152,50 @@ public class InfantryServerModel : ServerModel
 				{
 					if (!this.unit.state.isKneeling)
 					{
-						if (!flag)
+						if (!isGrenade)
 						{
-							vector3.z = 1.7f;
-							vector3.x = 0.2f;
-							vector3.y = 1.85f;
+							muzzleOffset.z = 1.7f;
+							muzzleOffset.x = 0.2f;
+							muzzleOffset.y = 1.85f;
 						}
 						else
 						{
-							vector3.z = 0f;
-							vector3.x = -0.2f;
-							vector3.y = 2.3f;
+							muzzleOffset.z = 0f;
+							muzzleOffset.x = -0.2f;
+							muzzleOffset.y = 2.3f;
 						}
 					}
-					else if (!flag)
+					else if (!isGrenade)
 					{
-						vector3.z = 1.7f;
-						vector3.y = 1.2f;
+						muzzleOffset.z = 1.7f;
+						muzzleOffset.y = 1.2f;
 					}
 					else
 					{
-						vector3.z = 0f;
-						vector3.x = -0.2f;
-						vector3.y = 2.3f;
+						muzzleOffset.z = 0f;
+						muzzleOffset.x = -0.2f;
+						muzzleOffset.y = 2.3f;
 					}
 					break;
 				}
 				case UnitState.Stance.Lying:
 				{
-					if (!flag)
+					if (!isGrenade)
 					{
-						vector3.z = 2.3f;
-						vector3.y = 0.45f;
+						muzzleOffset.z = 2.3f;
+						muzzleOffset.y = 0.45f;
 					}
 					else
 					{
-						vector3.z = 0.6f;
-						vector3.x = -0.15f;
-						vector3.y = 1.1f;
+						muzzleOffset.z = 0.6f;
+						muzzleOffset.x = -0.15f;
+						muzzleOffset.y = 1.1f;
 					}
 					break;
 				}
 			}
 		}
-		weaponPosition = this.unit.ServerPosition + quaternion * vector3;
+		weaponPosition = this.unit.ServerPosition + yawRotation * muzzleOffset;
 		return true;
 	}
 }

@@ -87,13 +87,13 @@ public static class SaveGameSerializer
 				Enum.Parse(typeof(Missions), result.mission);
 				// Commas become dots so "v1,10" and "v1.10" parse the same way.
 				result.version = result.version.Replace(',', '.');
-				string[] array = result.version.Replace("v", string.Empty).Split(new char[]
+				string[] versionParts = result.version.Replace("v", string.Empty).Split(new char[]
 				{
 					'.'
 				});
 				// Only major.minor are used, so "v1.12.3" parses as 1.12. A version with no dot
-				// leaves array[1] out of range, which the catch turns into null.
-				float rhs = float.Parse(string.Format("{0}.{1}", array[0], array[1]), NumberStyles.Float, CultureInfo.InvariantCulture);
+				// leaves versionParts[1] out of range, which the catch turns into null.
+				float rhs = float.Parse(string.Format("{0}.{1}", versionParts[0], versionParts[1]), NumberStyles.Float, CultureInfo.InvariantCulture);
 				// Comparison is by float, so "1.9" reads as 1.90 and is rejected, while "1.10"
 				// reads as 1.1 and is accepted.
 				if (rhs < 1.08f || rhs > 1.15f)
@@ -237,7 +237,7 @@ public static class SaveGameSerializer
 
 	public static byte[] SerializeObject(object o)
 	{
-		byte[] array;
+		byte[] bytes;
 		using (MemoryStream memoryStream = new MemoryStream())
 		{
 			using (BinaryWriter binaryWriter = new BinaryWriter(memoryStream))
@@ -247,10 +247,10 @@ public static class SaveGameSerializer
 				objectWriter.WriteObject(o, true);
 				// ToArray is taken before the writer is disposed. BinaryWriter flushes on every
 				// write, so all bytes are already in the stream.
-				array = memoryStream.ToArray();
+				bytes = memoryStream.ToArray();
 			}
 		}
-		return array;
+		return bytes;
 	}
 
 	public static object DeserializeObject(byte[] bytes)
@@ -270,7 +270,7 @@ public static class SaveGameSerializer
 
 	public static byte[] SerializeGameState(object o)
 	{
-		byte[] array;
+		byte[] bytes;
 		using (MemoryStream memoryStream = new MemoryStream())
 		{
 			using (BinaryWriter binaryWriter = new BinaryWriter(memoryStream))
@@ -279,15 +279,15 @@ public static class SaveGameSerializer
 				KiteSerializer.ObjectWriter objectWriter = new KiteSerializer.ObjectWriter();
 				objectWriter.writer = binaryWriter;
 				objectWriter.WriteObject(o, true);
-				array = memoryStream.ToArray();
+				bytes = memoryStream.ToArray();
 			}
 		}
-		return array;
+		return bytes;
 	}
 
 	public static byte[] SerializeGameStateWithHeader(object o, SaveGameSerializer.SavedGameInfo header)
 	{
-		byte[] array;
+		byte[] bytes;
 		using (MemoryStream memoryStream = new MemoryStream())
 		{
 			using (BinaryWriter binaryWriter = new BinaryWriter(memoryStream))
@@ -302,10 +302,10 @@ public static class SaveGameSerializer
 				KiteSerializer.ObjectWriter objectWriter = new KiteSerializer.ObjectWriter();
 				objectWriter.writer = binaryWriter;
 				objectWriter.WriteObject(o, true);
-				array = memoryStream.ToArray();
+				bytes = memoryStream.ToArray();
 			}
 		}
-		return array;
+		return bytes;
 	}
 
 	public static void WriteRawDataToFile(string filename, byte[] data)
