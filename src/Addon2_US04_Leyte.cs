@@ -191,58 +191,58 @@ public class Addon2_US04_Leyte : Mission
 		// server handle null.
 		if (enterprise != null)
 		{
-			Unit component = enterprise.GetComponent<Unit>();
-			if (component != null)
+			Unit enterpriseUnit = enterprise.GetComponent<Unit>();
+			if (enterpriseUnit != null)
 			{
-				serverentErprise = component.serverUnit;
+				serverentErprise = enterpriseUnit.serverUnit;
 			}
 		}
 		if (oakland1 != null)
 		{
-			Unit component2 = oakland1.GetComponent<Unit>();
-			if (component2 != null)
+			Unit oakland1Unit = oakland1.GetComponent<Unit>();
+			if (oakland1Unit != null)
 			{
-				serverentOakland1 = component2.serverUnit;
+				serverentOakland1 = oakland1Unit.serverUnit;
 			}
 		}
 		if (oakland2 != null)
 		{
-			Unit component3 = oakland2.GetComponent<Unit>();
-			if (component3 != null)
+			Unit oakland2Unit = oakland2.GetComponent<Unit>();
+			if (oakland2Unit != null)
 			{
-				serverentOakland2 = component3.serverUnit;
+				serverentOakland2 = oakland2Unit.serverUnit;
 			}
 		}
 		if (mahan1 != null)
 		{
-			Unit component4 = mahan1.GetComponent<Unit>();
-			if (component4 != null)
+			Unit mahan1Unit = mahan1.GetComponent<Unit>();
+			if (mahan1Unit != null)
 			{
-				serverMahan1 = component4.serverUnit;
+				serverMahan1 = mahan1Unit.serverUnit;
 			}
 		}
 		if (mahan2 != null)
 		{
-			Unit component5 = mahan2.GetComponent<Unit>();
-			if (component5 != null)
+			Unit mahan2Unit = mahan2.GetComponent<Unit>();
+			if (mahan2Unit != null)
 			{
-				serverMahan2 = component5.serverUnit;
+				serverMahan2 = mahan2Unit.serverUnit;
 			}
 		}
 		if (mahan3 != null)
 		{
-			Unit component6 = mahan3.GetComponent<Unit>();
-			if (component6 != null)
+			Unit mahan3Unit = mahan3.GetComponent<Unit>();
+			if (mahan3Unit != null)
 			{
-				serverMahan3 = component6.serverUnit;
+				serverMahan3 = mahan3Unit.serverUnit;
 			}
 		}
 		if (mahan4 != null)
 		{
-			Unit component7 = mahan4.GetComponent<Unit>();
-			if (component7 != null)
+			Unit mahan4Unit = mahan4.GetComponent<Unit>();
+			if (mahan4Unit != null)
 			{
-				serverMahan4 = component7.serverUnit;
+				serverMahan4 = mahan4Unit.serverUnit;
 			}
 		}
 		zuikaku.Initialize();

@@ -72,38 +72,38 @@ public class AttackSide
 		// Defenders are healed and resupplied on every check as a side effect, not just counted.
 		this.HealDefenders();
 		this.ResupplyDefenders();
-		int num = 0;
-		int num2 = 0;
+		int antiArmourCount = 0;
+		int heOrBulletCount = 0;
 		foreach (ServerUnit serverUnit in this.defenders)
 		{
 			if (serverUnit.IsBuilding())
 			{
 				// For buildings the crew is counted instead of the building itself.
-				foreach (ServerUnit serverUnit2 in serverUnit.crewManager.units)
+				foreach (ServerUnit crewMember in serverUnit.crewManager.units)
 				{
-					if (serverUnit2.prototype.ammoAP > 0)
+					if (crewMember.prototype.ammoAP > 0)
 					{
-						num++;
+						antiArmourCount++;
 					}
-					if (serverUnit2.prototype.ammoHE > 0 || serverUnit2.prototype.ammoBullet > 0)
+					if (crewMember.prototype.ammoHE > 0 || crewMember.prototype.ammoBullet > 0)
 					{
-						num2++;
+						heOrBulletCount++;
 					}
 				}
 				continue;
 			}
 			if (serverUnit.prototype.ammoAP > 0)
 			{
-				num++;
+				antiArmourCount++;
 			}
 			if (serverUnit.prototype.ammoHE > 0 || serverUnit.prototype.ammoBullet > 0)
 			{
-				num2++;
+				heOrBulletCount++;
 			}
 		}
 		// Needs at least 4 anti-armour units and at least 7 units with HE or bullet ammo; one unit
 		// can count toward both.
-		return num > 3 && num2 > 6;
+		return antiArmourCount > 3 && heOrBulletCount > 6;
 	}
 
 	private List<ServerUnit> defenders;

@@ -444,9 +444,9 @@ public class MainMenuUI : MonoBehaviourSingleton<MainMenuUI>
     public void PlayVideo(RectTransform rect)
     {
         this.currentMovie = rect;
-        VideoPlayer component = rect.gameObject.GetComponent<VideoPlayer>();
-        component.isLooping = true;
-        component.Play();
+        VideoPlayer videoPlayer = rect.gameObject.GetComponent<VideoPlayer>();
+        videoPlayer.isLooping = true;
+        videoPlayer.Play();
     }
 
     public void StopRunningVideo()
@@ -456,8 +456,8 @@ public class MainMenuUI : MonoBehaviourSingleton<MainMenuUI>
             // The old flag fades out and stops. Its looping setting is left as it is for the next
             // Play.
             this.currentMovie.transform.GetComponent<Animator>().Play("FadeOut");
-            VideoPlayer component = this.currentMovie.GetComponent<VideoPlayer>();
-            component.Stop();
+            VideoPlayer videoPlayer = this.currentMovie.GetComponent<VideoPlayer>();
+            videoPlayer.Stop();
         }
     }
 
@@ -467,8 +467,8 @@ public class MainMenuUI : MonoBehaviourSingleton<MainMenuUI>
         // showing keeps repeating.
         if (MetaGameSingleton<MetaGame>.instance.gameState != MetaGame.GameState.CampaignMenu)
         {
-            VideoPlayer component = rect.gameObject.GetComponent<VideoPlayer>();
-            component.isLooping = false;
+            VideoPlayer videoPlayer = rect.gameObject.GetComponent<VideoPlayer>();
+            videoPlayer.isLooping = false;
         }
     }
 
@@ -902,7 +902,7 @@ public class MainMenuUI : MonoBehaviourSingleton<MainMenuUI>
         this.StopRunningVideo();
         VideoPlayer newVideoPlayer = null;
         RectTransform newVideo = null;
-        Animator component = null;
+        Animator flagAnimator = null;
         // Campaigns are grouped by flag video. Axis campaigns use the German flag, allied ones the
         // allied flag, except AfricaAllied, which uses the British flag. Any campaign not listed,
         // such as Soviet and FinlandSoviet, falls through to the Soviet flag.
@@ -911,41 +911,41 @@ public class MainMenuUI : MonoBehaviourSingleton<MainMenuUI>
             case Campaign.German:
             case Campaign.DunkirkGerman:
             case Campaign.AfricaAxis:
-                component = this.mainMenuPanel.backgroundGerman.GetComponent<Animator>();
+                flagAnimator = this.mainMenuPanel.backgroundGerman.GetComponent<Animator>();
                 newVideo = this.mainMenuPanel.backgroundGerman.GetComponent<RectTransform>();
                 newVideoPlayer = this.germanVideoPlayer;
                 break;
             case Campaign.Allied:
             case Campaign.DunkirkAllied:
             case Campaign.PacificUs:
-                component = this.mainMenuPanel.backgroundAllied.GetComponent<Animator>();
+                flagAnimator = this.mainMenuPanel.backgroundAllied.GetComponent<Animator>();
                 newVideo = this.mainMenuPanel.backgroundAllied.GetComponent<RectTransform>();
                 newVideoPlayer = this.alliedVideoPlayer;
                 break;
             case Campaign.AfricaAllied:
-                component = this.mainMenuPanel.backgroundBritish.GetComponent<Animator>();
+                flagAnimator = this.mainMenuPanel.backgroundBritish.GetComponent<Animator>();
                 newVideo = this.mainMenuPanel.backgroundBritish.GetComponent<RectTransform>();
                 newVideoPlayer = this.britishVideoPlayer;
                 break;
             case Campaign.FinlandFinn:
-                component = this.mainMenuPanel.backgroundFinn.GetComponent<Animator>();
+                flagAnimator = this.mainMenuPanel.backgroundFinn.GetComponent<Animator>();
                 newVideo = this.mainMenuPanel.backgroundFinn.GetComponent<RectTransform>();
                 newVideoPlayer = this.finnVideoPlayer;
                 break;
             case Campaign.PacificJapan:
-                component = this.mainMenuPanel.backgroundJapan.GetComponent<Animator>();
+                flagAnimator = this.mainMenuPanel.backgroundJapan.GetComponent<Animator>();
                 newVideo = this.mainMenuPanel.backgroundJapan.GetComponent<RectTransform>();
                 newVideoPlayer = this.japanVideoPlayer;
                 break;
             default:
-                component = this.mainMenuPanel.backgroundSoviet.GetComponent<Animator>();
+                flagAnimator = this.mainMenuPanel.backgroundSoviet.GetComponent<Animator>();
                 newVideo = this.mainMenuPanel.backgroundSoviet.GetComponent<RectTransform>();
                 newVideoPlayer = this.sovietVideoPlayer;
                 break;
         }
         // currentMovie is set before either branch runs, so StopRunningVideo and
         // WaitForCampaignAnimation act on the new flag and not on the old one.
-        this.currentMovie = component.gameObject.GetComponent<RectTransform>();
+        this.currentMovie = flagAnimator.gameObject.GetComponent<RectTransform>();
         if (immediately)
         {
             newVideoPlayer.isLooping = true;
@@ -1024,8 +1024,8 @@ public class MainMenuUI : MonoBehaviourSingleton<MainMenuUI>
         }
         if (this.currentMovie)
         {
-            VideoPlayer component = this.currentMovie.GetComponent<VideoPlayer>();
-            component.Stop();
+            VideoPlayer videoPlayer = this.currentMovie.GetComponent<VideoPlayer>();
+            videoPlayer.Stop();
         }
         MetaGameSingleton<MetaGame>.instance.SetState(MetaGame.GameState.Briefing);
     }
