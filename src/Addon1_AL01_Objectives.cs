@@ -476,20 +476,20 @@ public class Addon1_AL01_Obj6 : ObjectiveLogic
 			// Every three seconds the bridge counts as done once no part still needs repair or
 			// deploying. An empty bridge group passes at once.
 			if (this.m.missionTimerSec % 3ul == 0ul && this.obj6State == 0) {
-				bool flag = true;
+				bool bridgeDone = true;
 				foreach (ServerUnit serverUnit in this.m.pontoonBridge.units) {
 					if (serverUnit.IsRepairableBridge() || serverUnit.IsDeployablePontoon()) {
-						flag = false;
+						bridgeDone = false;
 					}
 				}
-				if (flag) {
+				if (bridgeDone) {
 					base.SetObjectiveSuccess();
 					this.oneSide.Destroy();
 					this.otherSide.Destroy();
-					foreach (ServerUnit serverUnit2 in this.m.pontoonBridge.units) {
+					foreach (ServerUnit bridgePart in this.m.pontoonBridge.units) {
 						// Finished bridge parts are made invulnerable so the completed crossing
 						// cannot be lost later.
-						serverUnit2.state.isInvulnerable = true;
+						bridgePart.state.isInvulnerable = true;
 					}
 					this.obj6State = 1;
 
@@ -499,19 +499,19 @@ public class Addon1_AL01_Obj6 : ObjectiveLogic
 			}
 
 			if (this.m.missionTimerSec % 10ul == 0ul && this.obj6State == 0) {
-				int num = 0;
-				foreach (ServerUnit serverUnit3 in MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits) {
-					if (serverUnit3.state.player == PlayerId.Player1 && serverUnit3.prototype == this.m.gb_repairUnit && !serverUnit3.isDead) {
-						num++;
+				int repairUnitsLeft = 0;
+				foreach (ServerUnit candidate in MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits) {
+					if (candidate.state.player == PlayerId.Player1 && candidate.prototype == this.m.gb_repairUnit && !candidate.isDead) {
+						repairUnitsLeft++;
 					}
 				}
 				// Lines depend on how many living Player1 repair units are left: one gives a
 				// single warning, none fails the mission through the cpt29 chatter.
-				if (num == 1 && !this.repairWarningTold) {
+				if (repairUnitsLeft == 1 && !this.repairWarningTold) {
 					MissionChatter(Portrait.GB_Captain, "a1_al01_cpt28", 0f, 2f, MissionVoiceMode.Normal); // warning
 					this.repairWarningTold = true;
 				}
-				if (num == 0) {
+				if (repairUnitsLeft == 0) {
 					MissionChatter(Portrait.GB_Captain, "a1_al01_cpt29", 0f, 2f, MissionVoiceMode.Normal);
 					// The -1 state stops both periodic checks, so the failure line plays only
 					// once.

@@ -37,16 +37,16 @@ public class Addon1_AL02_Obj1c : ObjectiveLogic
 				UnHitch(m.truck);
 				// Loops backward over the crew, and only the first two are kept in crew1 and
 				// crew2. Any further crew members switch to Player3 without being recorded.
-				for (int num = m.aaGun_1C.crewManager.units.Count - 1; num >= 0; num--)
+				for (int crewIdx = m.aaGun_1C.crewManager.units.Count - 1; crewIdx >= 0; crewIdx--)
 				{
-					m.aaGun_1C.crewManager.units[num].state.player = PlayerId.Player3;
+					m.aaGun_1C.crewManager.units[crewIdx].state.player = PlayerId.Player3;
 					if (m.crew1 == null)
 					{
-						m.crew1 = m.aaGun_1C.crewManager.units[num];
+						m.crew1 = m.aaGun_1C.crewManager.units[crewIdx];
 					}
 					else if (m.crew2 == null)
 					{
-						m.crew2 = m.aaGun_1C.crewManager.units[num];
+						m.crew2 = m.aaGun_1C.crewManager.units[crewIdx];
 					}
 				}
 				// The player's crew is unloaded before G_AAgunCrew is loaded in their place.

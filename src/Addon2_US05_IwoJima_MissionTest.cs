@@ -178,18 +178,18 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 		// The three infantry nearest the given location are sent ahead to set off the corridor
 		// explosives; with fewer than three infantry all of them are taken, and with none the list
 		// is empty.
-		List<ServerUnit> list = infantryGroup.units.OrderBy((ServerUnit u) => Vec2.Distance(location.position, u.ServerPosition)).ToList<ServerUnit>();
-		List<ServerUnit> list2 = new List<ServerUnit>();
-		int num = 3;
-		if (list.Count < num)
+		List<ServerUnit> byDistance = infantryGroup.units.OrderBy((ServerUnit u) => Vec2.Distance(location.position, u.ServerPosition)).ToList<ServerUnit>();
+		List<ServerUnit> sappers = new List<ServerUnit>();
+		int count = 3;
+		if (byDistance.Count < count)
 		{
-			num = list.Count;
+			count = byDistance.Count;
 		}
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < count; i++)
 		{
-			list2.Add(list[i]);
+			sappers.Add(byDistance[i]);
 		}
-		return list2;
+		return sappers;
 	}
 
 
@@ -354,8 +354,7 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 		{
 			// Both second-airport anti-air groups must be wiped out before the strike is called;
 			// the counter reaches 2 only after the second of them falls, in either order.
-			int num = this.secondAntiAirDefeated;
-			this.secondAntiAirDefeated = num + 1;
+			this.secondAntiAirDefeated++;
 			if (this.secondAntiAirDefeated == 2)
 			{
 				CallAirStrike(AircraftType.TacBomber, GetLocation("L_autoTest_airStrike_3"));

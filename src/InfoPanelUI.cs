@@ -650,12 +650,12 @@ public class InfoPanelUI : MonoBehaviourSingleton<InfoPanelUI>
     {
 		profileInfoPanelUIUpdate.Begin();
 
-        int num = GetSelectAndHightlightUnitNumber();
+        int shownCount = GetSelectAndHightlightUnitNumber();
         // The panel shows one unit when exactly one unit is selected or highlighted, when a
         // controller camera tracks exactly one unit, or when the cursor is over a unit and, in
         // controller mode, the camera tracks at most one unit. Otherwise it shows the group view
         // for two or more units, or nothing.
-        if (num == 1 || (MonoBehaviourSingleton<CameraControl>.instance.targetUnits.Count == 1 && (MonoBehaviourSingleton<Controller>.instance.isControllerMode)) || MonoBehaviourSingleton<GameInput>.instance.targetUnit != null && (!MonoBehaviourSingleton<Controller>.instance.isControllerMode || MonoBehaviourSingleton<CameraControl>.instance.targetUnits.Count <= 1))
+        if (shownCount == 1 || (MonoBehaviourSingleton<CameraControl>.instance.targetUnits.Count == 1 && (MonoBehaviourSingleton<Controller>.instance.isControllerMode)) || MonoBehaviourSingleton<GameInput>.instance.targetUnit != null && (!MonoBehaviourSingleton<Controller>.instance.isControllerMode || MonoBehaviourSingleton<CameraControl>.instance.targetUnits.Count <= 1))
 		{
             Unit u = GetSingleSelectedUnit();
 			Unit mouseTarget = MonoBehaviourSingleton<GameInput>.instance.targetUnit;
@@ -687,7 +687,7 @@ public class InfoPanelUI : MonoBehaviourSingleton<InfoPanelUI>
 				SetState(InfoPanelState.Single);
             }
         }
-        else if (num > 1)
+        else if (shownCount > 1)
         {
             SetState(InfoPanelState.Group);
         }

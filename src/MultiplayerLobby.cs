@@ -161,8 +161,7 @@ public class MultiplayerLobby
 	{
 		if (peerId != PeerId.Invalid)
 		{
-			SlotInfo[] array = slots;
-			foreach (SlotInfo slotInfo in array)
+			foreach (SlotInfo slotInfo in slots)
 			{
 				if (slotInfo.peerId == peerId)
 				{
@@ -175,8 +174,7 @@ public class MultiplayerLobby
 
 	private SlotInfo GetFirstOpenSlot()
 	{
-		SlotInfo[] array = slots;
-		foreach (SlotInfo slotInfo in array)
+		foreach (SlotInfo slotInfo in slots)
 		{
 			if (slotInfo.state == SlotState.Open)
 			{
@@ -218,8 +216,7 @@ public class MultiplayerLobby
 	public void Serialize(BinaryWriter writer)
 	{
 		writer.Write(slots.Length);
-		SlotInfo[] array = slots;
-		foreach (SlotInfo slotInfo in array)
+		foreach (SlotInfo slotInfo in slots)
 		{
 			writer.Write((byte)slotInfo.state);
 			writer.Write(slotInfo.playerName);

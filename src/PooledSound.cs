@@ -78,11 +78,11 @@ public class PooledSound : PooledSoundOwner
 					pooledSound.soundSource.rolloffMode = UnityEngine.AudioRolloffMode.Custom;
 					if (filterCurve != null)
 					{
-						UnityEngine.AudioLowPassFilter component = pooledSound.soundSource.GetComponent<UnityEngine.AudioLowPassFilter>();
-						if ((bool)component)
+						UnityEngine.AudioLowPassFilter lowPassFilter = pooledSound.soundSource.GetComponent<UnityEngine.AudioLowPassFilter>();
+						if ((bool)lowPassFilter)
 						{
-							component.enabled = true;
-							component.customCutoffCurve = filterCurve;
+							lowPassFilter.enabled = true;
+							lowPassFilter.customCutoffCurve = filterCurve;
 						}
 					}
 				}
@@ -91,8 +91,7 @@ public class PooledSound : PooledSoundOwner
 			{
 				// Without stopBeforePlay, a playing source is restarted with a new clip by Play
 				// anyway.
-				bool flag = stopBeforePlay && pooledSound.soundSource.isPlaying;
-				if (flag)
+				if (stopBeforePlay && pooledSound.soundSource.isPlaying)
 				{
 					pooledSound.soundSource.Stop();
 				}

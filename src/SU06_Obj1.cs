@@ -331,22 +331,22 @@ public class SU06_Obj1 : ObjectiveLogic
         // 2 at -1.
         if (this.obj1State == 1)
         {
-            int num = this.prepare / 60;
-            int num2 = this.prepare % 60;
+            int minutes = this.prepare / 60;
+            int seconds = this.prepare % 60;
             if (this.prepare % 60 >= 10)
             {
                 base.UpdateObjectiveText("su06_obj01a", new object[]
                 {
-                    num,
-                    num2
+                    minutes,
+                    seconds
                 });
             }
             else
             {
                 base.UpdateObjectiveText("su06_obj01b", new object[]
                 {
-                    num,
-                    num2
+                    minutes,
+                    seconds
                 });
             }
             this.prepare--;
