@@ -5,10 +5,8 @@ using Kite;
 using UnityEngine;
 
 
-// Token: 0x02000083 RID: 131
 public class Addon2_US05_IwoJima_MissionTest : MissionTest
 {
-	// Token: 0x06000856 RID: 2134 RVA: 0x00062750 File Offset: 0x00060950
 	protected override void OnServerStart()
 	{
 		// Three control groups are created at server start: infantry, combat vehicles, and every
@@ -19,7 +17,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000858 RID: 2136 RVA: 0x00062810 File Offset: 0x00060A10
 	internal override void OnObjectiveCreated(Objective obj)
 	{
 		string text = obj.objectiveLogic.GetType().ToString();
@@ -37,7 +34,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000861 RID: 2145 RVA: 0x00062AEC File Offset: 0x00060CEC
 	private void InvadeSecondCave()
 	{
 		// Volunteers are sent toward the explosives first and the whole group follows only after
@@ -62,7 +58,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000862 RID: 2146 RVA: 0x00062B74 File Offset: 0x00060D74
 	private void InvadeThirdCave()
 	{
 		MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_20").position, false, null, delegate(UnitGroup a)
@@ -87,7 +82,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000863 RID: 2147 RVA: 0x00062BD8 File Offset: 0x00060DD8
 	private void InvadeFourthCave()
 	{
 		MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_24").position, false, null, delegate(UnitGroup a)
@@ -106,7 +100,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000865 RID: 2149 RVA: 0x00062C95 File Offset: 0x00060E95
 	internal override void OnMarkerDestroyed(Marker marker)
 	{
 		// Marker positions are matched to search locations by a 50-unit radius, so each destroyed
@@ -135,7 +128,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000867 RID: 2151 RVA: 0x00062D58 File Offset: 0x00060F58
 	internal override void OnObjectiveSucceeded(Objective obj)
 	{
 		string text = obj.objectiveLogic.GetType().ToString();
@@ -172,7 +164,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000868 RID: 2152 RVA: 0x00062DA0 File Offset: 0x00060FA0
 	private List<ServerUnit> GetVolunteersForTNTTrigger(Location location)
 	{
 		// The three infantry nearest the given location are sent ahead to set off the corridor
@@ -193,7 +184,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000869 RID: 2153 RVA: 0x00062DFC File Offset: 0x00060FFC
 	private void TriggerCorridorTNT(string locationName)
 	{
 		Location location = GetLocation(locationName);
@@ -203,7 +193,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x0600086C RID: 2156 RVA: 0x00062E90 File Offset: 0x00061090
 	private void InvadeFirstCave()
 	{
 		RemoveUnnecessaryInfantryForCaveFight();
@@ -221,7 +210,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x0600086D RID: 2157 RVA: 0x00062EE0 File Offset: 0x000610E0
 	internal override void OnUnitGroupReceivedForPlayer(UnitGroup reinforcementGroup)
 	{
 		if (reinforcementGroup.name == "G_player1_Core")
@@ -318,7 +306,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x0600086E RID: 2158 RVA: 0x00062FC4 File Offset: 0x000611C4
 	private void OnMinesDestroyed()
 	{
 		MoveToPoint(infantryGroup.units, GetLocation("L_autoTest_moveTo_2").position, false, null, delegate(UnitGroup a)
@@ -334,7 +321,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000872 RID: 2162 RVA: 0x00063770 File Offset: 0x00061970
 	internal override void OnUnitGroupWipedOut(UnitGroup unitGroup)
 	{
 		if (unitGroup.name == "G_obj2_Airport#1_Marker1_1_AntiAir")
@@ -367,7 +353,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000873 RID: 2163 RVA: 0x00063870 File Offset: 0x00061A70
 	private void OnMainForcesAssembled()
 	{
 		AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_8"), 6, false, null, delegate(UnitGroup a)
@@ -380,7 +365,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000874 RID: 2164 RVA: 0x000638D4 File Offset: 0x00061AD4
 	private void OnSecondReinforcementJoinedToMainForce()
 	{
 		AttackMoveToPointWithFormation(allCombatUnits.units, GetLocation("L_autoTest_moveTo_16"), 6, false, null, delegate(UnitGroup a)
@@ -393,7 +377,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000875 RID: 2165 RVA: 0x00063938 File Offset: 0x00061B38
 	private void RemoveUnnecessaryInfantryForCaveFight()
 	{
 		// Iterates backwards because RemoveUnits shrinks the list being walked; a forward loop
@@ -411,7 +394,6 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x06000876 RID: 2166 RVA: 0x0006399C File Offset: 0x00061B9C
 	private void SeparateUnitsToControlGroups(List<ServerUnit> reinforcementUnits, MissionTest.TestControlGroup infantryGroup = null, MissionTest.TestControlGroup combatVehicleGroup = null, MissionTest.TestControlGroup allCombatGroup = null)
 	{
 		// The same vehicle and infantry lists go into the typed group and into the all-units
@@ -434,42 +416,32 @@ public class Addon2_US05_IwoJima_MissionTest : MissionTest
 	}
 
 
-	// Token: 0x040004F3 RID: 1267
 	private MissionTest.TestControlGroup infantryGroup;
 
 
-	// Token: 0x040004F4 RID: 1268
 	private MissionTest.TestControlGroup combatVehicleGroup;
 
 
-	// Token: 0x040004F5 RID: 1269
 	private MissionTest.TestControlGroup allCombatUnits;
 
 
-	// Token: 0x040004F7 RID: 1271
 	public UnitPrototype jp_type_97;
 
 
-	// Token: 0x040004F8 RID: 1272
 	public UnitPrototype jp_type_97_shinto;
 
 
-	// Token: 0x040004F9 RID: 1273
 	public UnitPrototype soko;
 
 
-	// Token: 0x040004FA RID: 1274
 	private bool leftCaveFirstMarkerDestroyed;
 
 
-	// Token: 0x040004FB RID: 1275
 	private bool leftCaveSecondMarkerDestroyed;
 
 
-	// Token: 0x040004FC RID: 1276
 	private bool rightCaveFirstMarkerDestroyed;
 
 
-	// Token: 0x040004FD RID: 1277
 	private int secondAntiAirDefeated;
 }
