@@ -354,7 +354,7 @@ internal class AchievementSystem : MetaGameSingleton<AchievementSystem>
 		}
 		// Only units not allied to the local player count. Friendly or allied losses never advance
 		// unitsDestroyed.
-		if ((bool)unit && !MonoBehaviourSingleton<GameLogic>.instance.IsAlly(MonoBehaviourSingleton<GameLogic>.instance.localPlayer, unit.state.player))
+		if (unit && !MonoBehaviourSingleton<GameLogic>.instance.IsAlly(MonoBehaviourSingleton<GameLogic>.instance.localPlayer, unit.state.player))
 		{
 			unitsDestroyed++;
 			// The running total is mirrored into the player profile on every enemy kill. The

@@ -179,7 +179,7 @@ public class EffectSystem : MonoBehaviourSingleton<EffectSystem>
 		// from this list.
 		for (int i = activeEffects.Count - 1; i >= 0; i--)
 		{
-			if ((bool)activeEffects[i])
+			if (activeEffects[i])
 			{
 				activeEffects[i].ClientUpdate();
 			}

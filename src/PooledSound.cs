@@ -69,7 +69,7 @@ public class PooledSound : PooledSoundOwner
 				// The request may return null when the pool refuses. In that case nothing plays
 				// this time, and the request is repeated on the next Play.
 				pooledSound.soundSource = MonoBehaviourSingleton<SoundPool>.instance.RequestAudioSource(soundClass, attachTo, volume, minDist, maxDist, priorityShift, pooledSound, null);
-				if ((bool)pooledSound.soundSource)
+				if (pooledSound.soundSource)
 				{
 					pooledSound.soundSource.volume = volume;
 					pooledSound.soundSource.minDistance = minDist;
@@ -79,7 +79,7 @@ public class PooledSound : PooledSoundOwner
 					if (filterCurve != null)
 					{
 						UnityEngine.AudioLowPassFilter lowPassFilter = pooledSound.soundSource.GetComponent<UnityEngine.AudioLowPassFilter>();
-						if ((bool)lowPassFilter)
+						if (lowPassFilter)
 						{
 							lowPassFilter.enabled = true;
 							lowPassFilter.customCutoffCurve = filterCurve;
@@ -87,7 +87,7 @@ public class PooledSound : PooledSoundOwner
 					}
 				}
 			}
-			if ((bool)pooledSound.soundSource)
+			if (pooledSound.soundSource)
 			{
 				// Without stopBeforePlay, a playing source is restarted with a new clip by Play
 				// anyway.
@@ -104,7 +104,7 @@ public class PooledSound : PooledSoundOwner
 	}
 	internal void Stop()
 	{
-		if ((bool)soundSource && soundSource.isPlaying)
+		if (soundSource && soundSource.isPlaying)
 		{
 			soundSource.Stop();
 			soundSource.enabled = false;
@@ -140,7 +140,7 @@ public class PooledSoundContainer : SoundContainer
 		float minDistance = source.minDistance;
 		float maxDistance = source.maxDistance;
 		UnityEngine.AudioSource audioSource = MonoBehaviourSingleton<SoundPool>.instance.RequestAudioSource(soundClass, at, source.volume, minDistance, maxDistance, priorityShift, null, source);
-		if ((bool)audioSource)
+		if (audioSource)
 		{
 			audioSource.enabled = true;
 			audioSource.clip = randomizer.GetNextClip();

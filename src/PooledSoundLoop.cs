@@ -20,7 +20,7 @@ public class PooledSoundLoop : MonoBehaviour, PooledSoundOwner
 	internal void InitializePooledLoop(UnityEngine.AudioClip clip)
 	{
 		this.prototype = ((!(prototypeContainer == null)) ? prototypeContainer.GetComponent<UnityEngine.AudioSource>() : null);
-		if ((bool)clip)
+		if (clip)
 		{
 			this.clip = clip;
 		}
@@ -48,14 +48,14 @@ public class PooledSoundLoop : MonoBehaviour, PooledSoundOwner
 			// does.
 			MonoBehaviourSingleton<SoundPool>.instance.RequestLoop(this, soundClass);
 		}
-		else if ((bool)soundSource && soundSource.isPlaying)
+		else if (soundSource && soundSource.isPlaying)
 		{
 			soundSource.Stop();
 		}
 	}
 	internal void UpdateSound()
 	{
-		if ((bool)soundSource)
+		if (soundSource)
 		{
 			// A source that has just been assigned, or that was stopped, is restarted with this
 			// loop's clip.

@@ -76,7 +76,7 @@ public class ServerWeapon
 	{
 		this.unit = unit;
 		// A linked prototype, when present, supplies the properties instead of the inline ones.
-		gunnerInfo = ((bool)prototype.prototype ? prototype.prototype.properties : prototype.properties);
+		gunnerInfo = (prototype.prototype ? prototype.prototype.properties : prototype.properties);
 		weaponInfo = prototype.weapon;
 		this.gunner = gunner;
 		turretDir = Angle.FromDegrees(gunnerInfo.baseRotation);

@@ -30,7 +30,7 @@ public class SoundArea : MonoBehaviour
 	}
 	private void Update()
 	{
-		if (UnityEngine.Application.isPlaying && (bool)areaSpline && (bool)audioSource && (bool)MonoBehaviourSingleton<CameraControl>.instance && MonoBehaviourSingleton<CameraControl>.instance.audioListener)
+		if (UnityEngine.Application.isPlaying && areaSpline && audioSource && MonoBehaviourSingleton<CameraControl>.instance && MonoBehaviourSingleton<CameraControl>.instance.audioListener)
 		{
 			Initialize();
 			audioSource.transform.position = GetClosestPointInArea(MonoBehaviourSingleton<CameraControl>.instance.audioListener.position);

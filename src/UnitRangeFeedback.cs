@@ -228,7 +228,7 @@ public class UnitRangeFeedback {
 	}
 
 	internal void OnRemove() {
-		if(areaDecal != null && (bool)MonoBehaviourSingletonEditMode<DecalManager>.Instance) {
+		if(areaDecal != null && MonoBehaviourSingletonEditMode<DecalManager>.Instance) {
 			MonoBehaviourSingletonEditMode<DecalManager>.Instance.RemoveDecal(areaDecal);
 		}
 

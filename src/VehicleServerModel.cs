@@ -904,7 +904,7 @@ public partial class VehicleServerModel : ServerModel
 		{
 			for (int i = 0, count = unit.GetGunnerCount(); i < count; i++)
 			{
-				if (i < turrets.Count && (bool)turrets[i])
+				if (i < turrets.Count && turrets[i])
 				{
 					turrets[i].localRotation = Quaternion.AngleAxis(unit.GetGunner(i).GetTurretDir().degrees, Vector3.up);
 				}
@@ -912,7 +912,7 @@ public partial class VehicleServerModel : ServerModel
 				{
 					for (int j = 0, partCount = weaponBases[i].parts.Count; j < partCount; j++)
 					{
-						if ((bool)weaponBases[i].parts[j])
+						if (weaponBases[i].parts[j])
 						{
 							weaponBases[i].parts[j].localRotation = Quaternion.AngleAxis(unit.GetGunner(i).GetWeaponElevation().degrees, Vector3.left);
 						}
@@ -925,7 +925,7 @@ public partial class VehicleServerModel : ServerModel
 		{
 			for (int j = 0, barrelCount = weaponBarrels[i].parts.Count; j < barrelCount; j++)
 			{
-				if ((bool)weaponBarrels[i].parts[j].transform)
+				if (weaponBarrels[i].parts[j].transform)
 				{
 					weaponBarrels[i].parts[j].Update();
 				}
@@ -1028,7 +1028,7 @@ public partial class VehicleServerModel : ServerModel
 			}
 			// The suspension recoil always uses the fired barrel's rotation, even when all barrels
 			// kick.
-			if ((bool)weaponBarrels[weaponIdx].parts[barrelIdx].transform)
+			if (weaponBarrels[weaponIdx].parts[barrelIdx].transform)
 			{
 				AddImpulse(weaponBarrels[weaponIdx].parts[barrelIdx].transform.rotation * Vector3.back * gunnerInfo.recoilSuspensionImpulse, ImpulseReason.WeaponShot);
 			}
