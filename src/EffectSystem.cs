@@ -157,8 +157,8 @@ public class EffectSystem : MonoBehaviourSingleton<EffectSystem>
 		else
 		{
 			profileCreateEffectInstantiate.Begin();
-			GameObject gameObject = Object.Instantiate(proto, position, rotation * rhs * proto.transform.rotation);
-			effect = gameObject.GetComponent<Effect>();
+			GameObject effectObject = Object.Instantiate(proto, position, rotation * rhs * proto.transform.rotation);
+			effect = effectObject.GetComponent<Effect>();
 			// Only new instances run Init, which fills the component caches that RestartEffect
 			// relies on.
 			effect.Init(proto, autoStart);

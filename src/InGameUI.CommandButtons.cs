@@ -109,8 +109,8 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 
 	public void MinimapButtonPointerExit(Button button)
 	{
-		GameObject gameObject = button.transform.Find("TooltipPanel").gameObject;
-		gameObject.gameObject.SetActive(false);
+		GameObject tooltip = button.transform.Find("TooltipPanel").gameObject;
+		tooltip.SetActive(false);
 	}
 
 	internal bool ColorModeButtonHit()

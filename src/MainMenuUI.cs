@@ -848,14 +848,14 @@ public class MainMenuUI : MonoBehaviourSingleton<MainMenuUI>
             return;
         }
         // Each social button needs a child named "Tooltip", or Find returns null here.
-        GameObject gameObject = button.transform.Find("Tooltip").gameObject;
-        gameObject.gameObject.SetActive(true);
+        GameObject tooltip = button.transform.Find("Tooltip").gameObject;
+        tooltip.SetActive(true);
     }
 
     public void SocialButtonPointerExit(UnityEngine.UI.Button button)
     {
-        GameObject gameObject = button.transform.Find("Tooltip").gameObject;
-        gameObject.gameObject.SetActive(false);
+        GameObject tooltip = button.transform.Find("Tooltip").gameObject;
+        tooltip.SetActive(false);
     }
 
     internal void SelectProfileButton()

@@ -610,8 +610,8 @@ public class ObjectiveUI : MonoBehaviourSingleton<ObjectiveUI>
 		}
 		internal void OnAddMarkerEvent(Marker marker, Vector3 pos, MarkerType type, MarkerSize size, MarkerMode mode)
 		{
-			GameObject gameObject = new GameObject("ObjectiveMarker" + type.ToString() + size.ToString());
-			gameObject.transform.position = pos;
+			GameObject markerObject = new GameObject("ObjectiveMarker" + type.ToString() + size.ToString());
+			markerObject.transform.position = pos;
 
 			// Create visual marker on terrain.
 			Decal2 decal = null;
@@ -627,12 +627,12 @@ public class ObjectiveUI : MonoBehaviourSingleton<ObjectiveUI>
 			indicatorObj.transform.SetParent(MonoBehaviourSingleton<ObjectiveUI>.instance.objectiveIndicatorParent);
 			indicatorObj.transform.localScale = Vector3.one;
 
-			ClientMarker clientMarker = new ClientMarker(this, marker, gameObject, indicatorObj, decal, pos);
+			ClientMarker clientMarker = new ClientMarker(this, marker, markerObject, indicatorObj, decal, pos);
 			markerList.Add(clientMarker);
 
 			if (!mode.HasFlag(MarkerMode.NoMinimap))
 			{
-				MonoBehaviourSingleton<MiniMap>.instance.RegisterObjectiveMarker(gameObject, type);
+				MonoBehaviourSingleton<MiniMap>.instance.RegisterObjectiveMarker(markerObject, type);
 			}
 		}
 

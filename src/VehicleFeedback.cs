@@ -1514,11 +1514,11 @@ public class VehicleFeedback : UnitFeedbackBase
                 }
                 else
                 {
-                    var transform = frontMovementEffects[i].transform.parent;
+                    var parent = frontMovementEffects[i].transform.parent;
                     var reversed = frontMovementEffects[i].isReversed;
                     Effect.DetachAndStop(frontMovementEffects[i]);
                     frontMovementEffects[i] = MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(
-                        newPrototype, transform);
+                        newPrototype, parent);
                     if (reversed)
                     {
                         frontMovementEffects[i].SetReverseDirection();
@@ -1582,11 +1582,11 @@ public class VehicleFeedback : UnitFeedbackBase
                 }
                 else
                 {
-                    var transform = backMovementEffects[i].transform.parent;
+                    var parent = backMovementEffects[i].transform.parent;
                     var reversed = backMovementEffects[i].isReversed;
                     Effect.DetachAndStop(backMovementEffects[i]);
                     backMovementEffects[i] = MonoBehaviourSingleton<EffectSystem>.instance.CreateEffect(
-                        newPrototype, transform);
+                        newPrototype, parent);
                     if (reversed)
                     {
                         backMovementEffects[i].SetReverseDirection();
