@@ -989,9 +989,9 @@ public class ServerWeapon
 
 	internal bool IsInRangeFrom(ServerUnit referenceTarget, Vector3 targetPos, Vector3 aimPos, float additionalRange)
 	{
-		float num = Utils.Sqr(gunner.GetMaxRange(referenceTarget) + additionalRange);
+		float maxRangeSqr = Utils.Sqr(gunner.GetMaxRange(referenceTarget) + additionalRange);
 		float sqrMagnitude = ((Vec2)aimPos - (Vec2)targetPos).sqrMagnitude;
-		return sqrMagnitude < num;
+		return sqrMagnitude < maxRangeSqr;
 	}
 
 	/// <summary>
@@ -1008,9 +1008,9 @@ public class ServerWeapon
 	/// <param name="aimPos">In most cases you'll use weapon.object.transform.position</param>
 	public bool IsInTargetingRangeFrom(Vector3 aimPos, Vector3 targetPos)
 	{
-		float num = Utils.Sqr(gunner.GetTargetingRange());
+		float targetingRangeSqr = Utils.Sqr(gunner.GetTargetingRange());
 		float sqrMagnitude = ((Vec2)aimPos - (Vec2)targetPos).sqrMagnitude;
-		return sqrMagnitude < num;
+		return sqrMagnitude < targetingRangeSqr;
 	}
 
 	public bool IsReadyToShoot()
@@ -1076,14 +1076,14 @@ public class ServerWeapon
 			return false;
 		}
 		Vector3 serverPosition = unit.ServerPosition;
-		float num = Utils.Sqr(gunner.GetMaxRange(referenceTarget));
-		float num2 = Utils.Sqr(weaponInfo.minRange);
+		float maxRangeSqr = Utils.Sqr(gunner.GetMaxRange(referenceTarget));
+		float minRangeSqr = Utils.Sqr(weaponInfo.minRange);
 		float sqrMagnitude = ((Vec2)serverPosition - (Vec2)targetPos).sqrMagnitude;
-		if (sqrMagnitude < num)
+		if (sqrMagnitude < maxRangeSqr)
 		{
 			// Valid shooting lies in [minRange, maxRange): the minimum is inclusive and the
 			// maximum exclusive.
-			return sqrMagnitude >= num2;
+			return sqrMagnitude >= minRangeSqr;
 		}
 		return false;
 	}
