@@ -100,7 +100,7 @@ internal class UnitProximitySystem
 
 		private void UpdateShootableUnitsLifetime(Queue<ShootableUnit> shootableUnitQueue)
 		{
-			int num = 0;
+			int expiredCount = 0;
 			foreach (ShootableUnit item in shootableUnitQueue)
 			{
 				// Post-decrement: an entry is counted while its old lifetime is 0 or less, so one
@@ -109,10 +109,10 @@ internal class UnitProximitySystem
 				// each call lowers them all together.
 				if (item.lifetime-- <= 0)
 				{
-					num++;
+					expiredCount++;
 				}
 			}
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < expiredCount; i++)
 			{
 				shootableUnitQueue.Dequeue();
 			}
@@ -383,10 +383,10 @@ internal class UnitProximitySystem
 		internal ProjectileProximity(ServerProjectile projectile)
 		{
 			this.projectile = projectile;
-			float num = 0.05f * projectile.prototype.speed;
+			float stepDistance = 0.05f * projectile.prototype.speed;
 			// Watch radius covers ten frames of travel at 0.05 s each plus a 100 margin; e.g.
 			// speed 200 gives 10*10+100 = 200.
-			collectionRadius = (float)(10 * num) + 100f;
+			collectionRadius = 10 * stepDistance + 100f;
 			CollectUnitsToWatch((Vec2)projectile.serverState.position);
 		}
 
