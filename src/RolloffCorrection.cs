@@ -55,16 +55,16 @@ public class RolloffCorrection : MonoBehaviour
 	internal static UnityEngine.AnimationCurve GenerateCurve(float minDistance, float maxDistance, int keyCount)
 	{
 		UnityEngine.AnimationCurve animationCurve = new UnityEngine.AnimationCurve();
-		float num = 0.001f;
+		float epsilon = 0.001f;
 		// The keys are spaced evenly. For example, 50..200 with 5 keys gives a step of 37.5.
-		float num2 = (maxDistance - minDistance) / (float)(keyCount - 1);
+		float step = (maxDistance - minDistance) / (keyCount - 1);
 		// The epsilon makes sure the key at maxDistance is included despite float drift.
-		for (float num3 = minDistance; num3 < maxDistance + num; num3 += num2)
+		for (float distance = minDistance; distance < maxDistance + epsilon; distance += step)
 		{
 			// Gain is ((d-max)/(min-max))², which is 1 at minDistance and 0 at maxDistance. For
 			// example, at d=125 it is 0.25.
-			float value = 1f / ((minDistance - maxDistance) * (minDistance - maxDistance)) * ((num3 - maxDistance) * (num3 - maxDistance));
-			animationCurve.AddKey(num3 / maxDistance, value);
+			float value = 1f / ((minDistance - maxDistance) * (minDistance - maxDistance)) * ((distance - maxDistance) * (distance - maxDistance));
+			animationCurve.AddKey(distance / maxDistance, value);
 		}
 		return animationCurve;
 	}

@@ -53,7 +53,7 @@ public class SoundContainer : UnityEngine.MonoBehaviour
 		soundSource.spatialBlend = 1f;
 		soundSource.minDistance = minDist;
 		soundSource.maxDistance = maxDist;
-		soundSource.SetCustomCurve(UnityEngine.AudioSourceCurveType.CustomRolloff, RolloffCorrection.GenerateCurve(minDist, maxDist, 5));
+		soundSource.SetCustomCurve(UnityEngine.AudioSourceCurveType.CustomRolloff, RolloffCorrection.GenerateCurve(minDist, maxDist, rolloffCurveNodeCount));
 		soundSource.rolloffMode = UnityEngine.AudioRolloffMode.Custom;
 		SetClips(sounds);
 		soundContainer.SetActive(true);
@@ -64,7 +64,7 @@ public class SoundContainer : UnityEngine.MonoBehaviour
 	{
 		this.soundSource = soundSource;
 		randomizer.SetupAddonClips(sounds, nonRepeating);
-		if ((bool)soundSource)
+		if (soundSource)
 		{
 			soundSource.enabled = false;
 		}
@@ -111,7 +111,7 @@ public class SoundContainer : UnityEngine.MonoBehaviour
 	}
 	internal void Stop()
 	{
-		if ((bool)soundSource && soundSource.isPlaying)
+		if (soundSource && soundSource.isPlaying)
 		{
 			soundSource.Stop();
 			soundSource.enabled = false;
@@ -122,14 +122,14 @@ public class SoundContainer : UnityEngine.MonoBehaviour
 	}
 	internal void Pause()
 	{
-		if ((bool)soundSource)
+		if (soundSource)
 		{
 			soundSource.Pause();
 		}
 	}
 	internal virtual void AttachTo(UnityEngine.Transform attachment)
 	{
-		if ((bool)soundContainer)
+		if (soundContainer)
 		{
 			soundContainer.transform.parent = attachment;
 			soundContainer.transform.localPosition = UnityEngine.Vector3.zero;
@@ -139,7 +139,7 @@ public class SoundContainer : UnityEngine.MonoBehaviour
 	private void MonitorUpdate()
 	{
 		// This catches sounds that finished by themselves and frees their source and slot.
-		if ((bool)(soundSource) && soundSource.enabled && !soundSource.isPlaying)
+		if (soundSource && soundSource.enabled && !soundSource.isPlaying)
 		{
 			soundSource.enabled = false;
 			ResignMonitoring(monitorIndex);
@@ -150,19 +150,19 @@ public class SoundContainer : UnityEngine.MonoBehaviour
 		Profiler.BeginSample("SoundContainer.RequestMonitoring");
 		profileRequestMonitoring.Begin();
 		// Freed slots are reused, so the list never shrinks.
-		int num = soundsToMonitor.FindIndex(s => s == null);
-		if (num < 0)
+		int index = soundsToMonitor.FindIndex(s => s == null);
+		if (index < 0)
 		{
-			num = soundsToMonitor.Count;
+			index = soundsToMonitor.Count;
 			soundsToMonitor.Add(sound);
 		}
 		else
 		{
-			soundsToMonitor[num] = sound;
+			soundsToMonitor[index] = sound;
 		}
 		profileRequestMonitoring.End();
 		Profiler.EndSample();
-		return num;
+		return index;
 	}
 	private static void ResignMonitoring(int idx)
 	{
@@ -175,11 +175,11 @@ public class SoundContainer : UnityEngine.MonoBehaviour
 	{
 		profileClientUpdate.Begin();
 		// Iterating backward tolerates slots being nulled during the loop.
-		for (int num = soundsToMonitor.Count - 1; num >= 0; num--)
+		for (int i = soundsToMonitor.Count - 1; i >= 0; i--)
 		{
-			if ((bool)soundsToMonitor[num])
+			if (soundsToMonitor[i])
 			{
-				soundsToMonitor[num].MonitorUpdate();
+				soundsToMonitor[i].MonitorUpdate();
 			}
 		}
 		profileClientUpdate.End();
