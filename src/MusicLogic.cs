@@ -30,13 +30,13 @@ public class MusicLogic : MetaGameSingleton<MusicLogic>
 	private bool tension;
 	private void Start()
 	{
-		MusicChannel[] array = GetComponentsInChildren<MusicChannel>();
-		for (int i = 0; i < array.Length; i++)
+		MusicChannel[] musicChannels = GetComponentsInChildren<MusicChannel>();
+		for (int i = 0; i < musicChannels.Length; i++)
 		{
-			channels[(int)array[i].channelMode] = array[i].gameObject.GetComponent<UnityEngine.AudioSource>();
-			channels[(int)array[i].channelMode].loop = false;
+			channels[(int)musicChannels[i].channelMode] = musicChannels[i].gameObject.GetComponent<UnityEngine.AudioSource>();
+			channels[(int)musicChannels[i].channelMode].loop = false;
 			// Music keeps playing while the listener is paused.
-			channels[(int)array[i].channelMode].ignoreListenerPause = true;
+			channels[(int)musicChannels[i].channelMode].ignoreListenerPause = true;
 		}
 		stingerContainer = channels[3].gameObject.GetComponent<SoundContainer>();
 		stingerContainer.SetupAsAddon(channels[3]);
@@ -70,13 +70,13 @@ public class MusicLogic : MetaGameSingleton<MusicLogic>
 		}
 		// The silence between loops is rounded up to whole clip lengths. For example, with 300 s
 		// and a 70 s clip, there are 5 clips, so 350 s of pause.
-		float num = UnityEngine.Mathf.Ceil(pauseMinTime / clipLength);
-		pauseDuration = num * clipLength;
-		float num2 = clipLength * stingerToMusicRatio;
+		float pauseClipCount = UnityEngine.Mathf.Ceil(pauseMinTime / clipLength);
+		pauseDuration = pauseClipCount * clipLength;
+		float stingerSpacing = clipLength * stingerToMusicRatio;
 		// Stingers fall roughly every quarter clip. For the 350 s pause that is 350/17.5 = 20
 		// slots, an interval of 17.5 s, and 19 stingers, since the last slot is left free.
-		stingerCount = UnityEngine.Mathf.Max(UnityEngine.Mathf.RoundToInt(pauseDuration / num2), 1);
-		stingerInterval = pauseDuration / (float)stingerCount;
+		stingerCount = UnityEngine.Mathf.Max(UnityEngine.Mathf.RoundToInt(pauseDuration / stingerSpacing), 1);
+		stingerInterval = pauseDuration / stingerCount;
 		stingerCount--;
 	}
 	private void Initialize()
@@ -132,10 +132,10 @@ public class MusicLogic : MetaGameSingleton<MusicLogic>
 			{
 				// Tension is raised if any other team has detected the local player's team. Four
 				// team slots are assumed.
-				int num = (int)MonoBehaviourSingleton<GameLogic>.instance.GetPlayerTeam(MonoBehaviourSingleton<GameLogic>.instance.localPlayer);
+				int localTeam = (int)MonoBehaviourSingleton<GameLogic>.instance.GetPlayerTeam(MonoBehaviourSingleton<GameLogic>.instance.localPlayer);
 				for (int i = 0; i < 4; i++)
 				{
-					if (i != num && MonoBehaviourSingleton<GameLogic>.instance.proximitySystem != null && MonoBehaviourSingleton<GameLogic>.instance.proximitySystem.teamDetectionMatrix[num, i])
+					if (i != localTeam && MonoBehaviourSingleton<GameLogic>.instance.proximitySystem != null && MonoBehaviourSingleton<GameLogic>.instance.proximitySystem.teamDetectionMatrix[localTeam, i])
 					{
 						tension = true;
 						break;
@@ -152,12 +152,12 @@ public class MusicLogic : MetaGameSingleton<MusicLogic>
 				tensionCountdown -= UnityEngine.Time.unscaledDeltaTime;
 			}
 			// With the defaults, layers fade in within 1 s and fade out over 4 s.
-			float num2 = (actionCountdown > 0f) ? fadeInRatio : fadeOutRatio;
-			float num3 = channels[2].volume;
-			float num4 = (tensionCountdown > 0f) ? fadeInRatio : fadeOutRatio;
-			float num5 = channels[1].volume;
-			channels[2].volume = UnityEngine.Mathf.Clamp(num3 + num2 * UnityEngine.Time.unscaledDeltaTime, 0f, 1f);
-			channels[1].volume = UnityEngine.Mathf.Clamp(num5 + num4 * UnityEngine.Time.unscaledDeltaTime, 0f, 1f);
+			float actionFadeRate = (actionCountdown > 0f) ? fadeInRatio : fadeOutRatio;
+			float actionVolume = channels[2].volume;
+			float tensionFadeRate = (tensionCountdown > 0f) ? fadeInRatio : fadeOutRatio;
+			float tensionVolume = channels[1].volume;
+			channels[2].volume = UnityEngine.Mathf.Clamp(actionVolume + actionFadeRate * UnityEngine.Time.unscaledDeltaTime, 0f, 1f);
+			channels[1].volume = UnityEngine.Mathf.Clamp(tensionVolume + tensionFadeRate * UnityEngine.Time.unscaledDeltaTime, 0f, 1f);
 		}
 	}
 	internal void ActivateCombat()
@@ -203,12 +203,12 @@ public class MusicLogic : MetaGameSingleton<MusicLogic>
 	private void PlayMusic(float startDelay)
 	{
 		stingerContainer.Stop();
-		double num = UnityEngine.AudioSettings.dspTime + startDelay;
+		double startTime = UnityEngine.AudioSettings.dspTime + startDelay;
 		for (int i = 0; i < 3; i++)
 		{
 			// Stopping first makes PlayScheduled restart from the beginning instead of stacking.
 			channels[i].Stop();
-			channels[i].PlayScheduled(num);
+			channels[i].PlayScheduled(startTime);
 		}
 	}
 	private bool IsMusicPlaying()
@@ -238,16 +238,16 @@ public class MusicLogic : MetaGameSingleton<MusicLogic>
 	}
 	private void UpdateExitGame()
 	{
-		float a = UnityEngine.Mathf.Clamp(channels[2].volume + fadeToMenuRatio * UnityEngine.Time.unscaledDeltaTime, 0f, 1f);
-		float num = UnityEngine.Mathf.Clamp(channels[1].volume + fadeToMenuRatio * UnityEngine.Time.unscaledDeltaTime, 0f, 1f);
-		float num2 = UnityEngine.Mathf.Clamp(channels[0].volume + fadeToMenuRatio * UnityEngine.Time.unscaledDeltaTime, 0f, 1f);
+		float actionVolume = UnityEngine.Mathf.Clamp(channels[2].volume + fadeToMenuRatio * UnityEngine.Time.unscaledDeltaTime, 0f, 1f);
+		float tensionVolume = UnityEngine.Mathf.Clamp(channels[1].volume + fadeToMenuRatio * UnityEngine.Time.unscaledDeltaTime, 0f, 1f);
+		float ambientVolume = UnityEngine.Mathf.Clamp(channels[0].volume + fadeToMenuRatio * UnityEngine.Time.unscaledDeltaTime, 0f, 1f);
 		// Channel 0 decides when the fade is complete. All channels are then disabled, including
 		// the stinger channel.
-		if (num2 > 0f)
+		if (ambientVolume > 0f)
 		{
-			channels[2].volume = a;
-			channels[1].volume = num;
-			channels[0].volume = num2;
+			channels[2].volume = actionVolume;
+			channels[1].volume = tensionVolume;
+			channels[0].volume = ambientVolume;
 		}
 		else
 		{
