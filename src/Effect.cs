@@ -73,14 +73,14 @@ public class Effect : MonoBehaviour
 	/// </summary>
 	private void ExecuteComplexSoundOperation(AudioSource[] sources, SoundContainer[] containers, SoundOperation sourceOp, ComplexSoundContainerOperation containerOp)
 	{
-		int num = containers.Length;
-		int num2 = sources.Length;
+		int containerCount = containers.Length;
+		int sourceCount = sources.Length;
 		int i = 0;
-		for (int num3 = Mathf.Min(num, num2); i < num3; i = i + 1)
+		for (int pairCount = Mathf.Min(containerCount, sourceCount); i < pairCount; i = i + 1)
 		{
 			containerOp(containers[i], sources[i]);
 		}
-		for (int num4 = num2; i < num4; i = i + 1)
+		for (; i < sourceCount; i = i + 1)
 		{
 			sourceOp(sources[i]);
 		}
@@ -94,11 +94,11 @@ public class Effect : MonoBehaviour
 	private void ExecuteSimpleSoundOperation(SoundOperation sourceOp, SimpleSoundContainerOperation containerOp)
 	{
 		int i = 0;
-		for (int num = soundContainers.Length; i < num; i = i + 1)
+		for (int containerCount = soundContainers.Length; i < containerCount; i = i + 1)
 		{
 			containerOp(soundContainers[i]);
 		}
-		for (int num2 = sounds.Length; i < num2; i = i + 1)
+		for (int soundCount = sounds.Length; i < soundCount; i = i + 1)
 		{
 			sourceOp(sounds[i]);
 		}
@@ -116,13 +116,13 @@ public class Effect : MonoBehaviour
 			base.gameObject.SetActive(true);
 		}
 		int i = 0;
-		for (int num = particleSystems.Length; i < num; i = i + 1)
+		for (int count = particleSystems.Length; i < count; i = i + 1)
 		{
 			particleSystems[i].Stop();
 			particleSystems[i].Clear();
 			// A fresh seed per restart keeps reused instances from replaying the exact same
 			// particle pattern.
-			particleSystems[i].randomSeed = (uint)Random.Range(0, 2147483647);
+			particleSystems[i].randomSeed = (uint)Random.Range(0, int.MaxValue);
 			particleSystems[i].Play();
 		}
 		ExecuteSimpleSoundOperation(delegate(AudioSource snd)
@@ -164,7 +164,7 @@ public class Effect : MonoBehaviour
 	{
 		get
 		{
-			if ((bool)MonoBehaviourSingletonEditMode<TerrainManager>.Instance && MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel)
+			if (MonoBehaviourSingletonEditMode<TerrainManager>.Instance && MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel)
 			{
 				return GraphicsSettings.shadowDetail == 2;
 			}
@@ -189,39 +189,38 @@ public class Effect : MonoBehaviour
 		sounds = GetComponentsInChildren<AudioSource>();
 		lights = GetComponentsInChildren<LightManager>();
 		particleShadowModes = new ShadowCastingMode[particleSystems.Length];
-		if ((bool)pooledSound)
+		if (pooledSound)
 		{
 			pooledAudioSource = pooledSound.GetComponent<AudioSource>();
 			pooledSoundContainer = pooledSound.GetComponent<PooledSoundContainer>();
 		}
 		for (int i = 0; i < particleSystems.Length; i++)
 		{
-			ParticleSystemRenderer component = particleSystems[i].GetComponent<ParticleSystemRenderer>();
+			ParticleSystemRenderer particleRenderer = particleSystems[i].GetComponent<ParticleSystemRenderer>();
 			// Any renderer with this shader is disabled on naval levels. A disabled renderer is
 			// then also skipped for bounds and durations.
-			if ((bool)MonoBehaviourSingletonEditMode<TerrainManager>.Instance && MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel && component.sharedMaterial.shader.name == "Kite/FX/Kite Bump Distortion")
+			if (MonoBehaviourSingletonEditMode<TerrainManager>.Instance && MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel && particleRenderer.sharedMaterial.shader.name == "Kite/FX/Kite Bump Distortion")
 			{
-				component.enabled = false;
+				particleRenderer.enabled = false;
 			}
 			// Keep the authored mode so SetShadowDetail can restore it when settings change.
-			particleShadowModes[i] = component.shadowCastingMode;
+			particleShadowModes[i] = particleRenderer.shadowCastingMode;
 			if (!NeedParticleShadows)
 			{
-				component.shadowCastingMode = ShadowCastingMode.Off;
+				particleRenderer.shadowCastingMode = ShadowCastingMode.Off;
 			}
 		}
 		// Scenery effects get a world bounding box used by ClientUpdate to pause them off camera.
 		// If no child renderer counts, the box stays at MaxValue/MinValue extremes.
 		if (environment)
 		{
-			float num = float.MaxValue;
-			float num2 = float.MaxValue;
-			float num3 = float.MaxValue;
-			float num4 = float.MinValue;
-			float num5 = float.MinValue;
-			float num6 = float.MinValue;
-			ParticleSystem[] array = particleSystems;
-			foreach (ParticleSystem particleSystem in array)
+			float minX = float.MaxValue;
+			float minY = float.MaxValue;
+			float minZ = float.MaxValue;
+			float maxX = float.MinValue;
+			float maxY = float.MinValue;
+			float maxZ = float.MinValue;
+			foreach (ParticleSystem particleSystem in particleSystems)
 			{
 				// The particle system on the root object is left out of pre-warming and of the
 				// bounds.
@@ -236,18 +235,18 @@ public class Effect : MonoBehaviour
 				{
 					particleSystem.Play();
 				}
-				ParticleSystemRenderer componentInChildren = particleSystem.GetComponent<ParticleSystemRenderer>();
-				if ((bool)componentInChildren && componentInChildren.enabled)
+				ParticleSystemRenderer particleRenderer = particleSystem.GetComponent<ParticleSystemRenderer>();
+				if (particleRenderer && particleRenderer.enabled)
 				{
-					num = Mathf.Min(num, componentInChildren.bounds.min.x);
-					num2 = Mathf.Min(num2, componentInChildren.bounds.min.y);
-					num3 = Mathf.Min(num3, componentInChildren.bounds.min.z);
-					num4 = Mathf.Max(num4, componentInChildren.bounds.max.x);
-					num5 = Mathf.Max(num5, componentInChildren.bounds.max.y);
-					num6 = Mathf.Max(num6, componentInChildren.bounds.max.z);
+					minX = Mathf.Min(minX, particleRenderer.bounds.min.x);
+					minY = Mathf.Min(minY, particleRenderer.bounds.min.y);
+					minZ = Mathf.Min(minZ, particleRenderer.bounds.min.z);
+					maxX = Mathf.Max(maxX, particleRenderer.bounds.max.x);
+					maxY = Mathf.Max(maxY, particleRenderer.bounds.max.y);
+					maxZ = Mathf.Max(maxZ, particleRenderer.bounds.max.z);
 				}
 			}
-			bounds.SetMinMax(new Vector3(num, num2, num3), new Vector3(num4, num5, num6));
+			bounds.SetMinMax(new Vector3(minX, minY, minZ), new Vector3(maxX, maxY, maxZ));
 		}
 		// Containers are paired with the sources at the same index; extra sources get no setup.
 		ExecuteComplexSoundOperation(sounds, soundContainers, delegate
@@ -261,8 +260,8 @@ public class Effect : MonoBehaviour
 			}
 		});
 		// Nested Effect components are removed so only this root drives the whole hierarchy.
-		Effect[] componentsInChildren = GetComponentsInChildren<Effect>();
-		foreach (Effect effect in componentsInChildren)
+		Effect[] childEffects = GetComponentsInChildren<Effect>();
+		foreach (Effect effect in childEffects)
 		{
 			if (effect != this)
 			{
@@ -287,10 +286,10 @@ public class Effect : MonoBehaviour
 		}
 		for (int i = 0; i < particleSystems.Length; i++)
 		{
-			ParticleSystemRenderer component = particleSystems[i].GetComponent<ParticleSystemRenderer>();
+			ParticleSystemRenderer particleRenderer = particleSystems[i].GetComponent<ParticleSystemRenderer>();
 			// Restores the stored mode rather than forcing shadows on, so systems authored without
 			// shadows stay that way.
-			component.shadowCastingMode = (NeedParticleShadows ? particleShadowModes[i] : ShadowCastingMode.Off);
+			particleRenderer.shadowCastingMode = (NeedParticleShadows ? particleShadowModes[i] : ShadowCastingMode.Off);
 		}
 	}
 
@@ -299,13 +298,13 @@ public class Effect : MonoBehaviour
 	/// </summary>
 	private static float GetMaxValue(AnimationCurve curve)
 	{
-		float num = float.MinValue;
+		float maxValue = float.MinValue;
 		int i = 0;
 		for (int length = curve.length; i != length; i = i + 1)
 		{
-			num = Mathf.Max(num, curve.keys[i].value);
+			maxValue = Mathf.Max(maxValue, curve.keys[i].value);
 		}
-		return num;
+		return maxValue;
 	}
 
 	private static float GetMaxValue(ParticleSystem.MinMaxCurve minMaxCurve)
@@ -346,44 +345,44 @@ public class Effect : MonoBehaviour
 		completeDuration = 0f;
 		fadeOutDuration = 0f;
 		int i = 0;
-		for (int num = particleSystems.Length; i != num; i = i + 1)
+		for (int count = particleSystems.Length; i != count; i = i + 1)
 		{
-			ParticleSystem obj = particleSystems[i];
-			if (!obj.emission.enabled)
+			ParticleSystem particleSystem = particleSystems[i];
+			if (!particleSystem.emission.enabled)
 			{
 				continue;
 			}
-			ParticleSystemRenderer component = obj.GetComponent<ParticleSystemRenderer>();
-			if (!component || !component.enabled)
+			ParticleSystemRenderer particleRenderer = particleSystem.GetComponent<ParticleSystemRenderer>();
+			if (!particleRenderer || !particleRenderer.enabled)
 			{
 				continue;
 			}
-			float num2 = 0f;
-			if (GetEmissionRate(obj) > 0f)
+			float lastEmissionTime = 0f;
+			if (GetEmissionRate(particleSystem) > 0f)
 			{
-				num2 = obj.main.duration;
+				lastEmissionTime = particleSystem.main.duration;
 			}
-			else if (obj.emission.burstCount > 0)
+			else if (particleSystem.emission.burstCount > 0)
 			{
-				ParticleSystem.Burst[] array = new ParticleSystem.Burst[obj.emission.burstCount];
-				obj.emission.GetBursts(array);
+				ParticleSystem.Burst[] bursts = new ParticleSystem.Burst[particleSystem.emission.burstCount];
+				particleSystem.emission.GetBursts(bursts);
 				// The last burst in the array is taken as the final emission time, so bursts are
 				// assumed stored in time order.
-				num2 = array[array.Length - 1].time;
+				lastEmissionTime = bursts[bursts.Length - 1].time;
 			}
 			else
 			{
 				continue;
 			}
-			float startLifetime = GetStartLifetime(obj);
-			completeDuration = Mathf.Max(completeDuration, num2 + startLifetime);
+			float startLifetime = GetStartLifetime(particleSystem);
+			completeDuration = Mathf.Max(completeDuration, lastEmissionTime + startLifetime);
 			fadeOutDuration = Mathf.Max(fadeOutDuration, startLifetime);
 		}
 	}
 
 	private void StartPooledSound()
 	{
-		if ((bool)pooledSoundContainer && (bool)pooledAudioSource)
+		if (pooledSoundContainer && pooledAudioSource)
 		{
 			pooledSoundContainer.PlayPooled(base.transform, pooledAudioSource);
 		}
@@ -393,8 +392,7 @@ public class Effect : MonoBehaviour
 	{
 		on = true;
 		timeToDestruction = completeDuration;
-		ParticleSystem[] array = particleSystems;
-		foreach (ParticleSystem particleSystem in array)
+		foreach (ParticleSystem particleSystem in particleSystems)
 		{
 			particleSystem.Play();
 		}
@@ -405,18 +403,15 @@ public class Effect : MonoBehaviour
 		{
 			cnt.Play();
 		});
-		LightManager[] array2 = lights;
-		foreach (LightManager lightManager in array2)
+		foreach (LightManager lightManager in lights)
 		{
 			lightManager.Play();
 		}
-		TimedTrailRenderer[] array3 = legacyTrailRenderers;
-		foreach (TimedTrailRenderer timedTrailRenderer in array3)
+		foreach (TimedTrailRenderer timedTrailRenderer in legacyTrailRenderers)
 		{
 			timedTrailRenderer.emit = true;
 		}
-		KiteTrailRenderer[] array4 = trailRenderers;
-		foreach (KiteTrailRenderer kiteTrailRenderer in array4)
+		foreach (KiteTrailRenderer kiteTrailRenderer in trailRenderers)
 		{
 			kiteTrailRenderer.emit = true;
 		}
@@ -430,8 +425,7 @@ public class Effect : MonoBehaviour
 		// After a stop, particles already in flight need up to the longest lifetime to fade, so
 		// the countdown uses that instead of the full duration.
 		timeToDestruction = fadeOutDuration;
-		ParticleSystem[] array = particleSystems;
-		foreach (ParticleSystem particleSystem in array)
+		foreach (ParticleSystem particleSystem in particleSystems)
 		{
 			particleSystem.Stop();
 		}
@@ -442,20 +436,17 @@ public class Effect : MonoBehaviour
 		{
 			cnt.Stop();
 		});
-		LightManager[] array2 = lights;
-		foreach (LightManager lightManager in array2)
+		foreach (LightManager lightManager in lights)
 		{
 			lightManager.Stop();
 		}
-		TimedTrailRenderer[] array3 = legacyTrailRenderers;
-		foreach (TimedTrailRenderer timedTrailRenderer in array3)
+		foreach (TimedTrailRenderer timedTrailRenderer in legacyTrailRenderers)
 		{
 			// One last update before emission stops so the trail records its final position.
 			timedTrailRenderer.Update();
 			timedTrailRenderer.emit = false;
 		}
-		KiteTrailRenderer[] array4 = trailRenderers;
-		foreach (KiteTrailRenderer kiteTrailRenderer in array4)
+		foreach (KiteTrailRenderer kiteTrailRenderer in trailRenderers)
 		{
 			kiteTrailRenderer.emit = false;
 		}
@@ -469,8 +460,7 @@ public class Effect : MonoBehaviour
 	{
 		on = false;
 		intervalProgress = 0f;
-		ParticleSystem[] array = particleSystems;
-		foreach (ParticleSystem particleSystem in array)
+		foreach (ParticleSystem particleSystem in particleSystems)
 		{
 			particleSystem.Stop();
 			particleSystem.Clear();
@@ -482,19 +472,16 @@ public class Effect : MonoBehaviour
 		{
 			cnt.Stop();
 		});
-		LightManager[] array2 = lights;
-		foreach (LightManager lightManager in array2)
+		foreach (LightManager lightManager in lights)
 		{
 			lightManager.Stop();
 		}
-		TimedTrailRenderer[] array3 = legacyTrailRenderers;
-		foreach (TimedTrailRenderer timedTrailRenderer in array3)
+		foreach (TimedTrailRenderer timedTrailRenderer in legacyTrailRenderers)
 		{
 			timedTrailRenderer.emit = false;
 			timedTrailRenderer.Clear();
 		}
-		KiteTrailRenderer[] array4 = trailRenderers;
-		foreach (KiteTrailRenderer kiteTrailRenderer in array4)
+		foreach (KiteTrailRenderer kiteTrailRenderer in trailRenderers)
 		{
 			kiteTrailRenderer.emit = false;
 			kiteTrailRenderer.Clear();
@@ -506,8 +493,7 @@ public class Effect : MonoBehaviour
 		if (!paused)
 		{
 			paused = true;
-			ParticleSystem[] array = particleSystems;
-			foreach (ParticleSystem particleSystem in array)
+			foreach (ParticleSystem particleSystem in particleSystems)
 			{
 				particleSystem.Pause();
 			}
@@ -519,8 +505,7 @@ public class Effect : MonoBehaviour
 		if (paused)
 		{
 			paused = false;
-			ParticleSystem[] array = particleSystems;
-			foreach (ParticleSystem particleSystem in array)
+			foreach (ParticleSystem particleSystem in particleSystems)
 			{
 				particleSystem.Play();
 			}
@@ -529,8 +514,7 @@ public class Effect : MonoBehaviour
 
 	internal bool IsPlaying()
 	{
-		ParticleSystem[] array = particleSystems;
-		foreach (ParticleSystem particleSystem in array)
+		foreach (ParticleSystem particleSystem in particleSystems)
 		{
 			if (particleSystem.isPlaying)
 			{
@@ -542,8 +526,7 @@ public class Effect : MonoBehaviour
 
 	internal bool IsEmitting()
 	{
-		ParticleSystem[] array = particleSystems;
-		foreach (ParticleSystem particleSystem in array)
+		foreach (ParticleSystem particleSystem in particleSystems)
 		{
 			if (particleSystem.isEmitting)
 			{
@@ -559,32 +542,28 @@ public class Effect : MonoBehaviour
 	/// </summary>
 	internal bool IsAlive()
 	{
-		TimedTrailRenderer[] array = legacyTrailRenderers;
-		foreach (TimedTrailRenderer timedTrailRenderer in array)
+		foreach (TimedTrailRenderer timedTrailRenderer in legacyTrailRenderers)
 		{
 			if (timedTrailRenderer.IsAlive())
 			{
 				return true;
 			}
 		}
-		KiteTrailRenderer[] array2 = trailRenderers;
-		foreach (KiteTrailRenderer kiteTrailRenderer in array2)
+		foreach (KiteTrailRenderer kiteTrailRenderer in trailRenderers)
 		{
 			if (kiteTrailRenderer.IsAlive())
 			{
 				return true;
 			}
 		}
-		LightManager[] array3 = lights;
-		foreach (LightManager lightManager in array3)
+		foreach (LightManager lightManager in lights)
 		{
 			if (lightManager.on)
 			{
 				return true;
 			}
 		}
-		ParticleSystem[] array4 = particleSystems;
-		foreach (ParticleSystem particleSystem in array4)
+		foreach (ParticleSystem particleSystem in particleSystems)
 		{
 			if (particleSystem.IsAlive(false))
 			{
@@ -637,7 +616,7 @@ public class Effect : MonoBehaviour
 	/// </summary>
 	internal static void Detach(Effect effect)
 	{
-		if ((bool)effect)
+		if (effect)
 		{
 			effect.transform.parent = MonoBehaviourSingleton<GameLogic>.instance.tempStore.transform;
 		}
@@ -654,7 +633,7 @@ public class Effect : MonoBehaviour
 
 	internal static void DetachAndStop(Effect effect)
 	{
-		if ((bool)effect)
+		if (effect)
 		{
 			effect.transform.parent = MonoBehaviourSingleton<GameLogic>.instance.tempStore.transform;
 			effect.StopEffect();
@@ -673,7 +652,7 @@ public class Effect : MonoBehaviour
 
 	internal static void DetachAndStopAndClear(Effect effect)
 	{
-		if ((bool)effect)
+		if (effect)
 		{
 			effect.transform.parent = MonoBehaviourSingleton<GameLogic>.instance.tempStore.transform;
 			effect.StopAndClearEffect();
@@ -720,12 +699,12 @@ public class Effect : MonoBehaviour
 	/// </summary>
 	internal static void RemoveDeadEffects(List<Effect> effects)
 	{
-		for (int num = effects.Count - 1; num >= 0; num--)
+		for (int i = effects.Count - 1; i >= 0; i--)
 		{
-			Effect effect = effects[num];
+			Effect effect = effects[i];
 			if (!effect || !effect.IsAlive())
 			{
-				effects.RemoveAt(num);
+				effects.RemoveAt(i);
 			}
 		}
 	}
@@ -760,8 +739,7 @@ public class Effect : MonoBehaviour
 				RestartEffect();
 			}
 		}
-		LightManager[] array = lights;
-		foreach (LightManager lightManager in array)
+		foreach (LightManager lightManager in lights)
 		{
 			lightManager.ClientUpdate();
 		}
