@@ -51,8 +51,8 @@ public class PropDestructionData
 		// Two integrity levels (intact and ruin) are the minimum; each DamageNN child mesh raises
 		// the count to at most 5.
 		int result = 2;
-		MeshRenderer[] componentsInChildren = gameObject.GetComponentsInChildren<MeshRenderer>(true);
-		foreach (MeshRenderer meshRenderer in componentsInChildren)
+		MeshRenderer[] meshRenderers = gameObject.GetComponentsInChildren<MeshRenderer>(true);
+		foreach (MeshRenderer meshRenderer in meshRenderers)
 		{
 			if (meshRenderer.name.IndexOf("Damage01", StringComparison.OrdinalIgnoreCase) >= 0)
 			{
@@ -125,46 +125,46 @@ public class PropData
 
 	internal BlockMap.EBlockFlag GetBlockFlags()
 	{
-		BlockMap.EBlockFlag eBlockFlag = BlockMap.EBlockFlag.None;
+		BlockMap.EBlockFlag blockFlags = BlockMap.EBlockFlag.None;
 		if (interactions.lightVehicle == PropInteraction.Evade)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.RestrictLightVehicle;
+			blockFlags |= BlockMap.EBlockFlag.RestrictLightVehicle;
 		}
 		if (interactions.heavyVehicle == PropInteraction.Evade)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.RestrictHeavyVehicle;
+			blockFlags |= BlockMap.EBlockFlag.RestrictHeavyVehicle;
 		}
 		if (interactions.infantry == PropInteraction.Evade)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.RestrictInfantry;
+			blockFlags |= BlockMap.EBlockFlag.RestrictInfantry;
 		}
 		if (interactions.land == PropInteraction.Evade)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.Land;
+			blockFlags |= BlockMap.EBlockFlag.Land;
 		}
-		return eBlockFlag;
+		return blockFlags;
 	}
 
 	internal BlockMap.EBlockFlag GetOverrideBlockFlags()
 	{
-		BlockMap.EBlockFlag eBlockFlag = BlockMap.EBlockFlag.None;
+		BlockMap.EBlockFlag blockFlags = BlockMap.EBlockFlag.None;
 		if (interactions.lightVehicle == PropInteraction.Override)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.RestrictLightVehicle;
+			blockFlags |= BlockMap.EBlockFlag.RestrictLightVehicle;
 		}
 		if (interactions.heavyVehicle == PropInteraction.Override)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.RestrictHeavyVehicle;
+			blockFlags |= BlockMap.EBlockFlag.RestrictHeavyVehicle;
 		}
 		if (interactions.infantry == PropInteraction.Override)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.RestrictInfantry;
+			blockFlags |= BlockMap.EBlockFlag.RestrictInfantry;
 		}
 		if (interactions.deepWater == PropInteraction.Override)
 		{
-			eBlockFlag |= BlockMap.EBlockFlag.DeepWater;
+			blockFlags |= BlockMap.EBlockFlag.DeepWater;
 		}
-		return eBlockFlag;
+		return blockFlags;
 	}
 
 	internal void ResolveVariableProperties()
@@ -260,7 +260,7 @@ public class PropObject
 		this.prototype = prototype;
 		this.modelObject = modelObject;
 		damageModel = new PropDamageModel();
-		if ((bool)modelObject)
+		if (modelObject)
 		{
 			damageModel.Init(modelObject, prototype.destruction);
 			UpdateDamageFeedback();
@@ -286,9 +286,8 @@ public class PropObject
 
 	internal void ClientUpdate(bool debug, bool editor = false)
 	{
-		bool flag = false;
-		bool flag2 = damageModel != null && damageModel.ClientUpdate();
-		if (flag2 && !flag)
+		bool needsUpdate = damageModel != null && damageModel.ClientUpdate();
+		if (needsUpdate)
 		{
 			MonoBehaviourSingletonEditMode<TerrainManager>.Instance.RequestPropUpdate(this);
 		}
@@ -299,10 +298,9 @@ public class PropObject
 		serverPortal = sp;
 		if (prototype != null && integrity <= 0f && !prototype.destruction.indestructible)
 		{
-			ServerPortal obj = serverPortal;
 			// A portal attached after the prop is already destroyed gets the same ruin unblocking
 			// that destruction would have applied.
-			obj.movementRestriction = (BlockMap.EBlockFlag)(byte)((uint)obj.movementRestriction & (uint)(byte)(~(uint)prototype.destruction.ruinBlockNegation));
+			serverPortal.movementRestriction = (BlockMap.EBlockFlag)(byte)((uint)serverPortal.movementRestriction & (uint)(byte)(~(uint)prototype.destruction.ruinBlockNegation));
 		}
 	}
 
@@ -315,7 +313,7 @@ public class PropObject
 	{
 		// Remembering the interaction id stops one blast from affecting this prop twice; destroyed
 		// props ignore area interactions.
-		if (!(integrity <= 0f) && id != lastInteractionID && (bool)modelObject)
+		if (!(integrity <= 0f) && id != lastInteractionID && modelObject)
 		{
 			lastInteractionID = id;
 			PropInteraction pi = SelectInteraction(ic);
@@ -323,15 +321,15 @@ public class PropObject
 			{
 				// The sphere test takes the squared radius and returns the actual distance, or a
 				// negative value when no hit box lies within range, which ends the interaction.
-				float num = IntersectSphere(source, Utils.Sqr(radius));
-				if (num < 0f)
+				float distance = IntersectSphere(source, Utils.Sqr(radius));
+				if (distance < 0f)
 				{
 					return;
 				}
 				// Falloff is linear with distance from the nearest hit box: with radius 4 and
 				// distance 1 the effect keeps 75%, and 0 distance (centre inside a box) keeps the
 				// full value.
-				effect = Mathf.Clamp(effect * (1f - num / radius), 0f, effect);
+				effect = Mathf.Clamp(effect * (1f - distance / radius), 0f, effect);
 			}
 			ExecuteInteraction(pi, source, effect);
 		}
@@ -339,7 +337,7 @@ public class PropObject
 
 	public void DirectInteract(PropInteractionClass ic, Kite.Vec2 source, float effect)
 	{
-		if ((bool)modelObject)
+		if (modelObject)
 		{
 			ExecuteInteraction(SelectInteraction(ic), (Vector3)source, effect);
 		}
@@ -392,7 +390,7 @@ public class PropObject
 	{
 		// Integrity is rounded up, so any integrity above zero keeps at least level 1; only
 		// exactly zero reaches level 0. With 4 levels, 0.26 gives ceil(1.04)=2.
-		return Mathf.Clamp(Mathf.CeilToInt((float)damageLevels * integrityValue), 0, damageLevels);
+		return Mathf.Clamp(Mathf.CeilToInt(damageLevels * integrityValue), 0, damageLevels);
 	}
 
 	private void OnDamage(Vector3 source, float damage)
@@ -401,7 +399,7 @@ public class PropObject
 		{
 			// This captures the state before damage; it is always false here because of the check
 			// above, so destruction runs at most once per call path.
-			bool num = integrity <= 0f;
+			bool wasDestroyed = integrity <= 0f;
 			damage -= prototype.destruction.armor;
 			if (!(damage <= 0f))
 			{
@@ -410,16 +408,16 @@ public class PropObject
 				// Damage is scaled by maxHP and integrity is clamped to 0..1; with maxHP 100,
 				// armor 10 and a 60 hit, integrity drops by 0.5.
 				integrity = Mathf.Clamp(integrity - damage / prototype.destruction.maxHP, 0f, 1f);
-				int damageLevel2 = GetDamageLevel(integrity, maxDamageLevels);
+				int newDamageLevel = GetDamageLevel(integrity, maxDamageLevels);
 				// Collision, surface heights and the event are updated only when the stage
 				// changes, not on every hit.
-				if (damageLevel2 != damageLevel)
+				if (newDamageLevel != damageLevel)
 				{
-					SetupCollision(damageLevel2, maxDamageLevels);
-					ProcessDamageEffect(maxDamageLevels - damageLevel2);
-					MonoBehaviourSingleton<GameLogic>.instance.AddEvent(new OnDamagePropEvent(this, (Kite.Vec2)source, maxDamageLevels - damageLevel2));
+					SetupCollision(newDamageLevel, maxDamageLevels);
+					ProcessDamageEffect(maxDamageLevels - newDamageLevel);
+					MonoBehaviourSingleton<GameLogic>.instance.AddEvent(new OnDamagePropEvent(this, (Kite.Vec2)source, maxDamageLevels - newDamageLevel));
 				}
-				if (!num && integrity <= 0f && !prototype.destruction.indestructible)
+				if (!wasDestroyed && integrity <= 0f && !prototype.destruction.indestructible)
 				{
 					ExecuteDestruction();
 				}
@@ -436,19 +434,19 @@ public class PropObject
 
 	private void SetupCollision(int integrityLevel, int maxDestructionLevel)
 	{
-		int num = maxDestructionLevel - integrityLevel;
+		int destructionLevel = maxDestructionLevel - integrityLevel;
 		// A destroyed, destructible prop uses the ruin entry's proxy as is, even when it is empty,
 		// so a ruin can have no collision.
-		if (num == maxDestructionLevel && !prototype.destruction.indestructible)
+		if (destructionLevel == maxDestructionLevel && !prototype.destruction.indestructible)
 		{
-			currentCollision = prototype.destruction.integrityLevels[num].collisionProxy;
+			currentCollision = prototype.destruction.integrityLevels[destructionLevel].collisionProxy;
 			return;
 		}
 		// Other stages fall back toward the intact entry until one has at least one bound, so
 		// stages without their own proxy keep the last valid shape.
-		for (int num2 = num; num2 >= 0; num2--)
+		for (int level = destructionLevel; level >= 0; level--)
 		{
-			currentCollision = prototype.destruction.integrityLevels[num2].collisionProxy;
+			currentCollision = prototype.destruction.integrityLevels[level].collisionProxy;
 			if (IsCurrentCollisionValid())
 			{
 				break;
@@ -471,22 +469,22 @@ public class PropObject
 		{
 			return;
 		}
-		int num = dynamics.heightMapMaxX - dynamics.heightMapMinX + 1;
-		int num2 = dynamics.heightMapMaxZ - dynamics.heightMapMinZ + 1;
+		int sizeX = dynamics.heightMapMaxX - dynamics.heightMapMinX + 1;
+		int sizeZ = dynamics.heightMapMaxZ - dynamics.heightMapMinZ + 1;
 		int heightMapWidth = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.heightMapWidth;
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < sizeX; i++)
 		{
-			for (int j = 0; j < num2; j++)
+			for (int j = 0; j < sizeZ; j++)
 			{
 				// Height samples are stored row by row over the prop's X range; values of 10000 or
 				// more mark cells this stage leaves untouched.
-				float num3 = dynamics.heightMaps[destructionLevel].heightMap[j * num + i];
+				float height = dynamics.heightMaps[destructionLevel].heightMap[j * sizeX + i];
 				// The prop's local cell is offset by its minimum X and Z into the terrain height
 				// map, which is heightMapWidth cells wide.
-				int num4 = (j + dynamics.heightMapMinZ) * heightMapWidth + (i + dynamics.heightMapMinX);
-				if (num3 < 10000f)
+				int terrainIndex = (j + dynamics.heightMapMinZ) * heightMapWidth + (i + dynamics.heightMapMinX);
+				if (height < 10000f)
 				{
-					target.terrainHeightMap[num4] = num3;
+					target.terrainHeightMap[terrainIndex] = height;
 				}
 			}
 		}
@@ -502,19 +500,18 @@ public class PropObject
 		if (prototype.destruction.ruinBlockNegation != BlockMap.EBlockFlag.None && dynamics.affectedBlocks != null)
 		{
 			int i = 0;
-			for (int num = dynamics.affectedBlocks.Length; i < num; i++)
+			for (int count = dynamics.affectedBlocks.Length; i < count; i++)
 			{
 				BlockMap.EBlockFlag[] map = target.blockMap.map;
-				int num2 = dynamics.affectedBlocks[i];
-				BlockMap.EBlockFlag eBlockFlag = map[num2];
+				int blockIndex = dynamics.affectedBlocks[i];
+				BlockMap.EBlockFlag blockFlags = map[blockIndex];
 				// Clearing the ruinBlockNegation bits frees movement on the covered blocks while
 				// other restriction bits stay set.
-				map[num2] = (BlockMap.EBlockFlag)(byte)((uint)eBlockFlag & (uint)(byte)(~(uint)prototype.destruction.ruinBlockNegation));
+				map[blockIndex] = (BlockMap.EBlockFlag)(byte)((uint)blockFlags & (uint)(byte)(~(uint)prototype.destruction.ruinBlockNegation));
 			}
 			if (serverPortal != null)
 			{
-				ServerPortal obj = serverPortal;
-				obj.movementRestriction = (BlockMap.EBlockFlag)(byte)((uint)obj.movementRestriction & (byte)(~(uint)prototype.destruction.ruinBlockNegation));
+				serverPortal.movementRestriction = (BlockMap.EBlockFlag)(byte)((uint)serverPortal.movementRestriction & (byte)(~(uint)prototype.destruction.ruinBlockNegation));
 			}
 		}
 		if (prototype.destruction.ruinObstruction != RuinObstruction.Preserve && dynamics.affectedHeightmap != null)
@@ -528,7 +525,7 @@ public class PropObject
 	internal static void WriteDestructionToVisMap(PropDynamics dynamics, SurfaceMap target, VisMapDestructionMode mode)
 	{
 		int i = 0;
-		for (int num = dynamics.affectedHeightmap.Length; i < num; i++)
+		for (int count = dynamics.affectedHeightmap.Length; i < count; i++)
 		{
 			target.visHeightMap[dynamics.affectedHeightmap[i].index] = ((mode == VisMapDestructionMode.Intact) ? dynamics.affectedHeightmap[i].intactValue : dynamics.affectedHeightmap[i].ruinValue);
 			if (mode == VisMapDestructionMode.DenseRuin)
@@ -542,11 +539,11 @@ public class PropObject
 	{
 		// Position is removed and rotation undone before dividing by scale, so hit boxes can be
 		// stored in unscaled model space; a zero scale axis would divide by zero.
-		Vector3 vector = inverseRotation * (worldSpacePoint - position);
-		vector.x /= localScale.x;
-		vector.y /= localScale.y;
-		vector.z /= localScale.z;
-		return vector;
+		Vector3 hitBoxSpacePoint = inverseRotation * (worldSpacePoint - position);
+		hitBoxSpacePoint.x /= localScale.x;
+		hitBoxSpacePoint.y /= localScale.y;
+		hitBoxSpacePoint.z /= localScale.z;
+		return hitBoxSpacePoint;
 	}
 
 	internal Vector3 ConvertDirectionFromWorldToHitBoxSpace(Vector3 worldSpaceDir)
@@ -557,11 +554,11 @@ public class PropObject
 
 	internal Vector3 ConvertPointFromHitBoxToWorldSpace(Vector3 hitBoxSpacePoint)
 	{
-		Vector3 vector = hitBoxSpacePoint;
-		vector.x *= localScale.x;
-		vector.y *= localScale.y;
-		vector.z *= localScale.z;
-		return rotation * vector + position;
+		Vector3 scaledPoint = hitBoxSpacePoint;
+		scaledPoint.x *= localScale.x;
+		scaledPoint.y *= localScale.y;
+		scaledPoint.z *= localScale.z;
+		return rotation * scaledPoint + position;
 	}
 
 	internal Bounds ConvertBoundsToWorldSpace(Bounds hitBox)
@@ -595,7 +592,7 @@ public class PropObject
 		hitPoint = p1;
 		// The same id is shared with AreaInteract, so a shot already applied to this prop as an
 		// area hit is not also tested as a line hit.
-		if (id == lastInteractionID || !(bool)modelObject)
+		if (id == lastInteractionID || !modelObject)
 		{
 			return false;
 		}
@@ -609,22 +606,22 @@ public class PropObject
 		{
 			return false;
 		}
-		Vector3 vector = ConvertPointFromWorldToHitBoxSpace(p1);
-		Vector3 vector2 = ConvertPointFromWorldToHitBoxSpace(p2);
-		Vector3 vector3 = vector2 - vector;
-		Ray ray = new Ray(vector, vector3);
+		Vector3 start = ConvertPointFromWorldToHitBoxSpace(p1);
+		Vector3 end = ConvertPointFromWorldToHitBoxSpace(p2);
+		Vector3 segment = end - start;
+		Ray ray = new Ray(start, segment);
 		float distance = -1f;
-		float num = vector3.magnitude;
+		float nearestDistance = segment.magnitude;
 		bool result = false;
 		int i = 0;
-		for (int num2 = currentCollision.bounds.Length; i < num2; i++)
+		for (int count = currentCollision.bounds.Length; i < count; i++)
 		{
 			// Distance is in hit-box space along the segment; keeping the smallest positive
 			// distance below the segment length picks the nearest hit among all boxes.
-			if (currentCollision.bounds[i].IntersectRay(ray, out distance) && distance > 0f && distance < num)
+			if (currentCollision.bounds[i].IntersectRay(ray, out distance) && distance > 0f && distance < nearestDistance)
 			{
-				hitPoint = ConvertPointFromHitBoxToWorldSpace(vector + vector3.normalized * distance);
-				num = distance;
+				hitPoint = ConvertPointFromHitBoxToWorldSpace(start + segment.normalized * distance);
+				nearestDistance = distance;
 				result = true;
 			}
 		}
@@ -638,25 +635,25 @@ public class PropObject
 			return -1f;
 		}
 		Vector3 point = ConvertPointFromWorldToHitBoxSpace(c);
-		float num = rSqr;
+		float nearestSqrDistance = rSqr;
 		bool result = false;
 		int i = 0;
-		for (int num2 = currentCollision.bounds.Length; i < num2; i++)
+		for (int count = currentCollision.bounds.Length; i < count; i++)
 		{
 			// A centre inside any box counts as distance zero and ends the search at once.
 			if (currentCollision.bounds[i].Contains(point))
 			{
 				return 0f;
 			}
-			Vector3 vector = currentCollision.bounds[i].ClosestPoint(point);
-			float sqrMagnitude = (vector - point).sqrMagnitude;
-			if (sqrMagnitude <= num)
+			Vector3 closestPoint = currentCollision.bounds[i].ClosestPoint(point);
+			float sqrMagnitude = (closestPoint - point).sqrMagnitude;
+			if (sqrMagnitude <= nearestSqrDistance)
 			{
-				num = sqrMagnitude;
+				nearestSqrDistance = sqrMagnitude;
 				result = true;
 			}
 		}
-		return result ? Mathf.Sqrt(num) : (-1f);
+		return result ? Mathf.Sqrt(nearestSqrDistance) : (-1f);
 	}
 
 	internal void WriteDamageToLevel(SurfaceMap target)
