@@ -110,10 +110,10 @@ public partial class SurfaceArea : MonoBehaviour
 	{
 		for (int i=nodeIndex; i < base.transform.childCount; i++)
 		{
-			Transform ret = base.transform.GetChild(i);
-			if (ret.gameObject.GetComponent(typeof(SurfaceAreaNode)))
+			Transform child = base.transform.GetChild(i);
+			if (child.gameObject.GetComponent(typeof(SurfaceAreaNode)))
 			{
-				return ret;
+				return child;
 			}
 		}
 		return null;
@@ -125,15 +125,15 @@ public partial class SurfaceArea : MonoBehaviour
 		{
 			return 0;
 		}
-		int ret = 0;
+		int count = 0;
 		for (int i=0 ; i < base.transform.childCount; i++)
 		{
 			if (base.transform.GetChild(i).gameObject.GetComponent(typeof(SurfaceAreaNode)) != null)
 			{
-				ret++;
+				count++;
 			}
 		}
-		return ret;
+		return count;
 	}
 	
 	internal int GetVertebraCount()
@@ -152,8 +152,8 @@ public partial class SurfaceArea : MonoBehaviour
 		
 	internal void GetClosestNode(Vector3 origin, out Vector3 point, out Vector3 dir, out float param, out float param2D)
 	{
-		int num = this.spine.Count;
-		if (num == 0)
+		int count = this.spine.Count;
+		if (count == 0)
 		{
 			point = base.transform.position;
 			dir = Vector3.forward;
@@ -161,37 +161,37 @@ public partial class SurfaceArea : MonoBehaviour
 			param2D = 0.0f;
 			return;
 		}
-		float distance = float.PositiveInfinity;
-		int value = -1;
-		for (int i=0 ; i < num; i++)
+		float closestSqrDistance = float.PositiveInfinity;
+		int closest = -1;
+		for (int i=0 ; i < count; i++)
 		{
-			float dcur = (this.spine[i].point - origin).sqrMagnitude;
-			if (dcur < distance)
+			float sqrDistance = (this.spine[i].point - origin).sqrMagnitude;
+			if (sqrDistance < closestSqrDistance)
 			{
-				distance = dcur;
-				value = i;
+				closestSqrDistance = sqrDistance;
+				closest = i;
 			}
 		}
-		point = this.spine[value].point;
+		point = this.spine[closest].point;
 		// Normalised position along the spine, from 0 to 1; the last vertebra's distance is
 		// nonzero only when there are at least two samples.
-		param = this.spine[value].distance / this.spine[num-1].distance;
-		param2D = this.spine[value].distance2D / this.spine[num-1].distance2D;
-		if (num == 1)
+		param = this.spine[closest].distance / this.spine[count-1].distance;
+		param2D = this.spine[closest].distance2D / this.spine[count-1].distance2D;
+		if (count == 1)
 		{
 			dir = Vector3.forward;
 		}
 		else
 		{
-			if (value == num - 1)
+			if (closest == count - 1)
 			{
 				// The last sample has no next point, so the direction comes from the one before
 				// it.
-				dir = (point - this.spine[value - 1].point).normalized;
+				dir = (point - this.spine[closest - 1].point).normalized;
 			}
 			else
 			{
-				dir = (this.spine[value + 1].point - point).normalized;
+				dir = (this.spine[closest + 1].point - point).normalized;
 			}
 		}
 	}
@@ -250,10 +250,10 @@ public partial class SurfaceArea : MonoBehaviour
 		Vector3[] vertices = this.mesh.vertices;
 		for (int i=0 ; i < triangles.Length; i+=3)
 		{
-			Vec2 p2 = (Vec2)(vertices[triangles[i]] + this.transform.position);
-			Vec2 p3 = (Vec2)(vertices[triangles[i+1]] + this.transform.position);
-			Vec2 p4 = (Vec2)(vertices[triangles[i+2]] + this.transform.position);
-			if (this.IsPointInTriangle(p, p2, p3, p4))
+			Vec2 t0 = (Vec2)(vertices[triangles[i]] + this.transform.position);
+			Vec2 t1 = (Vec2)(vertices[triangles[i+1]] + this.transform.position);
+			Vec2 t2 = (Vec2)(vertices[triangles[i+2]] + this.transform.position);
+			if (this.IsPointInTriangle(p, t0, t1, t2))
 			{
 				return true;
 			}
@@ -307,12 +307,12 @@ public partial class SurfaceArea : MonoBehaviour
 			float t1 = j * t; float t2 = j * t + t;
             Vector3 point1 = Hermit(p0, p1, m0, m1, t1);
             Vector3 point2 = Hermit(p0, p1, m0, m1, t2);
-            Vector3 rib = HermitDeriv(p0, p1, m0, m1, t1).normalized;
-            Vector3 rib2 = Vector3.Cross(Vector3.up, rib);
+            Vector3 tangent = HermitDeriv(p0, p1, m0, m1, t1).normalized;
+            Vector3 rib = Vector3.Cross(Vector3.up, tangent);
             LevelPoint(ref point1, 0.0f); LevelPoint(ref point2, 0.0f);
             // Samples are put onto the terrain before distances are measured, so the 3D distance
             // follows the ground.
-            spine.Add(new Vertebra(i, point1, rib2, distance, distance2D));
+            spine.Add(new Vertebra(i, point1, rib, distance, distance2D));
             distance += ( point2 - point1 ).magnitude;
             distance2D += ( (Vec2)point2 - (Vec2)point1 ).magnitude;
 		}
@@ -357,13 +357,13 @@ public partial class SurfaceArea : MonoBehaviour
 		{
 			return;
 		}
-		for (int ret=base.transform.childCount-1; ret >=0; ret--)
+		for (int i=base.transform.childCount-1; i >=0; i--)
 		{
-			Transform t = base.transform.GetChild(ret);
+			Transform t = base.transform.GetChild(i);
 			// Removes only the generated mesh containers on the Areas layer, never the nodes.
 			if (t.gameObject.GetComponent(typeof(SurfaceAreaNode)) == null && t.gameObject.layer == LayerMask.NameToLayer("Areas"))
 			{
-				DestroyImmediate(base.transform.GetChild(ret).gameObject);
+				DestroyImmediate(base.transform.GetChild(i).gameObject);
 			}
 		}
 	}
@@ -478,8 +478,8 @@ public partial class SurfaceArea : MonoBehaviour
 	public static void Fade( bool fade )
 	{
 		SurfaceArea.fade = fade;
-		SurfaceArea[] array = FindObjectsOfType<SurfaceArea>();
-		foreach(SurfaceArea s in array)
+		SurfaceArea[] areas = FindObjectsOfType<SurfaceArea>();
+		foreach(SurfaceArea s in areas)
 		{
 			s.UpdateColor();
 		}
