@@ -133,7 +133,7 @@ public class BuildingFeedback : UnitFeedbackBase
         // The render queue is offset by the layer, so with the default 39 it is 2490. This keeps
         // trench decals in a fixed draw order. All decal renderers share one cloned material, so
         // the asset itself is never changed.
-        trenchDecalMaterialClone.renderQueue = 2451 + trenchDecalLayer;
+        trenchDecalMaterialClone.renderQueue = Decal.DECAL_RENDER_QUEUE + trenchDecalLayer;
         foreach (MeshRenderer meshRenderer in meshRenderers)
             meshRenderer.sharedMaterial = trenchDecalMaterialClone;
     }
@@ -190,11 +190,11 @@ public class BuildingFeedback : UnitFeedbackBase
 		foreach (Transform child in transform.GetComponentsInChildren<Transform>())
 		{
 			string name = child.name;
-			int mapTablesindex = name.IndexOf("window", StringComparison.OrdinalIgnoreCase);
+			int windowNameIndex = name.IndexOf("window", StringComparison.OrdinalIgnoreCase);
             int number;
             // Uses the same two-digit numbering as the gunners, so "window_02..." goes to gunner
             // slot 1. Windows with no matching gunner slot are ignored.
-            if (mapTablesindex >= 0 && name.Length >= mapTablesindex + "window_".Length + 2 && int.TryParse(name.Substring(mapTablesindex + "window_".Length, 2), out number))
+            if (windowNameIndex >= 0 && name.Length >= windowNameIndex + "window_".Length + 2 && int.TryParse(name.Substring(windowNameIndex + "window_".Length, 2), out number))
 			{
 				int arrayIndex = number - 1;
 				Window.Props props = Window.Props.None;
@@ -600,9 +600,9 @@ public class BuildingFeedback : UnitFeedbackBase
 		}
 	}
 
-	void SetupCrew(Unit crew, int i)
+	void SetupCrew(Unit crew, int gunnerIndex)
 	{
-	  gunners[i].crew = crew;
+	  gunners[gunnerIndex].crew = crew;
 	}
 
 	void UpdateWindows()
