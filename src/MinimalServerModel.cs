@@ -75,8 +75,8 @@ public class MinimalServerModel : ServerModel
 		Quaternion serverTilt = this.unit.ServerTilt;
 		if (!this.unit.IsZeppelin())
 		{
-			Vector3 vector3 = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.SampleNormal((Vec2)this.unit.ServerPosition);
-			this.unit.ServerTilt = Quaternion.FromToRotation(Vector3.up, vector3);
+			Vector3 groundNormal = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.SampleNormal((Vec2)this.unit.ServerPosition);
+			this.unit.ServerTilt = Quaternion.FromToRotation(Vector3.up, groundNormal);
 		}
 		this.serverSkeleton.SetPositionAndRotation(this.unit.ServerPosition, this.unit.ServerRotation);
 		// Clients get an event only when the snap changed the position or tilt.
