@@ -51,13 +51,13 @@ public class BuildingServerModel : ServerModel
 	/// </summary>
 	internal override void ServerStart(ServerUnit unit)
 	{
-		Vector3 vector3 = serverSkeleton.position;
+		Vector3 skeletonPosition = serverSkeleton.position;
 		base.ServerStart(unit);
 		lastSeenHP = unit.state.hp;
 		if (prototype.type == UnitType.Trench)
 		{
-			serverSkeleton.position = vector3;
-			unit.ServerPosition = vector3;
+			serverSkeleton.position = skeletonPosition;
+			unit.ServerPosition = skeletonPosition;
 		}
 		unit.state.snowLayerStrength = 1f;
 		// Corner points are local offsets and are placed in world space once here, so a building
@@ -65,8 +65,8 @@ public class BuildingServerModel : ServerModel
 		int count = cornerPoints.Count;
 		for (int i = 0; i < count; i++)
 		{
-			Vec2 vec2 = (Vec2)(unit.ServerRotation * (Vector3)cornerPoints[i] + unit.ServerPosition);
-			worldSpaceCornerPoints.Add(vec2);
+			Vec2 worldCorner = (Vec2)(unit.ServerRotation * (Vector3)cornerPoints[i] + unit.ServerPosition);
+			worldSpaceCornerPoints.Add(worldCorner);
 		}
 	}
 
@@ -86,36 +86,36 @@ public class BuildingServerModel : ServerModel
 		buildingServerModel.hitProxy = this.hitProxy;
 		buildingServerModel.ruinHitProxy = this.ruinHitProxy;
 		buildingServerModel.lastSeenHP = this.lastSeenHP;
-		int count = this.gunners.Count;
-		for (int i = 0; i < count; i++)
+		int gunnerCount = this.gunners.Count;
+		for (int i = 0; i < gunnerCount; i++)
 		{
 			// Null gunner slots are kept so indices stay aligned with the gunner_NN numbering.
-			ServerModel.GunnerPos nullable = null;
+			ServerModel.GunnerPos gunnerClone = null;
 			if (this.gunners[i] != null)
 			{
-				nullable = this.gunners[i].Clone();
-				nullable.transform = base.GetValueFromPairs(serverTransforms, this.gunners[i].transform);
+				gunnerClone = this.gunners[i].Clone();
+				gunnerClone.transform = base.GetValueFromPairs(serverTransforms, this.gunners[i].transform);
 			}
-			buildingServerModel.gunners.Add(nullable);
+			buildingServerModel.gunners.Add(gunnerClone);
 		}
-		int num = this.entrances.Count;
-		for (int j = 0; j < num; j++)
+		int entranceCount = this.entrances.Count;
+		for (int j = 0; j < entranceCount; j++)
 		{
 			buildingServerModel.entrances.Add(base.GetValueFromPairs(serverTransforms, this.entrances[j]));
 		}
-		int count1 = this.sightPoints.Count;
-		for (int k = 0; k < count1; k++)
+		int sightPointCount = this.sightPoints.Count;
+		for (int k = 0; k < sightPointCount; k++)
 		{
 			buildingServerModel.sightPoints.Add(base.GetValueFromPairs(serverTransforms, this.sightPoints[k]));
 		}
 		buildingServerModel.cornerPoints.AddRange(this.cornerPoints);
-		int count2 = this.modulePoints.Count;
-		for (int l = 0; l < count2; l++)
+		int modulePointCount = this.modulePoints.Count;
+		for (int l = 0; l < modulePointCount; l++)
 		{
 			buildingServerModel.modulePoints.Add(base.GetValueFromPairs(serverTransforms, this.modulePoints[l]));
 		}
-		int count3 = this.roomPoints.Count;
-		for (int m = 0; m < count3; m++)
+		int roomPointCount = this.roomPoints.Count;
+		for (int m = 0; m < roomPointCount; m++)
 		{
 			buildingServerModel.roomPoints.Add(base.GetValueFromPairs(serverTransforms, this.roomPoints[m]));
 		}
@@ -136,11 +136,11 @@ public class BuildingServerModel : ServerModel
 		this.UpdateDamageModel();
 		// Crew is rearranged only when the crew count or the low-profile state changes, not on
 		// every tick.
-		bool flag = this.storedUnitCount != this.unit.crewManager.units.Count;
-		bool flag1 = this.processedLowProfile != this.KeepLowProfile();
-		if (flag || flag1)
+		bool crewCountChanged = this.storedUnitCount != this.unit.crewManager.units.Count;
+		bool lowProfileChanged = this.processedLowProfile != this.KeepLowProfile();
+		if (crewCountChanged || lowProfileChanged)
 		{
-			this.UpdateStoredUnits(flag1);
+			this.UpdateStoredUnits(lowProfileChanged);
 			this.storedUnitCount = this.unit.crewManager.units.Count;
 		}
 		this.UpdateEntrances();
@@ -180,17 +180,17 @@ public class BuildingServerModel : ServerModel
 
 	private void UpdateOutOfCombat()
 	{
-		ServerUnit item;
-		int count = 0;
+		ServerUnit crew;
+		int i = 0;
 		// A single living crew member that is in combat is enough to put the building into combat;
 		// nothing here sets it back to out of combat.
-		int count1 = this.unit.crewManager.units.Count;
-		while (count < count1)
+		int crewCount = this.unit.crewManager.units.Count;
+		while (i < crewCount)
 		{
-			item = this.unit.crewManager.units[count];
-			if (item == null || item.isDead || item.damageSystem == null || item.state.isOutOfCombat)
+			crew = this.unit.crewManager.units[i];
+			if (crew == null || crew.isDead || crew.damageSystem == null || crew.state.isOutOfCombat)
 			{
-				count++;
+				i++;
 			}
 			else
 			{
@@ -209,12 +209,12 @@ public class BuildingServerModel : ServerModel
 
 	private void UpdateDamageModel()
 	{
-		bool hp = this.unit.state.hp <= 0f;
+		bool shouldBeRuin = this.unit.state.hp <= 0f;
 		// The first pass always runs so the initial ruin state is applied even when hp has not
 		// changed.
-		if (this.isRuin != hp || !this.initialized)
+		if (this.isRuin != shouldBeRuin || !this.initialized)
 		{
-			this.isRuin = hp;
+			this.isRuin = shouldBeRuin;
 			this.initialized = true;
 			if (!this.prototype.largeStructure)
 			{
@@ -225,20 +225,20 @@ public class BuildingServerModel : ServerModel
 
 	private void UpdateEntrances()
 	{
-		bool flag = false;
+		bool anyEntranceFree = false;
 		// An entrance is usable if a 1-unit block around it is free for infantry movement; one
 		// usable entrance lets the building store units.
 		BlockMap.EBlockFlag movementFlags = Path.GetMovementFlags(UnitType.Infantry, BlockMap.EBlockFlag.None);
-		int count = this.entrances.Count;
-		for (int i = 0; i < count; i++)
+		int entranceCount = this.entrances.Count;
+		for (int i = 0; i < entranceCount; i++)
 		{
 			this.entranceValidator[i] = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.IsBLockFree((Vec2)this.entrances[i].position, 1f, movementFlags);
 			if (this.entranceValidator[i])
 			{
-				flag = true;
+				anyEntranceFree = true;
 			}
 		}
-		this.unit.state.canStoreUnits = flag;
+		this.unit.state.canStoreUnits = anyEntranceFree;
 	}
 
 	/// <summary>
@@ -246,13 +246,13 @@ public class BuildingServerModel : ServerModel
 	/// </summary>
 	private void SwitchAreaToRuin(bool ruin)
 	{
-		bool flag = false;
+		bool heightmapChanged = false;
 		if (ruin)
 		{
 			if (this.propDynamics.affectedBlocks != null)
 			{
-				int length = (int)this.propDynamics.affectedBlocks.Length;
-				for (int i = 0; i < length; i++)
+				int affectedBlockCount = this.propDynamics.affectedBlocks.Length;
+				for (int i = 0; i < affectedBlockCount; i++)
 				{
 					// Clears bit 0 of each affected block flag and sets its surface to dense ruin.
 					MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.map[this.propDynamics.affectedBlocks[i]] = (BlockMap.EBlockFlag)((byte)MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.map[this.propDynamics.affectedBlocks[i]] & 254);
@@ -261,19 +261,19 @@ public class BuildingServerModel : ServerModel
 			}
 			if (this.propDynamics.affectedHeightmap != null)
 			{
-				int num = (int)this.propDynamics.affectedHeightmap.Length;
-				for (int j = 0; j < num; j++)
+				int affectedHeightCount = this.propDynamics.affectedHeightmap.Length;
+				for (int j = 0; j < affectedHeightCount; j++)
 				{
-					flag = true;
+					heightmapChanged = true;
 					MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.visHeightMap[this.propDynamics.affectedHeightmap[j].index] = this.propDynamics.affectedHeightmap[j].ruinValue;
 					MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.visDensityMap[this.propDynamics.affectedHeightmap[j].index] = 1.81818187f;
 				}
 			}
 			// Nearby units drop their visibility caches only when the heightmap changed.
-			if (flag)
+			if (heightmapChanged)
 			{
-				int count = this.unit.proximity.proximityUnits.Count;
-				for (int k = 0; k < count; k++)
+				int proximityCount = this.unit.proximity.proximityUnits.Count;
+				for (int k = 0; k < proximityCount; k++)
 				{
 					this.unit.proximity.proximityUnits[k].InvalidateVisCache();
 				}
@@ -342,19 +342,19 @@ public class BuildingServerModel : ServerModel
 		}
 		else
 		{
-			int num = 0;
-			int count1 = this.gunners.Count;
-			while (num < count1)
+			int i = 0;
+			int count = this.gunners.Count;
+			while (i < count)
 			{
-				if (this.gunners[num] != null && this.gunners[num].crew != null)
+				if (this.gunners[i] != null && this.gunners[i].crew != null)
 				{
-					if (this.unit.crewManager.units.FindIndex((ServerUnit u) => u == this.gunners[num].crew) >= 0)
+					if (this.unit.crewManager.units.FindIndex((ServerUnit u) => u == this.gunners[i].crew) >= 0)
 					{
-						this.gunners[num].requiredCrew = this.gunners[num].crew;
+						this.gunners[i].requiredCrew = this.gunners[i].crew;
 					}
-					this.gunners[num].crew = null;
+					this.gunners[i].crew = null;
 				}
-				num++;
+				i++;
 			}
 		}
 		// In low profile nobody is seated, and clients get a list with every slot empty.
@@ -363,21 +363,21 @@ public class BuildingServerModel : ServerModel
 			this.OnCrewChanged();
 			return;
 		}
-		List<ServerUnit> serverUnits = new List<ServerUnit>();
-		List<int> nums = new List<int>();
-		int count2 = this.gunners.Count;
-		for (int j = 0; j < count2; j++)
+		List<ServerUnit> seatedCrew = new List<ServerUnit>();
+		List<int> emptySlots = new List<int>();
+		int gunnerCount = this.gunners.Count;
+		for (int j = 0; j < gunnerCount; j++)
 		{
 			if (this.gunners[j] != null)
 			{
 				if (this.gunners[j].requiredCrew == null)
 				{
-					nums.Add(j);
+					emptySlots.Add(j);
 				}
 				else
 				{
 					this.SetupCrew(this.gunners[j].requiredCrew, j);
-					serverUnits.Add(this.gunners[j].crew);
+					seatedCrew.Add(this.gunners[j].crew);
 				}
 			}
 		}
@@ -385,15 +385,15 @@ public class BuildingServerModel : ServerModel
 		// slot.
 		if (this.unit.GetUnitType() != UnitType.Trench)
 		{
-			this.DistributeBuildingCrewToFreeSlots(serverUnits, nums);
+			this.DistributeBuildingCrewToFreeSlots(seatedCrew, emptySlots);
 		}
 		else
 		{
-			this.DistributeTrenchCrewToFreeSlots(serverUnits, nums);
+			this.DistributeTrenchCrewToFreeSlots(seatedCrew, emptySlots);
 		}
 		// requiredCrew only lasts for this one pass.
-		int num1 = this.gunners.Count;
-		for (int k = 0; k < num1; k++)
+		int seatCount = this.gunners.Count;
+		for (int k = 0; k < seatCount; k++)
 		{
 			if (this.gunners[k] != null)
 			{
@@ -407,23 +407,23 @@ public class BuildingServerModel : ServerModel
 	{
 		// Mortar units are never seated in buildings, and filling stops once the free slots run
 		// out.
-		ServerUnit item;
-		int num = 0;
-		int count = emptySlots.Count;
-		int count1 = this.unit.crewManager.units.Count;
-		for (int i = 0; i < count1; i++)
+		ServerUnit crew;
+		int filledSlots = 0;
+		int emptySlotCount = emptySlots.Count;
+		int crewCount = this.unit.crewManager.units.Count;
+		for (int i = 0; i < crewCount; i++)
 		{
-			if (num >= count)
+			if (filledSlots >= emptySlotCount)
 			{
 				break;
 			}
-			item = this.unit.crewManager.units[i];
-			if (item == null || item.isDead || item.prototype.subtype == Subtype.Mortar || hostedUnits.Contains(item))
+			crew = this.unit.crewManager.units[i];
+			if (crew == null || crew.isDead || crew.prototype.subtype == Subtype.Mortar || hostedUnits.Contains(crew))
 			{
 				continue;
 			}
-			this.SetupCrew(item, emptySlots[num]);
-			num++;
+			this.SetupCrew(crew, emptySlots[filledSlots]);
+			filledSlots++;
 		}
 	}
 
@@ -433,40 +433,40 @@ public class BuildingServerModel : ServerModel
 	/// </summary>
 	private void DistributeTrenchCrewToFreeSlots(List<ServerUnit> hostedUnits, List<int> emptySlots)
 	{
-		ServerUnit item;
-		int count = 0;
-		int count1 = this.unit.crewManager.units.Count;
-		while (count < count1)
+		ServerUnit crew;
+		int crewIndex = 0;
+		int crewCount = this.unit.crewManager.units.Count;
+		while (crewIndex < crewCount)
 		{
 			if (emptySlots.Count <= 0)
 			{
 				break;
 			}
-			item = this.unit.crewManager.units[count];
-			if (item == null || item.isDead || hostedUnits.Contains(item))
+			crew = this.unit.crewManager.units[crewIndex];
+			if (crew == null || crew.isDead || hostedUnits.Contains(crew))
 			{
-				count++;
+				crewIndex++;
 			}
 			else
 			{
-				int num = -1;
-				float single = float.MaxValue;
-				int count2 = emptySlots.Count;
-				for (int i = 0; i < count2; i++)
+				int nearestSlot = -1;
+				float nearestSqrDistance = float.MaxValue;
+				int emptySlotCount = emptySlots.Count;
+				for (int i = 0; i < emptySlotCount; i++)
 				{
-					float single1 = (this.gunners[emptySlots[i]].transform.position - item.ServerPosition).sqrMagnitude;
-					if (single1 < single)
+					float sqrDistance = (this.gunners[emptySlots[i]].transform.position - crew.ServerPosition).sqrMagnitude;
+					if (sqrDistance < nearestSqrDistance)
 					{
-						single = single1;
-						num = i;
+						nearestSqrDistance = sqrDistance;
+						nearestSlot = i;
 					}
 				}
-				if (num >= 0)
+				if (nearestSlot >= 0)
 				{
-					this.SetupCrew(item, emptySlots[num]);
-					emptySlots.RemoveAt(num);
+					this.SetupCrew(crew, emptySlots[nearestSlot]);
+					emptySlots.RemoveAt(nearestSlot);
 				}
-				count++;
+				crewIndex++;
 			}
 		}
 	}
@@ -499,28 +499,28 @@ public class BuildingServerModel : ServerModel
 		{
 			return;
 		}
-		ServerUnit[] serverUnitArray = new ServerUnit[this.gunners.Count];
-		int length = (int)serverUnitArray.Length;
+		ServerUnit[] seatedCrew = new ServerUnit[this.gunners.Count];
+		int length = seatedCrew.Length;
 		for (int i = 0; i < length; i++)
 		{
-			serverUnitArray[i] = (this.gunners[i] != null ? this.gunners[i].crew : null);
+			seatedCrew[i] = (this.gunners[i] != null ? this.gunners[i].crew : null);
 		}
-		this.unit.AddEvent(new OnSetupBuildingCrew(serverUnitArray));
+		this.unit.AddEvent(new OnSetupBuildingCrew(seatedCrew));
 	}
 
 	internal int GetCrewIndex(ServerUnit crew)
 	{
-		int num = -1;
+		int crewIndex = -1;
 		int count = this.gunners.Count;
 		for (int i = 0; i < count; i++)
 		{
 			if (this.gunners[i] != null && this.gunners[i].crew == crew)
 			{
-				num = i;
+				crewIndex = i;
 				break;
 			}
 		}
-		return num;
+		return crewIndex;
 	}
 
 	internal bool KeepLowProfile()
@@ -542,10 +542,10 @@ public class BuildingServerModel : ServerModel
 		int crewIndex = this.GetCrewIndex(member);
 		if (crewIndex < 0)
 		{
-			int num = Mathf.Max(this.unit.crewManager.units.FindIndex((ServerUnit m) => m == member), 0);
-			ServerTransform item = (this.roomPoints == null || this.roomPoints.Count <= 0 ? this.serverSkeleton : this.roomPoints[num % this.roomPoints.Count]);
-			point = item.position;
-			alignment = Angle.FromDegrees(item.rotation.eulerAngles.y);
+			int memberIndex = Mathf.Max(this.unit.crewManager.units.FindIndex((ServerUnit m) => m == member), 0);
+			ServerTransform roomPoint = (this.roomPoints == null || this.roomPoints.Count <= 0 ? this.serverSkeleton : this.roomPoints[memberIndex % this.roomPoints.Count]);
+			point = roomPoint.position;
+			alignment = Angle.FromDegrees(roomPoint.rotation.eulerAngles.y);
 			return false;
 		}
 		point = this.gunners[crewIndex].transform.position;
@@ -564,28 +564,28 @@ public class BuildingServerModel : ServerModel
 		{
 			return;
 		}
-		Transform[] transformArrays = prototype.feedback.model.transform.GetComponentsInChildren<Transform>();
-		for (int i = 0; i < (int)transformArrays.Length; i++)
+		Transform[] children = prototype.feedback.model.transform.GetComponentsInChildren<Transform>();
+		for (int i = 0; i < children.Length; i++)
 		{
-			Transform transforms = transformArrays[i];
-			if (transforms.name.StartsWith("p_"))
+			Transform child = children[i];
+			if (child.name.StartsWith("p_"))
 			{
-				MeshCollider component = transforms.GetComponent<MeshCollider>();
-				if (!component)
+				MeshCollider meshCollider = child.GetComponent<MeshCollider>();
+				if (!meshCollider)
 				{
 					Debug.LogError("There is a transform with a name starting with 'p_', but with no MeshCollider in it");
-					Debug.LogError(string.Concat("Transform: ", transforms.name));
+					Debug.LogError(string.Concat("Transform: ", child.name));
 					Debug.LogError(string.Concat("Prototype: ", prototype.name));
 				}
-				else if (!component.sharedMesh)
+				else if (!meshCollider.sharedMesh)
 				{
 					Debug.LogError("There is no mesh assigned to a MeshCollider in object");
-					Debug.LogError(string.Concat("Transform: ", transforms.name));
+					Debug.LogError(string.Concat("Transform: ", child.name));
 					Debug.LogError(string.Concat("Prototype: ", prototype.name));
 				}
 				// This still runs after the errors above, when the collider or mesh is missing.
-				ConvexPoly convexPoly = new ConvexPoly(component.sharedMesh, transforms.rotation, transforms.position);
-				if (transforms.parent != null && (transforms.parent.name.Contains("Ruin") || transforms.parent.name.Contains("ruin")))
+				ConvexPoly convexPoly = new ConvexPoly(meshCollider.sharedMesh, child.rotation, child.position);
+				if (child.parent != null && (child.parent.name.Contains("Ruin") || child.parent.name.Contains("ruin")))
 				{
 					this.ruinHitProxy += (HitProxy)convexPoly;
 					continue;
@@ -594,27 +594,27 @@ public class BuildingServerModel : ServerModel
 				{
 					this.hitProxy += (HitProxy)convexPoly;
 				}
-				List<Vec2> vec2s = new List<Vec2>();
-				Vector3[] vertices = component.sharedMesh.vertices;
-				int length = (int)vertices.Length;
+				List<Vec2> flatVertices = new List<Vec2>();
+				Vector3[] vertices = meshCollider.sharedMesh.vertices;
+				int length = vertices.Length;
 				for (int j = 0; j < length; j++)
 				{
-					Vector4 vector4 = new Vector4(vertices[j].x, vertices[j].y, vertices[j].z, 1f);
-					Vector4 vector41 = transforms.localToWorldMatrix * vector4;
-					vec2s.Add(new Vec2(vector41.x, vector41.z));
+					Vector4 localVertex = new Vector4(vertices[j].x, vertices[j].y, vertices[j].z, 1f);
+					Vector4 worldVertex = child.localToWorldMatrix * localVertex;
+					flatVertices.Add(new Vec2(worldVertex.x, worldVertex.z));
 				}
-				QuickHull2D quickHull2D = new QuickHull2D(vec2s.ToArray());
+				QuickHull2D quickHull2D = new QuickHull2D(flatVertices.ToArray());
 				Vec2[] points = quickHull2D.GetPoints();
-				int num = (int)points.Length;
-				for (int k = 0; k < num; k++)
+				int pointCount = points.Length;
+				for (int k = 0; k < pointCount; k++)
 				{
 					// Each hull vertex is pushed 0.8 units outward along the sum of its two edge
 					// directions, so corner sight tests fall just outside the walls.
-					Vec2 vec21 = points[Utils.Mod(k - 1, num)];
-					Vec2 vec22 = points[k];
-					Vec2 vec23 = points[Utils.Mod(k + 1, num)];
-					Vec2 vec24 = ((vec22 - vec21).normalized + (vec22 - vec23).normalized).normalized;
-					this.cornerPoints.Add(vec22 + vec24 * 0.8f);
+					Vec2 previous = points[Utils.Mod(k - 1, pointCount)];
+					Vec2 corner = points[k];
+					Vec2 next = points[Utils.Mod(k + 1, pointCount)];
+					Vec2 outward = ((corner - previous).normalized + (corner - next).normalized).normalized;
+					this.cornerPoints.Add(corner + outward * 0.8f);
 				}
 			}
 		}
@@ -624,19 +624,19 @@ public class BuildingServerModel : ServerModel
 	{
 		// For buildings, the two digits after "gunner_" give the 1-based slot: "gunner_03" fills
 		// index 2, and the list is padded with nulls.
-		int num = tr.name.IndexOf("gunner_", StringComparison.OrdinalIgnoreCase);
-		if (num >= 0)
+		int gunnerTagStart = tr.name.IndexOf("gunner_", StringComparison.OrdinalIgnoreCase);
+		if (gunnerTagStart >= 0)
 		{
 			if (this.prototype.type != UnitType.Trench)
 			{
-				if (int.TryParse(tr.name.Substring(num + "gunner_".Length, 2), out int num1))
+				if (int.TryParse(tr.name.Substring(gunnerTagStart + "gunner_".Length, 2), out int slotNumber))
 				{
-					int num2 = num1 - 1;
-					for (int i = this.gunners.Count; i <= num2; i++)
+					int slotIndex = slotNumber - 1;
+					for (int i = this.gunners.Count; i <= slotIndex; i++)
 					{
 						this.gunners.Add(null);
 					}
-					this.gunners[num2] = new ServerModel.GunnerPos(this.CloneTransform(tr, ref s));
+					this.gunners[slotIndex] = new ServerModel.GunnerPos(this.CloneTransform(tr, ref s));
 				}
 				else
 				{
@@ -677,32 +677,32 @@ public class BuildingServerModel : ServerModel
 		{
 			return;
 		}
-		List<Transform> transforms = new List<Transform>();
+		List<Transform> children = new List<Transform>();
 		int childCount = host.transform.childCount;
 		for (int i = childCount - 1; i >= 0; i--)
 		{
 			Transform child = host.transform.GetChild(i);
-			transforms.Add(child);
+			children.Add(child);
 			child.parent = null;
 		}
-		List<Transform> transforms1 = new List<Transform>(transforms);
-		transforms1.RemoveAll((Transform c) => c.GetComponent<Unit>());
-		Vector3 zero = Vector3.zero;
-		foreach (Transform transforms2 in transforms1)
+		List<Transform> nonUnitChildren = new List<Transform>(children);
+		nonUnitChildren.RemoveAll((Transform c) => c.GetComponent<Unit>());
+		Vector3 centroid = Vector3.zero;
+		foreach (Transform child in nonUnitChildren)
 		{
-			zero += transforms2.position;
+			centroid += child.position;
 		}
-		if (transforms1.Count <= 0)
+		if (nonUnitChildren.Count <= 0)
 		{
 			Debug.LogError(string.Concat("Empty trench: ", host.name));
 		}
 		else
 		{
-			zero /= (float)transforms1.Count;
-			host.transform.position = zero;
+			centroid /= nonUnitChildren.Count;
+			host.transform.position = centroid;
 			for (int j = childCount - 1; j >= 0; j--)
 			{
-				transforms[j].parent = host.transform;
+				children[j].parent = host.transform;
 			}
 		}
 		ServerTransform serverTransform = base.CloneTransformRecursive(host.transform);
