@@ -155,47 +155,47 @@ public class CommandPanelPS4UI : MonoBehaviourSingleton<CommandPanelPS4UI> {
     /// UpdateButtons.
     /// </summary>
     private void InitButtons() {
-        var gos = panel.GetComponentsInChildren<Toggle>(true);
+        var toggles = panel.GetComponentsInChildren<Toggle>(true);
 
-        for (InGameUI.DefaultCommandButtonType b = InGameUI.DefaultCommandButtonType.Button15S; b <= InGameUI.DefaultCommandButtonType.Finish; b++) {
-            string name = b.ToString();
-            foreach (var go in gos) {
-                if (go.name == name) {
-                    buttons[b] = new InGameUI.CommandButton();
-                    buttons[b].button = go.gameObject.GetComponent<Toggle>();
+        for (InGameUI.DefaultCommandButtonType buttonType = InGameUI.DefaultCommandButtonType.Button15S; buttonType <= InGameUI.DefaultCommandButtonType.Finish; buttonType++) {
+            string typeName = buttonType.ToString();
+            foreach (var toggle in toggles) {
+                if (toggle.name == typeName) {
+                    buttons[buttonType] = new InGameUI.CommandButton();
+                    buttons[buttonType].button = toggle.gameObject.GetComponent<Toggle>();
                     // The number, price, cap, icon, pressed and cooldown children are each
                     // optional per button, so every one is looked up separately and may stay null.
-                    if (go.gameObject.transform.Find("NumBack")) {
-                        buttons[b].numBack = go.gameObject.transform.Find("NumBack").gameObject;
-                        buttons[b].numText = buttons[b].numBack.transform.Find("NumText").gameObject.GetComponent<Text>();
+                    if (toggle.gameObject.transform.Find("NumBack")) {
+                        buttons[buttonType].numBack = toggle.gameObject.transform.Find("NumBack").gameObject;
+                        buttons[buttonType].numText = buttons[buttonType].numBack.transform.Find("NumText").gameObject.GetComponent<Text>();
                     }
-                    var priceBack = go.gameObject.transform.Find("PriceBack");
+                    var priceBack = toggle.gameObject.transform.Find("PriceBack");
                     if (priceBack) {
-                        buttons[b].priceBack = priceBack.gameObject;
-                        buttons[b].priceText = priceBack.transform.Find("PriceText").gameObject.GetComponent<Text>();
+                        buttons[buttonType].priceBack = priceBack.gameObject;
+                        buttons[buttonType].priceText = priceBack.transform.Find("PriceText").gameObject.GetComponent<Text>();
                     }
-                    var capBack = go.gameObject.transform.Find("CapBack");
+                    var capBack = toggle.gameObject.transform.Find("CapBack");
                     if (capBack != null) {
-                        buttons[b].capBack = capBack.gameObject;
-                        buttons[b].capText = capBack.Find("CapText").gameObject.GetComponent<Text>();
+                        buttons[buttonType].capBack = capBack.gameObject;
+                        buttons[buttonType].capText = capBack.Find("CapText").gameObject.GetComponent<Text>();
                     }
                     
-                    var originalImage = go.gameObject.GetComponent<Image>().transform;
+                    var originalImage = toggle.gameObject.GetComponent<Image>().transform;
                     if (originalImage) {
-                        buttons[b].imageDefault = originalImage.GetComponent<Image>();
+                        buttons[buttonType].imageDefault = originalImage.GetComponent<Image>();
                     }
 
-                    var iconImage = go.gameObject.transform.Find("Image");
+                    var iconImage = toggle.gameObject.transform.Find("Image");
                     if (iconImage) {
-                        buttons[b].image = iconImage.GetComponent<Image>();
+                        buttons[buttonType].image = iconImage.GetComponent<Image>();
                     }
-                    var pressedImage = go.gameObject.transform.Find("Pressed");
+                    var pressedImage = toggle.gameObject.transform.Find("Pressed");
                     if (pressedImage) {
-                        buttons[b].imagePressed = pressedImage.GetComponent<Image>();
+                        buttons[buttonType].imagePressed = pressedImage.GetComponent<Image>();
                     }
-                    var cooldown = go.gameObject.transform.Find("Cooldown");
+                    var cooldown = toggle.gameObject.transform.Find("Cooldown");
                     if (cooldown)
-                        buttons[b].cooldown = cooldown.GetComponent<Image>();
+                        buttons[buttonType].cooldown = cooldown.GetComponent<Image>();
                     break;
                 }
             }
