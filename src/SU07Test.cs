@@ -258,24 +258,24 @@ public class SU07Test : MissionTest
         // Either the hand grenade skill or the AT equipment skill is enough.
         if (!MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(PlayerId.Player1, SkillType.HandGrenade) && !MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(PlayerId.Player1, SkillType.ATEquipments))
             return;
-        int num = 0;
+        int commandsIssued = 0;
         if (targetUnit != null && targetUnit.IsAlive() && (targetUnit.IsVisible(PlayerId.Player1) && targetUnit.GetUnitAlignment(PlayerId.Player1) == Unit.UnitAlignment.Enemy))
         {
-            foreach (ServerUnit squad1 in squad)
+            foreach (ServerUnit member in squad)
             {
-                if (squad1.state.resources.grenade > 0 || squad1.state.resources.grenadeAT > 0)
+                if (member.state.resources.grenade > 0 || member.state.resources.grenadeAT > 0)
                 {
-                    UnitCommand command = squad1.state.resources.grenadeAT <= 0 ? new UnitCommand(UnitCommandType.AttackUnitWithGrenade) : new UnitCommand(UnitCommandType.AttackUnitWithGrenadeAT);
+                    UnitCommand command = member.state.resources.grenadeAT <= 0 ? new UnitCommand(UnitCommandType.AttackUnitWithGrenade) : new UnitCommand(UnitCommandType.AttackUnitWithGrenadeAT);
                     command.targetUnit = targetUnit;
-                    AddTestCommand(squad1, command);
-                    ++num;
-                    if (num == 10)
+                    AddTestCommand(member, command);
+                    ++commandsIssued;
+                    if (commandsIssued == 10)
                         break;
                 }
             }
         }
         // The lockout is applied only if at least one command was issued.
-        if (num <= 0)
+        if (commandsIssued <= 0)
             return;
         grenadesCanBeThrown = false;
         DelayCall(10f, delegate { grenadesCanBeThrown = true; });
