@@ -56,8 +56,8 @@ public class AL02Test : MissionTest
     {
         // The objective logic's runtime type name picks the branch. A type with any other name is
         // ignored.
-        string text = obj.objectiveLogic.GetType().ToString();
-        if (text == "AL02_Obj1")
+        string objectiveName = obj.objectiveLogic.GetType().ToString();
+        if (objectiveName == "AL02_Obj1")
         {
             // Core group units are split by role into the shared lists that every later step
             // commands.
@@ -69,7 +69,7 @@ public class AL02Test : MissionTest
             // in OnMarkerDestroyed as index 0.
             this.AttackMoveToPoint(this.player1Infantry, this.markerLocations[0].position, false, null, null, 0f);
         }
-        if (text == "AL02_Obj3")
+        if (objectiveName == "AL02_Obj3")
         {
             // Two heavy bomber strikes land on the objective 3 locations, 5 seconds apart, while
             // the troops gather at L_autotestGather4.
@@ -92,14 +92,14 @@ public class AL02Test : MissionTest
         if (locationName == "L_starter" && unit.unitGroup != null && unit.unitGroup.name == "G_p1_Reinf2" && !this.reinforcementsAdded)
         {
             this.reinforcementsAdded = true;
-            List<ServerUnit> units = this.GetUnitGroup("G_p1_Reinf2").units;
-            List<ServerUnit> units2 = this.GetUnitGroup("G_p1_Reinf1").units;
-            this.player1CombatVehicles.AddRange(this.GetTanksFromList(units2));
-            this.player1Infantry.AddRange(this.GetInfantryFromList(units2));
-            this.player1Support.AddRange(this.GetSupportFromList(units2, true, false, false));
-            this.player1CombatVehicles.AddRange(this.GetTanksFromList(units));
-            this.player1Infantry.AddRange(this.GetInfantryFromList(units));
-            this.player1Support.AddRange(this.GetSupportFromList(units, true, false, false));
+            List<ServerUnit> reinf2Units = this.GetUnitGroup("G_p1_Reinf2").units;
+            List<ServerUnit> reinf1Units = this.GetUnitGroup("G_p1_Reinf1").units;
+            this.player1CombatVehicles.AddRange(this.GetTanksFromList(reinf1Units));
+            this.player1Infantry.AddRange(this.GetInfantryFromList(reinf1Units));
+            this.player1Support.AddRange(this.GetSupportFromList(reinf1Units, true, false, false));
+            this.player1CombatVehicles.AddRange(this.GetTanksFromList(reinf2Units));
+            this.player1Infantry.AddRange(this.GetInfantryFromList(reinf2Units));
+            this.player1Support.AddRange(this.GetSupportFromList(reinf2Units, true, false, false));
             // After the gather at L_autotestGather1, MarchForObjective2 starts the first dozer
             // hedge clearing.
             this.AttackMoveToPoint(this.player1Infantry, this.GetLocation("L_autotestGather1").position, false, null, new UnitGroup.CommandDelegate(this.MarchForObjective2), 20f);
@@ -108,11 +108,11 @@ public class AL02Test : MissionTest
 
     private void MarchForObjective2(UnitGroup unitGroup)
     {
-        UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
-        UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.Demolish);
+        UnitCommand dozer1Command = new UnitCommand(UnitCommandType.Demolish);
+        UnitCommand dozer2Command = new UnitCommand(UnitCommandType.Demolish);
         // Only dozer1's command carries a completion callback, so the march moves on when dozer1
         // finishes its hedge. dozer2's hedge is cleared alongside it but does not gate anything.
-        unitCommand.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
+        dozer1Command.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
         {
             this.DelayCall(2f, delegate
             {
@@ -120,7 +120,7 @@ public class AL02Test : MissionTest
                 // next step is queued only after that attack move.
                 this.AttackMoveToPoint(this.player1Infantry, this.GetLocation("L_spawn4_safety").position, false, null, delegate
                 {
-                    this.AttackMoveToPoint(this.player1Infantry, this.GetLocation("L_autotestAttack1").position, false, null, new UnitGroup.CommandDelegate(this.AssaulSecondSpawn), 5f);
+                    this.AttackMoveToPoint(this.player1Infantry, this.GetLocation("L_autotestAttack1").position, false, null, new UnitGroup.CommandDelegate(this.AssaultSecondSpawn), 5f);
                 }, 1f);
             });
         };
@@ -128,21 +128,21 @@ public class AL02Test : MissionTest
         // must therefore run before any other step that issues Demolish commands.
         this.dozer1 = this.GetUnitByName("US_M4A4-Sherman_rhino");
         this.dozer2 = this.GetUnitByName("US_M4A4-Sherman_rhino (1)");
-        unitCommand.targetUnit = this.GetUnitByName("DestroyableHedge04 (6)");
-        unitCommand2.targetUnit = this.GetUnitByName("DestroyableHedge03 (5)");
-        this.AddTestCommand(this.dozer1, unitCommand, false);
-        this.AddTestCommand(this.dozer2, unitCommand2, false);
+        dozer1Command.targetUnit = this.GetUnitByName("DestroyableHedge04 (6)");
+        dozer2Command.targetUnit = this.GetUnitByName("DestroyableHedge03 (5)");
+        this.AddTestCommand(this.dozer1, dozer1Command, false);
+        this.AddTestCommand(this.dozer2, dozer2Command, false);
     }
 
     /// <summary>
     /// This is the second hedge pair on the way to objective 2. Completion routes infantry via
     /// L_spawn2_safety to AssaultFirstAA.
     /// </summary>
-    private void AssaulSecondSpawn(UnitGroup unitGroup)
+    private void AssaultSecondSpawn(UnitGroup unitGroup)
     {
-        UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
-        UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.Demolish);
-        unitCommand.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
+        UnitCommand dozer1Command = new UnitCommand(UnitCommandType.Demolish);
+        UnitCommand dozer2Command = new UnitCommand(UnitCommandType.Demolish);
+        dozer1Command.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
         {
             this.DelayCall(1f, delegate
             {
@@ -152,10 +152,10 @@ public class AL02Test : MissionTest
                 }, 10f);
             });
         };
-        unitCommand.targetUnit = this.GetUnitByName("DestroyableHedge04 (12)");
-        unitCommand2.targetUnit = this.GetUnitByName("DestroyableHedge03 (12)");
-        this.AddTestCommand(this.dozer1, unitCommand, false);
-        this.AddTestCommand(this.dozer2, unitCommand2, false);
+        dozer1Command.targetUnit = this.GetUnitByName("DestroyableHedge04 (12)");
+        dozer2Command.targetUnit = this.GetUnitByName("DestroyableHedge03 (12)");
+        this.AddTestCommand(this.dozer1, dozer1Command, false);
+        this.AddTestCommand(this.dozer2, dozer2Command, false);
     }
 
     /// <summary>
@@ -164,19 +164,19 @@ public class AL02Test : MissionTest
     /// </summary>
     private void AssaultFirstAA(UnitGroup unitGroup)
     {
-        UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
-        UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.Demolish);
-        unitCommand.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
+        UnitCommand dozer1Command = new UnitCommand(UnitCommandType.Demolish);
+        UnitCommand dozer2Command = new UnitCommand(UnitCommandType.Demolish);
+        dozer1Command.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
         {
             this.DelayCall(1f, delegate
             {
                 this.AttackMoveToPoint(this.player1Infantry, this.GetLocation("L_obj2_2").position, false, null, null, 0f);
             });
         };
-        unitCommand.targetUnit = this.GetUnitByName("DestroyableHedge05 (2)");
-        unitCommand2.targetUnit = this.GetUnitByName("DestroyableHedge05 (3)");
-        this.AddTestCommand(this.dozer1, unitCommand, false);
-        this.AddTestCommand(this.dozer2, unitCommand2, false);
+        dozer1Command.targetUnit = this.GetUnitByName("DestroyableHedge05 (2)");
+        dozer2Command.targetUnit = this.GetUnitByName("DestroyableHedge05 (3)");
+        this.AddTestCommand(this.dozer1, dozer1Command, false);
+        this.AddTestCommand(this.dozer2, dozer2Command, false);
     }
 
     internal override void OnUnitGroupWipedOut(UnitGroup unitGroup)
@@ -197,20 +197,20 @@ public class AL02Test : MissionTest
 
     internal override void OnMarkerDestroyed(Marker marker)
     {
-        // num ends as the index of the first marker location containing the destroyed marker, in
-        // the order added in OnServerStart. If no location matches, num ends at 7 and no case
-        // below handles it.
-        int num = 0;
+        // markerIndex ends as the index of the first marker location containing the destroyed
+        // marker, in the order added in OnServerStart. If no location matches, markerIndex ends at
+        // 7 and no case below handles it.
+        int markerIndex = 0;
         foreach (Location location in this.markerLocations)
         {
             if (location.IsInLocation(marker.position))
             {
                 break;
             }
-            num++;
+            markerIndex++;
         }
 
-        switch (num)
+        switch (markerIndex)
         {
             // Index 0 is L_obj1_1. After a 5 second pause, infantry go via L_spawn1_safety, and
             // only then on to L_obj1_2 (index 1).
@@ -238,9 +238,9 @@ public class AL02Test : MissionTest
                 combinedUnits.AddRange(this.player1Infantry);
                 combinedUnits.AddRange(this.player1CombatVehicles);
 
-                UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
-                UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.Demolish);
-                unitCommand.CompletionDelegate = delegate
+                UnitCommand dozer1Command = new UnitCommand(UnitCommandType.Demolish);
+                UnitCommand dozer2Command = new UnitCommand(UnitCommandType.Demolish);
+                dozer1Command.CompletionDelegate = delegate
                 {
                     this.DelayCall(5f, delegate
                     {
@@ -250,10 +250,10 @@ public class AL02Test : MissionTest
                         }, 5f);
                     });
                 };
-                unitCommand.targetUnit = this.GetUnitByName("DestroyableHedge03");
-                unitCommand2.targetUnit = this.GetUnitByName("DestroyableHedge04");
-                this.AddTestCommand(this.dozer1, unitCommand, false);
-                this.AddTestCommand(this.dozer2, unitCommand2, false);
+                dozer1Command.targetUnit = this.GetUnitByName("DestroyableHedge03");
+                dozer2Command.targetUnit = this.GetUnitByName("DestroyableHedge04");
+                this.AddTestCommand(this.dozer1, dozer1Command, false);
+                this.AddTestCommand(this.dozer2, dozer2Command, false);
                 break;
             }
             case 5:
@@ -273,9 +273,9 @@ public class AL02Test : MissionTest
         combinedUnits.AddRange(this.player1Infantry);
         combinedUnits.AddRange(this.player1CombatVehicles);
 
-        UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
-        UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.Demolish);
-        unitCommand.CompletionDelegate = delegate
+        UnitCommand dozer1Command = new UnitCommand(UnitCommandType.Demolish);
+        UnitCommand dozer2Command = new UnitCommand(UnitCommandType.Demolish);
+        dozer1Command.CompletionDelegate = delegate
         {
             this.DelayCall(1f, delegate
             {
@@ -285,10 +285,10 @@ public class AL02Test : MissionTest
                 }, 5f);
             });
         };
-        unitCommand.targetUnit = this.GetUnitByName("DestroyableHedge06 (2)");
-        unitCommand2.targetUnit = this.GetUnitByName("DestroyableHedge06 (3)");
-        this.AddTestCommand(this.dozer1, unitCommand, false);
-        this.AddTestCommand(this.dozer2, unitCommand2, false);
+        dozer1Command.targetUnit = this.GetUnitByName("DestroyableHedge06 (2)");
+        dozer2Command.targetUnit = this.GetUnitByName("DestroyableHedge06 (3)");
+        this.AddTestCommand(this.dozer1, dozer1Command, false);
+        this.AddTestCommand(this.dozer2, dozer2Command, false);
     }
 
     /// <summary>
@@ -300,19 +300,19 @@ public class AL02Test : MissionTest
         List<ServerUnit> squad = new List<ServerUnit>();
         squad.AddRange(this.player1Infantry);
         squad.AddRange(this.player1CombatVehicles);
-        UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
-        UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.Demolish);
-        unitCommand.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
+        UnitCommand dozer1Command = new UnitCommand(UnitCommandType.Demolish);
+        UnitCommand dozer2Command = new UnitCommand(UnitCommandType.Demolish);
+        dozer1Command.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
         {
             this.DelayCall(1f, delegate
             {
                 this.AttackMoveToPoint(this.player1Infantry, this.GetLocation("L_obj2_1").position, false, null, null, 0f);
             });
         };
-        unitCommand.targetUnit = this.GetUnitByName("DestroyableHedge03 (10)");
-        unitCommand2.targetUnit = this.GetUnitByName("DestroyableHedge04 (10)");
-        this.AddTestCommand(this.dozer1, unitCommand, false);
-        this.AddTestCommand(this.dozer2, unitCommand2, false);
+        dozer1Command.targetUnit = this.GetUnitByName("DestroyableHedge03 (10)");
+        dozer2Command.targetUnit = this.GetUnitByName("DestroyableHedge04 (10)");
+        this.AddTestCommand(this.dozer1, dozer1Command, false);
+        this.AddTestCommand(this.dozer2, dozer2Command, false);
     }
 
     /// <summary>
@@ -325,9 +325,9 @@ public class AL02Test : MissionTest
         combinedUnits.AddRange(this.player1Infantry);
         combinedUnits.AddRange(this.player1CombatVehicles);
 
-        UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
-        UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.Demolish);
-        unitCommand.CompletionDelegate = delegate
+        UnitCommand dozer1Command = new UnitCommand(UnitCommandType.Demolish);
+        UnitCommand dozer2Command = new UnitCommand(UnitCommandType.Demolish);
+        dozer1Command.CompletionDelegate = delegate
         {
             this.DelayCall(1f, delegate
             {
@@ -337,10 +337,10 @@ public class AL02Test : MissionTest
                 }, 5f);
             });
         };
-        unitCommand.targetUnit = this.GetUnitByName("DestroyableHedge06 (4)");
-        unitCommand2.targetUnit = this.GetUnitByName("DestroyableHedge06 (5)");
-        this.AddTestCommand(this.dozer1, unitCommand, false);
-        this.AddTestCommand(this.dozer2, unitCommand2, false);
+        dozer1Command.targetUnit = this.GetUnitByName("DestroyableHedge06 (4)");
+        dozer2Command.targetUnit = this.GetUnitByName("DestroyableHedge06 (5)");
+        this.AddTestCommand(this.dozer1, dozer1Command, false);
+        this.AddTestCommand(this.dozer2, dozer2Command, false);
     }
 
     /// <summary>
@@ -348,19 +348,19 @@ public class AL02Test : MissionTest
     /// </summary>
     private void MarchForSecondArtillery(UnitGroup unitGroup)
     {
-        UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
-        UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.Demolish);
-        unitCommand.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
+        UnitCommand dozer1Command = new UnitCommand(UnitCommandType.Demolish);
+        UnitCommand dozer2Command = new UnitCommand(UnitCommandType.Demolish);
+        dozer1Command.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
         {
             this.DelayCall(1f, delegate
             {
                 this.AttackMoveToPoint(this.player1Infantry, this.GetLocation("L_autotestGather6").position, false, null, new UnitGroup.CommandDelegate(this.AssaultSecondArty), 5f);
             });
         };
-        unitCommand.targetUnit = this.GetUnitByName("DestroyableHedge05 (4)");
-        unitCommand2.targetUnit = this.GetUnitByName("DestroyableHedge05 (5)");
-        this.AddTestCommand(this.dozer1, unitCommand, false);
-        this.AddTestCommand(this.dozer2, unitCommand2, false);
+        dozer1Command.targetUnit = this.GetUnitByName("DestroyableHedge05 (4)");
+        dozer2Command.targetUnit = this.GetUnitByName("DestroyableHedge05 (5)");
+        this.AddTestCommand(this.dozer1, dozer1Command, false);
+        this.AddTestCommand(this.dozer2, dozer2Command, false);
     }
 
     /// <summary>
@@ -368,19 +368,19 @@ public class AL02Test : MissionTest
     /// </summary>
     private void AssaultSecondArty(UnitGroup unitGroup)
     {
-        UnitCommand unitCommand = new UnitCommand(UnitCommandType.Demolish);
-        UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.Demolish);
-        unitCommand.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
+        UnitCommand dozer1Command = new UnitCommand(UnitCommandType.Demolish);
+        UnitCommand dozer2Command = new UnitCommand(UnitCommandType.Demolish);
+        dozer1Command.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
         {
             this.DelayCall(1f, delegate
             {
                 this.AttackMoveToPoint(this.player1Infantry, this.GetLocation("L_obj3_2").position, false, null, new UnitGroup.CommandDelegate(this.AssaultTown), 5f);
             });
         };
-        unitCommand.targetUnit = this.GetUnitByName("DestroyableHedge05 (6)");
-        unitCommand2.targetUnit = this.GetUnitByName("DestroyableHedge05 (7)");
-        this.AddTestCommand(this.dozer1, unitCommand, false);
-        this.AddTestCommand(this.dozer2, unitCommand2, false);
+        dozer1Command.targetUnit = this.GetUnitByName("DestroyableHedge05 (6)");
+        dozer2Command.targetUnit = this.GetUnitByName("DestroyableHedge05 (7)");
+        this.AddTestCommand(this.dozer1, dozer1Command, false);
+        this.AddTestCommand(this.dozer2, dozer2Command, false);
     }
 
     /// <summary>
