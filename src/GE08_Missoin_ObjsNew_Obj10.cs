@@ -49,10 +49,10 @@ public class GE08_Obj9 : ObjectiveLogic
     /// </summary>
     private void onWaveFinishedAttacking(UnitGroup unitGroup)
     {
-        ServerUnit serverUnit = MissionHelper.instance.GetRandomCoreUnit(PlayerId.Player1, "L_Obj5");
-        if (serverUnit != null)
+        ServerUnit coreTarget = MissionHelper.instance.GetRandomCoreUnit(PlayerId.Player1, "L_Obj5");
+        if (coreTarget != null)
         {
-            AttackMoveToPoint(unitGroup.name, serverUnit.ServerPosition, MoveMode.Normal, onWaveFinishedAttacking);
+            AttackMoveToPoint(unitGroup.name, coreTarget.ServerPosition, MoveMode.Normal, onWaveFinishedAttacking);
         }
     }
 
@@ -339,16 +339,16 @@ public class GE08_Obj10 : ObjectiveLogic
                 // The search walks G_createRandomAttack_1, _2, ... until the first missing name,
                 // so a numbering gap hides every later group. Only the first wiped-out or empty
                 // group is refilled per tick because of the break.
-                for (int groupName = 1; GetUnitGroup("G_createRandomAttack_" + groupName) != null; groupName++)
+                for (int groupNumber = 1; GetUnitGroup("G_createRandomAttack_" + groupNumber) != null; groupNumber++)
                 {
-                    UnitGroup activeGroup = GetUnitGroup("G_createRandomAttack_" + groupName);
+                    UnitGroup activeGroup = GetUnitGroup("G_createRandomAttack_" + groupNumber);
                     if (activeGroup.isWipedOut || activeGroup.GetActiveUnitCount() < 1)
                     {
                         // Range(1, 3) picks spawn point 1 or 2 when this is the int overload with
                         // an exclusive upper bound, so any "L_Obj10_createIn_3" location would not
                         // be chosen.
-                        int i = Kite.ServerRandom.Range(1, 3);
-                        string locationName ="L_Obj10_createIn_" + i;
+                        int spawnPointNumber = Kite.ServerRandom.Range(1, 3);
+                        string locationName ="L_Obj10_createIn_" + spawnPointNumber;
                         if (GetLocation(locationName) != null)
                         { 
                             CreateRandomAttackGroup(activeGroup, locationName); 
@@ -382,11 +382,11 @@ public class GE08_Obj10 : ObjectiveLogic
 
     private UnitPrototype GetRandomUnitType()
     {
-        // With an exclusive upper bound, num falls in 1..99. Values 1 to 20 give tanks, about 20
+        // With an exclusive upper bound, roll falls in 1..99. Values 1 to 20 give tanks, about 20
         // percent of picks, and the rest give infantry. The default cases are reachable only if
         // the bounds change.
-        var num = Kite.ServerRandom.Range(1, 100);
-        if (num <= 20)
+        var roll = Kite.ServerRandom.Range(1, 100);
+        if (roll <= 20)
         {
             var chooseTanktype = Kite.ServerRandom.Range(1, 3);
             switch (chooseTanktype)
@@ -416,12 +416,12 @@ public class GE08_Obj10 : ObjectiveLogic
     /// Each time an attack order completes, the group is retargeted at a random core Player1 unit.
     /// The chain stops once no such unit remains.
     /// </summary>
-    private void onRandomGroupCompleatedAttacking(UnitGroup unitGroup)
+    private void onRandomGroupCompletedAttacking(UnitGroup unitGroup)
     {
-        ServerUnit serverUnit = MissionHelper.instance.GetRandomCoreUnit(PlayerId.Player1);//core target
-        if (serverUnit != null)
+        ServerUnit coreTarget = MissionHelper.instance.GetRandomCoreUnit(PlayerId.Player1);//core target
+        if (coreTarget != null)
         {
-            AttackMoveToPoint(unitGroup.name, serverUnit.ServerPosition, MoveMode.EdgeWalk, onRandomGroupCompleatedAttacking);
+            AttackMoveToPoint(unitGroup.name, coreTarget.ServerPosition, MoveMode.EdgeWalk, onRandomGroupCompletedAttacking);
         }
     }
 
@@ -435,10 +435,10 @@ public class GE08_Obj10 : ObjectiveLogic
         }
         Debug.Log(createGroup.name + " group has started attacking from location: " + locationToCreateIn);
 
-        ServerUnit serverUnit = MissionHelper.instance.GetRandomCoreUnit(PlayerId.Player1);//core target
-        if (serverUnit != null)
+        ServerUnit coreTarget = MissionHelper.instance.GetRandomCoreUnit(PlayerId.Player1);//core target
+        if (coreTarget != null)
         {
-            AttackMoveToPoint(createGroup.name, serverUnit.ServerPosition, MoveMode.EdgeWalk, onRandomGroupCompleatedAttacking);
+            AttackMoveToPoint(createGroup.name, coreTarget.ServerPosition, MoveMode.EdgeWalk, onRandomGroupCompletedAttacking);
         }
     }
 
