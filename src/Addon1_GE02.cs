@@ -69,8 +69,8 @@ public class Addon1_GE02 : Mission
 
     private void AddGrenadeToGroup(UnitGroup unitGroup)
     {
-        int j = 0;
-        int k = 0; 
+        int rifleOrSmgCount = 0;
+        int smgCount = 0; 
 
         for (int i = 0; i < unitGroup.units.Count; i++)
         {
@@ -78,20 +78,20 @@ public class Addon1_GE02 : Mission
 
             if (unit.prototype.subtype == Subtype.SMG || unit.prototype.subtype == Subtype.Rifle)
             {
-                j++;
+                rifleOrSmgCount++;
                 
                 // Every third rifle or SMG unit, counted together in list order, gets one grenade.
                 // Every second SMG gets an AT grenade, so an SMG can receive both.
-                if(j%3 == 0)
+                if(rifleOrSmgCount%3 == 0)
                 {
                     unit.state.resources.grenade = 1;
                 }
 
                 if (unit.prototype.subtype == Subtype.SMG)
                 {
-                    k++;
+                    smgCount++;
                     
-                    if(k%2 == 0)
+                    if(smgCount%2 == 0)
                     {
                         unit.state.resources.grenadeAT = 1;
                     }
@@ -157,76 +157,76 @@ public class Addon1_GE02 : Mission
         // Groups are sorted by substrings of their names. "obj1" is tested before "obj2" and
         // "obj3", and "mine" groups get no grenades. Only obj1 groups stay visible apart from
         // "heavyTeam"; later sectors, surrendering groups and ship groups start hidden.
-        foreach (UnitGroup helper in MonoBehaviourSingleton<GameLogic>.instance.unitGroups.Values)
+        foreach (UnitGroup group in MonoBehaviourSingleton<GameLogic>.instance.unitGroups.Values)
         {
             // Groups with no active units are skipped entirely and are never added to any list.
-            if (helper.GetActiveUnitCount(true, false) > 0)
+            if (group.GetActiveUnitCount(true, false) > 0)
             {
-                if (helper.name.Contains("obj1"))
+                if (group.name.Contains("obj1"))
                 {
-                    if(!helper.name.Contains("mine"))
+                    if(!group.name.Contains("mine"))
                     {
-                        AddGrenadeToGroup(helper);
+                        AddGrenadeToGroup(group);
                     }
 
-                    if (helper.name.Contains("left"))
+                    if (group.name.Contains("left"))
                     {
-                        obj1LeftSide.Add(helper);
+                        obj1LeftSide.Add(group);
                     }
-                    else if (helper.name.Contains("right"))
+                    else if (group.name.Contains("right"))
                     {
-                        obj1RightSide.Add(helper);
+                        obj1RightSide.Add(group);
                     }
-                    else if (helper.name.Contains("heavyTeam"))
+                    else if (group.name.Contains("heavyTeam"))
                     {
-                        helper.ShowUnitGroup(false);
+                        group.ShowUnitGroup(false);
                     }
                 }
-                else if (helper.name.Contains("obj2"))
+                else if (group.name.Contains("obj2"))
                 {
-                    if (!helper.name.Contains("mine"))
+                    if (!group.name.Contains("mine"))
                     {
-                        AddGrenadeToGroup(helper);
+                        AddGrenadeToGroup(group);
                     }
 
-                    if (helper.name.Contains("left"))
+                    if (group.name.Contains("left"))
                     {
-                        obj2LeftSide.Add(helper);
+                        obj2LeftSide.Add(group);
                     }
-                    else if (helper.name.Contains("middle"))
+                    else if (group.name.Contains("middle"))
                     {
-                        obj2Middle.Add(helper);
+                        obj2Middle.Add(group);
                     }
-                    else if (helper.name.Contains("right"))
+                    else if (group.name.Contains("right"))
                     {
-                        obj2RightSide.Add(helper);
+                        obj2RightSide.Add(group);
                     }
-                    helper.ShowUnitGroup(false);
+                    group.ShowUnitGroup(false);
                 }
-                else if (helper.name.Contains("obj3"))
+                else if (group.name.Contains("obj3"))
                 {
-                    if (!helper.name.Contains("mine"))
+                    if (!group.name.Contains("mine"))
                     {
-                        AddGrenadeToGroup(helper);
+                        AddGrenadeToGroup(group);
                     }
 
-                    if (helper.name.Contains("park"))
+                    if (group.name.Contains("park"))
                     {
-                        obj3Park.Add(helper);
+                        obj3Park.Add(group);
                     }
-                    else if (helper.name.Contains("temple"))
+                    else if (group.name.Contains("temple"))
                     {
-                        obj3Temple.Add(helper);
+                        obj3Temple.Add(group);
                     }
-                    helper.ShowUnitGroup(false);
+                    group.ShowUnitGroup(false);
                 }
-                else if (helper.name.Contains("surrendering"))
+                else if (group.name.Contains("surrendering"))
                 {
-                    helper.ShowUnitGroup(false);
+                    group.ShowUnitGroup(false);
                 }
-                else if (helper.name.Contains("ship"))
+                else if (group.name.Contains("ship"))
                 {
-                    helper.ShowUnitGroup(false);
+                    group.ShowUnitGroup(false);
                 }
             }
         }
@@ -254,9 +254,9 @@ public class Addon1_GE02 : Mission
                 {
                     if (j == 1)
                     {
-                        ServerUnit GB_Smg = CreateUnit(GB_SMG, obj1_buildings[i].ServerPosition, PlayerId.Player2);
-                        GB_Smg.state.resources.grenadeAT = 1;
-                        TeleportUnitInUnit(GB_Smg, obj1_buildings[i]);
+                        ServerUnit smgUnit = CreateUnit(GB_SMG, obj1_buildings[i].ServerPosition, PlayerId.Player2);
+                        smgUnit.state.resources.grenadeAT = 1;
+                        TeleportUnitInUnit(smgUnit, obj1_buildings[i]);
                     }
                     else
                     {
@@ -281,9 +281,9 @@ public class Addon1_GE02 : Mission
                 {
                     if (j == 1)
                     {
-                        ServerUnit GB_Smg = CreateUnit(GB_SMG, obj2_buildings[i].ServerPosition, PlayerId.Player2);
-                        GB_Smg.state.resources.grenadeAT = 1;
-                        TeleportUnitInUnit(GB_Smg, obj2_buildings[i]);
+                        ServerUnit smgUnit = CreateUnit(GB_SMG, obj2_buildings[i].ServerPosition, PlayerId.Player2);
+                        smgUnit.state.resources.grenadeAT = 1;
+                        TeleportUnitInUnit(smgUnit, obj2_buildings[i]);
                     }
                     else
                     {
@@ -308,9 +308,9 @@ public class Addon1_GE02 : Mission
                 {
                     if (j == 1)
                     {
-                        ServerUnit GB_Smg = CreateUnit(GB_SMG, obj3_buildings[i].ServerPosition, PlayerId.Player2);
-                        GB_Smg.state.resources.grenadeAT = 1;
-                        TeleportUnitInUnit(GB_Smg, obj3_buildings[i]);
+                        ServerUnit smgUnit = CreateUnit(GB_SMG, obj3_buildings[i].ServerPosition, PlayerId.Player2);
+                        smgUnit.state.resources.grenadeAT = 1;
+                        TeleportUnitInUnit(smgUnit, obj3_buildings[i]);
                     }
                     else
                     {
@@ -370,19 +370,19 @@ public class Addon1_GE02 : Mission
     {
         SetArtillerySupport(PlayerId.Player2, 100);
 
-        UnitGroup helper = GetUnitGroup("G_Ivanhoe");
+        UnitGroup ivanhoeGroup = GetUnitGroup("G_Ivanhoe");
 
         // Challenge mode removes the standard ship and uses the challenge cannons; otherwise the
         // challenge ship is removed. Exactly one ship remains.
         if (GetCurrentChallenge() == ChallengeType.First)
         {
-            RemoveUnit(helper.GetUnitByName("Hms_Ivanhoe"));
+            RemoveUnit(ivanhoeGroup.GetUnitByName("Hms_Ivanhoe"));
             ConfigureArtillerySupport(PlayerId.Player2, 1000, 2, navalCannonsChallangeMode);
 
         }
         else
         {
-            RemoveUnit(helper.GetUnitByName("Hms_Ivanhoe_ChallangeMode"));
+            RemoveUnit(ivanhoeGroup.GetUnitByName("Hms_Ivanhoe_ChallangeMode"));
             ConfigureArtillerySupport(PlayerId.Player2, 1000, 2, navalCannons);
         }
     }
@@ -394,18 +394,18 @@ public class Addon1_GE02 : Mission
         cutsceneCamera.ZoomTo(0.0f, 0.0f);
         cutsceneCamera.TurnTo(-100.0f, 0.0f);
 
-        List<ServerUnit> tempList = new List<ServerUnit>();
+        List<ServerUnit> cameraSnapUnits = new List<ServerUnit>();
 
-        foreach(ServerUnit helper in GetUnitGroup("G_player1_Core").units )
+        foreach(ServerUnit unit in GetUnitGroup("G_player1_Core").units )
         {
-            if(helper.name.Contains("CameraSnap"))
+            if(unit.name.Contains("CameraSnap"))
             {
-               tempList.Add(helper);
+               cameraSnapUnits.Add(unit);
             }
         }
 
         // The camera follows only core units whose names contain "CameraSnap".
-        cutsceneCamera.FollowUnits(tempList, 0.0f);
+        cutsceneCamera.FollowUnits(cameraSnapUnits, 0.0f);
 
         StartTimer("StartingCutScene_MoveUnits", 4.0f);
         StartTimer("StartingCutScene_StartingChatters", 10f);
@@ -518,43 +518,43 @@ public class Addon1_GE02 : Mission
             {
                 int randomDeciderFighter = Kite.ServerRandom.Range(0, 101);
 
-                ServerUnit helper;
-                int locationRandomDecider = 0;
-                UnitPrototype tempProt;
+                ServerUnit plane;
+                int routeIndex = 0;
+                UnitPrototype planePrototype;
 
                 // Range(0, 101) gives 0..100. Values 0..30 choose the bomber, about 31 in 101, and
                 // the rest choose the tactical bomber.
                 switch (randomDeciderFighter > 30 ? 0 : 1)
                 {
                     case 0:
-                        tempProt = germanTacbomber;
+                        planePrototype = germanTacbomber;
                         break;
 
                     case 1:
-                        tempProt = germanBomber;
+                        planePrototype = germanBomber;
                         break;
 
                     default:
-                        tempProt = germanTacbomber;
+                        planePrototype = germanTacbomber;
                         break;
                 }
 
                 // A route index from 1 to 5; the same index picks both the creation point and the
                 // matching end point.
-                locationRandomDecider = Kite.ServerRandom.Range(1, 6);
+                routeIndex = Kite.ServerRandom.Range(1, 6);
 
-                helper = CreateUnit(tempProt, "L_player3_airCreation_" + locationRandomDecider.ToString(), PlayerId.Player3);
+                plane = CreateUnit(planePrototype, "L_player3_airCreation_" + routeIndex.ToString(), PlayerId.Player3);
 
                 // If the end location is missing, the error is logged and the plane stays where it
                 // was spawned.
                 try
                 {
-                    Location loc = MonoBehaviourSingleton<GameLogic>.instance.GetLocation("L_player3_airEnd_" + locationRandomDecider.ToString());
+                    Location loc = MonoBehaviourSingleton<GameLogic>.instance.GetLocation("L_player3_airEnd_" + routeIndex.ToString());
 
                     UnitCommand command = new UnitCommand(UnitCommandType.MoveToPoint);
                     command.targetPoint = loc.position;
                     command.flags = CommandFlags.Internal;
-                    helper.ExecuteCommand(command);
+                    plane.ExecuteCommand(command);
                 }
                 catch (Exception e)
                 {
@@ -596,11 +596,11 @@ public class Addon1_GE02 : Mission
 
     private void StartAirPlaneFormation()
     {
-        ServerUnit helper = null;
+        ServerUnit plane = null;
 
         for (int i = 1; i < 4; i++ )
         {
-            helper = CreateUnit(germanTacbomber, "L_player3_startStuka_" + i.ToString(), PlayerId.Player3);
+            plane = CreateUnit(germanTacbomber, "L_player3_startStuka_" + i.ToString(), PlayerId.Player3);
 
             try
             {
@@ -609,7 +609,7 @@ public class Addon1_GE02 : Mission
                 UnitCommand command = new UnitCommand(UnitCommandType.MoveToPoint);
                 command.targetPoint = loc.position;
                 command.flags = CommandFlags.Internal;
-                helper.ExecuteCommand(command);
+                plane.ExecuteCommand(command);
             }
             catch (Exception e)
             {
@@ -781,7 +781,7 @@ public class Addon1_GE02 : Mission
 
     private ServerUnit GetRandomVisibleCoreUnit(PlayerId player)
     {
-        List<ServerUnit> list = new List<ServerUnit>();
+        List<ServerUnit> candidates = new List<ServerUnit>();
 
         foreach (ServerUnit current in MonoBehaviourSingleton<GameLogic>.instance.activeServerUnits)
         {
@@ -797,7 +797,7 @@ public class Addon1_GE02 : Mission
                             {
                                 if (current.IsInfantry() || current.IsGroundVehicle())
                                 {
-                                    list.Add(current);
+                                    candidates.Add(current);
                                 }
                             }
                         }
@@ -807,9 +807,9 @@ public class Addon1_GE02 : Mission
         }
 
         IComparer<ServerUnit> comparer = new UnitComparer();
-        list.Sort(comparer);
+        candidates.Sort(comparer);
 
-        if (list.Count == 0)
+        if (candidates.Count == 0)
         {
             return null;
         }
@@ -817,9 +817,9 @@ public class Addon1_GE02 : Mission
         // Picks among the first three after sorting, or fewer if the list is shorter. With 5
         // candidates Range(0, 3) yields 0, 1 or 2, assuming the upper bound is exclusive as with
         // UnityEngine.Random's int overload; with 1 candidate it always yields index 0.
-        int num = Kite.ServerRandom.Range(0, Mathf.Min(3, list.Count));
+        int pick = Kite.ServerRandom.Range(0, Mathf.Min(3, candidates.Count));
 
-        return list[num];
+        return candidates[pick];
     }
 
     private bool IvanhoeShoot()
