@@ -12,7 +12,7 @@ using Kite;
 public partial class InGameUI : MetaGameSingleton<InGameUI> {
 
 #region glow UI
-	void DrawWatercraftLandingGhotsts()
+	void DrawWatercraftLandingGhosts()
 	{
 		UnitCommand command = new UnitCommand(UnitCommandType.UnloadToPoint){
 			targetPoint = MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos
@@ -32,7 +32,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 		// cleared.
 		if (needWatercraftLandingGhosts)
 		{
-			DrawWatercraftLandingGhotsts();
+			DrawWatercraftLandingGhosts();
 			needWatercraftLandingGhosts = false;
 		}
 		
