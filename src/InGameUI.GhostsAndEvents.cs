@@ -137,18 +137,18 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 				if (unit.currentDriver.prototype.type != DriverType.NavalDriver) continue;
 				command = unit.currentDriver.currentCommand.command;
 
-				MovementGroup movementGroup2 = MovementGroup.CreateGhosts(new List<ServerUnit> { unit }
+				MovementGroup unitGhostGroup = MovementGroup.CreateGhosts(new List<ServerUnit> { unit }
 						, command
 						, MonoBehaviourSingletonEditMode<TerrainManager>.Instance.blockMapForGhost);
-				movementGroup2.ShowGhostMembers(1.0f);
+				unitGhostGroup.ShowGhostMembers(1.0f);
 			}
 		}
 
 		// ghost for turn command to point
 		else if (isTurning) {
 			foreach (ServerUnit unit in serverUnits) {
-				List<ServerUnit> serverUnits2 = new List<ServerUnit>();
-				serverUnits2.Add(unit);
+				List<ServerUnit> turningUnits = new List<ServerUnit>();
+				turningUnits.Add(unit);
 
 				// Each unit gets its own ghost that stays at its position and faces the cursor,
 				// rather than one group formation.
@@ -156,10 +156,10 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 				command.targetPoint = unit.ServerPosition;
 				command.direction = Angle.FromDir(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos - unit.ServerPosition).degrees;
 
-				MovementGroup movementGroup1 = MovementGroup.CreateGhosts(serverUnits2
+				MovementGroup unitGhostGroup = MovementGroup.CreateGhosts(turningUnits
 						, command
 						, MonoBehaviourSingletonEditMode<TerrainManager>.Instance.blockMapForGhost);
-				movementGroup1.ShowGhostMembers(1.0f);
+				unitGhostGroup.ShowGhostMembers(1.0f);
 			}
 		}
 
@@ -178,20 +178,20 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 				command.reverseMode = ReverseMode.ForceReverse;
 			}
 
-			MovementGroup movementGroup1 = MovementGroup.CreateGhosts(serverUnits
+			MovementGroup ghostGroup = MovementGroup.CreateGhosts(serverUnits
 					, command
 					, MonoBehaviourSingletonEditMode<TerrainManager>.Instance.blockMapForGhost);
-			movementGroup1.ShowGhostMembers(1.0f);
+			ghostGroup.ShowGhostMembers(1.0f);
 
 			// The arrow material changes only when the formation mode changes; a mode with no
 			// matching entry in formationArrowMaterials falls back to directionArrowMaterial.
-			MovementGroup.FormationMode newGhostFormationMode = command.useLineFormation ? movementGroup1.GetFormationMode() : MovementGroup.FormationMode.None;
+			MovementGroup.FormationMode newGhostFormationMode = command.useLineFormation ? ghostGroup.GetFormationMode() : MovementGroup.FormationMode.None;
 			if (ghostFormationMode != newGhostFormationMode) {
 				ghostFormationMode = newGhostFormationMode;
 				int formationModeIndex = (int)newGhostFormationMode;
-				Material tempMaterial = formationModeIndex >= 0 && formationArrowMaterials.Length > formationModeIndex ?  formationArrowMaterials[formationModeIndex] : directionArrowMaterial;
-				if (tempMaterial != null && primaryDirectionArrow != null) {
-					primaryDirectionArrow.material = tempMaterial;
+				Material arrowMaterial = formationModeIndex >= 0 && formationArrowMaterials.Length > formationModeIndex ?  formationArrowMaterials[formationModeIndex] : directionArrowMaterial;
+				if (arrowMaterial != null && primaryDirectionArrow != null) {
+					primaryDirectionArrow.material = arrowMaterial;
 				}
 			}
 		}
@@ -469,22 +469,22 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 			Vector3 diff = pos-lastPos;
 			Vector3 dir = diff.normalized;
 			float len = diff.magnitude;
-			int overdraw = 0;
+			int step = 0;
 			// Splits each segment into steps of 1 world unit, each raised onto the ground or water
 			// by 0.1, so the line follows the terrain; e.g. a 3.4-long segment gets vertices at 0,
 			// 1, 2, 3 and 3.4.
 			while (true)
 			{
-				float dist = overdraw * 1f;
+				float dist = step * 1f;
 				bool toEnd = false;
 				if (dist > len)
 				{
 					toEnd = true;
 					dist = len;
 				}
-				Vector3 m = TerrainManager.AlignToGroundOrWater(lastPos + dir * dist, 0.1f);
+				Vector3 groundPoint = TerrainManager.AlignToGroundOrWater(lastPos + dir * dist, 0.1f);
 				
-				verts.Add(m);
+				verts.Add(groundPoint);
 				colors.Add(new Color(1, 1, 1, 1));
 				// V holds the distance along the segment, so a tiling line texture repeats once
 				// per world unit.
@@ -493,7 +493,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 				// Vertices are chained in pairs for MeshTopology.Lines; each segment's first vertex
 				// sits on the previous segment's end point and is not linked back to it, so the
 				// segments join without a gap.
-				if (overdraw > 0)
+				if (step > 0)
 				{
 					indices.Add(vertIndex - 1);
 					indices.Add(vertIndex);
@@ -504,7 +504,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 				{
 					break;
 				}
-				overdraw++;
+				step++;
 			}
 			lastPos = pos;
 		}
@@ -564,8 +564,8 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 		Player player = MonoBehaviourSingleton<GameLogic>.instance.GetLocalPlayer();
 		if (!player)
 			return;
-		int p = player.prestige;
-		if (currentPrestige != p)
+		int prestige = player.prestige;
+		if (currentPrestige != prestige)
 		{
 			// currentPrestige of -1 means no value shown yet, so the panel is turned on when the
 			// first value arrives.
@@ -573,8 +573,8 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 			{
 				prestigePanel.SetActive(true);
 			}
-			currentPrestige = p;
-			this.prestigeText.text = p.ToString();
+			currentPrestige = prestige;
+			this.prestigeText.text = prestige.ToString();
 		}
 	}
 
@@ -584,10 +584,10 @@ public partial class InGameUI : MetaGameSingleton<InGameUI> {
 						(MetaGameSingleton<MetaGame>.instance.gameState == MetaGame.GameState.GamePlay || MetaGameSingleton<MetaGame>.instance.gameState == MetaGame.GameState.InGameMenu);
 		// The pause panel is hidden while an active countdown is on screen, even when the game is
 		// paused.
-		bool showGamePauseThing = isPaused && (!countdownTimer || !countdownTimer.isActive);
-		pausedFeedbackPanel.SetActive(showGamePauseThing);
-		playButton.SetActive(showGamePauseThing);
-		pauseButton.SetActive(!showGamePauseThing);
+		bool showPausedPanel = isPaused && (!countdownTimer || !countdownTimer.isActive);
+		pausedFeedbackPanel.SetActive(showPausedPanel);
+		playButton.SetActive(showPausedPanel);
+		pauseButton.SetActive(!showPausedPanel);
 	}
 
 	public void OnPauseButtonPressed()
