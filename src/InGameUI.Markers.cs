@@ -44,10 +44,10 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		{
 			referenceFlag |= BlockMap.EBlockFlag.Land;
 		}
-		// flag is true when the cursor ground blocks the full selection; flag2 is true when it
-		// blocks even infantry.
-		bool flag = !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.IsSurfaceWalkable(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, referenceFlag);
-		bool flag2 = !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.IsSurfaceWalkable(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, BlockMap.EBlockFlag.RestrictInfantry);
+		// blocksSelection is true when the cursor ground blocks the full selection; blocksInfantry is
+		// true when it blocks even infantry.
+		bool blocksSelection = !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.IsSurfaceWalkable(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, referenceFlag);
+		bool blocksInfantry = !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.IsSurfaceWalkable(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, BlockMap.EBlockFlag.RestrictInfantry);
 		// On naval levels only the map edge and the outer map area block the order; surface
 		// walkability is not checked there.
 		if (MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel)
@@ -63,13 +63,13 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		{
 			// The ground lets infantry through but stops the vehicles or armor in a mixed
 			// selection, so the more specific vehicle cursor is shown.
-			if (!flag2 && flag && selectedInfantryUnitCount > 0 && (selectedVehicleCount > 0 || selectedArmorCount > 0))
+			if (!blocksInfantry && blocksSelection && selectedInfantryUnitCount > 0 && (selectedVehicleCount > 0 || selectedArmorCount > 0))
 			{
 				SetCursor(CursorState.BlockVehicle, false);
 				needWatercraftLandingGhosts = false;
 				return true;
 			}
-			if (MonoBehaviourSingleton<GameInput>.instance.mapEdgeHit || flag)
+			if (MonoBehaviourSingleton<GameInput>.instance.mapEdgeHit || blocksSelection)
 			{
 				SetCursor(CursorState.Block, false);
 				needWatercraftLandingGhosts = false;
@@ -117,25 +117,25 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		{
 			playerNameText.text = Multiplayer.instance.GetPlayerOrComputerName(targetUnit.state.player);
 		}
-		Vector2 v = RectTransformUtility.WorldToScreenPoint(CameraControl.main, targetUnit.ServerPosition);
-		Vector2 v2;
+		Vector2 labelPosition = RectTransformUtility.WorldToScreenPoint(CameraControl.main, targetUnit.ServerPosition);
+		Vector2 labelOffset;
 		if (targetUnit.prototype.type == UnitType.Infantry)
 		{
-			v2 = FeedbackPrototype.instance.ui.infantryPlayerNameLabelOffset;
+			labelOffset = FeedbackPrototype.instance.ui.infantryPlayerNameLabelOffset;
 		}
 		else if (targetUnit.IsBuilding())
 		{
-			v2 = FeedbackPrototype.instance.ui.buildingPlayerNameLabelOffset;
+			labelOffset = FeedbackPrototype.instance.ui.buildingPlayerNameLabelOffset;
 		}
 		else
 		{
-			v2 = FeedbackPrototype.instance.ui.vehiclePlayerNameLabelOffset;
+			labelOffset = FeedbackPrototype.instance.ui.vehiclePlayerNameLabelOffset;
 		}
 		// The offsets are defined for a 1080-pixel-high screen and scaled to the camera height.
 		// Example: at 2160 px the factor is 2, so an offset of (0, 40) becomes (0, 80).
-		float num = (float)CameraControl.main.pixelHeight / 1080f;
-		v += v2 * num;
-		playerNameLabel.transform.position = v;
+		float screenScale = CameraControl.main.pixelHeight / 1080f;
+		labelPosition += labelOffset * screenScale;
+		playerNameLabel.transform.position = labelPosition;
 		playerNameLabel.SetActive(true);
 	}
 
@@ -155,8 +155,8 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 				// In controller mode the left-stick direction is rotated by the camera yaw and
 				// stretched to the maximum drag length from the cursor, because there is no drag
 				// start point.
-				Vector3 vector = Vec2.Rotate(MonoBehaviourSingleton<Controller>.instance.lStickDir, MonoBehaviourSingleton<CameraControl>.instance.currentYawAngle.degrees);
-				DrawFormationDirectionLine(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos + MovementGroup.GetMaximumFormationDragLength() * vector, maxLineLength);
+				Vector3 stickDirection = Vec2.Rotate(MonoBehaviourSingleton<Controller>.instance.lStickDir, MonoBehaviourSingleton<CameraControl>.instance.currentYawAngle.degrees);
+				DrawFormationDirectionLine(MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos, MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos + MovementGroup.GetMaximumFormationDragLength() * stickDirection, maxLineLength);
 			}
 			else
 			{
@@ -178,9 +178,9 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 			if (MonoBehaviourSingleton<Controller>.instance.isControllerMode)
 			{
 				isCommandAttackTurnWithDir = MonoBehaviourSingleton<GameInput>.instance.dragMode == GameInput.DragMode.CommandAttackTurnWithDir;
-				Vector3 vector2 = Vec2.Rotate(MonoBehaviourSingleton<Controller>.instance.lStickDir, MonoBehaviourSingleton<CameraControl>.instance.currentYawAngle.degrees);
+				Vector3 stickDirection = Vec2.Rotate(MonoBehaviourSingleton<Controller>.instance.lStickDir, MonoBehaviourSingleton<CameraControl>.instance.currentYawAngle.degrees);
 				startPos = MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos;
-				targetPos = MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos + MovementGroup.GetMaximumFormationDragLength() * vector2;
+				targetPos = MonoBehaviourSingleton<GameInput>.instance.currentTerrainPos + MovementGroup.GetMaximumFormationDragLength() * stickDirection;
 			}
 			else
 			{
@@ -197,11 +197,11 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 				// The first module whose first gunner fires torpedoes sets the firing arc. The
 				// arrow angle is taken relative to the hull, clamped to that gunner's limits, then
 				// turned back to world space.
-				int num = 0;
-				int num2 = directionArrow.owner.prototype.moduleMap.Length;
-				while (num < num2)
+				int moduleIndex = 0;
+				int moduleCount = directionArrow.owner.prototype.moduleMap.Length;
+				while (moduleIndex < moduleCount)
 				{
-					UnitPrototype module = directionArrow.owner.prototype.moduleMap[num].module;
+					UnitPrototype module = directionArrow.owner.prototype.moduleMap[moduleIndex].module;
 					if (module.gunners.Length != 0 && module.gunners[0].weapon.projectiles.Length != 0 && module.gunners[0].weapon.projectiles[0].ammo == AmmoType.Torpedo)
 					{
 						Angle angle = Angle.FromDegrees(dir) - directionArrow.owner.ServerYaw;
@@ -209,7 +209,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 						directionArrow.marker.rotation = directionArrow.owner.ServerYaw + angle;
 						break;
 					}
-					num++;
+					moduleIndex++;
 				}
 			}
 			else
@@ -227,48 +227,48 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 	private void UpdateRangeConeOfHighlightedDeployedHeavyGuns()
 	{
 		List<Unit> highlightedHeavyGuns = new List<Unit>();
-		List<Unit> list = (from u in MonoBehaviourSingleton<GameLogic>.instance.activeClientUnits
+		List<Unit> deployedHeavyGuns = (from u in MonoBehaviourSingleton<GameLogic>.instance.activeClientUnits
 			where u != null && u.prototype.auxType == AuxiliaryType.DeployedHeavyGun
 			select u).ToList();
-		foreach (Unit deployedMGUnit in list)
+		foreach (Unit deployedMGUnit in deployedHeavyGuns)
 		{
 			// The first crew unit owns the new cone; a gun with no crew gets no cone.
-			Unit unit = ((deployedMGUnit.GetCrewUnits().Count > 0) ? deployedMGUnit.GetCrewUnits()[0] : null);
-			bool flag = (MonoBehaviourSingleton<GameInput>.instance.altKeyPressed || deployedMGUnit.isHighlighted) && deployedMGUnit.IsVisibleByLocalPlayer();
-			bool flag2 = flag && unit != null;
-			DirectionArrow directionArrow = directionArrows.Find((DirectionArrow d) => d.owner == deployedMGUnit);
-			DirectionArrow directionArrow2 = directionArrows.Find((DirectionArrow d) => d.owner == unit);
-			if (!flag2)
+			Unit crewUnit = ((deployedMGUnit.GetCrewUnits().Count > 0) ? deployedMGUnit.GetCrewUnits()[0] : null);
+			bool isShown = (MonoBehaviourSingleton<GameInput>.instance.altKeyPressed || deployedMGUnit.isHighlighted) && deployedMGUnit.IsVisibleByLocalPlayer();
+			bool needsCone = isShown && crewUnit != null;
+			DirectionArrow gunArrow = directionArrows.Find((DirectionArrow d) => d.owner == deployedMGUnit);
+			DirectionArrow crewArrow = directionArrows.Find((DirectionArrow d) => d.owner == crewUnit);
+			if (!needsCone)
 			{
 				continue;
 			}
 			highlightedHeavyGuns.Add(deployedMGUnit);
 			// A cone is added only when neither the gun nor its crew already owns an arrow, which
 			// prevents a duplicate cone each frame.
-			if (directionArrow == null && directionArrow2 == null)
+			if (gunArrow == null && crewArrow == null)
 			{
-				directionArrow = AddRangeConeMarkerToHeavyGun(unit);
-				rangeConeArrowOfHighlightedDeployedHeavyGuns.Add(directionArrow);
+				gunArrow = AddRangeConeMarkerToHeavyGun(crewUnit);
+				rangeConeArrowOfHighlightedDeployedHeavyGuns.Add(gunArrow);
 			}
 		}
-		foreach (DirectionArrow item in directionArrows.Where((DirectionArrow d) => highlightedHeavyGuns.Contains(d.owner)))
+		foreach (DirectionArrow arrow in directionArrows.Where((DirectionArrow d) => highlightedHeavyGuns.Contains(d.owner)))
 		{
-			item.marker.position = item.owner.ServerPosition;
-			item.marker.rotation = item.owner.ServerYaw;
+			arrow.marker.position = arrow.owner.ServerPosition;
+			arrow.marker.rotation = arrow.owner.ServerYaw;
 		}
 		// Walks backwards so RemoveAt does not skip entries.
-		for (int num = rangeConeArrowOfHighlightedDeployedHeavyGuns.Count - 1; num >= 0; num--)
+		for (int i = rangeConeArrowOfHighlightedDeployedHeavyGuns.Count - 1; i >= 0; i--)
 		{
-			DirectionArrow directionArrow3 = rangeConeArrowOfHighlightedDeployedHeavyGuns[num];
-			if (directionArrow3 == null)
+			DirectionArrow coneArrow = rangeConeArrowOfHighlightedDeployedHeavyGuns[i];
+			if (coneArrow == null)
 			{
-				rangeConeArrowOfHighlightedDeployedHeavyGuns.RemoveAt(num);
+				rangeConeArrowOfHighlightedDeployedHeavyGuns.RemoveAt(i);
 			}
-			else if (directionArrow3.owner == null || directionArrow3.owner.serverUnit.IsDeadOrDestroyed || !highlightedHeavyGuns.Contains(directionArrow3.owner))
+			else if (coneArrow.owner == null || coneArrow.owner.serverUnit.IsDeadOrDestroyed || !highlightedHeavyGuns.Contains(coneArrow.owner))
 			{
-				rangeConeArrowOfHighlightedDeployedHeavyGuns.RemoveAt(num);
-				directionArrows.Remove(directionArrow3);
-				MonoBehaviourSingletonEditMode<DecalManager>.Instance.RemoveDecal(directionArrow3.marker);
+				rangeConeArrowOfHighlightedDeployedHeavyGuns.RemoveAt(i);
+				directionArrows.Remove(coneArrow);
+				MonoBehaviourSingletonEditMode<DecalManager>.Instance.RemoveDecal(coneArrow.marker);
 			}
 		}
 	}
@@ -297,63 +297,63 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 	/// </summary>
 	private void DrawFormationDirectionLine(Vector3 startPos, Vector3 targetPos, float maxLength = -1f)
 	{
-		if ((bool)formationLineMaterial && (bool)formationLineMesh)
+		if (formationLineMaterial && formationLineMesh)
 		{
 			if (maxLength < 0f)
 			{
 				maxLength = MovementGroup.GetMaximumFormationDragLength();
 			}
 			// Reverse mode swaps the ends, so the drawing runs from the target back to the start.
-			Vector3 vector = ((formationLineMode == FormationLineMode.Reverse) ? targetPos : startPos);
-			Vector3 vector2 = ((formationLineMode == FormationLineMode.Reverse) ? startPos : targetPos);
-			List<Vector3> list = new List<Vector3>();
-			List<Color> list2 = new List<Color>();
-			List<Vector2> list3 = new List<Vector2>();
-			List<int> list4 = new List<int>();
-			Vector3 vector3 = vector2 - vector;
-			Vector3 normalized = vector3.normalized;
-			float num = Mathf.Min(vector3.magnitude, maxLength);
-			int num2 = 0;
+			Vector3 lineStart = ((formationLineMode == FormationLineMode.Reverse) ? targetPos : startPos);
+			Vector3 lineEnd = ((formationLineMode == FormationLineMode.Reverse) ? startPos : targetPos);
+			List<Vector3> vertices = new List<Vector3>();
+			List<Color> colors = new List<Color>();
+			List<Vector2> uvs = new List<Vector2>();
+			List<int> indices = new List<int>();
+			Vector3 line = lineEnd - lineStart;
+			Vector3 direction = line.normalized;
+			float length = Mathf.Min(line.magnitude, maxLength);
+			int step = 0;
 			while (true)
 			{
-				float num3 = (float)num2 * 1f;
-				bool flag = false;
+				float distance = step * 1f;
+				bool reachedEnd = false;
 				// The last vertex is clamped to the capped length, so the line always ends exactly
 				// there. The loop adds at least one vertex even at zero length.
-				if (num3 > num)
+				if (distance > length)
 				{
-					flag = true;
-					num3 = num;
+					reachedEnd = true;
+					distance = length;
 				}
-				Vector3 item = TerrainManager.AlignToGroundOrWater(vector + normalized * num3, 0.1f);
-				list.Add(item);
-				float num4 = Vector3.Distance(vector2, item);
+				Vector3 point = TerrainManager.AlignToGroundOrWater(lineStart + direction * distance, 0.1f);
+				vertices.Add(point);
+				float distanceToEnd = Vector3.Distance(lineEnd, point);
 				// Alpha fades in over the first units and out near the far end. Example: 2 units
 				// from the start, or within 1 unit of the end, alpha is 0; it reaches 1 at 12
 				// units from the start and 11 units from the end.
-				float num5 = Mathf.Clamp01((num4 - 1f) * 0.1f);
-				num5 *= Mathf.Clamp01((num3 - 2f) * 0.1f);
-				list2.Add(new Color(1f, 1f, 1f, num5));
+				float alpha = Mathf.Clamp01((distanceToEnd - 1f) * 0.1f);
+				alpha *= Mathf.Clamp01((distance - 2f) * 0.1f);
+				colors.Add(new Color(1f, 1f, 1f, alpha));
 				// The V coordinate carries the distance along the line, so the material can tile
 				// along its length.
-				list3.Add(new Vector2(0.5f, num3));
-				if (num2 > 0)
+				uvs.Add(new Vector2(0.5f, distance));
+				if (step > 0)
 				{
 					// Each segment joins the previous vertex to this one, for Lines topology.
-					list4.Add(num2 - 1);
-					list4.Add(num2);
+					indices.Add(step - 1);
+					indices.Add(step);
 				}
-				if (flag)
+				if (reachedEnd)
 				{
 					break;
 				}
-				num2++;
+				step++;
 			}
 			formationLineMesh.Clear();
-			formationLineMesh.SetVertices(list);
-			formationLineMesh.SetColors(list2);
-			formationLineMesh.SetUVs(0, list3);
-			formationLineMesh.SetIndices(list4.ToArray(), MeshTopology.Lines, 0);
+			formationLineMesh.SetVertices(vertices);
+			formationLineMesh.SetColors(colors);
+			formationLineMesh.SetUVs(0, uvs);
+			formationLineMesh.SetIndices(indices.ToArray(), MeshTopology.Lines, 0);
 			formationLineMesh.UploadMeshData(false);
 			Graphics.DrawMesh(formationLineMesh, Matrix4x4.identity, formationLineMaterial, 0, null, 0, materialProperties);
 		}
@@ -406,9 +406,9 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 			break;
 		case GameInput.DragMode.Command:
 		{
-			bool flag = false;
+			bool showMarker = false;
 			AircraftType aircraftType = AircraftType.COUNT;
-			// When the cursor hits the map edge, flag stays false and markers are cleared. Air
+			// When the cursor hits the map edge, showMarker stays false and markers are cleared. Air
 			// calls other than torpedo bombers are also refused inside caves.
 			if (!MonoBehaviourSingleton<GameInput>.instance.mapEdgeHit)
 			{
@@ -416,31 +416,31 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 				{
 				case UnitCommandType.AttackMoveToPointWithDir:
 				case UnitCommandType.DeployHeavyGun:
-					flag = true;
+					showMarker = true;
 					break;
 				case UnitCommandType.CallTacBomber:
 					aircraftType = AircraftType.TacBomber;
-					flag = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
+					showMarker = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
 					break;
 				case UnitCommandType.CallRecon:
 					aircraftType = AircraftType.Recon;
-					flag = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
+					showMarker = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
 					break;
 				case UnitCommandType.DeployTorpedoBomber:
 					aircraftType = AircraftType.NavalTorpedoBomber;
-					flag = true;
+					showMarker = true;
 					break;
 				case UnitCommandType.CallHeavyBomber:
 					aircraftType = AircraftType.HeavyBomber;
-					flag = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
+					showMarker = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
 					break;
 				case UnitCommandType.CallParatroopers:
 					aircraftType = AircraftType.ParatrooperPlane;
-					flag = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
+					showMarker = !MonoBehaviourSingleton<GameInput>.instance.insideCaveHit;
 					break;
 				}
 			}
-			if (flag)
+			if (showMarker)
 			{
 				if (MonoBehaviourSingleton<GameInput>.instance.selectedCommand == UnitCommandType.DeployHeavyGun)
 				{
@@ -502,9 +502,9 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		// carrying a heavy gun get one.
 		if (directionArrows.Count == 0 && !CheckUIHit())
 		{
-			foreach (Unit item in MonoBehaviourSingleton<GameLogic>.instance.selectedClientUnits.Where((Unit u) => u.serverUnit.state.resources.heavyGun != HeavyGunType.None))
+			foreach (Unit heavyGunCrew in MonoBehaviourSingleton<GameLogic>.instance.selectedClientUnits.Where((Unit u) => u.serverUnit.state.resources.heavyGun != HeavyGunType.None))
 			{
-				AddRangeConeMarkerToHeavyGunCrew(item);
+				AddRangeConeMarkerToHeavyGunCrew(heavyGunCrew);
 			}
 		}
 		UpdateDirectionArrows(heavyMGDeployDirection);
@@ -598,12 +598,12 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		// marker set. Only the first stage marker is added.
 		if (airStrikeMarkers[(int)aircraftType].marker != null)
 		{
-			Decal2 item = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(airStrikeMarkers[(int)aircraftType].marker, 4.3f, false, 120f, false, true, true);
-			directionArrows.Add(new DirectionArrow(item, owner));
+			Decal2 marker = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(airStrikeMarkers[(int)aircraftType].marker, 4.3f, false, 120f, false, true, true);
+			directionArrows.Add(new DirectionArrow(marker, owner));
 			if (airStrikeMarkers[(int)aircraftType].stageMarkers != null && airStrikeMarkers[(int)aircraftType].stageMarkers.Length > 0)
 			{
-				item = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(airStrikeMarkers[(int)aircraftType].stageMarkers[0], 4.3f, false, 120f, false, true, true);
-				directionArrows.Add(new DirectionArrow(item, owner));
+				marker = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(airStrikeMarkers[(int)aircraftType].stageMarkers[0], 4.3f, false, 120f, false, true, true);
+				directionArrows.Add(new DirectionArrow(marker, owner));
 			}
 		}
 	}
@@ -635,12 +635,12 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		if (aircraftMarker.marker != null)
 		{
 			// The last argument depends on whether this is a naval level.
-			Decal2 item = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(aircraftMarker.marker, baseScale, ignoreTextureSize, 120f, false, true, !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel);
-			directionArrows.Add(new DirectionArrow(item, owner));
+			Decal2 marker = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(aircraftMarker.marker, baseScale, ignoreTextureSize, 120f, false, true, !MonoBehaviourSingletonEditMode<TerrainManager>.Instance.isNavalLevel);
+			directionArrows.Add(new DirectionArrow(marker, owner));
 			if (aircraftMarker.stageMarkers != null && aircraftMarker.stageMarkers.Length > 0)
 			{
-				item = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(aircraftMarker.stageMarkers[0], baseScale, false, 120f, false, true, true);
-				directionArrows.Add(new DirectionArrow(item, owner));
+				marker = MonoBehaviourSingletonEditMode<DecalManager>.Instance.CreateDecal(aircraftMarker.stageMarkers[0], baseScale, false, 120f, false, true, true);
+				directionArrows.Add(new DirectionArrow(marker, owner));
 			}
 		}
 	}
@@ -679,7 +679,7 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 	/// </summary>
 	internal void MissionChatter(Portrait portrait, string vo, MissionVoiceMode mode, float preDelay, bool lastChatter, float postDelay)
 	{
-		if ((bool)MonoBehaviourSingleton<Localization>.instance)
+		if (MonoBehaviourSingleton<Localization>.instance)
 		{
 			this.portrait = portrait;
 			this.vo = vo;
@@ -734,14 +734,14 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		{
 			return;
 		}
-		UnitCommand unitCommand = new UnitCommand(command.commandType);
-		unitCommand.targetPoint = command.targetPoint;
-		unitCommand.inputReleasePoint = command.inputReleasePoint;
-		unitCommand.intParam = command.intParam;
-		unitCommand.direction = command.direction;
+		UnitCommand ghostCommand = new UnitCommand(command.commandType);
+		ghostCommand.targetPoint = command.targetPoint;
+		ghostCommand.inputReleasePoint = command.inputReleasePoint;
+		ghostCommand.intParam = command.intParam;
+		ghostCommand.direction = command.direction;
 		if (command.commandType == UnitCommandType.BackMoveToPoint)
 		{
-			unitCommand.reverseMode = ReverseMode.ForceReverse;
+			ghostCommand.reverseMode = ReverseMode.ForceReverse;
 		}
 		// A turn is previewed as a move in place with a direction: each unit gets its own ghost
 		// group facing from its position toward the target point.
@@ -749,27 +749,27 @@ public partial class InGameUI : MetaGameSingleton<InGameUI>
 		{
 			foreach (int index in command.unitIndices)
 			{
-				if (MonoBehaviourSingleton<GameLogic>.instance.unitsByIndex.TryGetValue(index, out var value))
+				if (MonoBehaviourSingleton<GameLogic>.instance.unitsByIndex.TryGetValue(index, out var unit))
 				{
-					List<int> list = new List<int>();
-					// A unit that maps to null gets an empty index list; value is still read on
+					List<int> unitIndexList = new List<int>();
+					// A unit that maps to null gets an empty index list; unit is still read on
 					// the next lines.
-					if (value != null)
+					if (unit != null)
 					{
-						list.Add(index);
+						unitIndexList.Add(index);
 					}
-					unitCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
-					unitCommand.targetPoint = value.ServerPosition;
-					unitCommand.direction = Angle.FromDir(command.targetPoint - value.ServerPosition).degrees;
-					MovementGroup ghosts = MovementGroup.CreateGhosts(list, unitCommand, MonoBehaviourSingletonEditMode<TerrainManager>.Instance.blockMapForGhost);
+					ghostCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
+					ghostCommand.targetPoint = unit.ServerPosition;
+					ghostCommand.direction = Angle.FromDir(command.targetPoint - unit.ServerPosition).degrees;
+					MovementGroup ghosts = MovementGroup.CreateGhosts(unitIndexList, ghostCommand, MonoBehaviourSingletonEditMode<TerrainManager>.Instance.blockMapForGhost);
 					ghostInfos.Add(new GhostInfo(ghosts));
 				}
 			}
 		}
 		else
 		{
-			MovementGroup ghosts2 = MovementGroup.CreateGhosts(command.unitIndices, unitCommand, MonoBehaviourSingletonEditMode<TerrainManager>.Instance.blockMapForGhost);
-			ghostInfos.Add(new GhostInfo(ghosts2));
+			MovementGroup ghosts = MovementGroup.CreateGhosts(command.unitIndices, ghostCommand, MonoBehaviourSingletonEditMode<TerrainManager>.Instance.blockMapForGhost);
+			ghostInfos.Add(new GhostInfo(ghosts));
 		}
 	}
 }
