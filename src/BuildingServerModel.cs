@@ -587,12 +587,12 @@ public class BuildingServerModel : ServerModel
 				ConvexPoly convexPoly = new ConvexPoly(meshCollider.sharedMesh, child.rotation, child.position);
 				if (child.parent != null && (child.parent.name.Contains("Ruin") || child.parent.name.Contains("ruin")))
 				{
-					this.ruinHitProxy += (HitProxy)convexPoly;
+					this.ruinHitProxy += convexPoly;
 					continue;
 				}
 				else
 				{
-					this.hitProxy += (HitProxy)convexPoly;
+					this.hitProxy += convexPoly;
 				}
 				List<Vec2> flatVertices = new List<Vec2>();
 				Vector3[] vertices = meshCollider.sharedMesh.vertices;
