@@ -74,7 +74,7 @@ public partial class ServerUnit
 	}
 
 
-	static readonly UnitCommand.UnitCommandDelegate aircraftCommandDelegate = new UnitCommand.UnitCommandDelegate(AirraftCommandDelegate);
+	static readonly UnitCommand.UnitCommandDelegate aircraftCommandDelegate = new UnitCommand.UnitCommandDelegate(AircraftCommandDelegate);
 
 	private void OpenDone(ServerUnit su, UnitCommand uc)
 	{

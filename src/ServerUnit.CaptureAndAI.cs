@@ -496,7 +496,7 @@ public partial class ServerUnit
         }
     }
 
-    void UpdatDisableGunnersTimer()
+    void UpdateDisableGunnersTimer()
     {
         if (tempDisableGunnersTimer > 0f)
         {
@@ -614,7 +614,7 @@ public partial class ServerUnit
         }
     }
 
-    void UpdateSelfDestrucion()
+    void UpdateSelfDestruction()
     {
         if (this.selfDestructionCountdown <= 0)
             return;

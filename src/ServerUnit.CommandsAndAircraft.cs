@@ -873,7 +873,7 @@ public partial class ServerUnit
         this.DestroyUnit(false);
     }
 
-    private static void AirraftCommandDelegate(ServerUnit executor, UnitCommand command)
+    private static void AircraftCommandDelegate(ServerUnit executor, UnitCommand command)
     {
         if (MonoBehaviourSingleton<Mission>.instance.aircraftlistener != null)
         {

@@ -147,7 +147,7 @@ public partial class ServerUnit
 			ServerUpdateSelfProtection();
             UpdateSelfPreservation();
             UpdateBanzaiCharge();
-            UpdateSelfDestrucion();
+            UpdateSelfDestruction();
 			UpdateUnloadUnitsCountdown();
 
 			PrepareCollisions();
@@ -253,7 +253,7 @@ public partial class ServerUnit
 				UpdateCapture ();
 			}
 			UpdateRepairKitUsage();
-			UpdatDisableGunnersTimer();
+			UpdateDisableGunnersTimer();
 			UpdateHiddenReserveCave();
             UpdateOutlineHighlightState();
             UpdateLaySeaMine();
