@@ -125,11 +125,11 @@ public partial class ServerUnit
         if (this.IsAdaptiveGunnerCommand(cmd.commandType))
         {
             Gunner result = null;
-            int num = 0;
-            int num2 = this.gunners.Length;
-            while (num < num2)
+            int index = 0;
+            int gunnerCount = this.gunners.Length;
+            while (index < gunnerCount)
             {
-                if (this.gunners[num].IsSuitableForCommandType(cmd.commandType))
+                if (this.gunners[index].IsSuitableForCommandType(cmd.commandType))
                 {
                     // Medical heal returns at the first suitable gunner by way of a separate
                     // nearest-nurse selection, ignoring CanHandleTarget.
@@ -137,13 +137,13 @@ public partial class ServerUnit
                     {
                         return this.GetMostSuitableMedicalTruckGunner(target);
                     }
-                    if (this.gunners[num].CanHandleTarget(target, cmd, checkFaction, true))
+                    if (this.gunners[index].CanHandleTarget(target, cmd, checkFaction, true))
                     {
-                        result = this.gunners[num];
+                        result = this.gunners[index];
                         break;
                     }
                 }
-                num++;
+                index++;
             }
             return result;
         }
@@ -160,32 +160,32 @@ public partial class ServerUnit
 
     private Gunner GetMostSuitableMedicalTruckGunner(ServerUnit target)
     {
-        IEnumerable<Gunner> enumerable = from g in this.gunners
-                                         where g.weaponInfo.gunnerType == GunnerType.MedicineHealManager && g.Enabled
-                                         select g;
+        IEnumerable<Gunner> medicGunners = from g in this.gunners
+                                           where g.weaponInfo.gunnerType == GunnerType.MedicineHealManager && g.Enabled
+                                           select g;
 
-        IEnumerable<Gunner> source = from g in enumerable
-                                     where g.ownedNurseUnit == null
-                                     select g;
+        IEnumerable<Gunner> gunnersWithoutNurse = from g in medicGunners
+                                                  where g.ownedNurseUnit == null
+                                                  select g;
         // Priority: a gunner with no nurse out, then the gunner whose nurse is closest to the
         // target and tending a unit that is no longer suffering, then the closest nurse overall.
-        if (source.Count<Gunner>() > 0)
+        if (gunnersWithoutNurse.Count<Gunner>() > 0)
         {
-            return source.First<Gunner>();
+            return gunnersWithoutNurse.First<Gunner>();
         }
-        IEnumerable<Gunner> enumerable2 = from g in enumerable
-                                          where g.ownedNurseUnit != null && g.CurrentCommand != null && g.CurrentCommand.TargetUnit != null && !g.CurrentCommand.TargetUnit.state.isSuffering
-                                          select g;
-        if (enumerable2.Count<Gunner>() > 0)
+        IEnumerable<Gunner> gunnersWithIdleNurse = from g in medicGunners
+                                                   where g.ownedNurseUnit != null && g.CurrentCommand != null && g.CurrentCommand.TargetUnit != null && !g.CurrentCommand.TargetUnit.state.isSuffering
+                                                   select g;
+        if (gunnersWithIdleNurse.Count<Gunner>() > 0)
         {
-            float num = 3.40282347E+38f;
+            float closestSqrDistance = float.MaxValue;
             Gunner result = null;
-            foreach (Gunner gunner in enumerable2)
+            foreach (Gunner gunner in gunnersWithIdleNurse)
             {
-                float num2 = Vector3.SqrMagnitude(target.ServerPosition - gunner.ownedNurseUnit.ServerPosition);
-                if (num2 < num)
+                float sqrDistance = Vector3.SqrMagnitude(target.ServerPosition - gunner.ownedNurseUnit.ServerPosition);
+                if (sqrDistance < closestSqrDistance)
                 {
-                    num = num2;
+                    closestSqrDistance = sqrDistance;
                     result = gunner;
                 }
             }
@@ -193,7 +193,7 @@ public partial class ServerUnit
         }
         // This point is reached only when every enabled gunner owns a nurse, because otherwise the
         // first branch would have returned.
-        return enumerable.OrderBy((Gunner g) => Vector3.SqrMagnitude(target.ServerPosition - g.ownedNurseUnit.ServerPosition)).FirstOrDefault<Gunner>();
+        return medicGunners.OrderBy((Gunner g) => Vector3.SqrMagnitude(target.ServerPosition - g.ownedNurseUnit.ServerPosition)).FirstOrDefault<Gunner>();
     }
 
     private Gunner CheckTargetCrewForAttack(UnitCommand cmd, bool checkFaction)
@@ -202,11 +202,11 @@ public partial class ServerUnit
         {
             return null;
         }
-        int num = 0;
+        int index = 0;
         int count = cmd.targetUnit.crewManager.units.Count;
-        while (num < count)
+        while (index < count)
         {
-            ServerUnit serverUnit = cmd.targetUnit.crewManager.units[num];
+            ServerUnit serverUnit = cmd.targetUnit.crewManager.units[index];
             if (serverUnit != null)
             {
                 if (serverUnit.isActive)
@@ -221,7 +221,7 @@ public partial class ServerUnit
                     }
                 }
             }
-            num++;
+            index++;
         }
         return null;
     }
@@ -334,18 +334,18 @@ public partial class ServerUnit
     {
         if (this.interruption == null)
         {
-            UnitCommand unitCommand2 = this.currentCommand;
+            UnitCommand finishedCommand = this.currentCommand;
             // The next command is dequeued before the finished one's delegate runs, so a delegate
             // that queues or executes commands acts after the next command has already started.
-            UnitCommand unitCommand3 = this.DequeNextCommand();
-            if (unitCommand3 != null)
+            UnitCommand nextCommand = this.DequeNextCommand();
+            if (nextCommand != null)
             {
-                if (this.HasCommandQueueFeedback(unitCommand3))
+                if (this.HasCommandQueueFeedback(nextCommand))
                 {
                     this.AddEvent(new OnDequeueCommandEvent());
-                    unitCommand3.flags |= CommandFlags.QueueOriginated;
+                    nextCommand.flags |= CommandFlags.QueueOriginated;
                 }
-                ServerUnit.CommandResult commandResult = this.ExecuteCommand(unitCommand3, false);
+                ServerUnit.CommandResult commandResult = this.ExecuteCommand(nextCommand, false);
                 if (!Utils.HasFlag<ServerUnit.CommandResult>(commandResult, ServerUnit.CommandResult.Processed))
                 {
                     this.InternalStopCommand();
@@ -355,46 +355,46 @@ public partial class ServerUnit
             {
                 this.InternalStopCommand();
             }
-            UnitCommand unitCommand4 = null;
-            if (unitCommand2 != null)
+            UnitCommand nextSectionCommand = null;
+            if (finishedCommand != null)
             {
                 // After repairing or deploying part of a bridge, the same command is reused
                 // against the next bridge section near this unit. The completion delegate is then
                 // skipped until no section is left.
-                if (unitCommand2.commandType == UnitCommandType.DeployBridge || unitCommand2.commandType == UnitCommandType.Repair)
+                if (finishedCommand.commandType == UnitCommandType.DeployBridge || finishedCommand.commandType == UnitCommandType.Repair)
                 {
-                    if (unitCommand2.targetUnit != null && unitCommand2.targetUnit.IsBridge())
+                    if (finishedCommand.targetUnit != null && finishedCommand.targetUnit.IsBridge())
                     {
-                        ServerUnit bridgeRepairTarget = unitCommand2.targetUnit.GetBridgeRepairTarget(this.ServerPosition);
+                        ServerUnit bridgeRepairTarget = finishedCommand.targetUnit.GetBridgeRepairTarget(this.ServerPosition);
                         if (bridgeRepairTarget != null)
                         {
-                            unitCommand4 = unitCommand2;
-                            unitCommand4.targetUnit = bridgeRepairTarget;
+                            nextSectionCommand = finishedCommand;
+                            nextSectionCommand.targetUnit = bridgeRepairTarget;
                         }
                     }
                 }
-                if (unitCommand4 == null)
+                if (nextSectionCommand == null)
                 {
-                    if (unitCommand2.CompletionDelegate != null)
+                    if (finishedCommand.CompletionDelegate != null)
                     {
-                        unitCommand2.CompletionDelegate(this, unitCommand2);
+                        finishedCommand.CompletionDelegate(this, finishedCommand);
                     }
                 }
                 else
                 {
-                    this.ExecuteCommand(unitCommand4, true);
+                    this.ExecuteCommand(nextSectionCommand, true);
                 }
             }
         }
         else
         {
-            UnitCommand unitCommand5 = this.interruption;
+            UnitCommand finishedInterruption = this.interruption;
             this.interruption = null;
-            if (unitCommand5.CompletionDelegate != null)
+            if (finishedInterruption.CompletionDelegate != null)
             {
-                unitCommand5.CompletionDelegate(this, unitCommand5);
+                finishedInterruption.CompletionDelegate(this, finishedInterruption);
             }
-            if (unitCommand5.commandType == UnitCommandType.ChangeWeapon)
+            if (finishedInterruption.commandType == UnitCommandType.ChangeWeapon)
             {
                 // An interrupting weapon change leaves the unit idle if the primary gunner still
                 // has a valid order of its own. Re-executing Stop here would override that order.
@@ -419,22 +419,22 @@ public partial class ServerUnit
             // head, or Stop, takes its place before the clone is re-executed.
             if (this.currentCommand.IsInterruption())
             {
-                UnitCommand unitCommand6 = this.DequeNextCommand();
-                if (unitCommand6 == null)
+                UnitCommand nextCommand = this.DequeNextCommand();
+                if (nextCommand == null)
                 {
                     this.SetCurrentCommand(new UnitCommand(UnitCommandType.Stop));
                 }
                 else
                 {
-                    if (this.HasCommandQueueFeedback(unitCommand6))
+                    if (this.HasCommandQueueFeedback(nextCommand))
                     {
                         this.AddEvent(new OnDequeueCommandEvent());
                     }
-                    this.SetCurrentCommand(unitCommand6);
+                    this.SetCurrentCommand(nextCommand);
                 }
             }
-            ServerUnit.CommandResult commandResult2 = this.ExecuteCommand(ucmd, false);
-            if (!Utils.HasFlag<ServerUnit.CommandResult>(commandResult2, ServerUnit.CommandResult.Processed))
+            ServerUnit.CommandResult commandResult = this.ExecuteCommand(ucmd, false);
+            if (!Utils.HasFlag<ServerUnit.CommandResult>(commandResult, ServerUnit.CommandResult.Processed))
             {
                 this.InternalStopCommand();
             }
@@ -448,10 +448,10 @@ public partial class ServerUnit
             case UnitCommandType.LoadUnit:
                 if (this.currentCommand.targetUnit != null)
                 {
-                    float num = Utils.Sqr(this.currentCommand.targetUnit.prototype.entryRange);
+                    float entrySqrRange = Utils.Sqr(this.currentCommand.targetUnit.prototype.entryRange);
                     float sqrMagnitude = (this.currentCommand.targetPoint - this.ServerPosition).sqrMagnitude;
                     // An entry range of zero or less means the unit loads from any distance.
-                    if (num <= 0f || num >= sqrMagnitude)
+                    if (entrySqrRange <= 0f || entrySqrRange >= sqrMagnitude)
                     {
                         if (this.IsInfantry())
                         {
@@ -509,140 +509,140 @@ public partial class ServerUnit
         targetPosition = TerrainManager.AlignToGround((Vec2)targetPosition, 0f);
         this.state.patrolPosition = targetPosition;
         this.state.patrolDir = direction;
-        Vector3 a = Quaternion.AngleAxis(direction, Vector3.up) * Vector3.forward;
-        // flag marks aircraft that are not destroyed on landing at the air end location, as shown
-        // by the MoveToPoint flags below.
-        bool flag = this.aircraftType == AircraftType.HeavyBomber || this.aircraftType == AircraftType.ParatrooperPlane;
+        Vector3 heading = Quaternion.AngleAxis(direction, Vector3.up) * Vector3.forward;
+        // survivesLanding marks aircraft that are not destroyed on landing at the air end
+        // location, as shown by the MoveToPoint flags below.
+        bool survivesLanding = this.aircraftType == AircraftType.HeavyBomber || this.aircraftType == AircraftType.ParatrooperPlane;
         if (this.aircraftType == AircraftType.TacBomber)
         {
             // The aim point is shifted back by half of the 70-unit attack area. Both the run-in
             // point and the AttackArea start are measured from this shifted point, which centres
             // the attack on the requested position.
-            targetPosition -= a * 70f * 0.5f;
-            UnitCommand unitCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
+            targetPosition -= heading * 70f * 0.5f;
+            UnitCommand runInCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
             // The start point lies two turn radii plus weapon range behind the attack start,
             // leaving room to turn onto the heading before firing range.
-            unitCommand.targetPoint = targetPosition - a * (this.currentDriver.TurnRadius * 2f + this.GetMaxRange());
-            unitCommand.direction = direction;
-            unitCommand.flags = CommandFlags.Internal | CommandFlags.Rush;
-            unitCommand.flags2 = CommandFlags2.GiveBackAircraftSupply;
-            unitCommand.alignmentTolerance = 15f;
-            this.AddAircraftListener(unitCommand);
-            this.ExecuteCommand(unitCommand, true);
-            UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.AttackArea);
-            unitCommand2.targetPoint = targetPosition - a * this.currentDriver.TurnRadius * 2f;
-            unitCommand2.direction = unitCommand.direction;
-            unitCommand2.alignmentTolerance = 180f;
-            unitCommand2.range = 70f;
-            unitCommand2.intParam = 2;
-            unitCommand2.flags = CommandFlags.Internal;
-            this.QueueCommand(unitCommand2);
+            runInCommand.targetPoint = targetPosition - heading * (this.currentDriver.TurnRadius * 2f + this.GetMaxRange());
+            runInCommand.direction = direction;
+            runInCommand.flags = CommandFlags.Internal | CommandFlags.Rush;
+            runInCommand.flags2 = CommandFlags2.GiveBackAircraftSupply;
+            runInCommand.alignmentTolerance = 15f;
+            this.AddAircraftListener(runInCommand);
+            this.ExecuteCommand(runInCommand, true);
+            UnitCommand attackCommand = new UnitCommand(UnitCommandType.AttackArea);
+            attackCommand.targetPoint = targetPosition - heading * this.currentDriver.TurnRadius * 2f;
+            attackCommand.direction = runInCommand.direction;
+            attackCommand.alignmentTolerance = 180f;
+            attackCommand.range = 70f;
+            attackCommand.intParam = 2;
+            attackCommand.flags = CommandFlags.Internal;
+            this.QueueCommand(attackCommand);
         }
-        else if (flag)
+        else if (survivesLanding)
         {
-            UnitCommand unitCommand3 = new UnitCommand(UnitCommandType.MoveToPointWithDir);
+            UnitCommand runInCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
             // Run-in for heavy bombers and paratrooper planes. The aircraft lines up two turn
             // radii plus the approach distance before the strike-in point, then the AttackLane
             // carries it past the target by strikeRangeOut + strikeExitRange.
-            unitCommand3.targetPoint = targetPosition - a * (this.currentDriver.TurnRadius * 2f + this.prototype.strikeRangeIn + this.prototype.strikeApproachRange);
-            unitCommand3.direction = direction;
-            unitCommand3.flags = CommandFlags.Internal | CommandFlags.Rush;
-            unitCommand3.flags2 = CommandFlags2.GiveBackAircraftSupply;
-            unitCommand3.alignmentTolerance = 15f;
-            this.ExecuteCommand(unitCommand3, true);
-            UnitCommand unitCommand4 = new UnitCommand(UnitCommandType.MoveToPointWithDir);
-            unitCommand4.targetPoint = targetPosition - a * this.prototype.strikeRangeIn;
-            unitCommand4.direction = direction;
-            unitCommand4.flags = (CommandFlags.Internal | CommandFlags.Rush);
-            unitCommand4.alignmentTolerance = 180f;
-            this.AddAircraftListener(unitCommand4);
-            this.QueueCommand(unitCommand4);
-            UnitCommand unitCommand5 = new UnitCommand(UnitCommandType.AttackLane);
-            unitCommand5.targetPoint = targetPosition + a * (this.prototype.strikeRangeOut + this.prototype.strikeExitRange);
-            unitCommand5.direction = unitCommand3.direction;
-            unitCommand5.alignmentTolerance = 15f;
-            unitCommand5.flags = CommandFlags.Internal;
+            runInCommand.targetPoint = targetPosition - heading * (this.currentDriver.TurnRadius * 2f + this.prototype.strikeRangeIn + this.prototype.strikeApproachRange);
+            runInCommand.direction = direction;
+            runInCommand.flags = CommandFlags.Internal | CommandFlags.Rush;
+            runInCommand.flags2 = CommandFlags2.GiveBackAircraftSupply;
+            runInCommand.alignmentTolerance = 15f;
+            this.ExecuteCommand(runInCommand, true);
+            UnitCommand strikeInCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
+            strikeInCommand.targetPoint = targetPosition - heading * this.prototype.strikeRangeIn;
+            strikeInCommand.direction = direction;
+            strikeInCommand.flags = (CommandFlags.Internal | CommandFlags.Rush);
+            strikeInCommand.alignmentTolerance = 180f;
+            this.AddAircraftListener(strikeInCommand);
+            this.QueueCommand(strikeInCommand);
+            UnitCommand attackCommand = new UnitCommand(UnitCommandType.AttackLane);
+            attackCommand.targetPoint = targetPosition + heading * (this.prototype.strikeRangeOut + this.prototype.strikeExitRange);
+            attackCommand.direction = runInCommand.direction;
+            attackCommand.alignmentTolerance = 15f;
+            attackCommand.flags = CommandFlags.Internal;
             if (crewLandedDelegate == null)
             {
-                this.AddAircraftActionListener(unitCommand5);
+                this.AddAircraftActionListener(attackCommand);
             }
             else
             {
-                unitCommand5.CompletionDelegate = crewLandedDelegate;
+                attackCommand.CompletionDelegate = crewLandedDelegate;
             }
-            this.QueueCommand(unitCommand5);
+            this.QueueCommand(attackCommand);
         }
         else
         {
             // The patrol circle sits 15 units inside sight range, so the whole orbit keeps the
             // centre in view.
-            float num = this.prototype.sight - 15f;
-            UnitCommand unitCommand6 = new UnitCommand(UnitCommandType.MoveToPointWithDir);
-            Vec2 a2 = (Vec2)(targetPosition - this.ServerPosition);
-            float magnitude = a2.magnitude;
+            float patrolRadius = this.prototype.sight - 15f;
+            UnitCommand entryCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
+            Vec2 toTarget = (Vec2)(targetPosition - this.ServerPosition);
+            float magnitude = toTarget.magnitude;
             // A zero offset cannot be normalised. In that case the current yaw supplies a
             // direction so the entry point is still defined.
             if (magnitude > 0f)
             {
-                a2.Normalize();
+                toTarget.Normalize();
             }
             else
             {
-                a2 = Vec2.Rotate(Vec2.forward, this.ServerYaw.degrees);
+                toTarget = Vec2.Rotate(Vec2.forward, this.ServerYaw.degrees);
             }
             // When the aircraft is already inside the patrol circle there is no tangent, so it
             // flies straight out to the rim on the far side of the target instead.
-            if (magnitude > num)
+            if (magnitude > patrolRadius)
             {
                 // Angle between the line to the target and the tangent from the aircraft's
-                // position to a circle of radius num. For example, at distance 200 with radius
-                // 100, acos(0.5) gives 60 degrees, and the entry point lies on the circle where
-                // the aircraft can join it without cutting inside.
-                float d = Mathf.Acos(num / magnitude) * 57.29578f;
-                Vec2 vec = Vec2.Rotate(-a2, -d);
-                unitCommand6.targetPoint = targetPosition + (Vector3)vec * num;
+                // position to a circle of radius patrolRadius. For example, at distance 200 with
+                // radius 100, acos(0.5) gives 60 degrees, and the entry point lies on the circle
+                // where the aircraft can join it without cutting inside.
+                float tangentAngle = Mathf.Acos(patrolRadius / magnitude) * 57.29578f;
+                Vec2 rimDir = Vec2.Rotate(-toTarget, -tangentAngle);
+                entryCommand.targetPoint = targetPosition + (Vector3)rimDir * patrolRadius;
                 // The entry heading is perpendicular to the radius at the entry point, so the
                 // aircraft arrives already flying along the patrol circle.
-                unitCommand6.direction = Angle.FromDir(Vec2.Perpendicular(vec, 1f)).degrees;
+                entryCommand.direction = Angle.FromDir(Vec2.Perpendicular(rimDir, 1f)).degrees;
             }
             else
             {
-                unitCommand6.targetPoint = targetPosition + (Vector3)a2 * num;
-                unitCommand6.direction = Angle.FromDir(Vec2.Perpendicular(a2, 1f)).degrees;
+                entryCommand.targetPoint = targetPosition + (Vector3)toTarget * patrolRadius;
+                entryCommand.direction = Angle.FromDir(Vec2.Perpendicular(toTarget, 1f)).degrees;
             }
-            unitCommand6.flags = CommandFlags.Internal | CommandFlags.Rush;
-            unitCommand6.flags2 = CommandFlags2.GiveBackAircraftSupply;
-            unitCommand6.alignmentTolerance = 15f;
-            this.AddAircraftListener(unitCommand6);
-            this.ExecuteCommand(unitCommand6, true);
-            UnitCommand unitCommand7 = new UnitCommand(UnitCommandType.PatrolArea);
-            unitCommand7.targetPoint = targetPosition;
-            unitCommand7.range = num;
-            unitCommand7.intParam = 4;
-            unitCommand7.flags = CommandFlags.Internal;
-            this.QueueCommand(unitCommand7);
+            entryCommand.flags = CommandFlags.Internal | CommandFlags.Rush;
+            entryCommand.flags2 = CommandFlags2.GiveBackAircraftSupply;
+            entryCommand.alignmentTolerance = 15f;
+            this.AddAircraftListener(entryCommand);
+            this.ExecuteCommand(entryCommand, true);
+            UnitCommand patrolCommand = new UnitCommand(UnitCommandType.PatrolArea);
+            patrolCommand.targetPoint = targetPosition;
+            patrolCommand.range = patrolRadius;
+            patrolCommand.intParam = 4;
+            patrolCommand.flags = CommandFlags.Internal;
+            this.QueueCommand(patrolCommand);
         }
-        Vector3 vector = MonoBehaviourSingleton<GameLogic>.instance.GetPlayer(this.state.player).GetAirStartPosition();
+        Vector3 endPosition = MonoBehaviourSingleton<GameLogic>.instance.GetPlayer(this.state.player).GetAirStartPosition();
         // The player index is 1-based in location names. Player 0 looks up "P1_AirEndLocation" and
         // falls back to the air start position when it is missing.
         string key = "P" + ((int)(this.state.player + 1)) + "_AirEndLocation";
         if (MonoBehaviourSingleton<GameLogic>.instance.locations.ContainsKey(key))
         {
             Location location = MonoBehaviourSingleton<GameLogic>.instance.GetLocation(key);
-            vector = location.position;
+            endPosition = location.position;
         }
-        UnitCommand unitCommand8 = new UnitCommand(UnitCommandType.MoveToPoint);
-        unitCommand8.targetPoint = vector;
-        unitCommand8.flags = ((!flag) ? (CommandFlags.Internal | CommandFlags.DestroyAircraftOnLand) : CommandFlags.Internal);
-        unitCommand8.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(unitCommand8.CompletionDelegate, new UnitCommand.UnitCommandDelegate(Player.OnAirstrikeComplete));
+        UnitCommand returnCommand = new UnitCommand(UnitCommandType.MoveToPoint);
+        returnCommand.targetPoint = endPosition;
+        returnCommand.flags = ((!survivesLanding) ? (CommandFlags.Internal | CommandFlags.DestroyAircraftOnLand) : CommandFlags.Internal);
+        returnCommand.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(returnCommand.CompletionDelegate, new UnitCommand.UnitCommandDelegate(Player.OnAirstrikeComplete));
         // Delegate.Combine keeps anything already on the delegate, and Player.OnAirstrikeComplete
         // is added before the caller's delegate, so it always runs first when the return leg
         // completes.
         if (completionDelegate != null)
         {
-            unitCommand8.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(unitCommand8.CompletionDelegate, completionDelegate);
+            returnCommand.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(returnCommand.CompletionDelegate, completionDelegate);
         }
-        this.QueueCommand(unitCommand8);
+        this.QueueCommand(returnCommand);
         this.AddEvent(new OnSetAircraftPatrolAreaEvent(true));
     }
 
@@ -651,24 +651,24 @@ public partial class ServerUnit
         targetPosition = TerrainManager.AlignToGround((Vec2)targetPosition, 0f);
         this.state.patrolPosition = targetPosition;
         this.state.patrolDir = direction;
-        Vector3 a = Quaternion.AngleAxis(direction, Vector3.up) * Vector3.forward;
-        UnitCommand unitCommand = new UnitCommand(UnitCommandType.AircraftTakeoff);
-        unitCommand.flags = CommandFlags.Internal;
-        unitCommand.alignmentTolerance = 15f;
-        unitCommand.targetUnit = this.carrier;
-        unitCommand.intParam2 = squadIdx;
-        this.ExecuteCommand(unitCommand, true);
+        Vector3 heading = Quaternion.AngleAxis(direction, Vector3.up) * Vector3.forward;
+        UnitCommand takeoffCommand = new UnitCommand(UnitCommandType.AircraftTakeoff);
+        takeoffCommand.flags = CommandFlags.Internal;
+        takeoffCommand.alignmentTolerance = 15f;
+        takeoffCommand.targetUnit = this.carrier;
+        takeoffCommand.intParam2 = squadIdx;
+        this.ExecuteCommand(takeoffCommand, true);
         if (this.aircraftType == AircraftType.NavalBomber)
         {
             this.SendOutNavalBomber(targetUnit, auxPosition, auxPos2D, ownerCarrier, intParam);
         }
         else if (this.aircraftType == AircraftType.NavalTorpedoBomber)
         {
-            this.SendOutNavalTorpedoBomber(targetPosition, auxPosition, direction, a);
+            this.SendOutNavalTorpedoBomber(targetPosition, auxPosition, direction, heading);
         }
         else
         {
-            this.SendOutNavalFighter(targetUnit, (Vec2)targetPosition, auxPos2D, squadIdx, this.prototype.strikeApproachRange, unitCommand);
+            this.SendOutNavalFighter(targetUnit, (Vec2)targetPosition, auxPos2D, squadIdx, this.prototype.strikeApproachRange, takeoffCommand);
         }
         this.EndNavalMission(ownerCarrier, true);
         this.AddEvent(new OnSetAircraftPatrolAreaEvent(true));
@@ -680,74 +680,73 @@ public partial class ServerUnit
         this.navalTargetOffset = auxPosition;
         // A positive intParam adds an approach leg before the attack and a leg back to auxPos2D
         // after it, and SetReturnToCarrier then moves to that final leg.
-        bool flag = intParam > 0;
-        if (flag)
+        bool hasApproachLeg = intParam > 0;
+        if (hasApproachLeg)
         {
             // The offset is rotated by the target's yaw, so the approach heading follows the ship
             // as it turns.
-            Vec2 vec = (Vec2)targetUnit.ServerPosition + Vec2.Rotate((Vec2)auxPosition, targetUnit.ServerYaw.degrees);
-            UnitCommand unitCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
-            unitCommand.targetPoint = (Vector3)auxPos2D;
-            unitCommand.direction = Angle.FromDir(vec - auxPos2D).degrees;
-            unitCommand.arrivalTolerance = 30f;
-            unitCommand.flags = CommandFlags.Internal | CommandFlags.Rush | CommandFlags.UseDubinsPath;
-            unitCommand.alignmentTolerance = 15f;
-            this.QueueCommand(unitCommand);
-            this.state.navalTargetPos = unitCommand.targetPoint;
+            Vec2 approachTarget = (Vec2)targetUnit.ServerPosition + Vec2.Rotate((Vec2)auxPosition, targetUnit.ServerYaw.degrees);
+            UnitCommand approachCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
+            approachCommand.targetPoint = (Vector3)auxPos2D;
+            approachCommand.direction = Angle.FromDir(approachTarget - auxPos2D).degrees;
+            approachCommand.arrivalTolerance = 30f;
+            approachCommand.flags = CommandFlags.Internal | CommandFlags.Rush | CommandFlags.UseDubinsPath;
+            approachCommand.alignmentTolerance = 15f;
+            this.QueueCommand(approachCommand);
+            this.state.navalTargetPos = approachCommand.targetPoint;
         }
         this.state.useNavalTarget = true;
-        UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.AttackGround);
-        unitCommand2.targetUnit = targetUnit;
-        unitCommand2.inputReleasePoint = auxPosition;
-        unitCommand2.alignmentTolerance = 5f;
-        unitCommand2.flags = CommandFlags.Internal;
-        unitCommand2.flags2 = CommandFlags2.MissionCompleted;
-        if (!flag)
+        UnitCommand attackCommand = new UnitCommand(UnitCommandType.AttackGround);
+        attackCommand.targetUnit = targetUnit;
+        attackCommand.inputReleasePoint = auxPosition;
+        attackCommand.alignmentTolerance = 5f;
+        attackCommand.flags = CommandFlags.Internal;
+        attackCommand.flags2 = CommandFlags2.MissionCompleted;
+        if (!hasApproachLeg)
         {
-            unitCommand2.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(unitCommand2.CompletionDelegate, new UnitCommand.UnitCommandDelegate(this.SetReturnToCarrier));
+            attackCommand.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(attackCommand.CompletionDelegate, new UnitCommand.UnitCommandDelegate(this.SetReturnToCarrier));
         }
-        this.AddAircraftActionListener(unitCommand2);
-        this.QueueCommand(unitCommand2);
-        if (flag)
+        this.AddAircraftActionListener(attackCommand);
+        this.QueueCommand(attackCommand);
+        if (hasApproachLeg)
         {
-            Vec2 targetPoint = auxPos2D;
-            UnitCommand unitCommand3 = new UnitCommand(UnitCommandType.MoveToPointWithDir);
-            unitCommand3.targetPoint = (Vector3)targetPoint;
-            unitCommand3.direction = Angle.FromDir((Vec2)ownerCarrier.ServerPosition - targetPoint).degrees;
-            unitCommand3.arrivalTolerance = 30f;
-            unitCommand3.flags = CommandFlags.Internal | CommandFlags.Rush | CommandFlags.UseDubinsPath;
-            unitCommand3.flags2 = CommandFlags2.MissionCompleted;
-            unitCommand3.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(unitCommand3.CompletionDelegate, new UnitCommand.UnitCommandDelegate(this.SetReturnToCarrier));
-            unitCommand3.alignmentTolerance = 15f;
-            this.QueueCommand(unitCommand3);
+            UnitCommand exitCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
+            exitCommand.targetPoint = (Vector3)auxPos2D;
+            exitCommand.direction = Angle.FromDir((Vec2)ownerCarrier.ServerPosition - auxPos2D).degrees;
+            exitCommand.arrivalTolerance = 30f;
+            exitCommand.flags = CommandFlags.Internal | CommandFlags.Rush | CommandFlags.UseDubinsPath;
+            exitCommand.flags2 = CommandFlags2.MissionCompleted;
+            exitCommand.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(exitCommand.CompletionDelegate, new UnitCommand.UnitCommandDelegate(this.SetReturnToCarrier));
+            exitCommand.alignmentTolerance = 15f;
+            this.QueueCommand(exitCommand);
         }
     }
 
     private void SendOutNavalTorpedoBomber(Vector3 targetPosition, Vector3 auxPosition, float direction, Vector3 heading)
     {
         this.state.navalTargetPos = auxPosition;
-        UnitCommand unitCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
-        unitCommand.targetPoint = targetPosition - heading * (this.currentDriver.TurnRadius * 2f + this.prototype.strikeRangeIn + this.prototype.strikeApproachRange);
-        unitCommand.direction = direction;
-        unitCommand.flags = CommandFlags.Internal | CommandFlags.Rush | CommandFlags.UseDubinsPath;
-        unitCommand.alignmentTolerance = 15f;
-        this.QueueCommand(unitCommand);
-        UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.MoveToPointWithDir);
-        unitCommand2.targetPoint = targetPosition - heading * this.prototype.strikeRangeIn;
-        unitCommand2.direction = direction;
-        unitCommand2.flags = CommandFlags.Internal | CommandFlags.Rush;
-        unitCommand2.alignmentTolerance = 180f;
-        this.AddAircraftListener(unitCommand2);
-        this.QueueCommand(unitCommand2);
-        UnitCommand unitCommand3 = new UnitCommand(UnitCommandType.AttackLane);
-        unitCommand3.targetPoint = targetPosition + heading * (this.prototype.strikeRangeOut + this.prototype.strikeExitRange);
-        unitCommand3.direction = unitCommand.direction;
-        unitCommand3.alignmentTolerance = 5f;
-        unitCommand3.flags = CommandFlags.Internal;
-        unitCommand3.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(unitCommand3.CompletionDelegate, new UnitCommand.UnitCommandDelegate(this.SetReturnToCarrier));
-        this.AddAircraftActionListener(unitCommand3);
-        this.QueueCommand(unitCommand3);
-        this.state.navalAttackPos = unitCommand3.targetPoint;
+        UnitCommand runInCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
+        runInCommand.targetPoint = targetPosition - heading * (this.currentDriver.TurnRadius * 2f + this.prototype.strikeRangeIn + this.prototype.strikeApproachRange);
+        runInCommand.direction = direction;
+        runInCommand.flags = CommandFlags.Internal | CommandFlags.Rush | CommandFlags.UseDubinsPath;
+        runInCommand.alignmentTolerance = 15f;
+        this.QueueCommand(runInCommand);
+        UnitCommand strikeInCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
+        strikeInCommand.targetPoint = targetPosition - heading * this.prototype.strikeRangeIn;
+        strikeInCommand.direction = direction;
+        strikeInCommand.flags = CommandFlags.Internal | CommandFlags.Rush;
+        strikeInCommand.alignmentTolerance = 180f;
+        this.AddAircraftListener(strikeInCommand);
+        this.QueueCommand(strikeInCommand);
+        UnitCommand attackCommand = new UnitCommand(UnitCommandType.AttackLane);
+        attackCommand.targetPoint = targetPosition + heading * (this.prototype.strikeRangeOut + this.prototype.strikeExitRange);
+        attackCommand.direction = runInCommand.direction;
+        attackCommand.alignmentTolerance = 5f;
+        attackCommand.flags = CommandFlags.Internal;
+        attackCommand.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(attackCommand.CompletionDelegate, new UnitCommand.UnitCommandDelegate(this.SetReturnToCarrier));
+        this.AddAircraftActionListener(attackCommand);
+        this.QueueCommand(attackCommand);
+        this.state.navalAttackPos = attackCommand.targetPoint;
     }
 
     internal void SendOutNavalFighter(ServerUnit targetUnit, Vec2 targetPosition, Vec2 offset, int squadIdx, float approachThreshold, UnitCommand takeoffCmd = null)
@@ -766,60 +765,60 @@ public partial class ServerUnit
             this.state.navalTargetPos = (Vector3)targetPosition;
         }
         this.state.patrolPosition = (Vector3)targetPosition;
-        float num = this.prototype.strikeApproachRange;
-        Vec2 a = targetPosition - (Vec2)this.ServerPosition;
-        float num2 = a.magnitude;
-        if (num2 > 0f)
+        float patrolRadius = this.prototype.strikeApproachRange;
+        Vec2 toTarget = targetPosition - (Vec2)this.ServerPosition;
+        float distance = toTarget.magnitude;
+        if (distance > 0f)
         {
-            a.Normalize();
+            toTarget.Normalize();
         }
         else
         {
-            a = Vec2.Rotate(Vec2.forward, this.ServerYaw.degrees);
+            toTarget = Vec2.Rotate(Vec2.forward, this.ServerYaw.degrees);
         }
-        UnitCommand unitCommand = new UnitCommand(UnitCommandType.PatrolArea);
-        unitCommand.targetPoint = (Vector3)targetPosition;
-        unitCommand.range = num;
-        unitCommand.intParam = 40;
-        unitCommand.flags = CommandFlags.Internal;
-        unitCommand.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(unitCommand.CompletionDelegate, new UnitCommand.UnitCommandDelegate(this.SetReturnToCarrier));
-        bool flag = num2 <= approachThreshold;
-        if (!flag)
+        UnitCommand patrolCommand = new UnitCommand(UnitCommandType.PatrolArea);
+        patrolCommand.targetPoint = (Vector3)targetPosition;
+        patrolCommand.range = patrolRadius;
+        patrolCommand.intParam = 40;
+        patrolCommand.flags = CommandFlags.Internal;
+        patrolCommand.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(patrolCommand.CompletionDelegate, new UnitCommand.UnitCommandDelegate(this.SetReturnToCarrier));
+        bool closeEnough = distance <= approachThreshold;
+        if (!closeEnough)
         {
             // This is the same tangent construction as the airstrike patrol. It is only reached
-            // when num2 > approachThreshold. If approachThreshold is below strikeApproachRange,
-            // num / num2 can exceed 1 and acos returns NaN.
-            float num3 = Mathf.Acos(num / num2) * 57.29578f;
-            Vec2 vec = Vec2.Rotate(-a, -num3);
-            UnitCommand unitCommand2 = new UnitCommand(UnitCommandType.MoveToPointWithDir);
-            unitCommand2.targetPoint = (Vector3)(targetPosition + vec * num);
-            unitCommand2.direction = Angle.FromDir(Vec2.Perpendicular(vec, 1f)).degrees;
-            unitCommand2.flags = CommandFlags.Internal | CommandFlags.Rush | CommandFlags.UseDubinsPath;
-            unitCommand2.alignmentTolerance = 15f;
-            unitCommand2.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(unitCommand2.CompletionDelegate, new UnitCommand.UnitCommandDelegate(this.StartFighterPatrol));
-            this.AddAircraftListener(unitCommand2);
+            // when distance > approachThreshold. If approachThreshold is below strikeApproachRange,
+            // patrolRadius / distance can exceed 1 and acos returns NaN.
+            float tangentAngle = Mathf.Acos(patrolRadius / distance) * 57.29578f;
+            Vec2 rimDir = Vec2.Rotate(-toTarget, -tangentAngle);
+            UnitCommand entryCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir);
+            entryCommand.targetPoint = (Vector3)(targetPosition + rimDir * patrolRadius);
+            entryCommand.direction = Angle.FromDir(Vec2.Perpendicular(rimDir, 1f)).degrees;
+            entryCommand.flags = CommandFlags.Internal | CommandFlags.Rush | CommandFlags.UseDubinsPath;
+            entryCommand.alignmentTolerance = 15f;
+            entryCommand.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(entryCommand.CompletionDelegate, new UnitCommand.UnitCommandDelegate(this.StartFighterPatrol));
+            this.AddAircraftListener(entryCommand);
             // Without a takeoff command the move starts at once. After a takeoff it is queued so
             // it runs once the aircraft is airborne.
             if (takeoffCmd == null)
             {
-                this.ExecuteCommand(unitCommand2, true);
+                this.ExecuteCommand(entryCommand, true);
             }
             else
             {
-                this.QueueCommand(unitCommand2);
+                this.QueueCommand(entryCommand);
             }
-            this.QueueCommand(unitCommand);
+            this.QueueCommand(patrolCommand);
         }
         else if (takeoffCmd == null)
         {
             this.StartFighterPatrol();
-            this.ExecuteCommand(unitCommand, true);
+            this.ExecuteCommand(patrolCommand, true);
         }
         else
         {
             // A fighter already close enough starts its patrol timer when the takeoff completes.
             takeoffCmd.CompletionDelegate = (UnitCommand.UnitCommandDelegate)Delegate.Combine(takeoffCmd.CompletionDelegate, new UnitCommand.UnitCommandDelegate(this.StartFighterPatrol));
-            this.QueueCommand(unitCommand);
+            this.QueueCommand(patrolCommand);
         }
     }
 
@@ -916,8 +915,7 @@ public partial class ServerUnit
         UnitCommand unitCommand = new UnitCommand(cmd);
         unitCommand.spline = path;
         unitCommand.blockOverride = UnitGroup.GetBlockOverride(moveMode);
-        UnitCommand unitCommand2 = unitCommand;
-        unitCommand2.flags |= UnitGroup.GetCommandFlags(moveMode);
+        unitCommand.flags |= UnitGroup.GetCommandFlags(moveMode);
         unitCommand.group = group;
         if (completionDelegate != null)
         {
