@@ -25,10 +25,10 @@ public partial class ServerUnit
 					// in the completion callback.
 					Lock(g.serverWeapon.weaponId);
 					nextPrimaryGunner = g;
-					UnitCommand unitCommand = new UnitCommand(UnitCommandType.ChangeWeapon);
-					unitCommand.ProcessStartDelegate += OnWeaponChangeStarted;
-					unitCommand.CompletionDelegate += OnWeaponChangeCompleted;
-					interruption = unitCommand;
+					UnitCommand changeWeaponCommand = new UnitCommand(UnitCommandType.ChangeWeapon);
+					changeWeaponCommand.ProcessStartDelegate += OnWeaponChangeStarted;
+					changeWeaponCommand.CompletionDelegate += OnWeaponChangeCompleted;
+					interruption = changeWeaponCommand;
 					currentDriver.RequestMove(interruption, this, true, null);
 				}
 				return false;
@@ -82,29 +82,29 @@ public partial class ServerUnit
 	/// </summary>
 	internal Gunner SwitchPrimaryGunnerOnDemand()
 	{
-		Gunner gunner = null;
+		Gunner commandedGunner = null;
 		for (int i = 0; i < gunners.Length; i++)
 		{
-			Gunner gunner2 = gunners[i];
-			if (gunner2.CurrentCommand.authority == CommandAuthority.Unit || gunner2.CurrentCommand.authority == CommandAuthority.Group)
+			Gunner candidate = gunners[i];
+			if (candidate.CurrentCommand.authority == CommandAuthority.Unit || candidate.CurrentCommand.authority == CommandAuthority.Group)
 			{
-				if (gunner == null)
+				if (commandedGunner == null)
 				{
-					gunner = gunner2;
+					commandedGunner = candidate;
 				}
-				else if (gunner2.CurrentCommand.IsHighPriority())
+				else if (candidate.CurrentCommand.IsHighPriority())
 				{
-					gunner = gunner2;
+					commandedGunner = candidate;
 				}
-				if (gunner2.CurrentCommand.IsHighPriority())
+				if (candidate.CurrentCommand.IsHighPriority())
 				{
 					break;
 				}
 			}
 		}
-		if (gunner != null)
+		if (commandedGunner != null)
 		{
-			if (SwitchPrimaryGunner(gunner))
+			if (SwitchPrimaryGunner(commandedGunner))
 			{
 				return primaryGunner;
 			}
@@ -115,11 +115,11 @@ public partial class ServerUnit
 				return null;
 			}
 		}
-		for (int j = 0; j < gunners.Length; j++)
+		for (int i = 0; i < gunners.Length; i++)
 		{
-			if (gunners[j].CurrentCommand.IsValid())
+			if (gunners[i].CurrentCommand.IsValid())
 			{
-				if (SwitchPrimaryGunner(gunners[j]))
+				if (SwitchPrimaryGunner(gunners[i]))
 				{
 					return primaryGunner;
 				}
@@ -179,15 +179,15 @@ public partial class ServerUnit
 				}
 				else
 				{
-					bool flag = false;
-					for (int j = 0; j < gunners.Length; j++)
+					bool anyPreUpdated = false;
+					for (int i = 0; i < gunners.Length; i++)
 					{
-						if (gunners[j].ServerPreUpdate())
+						if (gunners[i].ServerPreUpdate())
 						{
-							flag = true;
+							anyPreUpdated = true;
 						}
 					}
-					if (!flag)
+					if (!anyPreUpdated)
 					{
 						Gunner gunner = SwitchPrimaryGunnerOnDemand();
 						if (gunner != null)
@@ -200,9 +200,9 @@ public partial class ServerUnit
 		}
 		else if (HasGunner(GunnerType.AmmoSupplyManager) || HasGunner(GunnerType.FuelSupplyManager) || HasGunner(GunnerType.RepairManager) || HasGunner(GunnerType.ReinforceManager))
 		{
-			for (int k = 0; k < gunners.Length; k++)
+			for (int i = 0; i < gunners.Length; i++)
 			{
-				gunners[k].ServerPreUpdate();
+				gunners[i].ServerPreUpdate();
 			}
 			// Support vehicles fall back to the default primary gunner when no gunner has a
 			// command to take over.
@@ -210,55 +210,55 @@ public partial class ServerUnit
 			{
 				SwitchPrimaryGunner(GetGunner(defaultPrimaryGunnerIndex));
 			}
-			for (int l = 0; l < gunners.Length; l++)
+			for (int i = 0; i < gunners.Length; i++)
 			{
-				if (!gunners[l].serverWeapon.IsReloading())
+				if (!gunners[i].serverWeapon.IsReloading())
 				{
-					gunners[l].ServerUpdate();
+					gunners[i].ServerUpdate();
 				}
 			}
 		}
 		else
 		{
-			Gunner gunner2 = GetGunner(defaultPrimaryGunnerIndex);
-			if (gunner2 != null && gunner2.serverWeapon != null && gunner2.serverWeapon.IsOperational())
+			Gunner defaultGunner = GetGunner(defaultPrimaryGunnerIndex);
+			if (defaultGunner != null && defaultGunner.serverWeapon != null && defaultGunner.serverWeapon.IsOperational())
 			{
 				// The default gunner takes primary back unless the current primary is a demolisher
 				// or medic still busy with a valid command. This dereferences primaryGunner, so it
 				// must be set whenever the default gunner is operational and differs.
-				if (primaryGunner != gunner2 && (!IsValidPrimaryGunnerSubstitution(primaryGunner.weaponInfo.gunnerType) || !primaryGunner.CurrentCommand.IsValid()))
+				if (primaryGunner != defaultGunner && (!IsValidPrimaryGunnerSubstitution(primaryGunner.weaponInfo.gunnerType) || !primaryGunner.CurrentCommand.IsValid()))
 				{
-					CompleteSwitchPrimaryGunner(gunner2);
-					gunner2.serverWeapon.Reshot();
+					CompleteSwitchPrimaryGunner(defaultGunner);
+					defaultGunner.serverWeapon.Reshot();
 				}
 			}
 			else
 			{
-				bool flag2 = false;
+				bool primaryInoperational = false;
 				// With the default weapon out of action, a primary-reserve gunner takes over only
 				// once the current primary is itself inoperational.
 				if (primaryGunner != null && primaryGunner.serverWeapon != null && !primaryGunner.serverWeapon.IsOperational())
 				{
-					flag2 = true;
+					primaryInoperational = true;
 				}
-				if (flag2)
+				if (primaryInoperational)
 				{
-					for (int m = 0; m < gunners.Length; m++)
+					for (int i = 0; i < gunners.Length; i++)
 					{
-						if (gunners[m].gunnerInfo.primaryReserve && gunners[m].serverWeapon != null && gunners[m].serverWeapon.IsOperational())
+						if (gunners[i].gunnerInfo.primaryReserve && gunners[i].serverWeapon != null && gunners[i].serverWeapon.IsOperational())
 						{
-							CompleteSwitchPrimaryGunner(gunners[m]);
-							gunners[m].serverWeapon.Reshot();
+							CompleteSwitchPrimaryGunner(gunners[i]);
+							gunners[i].serverWeapon.Reshot();
 							break;
 						}
 					}
 				}
 			}
-			for (int n = 0; n < gunners.Length; n++)
+			for (int i = 0; i < gunners.Length; i++)
 			{
-				if (!gunners[n].ServerPreUpdate())
+				if (!gunners[i].ServerPreUpdate())
 				{
-					gunners[n].ServerUpdate();
+					gunners[i].ServerUpdate();
 				}
 			}
 		}
@@ -303,21 +303,21 @@ public partial class ServerUnit
 	/// </summary>
 	private void ServerUpdateSelfProtection()
 	{
-		bool flag = ShouldUseSelfProtection();
-		if (state.isUsingSelfProtection == flag)
+		bool useSelfProtection = ShouldUseSelfProtection();
+		if (state.isUsingSelfProtection == useSelfProtection)
 		{
 			return;
 		}
-		if (flag && selfProtectionDelay == -1)
+		if (useSelfProtection && selfProtectionDelay == -1)
 		{
 			selfProtectionDelay = 30;
 		}
-		if (flag && selfProtectionDelay > 0)
+		if (useSelfProtection && selfProtectionDelay > 0)
 		{
 			selfProtectionDelay--;
 			return;
 		}
-		state.isUsingSelfProtection = flag;
+		state.isUsingSelfProtection = useSelfProtection;
 		selfProtectionDelay = -1;
 		if (ownerUnit != null)
 		{
@@ -517,8 +517,7 @@ public partial class ServerUnit
 	{
 		if (commandQueue.Count > 0)
 		{
-			UnitCommand unitCommand = commandQueue.Peek();
-			return unitCommand.CanBypassQueue();
+			return commandQueue.Peek().CanBypassQueue();
 		}
 		return false;
 	}
@@ -562,8 +561,8 @@ public partial class ServerUnit
 	internal bool IsFighting()
 	{
 		// GetCombatLocation needs a ref argument; only its result is used here.
-		Vec2 zero = Vec2.zero;
-		return primaryGunner != null && primaryGunner.GetCombatLocation(ref zero);
+		Vec2 combatLocation = Vec2.zero;
+		return primaryGunner != null && primaryGunner.GetCombatLocation(ref combatLocation);
 	}
 
 	internal bool IsPrimaryWeaponBusy()
@@ -587,7 +586,7 @@ public partial class ServerUnit
 			{
 				unitGroup.OnUnitDied(this);
 			}
-			else if (HasOwner() && (bool)ownerUnit.unitGroup)
+			else if (HasOwner() && ownerUnit.unitGroup)
 			{
 				ownerUnit.unitGroup.CheckWipe();
 			}
@@ -731,7 +730,7 @@ public partial class ServerUnit
 			{
 				unitGroup.OnUnitDied(this);
 			}
-			else if (HasOwner() && (bool)ownerUnit.unitGroup)
+			else if (HasOwner() && ownerUnit.unitGroup)
 			{
 				ownerUnit.unitGroup.CheckWipe();
 			}
@@ -771,7 +770,7 @@ public partial class ServerUnit
 		}
 		if (serverModel != null)
 		{
-			float num = float.PositiveInfinity;
+			float closestSqrDistance = float.PositiveInfinity;
 			for (int i = 0; i < serverModel.entrances.Count; i++)
 			{
 				Vector3 position = serverModel.entrances[i].position;
@@ -780,9 +779,9 @@ public partial class ServerUnit
 				if (enteringDriver == null || enteringDriver.pathGenerator.RequestPosition(position, BlockMap.EBlockFlag.None))
 				{
 					float sqrMagnitude = (position - enteringUnit.ServerPosition).sqrMagnitude;
-					if (sqrMagnitude < num)
+					if (sqrMagnitude < closestSqrDistance)
 					{
-						num = sqrMagnitude;
+						closestSqrDistance = sqrMagnitude;
 						targetPoint = serverModel.entrances[i].position;
 						intParam = i;
 					}
@@ -846,7 +845,7 @@ public partial class ServerUnit
 
 	internal int GetRequiredAmmoSupply(int gunnerIdx)
 	{
-		int num = 0;
+		int required = 0;
 		for (int i = 0; i < gunners[gunnerIdx].weaponInfo.projectiles.Length; i++)
 		{
 			AmmoType ammo = gunners[gunnerIdx].weaponInfo.projectiles[i].ammo;
@@ -859,15 +858,15 @@ public partial class ServerUnit
 			if (maxAmmoCount > ammoCount)
 			{
 				// Cost is per missing round, e.g. a cost of 2 with 30 of 50 rounds needs 40.
-				num += (int)((float)gunners[gunnerIdx].weaponInfo.projectiles[i].ammoSupplyCost * (float)(maxAmmoCount - ammoCount));
+				required += (int)(gunners[gunnerIdx].weaponInfo.projectiles[i].ammoSupplyCost * (float)(maxAmmoCount - ammoCount));
 			}
 		}
-		return num;
+		return required;
 	}
 
 	internal int GetRequiredAmmoSupplyCapped(int gunnerIdx, float ratioNormalized = 1f)
 	{
-		int num = 0;
+		int required = 0;
 		ratioNormalized = Mathf.Clamp(ratioNormalized, 0f, 1f);
 		for (int i = 0; i < gunners[gunnerIdx].weaponInfo.projectiles.Length; i++)
 		{
@@ -878,24 +877,24 @@ public partial class ServerUnit
 			}
 			// Target is the scaled maximum, e.g. a ratio of 0.5 with 50 max and 20 held needs 5
 			// rounds times the cost.
-			int num2 = (int)((float)state.resources.GetMaxAmmoCount(ammo) * ratioNormalized);
+			int targetCount = (int)((float)state.resources.GetMaxAmmoCount(ammo) * ratioNormalized);
 			int ammoCount = state.resources.GetAmmoCount(ammo);
-			if (num2 > ammoCount)
+			if (targetCount > ammoCount)
 			{
-				num += (int)((float)gunners[gunnerIdx].weaponInfo.projectiles[i].ammoSupplyCost * (float)(num2 - ammoCount));
+				required += (int)(gunners[gunnerIdx].weaponInfo.projectiles[i].ammoSupplyCost * (float)(targetCount - ammoCount));
 			}
 		}
-		return num;
+		return required;
 	}
 
 	internal int GetRequiredAmmoSupply()
 	{
-		int num = 0;
+		int total = 0;
 		for (int i = 0; i < gunners.Length; i++)
 		{
-			num += GetRequiredAmmoSupply(i);
+			total += GetRequiredAmmoSupply(i);
 		}
-		return num;
+		return total;
 	}
 
 	internal SupportRequestTypes GetSupportRequestTypes()
@@ -922,7 +921,7 @@ public partial class ServerUnit
 
 	internal int ResupplyAmmoUnit(int gunnerIdx, bool fastLoading)
 	{
-		int num = 0;
+		int resuppliedCount = 0;
 		for (int i = 0; i < gunners[gunnerIdx].weaponInfo.projectiles.Length; i++)
 		{
 			ProjectilePrototype projectilePrototype = gunners[gunnerIdx].weaponInfo.projectiles[i];
@@ -930,23 +929,23 @@ public partial class ServerUnit
 			int ammoCount = state.resources.GetAmmoCount(projectilePrototype.ammo);
 			if (maxAmmoCount > ammoCount)
 			{
-				float num2 = DamageSystemPrototype.instance.resupplyAmount;
+				float amount = DamageSystemPrototype.instance.resupplyAmount;
 				if (fastLoading)
 				{
 					// fastLoading is a percent bonus, e.g. 25 gives 1.25 times the amount.
-					num2 *= 1f + 0.01f * SkillSystemPrototype.instance.skillParams.fastLoading;
+					amount *= 1f + 0.01f * SkillSystemPrototype.instance.skillParams.fastLoading;
 				}
 				if (MonoBehaviourSingleton<GameLogic>.instance.isEasyMode)
 				{
-					num2 *= DamageSystemPrototype.instance.easyModeParams.resourceLoadingMultiplier;
+					amount *= DamageSystemPrototype.instance.easyModeParams.resourceLoadingMultiplier;
 				}
 				// The amount is in supply points, so rounds added equal amount divided by cost per
 				// round.
-				state.resources.AddAmmo(gunners[gunnerIdx].weaponInfo.projectiles[i].ammo, num2 / (float)projectilePrototype.ammoSupplyCost);
-				num++;
+				state.resources.AddAmmo(gunners[gunnerIdx].weaponInfo.projectiles[i].ammo, amount / projectilePrototype.ammoSupplyCost);
+				resuppliedCount++;
 			}
 		}
-		return num;
+		return resuppliedCount;
 	}
 
 	internal bool IsOutOfFuel(float indicatorLimit = 0f)
@@ -974,17 +973,17 @@ public partial class ServerUnit
 	{
 		if (state.resources.fuel < 1f)
 		{
-			float num = DamageSystemPrototype.instance.fuelResupplyAmount;
+			float amount = DamageSystemPrototype.instance.fuelResupplyAmount;
 			if (fastLoading)
 			{
-				num *= 1f + 0.01f * SkillSystemPrototype.instance.skillParams.fastLoading;
+				amount *= 1f + 0.01f * SkillSystemPrototype.instance.skillParams.fastLoading;
 			}
 			if (MonoBehaviourSingleton<GameLogic>.instance.isEasyMode)
 			{
-				num *= DamageSystemPrototype.instance.easyModeParams.resourceLoadingMultiplier;
+				amount *= DamageSystemPrototype.instance.easyModeParams.resourceLoadingMultiplier;
 			}
 			// Fuel rises by amount over capacity, capped at full.
-			state.resources.fuel += num / (float)prototype.fuel;
+			state.resources.fuel += amount / (float)prototype.fuel;
 			if (state.resources.fuel > 1f)
 			{
 				state.resources.fuel = 1f;
@@ -1040,8 +1039,8 @@ public partial class ServerUnit
 		{
 			if (MonoBehaviourSingleton<GameLogic>.instance.isEasyMode)
 			{
-				float num = MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(questioner, SkillType.Repair) ? DamageSystemPrototype.instance.easyModeParams.repairThresholdWithSkill : DamageSystemPrototype.instance.easyModeParams.repairThreshold;
-				if (state.hp < num)
+				float repairThreshold = MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(questioner, SkillType.Repair) ? DamageSystemPrototype.instance.easyModeParams.repairThresholdWithSkill : DamageSystemPrototype.instance.easyModeParams.repairThreshold;
+				if (state.hp < repairThreshold)
 				{
 					return true;
 				}
@@ -1072,7 +1071,7 @@ public partial class ServerUnit
 			}
 			return -1;
 		}
-		float num = float.PositiveInfinity;
+		float closestSqrDistance = float.PositiveInfinity;
 		int result = -1;
 		for (int j = 0; j < serverModel.engineerTransforms.Count; j++)
 		{
@@ -1086,10 +1085,10 @@ public partial class ServerUnit
 			if (usedEngineerSlots[j] == null)
 			{
 				float sqrMagnitude = (serverModel.engineerTransforms[j].position - engineerUnit.ServerPosition).sqrMagnitude;
-				if (sqrMagnitude < num)
+				if (sqrMagnitude < closestSqrDistance)
 				{
 					result = j;
-					num = sqrMagnitude;
+					closestSqrDistance = sqrMagnitude;
 					engineerPosition = serverModel.engineerTransforms[j].position;
 				}
 			}
