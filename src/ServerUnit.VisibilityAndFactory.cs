@@ -7,12 +7,12 @@ public partial class ServerUnit
     private bool CanDig(Vec2 target)
     {
         float unitSize = DamageSystemPrototype.instance.deployableFoxholePrototype.unitSize;
-        bool flag = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetTerrainType((Vector3)target) == SurfaceTypes.TerrainType.Field;
-        bool flag2 = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.IsBLockFree(target, unitSize, BlockMap.EBlockFlag.RestrictInfantry | BlockMap.EBlockFlag.RestrictLightVehicle | BlockMap.EBlockFlag.RestrictHeavyVehicle | BlockMap.EBlockFlag.DeepWater | BlockMap.EBlockFlag.MapEdge | BlockMap.EBlockFlag.Ice);
-        bool flag3 = MonoBehaviourSingleton<GameLogic>.instance.deployableUnitBlockHandler.IsBlockFree(this, target, unitSize);
+        bool onField = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetTerrainType((Vector3)target) == SurfaceTypes.TerrainType.Field;
+        bool blockFree = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.surfaceMap.blockMap.IsBLockFree(target, unitSize, BlockMap.EBlockFlag.RestrictInfantry | BlockMap.EBlockFlag.RestrictLightVehicle | BlockMap.EBlockFlag.RestrictHeavyVehicle | BlockMap.EBlockFlag.DeepWater | BlockMap.EBlockFlag.MapEdge | BlockMap.EBlockFlag.Ice);
+        bool deployableFree = MonoBehaviourSingleton<GameLogic>.instance.deployableUnitBlockHandler.IsBlockFree(this, target, unitSize);
         // Digging needs open field, no blocking flags, no other deployable there, and no infantry
         // within unitSize of the target.
-        return flag3 && flag2 && ((MonoBehaviourSingleton<GameLogic>.instance.unitGrid.GetAllUnitsAroundFiltered(target, unitSize, UnitType.Infantry, Subtype.None, AuxiliaryType.None).Count == 0) && flag);
+        return deployableFree && blockFree && ((MonoBehaviourSingleton<GameLogic>.instance.unitGrid.GetAllUnitsAroundFiltered(target, unitSize, UnitType.Infantry, Subtype.None, AuxiliaryType.None).Count == 0) && onField);
     }
 
     private void ExecuteUnloadToPoint(Vector3 target)
@@ -35,33 +35,33 @@ public partial class ServerUnit
             return;
         }
         SplineData shoreSplineData = MonoBehaviourSingletonEditMode<Ocean>.Instance.shoreSplineData;
-        Vec2 vec;
-        Vec2 vec2;
+        Vec2 landingPoint;
+        Vec2 landingDir;
         if (shoreSplineData != null)
         {
-            vec = shoreSplineData.GetClosestPoint2D((Vec2)target);
+            landingPoint = shoreSplineData.GetClosestPoint2D((Vec2)target);
             Path path = new Path();
-            vec = path.FindNearestValidPoint(vec, 2f, BlockMap.EBlockFlag.RestrictInfantry | BlockMap.EBlockFlag.RestrictLightVehicle | BlockMap.EBlockFlag.RestrictHeavyVehicle | BlockMap.EBlockFlag.DeepWater | BlockMap.EBlockFlag.MapEdge | BlockMap.EBlockFlag.Land, null);
+            landingPoint = path.FindNearestValidPoint(landingPoint, 2f, BlockMap.EBlockFlag.RestrictInfantry | BlockMap.EBlockFlag.RestrictLightVehicle | BlockMap.EBlockFlag.RestrictHeavyVehicle | BlockMap.EBlockFlag.DeepWater | BlockMap.EBlockFlag.MapEdge | BlockMap.EBlockFlag.Land, null);
             // The landing heading follows the shore rib at the nearest node, with the node index
             // clamped to the last vertebra.
-            vec2 = (Vec2)shoreSplineData.GetVertebra(Mathf.Min(shoreSplineData.GetClosestNode((Vector3)vec), shoreSplineData.GetVertebraCount() - 1)).rib;
+            landingDir = (Vec2)shoreSplineData.GetVertebra(Mathf.Min(shoreSplineData.GetClosestNode((Vector3)landingPoint), shoreSplineData.GetVertebraCount() - 1)).rib;
         }
         else
         {
-            Path path2 = new Path();
-            vec = path2.FindNearestValidPoint((Vec2)target, 2f, BlockMap.EBlockFlag.RestrictInfantry | BlockMap.EBlockFlag.RestrictLightVehicle | BlockMap.EBlockFlag.RestrictHeavyVehicle | BlockMap.EBlockFlag.DeepWater | BlockMap.EBlockFlag.MapEdge | BlockMap.EBlockFlag.Land, null);
-            vec2 = (Vec2)target - vec;
+            Path path = new Path();
+            landingPoint = path.FindNearestValidPoint((Vec2)target, 2f, BlockMap.EBlockFlag.RestrictInfantry | BlockMap.EBlockFlag.RestrictLightVehicle | BlockMap.EBlockFlag.RestrictHeavyVehicle | BlockMap.EBlockFlag.DeepWater | BlockMap.EBlockFlag.MapEdge | BlockMap.EBlockFlag.Land, null);
+            landingDir = (Vec2)target - landingPoint;
             // If the target is within about 2.2 units of the landing point (squared distance 5),
             // the heading is taken from the boat toward shore instead.
-            if (vec2.sqrMagnitude < 5f)
+            if (landingDir.sqrMagnitude < 5f)
             {
-                vec2 = vec - (Vec2)ServerPosition;
+                landingDir = landingPoint - (Vec2)ServerPosition;
             }
         }
-        UnitCommand unitCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir, (Vector3)vec, Angle.FromDir(vec2), 5f);
-        unitCommand.range = this.prototype.unitSize * 0.5f;
+        UnitCommand moveCommand = new UnitCommand(UnitCommandType.MoveToPointWithDir, (Vector3)landingPoint, Angle.FromDir(landingDir), 5f);
+        moveCommand.range = this.prototype.unitSize * 0.5f;
 
-        unitCommand.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
+        moveCommand.CompletionDelegate = delegate(ServerUnit unit, UnitCommand command)
         {
             // Cargo is deployed on arrival only if the unloader is still able to unload at that
             // time.
@@ -70,7 +70,7 @@ public partial class ServerUnit
                 unit.ExecuteCommand(new UnitCommand(UnitCommandType.DeployCargo), true);
             }
         };
-        ExecuteCommand(unitCommand, true);
+        ExecuteCommand(moveCommand, true);
     }
 
     internal bool IsStopped()
@@ -109,8 +109,8 @@ public partial class ServerUnit
         }
 
         // A locked child is tested at its owner's position in the visibility map.
-        Vector3 vector = IsLockedChild() ? ownerUnit.ServerPosition : ServerPosition;
-        if (!MonoBehaviourSingletonEditMode<VisibilitySystem>.Instance.IsPointVisibleByPlayer((Vec2) vector,
+        Vector3 visiblePosition = IsLockedChild() ? ownerUnit.ServerPosition : ServerPosition;
+        if (!MonoBehaviourSingletonEditMode<VisibilitySystem>.Instance.IsPointVisibleByPlayer((Vec2) visiblePosition,
             otherPlayer))
         {
             return false;
@@ -216,27 +216,27 @@ public partial class ServerUnit
             {
                 // A driver that breaks stealth makes an uncamouflaged vehicle fully visible, or a
                 // camouflaged one use the moving-camouflage detection type.
-                bool flag = currentDriver != null && currentDriver.BreaksVehicleStealth();
+                bool breaksStealth = currentDriver != null && currentDriver.BreaksVehicleStealth();
 
                 if (!state.camouflage)
                 {
 
-                    if (flag)
+                    if (breaksStealth)
                     {
                         return -1f;
                     }
                 }
                 else
                 {
-                    detectionType = ((!flag) ? DetectionType.VehicleCamoufluaged : DetectionType.VehicleCamoufluagedMoving);
+                    detectionType = ((!breaksStealth) ? DetectionType.VehicleCamoufluaged : DetectionType.VehicleCamoufluagedMoving);
                 }
             }
             // Infantry always get the camouflage bonus when camouflaged. Other units need the
             // ExtendedCamouflage skill and must be standing still and out of combat.
-            bool flag2 = state.camouflage && (prototype.type == UnitType.Infantry ||
+            bool camouflageBonus = state.camouflage && (prototype.type == UnitType.Infantry ||
                 (MetaGameSingleton<PlayerProfile>.instance.IsSkillAvaliable(state.player, SkillType.ExtendedCamouflage, prototype.subtype) && !state.currentDriverState.isMoving && state.isOutOfCombat));
-            float detectionRange = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetDetectionRange(ServerPosition, detectionType, flag2);
-            float num = -1f;
+            float detectionRange = MonoBehaviourSingletonEditMode<TerrainManager>.Instance.GetDetectionRange(ServerPosition, detectionType, camouflageBonus);
+            float detectionCap = -1f;
 
             // A snow cap applies only while out of combat and not already detected. A lying
             // infantry unit with less than full snow gets 22 and one at full snow gets 18. A
@@ -246,19 +246,17 @@ public partial class ServerUnit
                 if (IsInfantry() && state.stance == UnitState.Stance.Lying)
                 {
                     float maxSnow = ServerModel.GetMaxSnow(this);
-                    num = state.snowLayerStrength < maxSnow - float.Epsilon ? 22f : 18f;
+                    detectionCap = state.snowLayerStrength < maxSnow - float.Epsilon ? 22f : 18f;
                 }
                 else if (IsGroundVehicle())
                 {
-                    float maxSnow2 = ServerModel.GetMaxSnow(this);
-                    num = state.snowLayerStrength < maxSnow2 - float.Epsilon ? -1f : 35f;
+                    float maxSnow = ServerModel.GetMaxSnow(this);
+                    detectionCap = state.snowLayerStrength < maxSnow - float.Epsilon ? -1f : 35f;
                 }
 
-                bool flag3 =
-                    Utils.HasFlag<AuxiliaryType>(prototype.auxType, AuxiliaryType.HiddenReserveCave);
-                if (flag3)
+                if (Utils.HasFlag<AuxiliaryType>(prototype.auxType, AuxiliaryType.HiddenReserveCave))
                 {
-                    num = 10f;
+                    detectionCap = 10f;
                 }
             }
 
@@ -266,16 +264,16 @@ public partial class ServerUnit
             // smaller valid value wins. For example, terrain 40 and snow 22 at multiplier 0.5 give
             // min(20, 11) = 11.
             detectionRange *= sightRangeMultiplier;
-            num *= sightRangeMultiplier;
-            if (num < 0f)
+            detectionCap *= sightRangeMultiplier;
+            if (detectionCap < 0f)
             {
                 return detectionRange;
             }
             if (detectionRange < 0f)
             {
-                return num;
+                return detectionCap;
             }
-            return Mathf.Min(detectionRange, num);
+            return Mathf.Min(detectionRange, detectionCap);
         }
     }
 
@@ -471,8 +469,7 @@ public partial class ServerUnit
     {
         get
         {
-            bool flag = state.incomingSkirmishSupportUnit != null;
-            return flag && this.state.incomingSkirmishSupportUnit.IsOperational && this.state.incomingSkirmishSupportUnit.Target == this &&
+            return state.incomingSkirmishSupportUnit != null && this.state.incomingSkirmishSupportUnit.IsOperational && this.state.incomingSkirmishSupportUnit.Target == this &&
                 this.state.incomingSkirmishSupportUnit.IsSupportInProgress;
         }
     }
@@ -614,7 +611,7 @@ public partial class ServerUnit
         {
             return false;
         }
-        float num = MultiplayerPrototype.instance.trainCooldownTime;
+        float trainCooldownTime = MultiplayerPrototype.instance.trainCooldownTime;
         // If the factory or this player is still cooling down, or buyingPlayers is not empty, the
         // order is queued instead of delivered now. The player's cooldown then grows by one train
         // cooldown per order already waiting, plus the factory's remaining time. For example, 2
@@ -623,7 +620,7 @@ public partial class ServerUnit
             this.buyingPlayers.Count > 0)
         {
             this.state.factoryCooldownCurrentTimeByPlayer[(int)buyingOrder.playerId] +=
-                (float)this.buyingOrders.Count * num + this.factoryCooldownCurrentTime;
+                (float)this.buyingOrders.Count * trainCooldownTime + this.factoryCooldownCurrentTime;
             // The full time is copied from the current time so the remaining fraction can be shown
             // from 1 down to 0.
             this.state.factoryCooldownFullTimeByPlayer[(int)buyingOrder.playerId] =
@@ -633,8 +630,8 @@ public partial class ServerUnit
         }
         // On the immediate path the player's cooldown is reset, not added to, and always uses the
         // train time even for boat factories.
-        this.state.factoryCooldownCurrentTimeByPlayer[(int)buyingOrder.playerId] = num;
-        this.state.factoryCooldownFullTimeByPlayer[(int)buyingOrder.playerId] = num;
+        this.state.factoryCooldownCurrentTimeByPlayer[(int)buyingOrder.playerId] = trainCooldownTime;
+        this.state.factoryCooldownFullTimeByPlayer[(int)buyingOrder.playerId] = trainCooldownTime;
         DeliveredUnitInfo deliveredUnitInfo = this.BuyOrder(buyingOrder);
         if (deliveredUnitInfo != null)
         {
@@ -671,7 +668,7 @@ public partial class ServerUnit
     private DeliveredUnitInfo BuyOrder(BuyingOrder buyingOrder)
     {
         Vector3 serverPosition = this.ServerPosition;
-        List<ServerUnit> list = new List<ServerUnit>();
+        List<ServerUnit> boughtUnits = new List<ServerUnit>();
         Player player = MonoBehaviourSingleton<GameLogic>.instance.GetPlayer(buyingOrder.playerId);
         if (player != null)
         {
@@ -682,7 +679,7 @@ public partial class ServerUnit
                 // remaining items, and prestige already taken for them is returned here.
                 if (!MonoBehaviourSingleton<GameLogic>.instance.ServerCheckAgainstUnitLimit(buyingOrder.playerId, prototype.crewNumber + factoryItem.crewPrototypes.Length))
                 {
-                    player.prestige += buyingOrder.items.Skip(list.Count).Sum((MultiplayerPrototype.FactoryItem f) => f.price);
+                    player.prestige += buyingOrder.items.Skip(boughtUnits.Count).Sum((MultiplayerPrototype.FactoryItem f) => f.price);
                     break;
                 }
                 ServerUnit serverUnit = MonoBehaviourSingleton<GameLogic>.instance.CreateUnit(prototype, serverPosition, this.ServerRotation, buyingOrder.playerId);
@@ -693,18 +690,18 @@ public partial class ServerUnit
                 {
                     // Extra crew are created for the buyer and are loaded into the vehicle right
                     // away.
-                    ServerUnit serverUnit2 = MonoBehaviourSingleton<GameLogic>.instance.CreateUnit(factoryItem.crewPrototypes[i], serverUnit.ServerPosition, serverUnit.ServerRotation, buyingOrder.playerId);
-                    serverUnit.crewManager.AddUnit(serverUnit2);
-                    serverUnit.AddEvent(new OnLoadUnit(serverUnit2));
-                    MonoBehaviourSingleton<SkillSystem>.instance.UnitCreated(serverUnit2);
+                    ServerUnit crewUnit = MonoBehaviourSingleton<GameLogic>.instance.CreateUnit(factoryItem.crewPrototypes[i], serverUnit.ServerPosition, serverUnit.ServerRotation, buyingOrder.playerId);
+                    serverUnit.crewManager.AddUnit(crewUnit);
+                    serverUnit.AddEvent(new OnLoadUnit(crewUnit));
+                    MonoBehaviourSingleton<SkillSystem>.instance.UnitCreated(crewUnit);
                 }
-                list.Add(serverUnit);
+                boughtUnits.Add(serverUnit);
             }
         }
         DeliveredUnitInfo deliveredUnitInfo = null;
-        if (list.Count > 0)
+        if (boughtUnits.Count > 0)
         {
-            deliveredUnitInfo = new DeliveredUnitInfo(list)
+            deliveredUnitInfo = new DeliveredUnitInfo(boughtUnits)
             {
                 groupToAddAfterUnload = buyingOrder.groupToAddAfterUnload,
                 OrderTime = GameLogic.serverTime,
@@ -720,49 +717,49 @@ public partial class ServerUnit
 
     private void DeliverOrder(DeliveryInfo delivery)
     {
-        float num = 0f;
-        Vector3 vector = this.ServerPosition;
+        float cooldownTime = 0f;
+        Vector3 spawnPoint = this.ServerPosition;
         string nextSplineNamePostfix = GetNextSplineNamePostfix();
         // The route name is the factory name plus the in/turn/out string plus a postfix like "_2".
         // The first spine point of the in-route is the spawn point. Without that route the
         // factory's own position is used.
-        string text = name + routeInString + nextSplineNamePostfix;
-        SplineData path = MonoBehaviourSingleton<GameLogic>.instance.GetPath(text);
+        string inRouteName = name + routeInString + nextSplineNamePostfix;
+        SplineData path = MonoBehaviourSingleton<GameLogic>.instance.GetPath(inRouteName);
         if (path != null && path.spine.Count > 0)
         {
-            vector = path.spine[0].point;
+            spawnPoint = path.spine[0].point;
         }
-        List<ServerUnit> list = new List<ServerUnit>();
+        List<ServerUnit> deliveredUnits = new List<ServerUnit>();
         foreach (DeliveredUnitInfo deliveredUnitInfo in delivery.deliveries)
         {
-            list.AddRange(deliveredUnitInfo.units);
+            deliveredUnits.AddRange(deliveredUnitInfo.units);
         }
         ServerUnit serverUnit = null;
         if (this.prototype.factoryType == FactoryType.CTFArmor)
         {
             serverUnit =
-                MonoBehaviourSingleton<Mission>.instance.CallTrain(MultiplayerPrototype.instance.trainSetup, text, name + routeOutString + nextSplineNamePostfix,
-                    delivery.playerId, list, Player.DeliveryFlags.DestroyOnDone | Player.DeliveryFlags.TeamShare, null,
+                MonoBehaviourSingleton<Mission>.instance.CallTrain(MultiplayerPrototype.instance.trainSetup, inRouteName, name + routeOutString + nextSplineNamePostfix,
+                    delivery.playerId, deliveredUnits, Player.DeliveryFlags.DestroyOnDone | Player.DeliveryFlags.TeamShare, null,
                     new UnitCommand.UnitCommandDelegate(this.OnBoughtUnitArrived));
-            // Factory cooldown is only set in multiplayer. Otherwise num stays 0 and the next
-            // queued order can go on the next update.
+            // Factory cooldown is only set in multiplayer. Otherwise cooldownTime stays 0 and the
+            // next queued order can go on the next update.
             if (Multiplayer.instance.IsMultiplayerGame)
             {
-                num = MultiplayerPrototype.instance.trainCooldownTime;
+                cooldownTime = MultiplayerPrototype.instance.trainCooldownTime;
             }
         }
         else if (this.prototype.factoryType == FactoryType.CTFArmorBoat)
         {
-            serverUnit = MonoBehaviourSingleton<Mission>.instance.CallLandingCraft(MultiplayerPrototype.instance.heavyLandingCraft, text,
-                name + routeTurnString + nextSplineNamePostfix, name + routeOutString + nextSplineNamePostfix, delivery.playerId, list,
+            serverUnit = MonoBehaviourSingleton<Mission>.instance.CallLandingCraft(MultiplayerPrototype.instance.heavyLandingCraft, inRouteName,
+                name + routeTurnString + nextSplineNamePostfix, name + routeOutString + nextSplineNamePostfix, delivery.playerId, deliveredUnits,
                 Player.DeliveryFlags.DestroyOnDone, null, new UnitCommand.UnitCommandDelegate(this.OnBoughtUnitArrived));
             if (Multiplayer.instance.IsMultiplayerGame)
             {
-                num = MultiplayerPrototype.instance.boatCooldownTime;
+                cooldownTime = MultiplayerPrototype.instance.boatCooldownTime;
             }
         }
-        this.factoryCooldownCurrentTime = num;
-        this.factoryCooldownFullTime = num;
+        this.factoryCooldownCurrentTime = cooldownTime;
+        this.factoryCooldownFullTime = cooldownTime;
         if (serverUnit != null)
         {
             // The transport is the key that OnBoughtUnitArrived uses to find the delivery. If no
@@ -810,13 +807,13 @@ public partial class ServerUnit
         // turn splines all exist for it. Otherwise it wraps to "_0", which is returned without
         // being checked.
         this.factorySplineIdx++;
-        string str = "_" + this.factorySplineIdx;
-        if (MonoBehaviourSingleton<GameLogic>.instance.splines.ContainsKey(name + routeInString + str) &&
+        string postfix = "_" + this.factorySplineIdx;
+        if (MonoBehaviourSingleton<GameLogic>.instance.splines.ContainsKey(name + routeInString + postfix) &&
             (this.prototype.factoryType != FactoryType.CTFArmorBoat ||
-             MonoBehaviourSingleton<GameLogic>.instance.splines.ContainsKey(name + routeTurnString + str)) &&
-            MonoBehaviourSingleton<GameLogic>.instance.splines.ContainsKey(name + routeOutString + str))
+             MonoBehaviourSingleton<GameLogic>.instance.splines.ContainsKey(name + routeTurnString + postfix)) &&
+            MonoBehaviourSingleton<GameLogic>.instance.splines.ContainsKey(name + routeOutString + postfix))
         {
-            return str;
+            return postfix;
         }
         this.factorySplineIdx = 0;
         return "_" + this.factorySplineIdx;
