@@ -441,19 +441,19 @@ public partial class ServerUnit
             //연합 목표에서만 적용됩니다. (uniongroup 여부는 checkreinforcementcondition에서 체크합니다.)
             if (state.unitGroup != null && state.unitGroup.reinforcementDispensed[(int)nextTeam] == false)
             {
-                bool all = true;
+                bool allCaptured = true;
                 // Null slots in the group are ignored, so destroyed members do not block the
                 // unlock.
                 for (int i = 0, ni = state.unitGroup.units.Count; i < ni; ++i)
                 {
                     if (state.unitGroup.units[i] != null && (state.unitGroup.units[i].state.captureState < 1 || state.unitGroup.units[i].team != nextTeam))
                     {
-                        all = false;
+                        allCaptured = false;
                         break;
                     }
                 }
 
-                if (all)
+                if (allCaptured)
                 {   //전체 unitgroup 접수 완료 시, 네트워크 지연을 고려해 설정한 시간 간격 이후에 발생합니다.
                     // A zero delay grants the reinforcement at once; otherwise the timer hands off
                     // to a group event.
@@ -545,29 +545,29 @@ public partial class ServerUnit
         if(this.state.behaviour == UnitState.Behaviour.Defensive || this.hiddenReseveCaveUnloadAll)
             return;
 
-        var ownerHasAmmofuls = false;
+        var crewHasAntiVehicleAmmo = false;
         foreach (var unit in this.crewManager.units)
         {
             if (unit.state.resources.ammoAP > 0 || unit.state.resources.grenade > 0 ||
                 unit.state.resources.grenadeAT > 0 || unit.state.resources.panzerfaust > 0 || unit.state.resources.satchelCharge > 0)
             {
-                ownerHasAmmofuls = true;
+                crewHasAntiVehicleAmmo = true;
                 break;
             }
 
         }
 
         // The 10 m radius only looks for enemies right at the cave.
-        var nearunits = MonoBehaviourSingleton<GameLogic>.instance.unitGrid.GetAllUnitsAround(ServerPosition, 10f);
+        var nearUnits = MonoBehaviourSingleton<GameLogic>.instance.unitGrid.GetAllUnitsAround(ServerPosition, 10f);
         var enemyNear = false;
-        foreach (var eu in nearunits)
+        foreach (var nearUnit in nearUnits)
         {
             // Vehicles count as a threat only when the crew carries anti-vehicle ammo or
             // explosives; enemy infantry always counts.
-            if (!eu.IsNeutral() && (eu.prototype.type == UnitType.Infantry ||
-            (eu.IsGroundVehicle() && ownerHasAmmofuls)))
+            if (!nearUnit.IsNeutral() && (nearUnit.prototype.type == UnitType.Infantry ||
+            (nearUnit.IsGroundVehicle() && crewHasAntiVehicleAmmo)))
             {
-                if (eu.GetUnitAlignment(this.state.player) == Unit.UnitAlignment.Enemy)
+                if (nearUnit.GetUnitAlignment(this.state.player) == Unit.UnitAlignment.Enemy)
                 {
                     enemyNear = true;
                     break;
@@ -865,8 +865,8 @@ public partial class ServerUnit
 
         // Each unit is checked every 10th frame, offset by unitIdx so that units spread their work
         // over different frames.
-        bool turnFast = (MonoBehaviourSingleton<GameLogic>.instance.frameCount + unitIdx) % 10 == 0;
-        if (!turnFast)
+        bool isCheckFrame = (MonoBehaviourSingleton<GameLogic>.instance.frameCount + unitIdx) % 10 == 0;
+        if (!isCheckFrame)
         {
             return;
         }
