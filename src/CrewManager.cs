@@ -80,9 +80,9 @@ public class CrewManager
         if (unit.unitGroup != null)
         {
             var unitGroup = unit.unitGroup;
-            var list = new List<ServerUnit>();
-            UnloadPassengers(list);
-            unitGroup.ExecuteCurrentCommandOnNewUnits(list);
+            var unloadedUnits = new List<ServerUnit>();
+            UnloadPassengers(unloadedUnits);
+            unitGroup.ExecuteCurrentCommandOnNewUnits(unloadedUnits);
         }
         else
         {
@@ -163,9 +163,9 @@ public class CrewManager
         if (unit.unitGroup != null)
         {
             var unitGroup = unit.unitGroup;
-            var list = new List<ServerUnit>();
-            UnloadAllUnit(list, UnitState.Stance.Lying);
-            unitGroup.ExecuteCurrentCommandOnNewUnits(list);
+            var unloadedUnits = new List<ServerUnit>();
+            UnloadAllUnit(unloadedUnits, UnitState.Stance.Lying);
+            unitGroup.ExecuteCurrentCommandOnNewUnits(unloadedUnits);
         }
         else
         {
@@ -249,16 +249,16 @@ public class CrewManager
 
     internal int GetActiveCrewNumber()
     {
-        int ret = 0;
+        int activeCount = 0;
         for(int i = 0, imax = units.Count; i < imax; ++i)
         {
             var u = units[i];
             if(u == null)
                 continue;
             if(u.state.hp > 0)
-                ret++;
+                activeCount++;
         }
-        return ret;
+        return activeCount;
     }
 
 
@@ -490,8 +490,8 @@ public class CrewManager
         bool visible = false;
         for (int i = 0, imax = units.Count; i < imax; ++i)
         {
-            var cu = units[i];
-            if (cu != null && cu.isActive)
+            var crewMember = units[i];
+            if (crewMember != null && crewMember.isActive)
             {
                 visible = true;
                 break;
@@ -669,14 +669,14 @@ public class CrewManager
         {
             MonoBehaviourSingleton<Mission>.instance.UnitCapturedUnit(crewMember, unit);
 
-            // 1. Fix bug #42783 - Нарушенное владение объектом и сбитые триггеры при высадке пассажира этим объектом.
+            // Нарушенное владение объектом и сбитые триггеры при высадке пассажира этим объектом.
             // Назначить группу юнита, который заходит в брошенный объект, брошенному объекту.
             // А уж после этого перезаходить в группу с переназначенным юнитом.
-            if ((bool)unit.unitGroup && unit.unitGroup.HasUnit(unit))
+            if (unit.unitGroup && unit.unitGroup.HasUnit(unit))
                 unit.unitGroup.RemoveUnit(unit);
             // The unit must be moved into the loader's group before the loader leaves its own
             // group. Otherwise group ownership and triggers linked to later unloading break.
-            if ((bool)crewMember.unitGroup)
+            if (crewMember.unitGroup)
             {
                 crewMember.unitGroup.AddUnit(unit, false);
                 // A captured non-building unit in a non-default group runs that group's current
@@ -726,7 +726,7 @@ public class CrewManager
         }
 
         // remove crew member from unit if have
-        if ((bool)crewMember.unitGroup && !unit.IsGroupNeutralContainer())
+        if (crewMember.unitGroup && !unit.IsGroupNeutralContainer())
             crewMember.unitGroup.RemoveUnit(crewMember);
 
         unit.AddEvent(new OnLoadUnit(crewMember));
