@@ -16,22 +16,22 @@ public partial class ServerUnit
         }
         for (int i = 0; i < this.moduleManager.modules.Count; i++)
         {
-            ServerUnit serverUnit = this.moduleManager.modules[i];
-            if (!(serverUnit == null) && !(serverUnit.primaryGunner == null))
+            ServerUnit module = this.moduleManager.modules[i];
+            if (!(module == null) && !(module.primaryGunner == null))
             {
                 if (type == UnitState.WarshipWeaponType.Torpedo)
                 {
                     // Only the first projectile's ammo type is checked to identify a torpedo
                     // module.
-                    if (serverUnit.primaryGunner.weaponInfo.projectiles[0].ammo == AmmoType.Torpedo)
+                    if (module.primaryGunner.weaponInfo.projectiles[0].ammo == AmmoType.Torpedo)
                     {
-                        this.state.totalBusyTime = serverUnit.primaryGunner.weaponInfo.burstCount * serverUnit.primaryGunner.weaponInfo.burstInterval;
+                        this.state.totalBusyTime = module.primaryGunner.weaponInfo.burstCount * module.primaryGunner.weaponInfo.burstInterval;
                         break;
                     }
                 }
-                else if (type == UnitState.WarshipWeaponType.Flak && serverUnit.primaryGunner.weaponInfo.weaponType == WeaponType.ManualFlak)
+                else if (type == UnitState.WarshipWeaponType.Flak && module.primaryGunner.weaponInfo.weaponType == WeaponType.ManualFlak)
                 {
-                    this.state.totalBusyTime = serverUnit.primaryGunner.weaponInfo.burstCount * serverUnit.primaryGunner.weaponInfo.burstInterval;
+                    this.state.totalBusyTime = module.primaryGunner.weaponInfo.burstCount * module.primaryGunner.weaponInfo.burstInterval;
                     break;
                 }
             }
@@ -44,26 +44,26 @@ public partial class ServerUnit
 
     internal ServerDeployableUnitDeployer TryGetDeployerWeapon()
     {
-        IEnumerable<ServerWeapon> source = from g in this.gunners
-                                           where g.serverWeapon is ServerDeployableUnitDeployer && g.weaponInfo.gunnerType == GunnerType.HeavyGun
-                                           select g.serverWeapon;
-        return source.FirstOrDefault() as ServerDeployableUnitDeployer;
+        IEnumerable<ServerWeapon> deployers = from g in this.gunners
+                                              where g.serverWeapon is ServerDeployableUnitDeployer && g.weaponInfo.gunnerType == GunnerType.HeavyGun
+                                              select g.serverWeapon;
+        return deployers.FirstOrDefault() as ServerDeployableUnitDeployer;
     }
 
     internal ServerHeavyGunDeployer TryGetHeavyGunDeployerWeapon()
     {
-        IEnumerable<ServerWeapon> source = from g in this.gunners
-                                           where g.serverWeapon is ServerHeavyGunDeployer && g.weaponInfo.gunnerType == GunnerType.HeavyGun
-                                           select g.serverWeapon;
-        return source.FirstOrDefault() as ServerHeavyGunDeployer;
+        IEnumerable<ServerWeapon> deployers = from g in this.gunners
+                                              where g.serverWeapon is ServerHeavyGunDeployer && g.weaponInfo.gunnerType == GunnerType.HeavyGun
+                                              select g.serverWeapon;
+        return deployers.FirstOrDefault() as ServerHeavyGunDeployer;
     }
 
     private bool HasFiringManualFlak()
     {
         for (int i = 0; i < this.moduleManager.modules.Count; i++)
         {
-            ServerUnit serverUnit = this.moduleManager.modules[i];
-            if (serverUnit != null && serverUnit.primaryGunner != null && serverUnit.primaryGunner.weaponInfo.weaponType == WeaponType.ManualFlak && serverUnit.primaryGunner.state.isFiring)
+            ServerUnit module = this.moduleManager.modules[i];
+            if (module != null && module.primaryGunner != null && module.primaryGunner.weaponInfo.weaponType == WeaponType.ManualFlak && module.primaryGunner.state.isFiring)
             {
                 return true;
             }
@@ -206,14 +206,14 @@ public partial class ServerUnit
         int count = cmd.targetUnit.crewManager.units.Count;
         while (index < count)
         {
-            ServerUnit serverUnit = cmd.targetUnit.crewManager.units[index];
-            if (serverUnit != null)
+            ServerUnit crewMember = cmd.targetUnit.crewManager.units[index];
+            if (crewMember != null)
             {
-                if (serverUnit.isActive)
+                if (crewMember.isActive)
                 {
-                    if (serverUnit.IsAlive())
+                    if (crewMember.IsAlive())
                     {
-                        Gunner suitableGunnerAgainstTarget = this.GetSuitableGunnerAgainstTarget(serverUnit, cmd, checkFaction);
+                        Gunner suitableGunnerAgainstTarget = this.GetSuitableGunnerAgainstTarget(crewMember, cmd, checkFaction);
                         if (suitableGunnerAgainstTarget != null)
                         {
                             return suitableGunnerAgainstTarget;
