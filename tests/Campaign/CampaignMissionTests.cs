@@ -64,6 +64,19 @@ namespace Tests
 			return CampaignRig.Add<T>(m => { m.secondStarThreshold = 500; m.thirdStarThreshold = 1000; });
 		}
 
+		// A mission scene whose commander's lines show and are voiced, in English.
+		static T ChatterMissionScene<T>(Missions which) where T : Mission
+		{
+			var mission = MissionScene<T>(which, 0);
+			var chatter = MonoBehaviourSingleton<InGameUI>.instance.missionChatterPanel;
+			CampaignRig.Child(chatter.transform, "Hero", typeof(Image));
+			CampaignRig.Child(chatter.transform, "Text", typeof(Text));
+			var logic = MonoBehaviourSingleton<GameLogic>.instance;
+			logic.voiceSystem = logic.gameObject.AddComponent<VoiceSystem>();
+			LocalizationConfig.instance.availableUILanguages = new[] { "English" };
+			return mission;
+		}
+
 		// One server frame, as GameLogic.ServerUpdate runs the mission's part of it.
 		static void ServerFrame(Mission mission)
 		{
@@ -142,13 +155,8 @@ namespace Tests
 		[Fact]
 		public void MarethLineBreachedWithTheLastTntStaysDone()
 		{
-			var mission = MissionScene<Addon4_AL03_Mareth_Line>(Missions.Addon4_AL03_Mareth_Line, 0);
-			var chatter = MonoBehaviourSingleton<InGameUI>.instance.missionChatterPanel;
-			CampaignRig.Child(chatter.transform, "Hero", typeof(Image));
-			CampaignRig.Child(chatter.transform, "Text", typeof(Text));
+			var mission = ChatterMissionScene<Addon4_AL03_Mareth_Line>(Missions.Addon4_AL03_Mareth_Line);
 			var logic = MonoBehaviourSingleton<GameLogic>.instance;
-			logic.voiceSystem = logic.gameObject.AddComponent<VoiceSystem>();
-			LocalizationConfig.instance.availableUILanguages = new[] { "English" };
 			var breach = new GameObject("Loc_Obj1_0").AddComponent<Location>();   // a marked breach spot at the origin
 			logic.locations["Loc_Obj1_0"] = breach;
 			var blast = BattleFixture.Unit(UnitType.Vehicle);   // stands for the scene's charge that shows the blast: it refuses the order
@@ -208,13 +216,8 @@ namespace Tests
 		[Fact]
 		public void GE06TownDefenceStaysOpenWhenTheHillFightStartsFirst()
 		{
-			var mission = MissionScene<GE06>(Missions.GE06, 0);
-			var chatter = MonoBehaviourSingleton<InGameUI>.instance.missionChatterPanel;
-			CampaignRig.Child(chatter.transform, "Hero", typeof(Image));
-			CampaignRig.Child(chatter.transform, "Text", typeof(Text));
+			var mission = ChatterMissionScene<GE06>(Missions.GE06);
 			var logic = MonoBehaviourSingleton<GameLogic>.instance;
-			logic.voiceSystem = logic.gameObject.AddComponent<VoiceSystem>();
-			LocalizationConfig.instance.availableUILanguages = new[] { "English" };
 			UnitGroup Group(string name)
 			{
 				var g = CampaignRig.Add<UnitGroup>(u => u.name = name);
@@ -244,13 +247,8 @@ namespace Tests
 		[Fact]
 		public void SuomussalmiNorthAreaStartsNoTankObjectiveOnceTheWreckIsDestroyed()
 		{
-			var mission = MissionScene<Addon3_FI01_Suomussalmi>(Missions.Addon3_FI01_Suomussalmi, 0);
-			var chatter = MonoBehaviourSingleton<InGameUI>.instance.missionChatterPanel;
-			CampaignRig.Child(chatter.transform, "Hero", typeof(Image));
-			CampaignRig.Child(chatter.transform, "Text", typeof(Text));
+			var mission = ChatterMissionScene<Addon3_FI01_Suomussalmi>(Missions.Addon3_FI01_Suomussalmi);
 			var logic = MonoBehaviourSingleton<GameLogic>.instance;
-			logic.voiceSystem = logic.gameObject.AddComponent<VoiceSystem>();
-			LocalizationConfig.instance.availableUILanguages = new[] { "English" };
 			foreach (var name in new[] { "G_p2_reinf_5", "G_p2_reinf_6", "G_p2_reinf_7", "G_p2_reinf_8" })   // objective 4's waves
 				logic.AddUnitGroup(name, CampaignRig.Add<UnitGroup>(g => g.name = name));
 			var wreck = new ServerUnit { name = "SU_T-26_wreck_1", state = new UnitState() };
