@@ -277,9 +277,9 @@ public class AL05_Obj4 : ObjectiveLogic
 			MissionChatter(Portrait.US_Commander, "al05_cmdr10");
 		}
 
-		// Victory waits for al05_cmdr11 to finish playing, so the line is heard before the mission
-		// ends.
-		if (lastChatter == "al05_cmdr11")
+		// Victory waits for both parts and for the line of the last one (al05_cmdr11 or
+		// al05_cmdr10) to finish playing, so the line is heard before the mission ends.
+		if ((lastChatter == "al05_cmdr11" || lastChatter == "al05_cmdr10") && mainWiped == 2)
 		{
 			DestroyObjective();
 			//Ends the mission with a Victory.

@@ -264,17 +264,18 @@ public class B01_Falais : Mission
                     path = "P_patrol_1";
                 }
                 // The delegate reads the shared path field when it fires, not at the moment of
-                // entry. A unit entering some other location leaves path unchanged, and if path is
-                // still unset, the splines lookup uses a null key.
-                this.StartTimer("DelayCall_X", 3f, delegate
-                {
-                    MonoBehaviourSingleton<GameLogic>.instance.AddGroupMovement(
-                        MovementGroup.CreateAISplineMovement(
-                            unit.unitGroup.units,
-                            UnitCommandType.AttackMoveOnPath,
-                            MonoBehaviourSingleton<GameLogic>.instance.splines[path],
-                            MoveMode.Patrol));
-                });
+                // entry. A unit entering some other location leaves path unchanged, and starts no
+                // timer while neither end has set it.
+                if (path != null)
+                    this.StartTimer("DelayCall_X", 3f, delegate
+                    {
+                        MonoBehaviourSingleton<GameLogic>.instance.AddGroupMovement(
+                            MovementGroup.CreateAISplineMovement(
+                                unit.unitGroup.units,
+                                UnitCommandType.AttackMoveOnPath,
+                                MonoBehaviourSingleton<GameLogic>.instance.splines[path],
+                                MoveMode.Patrol));
+                    });
 
             }
         }

@@ -233,9 +233,9 @@ internal class IRCClient {
     private void Listen() {
         try {
             while (true) {
-                // Stops when no bytes are buffered, so ReadLine never blocks the frame; a partial
-                // line at the end can still block until it completes.
-                if(client.Available <= 0)
+                // Stops when neither the socket nor the reader holds bytes, so ReadLine never blocks
+                // the frame; a partial line at the end can still block until it completes.
+                if(client.Available <= 0 && reader.Peek() < 0)
                     break;
                 string line = reader.ReadLine();
                 if (line.EndsWith("JOIN " + channel)) {

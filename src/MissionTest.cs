@@ -30,11 +30,11 @@ public class MissionTest : MonoBehaviourSingleton<MissionTest> {
                 }
 
                 // Averages only the player's own unowned infantry and ground combat vehicles,
-                // leaving out support vehicles. If none qualify, unitCount is 0 and the division
-                // gives a NaN position.
-                pos /= unitCount;
-
-                MonoBehaviourSingleton<CameraControl>.instance.TeleportTo(pos);
+                // leaving out support vehicles. If none qualify, the camera stays where it is.
+                if (unitCount > 0) {
+                    pos /= unitCount;
+                    MonoBehaviourSingleton<CameraControl>.instance.TeleportTo(pos);
+                }
                 // Forces a camera update right after the teleport so the capture shows the new
                 // view and not the previous frame's position.
                 MonoBehaviourSingleton<CameraControl>.instance.ClientUpdate(false);

@@ -311,9 +311,10 @@ public class PathDriver : DriverBase
         }
         internal override void Step(float step, ref float param, out Vec2 point, out Vec2 dir)
         {
-            // l is the absolute distance along the loop after this step. GetProgress wraps it and
+            // l is the distance along the loop after this step, wrapped into one lap. GetProgress
             // finds the segment that contains it and the length before that segment.
             float l = (param * fullLength) + step;
+            while (l > fullLength) l -= fullLength;
             int segmentIdx = -1;
             var length = 0.0f;
             GetProgress(l, ref segmentIdx, ref length);
@@ -387,8 +388,8 @@ public class PathDriver : DriverBase
         internal InfiniteDriveBy(Vec2 entry, Vec2 inDir, float straight, float radius)
             : base(entry, inDir, straight, radius)
         {
-            // The same racetrack, but with infinite length it repeats forever; GetProgress's wrap
-            // keeps l inside a single lap.
+            // The same racetrack, but with infinite length it repeats forever; Step's wrap keeps
+            // the parameter inside a single lap.
             length = float.PositiveInfinity;
         }
     }
@@ -739,7 +740,7 @@ public class PathDriver : DriverBase
         // A continuous command resumes on the nearest point of the new chain instead of restarting
         // at the first maneuver. The starting best is the distance to the first entry point, so a
         // maneuver is chosen only if it is strictly closer.
-        if (currentCommand.command.flags2.HasFlag(CommandFlags2.Continuous))
+        if (currentCommand.command.flags2.HasFlag(CommandFlags2.Continuous) && maneuvers.Count > 0)
         {
             float prevLen = (maneuvers[0].entryPoint - currentState.driverProxy.position).sqrMagnitude;
             for (int i = 0, e = maneuvers.Count; i < e; i++)
@@ -795,7 +796,7 @@ public class PathDriver : DriverBase
                 if (target != null && target.currentCommand != null && target.currentCommand.explicitePath != null)
                 {
                     spline = target.GetCurrentSplineInfo(out splineTargetPhase);
-                    float length = spline.GetLength2D();
+                    float length = spline != null ? spline.GetLength2D() : 0.0f;
                     if (spline != null && length > 0.0f)
                     {
                         splineTargetPhase -= approachRange / length;

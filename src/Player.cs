@@ -544,7 +544,7 @@ public class Player : MonoBehaviour
 			k = -1;
 		}
 
-		for (int i = 1; i < mid; i++)
+		for (int i = 1; i <= mid + k; i++)
 		{
 			points[mid + k - i] = centre + rot * Vector3.forward * (i * spacing + u);
 			points[mid + i] = centre + rot * Vector3.back * (i * spacing + u);

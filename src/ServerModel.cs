@@ -276,9 +276,10 @@ public abstract class ServerModel
                     // Warships sink down to the ocean bottom rather than stopping at the surface's
                     // stuck level.
                     sinkBottom = unit.IsWarship() ? DamageSystemPrototype.instance.navalParams.oceanBottom : bogSinkLevel;
-                    // A zero immerseTime or sinkTime (for example the amphibious deep-water case)
-                    // makes this 0 / 0, which gives NaN in float math rather than throwing.
-                    immerseSpeed = bogLevel / immerseTime * 0.05f;
+                    // A zero sinkTime (for example the amphibious deep-water case) makes this
+                    // 0 / 0, which gives NaN in float math rather than throwing; a zero
+                    // immerseTime gives no immerse speed.
+                    immerseSpeed = immerseTime > 0f ? bogLevel / immerseTime * 0.05f : 0f;
                     sinkSpeed = bogLevel / sinkTime * 0.05f;
                     if (Utils.HasFlag(unit.prototype.auxType, AuxiliaryType.RescueVehicle) || unit.IsSlider() || immerseImmune)
                     {

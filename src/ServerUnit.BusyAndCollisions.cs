@@ -300,7 +300,7 @@ public partial class ServerUnit
 	private void UpdateDeployingProgress()
 	{
 		state.busyProgress = 1f - primaryGunner.serverWeapon.GetRemainingPreShotTimeFraction();
-		if (state.busyProgress <= 0f)
+		if (state.busyProgress >= 1f)
 		{
 			deployingInProgress = false;
 		}

@@ -3546,12 +3546,12 @@ public class VehicleFeedback : UnitFeedbackBase
 
             if (!isVisibleByVisibilitySystem)
             {
-                propeller.renderer_blend.enabled = false;
+                if (propeller.renderer_blend) propeller.renderer_blend.enabled = false;
                 propeller.renderer.enabled = false;
             }
             else if (propeller.speed <= propellerMinSpeed || wreck)
             {
-                propeller.renderer_blend.enabled = false;
+                if (propeller.renderer_blend) propeller.renderer_blend.enabled = false;
                 var wreckShown = propeller.renderer_wreck && propeller.renderer_wreck.enabled;
                 propeller.renderer.enabled = !wreckShown;
 
@@ -3564,7 +3564,7 @@ public class VehicleFeedback : UnitFeedbackBase
             }
             else
             {
-                propeller.renderer_blend.enabled = true;
+                if (propeller.renderer_blend) propeller.renderer_blend.enabled = true;
                 propeller.renderer.enabled = false;
                 var spin = Angle.FromDegrees(Time.deltaTime * propeller.speed * propeller.direction * propellerBlendSpeedScale);
                 propeller.propeller.localRotation *= Quaternion.AngleAxis(spin.degrees, Vector3.forward);

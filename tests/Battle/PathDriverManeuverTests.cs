@@ -16,6 +16,14 @@ namespace Tests
 				newParam = param;
 				return point;
 			}
+
+			internal static float EndlessDriveByRemaining(float param, float step)
+			{
+				var loop = new InfiniteDriveBy(Vec2.zero, Vec2.forward, 10f, 5f);
+				Vec2 point, dir;
+				loop.Step(step, ref param, out point, out dir);
+				return loop.length * (1.0f - param);
+			}
 		}
 
 		// DriveBy.Step: "the step is applied from the segment parameter that precedes l, so the point lands at l".
@@ -32,6 +40,14 @@ namespace Tests
 			Vec2 single = Probe.DriveByStep(0f, 2f, out once);
 			Assert.Equal(single.z, twice.z, 3);
 			Assert.Equal(once, param, 4);
+		}
+
+		// An endless drive-by stepped past its first lap keeps a parameter inside the lap, so the
+		// driver still sees endless road ahead.
+		[Fact]
+		public void EndlessDriveBySteppedPastALapStillHasRoadAhead()
+		{
+			Assert.Equal(float.PositiveInfinity, Probe.EndlessDriveByRemaining(0.9f, 100f));
 		}
 	}
 }

@@ -265,6 +265,27 @@ namespace Tests
 			Assert.DoesNotContain(mission.objectives, o => o is Addon3_FI01_Suomussalmi_Obj3);
 		}
 
+		// AL05's last objective wants the main defence and the four outlying groups wiped, in either order: the main
+		// group first ends nothing, and victory comes once the last outlying group's lines end.
+		[Fact]
+		public void AL05MainDefenceWipedFirstWinsOnlyOnceTheOutlyingGroupsAreGone()
+		{
+			var mission = ChatterMissionScene<AL05>(Missions.AL05);
+			CampaignRig.Add<LevelLimits>(l => l.limits = new LevelLimits.LevelRect[1]);
+			var objective = mission.CreateObjective<AL05_Obj4>("al05_obj4");
+			mission.ChatterEnded();   // the opening line
+			mission.UnitGroupWipedOut(CampaignRig.Add<UnitGroup>(g => g.name = "G_p2_Def5"));
+			mission.ChatterEnded();   // al05_cmdr11
+			Assert.NotEqual(MetaGame.GameState.Victory, MetaGameSingleton<MetaGame>.instance.gameState);
+
+			foreach (var name in new[] { "G_p2_Def4", "G_p2_DamDef1", "G_p2_DamDef2", "G_p2_DamDef3" })
+				mission.UnitGroupWipedOut(CampaignRig.Add<UnitGroup>(g => g.name = name));
+			Assert.Equal(Objective.ObjectiveState.Success, objective.state);
+			for (int i = 0; i < 3; i++) mission.ChatterEnded();   // al05_serg04, al05_cmdr09, al05_cmdr10
+
+			Assert.Equal(MetaGame.GameState.Victory, MetaGameSingleton<MetaGame>.instance.gameState);
+		}
+
 		class Timers : ObjectiveLogic
 		{
 			public readonly System.Collections.Generic.List<string> ended = new System.Collections.Generic.List<string>();

@@ -115,7 +115,7 @@ namespace Tests
 
             ContactManifold contact = Shape.CalculateCollision(capsule, floor);
             Assert.True(contact.hasContact);
-            Near(-0.2f, contact.Penetration);
+            Near(0.2f, contact.Penetration);
 
             capsule.Reset(new Vec2(0f, 1.9f), Angle.Zero);
             Assert.False(Shape.CalculateCollision(capsule, floor).hasContact);
@@ -152,7 +152,10 @@ namespace Tests
 
             ContactManifold contact = Shape.CalculateCollision(capsule, floor);
             Assert.True(contact.hasContact);
-            Near(-1.2f, contact.Penetration);
+            Near(1.2f, contact.Penetration);
+            // Positional correction lifts the capsule out of the floor.
+            contact.PositionalCorrection();
+            Assert.True(capsule.position.z > 0.3f);
         }
 
         [Fact]
@@ -252,7 +255,7 @@ namespace Tests
             // A ceiling at z 5 facing down; the capsule's upper end is 0.3 below it.
             var ceiling = new Body(ground, null, new Vec2(0f, 5f), Angle.FromDegrees(180f));
             var capsule = new Body(bp, null, new Vec2(0f, 3.7f), Angle.Zero);
-            Near(-0.2f, Shape.CalculateCollision(ceiling, capsule).Penetration);
+            Near(0.2f, Shape.CalculateCollision(ceiling, capsule).Penetration);
             capsule.Reset(new Vec2(0f, 3.1f), Angle.Zero);
             Assert.False(Shape.CalculateCollision(capsule, ceiling).hasContact);
 
@@ -260,9 +263,9 @@ namespace Tests
             var east = new Body(ground, null, Vec2.zero, Angle.FromDegrees(90f));
             var west = new Body(ground, null, Vec2.zero, Angle.FromDegrees(-90f));
             capsule.Reset(new Vec2(1.3f, 0f), Angle.FromDegrees(90f));
-            Near(-0.2f, Shape.CalculateCollision(capsule, east).Penetration);
+            Near(0.2f, Shape.CalculateCollision(capsule, east).Penetration);
             capsule.Reset(new Vec2(-1.3f, 0f), Angle.FromDegrees(90f));
-            Near(-0.2f, Shape.CalculateCollision(capsule, west).Penetration);
+            Near(0.2f, Shape.CalculateCollision(capsule, west).Penetration);
         }
 
         [Fact]

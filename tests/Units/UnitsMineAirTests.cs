@@ -127,6 +127,14 @@ namespace Tests
 			Assert.Equal(4, player.aircraftSupply[recon]);
 		}
 	
+		// Three guns share a barrage: one at the centre, one a spacing ahead and one behind along the strike direction.
+		[Fact]
+		public void ABarrageOfThreeGunsSpreadsOverThreePointsAlongTheStrike()
+		{
+			var points = Player.GetArtilleryTargetPoints(Vector3.zero, 0f, 10f, 3);
+			Assert.Equal(new[] { new Vector3(0, 0, 10), Vector3.zero, new Vector3(0, 0, -10) }, points);
+		}
+
 		class Escort : FighterEscortHandler
 		{
 			internal float Priority(ServerUnit target, out Kite.Vec2 offset) { offset = default; return GetPriorityModifier(null, target, ref offset); }

@@ -44,6 +44,31 @@ namespace Tests
 			Assert.True(next.isShooting);
 		}
 
+		// A gun being deployed shows the weapon's pre-shot countdown as busy progress, and stays
+		// deploying until the countdown is done.
+		[Fact]
+		public void DeployingLastsUntilThePreShotCountdownEnds()
+		{
+			UnitsKit.World();
+			var p = UnitsSupportTests.Armed(UnitType.Infantry, Subtype.MG, GunnerType.DirectFire, AmmoType.Bullet);
+			p.gunners[0].weapon.preShotTime = 2f;
+			var unit = UnitsKit.Create(p, Vector3.zero);
+			var weapon = unit.primaryGunner.serverWeapon;
+			var preShot = typeof(ServerWeapon).GetField("preShotTime", BindingFlags.Instance | BindingFlags.NonPublic);
+			var update = typeof(ServerUnit).GetMethod("UpdateDeployingProgress", BindingFlags.Instance | BindingFlags.NonPublic);
+			unit.deployingInProgress = true;
+
+			preShot.SetValue(weapon, 2f);   // the countdown starts
+			update.Invoke(unit, null);
+			Assert.True(unit.deployingInProgress);
+			Assert.Equal(0f, unit.state.busyProgress);
+
+			preShot.SetValue(weapon, 0f);   // and ends
+			update.Invoke(unit, null);
+			Assert.Equal(1f, unit.state.busyProgress);
+			Assert.False(unit.deployingInProgress);
+		}
+
 		// Amphibious units never take a surface's sink mode, also when they are rescue vehicles.
 		[Fact]
 		public void AmphibiousRescueVehicleDoesNotSinkOnASinkSurface()
@@ -60,6 +85,11 @@ namespace Tests
 			type.GetMethod("UpdateSurface", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(wheel, new object[] { swamp });
 			var mode = type.GetProperty("SurfaceSinkMode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(wheel);
 			Assert.Equal(UnitState.SinkState.None, mode);
+
+			// Deep water zeroes an amphibious unit's levels and times: its immerse step stays a number, not 0 / 0.
+			var deep = new SurfaceTypes.SurfaceType { terrain = SurfaceTypes.TerrainType.OceanDeepWater, sinkMode = UnitState.SinkState.Immerse };
+			type.GetMethod("UpdateSurface", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(wheel, new object[] { deep });
+			Assert.False(float.IsNaN((float)type.GetField("immerseSpeed", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(wheel)));
 		}
 	}
 }

@@ -89,9 +89,9 @@ namespace Kite.Physics2D
                 // Example: distance 0.3, radius 0.5 gives 0.3 + (0.5 - 0.3) * 0.5 = 0.4 against the
                 // normal from the end point.
                 Vec2 cp = closePoint - reflection * (distance + (ca.radius - distance) * 0.5f);
-                // Penetration is distance minus radius, so it is negative while overlapping; the
-                // normal is the half-space direction.
-                return new ContactManifold(a, b, new Vec2[] { cp }, reflection, distance - ca.radius);
+                // Penetration is radius minus distance, positive while overlapping; the normal is
+                // the half-space direction.
+                return new ContactManifold(a, b, new Vec2[] { cp }, reflection, ca.radius - distance);
             }
             return ContactManifold.noContact;
         }
