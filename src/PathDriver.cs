@@ -311,13 +311,12 @@ public class PathDriver : DriverBase
         }
         internal override void Step(float step, ref float param, out Vec2 point, out Vec2 dir)
         {
-            // l is the distance along the loop after this step, wrapped into one lap. GetProgress
-            // finds the segment that contains it and the length before that segment.
+            // l is the absolute distance along the loop after this step. GetProgress wraps it into
+            // one lap and finds the segment that contains it and the length before that segment.
             float l = (param * fullLength) + step;
-            while (l > fullLength) l -= fullLength;
             int segmentIdx = -1;
             var length = 0.0f;
-            GetProgress(l, ref segmentIdx, ref length);
+            GetProgress(ref l, ref segmentIdx, ref length);
             float seg_param = 0.0f;
             float seg_step = l - length;
             // When the step is longer than the distance into the new segment, the segment is
@@ -345,7 +344,7 @@ public class PathDriver : DriverBase
             float l = param * fullLength;
             int segmentIdx = -1;
             var length = 0.0f;
-            GetProgress(l, ref segmentIdx, ref length);
+            GetProgress(ref l, ref segmentIdx, ref length);
 
             // Progress is coarsened per loop: 0 on the first leg, 0.55 once turning, 1.05 past
             // segment 3. The last value pushes the reported repeat progress slightly past the loop
@@ -353,7 +352,7 @@ public class PathDriver : DriverBase
             float p = segmentIdx > 3 ? 1.05f : segmentIdx > 0 ? 0.55f : 0.0f;
             state.currentCommandRepeatProgress = (repeatIndex + p) / repeatCount;
         }
-        void GetProgress(float l, ref int segmentIdx, ref float processedLength)
+        void GetProgress(ref float l, ref int segmentIdx, ref float processedLength)
         {
             var len = 0.0f;
             while (l > fullLength) l -= fullLength;
@@ -388,8 +387,8 @@ public class PathDriver : DriverBase
         internal InfiniteDriveBy(Vec2 entry, Vec2 inDir, float straight, float radius)
             : base(entry, inDir, straight, radius)
         {
-            // The same racetrack, but with infinite length it repeats forever; Step's wrap keeps
-            // the parameter inside a single lap.
+            // The same racetrack, but with infinite length it repeats forever; GetProgress's wrap
+            // keeps l inside a single lap.
             length = float.PositiveInfinity;
         }
     }
@@ -797,7 +796,7 @@ public class PathDriver : DriverBase
                 {
                     spline = target.GetCurrentSplineInfo(out splineTargetPhase);
                     float length = spline != null ? spline.GetLength2D() : 0.0f;
-                    if (spline != null && length > 0.0f)
+                    if (length > 0.0f)
                     {
                         splineTargetPhase -= approachRange / length;
                         if (splineTargetPhase < 0.0f)

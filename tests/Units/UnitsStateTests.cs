@@ -82,13 +82,14 @@ namespace Tests
 			var wheel = System.Activator.CreateInstance(type, true);
 			type.GetField("unit", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(wheel, unit);
 			var swamp = new SurfaceTypes.SurfaceType { terrain = SurfaceTypes.TerrainType.Swamp, sinkMode = UnitState.SinkState.Sink };
-			type.GetMethod("UpdateSurface", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(wheel, new object[] { swamp });
+			var updateSurface = type.GetMethod("UpdateSurface", BindingFlags.Instance | BindingFlags.NonPublic);
+			updateSurface.Invoke(wheel, new object[] { swamp });
 			var mode = type.GetProperty("SurfaceSinkMode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(wheel);
 			Assert.Equal(UnitState.SinkState.None, mode);
 
 			// Deep water zeroes an amphibious unit's levels and times: its immerse step stays a number, not 0 / 0.
 			var deep = new SurfaceTypes.SurfaceType { terrain = SurfaceTypes.TerrainType.OceanDeepWater, sinkMode = UnitState.SinkState.Immerse };
-			type.GetMethod("UpdateSurface", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(wheel, new object[] { deep });
+			updateSurface.Invoke(wheel, new object[] { deep });
 			Assert.False(float.IsNaN((float)type.GetField("immerseSpeed", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(wheel)));
 		}
 	}
