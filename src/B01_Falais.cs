@@ -267,6 +267,7 @@ public class B01_Falais : Mission
                 // entry. A unit entering some other location leaves path unchanged, and starts no
                 // timer while neither end has set it.
                 if (path != null)
+                {
                     this.StartTimer("DelayCall_X", 3f, delegate
                     {
                         MonoBehaviourSingleton<GameLogic>.instance.AddGroupMovement(
@@ -276,6 +277,7 @@ public class B01_Falais : Mission
                                 MonoBehaviourSingleton<GameLogic>.instance.splines[path],
                                 MoveMode.Patrol));
                     });
+                }
 
             }
         }
